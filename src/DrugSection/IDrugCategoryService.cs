@@ -1,0 +1,16 @@
+using ClinicModel.ClinicUserSection;
+using ClinicModel.DrugSection;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusModel.DrugSection;
+
+namespace ClinicService.DrugSection
+{
+    public interface IDrugCategoryService : IBaseBusinessService<DrugCategory, DrugCategoryViewModel>
+    {
+        /// <summary>
+        /// This has the same parameters as the base GetAll, so it hides it. Calls through this
+        /// interface return object.
+        /// </summary>
+        Task<object> GetAll(int clinicId, string clinicUserId);
+    }
+}

@@ -1,0 +1,16 @@
+using ClinicModel.OperationRecordSection;
+using DraleTecCore.Models;
+using DraleTecModel.OperationRecordSection;
+using Microsoft.AspNetCore.Http;
+using System.Threading.Tasks;
+
+namespace ClinicService.OperationRecordSection
+{
+    public interface IReturnedOperationRecordReceiptService : IBaseBusinessService<ReturnedOperationRecordReceipt, ReturnedOperationRecordReceiptViewModel>
+    {
+        /// <summary>
+        /// Upper bound of money that may still be returned against one receipt.
+        /// </summary>
+        Task<float> GetMaxReturnableAmountByReceipt(int operationRecordReceiptId, int clinicId);
+    }
+}

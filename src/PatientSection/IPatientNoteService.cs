@@ -1,0 +1,14 @@
+using ClinicModel.PatientSection;
+using DraleTecCore;
+using DraleTecCore.Models;
+using DraleTecModel.PatientSection;
+
+namespace ClinicService.PatientSection;
+
+public interface IPatientNoteService : IBaseBusinessService<PatientNote, PatientNoteViewModel>
+{
+    /// <summary>
+    /// Takes no user id, unlike most reads here, so only the clinic scopes the result.
+    /// </summary>
+    Task<List<PatientNoteViewModel>> GetByPatientId(int patientId, int clinicId);
+}

@@ -1,0 +1,14 @@
+using ClinicModel.PatientSection;
+using DraleTecCore;
+using DraleTecCore.Models;
+using DraleTecModel.PatientSection;
+
+namespace ClinicService.PatientSection;
+
+public interface IReceptionNoteService : IBaseBusinessService<ReceptionNote, ReceptionNoteViewModel>
+{
+    /// <summary>
+    /// Scoped by clinic only, with no user id.
+    /// </summary>
+    Task<List<ReceptionNoteViewModel>> GetByPatientId(int patientId, int clinicId);
+}

@@ -1,0 +1,20 @@
+using ClinicModel.StockTransactionSection;
+using DraleTecCore;
+using DraleTecModel.StockTransactionSection;
+
+namespace ClinicService.StockTransactionSection;
+
+public interface IOrderRequestService : IBaseBusinessService<OrderRequest, OrderRequestViewModel>
+{
+    /// <summary>
+    /// Returns object, so the response shape is not fixed by this contract.
+    /// </summary>
+    Task<object?> GetById(int id, int clinicId, string clinicUserId);
+    Task<object?> Insert(OrderRequestViewModel model, int clinicId, string clinicUserId);
+    Task<object?> Edit(OrderRequestViewModel model, int clinicId, string clinicUserId);
+    /// <summary>
+    /// Uses the fully qualified SearchResponseViewModel because DraleTecCore.Models is not imported
+    /// here.
+    /// </summary>
+    Task<DraleTecCore.Models.SearchResponseViewModel> Search(OrderRequestSearchModel model, int clinicId, string clinicUserId);
+}

@@ -1,0 +1,19 @@
+using ClinicModel.StockTransactionSection;
+using DraleTecCore;
+using DraleTecCore.Models;
+using DraleTecCore.Models.StockTransactionSection;
+using DraleTecModel.StockTransactionSection;
+
+namespace ClinicService.StockTransactionSection;
+
+public interface IStockConsumptionService
+{
+    /// <summary>
+    /// Read and export only, with no base CRUD service.
+    /// </summary>
+    Task<SearchResponseViewModel> Search(StockConsumptionSearchModel model, int clinicId, string clinicUserId);
+    /// <summary>
+    /// Returns the generated file's name, in the language given by lang.
+    /// </summary>
+    Task<string> ExportStockConsumptioneReport(StockConsumptionSearchModel model, int clinicId, string clinicUserId, string lang);
+}

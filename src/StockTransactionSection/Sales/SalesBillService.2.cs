@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using DraleTecModel;
+using DraleTecModel.StockTransactionSection.Sales;
+using ClinicModel.StockTransactionSection.Sales;
+using DraleTecModel.StockTransactionSection.StockAdministration;
+using Microsoft.EntityFrameworkCore;
+using DraleTecModel.DrugSection;
+using DraleTecModel.StockTransactionSection.Vouchers;
+using DraleTecCore.Models;
+using DraleTecModel.MedicalStaffSection;
+using DraleTecModel.PatientSection;
+using ClinicService.ReportDocuments;
+using QuestPDF.Fluent;
+using DraleTecCommonHelper.DraleTecFile.Services;
+
+namespace ClinicService.StockTransactionSection.Sales
+{
+    public partial class SalesBillService : BaseBusinessService<SalesBill, SalesBillViewModel>, ISalesBillService
+    {
+
+        private IFileHelper dsr;
+        public async Task<SearchResponseViewModel> SearchRecordReport(SalesBillSearchModel model, int clinicId, string clinicUserId)
+        {
+            try
+            {
+                var projectedQuery = ProjectReportRows(await BuildSearchQuery(model, clinicId, clinicUserId), includeReportFields: true);
+                var data = await projectedQuery.Skip(model.Skip).Take(model.Take).ToListAsync();
+                FillReportRowMetadata(data);
+                // Package credits are applied after paging, so only the rows of the current page
+                // are adjusted.
+                await ApplyOperationPackageCredits(data, clinicId);
+
+                // Total is counted over the whole filtered query, not the page, so paging controls
+                // can show the full number of matches.
+                return new SearchResponseViewModel
+                {
+                    Total = await projectedQuery.CountAsync(),
+                    Data = data
+                };
+            }
+            catch (Exception ex)
+            {
+                await LogError(ex, model);
+                // Any failure is logged with the search model and gives null, so callers must
+                // check for null rather than catch.
+                return null;
+            }
+        }
+
+        public async Task<SalesBillRecordReportTotalModel> SearchRecordReportTotal(SalesBillSearchModel model, int clinicId, string clinicUserId)
+        {
+            try
+            {
+                // Loads every matching row, not one page, because the sums must cover the whole
+                // search and include the package credits applied in memory.
+                var report = await ProjectReportRows(await BuildSearchQuery(model, clinicId, clinicUserId), includeReportFields: false).ToListAsync();
+                FillReportRowMetadata(report);
+                await ApplyOperationPackageCredits(report, clinicId);
+                // CenterNet takes its value from each row's ClinicNet.
+                return new SalesBillRecordReportTotalModel
+                {
+                    TotalSales = report.Sum(x => x.TotalSales),
+                    TotalCost = report.Sum(x => x.TotalCost),
+                    CenterNet = report.Sum(x => x.ClinicNet),
+                    TotalPaid = report.Sum(x => x.TotalPaid),
+                    OverdueReceivables = report.Sum(x => x.OverDueReceivables)
+                };
+            }
+            catch (Exception ex)
+            {
+                await LogError(ex, model);
+                return null;
+            }
+        }
+
+        public async Task<string> ExportSalesBillReport(SalesBillSearchModel model, int clinicId, string clinicUserId, string lang)
+        {
+            try
+            {
+                // The export takes all matching rows with no Skip or Take, so the spreadsheet
+                // holds the full result, not the page on screen.
+                var data = await ProjectReportRows(await BuildSearchQuery(model, clinicId, clinicUserId), includeReportFields: true).ToListAsync();
+                FillReportRowMetadata(data);
+                await ApplyOperationPackageCredits(data, clinicId);
+                string path = dsr.GetReportPath(clinicId, clinicUserId, "SalesBillRecordReport", "xlsx");
+                ExportReportToExcel<SalesBillReportModel>(data, path, lang);
+                return path;
+            }
+            catch (Exception ex)
+            {
+                await LogError(ex, model);
+                return null;
+            }
+        }
+
+        public async Task<string> ExportReceiptReport(int id, int clinicId, string clinicUserId)
+        {
+            try
+            {
+                var data = await ReportHeaderData(id, clinicId);
+                var details = await ReportDetailsData(id, clinicId);
+                var outputPath = dsr.GetReportPath(clinicId, clinicUserId, "SalesBillReport", "pdf");
+
+                new SalesBillReceiptDocument(data, details)
+                    .GeneratePdf(outputPath);
+                return outputPath;
+            }
+            catch (Exception ex)
+            {
+                await LogError(ex, id);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Both the bill and its items are filtered by clinicId, so a bill id from another clinic
+        /// is reported as not found.
+        /// </summary>
+        private async Task<SalesBill> ReportHeaderData(int id, int clinicId)
+        {
+            return await db.SalesBills
+                .Include(s => s.Patient)
+                .Include(s => s.Doctor)
+                .Include(s => s.Clinic)
+                .Include(s => s.SalesBillReceipt)
+                .FirstOrDefaultAsync(s => s.SalesBillId == id && s.ClinicId == clinicId)
+                ?? throw new Exception("Sales bill Not Found");
+        }
+
+        /// <summary>
+        /// Lists only items with some quantity still unreturned: an item sold as 5 with 2 returned
+        /// appears with Count 3 and Total 3 * (ItemPrice - ItemDiscount).
+        /// </summary>
+        private async Task<List<SalesBillDetailsReportModel>> ReportDetailsData(int id, int clinicId)
+        {
+            return await db.SalesBillItems
+                .Include(s => s.Drug)
+                .Include(s => s.DrugUnit)
+                .ThenInclude(s => s.Unit)
+                .Include(s => s.ReturnedSalesBillItem)
+                .Where(s => s.SalesBillId == id && s.ClinicId == clinicId)
+                .Where(s => s.ReturnedSalesBillItem.Sum(r => r.Count) < s.Count || s.ReturnedSalesBillItem.Count == 0)
+                .Select(s => new SalesBillDetailsReportModel
+                {
+                    DrugCode = s.Drug.Code,
+                    DrugName = s.Drug.Name,
+                    DrugUnit = s.DrugUnit.Unit.Name,
+                    Barcode = s.Drug.Barcode,
+                    Count = s.Count - s.ReturnedSalesBillItem.Sum(r => r.Count),
+                    ItemPrice = s.ItemPrice,
+                    ItemDiscount = s.ItemDiscount,
+                    Total = (s.Count - s.ReturnedSalesBillItem.Sum(r => r.Count)) * (s.ItemPrice - s.ItemDiscount)
+                }).ToListAsync();
+        }
+
+    }
+}

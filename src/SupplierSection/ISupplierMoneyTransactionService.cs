@@ -1,0 +1,33 @@
+using AutoMapper;
+using Chronicle;
+using ClinicModel.SupplierSection;
+using ClinicService.PathologySection;
+using ClinicService.SupplierSection.Helper;
+using DraleTecCommonHelper;
+using DraleTecCore.Models;
+using DraleTecModel.PathologySection;
+using DraleTecModel.SaleSection;
+using DraleTecModel.SupplierSection;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
+using System.Threading.Tasks;
+
+namespace ClinicService.SupplierSection
+{
+    /// <summary>
+    /// Contract for supplier payment records, extending the shared business service over the entity
+    /// and its view model.
+    /// </summary>
+    public interface ISupplierMoneyTransactionService : IBaseBusinessService<SupplierMoneyTransaction, SupplierMoneyTransactionViewModel>
+    {
+        /// <summary>
+        /// Searches payments with suppliers within the given clinic, returning a search response.
+        /// </summary>
+        Task<SearchResponseViewModel> Search(SupplierMoneyTransactionsSearchModel model, int clinicId, string clinicUserId);
+        /// <summary>
+        /// Totals the payments matching the same search model used by Search.
+        /// </summary>
+        Task<object> Statistics(SupplierMoneyTransactionsSearchModel model, int clinicId, string clinicUserId);
+    }
+}

@@ -1,0 +1,25 @@
+using AutoMapper;
+using AutoMapper.QueryableExtensions;
+using ClinicModel.TuningSection;
+using DraleTecCommonHelper;
+using DraleTecModel.SupplierSection;
+using DraleTecModel.TuningSection;
+using DraleTecModel.UserSection;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace ClinicService.TuningSection
+{
+    /// <summary>
+    /// Lists states for a country.
+    /// </summary>
+    public interface IStateService : IBaseService
+    {
+        /// <summary>
+        /// Filters by country id; also receives the clinic and user ids.
+        /// </summary>
+        Task<List<StateViewModel>> GetAll(int countryId, int clinicId, string clinicUserId);
+    }
+}

@@ -1,0 +1,23 @@
+using AutoMapper;
+using AutoMapper.QueryableExtensions;
+using ClinicModel.TuningSection;
+using DraleTecModel.PatientSection;
+using DraleTecModel.TuningSection;
+using DraleTecModel.UserSection;
+using Microsoft.EntityFrameworkCore;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace ClinicService.TuningSection
+{
+    /// <summary>
+    /// Lists towns for a state.
+    /// </summary>
+    public interface ITownService : IBaseService
+    {
+        /// <summary>
+        /// Filters by state id; also receives the clinic and user ids.
+        /// </summary>
+        Task<List<TownViewModel>> GetAll(int stateId, int clinicId, string clinicUserId);
+    }
+}

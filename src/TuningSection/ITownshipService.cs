@@ -1,0 +1,25 @@
+using AutoMapper;
+using AutoMapper.QueryableExtensions;
+using ClinicModel.PatientSection;
+using ClinicModel.TuningSection;
+using DraleTecCommonHelper;
+using DraleTecModel.PatientSection;
+using DraleTecModel.TuningSection;
+using DraleTecModel.UserSection;
+using Microsoft.EntityFrameworkCore;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace ClinicService.TuningSection
+{
+    /// <summary>
+    /// Lists townships for a town.
+    /// </summary>
+    public interface ITownshipService : IBaseService
+    {
+        /// <summary>
+        /// Filters by town id; also receives the clinic and user ids.
+        /// </summary>
+        Task<List<TownshipViewModel>> GetAll(int townId, int clinicId, string clinicUserId);
+    }
+}
