@@ -4,38 +4,38 @@ using Chronicle.Services;
 
 using ClinicModel.ClinicSection;
 
-using DraleTecCommonHelper;
+using HealthyPlusCommonHelper;
 
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Helpers;
-using DraleTecCore.Models;
-using DraleTecCore.Models.ClinicSection.ClinicConfig;
-using DraleTecCore.Models.ClinicSection.KashierConfig;
-using DraleTecCore.Models.GenericReportSection;
-using DraleTecCore.Models.PatientSection;
-using DraleTecCore.Models.PatientSection.GenericReportSection;
-using DraleTecCore.Models.PatientSection.GenericTicketSection;
-using DraleTecCore.Models.RealTimeSection;
-using DraleTecCore.Models.UserSection;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Helpers;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
+using HealthyPlusCore.Models.ClinicSection.KashierConfig;
+using HealthyPlusCore.Models.GenericReportSection;
+using HealthyPlusCore.Models.PatientSection;
+using HealthyPlusCore.Models.PatientSection.GenericReportSection;
+using HealthyPlusCore.Models.PatientSection.GenericTicketSection;
+using HealthyPlusCore.Models.RealTimeSection;
+using HealthyPlusCore.Models.UserSection;
 
-using DraleTecEnums;
+using HealthyPlusEnums;
 
-using DraleTecModel;
-using DraleTecModel.ClinicSection;
-using DraleTecModel.ClinicSection.ClinicConfig;
-using DraleTecModel.ClinicSection.KashierConfig;
-using DraleTecModel.GenericReportSection.GenericCashTransactionReportSection;
-using DraleTecModel.GenericReportSection.GenericCashTransactionReportSection.GenericCashTransactionReport;
-using DraleTecModel.GenericReportSection.GenericCashTransactionReportSection.GenericCashTransactionReportCategory;
-using DraleTecModel.GenericReportSection.GenericMonthlyReportSection;
-using DraleTecModel.GenericReportSection.GenericYearlyReportSection;
-using DraleTecModel.OperationRecordSection;
-using DraleTecModel.PatientSection;
-using DraleTecModel.PatientSection.GenericReportSection;
-using DraleTecModel.PatientSection.GenericReportSection.AllCashTransactionSection;
-using DraleTecModel.PatientSection.GenericTicketSection;
-using DraleTecModel.RealTimeSection;
-using DraleTecModel.UserSection;
+using HealthyPlusModel;
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.ClinicSection.ClinicConfig;
+using HealthyPlusModel.ClinicSection.KashierConfig;
+using HealthyPlusModel.GenericReportSection.GenericCashTransactionReportSection;
+using HealthyPlusModel.GenericReportSection.GenericCashTransactionReportSection.GenericCashTransactionReport;
+using HealthyPlusModel.GenericReportSection.GenericCashTransactionReportSection.GenericCashTransactionReportCategory;
+using HealthyPlusModel.GenericReportSection.GenericMonthlyReportSection;
+using HealthyPlusModel.GenericReportSection.GenericYearlyReportSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.PatientSection.GenericReportSection;
+using HealthyPlusModel.PatientSection.GenericReportSection.AllCashTransactionSection;
+using HealthyPlusModel.PatientSection.GenericTicketSection;
+using HealthyPlusModel.RealTimeSection;
+using HealthyPlusModel.UserSection;
 
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -52,7 +52,7 @@ namespace ClinicService
     {
         #region dependency injection
 
-        public BaseService(DraleTecContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
+        public BaseService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
         {
             this.db = db;
             this.externalLogService = externalLogService;
@@ -61,7 +61,7 @@ namespace ClinicService
             Mapper = mapper;
         }
 
-        public DraleTecContext db { get; set; }
+        public HealthyPlusContext db { get; set; }
         public IExternalApiLoggingService externalLogService;
         public IMapper Mapper { get; set; }
         public IErrorLoggingService errorLogger;

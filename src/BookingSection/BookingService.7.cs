@@ -1,8 +1,8 @@
 using AutoMapper;
 using ClinicModel.BookingSection;
-using DraleTecCore.Models;
-using DraleTecModel;
-using DraleTecModel.BookingSection;
+using HealthyPlusCore.Models;
+using HealthyPlusModel;
+using HealthyPlusModel.BookingSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -10,13 +10,13 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using Chronicle.Enums;
 using Chronicle.Services;
-using DraleTecCommonHelper.Common;
+using HealthyPlusCommonHelper.Common;
 using System.Threading.Tasks;
-using DraleTecCore.Models.NotificationSection;
+using HealthyPlusCore.Models.NotificationSection;
 
 namespace ClinicService.BookingSection;
 
-public partial class BookingService(DraleTecContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IErrorLoggingService errorLogger, IErrorLoggingService errorLogger1, IHttpContextAccessor httpContextAccessor)
+public partial class BookingService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IErrorLoggingService errorLogger, IErrorLoggingService errorLogger1, IHttpContextAccessor httpContextAccessor)
     : BaseBusinessService<Booking, BookingViewModel>(db, externalLogService,
         mapper, errorLogger, httpContextAccessor), IBookingService
 {

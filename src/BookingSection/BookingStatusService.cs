@@ -1,8 +1,8 @@
 using AutoMapper;
 using Chronicle.Services;
-using DraleTecCore.Models.BookingSection;
-using DraleTecModel;
-using DraleTecModel.BookingSection;
+using HealthyPlusCore.Models.BookingSection;
+using HealthyPlusModel;
+using HealthyPlusModel.BookingSection;
 using Microsoft.AspNetCore.Http;
 
 namespace ClinicService.BookingSection;
@@ -11,7 +11,7 @@ namespace ClinicService.BookingSection;
 /// Adds no members of its own; the booking status list comes entirely from BaseSystemLookupService
 /// for BookingStatus and its view model.
 /// </summary>
-public class BookingStatusService(DraleTecContext db, IExternalApiLoggingService externalLogService, IMapper mapper,
+public class BookingStatusService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper,
         IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
     : BaseSystemLookupService<BookingStatus, BookingStatusViewModel>(db, externalLogService, mapper, errorLogger,
         httpContextAccessor), IBookingStatusService;

@@ -7,21 +7,21 @@ using ClinicModel.AccountViewModels;
 using ClinicModel.ClinicSection;
 using ClinicService.IBaseService;
 using ClinicService.IClinicSection;
-using DraleTecCommonHelper.BaseCommonHelper;
-using DraleTecCommonHelper.Interfaces;
-using DraleTecCore.Enums;
-using DraleTecModel;
-using DraleTecModel.ClinicSection;
-using DraleTecModel.DraleTecAccountSection;
-using DraleTecModel.OperationRecordSection;
+using HealthyPlusCommonHelper.BaseCommonHelper;
+using HealthyPlusCommonHelper.Interfaces;
+using HealthyPlusCore.Enums;
+using HealthyPlusModel;
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.HealthyPlusAccountSection;
+using HealthyPlusModel.OperationRecordSection;
 using System.Linq.Expressions;
-using DraleTecCore.Attributes;
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Models;
-using DraleTecModel.DescreteSection;
+using HealthyPlusCore.Attributes;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.DescreteSection;
 using Microsoft.EntityFrameworkCore;
-using DraleTecCommonHelper.HelperModel;
-using DraleTecCommonHelper.HelperModel.ValidationViewModels;
+using HealthyPlusCommonHelper.HelperModel;
+using HealthyPlusCommonHelper.HelperModel.ValidationViewModels;
 
 
 namespace ClinicService.ClinicSection

@@ -1,11 +1,11 @@
 using AutoMapper;
 using Chronicle.Services;
 using ClinicModel.ClinicSection;
-using DraleTecCommonHelper;
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Models;
-using DraleTecModel;
-using DraleTecModel.ClinicSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Models;
+using HealthyPlusModel;
+using HealthyPlusModel.ClinicSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
@@ -17,7 +17,7 @@ public class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTran
 {
     #region Constructors
 
-    public ClinicMoneyTransactionService(DraleTecContext db,
+    public ClinicMoneyTransactionService(HealthyPlusContext db,
         IExternalApiLoggingService externalLogService,
         IMapper mapper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
         : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
@@ -65,7 +65,7 @@ public class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTran
             Out = Out,
             CreatedDate = DateTime.UtcNow,
             CreatedId = clinicUserId,
-            CreatedByType = DraleTecCore.Enums.UserTypeEnum.ClinicUser,
+            CreatedByType = HealthyPlusCore.Enums.UserTypeEnum.ClinicUser,
             TransactionDate = transactionDate,
             ClinicBranchId = clinicBranchId,
             ClinicLockerId = clinicLockerId

@@ -1,13 +1,13 @@
 using AutoMapper;
 using Chronicle.Services;
 using ClinicModel.DeviceSection;
-using DraleTecCommonHelper;
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Helpers;
-using DraleTecCore.Models;
+using HealthyPlusCommonHelper;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Helpers;
+using HealthyPlusCore.Models;
 using ClinicService.ClinicUserSection;
-using DraleTecModel;
-using DraleTecModel.DeviceSection;
+using HealthyPlusModel;
+using HealthyPlusModel.DeviceSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -17,7 +17,7 @@ namespace ClinicService.DeviceSection
     {
         private readonly IClinicUserService _clinicUserService;
 
-        public DeviceDailyLogService(DraleTecContext db,
+        public DeviceDailyLogService(HealthyPlusContext db,
           IExternalApiLoggingService externalLogService,
           IMapper mapper,
           IErrorLoggingService errorLogger,
@@ -526,7 +526,7 @@ namespace ClinicService.DeviceSection
             DeviceDailyLogReadingTypeEnum readingType,
             string path,
             string backupPath,
-            DraleTecCore.Enums.FileStorageProviderEnum provider,
+            HealthyPlusCore.Enums.FileStorageProviderEnum provider,
             string name,
             long fileSize,
             int clinicId,

@@ -2,8 +2,8 @@ using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using Chronicle.Services;
 using ClinicModel.DrugPriceSection;
-using DraleTecCommonHelper;
-using DraleTecModel;
+using HealthyPlusCommonHelper;
+using HealthyPlusModel;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -12,7 +12,7 @@ namespace ClinicService.DrugPriceSection;
 public class DrugPriceService : BaseService, IDrugPriceService
 {
     public DrugPriceService(
-        DraleTecContext db,
+        HealthyPlusContext db,
         IExternalApiLoggingService externalLogService,
         IMapper mapper,
         Chronicle.Services.IErrorLoggingService errorLogger,

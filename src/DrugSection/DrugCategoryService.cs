@@ -1,9 +1,9 @@
 using AutoMapper;
 using Chronicle.Services;
 using ClinicModel.DrugSection;
-using DraleTecCommonHelper;
-using DraleTecModel;
-using DraleTecModel.DrugSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusModel;
+using HealthyPlusModel.DrugSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -15,7 +15,7 @@ namespace ClinicService.DrugSection
 {
     public class DrugCategoryService : BaseBusinessService<DrugCategory, DrugCategoryViewModel>, IDrugCategoryService
     {
-        public DrugCategoryService(DraleTecContext db,
+        public DrugCategoryService(HealthyPlusContext db,
                              IExternalApiLoggingService externalLogService,
                              IMapper mapper, IErrorLoggingService errorLogger,
                              IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)

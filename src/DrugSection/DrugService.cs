@@ -5,12 +5,12 @@ using ClinicModel.FileSection;
 using ClinicModel.ReportSection;
 using ClinicService.DrugSection.Helper;
 using ClinicService.OperationRecordSection;
-using DraleTecCommonHelper.DraleTecFile.Services;
-using DraleTecCore.Extensions;
-using DraleTecCore.Helpers;
-using DraleTecCore.Models;
-using DraleTecModel;
-using DraleTecModel.DrugSection;
+using HealthyPlusCommonHelper.HealthyPlusFile.Services;
+using HealthyPlusCore.Extensions;
+using HealthyPlusCore.Helpers;
+using HealthyPlusCore.Models;
+using HealthyPlusModel;
+using HealthyPlusModel.DrugSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using QuestPDF.Fluent;
@@ -24,8 +24,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using ClinicModel.PrintModel.OperationRecord;
 using ZXing;
-using DraleTecCore.Models.ClinicSection.ClinicConfig;
-using DraleTecCore.Enums;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
+using HealthyPlusCore.Enums;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClinicService.DrugSection
@@ -38,7 +38,7 @@ namespace ClinicService.DrugSection
     {
         private readonly IDrugHelper drugHelper;
         private readonly IFileHelper fileHelper;
-        public DrugService(DraleTecContext db,
+        public DrugService(HealthyPlusContext db,
             IExternalApiLoggingService externalLogService,
             IMapper mapper,
             IDrugHelper drugHelper,

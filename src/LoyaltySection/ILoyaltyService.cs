@@ -1,6 +1,6 @@
 using ClinicModel.LoyaltySection;
 
-using DraleTecModel.LoyaltySection;
+using HealthyPlusModel.LoyaltySection;
 
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -5,17 +5,17 @@ using Chronicle.Services;
 using ClinicModel.LoyaltySection;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicUserSection;
-using DraleTecCommonHelper;
-using DraleTecCore.Enums;
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Models;
-using DraleTecCore.Models.ClinicSection.ClinicConfig;
-using DraleTecModel;
-using DraleTecModel.ClinicSection;
-using DraleTecModel.LoyaltySection;
-using DraleTecModel.OperationRecordSection;
-using DraleTecModel.PatientSection.PatientPackageSection;
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusCommonHelper;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
+using HealthyPlusModel;
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.LoyaltySection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -31,7 +31,7 @@ namespace ClinicService.LoyaltySection
         private readonly IClinicUserService clinicUserService;
         private readonly IClinicMoneyTransactionService clinicMoneyTransactionService;
         public LoyaltyService(
-            DraleTecContext db,
+            HealthyPlusContext db,
             IMapper mapper,
             IErrorLoggingService errorLogger,
             IHttpContextAccessor httpContextAccessor,

@@ -1,5 +1,5 @@
 using ClinicModel.ManagementReportSection;
-using DraleTecCore.Models.BookingSection;
+using HealthyPlusCore.Models.BookingSection;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,5 +1,5 @@
 using ClinicModel.MarketingCampaignSection;
-using DraleTecPost.SMMControl;
+using HealthyPlusPost.SMMControl;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,5 +1,5 @@
 using ClinicModel.MarketingCampaignSection;
-using DraleTecCore.Models;
+using HealthyPlusCore.Models;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

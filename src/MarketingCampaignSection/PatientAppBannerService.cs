@@ -1,8 +1,8 @@
 using ClinicModel.MarketingCampaignSection;
 using Chronicle.Services;
-using DraleTecCommonHelper;
-using DraleTecModel;
-using DraleTecModel.MarketingCampaignSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusModel;
+using HealthyPlusModel.MarketingCampaignSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -10,7 +10,7 @@ namespace ClinicService.MarketingCampaignSection
 {
     public class PatientAppBannerService : BaseCommonHelper, IPatientAppBannerService
     {
-        public PatientAppBannerService(DraleTecContext db, IExternalApiLoggingService externalLogService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
+        public PatientAppBannerService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
             : base(db, externalLogService, errorLogger, httpContextAccessor)
         {
         }

@@ -1,5 +1,5 @@
-using DraleTecCore.Models;
-using DraleTecCore.Models.MedicalOperationSection;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.MedicalOperationSection;
 using System.Threading.Tasks;
 
 namespace ClinicService.MedicalOperationSection

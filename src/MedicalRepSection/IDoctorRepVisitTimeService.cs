@@ -1,5 +1,5 @@
 using ClinicModel.MedicalRepSection;
-using DraleTecModel.MedicalRepSection;
+using HealthyPlusModel.MedicalRepSection;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

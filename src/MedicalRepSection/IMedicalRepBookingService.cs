@@ -1,6 +1,6 @@
 using ClinicModel.MedicalRepSection;
-using DraleTecCore.Models;
-using DraleTecModel.MedicalRepSection;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.MedicalRepSection;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,6 +1,6 @@
 using ClinicModel.MedicalRepSection;
-using DraleTecModel.MedicalRepSection;
-using DraleTecCore.Models;
+using HealthyPlusModel.MedicalRepSection;
+using HealthyPlusCore.Models;
 using System.Threading.Tasks;
 
 namespace ClinicService.MedicalRepSection

@@ -5,11 +5,11 @@ using ClinicModel.ClinicUserSection;
 using ClinicModel.MedicalStaffSection;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicUserSection;
-using DraleTecCommonHelper;
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Models;
-using DraleTecModel.ClinicSection;
-using DraleTecModel.MedicalStaffSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.MedicalStaffSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -29,7 +29,7 @@ namespace ClinicService.MedicalStaffSection
         IClinicMoneyTransactionService dvs;
         IClinicUserService dvt;
 
-        public DoctorMoneyTransactionService(DraleTecModel.DraleTecContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IClinicMoneyTransactionService clinicMoneyTransactionService, IClinicUserService clinicUserSer, IErrorLoggingService errorLogger,
+        public DoctorMoneyTransactionService(HealthyPlusModel.HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IClinicMoneyTransactionService clinicMoneyTransactionService, IClinicUserService clinicUserSer, IErrorLoggingService errorLogger,
             IHttpContextAccessor httpContextAccessor)
       : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
         {
@@ -147,7 +147,7 @@ namespace ClinicService.MedicalStaffSection
                         cm.ClinicLockerId = model.ClinicLockerId.Value;
                         cm.ModifiedId = clinicUserId;
                         cm.ModifiedDate = DateTime.UtcNow;
-                        cm.ModifiedByType = DraleTecCore.Enums.UserTypeEnum.ClinicUser;
+                        cm.ModifiedByType = HealthyPlusCore.Enums.UserTypeEnum.ClinicUser;
                         db.ClinicMoneyTransactions.Update(cm);
                         await db.SaveChangesAsync();
                     }

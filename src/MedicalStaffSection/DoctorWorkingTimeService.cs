@@ -1,9 +1,9 @@
 using AutoMapper;
 using ClinicModel.MedicalStaffSection;
 using Chronicle.Services;
-using DraleTecCore.Models;
-using DraleTecModel;
-using DraleTecModel.MedicalStaffSection;
+using HealthyPlusCore.Models;
+using HealthyPlusModel;
+using HealthyPlusModel.MedicalStaffSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using ClinicModel;
@@ -16,7 +16,7 @@ namespace ClinicService.MedicalStaffSection;
 /// </summary>
 public  class DoctorWorkingTimeService : BaseBusinessService<DoctorWorkingTime , DoctorWorkingTimeViewModel >, IDoctorWorkingTimeService 
 {    
-    public DoctorWorkingTimeService(DraleTecContext db, Chronicle.Services.IExternalApiLoggingService externalLogService, IMapper mapper, Chronicle.Services.IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
+    public DoctorWorkingTimeService(HealthyPlusContext db, Chronicle.Services.IExternalApiLoggingService externalLogService, IMapper mapper, Chronicle.Services.IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
         : base(db, externalLogService, mapper,errorLogger, httpContextAccessor) { }
     
     /// <summary>

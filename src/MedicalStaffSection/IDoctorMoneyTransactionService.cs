@@ -1,6 +1,6 @@
 using ClinicModel.MedicalStaffSection;
-using DraleTecCore.Models;
-using DraleTecModel.MedicalStaffSection;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.MedicalStaffSection;
 using System.Threading.Tasks;
 
 namespace ClinicService.MedicalStaffSection

@@ -1,6 +1,6 @@
 using ClinicModel.MedicalStaffSection;
-using DraleTecModel.MedicalStaffSection;
-using DraleTecCore.Models.MedicalStaffSection;
+using HealthyPlusModel.MedicalStaffSection;
+using HealthyPlusCore.Models.MedicalStaffSection;
 using System.Threading.Tasks;
 
 namespace ClinicService.MedicalStaffSection

@@ -1,9 +1,9 @@
 using AutoMapper;
 using ClinicModel.MedicalStaffSection;
 using Chronicle.Services;
-using DraleTecCore.Models;
-using DraleTecModel;
-using DraleTecModel.MedicalStaffSection;
+using HealthyPlusCore.Models;
+using HealthyPlusModel;
+using HealthyPlusModel.MedicalStaffSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using ClinicModel;
@@ -15,7 +15,7 @@ namespace ClinicService.MedicalStaffSection;
 /// </summary>
 public  class NurseService : BaseBusinessService<Nurse , NurseViewModel >, INurseService 
 {    
-    public NurseService(DraleTecContext db, Chronicle.Services.IExternalApiLoggingService externalLogService, IMapper mapper, Chronicle.Services.IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
+    public NurseService(HealthyPlusContext db, Chronicle.Services.IExternalApiLoggingService externalLogService, IMapper mapper, Chronicle.Services.IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
         : base(db, externalLogService, mapper,errorLogger, httpContextAccessor) { }
     
     /// <summary>

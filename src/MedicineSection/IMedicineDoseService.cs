@@ -1,8 +1,8 @@
 using ClinicModel.MedicineSection;
-using DraleTecModel.MedicineSection;
-using DraleTecCore.Models.MedicineSection;
+using HealthyPlusModel.MedicineSection;
+using HealthyPlusCore.Models.MedicineSection;
 using ClinicModel.OperationRecordSection;
-using DraleTecModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,6 +1,6 @@
 using ClinicModel.OperationRecordSection;
-using DraleTecCore.Models;
-using DraleTecModel.OperationRecordSection;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.OperationRecordSection;
 using Microsoft.AspNetCore.Http;
 using System.Threading.Tasks;
 

@@ -1,7 +1,7 @@
 using ClinicModel.OperationRecordSection;
 using ClinicModel.ReportsSection.ExpenseSection;
-using DraleTecCore.Models;
-using DraleTecModel.OperationRecordSection;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.OperationRecordSection;
 using Microsoft.AspNetCore.Http;
 using System.Threading.Tasks;
 
@@ -11,7 +11,7 @@ namespace ClinicService.OperationRecordSection
     /// Summary reports over operation records; each returns a paged search response built from the
     /// shared OperationRecordSummerySearchModel.
     /// </summary>
-    public interface IOperationRecordSummeryService : IBaseService, DraleTecCommonHelper.IBaseCommonHelper
+    public interface IOperationRecordSummeryService : IBaseService, HealthyPlusCommonHelper.IBaseCommonHelper
     {
         Task<SearchResponseViewModel> ExpensesSummery(OperationRecordSummerySearchModel model, int clinicId, string clinicUserId);
         /// <summary>

@@ -1,10 +1,10 @@
 using AutoMapper;
 using Chronicle.Services;
 using ClinicModel.OperationRecordSection;
-using DraleTecCommonHelper;
-using DraleTecCommonHelper.BaseCommonSection;
-using DraleTecModel;
-using DraleTecModel.OperationRecordSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusCommonHelper.BaseCommonSection;
+using HealthyPlusModel;
+using HealthyPlusModel.OperationRecordSection;
 using Microsoft.AspNetCore.Http;
 
 namespace ClinicService.OperationRecordSection
@@ -21,7 +21,7 @@ namespace ClinicService.OperationRecordSection
         /// Only forwards its dependencies to the base class.
         /// </summary>
         public OperationRecordDiscountReasonService(
-            DraleTecContext db,
+            HealthyPlusContext db,
             IExternalApiLoggingService externalLogService,
             IMapper mapper,
             IErrorLoggingService errorLogger,

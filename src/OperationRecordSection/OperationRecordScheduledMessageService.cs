@@ -1,15 +1,15 @@
 using Chronicle.Services;
 using ClinicModel.OperationRecordSection;
 using ClinicService.ClinicUserSection;
-using DraleTecCommonHelper;
-using DraleTecCommonHelper.BaseCommonSection;
-using DraleTecCommonHelper.BaseCommonSection.MessageSection;
-using DraleTecCore.Enums;
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Models.ClinicSection.ClinicConfig;
-using DraleTecModel;
-using DraleTecModel.OperationRecordSection;
-using DraleTecPost.WhatsApp;
+using HealthyPlusCommonHelper;
+using HealthyPlusCommonHelper.BaseCommonSection;
+using HealthyPlusCommonHelper.BaseCommonSection.MessageSection;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
+using HealthyPlusModel;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusPost.WhatsApp;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Globalization;
@@ -27,7 +27,7 @@ namespace ClinicService.OperationRecordSection
         private readonly IOperationFollowUpMessageTemplateService _followUpTemplateService;
 
         public OperationRecordScheduledMessageService(
-            DraleTecContext db,
+            HealthyPlusContext db,
             IClinicUserService clinicUserSer,
             IMessageHelper messageHelper,
             IOperationFollowUpMessageTemplateService followUpTemplateService,
@@ -297,7 +297,7 @@ namespace ClinicService.OperationRecordSection
                     // Only WhatsApp gets a prebuilt request body. Other channels receive null
                     // content along with the plain message text.
                     StringContent? messageContent = null;
-                    if (scheduledMessage.PostType == DraleTecPostTypeEnum.WhatsApp)
+                    if (scheduledMessage.PostType == HealthyPlusPostTypeEnum.WhatsApp)
                     {
                         messageContent = WhatsAppInterceptor.GenerateFollowUpMessage(scheduledMessage.Mobile,
                             scheduledMessage.MessageBody);

@@ -12,15 +12,15 @@ using ClinicService.PatientSection.RequestSection;
 using ClinicService.ProductSection;
 using ClinicService.ProductSection.Lookup;
 using ClinicService.RequestSection;
-using DraleTecCore;
-using DraleTecModel;
-using DraleTecModel.DeviceSection;
-using DraleTecModel.MedicalStaffSection;
-using DraleTecModel.OperationRecordSection;
-using DraleTecModel.PatientSection.PatientBundleSection;
-using DraleTecModel.PatientSection.PatientMediaSection;
-using DraleTecModel.RequestSection;
-using DraleTecPost.TormeTix;
+using HealthyPlusCore;
+using HealthyPlusModel;
+using HealthyPlusModel.DeviceSection;
+using HealthyPlusModel.MedicalStaffSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.PatientSection.PatientMediaSection;
+using HealthyPlusModel.RequestSection;
+using HealthyPlusPost.TormeTix;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json;
@@ -31,10 +31,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
-using DraleTecCommonHelper;
+using HealthyPlusCommonHelper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
-using DraleTecModel.SettingsSection;
+using HealthyPlusModel.SettingsSection;
 
 namespace ClinicService.OperationRecordSection
 {

@@ -4,16 +4,16 @@ using ClinicService.MedicalStaffSection;
 using ClinicService.ClinicUserSection;
 using ClinicService.LoyaltySection;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
-using DraleTecCommonHelper;
-using DraleTecCore.DatabaseContext;
-using DraleTecCore.Enums;
-using DraleTecModel.OperationSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusCore.DatabaseContext;
+using HealthyPlusCore.Enums;
+using HealthyPlusModel.OperationSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
-using DraleTecModel.OperationRecordSection;
-using DraleTecModel.PatientSection.PatientBundleSection;
-using DraleTecModel.StockTransactionSection.Sales;
-using DraleTecModel.StockTransactionSection.Suppliers;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
+using HealthyPlusModel.StockTransactionSection.Suppliers;
 
 namespace ClinicService.OperationRecordSection;
 

@@ -5,21 +5,21 @@ using System.Net.Http.Json;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using AutoMapper;
-using DraleTecCommonHelper;
-using DraleTecModel;
+using HealthyPlusCommonHelper;
+using HealthyPlusModel;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using ClinicModel.OperationRecordSection;
-using DraleTecModel.OperationRecordSection;
-using DraleTecCommonHelper.API;
-using DraleTecCore.Models.ClinicSection.ClinicConfig;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusCommonHelper.API;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
 using QuestPDF.Infrastructure;
 using QuestPDF.Fluent;
 using ClinicService.ReportDocuments;
-using DraleTecModel.MedicalStaffSection;
+using HealthyPlusModel.MedicalStaffSection;
 using ClinicModel.DoctorSection;
 using ClinicModel.PatientSection;
-using DraleTecCommonHelper.DraleTecFile.Services;
+using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using ClinicModel.ControlSection;
 using System.Globalization;
 using ClosedXML.Excel;
@@ -105,7 +105,7 @@ public partial class OperationRecordService : BaseBusinessService<OperationRecor
             List<OperationRecord> finalData = [];
             // The clinic's OperationRecords config decides whether the receipt covers one record
             // or the whole day for the patient.
-            var config = await ClinicConfig<OperationRecordConfig>(clinicId, DraleTecCore.Enums.ClinicConfigTypeEnum.OperationRecords);
+            var config = await ClinicConfig<OperationRecordConfig>(clinicId, HealthyPlusCore.Enums.ClinicConfigTypeEnum.OperationRecords);
             data = await db.OperationRecords.Include(s => s.Operation).Include(s => s.Doctor).Include(s => s.Patient).Include(s => s.Clinic)
               .Include(s => s.OperationRecordReceipt)
               .FirstOrDefaultAsync(s => s.OperationRecordId == id && s.ClinicId == clinicId)

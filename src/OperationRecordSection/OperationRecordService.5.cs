@@ -3,15 +3,15 @@ using AutoMapper.QueryableExtensions;
 using ClinicModel.ClosingSection;
 using ClinicModel.OperationRecordSection;
 using ClinicModel.ViewModels_s;
-using DraleTecCommonHelper;
-using DraleTecModel;
-using DraleTecModel.ClosingSection;
-using DraleTecModel.DeviceSection;
-using DraleTecModel.OperationRecordSection;
-using DraleTecModel.ProductSection;
-using DraleTecModel.ProductSection.Negative;
-using DraleTecModel.SessionSection;
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusCommonHelper;
+using HealthyPlusModel;
+using HealthyPlusModel.ClosingSection;
+using HealthyPlusModel.DeviceSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.ProductSection;
+using HealthyPlusModel.ProductSection.Negative;
+using HealthyPlusModel.SessionSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
@@ -37,7 +37,7 @@ namespace ClinicService.OperationRecordSection
             // is set for operation.ShiftId.
             repo2.Insert(ent);
             await repo2.Ctx.SaveChangesAsync();
-            if (ent.PaymentMethodId == (int)DraleTecConstants.PaymentMethodEnum.BankPos)
+            if (ent.PaymentMethodId == (int)HealthyPlusConstants.PaymentMethodEnum.BankPos)
             {
                 // Takes the first clinic card flagged as both POS and receipt device. Its guide is
                 // copied to the shift and then to the operation.
@@ -76,8 +76,8 @@ namespace ClinicService.OperationRecordSection
             // BankAmount is also null. Example: POS receipts of 300 plus transfers of 200 give
             // 500, which must equal the shift's BankAmount.
             var bankAmount =
-            operation.Receipts?.Where(a => a.PaymentMethodId == (int)DraleTecConstants.PaymentMethodEnum.BankPos).Sum(a => a.Amount) +
-                            operation.Receipts?.Where(a => a.PaymentMethodId == (int)DraleTecConstants.PaymentMethodEnum.BankTransfer).Sum(a => a.Amount);
+            operation.Receipts?.Where(a => a.PaymentMethodId == (int)HealthyPlusConstants.PaymentMethodEnum.BankPos).Sum(a => a.Amount) +
+                            operation.Receipts?.Where(a => a.PaymentMethodId == (int)HealthyPlusConstants.PaymentMethodEnum.BankTransfer).Sum(a => a.Amount);
             if (bankAmount != ent.BankAmount)
             {
                 return lang == "ar" ? "مبالغ التحويلات لاتساوي مبالغ عمليات التحويل والتحويل البنكي" : "The amounts of transfers do not equal the amounts of transfer operations and bank transfer";
@@ -140,12 +140,12 @@ namespace ClinicService.OperationRecordSection
                 if (enableCashRecord || clinicId == 1921)
                 {
                     // A cash payment needs a nonzero CashRecord on the shift.
-                    if (receipt != null && receipt.PaymentMethodId == (int)DraleTecConstants.PaymentMethodEnum.Cash && ent.CashRecord == 0)
+                    if (receipt != null && receipt.PaymentMethodId == (int)HealthyPlusConstants.PaymentMethodEnum.Cash && ent.CashRecord == 0)
                     {
                         return lang == "ar" ? "يجب وجود سجل نقدي" : "must be a cash record";
                     }
                 }
-                if (ent.PaymentMethodId == (int)DraleTecConstants.PaymentMethodEnum.BankPos)
+                if (ent.PaymentMethodId == (int)HealthyPlusConstants.PaymentMethodEnum.BankPos)
                 {
                     ClinicBankCard posDevice = repo2.CtxModel.Set<ClinicBankCard>().Where(a => a.ClinicId == ent.ClinicId && a.IsPos == true && a.IsReceiptDevices == true).FirstOrDefault();
                     if (posDevice != null)
@@ -199,8 +199,8 @@ namespace ClinicService.OperationRecordSection
                         }
                     }
                     var bankAmount =
-                operation.Receipts?.Where(a => a.PaymentMethodId == (int)DraleTecConstants.PaymentMethodEnum.BankPos).Sum(a => a.Amount) +
-                                operation.Receipts?.Where(a => a.PaymentMethodId == (int)DraleTecConstants.PaymentMethodEnum.BankTransfer).Sum(a => a.Amount);
+                operation.Receipts?.Where(a => a.PaymentMethodId == (int)HealthyPlusConstants.PaymentMethodEnum.BankPos).Sum(a => a.Amount) +
+                                operation.Receipts?.Where(a => a.PaymentMethodId == (int)HealthyPlusConstants.PaymentMethodEnum.BankTransfer).Sum(a => a.Amount);
                     if (bankAmount != ent.BankAmount)
                     {
                         return lang == "ar" ? "مبالغ التحويلات لاتساوي مبالغ عمليات التحويل والتحويل البنكي" : "The amounts of transfers do not equal the amounts of transfer operations and bank transfer";
@@ -262,12 +262,12 @@ namespace ClinicService.OperationRecordSection
             OperationRecordViewModel model = await GetOperation(operationId, clinicId);
             // For executed operations the doctor's share is the bill minus the operation cost,
             // e.g. 150 - 100 = 50.
-            model.DoctorCost = (model.OperationStatusId == (int)DraleTecConstants.EnumOperationStatus.Executed) ? (float)(model.BillCoast - model.OperationCoast) : model.DoctorCost;
+            model.DoctorCost = (model.OperationStatusId == (int)HealthyPlusConstants.EnumOperationStatus.Executed) ? (float)(model.BillCoast - model.OperationCoast) : model.DoctorCost;
 
             // Returns the model unless the scheduling name contains the appointment text and the
             // appointment is not Attended. Supervisor screens always get the model; otherwise a
             // message string is returned.
-            if ((!(model.DoctorMeshowerSchedulingName.Contains("موعد") && model.AppointmentStatus != (int)DraleTecConstants.AppointmentStatus.Attended)) || screen.Contains("SuperVisorPage"))
+            if ((!(model.DoctorMeshowerSchedulingName.Contains("موعد") && model.AppointmentStatus != (int)HealthyPlusConstants.AppointmentStatus.Attended)) || screen.Contains("SuperVisorPage"))
                 return model;
             else return "يوجد موعد،لايمكن تعديل الفاتوره";
         }

@@ -1,6 +1,6 @@
 using AutoMapper;
 using ClinicModel.OperationRecordSection;
-using DraleTecModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection;
 using Microsoft.AspNetCore.Http;
 using Chronicle.Services;
 using ClinicService.ClinicSection;
@@ -9,11 +9,11 @@ using ClinicService.MedicalStaffSection;
 using ClinicService.Security;
 using Microsoft.EntityFrameworkCore;
 using System.Threading.Tasks;
-using DraleTecCore.Enums;
-using DraleTecCore.Enums.Table;
-using DraleTecModel.ClinicSection;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusModel.ClinicSection;
 using ClinicModel.BundleSection;
-using DraleTecModel.BundleSection;
+using HealthyPlusModel.BundleSection;
 
 namespace ClinicService.OperationRecordSection
 {
@@ -26,7 +26,7 @@ namespace ClinicService.OperationRecordSection
         private readonly IClinicMoneyTransactionService clinicMoneyTransactionSer;
         private readonly IDoctorOperationRatioService doctorOperationRatioSer;
 
-        public ReturnedOperationRecordReceiptService(DraleTecModel.DraleTecContext db, IExternalApiLoggingService externalLogService, IMapper mapper,
+        public ReturnedOperationRecordReceiptService(HealthyPlusModel.HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper,
             IClinicUserService clinicUserSer, IClinicMoneyTransactionService clinicMoneyTransactionSer, IDoctorOperationRatioService doctorOperationRatioSer,
             IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
             : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)

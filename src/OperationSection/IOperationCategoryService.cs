@@ -1,6 +1,6 @@
-using DraleTecCore;
-using DraleTecCore.Models.OperationSection;
-using DraleTecModel.OperationSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models.OperationSection;
+using HealthyPlusModel.OperationSection;
 
 namespace ClinicService.OperationSection;
 

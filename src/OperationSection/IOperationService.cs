@@ -1,7 +1,7 @@
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecCore.Models.OperationSection;
-using DraleTecModel.OperationSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.OperationSection;
+using HealthyPlusModel.OperationSection;
 
 namespace ClinicService.OperationSection;
 

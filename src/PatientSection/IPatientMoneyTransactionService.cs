@@ -1,8 +1,8 @@
 using ClinicModel.PatientSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecCore.Models.PatientSection;
-using DraleTecModel.PatientSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.PatientSection;
+using HealthyPlusModel.PatientSection;
 
 namespace ClinicService.PatientSection;
 

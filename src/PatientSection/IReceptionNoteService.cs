@@ -1,7 +1,7 @@
 using ClinicModel.PatientSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecModel.PatientSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.PatientSection;
 
 namespace ClinicService.PatientSection;
 

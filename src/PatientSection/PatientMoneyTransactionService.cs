@@ -5,15 +5,15 @@ using ClinicService.ClinicSection;
 using ClinicService.ClinicSection.Helper;
 using ClinicService.ClinicUserSection;
 using ClinicService.LoyaltySection;
-using DraleTecCommonHelper.PatientSection;
-using DraleTecCore.Enums;
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Models.PatientSection;
-using DraleTecModel;
-using DraleTecModel.ClinicSection;
-using DraleTecModel.OperationRecordSection;
-using DraleTecModel.PatientSection;
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusCommonHelper.PatientSection;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Models.PatientSection;
+using HealthyPlusModel;
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -40,7 +40,7 @@ namespace ClinicService.PatientSection
         private readonly IDoctorOperationRatioService doctorOperationRatioSer;
 
         public PatientMoneyTransactionService(
-            DraleTecContext db,
+            HealthyPlusContext db,
             IExternalApiLoggingService externalLogService,
             IMapper mapper,
             IClinicMoneyTransactionService clinicMoneyTransactionService,
@@ -85,7 +85,7 @@ namespace ClinicService.PatientSection
         /// Whether the user may view the main account is passed to the search helper. On any
         /// exception this logs the error and returns null rather than throwing.
         /// </summary>
-        public async Task<DraleTecCore.Models.SearchResponseViewModel> Search(PatientMoneyTransactionSearchModel model, int clinicId, string clinicUserId)
+        public async Task<HealthyPlusCore.Models.SearchResponseViewModel> Search(PatientMoneyTransactionSearchModel model, int clinicId, string clinicUserId)
         {
             try
             {

@@ -1,5 +1,5 @@
 using ClinicModel.StockTransactionSection.Sales;
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

@@ -1,7 +1,7 @@
 using ClinicModel.StaffSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecModel.StaffSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.StaffSection;
 
 namespace ClinicService.StaffSection;
 

@@ -1,6 +1,6 @@
 using ClinicModel.StockTransactionSection;
-using DraleTecCore;
-using DraleTecModel.StockTransactionSection;
+using HealthyPlusCore;
+using HealthyPlusModel.StockTransactionSection;
 
 namespace ClinicService.StockTransactionSection;
 
@@ -13,8 +13,8 @@ public interface IOrderRequestService : IBaseBusinessService<OrderRequest, Order
     Task<object?> Insert(OrderRequestViewModel model, int clinicId, string clinicUserId);
     Task<object?> Edit(OrderRequestViewModel model, int clinicId, string clinicUserId);
     /// <summary>
-    /// Uses the fully qualified SearchResponseViewModel because DraleTecCore.Models is not imported
+    /// Uses the fully qualified SearchResponseViewModel because HealthyPlusCore.Models is not imported
     /// here.
     /// </summary>
-    Task<DraleTecCore.Models.SearchResponseViewModel> Search(OrderRequestSearchModel model, int clinicId, string clinicUserId);
+    Task<HealthyPlusCore.Models.SearchResponseViewModel> Search(OrderRequestSearchModel model, int clinicId, string clinicUserId);
 }

@@ -1,8 +1,8 @@
 using ClinicModel.StockTransactionSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecCore.Models.StockTransactionSection;
-using DraleTecModel.StockTransactionSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.StockTransactionSection;
+using HealthyPlusModel.StockTransactionSection;
 
 namespace ClinicService.StockTransactionSection;
 

@@ -1,7 +1,7 @@
 using ClinicModel.StockTransactionSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecModel.StockTransactionSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.StockTransactionSection;
 
 namespace ClinicService.StockTransactionSection;
 
@@ -14,7 +14,7 @@ public interface IStockIncomingService : IBaseBusinessService<StockIncoming, Sto
     Task<object?> Insert(StockIncomingViewModel model, int clinicId, string clinicUserId);
     Task<object?> Edit(StockIncomingViewModel model, int clinicId, string clinicUserId);
     /// <summary>
-    /// Uses the fully qualified name because DraleTecCore.Models is not imported here.
+    /// Uses the fully qualified name because HealthyPlusCore.Models is not imported here.
     /// </summary>
-    Task<DraleTecCore.Models.SearchResponseViewModel> Search(StockIncomingSearchModel model, int clinicId, string clinicUserId);
+    Task<HealthyPlusCore.Models.SearchResponseViewModel> Search(StockIncomingSearchModel model, int clinicId, string clinicUserId);
 }

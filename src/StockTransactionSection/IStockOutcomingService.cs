@@ -1,7 +1,7 @@
 using ClinicModel.StockTransactionSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecModel.StockTransactionSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.StockTransactionSection;
 
 namespace ClinicService.StockTransactionSection;
 
@@ -10,7 +10,7 @@ public interface IStockOutcomingService : IBaseBusinessService<StockOutcoming, S
     Task<object?> GetById(int id, int clinicId, string clinicUserId);
     Task<object?> Insert(StockOutcomingViewModel model, int clinicId, string clinicUserId);
     Task<object?> Edit(StockOutcomingViewModel model, int clinicId, string clinicUserId);
-    Task<DraleTecCore.Models.SearchResponseViewModel> Search(StockOutcomingSearchModel model, int clinicId, string clinicUserId);
+    Task<HealthyPlusCore.Models.SearchResponseViewModel> Search(StockOutcomingSearchModel model, int clinicId, string clinicUserId);
     /// <summary>
     /// Sums withdrawals over the filter given in TotalWithdrawalsSearchModel.
     /// </summary>

@@ -1,5 +1,5 @@
 using ClinicModel.StockTransactionSection;
-using DraleTecCore.Models;
+using HealthyPlusCore.Models;
 
 namespace ClinicService.StockTransactionSection;
 

@@ -1,7 +1,7 @@
 using ClinicModel.StockTransactionSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecModel.StockTransactionSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.StockTransactionSection;
 
 namespace ClinicService.StockTransactionSection;
 
@@ -10,7 +10,7 @@ public interface IStockTransferService : IBaseBusinessService<StockTransfer, Sto
     Task<object?> GetById(int id, int clinicId, string clinicUserId);
     Task<object?> Insert(StockTransferViewModel model, int clinicId, string clinicUserId);
     Task<object?> Edit(StockTransferViewModel model, int clinicId, string clinicUserId);
-    Task<DraleTecCore.Models.SearchResponseViewModel> Search(StockTransferSearchModel model, int clinicId, string clinicUserId);
+    Task<HealthyPlusCore.Models.SearchResponseViewModel> Search(StockTransferSearchModel model, int clinicId, string clinicUserId);
 
     #region external transfer
 

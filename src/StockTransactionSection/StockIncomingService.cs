@@ -3,10 +3,10 @@ using ClinicModel.StockTransactionSection;
 using ClinicService.DrugSection.Helper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using DraleTecCore.Helpers;
-using DraleTecCore.Models;
-using DraleTecModel.StockTransactionSection;
-using DraleTecCommonHelper;
+using HealthyPlusCore.Helpers;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.StockTransactionSection;
+using HealthyPlusCommonHelper;
 using Chronicle.Services;
 using System;
 using System.Collections.Generic;
@@ -19,12 +19,12 @@ namespace ClinicService.StockTransactionSection
     /// This service handles stock receipts and their items for one clinic at a time. Every query
     /// filters on ClinicId.
     /// </summary>
-    public class StockIncomingService : BaseBusinessService<DraleTecModel.StockTransactionSection.StockIncoming, ClinicModel.StockTransactionSection.StockIncomingViewModel>, IStockIncomingService
+    public class StockIncomingService : BaseBusinessService<HealthyPlusModel.StockTransactionSection.StockIncoming, ClinicModel.StockTransactionSection.StockIncomingViewModel>, IStockIncomingService
     {
         IDrugHelper drz;
         ClinicUserSection.IClinicUserService dsa;
 
-        public StockIncomingService(DraleTecModel.DraleTecContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IDrugHelper drugHelper, ClinicUserSection.IClinicUserService clinicUserService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
+        public StockIncomingService(HealthyPlusModel.HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IDrugHelper drugHelper, ClinicUserSection.IClinicUserService clinicUserService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
         {
             drz = drugHelper;
             dsa = clinicUserService;
@@ -89,20 +89,20 @@ namespace ClinicService.StockTransactionSection
             {
                 await CheckClinicUserClinicStock(model.ClinicStockId, clinicUserId);
 
-                var income = Mapper.Map<DraleTecModel.StockTransactionSection.StockIncoming>(model);
+                var income = Mapper.Map<HealthyPlusModel.StockTransactionSection.StockIncoming>(model);
                 income.ClinicId = clinicId;
                 income.CreatedDate = DateTime.UtcNow;
                 income.CreatedId = clinicUserId;
                 income.Code = await NextCode(clinicId);
 
-                income.StockIncomingItem = new List<DraleTecModel.StockTransactionSection.StockIncomingItem>();
+                income.StockIncomingItem = new List<HealthyPlusModel.StockTransactionSection.StockIncomingItem>();
                 int i = 0;
-                int code = await NextCode<DraleTecModel.StockTransactionSection.StockIncomingItem>(clinicId);
+                int code = await NextCode<HealthyPlusModel.StockTransactionSection.StockIncomingItem>(clinicId);
                 if (model.StockIncomingItem != null && model.StockIncomingItem.Count > 0)
                 {
                     foreach (var item in model.StockIncomingItem)
                     {
-                        var obj = Mapper.Map<DraleTecModel.StockTransactionSection.StockIncomingItem>(item);
+                        var obj = Mapper.Map<HealthyPlusModel.StockTransactionSection.StockIncomingItem>(item);
                         obj.ClinicId = clinicId;
                         // The receipt has no key yet, so this copies its unsaved default. The
                         // StockIncoming reference set below lets Entity Framework fill in the real
@@ -169,13 +169,13 @@ namespace ClinicService.StockTransactionSection
                         var obj = await db.StockIncomingItems.FirstOrDefaultAsync(s => s.ClinicId == clinicId && s.StockIncomingId == model.StockIncomingId && s.StockIncomingItemId == item.StockIncomingItemId);
                         if (obj == null)
                         {
-                            obj = Mapper.Map<DraleTecModel.StockTransactionSection.StockIncomingItem>(item);
+                            obj = Mapper.Map<HealthyPlusModel.StockTransactionSection.StockIncomingItem>(item);
                             obj.ClinicId = clinicId;
                             obj.StockIncomingId = income.StockIncomingId.Value;
                             // Each new item reads the next code on its own. The SaveChangesAsync
                             // right after it stores the item first, so the next new item in the
                             // loop does not get the same code.
-                            obj.Code = await NextCode<DraleTecModel.StockTransactionSection.StockIncomingItem>(clinicId);
+                            obj.Code = await NextCode<HealthyPlusModel.StockTransactionSection.StockIncomingItem>(clinicId);
                             obj.CreatedId = clinicUserId;
                             obj.CreatedDate = DateTime.UtcNow;
                             db.StockIncomingItems.Add(obj);
@@ -292,7 +292,7 @@ namespace ClinicService.StockTransactionSection
 
                 // This permission decides whether the creator and modifier names and dates are
                 // returned. Without it, User is null in every row.
-                var showUser = await dsa.CheckPermission(clinicUserId, clinicId, DraleTecCore.Enums.Table.PartTypeEnum.StockIncoming, DraleTecCore.Enums.Table.PermissionTypeEnum.Show);
+                var showUser = await dsa.CheckPermission(clinicUserId, clinicId, HealthyPlusCore.Enums.Table.PartTypeEnum.StockIncoming, HealthyPlusCore.Enums.Table.PermissionTypeEnum.Show);
 
                 var day = db.StockIncomings.Include(s => s.StockDocumentClassification).Include(s => s.ClinicStock).Where(s =>
                     s.ClinicId == clinicId

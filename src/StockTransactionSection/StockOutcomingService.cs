@@ -7,11 +7,11 @@ using ClinicService.ClinicUserSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Helpers;
-using DraleTecCore.Models;
-using DraleTecModel;
-using DraleTecModel.StockTransactionSection;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Helpers;
+using HealthyPlusCore.Models;
+using HealthyPlusModel;
+using HealthyPlusModel.StockTransactionSection;
 
 namespace ClinicService.StockTransactionSection;
 
@@ -23,7 +23,7 @@ public class StockOutcomingService : BaseBusinessService<StockOutcoming, StockOu
     private readonly IDrugHelper dsc;
     private readonly IClinicUserService dsd;
 
-    public StockOutcomingService(DraleTecContext db, IExternalApiLoggingService externalLogService, IMapper mapper,
+    public StockOutcomingService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper,
         IDrugHelper drugHelper, IClinicUserService clinicUserService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(
         db, externalLogService, mapper, errorLogger, httpContextAccessor)
     {

@@ -5,14 +5,14 @@ using ClinicModel.StockTransactionSection;
 using ClinicService.ClinicUserSection;
 using ClinicService.DrugSection.Helper;
 using ClinicService.StockTransactionSection.Helper;
-using DraleTecCommonHelper;
-using DraleTecCore.Enums;
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Helpers;
-using DraleTecCore.Models;
-using DraleTecCore.Models.ClinicSection.ClinicConfig;
-using DraleTecModel;
-using DraleTecModel.StockTransactionSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Helpers;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
+using HealthyPlusModel;
+using HealthyPlusModel.StockTransactionSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -30,7 +30,7 @@ namespace ClinicService.StockTransactionSection
         private IStockTransactionHelper _stockTransactionHelper;
         private readonly IClinicUserService _clinicUserService;
 
-        public StockTransferService(DraleTecContext db,
+        public StockTransferService(HealthyPlusContext db,
             IExternalApiLoggingService externalLogService, IMapper mapper, IDrugHelper drugHelper
             , IStockTransactionHelper stockTransactionHelper, IClinicUserService clinicUserService
             , IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)

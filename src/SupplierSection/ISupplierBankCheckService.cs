@@ -1,7 +1,7 @@
 using ClinicModel.SupplierSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecModel.SupplierSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.SupplierSection;
 
 namespace ClinicService.SupplierSection;
 

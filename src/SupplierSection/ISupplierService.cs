@@ -1,10 +1,10 @@
 using AutoMapper;
 using ClinicModel.SupplierSection;
 using ClinicService.SupplierSection.Helper;
-using DraleTecCommonHelper;
-using DraleTecCore.Models;
-using DraleTecModel.PathologySection;
-using DraleTecModel.SupplierSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.PathologySection;
+using HealthyPlusModel.SupplierSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Threading.Tasks;

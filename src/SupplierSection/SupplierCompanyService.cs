@@ -1,9 +1,9 @@
 using AutoMapper;
 using Chronicle.Services;
 using ClinicModel.SupplierSection;
-using DraleTecCommonHelper;
-using DraleTecModel;
-using DraleTecModel.SupplierSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusModel;
+using HealthyPlusModel.SupplierSection;
 using Microsoft.AspNetCore.Http;
 
 namespace ClinicService.SupplierSection;
@@ -13,7 +13,7 @@ namespace ClinicService.SupplierSection;
 /// SupplierCompany as the stored entity and SupplierCompanyViewModel as its mapped form.
 /// </summary>
 public class SupplierCompanyService(
-    DraleTecContext db,
+    HealthyPlusContext db,
     IExternalApiLoggingService externalLogService,
     IMapper mapper,
     IErrorLoggingService errorLogger,

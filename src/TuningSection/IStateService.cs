@@ -1,10 +1,10 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using ClinicModel.TuningSection;
-using DraleTecCommonHelper;
-using DraleTecModel.SupplierSection;
-using DraleTecModel.TuningSection;
-using DraleTecModel.UserSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusModel.SupplierSection;
+using HealthyPlusModel.TuningSection;
+using HealthyPlusModel.UserSection;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System.Collections.Generic;

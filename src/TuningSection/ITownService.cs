@@ -1,9 +1,9 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using ClinicModel.TuningSection;
-using DraleTecModel.PatientSection;
-using DraleTecModel.TuningSection;
-using DraleTecModel.UserSection;
+using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.TuningSection;
+using HealthyPlusModel.UserSection;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using System.Threading.Tasks;

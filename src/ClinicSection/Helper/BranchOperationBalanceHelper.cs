@@ -1,16 +1,16 @@
 using AutoMapper;
 using Chronicle.Services;
-using DraleTecCore.Enums;
-using DraleTecCore.Models.ClinicSection.ClinicConfig;
-using DraleTecModel;
-using DraleTecModel.ClinicSection;
-using DraleTecModel.OperationRecordSection;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
+using HealthyPlusModel;
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.OperationRecordSection;
 using Microsoft.AspNetCore.Http;
 
 namespace ClinicService.ClinicSection.Helper;
 
 public class BranchOperationBalanceHelper(
-    DraleTecContext context,
+    HealthyPlusContext context,
     IExternalApiLoggingService externalLogService,
     IMapper mapper,
     IErrorLoggingService errorLogger,

@@ -1,10 +1,10 @@
 using AutoMapper;
 using ClinicModel.ClinicSection;
 using Chronicle.Services;
-using DraleTecCore.Enums;
-using DraleTecCore.Enums.Table;
-using DraleTecModel;
-using DraleTecModel.ClinicSection;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusModel;
+using HealthyPlusModel.ClinicSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -12,7 +12,7 @@ using Microsoft.EntityFrameworkCore;
 namespace ClinicService.ClinicSection.Helper;
 
 public class MoneyTransactionHelper(
-    DraleTecContext context,
+    HealthyPlusContext context,
     IExternalApiLoggingService externalLogService,
     IMapper mapper,
     IErrorLoggingService errorLogger,

@@ -1,7 +1,7 @@
-using DraleTecCore.Interface;
-using DraleTecCore.Models.MedicalOperationSection;
-using DraleTecCore.Models.MedicalOperationSection.CosmeticSection;
-using DraleTecModel.MedicalOperationSection.CosmeticSection;
+using HealthyPlusCore.Interface;
+using HealthyPlusCore.Models.MedicalOperationSection;
+using HealthyPlusCore.Models.MedicalOperationSection.CosmeticSection;
+using HealthyPlusModel.MedicalOperationSection.CosmeticSection;
 using System.Threading.Tasks;
 
 namespace ClinicService.MedicalOperationSection.CosmeticSection

@@ -1,5 +1,5 @@
 using ClinicModel.OperationRecordSection;
-using DraleTecModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 using System.Threading.Tasks;
 
 namespace ClinicService.OperationRecordSection.Helper

@@ -1,5 +1,5 @@
 using ClinicModel.OperationRecordSection;
-using DraleTecModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection;
 using System.Threading.Tasks;
 
 namespace ClinicService.OperationRecordSection.Helper

@@ -1,15 +1,15 @@
 using ClinicModel.OperationRecordSection;
-using DraleTecModel.AccountSection;
-using DraleTecModel.NationalIdDataSection;
-using DraleTecModel.OperationRecordSection;
-using DraleTecModel.Phone_Number_DataSection;
-using DraleTecModel.BundleSection;
-using DraleTecModel.Problem_DiagnosesSection;
-using DraleTecModel.PackageSection;
-using DraleTecModel.PatientSection;
-using DraleTecModel.PatientSection.PatientBundleSection;
-using DraleTecModel.MedicalStaffSection;
-using DraleTecModel.Lookup;
+using HealthyPlusModel.AccountSection;
+using HealthyPlusModel.NationalIdDataSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.Phone_Number_DataSection;
+using HealthyPlusModel.BundleSection;
+using HealthyPlusModel.Problem_DiagnosesSection;
+using HealthyPlusModel.PackageSection;
+using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.MedicalStaffSection;
+using HealthyPlusModel.Lookup;
 using System.Threading.Tasks;
 using System.Linq;
 

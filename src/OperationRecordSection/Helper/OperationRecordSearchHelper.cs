@@ -2,20 +2,20 @@ using AutoMapper;
 using Chronicle.Services;
 using ClinicModel.OperationRecordSection;
 using ClinicService.ClinicUserSection;
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Helpers;
-using DraleTecModel;
-using DraleTecModel.BundleSection;
-using DraleTecModel.BookingSection;
-using DraleTecModel.ClinicSection;
-using DraleTecModel.ClinicUserSection;
-using DraleTecModel.DeviceSection;
-using DraleTecModel.DrugSection;
-using DraleTecModel.MedicalStaffSection;
-using DraleTecModel.OperationRecordSection;
-using DraleTecModel.OperationSection;
-using DraleTecModel.PatientSection;
-using DraleTecModel.PatientSection.PatientBundleSection;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Helpers;
+using HealthyPlusModel;
+using HealthyPlusModel.BundleSection;
+using HealthyPlusModel.BookingSection;
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.ClinicUserSection;
+using HealthyPlusModel.DeviceSection;
+using HealthyPlusModel.DrugSection;
+using HealthyPlusModel.MedicalStaffSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.OperationSection;
+using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -26,7 +26,7 @@ namespace ClinicService.OperationRecordSection.Helper
     {
         IClinicUserService clinicUserService;
 
-        public OperationRecordSearchHelper(DraleTecContext context, IExternalApiLoggingService externalLogService,
+        public OperationRecordSearchHelper(HealthyPlusContext context, IExternalApiLoggingService externalLogService,
             IMapper mapper, IClinicUserService clinicUserSer,
             IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(context,
             externalLogService, mapper, errorLogger, httpContextAccessor)

@@ -1,6 +1,6 @@
 using ClinicModel.OperationRecordSection;
-using DraleTecCore;
-using DraleTecModel.OperationRecordSection.Prescription;
+using HealthyPlusCore;
+using HealthyPlusModel.OperationRecordSection.Prescription;
 
 namespace ClinicService.OperationRecordSection.Prescription;
 

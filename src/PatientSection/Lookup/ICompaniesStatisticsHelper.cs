@@ -1,5 +1,5 @@
 using ClinicModel.PatientSection.Lookup;
-using DraleTecCore.Models;
+using HealthyPlusCore.Models;
 
 namespace ClinicService.PatientSection.Lookup;
 

@@ -1,7 +1,7 @@
 using ClinicModel.PatientSection.Lookup;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecModel.PatientSection.Lookup;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.PatientSection.Lookup;
 
 namespace ClinicService.PatientSection.Lookup;
 

@@ -1,5 +1,5 @@
-using DraleTecModel.OperationRecordSection;
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
 
 namespace ClinicService.PatientSection.Lookup;
 

@@ -1,7 +1,7 @@
 using ClinicModel.PatientSection.PatientBundleSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecModel.PatientSection.PatientBundleSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 
 namespace ClinicService.PatientSection.PatientBundleSection;
 

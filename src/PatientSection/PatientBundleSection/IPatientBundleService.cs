@@ -1,8 +1,8 @@
 using ClinicModel.PatientSection.PatientBundleSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecCore.Models.PatientSection.PatientBundleSection;
-using DraleTecModel.PatientSection.PatientBundleSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.PatientSection.PatientBundleSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 
 namespace ClinicService.PatientSection.PatientBundleSection;
 

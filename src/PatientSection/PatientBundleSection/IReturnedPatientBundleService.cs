@@ -1,6 +1,6 @@
 using ClinicModel.PatientSection.PatientBundleSection;
-using DraleTecCore;
-using DraleTecModel.PatientSection.PatientBundleSection;
+using HealthyPlusCore;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 
 namespace ClinicService.PatientSection.PatientBundleSection;
 

@@ -1,9 +1,9 @@
 using ClinicModel.PatientSection;
 using ClinicModel.PatientSection.PatientPackageSection;
-using DraleTecCore;
-using DraleTecCore.Models;
-using DraleTecCore.Models.PatientSection.PatientBundleSection;
-using DraleTecModel.PatientSection.PatientPackageSection;
+using HealthyPlusCore;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.PatientSection.PatientBundleSection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
 
 namespace ClinicService.PatientSection.PatientPackageSection;
 

@@ -1,5 +1,5 @@
-using DraleTecCore.Enums;
-using DraleTecModel.StockTransactionSection.Invoice;
+using HealthyPlusCore.Enums;
+using HealthyPlusModel.StockTransactionSection.Invoice;
 
 namespace ClinicService.StockTransactionSection.Helper;
 

@@ -1,4 +1,4 @@
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusModel.StockTransactionSection.Sales;
 
 namespace ClinicService.StockTransactionSection.Helper;
 

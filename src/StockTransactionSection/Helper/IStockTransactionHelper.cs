@@ -1,6 +1,6 @@
 using ClinicModel.StockTransactionSection;
-using DraleTecCore.Interface;
-using DraleTecCore.Models;
+using HealthyPlusCore.Interface;
+using HealthyPlusCore.Models;
 
 namespace ClinicService.StockTransactionSection.Helper;
 

@@ -1,6 +1,6 @@
 using ClinicModel.StockTransactionSection.Invoice;
-using DraleTecCore;
-using DraleTecModel.StockTransactionSection.Invoice;
+using HealthyPlusCore;
+using HealthyPlusModel.StockTransactionSection.Invoice;
 
 namespace ClinicService.StockTransactionSection.Invoice;
 
@@ -12,5 +12,5 @@ public interface IPurchaseInvoiceService : IBaseBusinessService<PurchaseInvoice,
     Task<object?> GetById(int id, int clinicId, string clinicUserId);
     Task<object?> Insert(PurchaseInvoiceViewModel model, int clinicId, string clinicUserId);
     Task<object?> Edit(PurchaseInvoiceViewModel model, int clinicId, string clinicUserId);
-    Task<DraleTecCore.Models.SearchResponseViewModel> Search(PurchaseInvoiceSearchModel model, int clinicId, string clinicUserId);
+    Task<HealthyPlusCore.Models.SearchResponseViewModel> Search(PurchaseInvoiceSearchModel model, int clinicId, string clinicUserId);
 }

@@ -1,6 +1,6 @@
 using ClinicModel.StockTransactionSection.Invoice;
-using DraleTecCore;
-using DraleTecModel.StockTransactionSection.Invoice;
+using HealthyPlusCore;
+using HealthyPlusModel.StockTransactionSection.Invoice;
 
 namespace ClinicService.StockTransactionSection.Invoice;
 
@@ -9,7 +9,7 @@ public interface IReturnedPurchaseInvoiceService : IBaseBusinessService<Returned
     /// <summary>
     /// جستجو در گزارش فاکتورهای خرید برگشت شده
     /// </summary>
-    Task<DraleTecCore.Models.SearchResponseViewModel> Search(ReturnedPurchaseInvoiceSearchModel model, int clinicId, string clinicUserId);
+    Task<HealthyPlusCore.Models.SearchResponseViewModel> Search(ReturnedPurchaseInvoiceSearchModel model, int clinicId, string clinicUserId);
 
     /// <summary>
     /// بررسی فاکتور خرید برای برگشت خرید

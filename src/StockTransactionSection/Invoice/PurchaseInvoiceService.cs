@@ -13,15 +13,15 @@ using ClinicService.StockTransactionSection.Helper;
 
 using Chronicle.Services;
 
-using DraleTecCommonHelper;
+using HealthyPlusCommonHelper;
 
-using DraleTecCore.Enums.Table;
-using DraleTecCore.Helpers;
-using DraleTecCore.Models;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Helpers;
+using HealthyPlusCore.Models;
 
-using DraleTecModel;
-using DraleTecModel.StockTransactionSection.Invoice;
-using DraleTecModel.SupplierSection;
+using HealthyPlusModel;
+using HealthyPlusModel.StockTransactionSection.Invoice;
+using HealthyPlusModel.SupplierSection;
 
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -36,7 +36,7 @@ namespace ClinicService.StockTransactionSection.Invoice
         private ISupplierHelper _supplierHelper;
         private IPurchaseInvoiceHelper _purchaseInvoiceHelper;
 
-        public PurchaseInvoiceService(DraleTecContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IClinicUserService clinicUserService, ISupplierHelper supplierHelper, IPurchaseInvoiceHelper purchaseInvoiceHelper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
+        public PurchaseInvoiceService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IClinicUserService clinicUserService, ISupplierHelper supplierHelper, IPurchaseInvoiceHelper purchaseInvoiceHelper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
         {
             _clinicUserService = clinicUserService;
             _supplierHelper = supplierHelper;

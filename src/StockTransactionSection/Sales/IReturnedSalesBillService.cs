@@ -1,6 +1,6 @@
 using ClinicModel.StockTransactionSection.Sales;
-using DraleTecCore;
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusCore;
+using HealthyPlusModel.StockTransactionSection.Sales;
 
 namespace ClinicService.StockTransactionSection.Sales;
 
@@ -9,7 +9,7 @@ public interface IReturnedSalesBillService : IBaseBusinessService<ReturnedSalesB
     /// <summary>
     /// جستجو در گزارش فاکتورهای برگشت فروش شده
     /// </summary>
-    Task<DraleTecCore.Models.SearchResponseViewModel> Search(ReturnedSalesBillSearchModel model, int clinicId, string clinicUserId);
+    Task<HealthyPlusCore.Models.SearchResponseViewModel> Search(ReturnedSalesBillSearchModel model, int clinicId, string clinicUserId);
     Task<object?> GetById(int id, int clinicId, string clinicUserId);
     Task<object?> Insert(ReturnedSalesBillViewModel model, int clinicId, string clinicUserId);
     Task<object?> Edit(ReturnedSalesBillViewModel model, int clinicId, string clinicUserId);

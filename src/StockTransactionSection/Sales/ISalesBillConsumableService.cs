@@ -1,6 +1,6 @@
 using ClinicModel.StockTransactionSection.Sales;
-using DraleTecCore;
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusCore;
+using HealthyPlusModel.StockTransactionSection.Sales;
 
 namespace ClinicService.StockTransactionSection.Sales;
 

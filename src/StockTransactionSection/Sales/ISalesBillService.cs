@@ -1,12 +1,12 @@
 using ClinicModel.StockTransactionSection.Sales;
-using DraleTecCore;
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusCore;
+using HealthyPlusModel.StockTransactionSection.Sales;
 
 namespace ClinicService.StockTransactionSection.Sales;
 
 public interface ISalesBillService : IBaseBusinessService<SalesBill,SalesBillViewModel>
 {
-    Task<DraleTecCore.Models.SearchResponseViewModel> Search(SalesBillSearchModel model, int clinicId, string clinicUserId);
+    Task<HealthyPlusCore.Models.SearchResponseViewModel> Search(SalesBillSearchModel model, int clinicId, string clinicUserId);
     Task<object?> GetById(int id, int clinicId, string clinicUserId);
     Task<object?> Insert(SalesBillViewModel model, int clinicId, string clinicUserId);
 
@@ -30,7 +30,7 @@ public interface ISalesBillService : IBaseBusinessService<SalesBill,SalesBillVie
     /// <summary>
     /// جستجوی گزارش فروش آیتم‌های فاکتورهای فروش (فعال)
     /// </summary>
-    Task<DraleTecCore.Models.SearchResponseViewModel> SearchRecordReport(SalesBillSearchModel model, int clinicId, string clinicUserId);
+    Task<HealthyPlusCore.Models.SearchResponseViewModel> SearchRecordReport(SalesBillSearchModel model, int clinicId, string clinicUserId);
 
     /// <summary>
     /// مجموع مبالغ گزارش فروش آیتم‌های فاکتورهای فروش (فعال)

@@ -2,19 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DraleTecModel;
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusModel;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using ClinicModel.StockTransactionSection.Sales;
-using DraleTecModel.StockTransactionSection.StockAdministration;
+using HealthyPlusModel.StockTransactionSection.StockAdministration;
 using Microsoft.EntityFrameworkCore;
-using DraleTecModel.DrugSection;
-using DraleTecModel.StockTransactionSection.Vouchers;
-using DraleTecCore.Models;
-using DraleTecModel.MedicalStaffSection;
-using DraleTecModel.PatientSection;
+using HealthyPlusModel.DrugSection;
+using HealthyPlusModel.StockTransactionSection.Vouchers;
+using HealthyPlusCore.Models;
+using HealthyPlusModel.MedicalStaffSection;
+using HealthyPlusModel.PatientSection;
 using ClinicService.ReportDocuments;
 using QuestPDF.Fluent;
-using DraleTecCommonHelper.DraleTecFile.Services;
+using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 
 namespace ClinicService.StockTransactionSection.Sales
 {

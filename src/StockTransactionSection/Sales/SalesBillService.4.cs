@@ -4,9 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using ClinicModel.StockTransactionSection.Sales;
-using DraleTecModel.StockTransactionSection.Sales;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using ClinicModel;
-using DraleTecCommonHelper;
+using HealthyPlusCommonHelper;
 
 namespace ClinicService.StockTransactionSection.Sales {
 

@@ -7,18 +7,18 @@ using ClinicService.PatientSection.Lookup;
 using ClinicService.PatientSection.Patient;
 using ClinicService.StockTransactionSection.Helper;
 using Chronicle.Services;
-using DraleTecCommonHelper;
-using DraleTecCommonHelper.DraleTecFile.Services;
+using HealthyPlusCommonHelper;
+using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DraleTecCore.Enums.Table;
-using DraleTecModel;
-using DraleTecModel.StockTransactionSection.Sales;
-using DraleTecCore.Models;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusModel;
+using HealthyPlusModel.StockTransactionSection.Sales;
+using HealthyPlusCore.Models;
 
 namespace ClinicService.StockTransactionSection.Sales
 {
@@ -31,7 +31,7 @@ namespace ClinicService.StockTransactionSection.Sales
         private IClinicMoneyTransactionService clinicMoneyTransactionService;
         private ICompanyMoneyTransactionSyncHelper companyMoneyTransactionSyncHelper;
 
-        public SalesBillService(DraleTecContext db, IExternalApiLoggingService externalLogService, IMapper mapper,
+        public SalesBillService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper,
             IClinicUserService clinicUserService, ISalesBillHelper salesBillHelper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor,
             IFileHelper fileHelper, IClinicMoneyTransactionService clinicMoneyTransactionService,
             ICompanyMoneyTransactionSyncHelper companyMoneyTransactionSyncHelper)

@@ -1,4 +1,4 @@
-using DraleTecModel.SupplierSection;
+using HealthyPlusModel.SupplierSection;
 
 namespace ClinicService.SupplierSection.Helper
 {

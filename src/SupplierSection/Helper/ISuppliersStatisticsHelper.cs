@@ -1,5 +1,5 @@
 using ClinicModel.SupplierSection;
-using DraleTecModel.PathologySection;
+using HealthyPlusModel.PathologySection;
 using Microsoft.EntityFrameworkCore;
 using System.Threading.Tasks;
 

@@ -1,13 +1,13 @@
 using Chronicle.Services;
-using DraleTecCore.Enums.Table;
-using DraleTecModel;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusModel;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
 namespace ClinicService.PatientSection.PatientBundleSection.Helper;
 
 public class PatientBundleHelper(
-    DraleTecContext db, IExternalApiLoggingService externalLogService, AutoMapper.IMapper mapper,
+    HealthyPlusContext db, IExternalApiLoggingService externalLogService, AutoMapper.IMapper mapper,
     IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : BaseService(db, externalLogService,
     mapper, errorLogger, httpContextAccessor), IPatientBundleHelper
 {
