@@ -4,7 +4,6 @@ using ClinicModel;
 using ClinicService.ClinicUserSection;
 using ClinicService.Security;
 using HealthyPlusCommonHelper;
-using HealthyPlusCore.Constant;
 using HealthyPlusCore.Interface;
 using HealthyPlusModel;
 using HealthyPlusModel.Interface;

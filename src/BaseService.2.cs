@@ -2,40 +2,13 @@ using AutoMapper;
 using Chronicle.ExceptionManagement;
 using Chronicle.Services;
 
-using ClinicModel.ClinicSection;
-
-using HealthyPlusCommonHelper;
-
+using HealthyPlusCore.Enums;
 using HealthyPlusCore.Enums.Table;
-using HealthyPlusCore.Helpers;
-using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
-using HealthyPlusCore.Models.ClinicSection.KashierConfig;
-using HealthyPlusCore.Models.GenericReportSection;
-using HealthyPlusCore.Models.PatientSection;
-using HealthyPlusCore.Models.PatientSection.GenericReportSection;
-using HealthyPlusCore.Models.PatientSection.GenericTicketSection;
-using HealthyPlusCore.Models.RealTimeSection;
-using HealthyPlusCore.Models.UserSection;
-
-using HealthyPlusEnums;
 
 using HealthyPlusModel;
 using HealthyPlusModel.ClinicSection;
-using HealthyPlusModel.ClinicSection.ClinicConfig;
-using HealthyPlusModel.ClinicSection.KashierConfig;
-using HealthyPlusModel.GenericReportSection.GenericCashTransactionReportSection;
-using HealthyPlusModel.GenericReportSection.GenericCashTransactionReportSection.GenericCashTransactionReport;
-using HealthyPlusModel.GenericReportSection.GenericCashTransactionReportSection.GenericCashTransactionReportCategory;
-using HealthyPlusModel.GenericReportSection.GenericMonthlyReportSection;
-using HealthyPlusModel.GenericReportSection.GenericYearlyReportSection;
-using HealthyPlusModel.OperationRecordSection;
-using HealthyPlusModel.PatientSection;
-using HealthyPlusModel.PatientSection.GenericReportSection;
-using HealthyPlusModel.PatientSection.GenericReportSection.AllCashTransactionSection;
-using HealthyPlusModel.PatientSection.GenericTicketSection;
+using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.RealTimeSection;
-using HealthyPlusModel.UserSection;
 
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -48,20 +21,10 @@ using System.Threading.Tasks;
 
 namespace ClinicService
 {
-    public abstract class BaseService : IBaseService
+    public partial class BaseService : IBaseService
     {
         #region dependency injection
 
-        public BaseService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
-        {
-            this.db = db;
-            this.externalLogService = externalLogService;
-            this.errorLogger = errorLogger;
-            this.httpContextAccessor = httpContextAccessor;
-            Mapper = mapper;
-        }
-
-        public HealthyPlusContext db { get; set; }
         public IExternalApiLoggingService externalLogService;
         public IMapper Mapper { get; set; }
         public IErrorLoggingService errorLogger;
@@ -156,7 +119,7 @@ namespace ClinicService
         #endregion
 
         #region Set IBasicClinicUserTable<T>
-        public async Task<T> Set4C<T>(T basicClinicUserTable, int clinicId, string clinicUserId, string? clinicUserCode = null) where T : BasicClinicUserTable
+        public async Task<T> Set4C<T>(T basicClinicUserTable, int clinicId, string clinicUserId, int? clinicUserCode = null) where T : BasicClinicUserTable
         {
             basicClinicUserTable.ClinicId = clinicId;
             basicClinicUserTable.CreatedId = clinicUserId;
@@ -165,17 +128,17 @@ namespace ClinicService
 
             if (clinicUserCode == null)
             {
-                basicClinicUserTable.Code = GenerateGuid();
+                basicClinicUserTable.Code = await NextCode<T>(clinicId);
             }
             else
             {
-                basicClinicUserTable.Code = clinicUserCode;
+                basicClinicUserTable.Code = clinicUserCode.Value;
             }
 
             return basicClinicUserTable;
         }
 
-        public async Task<T> Set3C<T>(T basicClinicUserTable, string clinicUserId, string? clinicUserCode = null) where T : BasicClinicUserTable
+        public async Task<T> Set3C<T>(T basicClinicUserTable, string clinicUserId, int? clinicUserCode = null) where T : BasicClinicUserTable
         {
             basicClinicUserTable.CreatedId = clinicUserId;
             basicClinicUserTable.CreatedDate = DateTime.UtcNow;
@@ -183,11 +146,11 @@ namespace ClinicService
 
             if (clinicUserCode == null)
             {
-                basicClinicUserTable.Code = GenerateGuid();
+                basicClinicUserTable.Code = await NextCode<T>(basicClinicUserTable.ClinicId);
             }
             else
             {
-                basicClinicUserTable.Code = clinicUserCode;
+                basicClinicUserTable.Code = clinicUserCode.Value;
             }
 
             return basicClinicUserTable;
@@ -197,7 +160,7 @@ namespace ClinicService
 
         #region Set IBasicClinicUserBranchTable<T>
 
-        public async Task<T> Set4C<T>(T basicClinicUserBranchTable, int clinicId, int? clinicBranchId, string clinicUserId, string? clinicUserCode = null) where T : BasicClinicUserBranchTable
+        public async Task<T> Set4C<T>(T basicClinicUserBranchTable, int clinicId, int? clinicBranchId, string clinicUserId, int? clinicUserCode = null) where T : BasicClinicUserBranchTable
         {
             basicClinicUserBranchTable.ClinicId = clinicId;
             basicClinicUserBranchTable.ClinicBranchId = clinicBranchId;
@@ -207,11 +170,11 @@ namespace ClinicService
 
             if (clinicUserCode == null)
             {
-                basicClinicUserBranchTable.Code = GenerateGuid();
+                basicClinicUserBranchTable.Code = await NextCode<T>(clinicId);
             }
             else
             {
-                basicClinicUserBranchTable.Code = clinicUserCode;
+                basicClinicUserBranchTable.Code = clinicUserCode.Value;
             }
 
             return basicClinicUserBranchTable;
@@ -227,19 +190,6 @@ namespace ClinicService
         #endregion
 
         #region Check
-
-        public async Task<bool> CheckClinicUserClinicBranch(int clinicBranchId, string clinicUserId)
-        {
-            ClinicUserClinicBranch clinicUserClinicBranch = await db.ClinicUserClinicBranches
-                .FirstOrDefaultAsync(ucb =>
-                    ucb.ClinicBranchId == clinicBranchId &&
-                    ucb.ClinicUserId == clinicUserId);
-
-            if (clinicUserClinicBranch is null)
-                throw new CustomException("you not have access to create or update in this clinic branch");
-
-            return true;
-        }
 
         public async Task<bool> CheckClinicUserClinicLocker(int clinicLockerId, string clinicUserId)
         {

@@ -12,12 +12,13 @@ namespace ClinicService
     /// Shared base for clinic services: membership checks that throw when a user lacks a stock,
     /// branch, room or locker, plus branch and related-clinic lookups.
     /// </summary>
-    public class BaseService : BaseCommonHelper, IBaseService
+    public partial class BaseService : BaseCommonHelper, IBaseService
     {
-        protected readonly IMapper Mapper;
-
         public BaseService(HealthyPlusContext context, IExternalApiLoggingService externalLogService, IMapper mapper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(context, externalLogService, errorLogger, httpContextAccessor)
         {
+            this.externalLogService = externalLogService;
+            this.errorLogger = errorLogger;
+            this.httpContextAccessor = httpContextAccessor;
             Mapper = mapper;
         }
 
@@ -158,15 +159,6 @@ namespace ClinicService
                 .Where(s => s.ClinicUserId == clinicUserId)
                 .Select(s => s.ClinicLockerId)
                 .ToListAsync();
-        }
-
-        public async Task CheckClinicUserClinicLocker(int clinicLockerId, string clinicUserId)
-        {
-            var clinicUserClinicLockerList = await GetClinicUserLockers(clinicUserId);
-            if (clinicUserClinicLockerList.IndexOf(clinicLockerId) == -1)
-            {
-                throw new Exception("Attempting to gain access to information from a locker over which he has no control");
-            }
         }
 
         /// <summary>

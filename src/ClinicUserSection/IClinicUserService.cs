@@ -1,4 +1,3 @@
-using ClinicModel.ClinicSection;
 using ClinicModel.ClinicUserSection;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Models.Security;

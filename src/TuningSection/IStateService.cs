@@ -4,9 +4,7 @@ using ClinicModel.TuningSection;
 using HealthyPlusCommonHelper;
 using HealthyPlusModel.SupplierSection;
 using HealthyPlusModel.TuningSection;
-using HealthyPlusModel.UserSection;
 using Microsoft.EntityFrameworkCore;
-using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -3,7 +3,6 @@ using AutoMapper.QueryableExtensions;
 using ClinicModel.TuningSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.TuningSection;
-using HealthyPlusModel.UserSection;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using System.Threading.Tasks;

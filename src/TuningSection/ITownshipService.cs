@@ -1,11 +1,9 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
-using ClinicModel.PatientSection;
 using ClinicModel.TuningSection;
 using HealthyPlusCommonHelper;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.TuningSection;
-using HealthyPlusModel.UserSection;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,0 +1,6 @@
+namespace ClinicModel.ClinicUserSection
+{
+    public class UpdateUserPhotoModel
+    {
+    }
+}

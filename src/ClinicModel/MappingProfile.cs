@@ -1,0 +1,24 @@
+using AutoMapper;
+using ClinicModel.TuningSection;
+using HealthyPlusModel.TuningSection;
+
+namespace ClinicModel
+{
+    /// <summary>
+    /// Every entity/view-model pair that the services map.
+    /// </summary>
+    public class MappingProfile : Profile
+    {
+        public MappingProfile()
+        {
+            // Tuning
+            CreateMap<Country, CountryViewModel>();
+            CreateMap<State, StateViewModel>();
+            CreateMap<Town, TownViewModel>();
+            CreateMap<Township, TownshipViewModel>();
+            CreateMap<BloodType, BloodTypeViewModel>();
+            CreateMap<MaritalStatus, MaritalStatusViewModel>();
+            CreateMap<HeardAboutUs, HeardAboutUsViewModel>();
+        }
+    }
+}

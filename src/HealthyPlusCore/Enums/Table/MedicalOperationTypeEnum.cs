@@ -1,0 +1,8 @@
+namespace HealthyPlusCore.Enums.Table
+{
+    public enum MedicalOperationTypeEnum
+    {
+        CosmeticProcedure = 1,
+        Laser,
+    }
+}

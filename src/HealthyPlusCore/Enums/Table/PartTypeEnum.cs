@@ -1,0 +1,50 @@
+namespace HealthyPlusCore.Enums.Table
+{
+    /// <summary>
+    /// The part of the application a permission or an edit window applies to.
+    /// </summary>
+    public enum PartTypeEnum
+    {
+        A7_ClinicMoneyTransaction = 1,
+        AllOperations,
+        Booking,
+        BundleItemTransfer,
+        BundlePayment,
+        CashRegisterModule,
+        ClinicMoneyTransaction,
+        ContractingCompany,
+        DeviceDailyLog,
+        Doctor,
+        DoctorIncome,
+        DoctorMoneyTransaction,
+        DrugReceipt,
+        Expense,
+        Finance,
+        MarketingCampaign,
+        Notification,
+        Operation,
+        OperationRecord,
+        OrderRequest,
+        Patient,
+        PatientBundle,
+        PatientBundleItemTransfer,
+        PatientBundleTransactionDate,
+        PatientMoneyPackage,
+        PatientMoneyTransaction,
+        PurchaseInvoice,
+        ReturnedMoneyPackage,
+        ReturnedOperationRecordReceipt,
+        ReturnedPatientBundle,
+        ReturnedPurchaseInvoice,
+        ReturnedSalesBill,
+        SalesBill,
+        Stock,
+        StockIncoming,
+        StockOutcoming,
+        StockTransfer,
+        SupplierMoneyTransaction,
+        Suppliers,
+        TransferStockPage,
+        basicPatientOffer,
+    }
+}

@@ -1,0 +1,7 @@
+namespace HealthyPlusModel.ClinicSection
+{
+    public class Clinic
+    {
+        public int ClinicId { get; set; }
+    }
+}

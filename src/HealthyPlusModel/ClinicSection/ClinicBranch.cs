@@ -1,0 +1,11 @@
+namespace HealthyPlusModel.ClinicSection
+{
+    public class ClinicBranch
+    {
+        public int ClinicBranchId { get; set; }
+        public int ClinicId { get; set; }
+        /// <summary>Offset of the branch's local time from UTC, e.g. "+02:00".</summary>
+        public string UtcOffset { get; set; } = "";
+        public bool IsDeleted { get; set; }
+    }
+}

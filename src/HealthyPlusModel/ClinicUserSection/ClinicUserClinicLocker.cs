@@ -1,0 +1,12 @@
+namespace HealthyPlusModel.ClinicUserSection
+{
+    /// <summary>
+    /// Gives a clinic user access to a clinic locker.
+    /// </summary>
+    public class ClinicUserClinicLocker
+    {
+        public int ClinicUserClinicLockerId { get; set; }
+        public string ClinicUserId { get; set; } = "";
+        public int ClinicLockerId { get; set; }
+    }
+}

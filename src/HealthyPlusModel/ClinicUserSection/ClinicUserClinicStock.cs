@@ -1,0 +1,12 @@
+namespace HealthyPlusModel.ClinicUserSection
+{
+    /// <summary>
+    /// Gives a clinic user access to a clinic stock.
+    /// </summary>
+    public class ClinicUserClinicStock
+    {
+        public int ClinicUserClinicStockId { get; set; }
+        public string ClinicUserId { get; set; } = "";
+        public int ClinicStockId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace HealthyPlusModel.ClinicUserSection
+{
+    public class ClinicUserRefreshToken
+    {
+        public int ClinicUserRefreshTokenId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace HealthyPlusModel.Interface
+{
+    public interface IUserOperationInterface : IUserCreatedInterface
+    {
+        string? ModifiedId { get; set; }
+        DateTime? ModifiedDate { get; set; }
+    }
+}

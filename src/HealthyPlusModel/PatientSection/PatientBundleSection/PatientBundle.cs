@@ -1,0 +1,8 @@
+namespace HealthyPlusModel.PatientSection.PatientBundleSection
+{
+    public class PatientBundle : BasicClinicUserTable
+    {
+        public int PatientBundleId { get; set; }
+        public DateTime PurchaseDate { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace HealthyPlusModel.PatientSection.PatientBundleSection
+{
+    public class ReturnedPatientBundle : BasicClinicUserTable
+    {
+        public int ReturnedPatientBundleId { get; set; }
+        public DateTime TransactionDate { get; set; }
+    }
+}

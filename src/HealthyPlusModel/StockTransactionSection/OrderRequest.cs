@@ -1,0 +1,8 @@
+namespace HealthyPlusModel.StockTransactionSection
+{
+    public class OrderRequest : BasicClinicUserTable
+    {
+        public int OrderRequestId { get; set; }
+        public DateTime? ReleaseDate { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace HealthyPlusModel.StockTransactionSection.Sales
+{
+    public class ReturnedSalesBill : BasicClinicUserTable
+    {
+        public int ReturnedSalesBillId { get; set; }
+        public DateTime ReleaseDate { get; set; }
+    }
+}

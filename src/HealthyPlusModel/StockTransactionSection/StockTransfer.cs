@@ -1,0 +1,8 @@
+namespace HealthyPlusModel.StockTransactionSection
+{
+    public class StockTransfer : BasicClinicUserTable
+    {
+        public int StockTransferId { get; set; }
+        public DateTime TransferDate { get; set; }
+    }
+}

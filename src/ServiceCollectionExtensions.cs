@@ -1,0 +1,40 @@
+using Chronicle.Services;
+using ClinicModel;
+using ClinicService.TuningSection;
+using HealthyPlusModel;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClinicService
+{
+    /// <summary>
+    /// The library's start: puts the database and every service of ClinicService into the host's
+    /// dependency injection container.
+    /// </summary>
+    public static class ServiceCollectionExtensions
+    {
+        /// <param name="services">The host's container.</param>
+        /// <param name="configureDatabase">Chooses the database provider and connection, e.g. <c>o => o.UseSqlite(...)</c>.</param>
+        public static IServiceCollection AddClinicServices(this IServiceCollection services, Action<DbContextOptionsBuilder> configureDatabase)
+        {
+            services.AddDbContext<HealthyPlusContext>(configureDatabase);
+            services.AddAutoMapper(_ => { }, typeof(MappingProfile));
+            services.AddHttpContextAccessor();
+            services.AddHttpClient();
+            services.AddLogging();
+            services.AddScoped<IErrorLoggingService, ErrorLoggingService>();
+            services.AddScoped<IExternalApiLoggingService, ExternalApiLoggingService>();
+
+            // TuningSection
+            services.AddScoped<ICountryService, CountryService>();
+            services.AddScoped<IStateService, StateService>();
+            services.AddScoped<ITownService, TownService>();
+            services.AddScoped<ITownshipService, TownshipService>();
+            services.AddScoped<IBloodTypeService, BloodTypeService>();
+            services.AddScoped<IMaritalStatusService, MaritalStatusService>();
+            services.AddScoped<IHeardAboutUsService, HeardAboutUsService>();
+
+            return services;
+        }
+    }
+}
