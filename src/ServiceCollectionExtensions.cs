@@ -1,6 +1,7 @@
 using Chronicle.Services;
 using ClinicModel;
 using ClinicService.TuningSection;
+using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusModel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -24,6 +25,8 @@ namespace ClinicService
             services.AddLogging();
             services.AddScoped<IErrorLoggingService, ErrorLoggingService>();
             services.AddScoped<IExternalApiLoggingService, ExternalApiLoggingService>();
+            services.AddOptions<FileSettings>();
+            services.AddScoped<IFileHelper, FileHelper>();
 
             // TuningSection
             services.AddScoped<ICountryService, CountryService>();

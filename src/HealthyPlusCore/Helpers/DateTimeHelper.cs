@@ -1,0 +1,19 @@
+namespace HealthyPlusCore.Helpers
+{
+    public static class DateTimeHelper
+    {
+        /// <summary>
+        /// The same day at the given time of day; no date gives no date.
+        /// </summary>
+        public static DateTime? ChangeTime(DateTime? date, int hours, int minutes, int seconds, int milliseconds = 0)
+        {
+            if (date == null)
+            {
+                return null;
+            }
+
+            var value = date.Value;
+            return new DateTime(value.Year, value.Month, value.Day, hours, minutes, seconds, milliseconds, value.Kind);
+        }
+    }
+}
