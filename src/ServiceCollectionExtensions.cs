@@ -1,7 +1,15 @@
 using Chronicle.Services;
 using ClinicModel;
+using ClinicService.DeviceSection;
+using ClinicService.MedicalOperationSection;
+using ClinicService.MedicalOperationSection.CosmeticSection;
+using ClinicService.MedicalRepSection;
+using ClinicService.Setup;
 using ClinicService.TuningSection;
+using HealthyPlusCommonHelper.MedicalOperationSection;
+using HealthyPlusCommonHelper.MedicalOperationSection.CosmeticSection;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
+using HealthyPlusCore.Interface;
 using HealthyPlusModel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -36,6 +44,22 @@ namespace ClinicService
             services.AddScoped<IBloodTypeService, BloodTypeService>();
             services.AddScoped<IMaritalStatusService, MaritalStatusService>();
             services.AddScoped<IHeardAboutUsService, HeardAboutUsService>();
+
+            // MedicalRepSection, DeviceSection, MedicalOperationSection
+            services.AddScoped<IMedicalRepService, MedicalRepService>();
+            services.AddScoped<IPromotionalCompanyService, PromotionalCompanyService>();
+            services.AddScoped<IMedicalRepVisitSettingsService, MedicalRepVisitSettingsService>();
+            services.AddScoped<IDoctorRepVisitTimeService, DoctorRepVisitTimeService>();
+            services.AddScoped<IDeviceService, DeviceService>();
+            services.AddScoped<IDeviceDailyLogService, DeviceDailyLogService>();
+            services.AddScoped<IMedicalOperationCommonHelper, MedicalOperationCommonHelper>();
+            services.AddScoped<IMP_LaserCommonHelper, MP_LaserCommonHelper>();
+            services.AddScoped<IMP_CosmeticProcedureCommonHelper, MP_CosmeticProcedureCommonHelper>();
+            services.AddScoped<IClinicalNoteAiParser, ClinicalNoteAiParser>();
+            services.AddScoped<IMedicalOperationService, MedicalOperationService>();
+            services.AddScoped<IMedicalOperationTypeService, MedicalOperationTypeService>();
+            services.AddScoped<IMP_LaserService, MP_LaserService>();
+            services.AddScoped<IMP_CosmeticProcedureService, MP_CosmeticProcedureService>();
 
             return services;
         }

@@ -1,5 +1,14 @@
 using AutoMapper;
+using ClinicModel.DeviceSection;
+using ClinicModel.MedicalRepSection;
 using ClinicModel.TuningSection;
+using HealthyPlusCore.Models.DeviceSection;
+using HealthyPlusCore.Models.MedicalOperationSection;
+using HealthyPlusCore.Models.MedicalOperationSection.CosmeticSection;
+using HealthyPlusModel.DeviceSection;
+using HealthyPlusModel.MedicalOperationSection;
+using HealthyPlusModel.MedicalOperationSection.CosmeticSection;
+using HealthyPlusModel.MedicalRepSection;
 using HealthyPlusModel.TuningSection;
 
 namespace ClinicModel
@@ -19,6 +28,18 @@ namespace ClinicModel
             CreateMap<BloodType, BloodTypeViewModel>();
             CreateMap<MaritalStatus, MaritalStatusViewModel>();
             CreateMap<HeardAboutUs, HeardAboutUsViewModel>();
+
+            // MedicalRepSection, DeviceSection, MedicalOperationSection
+            CreateMap<MedicalRep, MedicalRepViewModel>().ReverseMap();
+            CreateMap<PromotionalCompany, PromotionalCompanyViewModel>().ReverseMap();
+            CreateMap<DoctorRepVisitTime, DoctorRepVisitTimeViewModel>().ReverseMap();
+            CreateMap<MedicalRepVisitSettings, MedicalRepVisitSettingsViewModel>().ReverseMap();
+            CreateMap<Device, DeviceViewModel>().ReverseMap();
+            CreateMap<DeviceDailyLog, DeviceDailyLogViewModel>().ReverseMap();
+            CreateMap<MedicalOperation, MedicalOperationViewModel>().ReverseMap();
+            CreateMap<MedicalOperationType, MedicalOperationTypeViewModel>();
+            CreateMap<MP_Laser, MP_LaserPageModel>().ReverseMap();
+            CreateMap<MP_CosmeticProcedureFollowup, MP_CosmeticProcedurePageModel>().ReverseMap();
         }
     }
 }

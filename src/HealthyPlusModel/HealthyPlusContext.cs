@@ -1,5 +1,10 @@
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
+using HealthyPlusModel.DeviceSection;
+using HealthyPlusModel.MedicalOperationSection;
+using HealthyPlusModel.MedicalOperationSection.CosmeticSection;
+using HealthyPlusModel.MedicalRepSection;
+using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.TuningSection;
 using Microsoft.EntityFrameworkCore;
@@ -39,5 +44,20 @@ namespace HealthyPlusModel
         public DbSet<BloodType> BloodTypes { get; set; }
         public DbSet<MaritalStatus> MaritalStatuses { get; set; }
         public DbSet<HeardAboutUs> HeardAboutUs { get; set; }
+
+        // MedicalRepSection, DeviceSection, MedicalOperationSection (Doctors: the rep-visit switch and lists)
+        public DbSet<MedicalRep> MedicalReps { get; set; }
+        public DbSet<PromotionalCompany> PromotionalCompanies { get; set; }
+        public DbSet<DoctorRepVisitTime> DoctorRepVisitTimes { get; set; }
+        public DbSet<MedicalRepVisitSettings> MedicalRepVisitSettings { get; set; }
+        public DbSet<Doctor> Doctors { get; set; }
+        public DbSet<Device> Devices { get; set; }
+        public DbSet<DeviceDailyLog> DeviceDailyLogs { get; set; }
+        public DbSet<DeviceDailyLogAttachment> DeviceDailyLogAttachments { get; set; }
+        public DbSet<DeviceLaser> DeviceLasers { get; set; }
+        public DbSet<MedicalOperation> MedicalOperations { get; set; }
+        public DbSet<MedicalOperationType> MedicalOperationTypes { get; set; }
+        public DbSet<MP_Laser> MP_Lasers { get; set; }
+        public DbSet<MP_CosmeticProcedureFollowup> MP_CosmeticProcedureFollowups { get; set; }
     }
 }

@@ -1,12 +1,10 @@
 using AutoMapper;
 
-using Chronicle;
 using Chronicle.Services;
 
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Models;
 using HealthyPlusCore.Models.MedicalOperationSection.CosmeticSection;
-using HealthyPlusCore.QueryParams.MedicalOperationSection.CosmeticSection;
 
 using HealthyPlusModel;
 using HealthyPlusModel.MedicalOperationSection;
@@ -15,8 +13,6 @@ using HealthyPlusModel.MedicalOperationSection.CosmeticSection;
 using HealthyPlusCommonHelper.MedicalOperationSection;
 using HealthyPlusCommonHelper.MedicalOperationSection.CosmeticSection;
 using HealthyPlusCore.Enums;
-using HealthyPlusCore.Models.Patients;
-using HealthyPlusCore.Models.MedicalOperationSection.ObStetricSuite;
 
 using Microsoft.AspNetCore.Http;
 using HealthyPlusCommonHelper;

@@ -1,13 +1,11 @@
 using AutoMapper;
 
-using Chronicle;
 using Chronicle.Services;
 
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.MedicalOperationSection;
 using HealthyPlusCore.Models.MedicalOperationSection.CosmeticSection;
-using HealthyPlusCore.Models.Patients;
-using HealthyPlusCore.QueryParams.MedicalOperationSection.CosmeticSection;
 
 using HealthyPlusModel;
 using HealthyPlusModel.MedicalOperationSection;
@@ -16,14 +14,10 @@ using HealthyPlusModel.PatientSection;
 
 using HealthyPlusCommonHelper.MedicalOperationSection;
 using HealthyPlusCommonHelper.MedicalOperationSection.CosmeticSection;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using HealthyPlusCommonHelper.ClinicSection;
 using ClinicModel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Http;
 using HealthyPlusCommonHelper;
-using HealthyPlusCommonHelper.PatientSection;
 using HealthyPlusCore.Enums;
 
 

@@ -1,0 +1,6 @@
+namespace ClinicModel.DeviceSection
+{
+    public class DeviceLaserSearchModel
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace ClinicModel.MedicalRepSection
+{
+    public class MedicalRepBookingSearchModel
+    {
+    }
+}

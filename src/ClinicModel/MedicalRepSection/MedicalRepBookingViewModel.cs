@@ -1,0 +1,8 @@
+namespace ClinicModel.MedicalRepSection
+{
+    public class MedicalRepBookingViewModel
+    {
+        public int MedicalRepBookingId { get; set; }
+        public int? Code { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ClinicModel.MedicalRepSection
+{
+    public class MedicalRepVisitSettingsViewModel
+    {
+        public int VisitDurationMinutes { get; set; }
+        public int MinDaysBetweenSameDoctorVisit { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace HealthyPlusCore.Enums.Table
+{
+    public enum DeviceDailyLogReadingTypeEnum
+    {
+        Opening = 1,
+        Closing,
+    }
+}

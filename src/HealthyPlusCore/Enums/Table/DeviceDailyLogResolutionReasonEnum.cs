@@ -1,0 +1,7 @@
+namespace HealthyPlusCore.Enums.Table
+{
+    public enum DeviceDailyLogResolutionReasonEnum
+    {
+        Other = 1,
+    }
+}

@@ -1,0 +1,9 @@
+namespace HealthyPlusCore.Enums.Table
+{
+    public enum DeviceDailyLogVarianceTypeEnum
+    {
+        Match = 1,
+        Overreport,
+        Underreport,
+    }
+}

@@ -1,0 +1,7 @@
+namespace HealthyPlusCore.Enums.Table
+{
+    public enum DeviceTypeEnum
+    {
+        Laser = 1,
+    }
+}

@@ -1,0 +1,7 @@
+namespace HealthyPlusModel.MedicalRepSection
+{
+    public class MedicalRepBooking
+    {
+        public int MedicalRepBookingId { get; set; }
+    }
+}
