@@ -30,9 +30,9 @@ namespace ClinicModel
             CreateMap<HeardAboutUs, HeardAboutUsViewModel>();
 
             // MedicalRepSection, DeviceSection, MedicalOperationSection
-            CreateMap<MedicalRep, MedicalRepViewModel>().ReverseMap();
+            CreateMap<MedicalRep, MedicalRepViewModel>().ReverseMap().ForMember(d => d.PromotionalCompany, o => o.Ignore());
             CreateMap<PromotionalCompany, PromotionalCompanyViewModel>().ReverseMap();
-            CreateMap<DoctorRepVisitTime, DoctorRepVisitTimeViewModel>().ReverseMap();
+            CreateMap<DoctorRepVisitTime, DoctorRepVisitTimeViewModel>().ReverseMap().ForMember(d => d.Doctor, o => o.Ignore());
             CreateMap<MedicalRepVisitSettings, MedicalRepVisitSettingsViewModel>().ReverseMap();
             CreateMap<Device, DeviceViewModel>().ReverseMap();
             CreateMap<DeviceDailyLog, DeviceDailyLogViewModel>().ReverseMap();
