@@ -1,14 +1,15 @@
 using Chronicle.Services;
 using ClinicModel;
+using ClinicalNoteAi;
 using ClinicService.DeviceSection;
 using ClinicService.MedicalOperationSection;
 using ClinicService.MedicalOperationSection.CosmeticSection;
 using ClinicService.MedicalRepSection;
 using ClinicService.Setup;
 using ClinicService.TuningSection;
+using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusCommonHelper.MedicalOperationSection;
 using HealthyPlusCommonHelper.MedicalOperationSection.CosmeticSection;
-using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusCore.Interface;
 using HealthyPlusModel;
 using Microsoft.EntityFrameworkCore;
@@ -45,13 +46,17 @@ namespace ClinicService
             services.AddScoped<IMaritalStatusService, MaritalStatusService>();
             services.AddScoped<IHeardAboutUsService, HeardAboutUsService>();
 
-            // MedicalRepSection, DeviceSection, MedicalOperationSection
+            // MedicalRepSection
             services.AddScoped<IMedicalRepService, MedicalRepService>();
             services.AddScoped<IPromotionalCompanyService, PromotionalCompanyService>();
             services.AddScoped<IMedicalRepVisitSettingsService, MedicalRepVisitSettingsService>();
             services.AddScoped<IDoctorRepVisitTimeService, DoctorRepVisitTimeService>();
+
+            // DeviceSection
             services.AddScoped<IDeviceService, DeviceService>();
             services.AddScoped<IDeviceDailyLogService, DeviceDailyLogService>();
+
+            // MedicalOperationSection
             services.AddScoped<IMedicalOperationCommonHelper, MedicalOperationCommonHelper>();
             services.AddScoped<IMP_LaserCommonHelper, MP_LaserCommonHelper>();
             services.AddScoped<IMP_CosmeticProcedureCommonHelper, MP_CosmeticProcedureCommonHelper>();

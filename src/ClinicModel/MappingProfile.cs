@@ -29,13 +29,17 @@ namespace ClinicModel
             CreateMap<MaritalStatus, MaritalStatusViewModel>();
             CreateMap<HeardAboutUs, HeardAboutUsViewModel>();
 
-            // MedicalRepSection, DeviceSection, MedicalOperationSection
+            // MedicalRepSection
             CreateMap<MedicalRep, MedicalRepViewModel>().ReverseMap().ForMember(d => d.PromotionalCompany, o => o.Ignore());
             CreateMap<PromotionalCompany, PromotionalCompanyViewModel>().ReverseMap();
             CreateMap<DoctorRepVisitTime, DoctorRepVisitTimeViewModel>().ReverseMap().ForMember(d => d.Doctor, o => o.Ignore());
             CreateMap<MedicalRepVisitSettings, MedicalRepVisitSettingsViewModel>().ReverseMap();
+
+            // DeviceSection
             CreateMap<Device, DeviceViewModel>().ReverseMap();
             CreateMap<DeviceDailyLog, DeviceDailyLogViewModel>().ReverseMap();
+
+            // MedicalOperationSection
             CreateMap<MedicalOperation, MedicalOperationViewModel>().ReverseMap();
             CreateMap<MedicalOperationType, MedicalOperationTypeViewModel>();
             CreateMap<MP_Laser, MP_LaserPageModel>().ReverseMap();

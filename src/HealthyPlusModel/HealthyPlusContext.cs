@@ -45,16 +45,20 @@ namespace HealthyPlusModel
         public DbSet<MaritalStatus> MaritalStatuses { get; set; }
         public DbSet<HeardAboutUs> HeardAboutUs { get; set; }
 
-        // MedicalRepSection, DeviceSection, MedicalOperationSection (Doctors: the rep-visit switch and lists)
+        // MedicalRepSection (Doctors: MedicalStaffSection's doctors, for the rep-visit switch and lists)
         public DbSet<MedicalRep> MedicalReps { get; set; }
         public DbSet<PromotionalCompany> PromotionalCompanies { get; set; }
         public DbSet<DoctorRepVisitTime> DoctorRepVisitTimes { get; set; }
         public DbSet<MedicalRepVisitSettings> MedicalRepVisitSettings { get; set; }
         public DbSet<Doctor> Doctors { get; set; }
+
+        // DeviceSection
         public DbSet<Device> Devices { get; set; }
         public DbSet<DeviceDailyLog> DeviceDailyLogs { get; set; }
         public DbSet<DeviceDailyLogAttachment> DeviceDailyLogAttachments { get; set; }
         public DbSet<DeviceLaser> DeviceLasers { get; set; }
+
+        // MedicalOperationSection
         public DbSet<MedicalOperation> MedicalOperations { get; set; }
         public DbSet<MedicalOperationType> MedicalOperationTypes { get; set; }
         public DbSet<MP_Laser> MP_Lasers { get; set; }

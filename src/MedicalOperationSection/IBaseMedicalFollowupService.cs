@@ -10,6 +10,6 @@ namespace ClinicService.MedicalOperationSection
         /// The sheet of the medical operation with this id; null when the clinic has no such
         /// operation of the service's type.
         /// </summary>
-        Task<TPageModel> GetById(int id, int clinicId, string clinicUserId);
+        Task<TPageModel?> GetById(int id, int clinicId, string clinicUserId);
     }
 }

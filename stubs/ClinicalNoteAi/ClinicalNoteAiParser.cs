@@ -4,9 +4,10 @@
 // the note does not say it.
 using System.Globalization;
 using System.Text.RegularExpressions;
+using HealthyPlusCore.Interface;
 using HealthyPlusCore.Models.MedicalOperationSection;
 
-namespace HealthyPlusCore.Interface;
+namespace ClinicalNoteAi;
 
 public class ClinicalNoteAiParser : IClinicalNoteAiParser
 {
