@@ -32,19 +32,6 @@ namespace ClinicService
         #endregion
 
         #region Set basic info
-        public async Task<T> ClinicConfig<T>(int clinicId, ClinicConfigTypeEnum configType) where T : new()
-        {
-            var configEntry = await db.ClinicConfigs.FirstOrDefaultAsync(c =>
-                c.ClinicId == clinicId && c.ConfigId == configType);
-
-            if (configEntry != null && !string.IsNullOrEmpty(configEntry.ConfigJson))
-            {
-                return JsonSerializer.Deserialize<T>(configEntry.ConfigJson) ?? new T();
-            }
-
-            return new T();
-        }
-
         public async Task<T> GetKashierConfig<T>(int clinicId, int kashierConfigId) where T : new()
         {
             var kashierConfig = await db.KashierConfigs.FirstOrDefaultAsync(c =>

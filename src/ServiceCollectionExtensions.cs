@@ -1,10 +1,15 @@
 using Chronicle.Services;
 using ClinicModel;
+using ClinicService.MarketingCampaignSection;
 using ClinicService.TuningSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusCore.Enums;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusModel;
+using HealthyPlusPost.SMMControl;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace ClinicService
 {
@@ -36,6 +41,19 @@ namespace ClinicService
             services.AddScoped<IBloodTypeService, BloodTypeService>();
             services.AddScoped<IMaritalStatusService, MaritalStatusService>();
             services.AddScoped<IHeardAboutUsService, HeardAboutUsService>();
+
+            // MarketingCampaignSection
+            services.AddOptions<SMMControlSettings>();
+            services.AddHttpClient(HttpClientRequestLogTypeEnum.SMMControl.ToString(), (sp, http) =>
+            {
+                var baseUrl = sp.GetRequiredService<IOptions<SMMControlSettings>>().Value.BaseUrl;
+                if (!string.IsNullOrWhiteSpace(baseUrl))
+                    http.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
+            });
+            services.AddScoped<IMessageHelper, MessageHelper>();
+            services.AddScoped<IClinicSmmSenderService, ClinicSmmSenderService>();
+            services.AddScoped<IMarketingCampaignService, MarketingCampaignService>();
+            services.AddScoped<IPatientAppBannerService, PatientAppBannerService>();
 
             return services;
         }

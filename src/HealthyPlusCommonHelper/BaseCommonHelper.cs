@@ -1,4 +1,6 @@
 using Chronicle.Services;
+using System.Text.Json;
+using HealthyPlusCore.Enums;
 using HealthyPlusCore.Interface;
 using HealthyPlusModel;
 using Microsoft.AspNetCore.Http;
@@ -43,6 +45,22 @@ namespace HealthyPlusCommonHelper
                 .Where(x => x.ClinicId == clinicId)
                 .MaxAsync(x => (int?)x.Code);
             return (current ?? 0) + 1;
+        }
+
+        /// <summary>
+        /// The clinic's settings block of configType read as T, or a new T when it has none.
+        /// </summary>
+        public async Task<T> ClinicConfig<T>(int clinicId, ClinicConfigTypeEnum configType) where T : new()
+        {
+            var configEntry = await db.ClinicConfigs.FirstOrDefaultAsync(c =>
+                c.ClinicId == clinicId && c.ConfigId == configType);
+
+            if (configEntry != null && !string.IsNullOrEmpty(configEntry.ConfigJson))
+            {
+                return JsonSerializer.Deserialize<T>(configEntry.ConfigJson) ?? new T();
+            }
+
+            return new T();
         }
     }
 }

@@ -1,5 +1,7 @@
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
+using HealthyPlusModel.MarketingCampaignSection;
+using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.TuningSection;
 using Microsoft.EntityFrameworkCore;
@@ -39,5 +41,14 @@ namespace HealthyPlusModel
         public DbSet<BloodType> BloodTypes { get; set; }
         public DbSet<MaritalStatus> MaritalStatuses { get; set; }
         public DbSet<HeardAboutUs> HeardAboutUs { get; set; }
+
+        // MarketingCampaignSection
+        public DbSet<ClinicSmmSender> ClinicSmmSenders { get; set; }
+        public DbSet<MarketingCampaign> MarketingCampaigns { get; set; }
+        public DbSet<MarketingCampaignSender> MarketingCampaignSenders { get; set; }
+        public DbSet<MarketingCampaignMessage> MarketingCampaignMessages { get; set; }
+        public DbSet<MarketingCampaignLog> MarketingCampaignLogs { get; set; }
+        public DbSet<PatientAppBanner> PatientAppBanners { get; set; }
+        public DbSet<Patient> Patients { get; set; }
     }
 }

@@ -628,7 +628,7 @@ namespace ClinicService.MarketingCampaignSection
                         .Where(o => (operationList == null || operationList.Count == 0 || operationList.Contains(o.OperationId))
                             && (operationCategoryList == null || operationCategoryList.Count == 0
                                 || (o.Operation.OperationCategoryId != null && operationCategoryList.Contains(o.Operation.OperationCategoryId.Value))))
-                        .Max(o => o.OperationDate),
+                        .Max(o => (DateTime?)o.OperationDate),
                     TotalCost = p.OperationRecord
                         .Where(o => (operationList == null || operationList.Count == 0 || operationList.Contains(o.OperationId))
                             && (operationCategoryList == null || operationCategoryList.Count == 0

@@ -5,5 +5,6 @@ namespace HealthyPlusModel.ClinicUserSection
         public string ClinicUserId { get; set; } = "";
         public int ClinicId { get; set; }
         public string? Code { get; set; }
+        public string? Name { get; set; }
     }
 }

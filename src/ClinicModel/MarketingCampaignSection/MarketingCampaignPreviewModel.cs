@@ -1,0 +1,10 @@
+using HealthyPlusCore.Enums;
+
+namespace ClinicModel.MarketingCampaignSection
+{
+    public class MarketingCampaignPreviewModel
+    {
+        public MarketingCampaignAudienceTypeEnum AudienceType { get; set; }
+        public MarketingCampaignAudienceFilter? AudienceFilter { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace HealthyPlusCore.Enums
+{
+    public enum MarketingCampaignMessageStatusEnum
+    {
+        Pending = 1,
+        Sent,
+        Failed,
+        Cancelled,
+    }
+}

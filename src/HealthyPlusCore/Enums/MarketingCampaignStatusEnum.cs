@@ -1,0 +1,10 @@
+namespace HealthyPlusCore.Enums
+{
+    public enum MarketingCampaignStatusEnum
+    {
+        Running = 1,
+        Paused,
+        Completed,
+        Cancelled,
+    }
+}

@@ -1,0 +1,17 @@
+namespace HealthyPlusModel.MarketingCampaignSection
+{
+    /// <summary>
+    /// A banner of the patient-app Offers page.
+    /// </summary>
+    public class PatientAppBanner : BasicClinicUserTable
+    {
+        public int PatientAppBannerId { get; set; }
+        public string BannerUrl { get; set; } = "";
+        public string? Title { get; set; }
+        public string? Subtitle { get; set; }
+        public string? ActionRoute { get; set; }
+        public string? ActionLink { get; set; }
+        public int DisplayOrder { get; set; }
+        public bool IsActive { get; set; }
+    }
+}

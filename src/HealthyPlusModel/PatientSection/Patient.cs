@@ -1,0 +1,14 @@
+using HealthyPlusModel.OperationRecordSection;
+
+namespace HealthyPlusModel.PatientSection
+{
+    public class Patient : BasicClinicUserTable
+    {
+        public int PatientId { get; set; }
+        public string? FullName { get; set; }
+        public string? Mobile { get; set; }
+        public int? PatientClassificationId { get; set; }
+
+        public List<OperationRecord> OperationRecord { get; set; } = new();
+    }
+}

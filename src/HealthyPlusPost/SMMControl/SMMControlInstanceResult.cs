@@ -1,0 +1,7 @@
+namespace HealthyPlusPost.SMMControl
+{
+    public class SMMControlInstanceResult
+    {
+        public string InstanceId { get; set; } = "";
+    }
+}
