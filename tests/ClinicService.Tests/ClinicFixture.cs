@@ -26,12 +26,13 @@ public sealed class ClinicFixture : IDisposable
     private readonly ServiceProvider provider;
     private readonly IServiceScope scope;
 
-    public ClinicFixture()
+    /// <param name="host">More of the host's part, e.g. settings it configures.</param>
+    public ClinicFixture(Action<IServiceCollection>? host = null)
     {
         connection.Open();
-        provider = new ServiceCollection()
-            .AddClinicServices(o => o.UseSqlite(connection))
-            .BuildServiceProvider();
+        var services = new ServiceCollection().AddClinicServices(o => o.UseSqlite(connection));
+        host?.Invoke(services);
+        provider = services.BuildServiceProvider();
         scope = provider.CreateScope();
         Db.Database.EnsureCreated();
 
@@ -55,6 +56,10 @@ public sealed class ClinicFixture : IDisposable
         Db.AddRange(rows);
         Db.SaveChanges();
     }
+
+    /// <summary>Gives the fixture's user a permission; issue 4 (ClinicUserService) writes it.</summary>
+    public void Grant(HealthyPlusCore.Enums.Table.PartTypeEnum part, HealthyPlusCore.Enums.Table.PermissionTypeEnum permission)
+        => throw new NotSupportedException("Grant comes with ClinicUserService (issue 4).");
 
     public void Dispose()
     {
