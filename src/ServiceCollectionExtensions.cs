@@ -54,6 +54,7 @@ namespace ClinicService
             services.AddScoped<IClinicSmmSenderService, ClinicSmmSenderService>();
             services.AddScoped<IMarketingCampaignService, MarketingCampaignService>();
             services.AddScoped<IPatientAppBannerService, PatientAppBannerService>();
+            services.AddHostedService<MarketingCampaignMessageWorker>();
 
             return services;
         }
