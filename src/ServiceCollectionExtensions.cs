@@ -2,18 +2,23 @@ using Chronicle.Services;
 using ClinicModel;
 using ClinicalNoteAi;
 using ClinicService.DeviceSection;
+using ClinicService.MarketingCampaignSection;
 using ClinicService.MedicalOperationSection;
 using ClinicService.MedicalOperationSection.CosmeticSection;
 using ClinicService.MedicalRepSection;
 using ClinicService.Setup;
 using ClinicService.TuningSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusCore.Enums;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusCommonHelper.MedicalOperationSection;
 using HealthyPlusCommonHelper.MedicalOperationSection.CosmeticSection;
 using HealthyPlusCore.Interface;
 using HealthyPlusModel;
+using HealthyPlusPost.SMMControl;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace ClinicService
 {
@@ -45,6 +50,20 @@ namespace ClinicService
             services.AddScoped<IBloodTypeService, BloodTypeService>();
             services.AddScoped<IMaritalStatusService, MaritalStatusService>();
             services.AddScoped<IHeardAboutUsService, HeardAboutUsService>();
+
+            // MarketingCampaignSection
+            services.AddOptions<SMMControlSettings>();
+            services.AddHttpClient(HttpClientRequestLogTypeEnum.SMMControl.ToString(), (sp, http) =>
+            {
+                var baseUrl = sp.GetRequiredService<IOptions<SMMControlSettings>>().Value.BaseUrl;
+                if (!string.IsNullOrWhiteSpace(baseUrl))
+                    http.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
+            });
+            services.AddScoped<IMessageHelper, MessageHelper>();
+            services.AddScoped<IClinicSmmSenderService, ClinicSmmSenderService>();
+            services.AddScoped<IMarketingCampaignService, MarketingCampaignService>();
+            services.AddScoped<IPatientAppBannerService, PatientAppBannerService>();
+            services.AddHostedService<MarketingCampaignMessageWorker>();
 
             // MedicalRepSection
             services.AddScoped<IMedicalRepService, MedicalRepService>();

@@ -1,10 +1,12 @@
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.DeviceSection;
+using HealthyPlusModel.MarketingCampaignSection;
 using HealthyPlusModel.MedicalOperationSection;
 using HealthyPlusModel.MedicalOperationSection.CosmeticSection;
 using HealthyPlusModel.MedicalRepSection;
 using HealthyPlusModel.MedicalStaffSection;
+using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.TuningSection;
 using Microsoft.EntityFrameworkCore;
@@ -44,6 +46,15 @@ namespace HealthyPlusModel
         public DbSet<BloodType> BloodTypes { get; set; }
         public DbSet<MaritalStatus> MaritalStatuses { get; set; }
         public DbSet<HeardAboutUs> HeardAboutUs { get; set; }
+
+        // MarketingCampaignSection
+        public DbSet<ClinicSmmSender> ClinicSmmSenders { get; set; }
+        public DbSet<MarketingCampaign> MarketingCampaigns { get; set; }
+        public DbSet<MarketingCampaignSender> MarketingCampaignSenders { get; set; }
+        public DbSet<MarketingCampaignMessage> MarketingCampaignMessages { get; set; }
+        public DbSet<MarketingCampaignLog> MarketingCampaignLogs { get; set; }
+        public DbSet<PatientAppBanner> PatientAppBanners { get; set; }
+        public DbSet<Patient> Patients { get; set; }
 
         // MedicalRepSection (Doctors: MedicalStaffSection's doctors, for the rep-visit switch and lists)
         public DbSet<MedicalRep> MedicalReps { get; set; }

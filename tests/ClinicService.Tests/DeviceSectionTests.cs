@@ -99,13 +99,3 @@ public class DeviceSectionTests : IDisposable
         Assert.Equal(0, await logs.GetPendingIssuesCount(C));
     }
 }
-
-/// <summary>
-/// Until issue 4 is merged the fixture has no Grant; its own Grant then takes the place of this
-/// one, which can be removed.
-/// </summary>
-file static class FixtureGrantUntilIssue4
-{
-    public static void Grant(this ClinicFixture f, PartTypeEnum part, PermissionTypeEnum permission) =>
-        throw new NotSupportedException("needs ClinicUserService (issue 4)");
-}

@@ -7,9 +7,11 @@ namespace HealthyPlusModel.OperationRecordSection
     {
         public int OperationRecordId { get; set; }
         public DateTime OperationDate { get; set; }
-        public int? PatientId { get; set; }
-        public Patient? Patient { get; set; }
-        public int? OperationId { get; set; }
-        public Operation? Operation { get; set; }
+        public int PatientId { get; set; }
+        public int OperationId { get; set; }
+        public decimal? FinalTotal { get; set; }
+
+        public Operation Operation { get; set; } = null!;
+        public Patient Patient { get; set; } = null!;
     }
 }

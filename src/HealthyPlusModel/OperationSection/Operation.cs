@@ -1,8 +1,9 @@
 namespace HealthyPlusModel.OperationSection
 {
-    public class Operation
+    public class Operation : BasicClinicUserTable
     {
         public int OperationId { get; set; }
+        public int? OperationCategoryId { get; set; }
         public string Name { get; set; } = "";
     }
 }
