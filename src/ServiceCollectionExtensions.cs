@@ -1,10 +1,19 @@
 using Chronicle.Services;
 using ClinicModel;
+using ClinicalNoteAi;
+using ClinicService.DeviceSection;
 using ClinicService.MarketingCampaignSection;
+using ClinicService.MedicalOperationSection;
+using ClinicService.MedicalOperationSection.CosmeticSection;
+using ClinicService.MedicalRepSection;
+using ClinicService.Setup;
 using ClinicService.TuningSection;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Enums;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
+using HealthyPlusCommonHelper.MedicalOperationSection;
+using HealthyPlusCommonHelper.MedicalOperationSection.CosmeticSection;
+using HealthyPlusCore.Interface;
 using HealthyPlusModel;
 using HealthyPlusPost.SMMControl;
 using Microsoft.EntityFrameworkCore;
@@ -55,6 +64,26 @@ namespace ClinicService
             services.AddScoped<IMarketingCampaignService, MarketingCampaignService>();
             services.AddScoped<IPatientAppBannerService, PatientAppBannerService>();
             services.AddHostedService<MarketingCampaignMessageWorker>();
+
+            // MedicalRepSection
+            services.AddScoped<IMedicalRepService, MedicalRepService>();
+            services.AddScoped<IPromotionalCompanyService, PromotionalCompanyService>();
+            services.AddScoped<IMedicalRepVisitSettingsService, MedicalRepVisitSettingsService>();
+            services.AddScoped<IDoctorRepVisitTimeService, DoctorRepVisitTimeService>();
+
+            // DeviceSection
+            services.AddScoped<IDeviceService, DeviceService>();
+            services.AddScoped<IDeviceDailyLogService, DeviceDailyLogService>();
+
+            // MedicalOperationSection
+            services.AddScoped<IMedicalOperationCommonHelper, MedicalOperationCommonHelper>();
+            services.AddScoped<IMP_LaserCommonHelper, MP_LaserCommonHelper>();
+            services.AddScoped<IMP_CosmeticProcedureCommonHelper, MP_CosmeticProcedureCommonHelper>();
+            services.AddScoped<IClinicalNoteAiParser, ClinicalNoteAiParser>();
+            services.AddScoped<IMedicalOperationService, MedicalOperationService>();
+            services.AddScoped<IMedicalOperationTypeService, MedicalOperationTypeService>();
+            services.AddScoped<IMP_LaserService, MP_LaserService>();
+            services.AddScoped<IMP_CosmeticProcedureService, MP_CosmeticProcedureService>();
 
             return services;
         }

@@ -1,6 +1,11 @@
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
+using HealthyPlusModel.DeviceSection;
 using HealthyPlusModel.MarketingCampaignSection;
+using HealthyPlusModel.MedicalOperationSection;
+using HealthyPlusModel.MedicalOperationSection.CosmeticSection;
+using HealthyPlusModel.MedicalRepSection;
+using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.TuningSection;
@@ -50,5 +55,24 @@ namespace HealthyPlusModel
         public DbSet<MarketingCampaignLog> MarketingCampaignLogs { get; set; }
         public DbSet<PatientAppBanner> PatientAppBanners { get; set; }
         public DbSet<Patient> Patients { get; set; }
+
+        // MedicalRepSection (Doctors: MedicalStaffSection's doctors, for the rep-visit switch and lists)
+        public DbSet<MedicalRep> MedicalReps { get; set; }
+        public DbSet<PromotionalCompany> PromotionalCompanies { get; set; }
+        public DbSet<DoctorRepVisitTime> DoctorRepVisitTimes { get; set; }
+        public DbSet<MedicalRepVisitSettings> MedicalRepVisitSettings { get; set; }
+        public DbSet<Doctor> Doctors { get; set; }
+
+        // DeviceSection
+        public DbSet<Device> Devices { get; set; }
+        public DbSet<DeviceDailyLog> DeviceDailyLogs { get; set; }
+        public DbSet<DeviceDailyLogAttachment> DeviceDailyLogAttachments { get; set; }
+        public DbSet<DeviceLaser> DeviceLasers { get; set; }
+
+        // MedicalOperationSection
+        public DbSet<MedicalOperation> MedicalOperations { get; set; }
+        public DbSet<MedicalOperationType> MedicalOperationTypes { get; set; }
+        public DbSet<MP_Laser> MP_Lasers { get; set; }
+        public DbSet<MP_CosmeticProcedureFollowup> MP_CosmeticProcedureFollowups { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using HealthyPlusModel.OperationSection;
+using HealthyPlusModel.PatientSection;
 
 namespace HealthyPlusModel.OperationRecordSection
 {
@@ -11,5 +12,6 @@ namespace HealthyPlusModel.OperationRecordSection
         public decimal? FinalTotal { get; set; }
 
         public Operation Operation { get; set; } = null!;
+        public Patient Patient { get; set; } = null!;
     }
 }

@@ -4,5 +4,6 @@ namespace HealthyPlusModel.OperationSection
     {
         public int OperationId { get; set; }
         public int? OperationCategoryId { get; set; }
+        public string Name { get; set; } = "";
     }
 }

@@ -6,6 +6,10 @@ namespace HealthyPlusModel.PatientSection
     {
         public int PatientId { get; set; }
         public string? FullName { get; set; }
+        public string? FirstName { get; set; }
+        public string? SecondName { get; set; }
+        public string? ThirdName { get; set; }
+        public string? FourthName { get; set; }
         public string? Mobile { get; set; }
         public int? PatientClassificationId { get; set; }
 
