@@ -1,5 +1,9 @@
 using Chronicle.Services;
 using ClinicModel;
+using ClinicService.DrugPriceSection;
+using ClinicService.DrugSection;
+using ClinicService.DrugSection.Helper;
+using ClinicService.MedicineSection;
 using ClinicService.TuningSection;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusModel;
@@ -36,6 +40,16 @@ namespace ClinicService
             services.AddScoped<IBloodTypeService, BloodTypeService>();
             services.AddScoped<IMaritalStatusService, MaritalStatusService>();
             services.AddScoped<IHeardAboutUsService, HeardAboutUsService>();
+
+            // DrugSection, DrugPriceSection, MedicineSection
+            services.AddScoped<IDrugHelper, DrugHelper>();
+            services.AddScoped<IDrugService, DrugService>();
+            services.AddScoped<IDrugCategoryService, DrugCategoryService>();
+            services.AddScoped<IDrugCompanyService, DrugCompanyService>();
+            services.AddScoped<IUnitService, UnitService>();
+            services.AddScoped<IDrugPriceService, DrugPriceService>();
+            services.AddScoped<IMedicineService, MedicineService>();
+            services.AddScoped<IMedicineDoseService, MedicineDoseService>();
 
             return services;
         }

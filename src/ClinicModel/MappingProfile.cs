@@ -1,5 +1,9 @@
 using AutoMapper;
+using ClinicModel.DrugSection;
+using ClinicModel.MedicineSection;
 using ClinicModel.TuningSection;
+using HealthyPlusModel.DrugSection;
+using HealthyPlusModel.MedicineSection;
 using HealthyPlusModel.TuningSection;
 
 namespace ClinicModel
@@ -19,6 +23,14 @@ namespace ClinicModel
             CreateMap<BloodType, BloodTypeViewModel>();
             CreateMap<MaritalStatus, MaritalStatusViewModel>();
             CreateMap<HeardAboutUs, HeardAboutUsViewModel>();
+
+            // DrugSection, MedicineSection
+            CreateMap<Drug, DrugViewModel>().ReverseMap();
+            CreateMap<DrugUnit, DrugUnitViewModel>().ReverseMap();
+            CreateMap<DrugCategory, DrugCategoryViewModel>().ReverseMap();
+            CreateMap<DrugCompany, DrugCompanyViewModel>().ReverseMap();
+            CreateMap<Unit, UnitViewModel>().ReverseMap();
+            CreateMap<MedicineDose, MedicineDoseViewModel>().ReverseMap();
         }
     }
 }

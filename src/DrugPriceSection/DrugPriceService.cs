@@ -70,7 +70,7 @@ public class DrugPriceService : BaseService, IDrugPriceService
         }
     }
 
-    public async Task<(bool IsSuccess, string MessageText)> UpdateUnitPrice(
+    public async Task<(bool success, string message)> UpdateUnitPrice(
         UpdateDrugUnitPriceModel model,
         int clinicId,
         string clinicUserId

@@ -1,7 +1,6 @@
 using ClinicModel.ClinicUserSection;
 using ClinicModel.DrugPriceSection;
 using ClinicModel.DrugSection;
-using ClinicModel.ExpenseSection;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Models;
 using HealthyPlusModel.DrugSection;

@@ -1,7 +1,6 @@
 using AutoMapper;
 using ClinicModel.DrugSection;
 using Chronicle.Services;
-using ClinicService.Interface;
 using HealthyPlusModel;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.DrugSection;

@@ -1,5 +1,8 @@
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
+using HealthyPlusModel.DrugSection;
+using HealthyPlusModel.MedicalStaffSection;
+using HealthyPlusModel.MedicineSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.TuningSection;
 using Microsoft.EntityFrameworkCore;
@@ -39,5 +42,21 @@ namespace HealthyPlusModel
         public DbSet<BloodType> BloodTypes { get; set; }
         public DbSet<MaritalStatus> MaritalStatuses { get; set; }
         public DbSet<HeardAboutUs> HeardAboutUs { get; set; }
+
+        // DrugSection, DrugPriceSection, MedicineSection
+        public DbSet<Drug> Drugs { get; set; }
+        public DbSet<DrugUnit> DrugUnits { get; set; }
+        public DbSet<DrugCategory> DrugCategories { get; set; }
+        public DbSet<DrugCompany> DrugCompanies { get; set; }
+        public DbSet<Unit> Units { get; set; }
+        public DbSet<Medicine> Medicines { get; set; }
+        public DbSet<MedicineDose> MedicineDoses { get; set; }
+        public DbSet<DoctorUser> DoctorUsers { get; set; }
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            // DrugSection: a category's children point to it through ParentId.
+            modelBuilder.Entity<DrugCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+        }
     }
 }

@@ -1,6 +1,5 @@
 using ClinicModel.MedicineSection;
 using HealthyPlusModel.MedicineSection;
-using HealthyPlusCore.Models.MedicineSection;
 using ClinicModel.OperationRecordSection;
 using HealthyPlusModel.OperationRecordSection;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using QuestPDF;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 

@@ -104,7 +104,7 @@ public class DrugHelper(HealthyPlusContext db,IMapper mapper,IErrorLoggingServic
     /// </summary>
     public async Task CheckBarcode(int clinicId, DrugViewModel model)
     {
-        var config = await ClinicConfig<StockTransactionConfig>(clinicId, ClinicConfigTypeEnum.stockTransactionConfig);
+        var config = await ClinicConfig<StockTransactionConfig>(clinicId, ClinicConfigTypeEnum.StockTransaction);
         if (model.Barcode != null)
         {
             {

@@ -1,8 +1,15 @@
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.PatientSection;
+
 namespace HealthyPlusModel.StockTransactionSection.Sales
 {
     public class SalesBill : BasicClinicUserTable
     {
         public int SalesBillId { get; set; }
         public DateTime ReleaseDate { get; set; }
+        public Clinic Clinic { get; set; } = null!;
+        public int PatientId { get; set; }
+        public Patient Patient { get; set; } = null!;
+        public ICollection<SalesBillReceipt> SalesBillReceipt { get; set; } = new List<SalesBillReceipt>();
     }
 }

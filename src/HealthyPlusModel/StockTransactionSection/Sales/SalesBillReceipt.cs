@@ -1,0 +1,12 @@
+namespace HealthyPlusModel.StockTransactionSection.Sales
+{
+    /// <summary>
+    /// A payment made against a sales bill.
+    /// </summary>
+    public class SalesBillReceipt : BasicClinicUserTable
+    {
+        public int SalesBillReceiptId { get; set; }
+        public int SalesBillId { get; set; }
+        public float Paid { get; set; }
+    }
+}
