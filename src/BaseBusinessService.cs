@@ -410,5 +410,19 @@ namespace ClinicService
 
             return data;
         }
+
+        /// <summary>
+        /// The clinic's records that match the filter, each shaped by the selector, read without
+        /// tracking. The clinicUserId is not used.
+        /// </summary>
+        public async Task<List<TResult>> GetAll<TResult>(int clinicId, string? clinicUserId, Expression<Func<T1, bool>> filter, Expression<Func<T1, TResult>> selector)
+        {
+            return await dbSet
+                .Where(s => s.ClinicId == clinicId)
+                .Where(filter)
+                .AsNoTracking()
+                .Select(selector)
+                .ToListAsync();
+        }
     }
 }

@@ -1,11 +1,15 @@
 using Chronicle.Services;
 using ClinicModel;
+using ClinicService.BundleSection;
 using ClinicService.DrugPriceSection;
 using ClinicService.DrugSection;
 using ClinicService.DrugSection.Helper;
 using ClinicService.MedicineSection;
+using ClinicService.OperationSection;
 using ClinicService.TuningSection;
+using HealthyPlusCommonHelper.BundleSection;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
+using HealthyPlusCommonHelper.OperationSection;
 using HealthyPlusModel;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -50,6 +54,13 @@ namespace ClinicService
             services.AddScoped<IDrugPriceService, DrugPriceService>();
             services.AddScoped<IMedicineService, MedicineService>();
             services.AddScoped<IMedicineDoseService, MedicineDoseService>();
+
+            // OperationSection, BundleSection
+            services.AddScoped<IOperationCommonHelper, OperationCommonHelper>();
+            services.AddScoped<IOperationService, OperationService>();
+            services.AddScoped<IOperationCategoryService, OperationCategoryService>();
+            services.AddScoped<IBundleCommonHelper, BundleCommonHelper>();
+            services.AddScoped<IBundleService, BundleService>();
 
             return services;
         }

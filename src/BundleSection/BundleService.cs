@@ -1,12 +1,9 @@
 using AutoMapper;
 using ClinicModel;
 using ClinicModel.BundleSection;
-using ClinicModel.CoreModel.ReportSection;
-using ClinicModel.VisitSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
-using Newtonsoft.Json.Linq;
 using HealthyPlusCore.Models;
 using HealthyPlusCore.Models.BundleSection;
 using HealthyPlusModel;

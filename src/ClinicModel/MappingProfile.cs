@@ -1,9 +1,13 @@
 using AutoMapper;
+using ClinicModel.BundleSection;
 using ClinicModel.DrugSection;
 using ClinicModel.MedicineSection;
 using ClinicModel.TuningSection;
+using HealthyPlusCore.Models.OperationSection;
+using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.DrugSection;
 using HealthyPlusModel.MedicineSection;
+using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.TuningSection;
 
 namespace ClinicModel
@@ -31,6 +35,13 @@ namespace ClinicModel
             CreateMap<DrugCompany, DrugCompanyViewModel>().ReverseMap();
             CreateMap<Unit, UnitViewModel>().ReverseMap();
             CreateMap<MedicineDose, MedicineDoseViewModel>().ReverseMap();
+
+            // OperationSection, BundleSection
+            CreateMap<Operation, OperationViewModel>().ReverseMap();
+            CreateMap<OperationDrug, OperationDrugViewModel>().ReverseMap();
+            CreateMap<OperationCategory, OperationCategoryViewModel>().ReverseMap();
+            CreateMap<Bundle, BundleViewModel>().ReverseMap();
+            CreateMap<BundleItem, BundleItemViewModel>().ReverseMap();
         }
     }
 }

@@ -1,5 +1,9 @@
+using System.Text.Json;
+using Chronicle.ExceptionManagement;
 using Chronicle.Services;
+using HealthyPlusCore.Enums;
 using HealthyPlusCore.Interface;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
 using HealthyPlusModel;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -43,6 +47,23 @@ namespace HealthyPlusCommonHelper
                 .Where(x => x.ClinicId == clinicId)
                 .MaxAsync(x => (int?)x.Code);
             return (current ?? 0) + 1;
+        }
+
+        /// <summary>
+        /// Throws unless the clinic's Booking settings allow custom packages (bundles made under
+        /// another bundle).
+        /// </summary>
+        public async Task AssertBookCustomPackageEnabledAsync(int clinicId, string clinicUserId)
+        {
+            var json = await db.ClinicConfigs
+                .Where(c => c.ClinicId == clinicId && c.ConfigId == ClinicConfigTypeEnum.Booking)
+                .Select(c => c.ConfigJson)
+                .FirstOrDefaultAsync();
+            var config = string.IsNullOrEmpty(json) ? new BookingConfig() : JsonSerializer.Deserialize<BookingConfig>(json) ?? new BookingConfig();
+            if (!config.EnableBookCustomPackage)
+            {
+                throw new CustomException("Custom packages are not enabled for this clinic");
+            }
         }
     }
 }

@@ -1,8 +1,11 @@
+using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.DrugSection;
 using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.MedicineSection;
+using HealthyPlusModel.OperationSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.TuningSection;
 using Microsoft.EntityFrameworkCore;
@@ -53,10 +56,22 @@ namespace HealthyPlusModel
         public DbSet<MedicineDose> MedicineDoses { get; set; }
         public DbSet<DoctorUser> DoctorUsers { get; set; }
 
+        // OperationSection, BundleSection
+        public DbSet<Operation> Operations { get; set; }
+        public DbSet<OperationCategory> OperationCategories { get; set; }
+        public DbSet<OperationDrug> OperationDrugs { get; set; }
+        public DbSet<ClinicBranchOperation> ClinicBranchOperations { get; set; }
+        public DbSet<Bundle> Bundles { get; set; }
+        public DbSet<BundleItem> BundleItems { get; set; }
+        public DbSet<PatientBundle> PatientBundles { get; set; }
+
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             // DrugSection: a category's children point to it through ParentId.
             modelBuilder.Entity<DrugCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+            // OperationSection, BundleSection: the same for operation categories and bundles.
+            modelBuilder.Entity<OperationCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+            modelBuilder.Entity<Bundle>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
         }
     }
 }

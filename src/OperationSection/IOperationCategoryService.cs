@@ -1,4 +1,3 @@
-using HealthyPlusCore;
 using HealthyPlusCore.Models.OperationSection;
 using HealthyPlusModel.OperationSection;
 

@@ -400,9 +400,9 @@ namespace ClinicService.OperationSection
                 object operations = await GetAll(clinicId, null,
                     (s => !s.IsLock &&
                      s.IsActive &&
-                     ids.Contains(s.OperationId) &&
+                     (ids.Contains(s.OperationId) ||
                      s.ClinicBranchOperation.Any(s => s.OperationId == s.OperationId && clinicBranchList.Contains(s.ClinicBranchId)) &&
-                     (string.IsNullOrEmpty(lowerCasedTerm) || s.Name.ToLower().Contains(lowerCasedTerm) || s.OperationCategories.Name.ToLower().Contains(lowerCasedTerm))),
+                     (string.IsNullOrEmpty(lowerCasedTerm) || s.Name.ToLower().Contains(lowerCasedTerm) || s.OperationCategories.Name.ToLower().Contains(lowerCasedTerm)))),
                     s => new
                     {
                         OperationId = s.OperationId,

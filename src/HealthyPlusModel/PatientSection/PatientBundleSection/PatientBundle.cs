@@ -4,5 +4,6 @@ namespace HealthyPlusModel.PatientSection.PatientBundleSection
     {
         public int PatientBundleId { get; set; }
         public DateTime PurchaseDate { get; set; }
+        public int BundleId { get; set; }
     }
 }
