@@ -14,6 +14,14 @@ using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusCommonHelper.MedicalOperationSection;
 using HealthyPlusCommonHelper.MedicalOperationSection.CosmeticSection;
 using HealthyPlusCore.Interface;
+using ClinicService.BundleSection;
+using ClinicService.DrugPriceSection;
+using ClinicService.DrugSection;
+using ClinicService.DrugSection.Helper;
+using ClinicService.MedicineSection;
+using ClinicService.OperationSection;
+using HealthyPlusCommonHelper.BundleSection;
+using HealthyPlusCommonHelper.OperationSection;
 using HealthyPlusModel;
 using HealthyPlusPost.SMMControl;
 using Microsoft.EntityFrameworkCore;
@@ -84,6 +92,22 @@ namespace ClinicService
             services.AddScoped<IMedicalOperationTypeService, MedicalOperationTypeService>();
             services.AddScoped<IMP_LaserService, MP_LaserService>();
             services.AddScoped<IMP_CosmeticProcedureService, MP_CosmeticProcedureService>();
+            // DrugSection, DrugPriceSection, MedicineSection
+            services.AddScoped<IDrugHelper, DrugHelper>();
+            services.AddScoped<IDrugService, DrugService>();
+            services.AddScoped<IDrugCategoryService, DrugCategoryService>();
+            services.AddScoped<IDrugCompanyService, DrugCompanyService>();
+            services.AddScoped<IUnitService, UnitService>();
+            services.AddScoped<IDrugPriceService, DrugPriceService>();
+            services.AddScoped<IMedicineService, MedicineService>();
+            services.AddScoped<IMedicineDoseService, MedicineDoseService>();
+
+            // OperationSection, BundleSection
+            services.AddScoped<IOperationCommonHelper, OperationCommonHelper>();
+            services.AddScoped<IOperationService, OperationService>();
+            services.AddScoped<IOperationCategoryService, OperationCategoryService>();
+            services.AddScoped<IBundleCommonHelper, BundleCommonHelper>();
+            services.AddScoped<IBundleService, BundleService>();
 
             return services;
         }

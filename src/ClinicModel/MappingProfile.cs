@@ -9,6 +9,14 @@ using HealthyPlusModel.DeviceSection;
 using HealthyPlusModel.MedicalOperationSection;
 using HealthyPlusModel.MedicalOperationSection.CosmeticSection;
 using HealthyPlusModel.MedicalRepSection;
+using ClinicModel.BundleSection;
+using ClinicModel.DrugSection;
+using ClinicModel.MedicineSection;
+using HealthyPlusCore.Models.OperationSection;
+using HealthyPlusModel.BundleSection;
+using HealthyPlusModel.DrugSection;
+using HealthyPlusModel.MedicineSection;
+using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.TuningSection;
 
 namespace ClinicModel
@@ -44,6 +52,20 @@ namespace ClinicModel
             CreateMap<MedicalOperationType, MedicalOperationTypeViewModel>();
             CreateMap<MP_Laser, MP_LaserPageModel>().ReverseMap();
             CreateMap<MP_CosmeticProcedureFollowup, MP_CosmeticProcedurePageModel>().ReverseMap();
+            // DrugSection, MedicineSection
+            CreateMap<Drug, DrugViewModel>().ReverseMap();
+            CreateMap<DrugUnit, DrugUnitViewModel>().ReverseMap();
+            CreateMap<DrugCategory, DrugCategoryViewModel>().ReverseMap();
+            CreateMap<DrugCompany, DrugCompanyViewModel>().ReverseMap();
+            CreateMap<Unit, UnitViewModel>().ReverseMap();
+            CreateMap<MedicineDose, MedicineDoseViewModel>().ReverseMap();
+
+            // OperationSection, BundleSection
+            CreateMap<Operation, OperationViewModel>().ReverseMap();
+            CreateMap<OperationDrug, OperationDrugViewModel>().ReverseMap();
+            CreateMap<OperationCategory, OperationCategoryViewModel>().ReverseMap();
+            CreateMap<Bundle, BundleViewModel>().ReverseMap();
+            CreateMap<BundleItem, BundleItemViewModel>().ReverseMap();
         }
     }
 }

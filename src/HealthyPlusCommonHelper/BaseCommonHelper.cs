@@ -1,7 +1,9 @@
-using Chronicle.Services;
 using System.Text.Json;
+using Chronicle.ExceptionManagement;
+using Chronicle.Services;
 using HealthyPlusCore.Enums;
 using HealthyPlusCore.Interface;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
 using HealthyPlusModel;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -61,6 +63,19 @@ namespace HealthyPlusCommonHelper
             }
 
             return new T();
+        }
+
+        /// <summary>
+        /// Throws unless the clinic's Booking settings allow custom packages (bundles made under
+        /// another bundle).
+        /// </summary>
+        public async Task AssertBookCustomPackageEnabledAsync(int clinicId, string clinicUserId)
+        {
+            var config = await ClinicConfig<BookingConfig>(clinicId, ClinicConfigTypeEnum.Booking);
+            if (!config.EnableBookCustomPackage)
+            {
+                throw new CustomException("Custom packages are not enabled for this clinic");
+            }
         }
     }
 }

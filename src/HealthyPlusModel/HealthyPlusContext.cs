@@ -1,3 +1,4 @@
+using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.DeviceSection;
@@ -7,6 +8,10 @@ using HealthyPlusModel.MedicalOperationSection.CosmeticSection;
 using HealthyPlusModel.MedicalRepSection;
 using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.DrugSection;
+using HealthyPlusModel.MedicineSection;
+using HealthyPlusModel.OperationSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.TuningSection;
 using Microsoft.EntityFrameworkCore;
@@ -74,5 +79,32 @@ namespace HealthyPlusModel
         public DbSet<MedicalOperationType> MedicalOperationTypes { get; set; }
         public DbSet<MP_Laser> MP_Lasers { get; set; }
         public DbSet<MP_CosmeticProcedureFollowup> MP_CosmeticProcedureFollowups { get; set; }
+        // DrugSection, DrugPriceSection, MedicineSection
+        public DbSet<Drug> Drugs { get; set; }
+        public DbSet<DrugUnit> DrugUnits { get; set; }
+        public DbSet<DrugCategory> DrugCategories { get; set; }
+        public DbSet<DrugCompany> DrugCompanies { get; set; }
+        public DbSet<Unit> Units { get; set; }
+        public DbSet<Medicine> Medicines { get; set; }
+        public DbSet<MedicineDose> MedicineDoses { get; set; }
+        public DbSet<DoctorUser> DoctorUsers { get; set; }
+
+        // OperationSection, BundleSection
+        public DbSet<Operation> Operations { get; set; }
+        public DbSet<OperationCategory> OperationCategories { get; set; }
+        public DbSet<OperationDrug> OperationDrugs { get; set; }
+        public DbSet<ClinicBranchOperation> ClinicBranchOperations { get; set; }
+        public DbSet<Bundle> Bundles { get; set; }
+        public DbSet<BundleItem> BundleItems { get; set; }
+        public DbSet<PatientBundle> PatientBundles { get; set; }
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            // DrugSection: a category's children point to it through ParentId.
+            modelBuilder.Entity<DrugCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+            // OperationSection, BundleSection: the same for operation categories and bundles.
+            modelBuilder.Entity<OperationCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+            modelBuilder.Entity<Bundle>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+        }
     }
 }

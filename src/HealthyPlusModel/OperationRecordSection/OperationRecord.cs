@@ -13,5 +13,8 @@ namespace HealthyPlusModel.OperationRecordSection
 
         public Operation Operation { get; set; } = null!;
         public Patient Patient { get; set; } = null!;
+        public int Count { get; set; }
+        /// <summary>The price of one; the daily receipt replaces it in memory by the line total.</summary>
+        public float Cost { get; set; }
     }
 }
