@@ -1,5 +1,6 @@
 using Chronicle.Services;
 using ClinicModel;
+using ClinicService.ClinicUserSection;
 using ClinicService.TuningSection;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusModel;
@@ -36,6 +37,9 @@ namespace ClinicService
             services.AddScoped<IBloodTypeService, BloodTypeService>();
             services.AddScoped<IMaritalStatusService, MaritalStatusService>();
             services.AddScoped<IHeardAboutUsService, HeardAboutUsService>();
+
+            // ClinicUserSection
+            services.AddScoped<IClinicUserService, ClinicUserService>();
 
             return services;
         }

@@ -1,5 +1,7 @@
 using AutoMapper;
+using ClinicModel.ClinicUserSection;
 using ClinicModel.TuningSection;
+using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.TuningSection;
 
 namespace ClinicModel
@@ -19,6 +21,9 @@ namespace ClinicModel
             CreateMap<BloodType, BloodTypeViewModel>();
             CreateMap<MaritalStatus, MaritalStatusViewModel>();
             CreateMap<HeardAboutUs, HeardAboutUsViewModel>();
+
+            // ClinicUserSection
+            CreateMap<ClinicUser, ClinicUserViewModel>();
         }
     }
 }

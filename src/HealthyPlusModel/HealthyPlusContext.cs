@@ -39,5 +39,13 @@ namespace HealthyPlusModel
         public DbSet<BloodType> BloodTypes { get; set; }
         public DbSet<MaritalStatus> MaritalStatuses { get; set; }
         public DbSet<HeardAboutUs> HeardAboutUs { get; set; }
+
+        // ClinicUserSection
+        public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
+        public DbSet<ClinicUserPermission> ClinicUserPermissions { get; set; }
+        public DbSet<ClinicUserEditPermission> ClinicUserEditPermissions { get; set; }
+        public DbSet<Module> Modules { get; set; }
+        public DbSet<ClinicUserModule> ClinicUserModules { get; set; }
+        public DbSet<ClinicUserMedicalOperationType> ClinicUserMedicalOperationTypes { get; set; }
     }
 }

@@ -1,4 +1,5 @@
 using ClinicService;
+using HealthyPlusCore.Enums.Table;
 using HealthyPlusModel;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
@@ -37,7 +38,7 @@ public sealed class ClinicFixture : IDisposable
 
         Db.Clinics.Add(new Clinic { ClinicId = ClinicId });
         Db.ClinicBranches.Add(new ClinicBranch { ClinicBranchId = BranchId, ClinicId = ClinicId, UtcOffset = "+02:00" });
-        Db.ClinicUsers.Add(new ClinicUser { ClinicUserId = UserId, ClinicId = ClinicId });
+        Db.ClinicUsers.Add(new ClinicUser { Id = UserId, ClinicId = ClinicId });
         Db.ClinicUserClinicBranchs.Add(new ClinicUserClinicBranch { ClinicUserId = UserId, ClinicBranchId = BranchId });
         Db.ClinicUserClinicRooms.Add(new ClinicUserClinicRoom { ClinicUserId = UserId, ClinicRoomId = RoomId });
         Db.ClinicUserClinicStocks.Add(new ClinicUserClinicStock { ClinicUserId = UserId, ClinicStockId = StockId });
@@ -55,6 +56,10 @@ public sealed class ClinicFixture : IDisposable
         Db.AddRange(rows);
         Db.SaveChanges();
     }
+
+    /// <summary>Gives the fixture's user one permission on one part in the fixture's clinic.</summary>
+    public void Grant(PartTypeEnum part, PermissionTypeEnum permission) =>
+        Seed(new ClinicUserPermission { ClinicUserId = UserId, ClinicId = ClinicId, PartType = part, PermissionType = permission });
 
     public void Dispose()
     {
