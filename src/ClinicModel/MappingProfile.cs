@@ -1,6 +1,7 @@
 using AutoMapper;
 using ClinicModel.ClinicUserSection;
 using ClinicModel.TuningSection;
+using HealthyPlusCore.Models.Security;
 using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.TuningSection;
 
@@ -24,6 +25,7 @@ namespace ClinicModel
 
             // ClinicUserSection
             CreateMap<ClinicUser, ClinicUserViewModel>();
+            CreateMap<ClinicUserRefreshToken, RefreshTokenDto>();
         }
     }
 }
