@@ -7,6 +7,7 @@ using ClinicService.MedicalOperationSection;
 using ClinicService.MedicalOperationSection.CosmeticSection;
 using ClinicService.MedicalRepSection;
 using ClinicService.Setup;
+using ClinicService.ClinicUserSection;
 using ClinicService.TuningSection;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Enums;
@@ -108,6 +109,8 @@ namespace ClinicService
             services.AddScoped<IOperationCategoryService, OperationCategoryService>();
             services.AddScoped<IBundleCommonHelper, BundleCommonHelper>();
             services.AddScoped<IBundleService, BundleService>();
+            // ClinicUserSection
+            services.AddScoped<IClinicUserService, ClinicUserService>();
 
             return services;
         }

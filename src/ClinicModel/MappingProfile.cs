@@ -17,6 +17,9 @@ using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.DrugSection;
 using HealthyPlusModel.MedicineSection;
 using HealthyPlusModel.OperationSection;
+using ClinicModel.ClinicUserSection;
+using HealthyPlusCore.Models.Security;
+using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.TuningSection;
 
 namespace ClinicModel
@@ -66,6 +69,9 @@ namespace ClinicModel
             CreateMap<OperationCategory, OperationCategoryViewModel>().ReverseMap();
             CreateMap<Bundle, BundleViewModel>().ReverseMap();
             CreateMap<BundleItem, BundleItemViewModel>().ReverseMap();
+            // ClinicUserSection
+            CreateMap<ClinicUser, ClinicUserViewModel>();
+            CreateMap<ClinicUserRefreshToken, RefreshTokenDto>();
         }
     }
 }

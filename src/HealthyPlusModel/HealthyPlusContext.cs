@@ -106,5 +106,12 @@ namespace HealthyPlusModel
             modelBuilder.Entity<OperationCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
             modelBuilder.Entity<Bundle>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
         }
+        // ClinicUserSection
+        public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
+        public DbSet<ClinicUserPermission> ClinicUserPermissions { get; set; }
+        public DbSet<ClinicUserEditPermission> ClinicUserEditPermissions { get; set; }
+        public DbSet<Module> Modules { get; set; }
+        public DbSet<ClinicUserModule> ClinicUserModules { get; set; }
+        public DbSet<ClinicUserMedicalOperationType> ClinicUserMedicalOperationTypes { get; set; }
     }
 }

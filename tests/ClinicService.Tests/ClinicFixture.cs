@@ -1,4 +1,5 @@
 using ClinicService;
+using HealthyPlusCore.Enums.Table;
 using HealthyPlusModel;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
@@ -38,7 +39,7 @@ public sealed class ClinicFixture : IDisposable
 
         Db.Clinics.Add(new Clinic { ClinicId = ClinicId });
         Db.ClinicBranches.Add(new ClinicBranch { ClinicBranchId = BranchId, ClinicId = ClinicId, UtcOffset = "+02:00" });
-        Db.ClinicUsers.Add(new ClinicUser { ClinicUserId = UserId, ClinicId = ClinicId });
+        Db.ClinicUsers.Add(new ClinicUser { Id = UserId, ClinicId = ClinicId });
         Db.ClinicUserClinicBranchs.Add(new ClinicUserClinicBranch { ClinicUserId = UserId, ClinicBranchId = BranchId });
         Db.ClinicUserClinicRooms.Add(new ClinicUserClinicRoom { ClinicUserId = UserId, ClinicRoomId = RoomId });
         Db.ClinicUserClinicStocks.Add(new ClinicUserClinicStock { ClinicUserId = UserId, ClinicStockId = StockId });
@@ -57,9 +58,9 @@ public sealed class ClinicFixture : IDisposable
         Db.SaveChanges();
     }
 
-    /// <summary>Gives the fixture's user a permission; issue 4 (ClinicUserService) writes it.</summary>
-    public void Grant(HealthyPlusCore.Enums.Table.PartTypeEnum part, HealthyPlusCore.Enums.Table.PermissionTypeEnum permission)
-        => throw new NotSupportedException("Grant comes with ClinicUserService (issue 4).");
+    /// <summary>Gives the fixture's user one permission on one part in the fixture's clinic.</summary>
+    public void Grant(PartTypeEnum part, PermissionTypeEnum permission) =>
+        Seed(new ClinicUserPermission { ClinicUserId = UserId, ClinicId = ClinicId, PartType = part, PermissionType = permission });
 
     public void Dispose()
     {

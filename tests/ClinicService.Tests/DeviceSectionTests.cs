@@ -16,7 +16,6 @@ public class DeviceSectionTests : IDisposable
 {
     private const int C = ClinicFixture.ClinicId;
     private const string U = ClinicFixture.UserId;
-    private const string NeedsClinicUserService = "needs ClinicUserService (issue 4)";
     private readonly ClinicFixture f = new();
 
     public DeviceSectionTests()
@@ -53,7 +52,7 @@ public class DeviceSectionTests : IDisposable
         Assert.Null(await devices.GetById(laser.DeviceId, C, U));
     }
 
-    [Fact(Skip = NeedsClinicUserService)] // DEV-2
+    [Fact] // DEV-2
     public async Task DayIsOpenedClosedPhotographedAndResolved()
     {
         f.Grant(PartTypeEnum.DeviceDailyLog, PermissionTypeEnum.ResolveDeviceDailyLog);
@@ -78,7 +77,7 @@ public class DeviceSectionTests : IDisposable
         Assert.Null(await logs.InsertOpeningReading(1, DateTime.UtcNow, 1000, false, false, null, C, U));
     }
 
-    [Fact(Skip = NeedsClinicUserService)] // DEV-3
+    [Fact] // DEV-3
     public async Task VarianceIsAnIssueUntilResolvedAndShowsOnTheDashboardSearchAndDayDetail()
     {
         f.Grant(PartTypeEnum.DeviceDailyLog, PermissionTypeEnum.ResolveDeviceDailyLog);

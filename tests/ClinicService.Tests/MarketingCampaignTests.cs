@@ -142,7 +142,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         DelayMinSeconds = 5, DelayMaxSeconds = 5, SenderIds = new List<int> { senderId }
     };
 
-    [Fact(Skip = "needs ClinicUserService (issue 4)")] // MKT-3
+    [Fact] // MKT-3
     public async Task LaunchedCampaignSendsEachDueMessageOnceAndCompletes()
     {
         var sender = await CampaignSetup();
@@ -171,7 +171,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         Assert.Contains("used in marketing campaigns", ex.Message);
     }
 
-    [Fact(Skip = "needs ClinicUserService (issue 4)")] // MKT-3
+    [Fact] // MKT-3
     public async Task PausedCampaignSendsNothingUntilResumedAndCancelEndsIt()
     {
         var sender = await CampaignSetup();
@@ -194,7 +194,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         Assert.Equal((MarketingCampaignStatusEnum.Cancelled, 1, 1), (cancelled.Status, cancelled.SentCount, cancelled.CancelledCount));
     }
 
-    [Fact(Skip = "needs ClinicUserService (issue 4)")] // MKT-3
+    [Fact] // MKT-3
     public async Task LaunchIsRefusedWithoutAudienceOrWithAnUnknownSenderAndLeavesNothing()
     {
         var sender = await CampaignSetup();
