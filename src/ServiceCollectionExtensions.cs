@@ -1,5 +1,7 @@
 using Chronicle.Services;
 using ClinicModel;
+using ClinicService.ClinicSection;
+using ClinicService.ClinicSection.Helper;
 using ClinicService.TuningSection;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusModel;
@@ -36,6 +38,19 @@ namespace ClinicService
             services.AddScoped<IBloodTypeService, BloodTypeService>();
             services.AddScoped<IMaritalStatusService, MaritalStatusService>();
             services.AddScoped<IHeardAboutUsService, HeardAboutUsService>();
+
+            // ClinicSection
+            services.AddScoped<IClinicService, ClinicSection.ClinicService>();
+            services.AddScoped<IClinicBranchService, ClinicBranchService>();
+            services.AddScoped<IClinicRoomService, ClinicRoomService>();
+            services.AddScoped<IClinicLockerService, ClinicLockerService>();
+            services.AddScoped<IClinicStockService, ClinicStockService>();
+            services.AddScoped<IClinicBankService, ClinicBankService>();
+            services.AddScoped<IClinicMoneyTransactionService, ClinicMoneyTransactionService>();
+            services.AddScoped<IClinicMoneyTransferService, ClinicMoneyTransferService>();
+            services.AddScoped<IMoneyTransactionHelper, MoneyTransactionHelper>();
+            services.AddScoped<IBranchOperationBalanceHelper, BranchOperationBalanceHelper>();
+            services.AddScoped<IProfitLossReportService, ProfitLossReportService>();
 
             return services;
         }

@@ -1,5 +1,8 @@
 using AutoMapper;
+using ClinicModel.ClinicSection;
 using ClinicModel.TuningSection;
+using HealthyPlusCore.Models.ClinicSection;
+using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.TuningSection;
 
 namespace ClinicModel
@@ -19,6 +22,11 @@ namespace ClinicModel
             CreateMap<BloodType, BloodTypeViewModel>();
             CreateMap<MaritalStatus, MaritalStatusViewModel>();
             CreateMap<HeardAboutUs, HeardAboutUsViewModel>();
+
+            // ClinicSection
+            CreateMap<Clinic, ClinicViewModel>();
+            CreateMap<ClinicBank, ClinicBankViewModel>().ReverseMap();
+            CreateMap<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>().ReverseMap();
         }
     }
 }

@@ -3,8 +3,6 @@ using Chronicle.Services;
 using ClinicModel.ClinicSection;
 using HealthyPlusModel;
 using HealthyPlusModel.ClinicSection;
-using HealthyPlusModel.RequestFormSection;
-using HealthyPlusModel.UniversalSearchSection;
 using ClinicService.ClinicSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

@@ -1,15 +1,7 @@
 using ClinicService.ClinicSection;
-using ClinicCore.IRepositories.ClinicSection;
 using ClinicModel.ClinicSection;
 using HealthyPlusModel.ClinicSection;
-using ClinicCore.Services.ClinicSection;
-using HealthyPlusCommonHelper.Helpers.HelpersModel;
 using HealthyPlusCore.Models;
-using HealthyPlusCore.Repository;
-using HealthyPlusCore.Services;
-using HealthyPlusCore.ViewModels.Post;
-using HealthyPlusModel.Post;
-using HealthyPlusPost.Abstraction;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 using System;
@@ -42,7 +34,7 @@ namespace ClinicService.ClinicSection
                 return new SearchResponseViewModel()
                 {
                     Total = query.Count(),
-                    Data = query.Take(model.Take).Skip(model.Skip).ToList(),
+                    Data = query.Skip(model.Skip).Take(model.Take).ToList(),
                 };
             }
             catch (Exception ex)
@@ -113,7 +105,7 @@ namespace ClinicService.ClinicSection
                 return new SearchResponseViewModel()
                 {
                     Total = query.Count(),
-                    Data = query.Take(model.Take).Skip(model.Skip).ToList(),
+                    Data = query.Skip(model.Skip).Take(model.Take).ToList(),
                 };
             }
             catch (Exception ex)

@@ -1,8 +1,5 @@
-using ClinicModel.AccountingCenterSection;
 using ClinicModel.ClinicSection;
-using ClinicModel.Enums;
 using ClinicService;
-using ClinicService.ViewModels;
 using ClosedXML.Excel;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Enums.Table;
@@ -11,7 +8,6 @@ using HealthyPlusModel.ClinicSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.IdentityModel.Tokens;
 using System.Linq.Expressions;
 
 namespace ClinicService.ClinicSection

@@ -3,21 +3,14 @@ using ClinicModel.ClinicSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.Files;
 using ClosedXML;
 using ClosedXML.Excel;
-using HealthyPlusPost.Base;
 using Chronicle.Services;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Enums;
-using HealthyPlusCore.Resources;
-using HealthyPlusCore.UserContext;
-using HealthyPlusCore.Helper;
 using HealthyPlusModel;
-using HealthyPlusModel.AccountingSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
-using HealthyPlusModel.SecurityGroupSection;
 using Microsoft.Extensions.Configuration;
 using System.Linq.Expressions;
 using System;
@@ -29,7 +22,7 @@ namespace ClinicService.ClinicSection
 {
     public partial class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>, IClinicMoneyTransactionService
     {
-        public async override Task<SearchResponseViewModel?> GenerateSummerySearchQuery(ClinicMoneyTransactionSearchModel model, int clinicId, string clinicUserId)
+        public async Task<SearchResponseViewModel?> GenerateSummerySearchQuery(ClinicMoneyTransactionSearchModel model, int clinicId, string clinicUserId)
         {
             try
             {

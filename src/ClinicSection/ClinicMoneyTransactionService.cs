@@ -13,7 +13,7 @@ using System.Linq.Expressions;
 namespace ClinicService.ClinicSection;
 
 
-public class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>, IClinicMoneyTransactionService
+public partial class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>, IClinicMoneyTransactionService
 {
     #region Constructors
 
@@ -129,7 +129,7 @@ public class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTran
             return new SearchResponseViewModel()
             {
                 Total = await qurey.CountAsync(),
-                Data = await qurey.Take(model.Take).Skip(model.Skip).ToListAsync()
+                Data = await qurey.Skip(model.Skip).Take(model.Take).ToListAsync()
             };
         }
         catch (Exception ex)
@@ -147,7 +147,7 @@ public class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTran
             return new SearchResponseViewModel()
             {
                 Total = await qurey.CountAsync(),
-                Data = await qurey.Take(model.Take).Skip(model.Skip).ToListAsync()
+                Data = await qurey.Skip(model.Skip).Take(model.Take).ToListAsync()
             };
         }
         catch (Exception ex)
@@ -165,7 +165,7 @@ public class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTran
             return new SearchResponseViewModel()
             {
                 Total = await qurey.CountAsync(),
-                Data = await qurey.Take(model.Take).Skip(model.Skip).ToListAsync()
+                Data = await qurey.Skip(model.Skip).Take(model.Take).ToListAsync()
             };
         }
         catch (Exception ex)
@@ -183,7 +183,7 @@ public class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTran
             return new SearchResponseViewModel()
             {
                 Total = await qurey.CountAsync(),
-                Data = await qurey.Take(model.Take).Skip(model.Skip).ToListAsync()
+                Data = await qurey.Skip(model.Skip).Take(model.Take).ToListAsync()
             };
         }
         catch (Exception ex)
@@ -201,7 +201,7 @@ public class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTran
             return new SearchResponseViewModel()
             {
                 Total = await qurey.CountAsync(),
-                Data = await qurey.Take(model.Take).Skip(model.Skip).ToListAsync()
+                Data = await qurey.Skip(model.Skip).Take(model.Take).ToListAsync()
             };
         }
         catch (Exception ex)
@@ -219,7 +219,7 @@ public class ClinicMoneyTransactionService : BaseBusinessService<ClinicMoneyTran
             return new SearchResponseViewModel()
             {
                 Total = await qurey.CountAsync(),
-                Data = await qurey.Take(model.Take).Skip(model.Skip).ToListAsync()
+                Data = await qurey.Skip(model.Skip).Take(model.Take).ToListAsync()
             };
         }
         catch (Exception ex)

@@ -4,7 +4,6 @@ using ClinicModel.ClinicSection;
 using Microsoft.EntityFrameworkCore;
 using HealthyPlusModel;
 using HealthyPlusModel.ClinicSection;
-using HealthyPlusPost.Base;
 using Microsoft.AspNetCore.Http;
 using Chronicle.Services;
 using System;
@@ -13,6 +12,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Enums;
+using HealthyPlusCore.Enums.Table;
 
 namespace ClinicService.ClinicSection
 {
@@ -33,13 +33,13 @@ namespace ClinicService.ClinicSection
             {
                 var record = await db.ClinicMoneyTransactions
                                .FirstOrDefaultAsync(s => s.ClinicMoneyTransactionId == clinicMoneyTransactionId
-                               && s.RelatedClinicMoneyTransactionId != null && s.TransactionTypeId == (int)TransactionTypeEnum.TransferToAnotherBranch)
+                               && s.RelatedClinicMoneyTransactionId != null && s.TransactionTypeId == ClinicMoneyTransactionTypeEnum.AccountTransfer)
                                ?? throw new Exception($"Clinic Money Transaction With {clinicMoneyTransactionId}");
 
 
                 var related = await db.ClinicMoneyTransactions
                                .FirstOrDefaultAsync(s => s.ClinicMoneyTransactionId == record.RelatedClinicMoneyTransactionId
-                               && s.RelatedClinicMoneyTransactionId != null && s.TransactionTypeId == (int)TransactionTypeEnum.TransferToAnotherBranch)
+                               && s.RelatedClinicMoneyTransactionId != null && s.TransactionTypeId == ClinicMoneyTransactionTypeEnum.AccountTransfer)
                                ?? throw new Exception($"Clinic Money Transaction Related With {clinicMoneyTransactionId}");
 
                 record.RelatedClinicMoneyTransactionId = null;

@@ -1,20 +1,10 @@
 using AutoMapper;
 using Chronicle.Services;
-using ClinicService.AdminSection;
-using ClinicService.ClinicSection.Setting;
-using ClinicService.FileStorageSection;
-using HealthyPlusCommonHelper.Exceptions.AdminSection;
-using HealthyPlusCommonHelper.Exceptions.ClinicSection;
 using HealthyPlusCore.Models;
 using HealthyPlusCore.Models.ClinicSection;
-using HealthyPlusCore.Models.StockSection;
 using HealthyPlusModel;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
-using HealthyPlusModel.ObjectSection;
-using HealthyPlusModel.OrderSection;
-using HealthyPlusModel.StockSection;
-using HealthyPlusModel.TreatmentSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -63,8 +53,8 @@ public class ClinicService : BaseService, IClinicService
             .Where(s => s.ClinicId == clinicId)
             .Select(s => new
             {
-                s.Json,
-                s.TypeId
+                s.ConfigJson,
+                s.ConfigId
             })
             .ToListAsync();
         return result;

@@ -34,5 +34,11 @@ namespace ClinicService.ClinicSection
         /// contract.
         /// </summary>
         Task<object> ProfitLossNumbers(ClinicMoneyTransactionSearchModel model, int clinicId, string clinicUserId);
+        Task<SearchResponseViewModel> GenerateSummeryReport(ClinicMoneyTransactionSearchModel model, int clinicId, string clinicUserId);
+        Task<SearchResponseViewModel> GenerateSummeryAsync(ClinicMoneyTransactionSearchModel model, int clinicId, string clinicUserId);
+        Task<SearchResponseViewModel?> GenerateSummerySearchQuery(ClinicMoneyTransactionSearchModel model, int clinicId, string clinicUserId);
+        Task<SearchResponseViewModel> GenerateTypeSummeryAsync(ClinicMoneyTransactionSearchModel model, int clinicId, string clinicUserId);
+        Task<SearchResponseViewModel> GenerateSummeryWithLockerReport(ClinicMoneyTransactionSearchModel model, int clinicId, string clinicUserId);
+        Task<SearchResponseViewModel> GenerateSummeryWithOutLockerReport(ClinicMoneyTransactionSearchModel model, int clinicId, string clinicUserId);
     }
 }

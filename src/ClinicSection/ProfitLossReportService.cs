@@ -194,7 +194,7 @@ namespace ClinicService.ClinicSection
         {
             try
             {
-                var config = await base.ClinicConfig<GeneralConfig>(clinicId, ClinicConfigTypeEnum.GENERAL);
+                var config = await base.ClinicConfig<GeneralConfig>(clinicId, ClinicConfigTypeEnum.General);
                 return config.ProfitLossExpenseCategoryIds ?? new List<int>();
             }
             catch
@@ -210,16 +210,16 @@ namespace ClinicService.ClinicSection
         /// </summary>
         private async Task SaveExpenseCategorySettings(List<int> categoryIds, int clinicId)
         {
-            var clinicConfig = await db.ClinicConfigs.FirstOrDefaultAsync(s => s.ClinicId == clinicId && (int)s.TypeId == (int)ClinicConfigTypeEnum.GENERAL);
+            var clinicConfig = await db.ClinicConfigs.FirstOrDefaultAsync(s => s.ClinicId == clinicId && (int)s.ConfigId == (int)ClinicConfigTypeEnum.General);
             if (clinicConfig == null)
             {
                 throw new Exception("Error in Clinic Config");
             }
 
-            var generalConfig = JsonConvert.DeserializeObject<GeneralConfig>(clinicConfig.Json) ?? new GeneralConfig();
+            var generalConfig = JsonConvert.DeserializeObject<GeneralConfig>(clinicConfig.ConfigJson) ?? new GeneralConfig();
             // Duplicates are removed before storing.
             generalConfig.ProfitLossExpenseCategoryIds = categoryIds.Distinct().ToList();
-            clinicConfig.Json = JsonConvert.SerializeObject(generalConfig);
+            clinicConfig.ConfigJson = JsonConvert.SerializeObject(generalConfig);
             await db.SaveChangesAsync();
         }
 
@@ -298,17 +298,17 @@ namespace ClinicService.ClinicSection
                     && s.TransactionDate >= dateFrom
                     && s.TransactionDate <= dateTo);
 
-            var patientMoney = await SumIn(moneyQuery, ClinicMoneyTransactionTypeEnum.PATIENT);
-            var patientPackage = await SumIn(moneyQuery, ClinicMoneyTransactionTypeEnum.PATIENT_PACKAGE);
-            var patientBundle = await SumIn(moneyQuery, ClinicMoneyTransactionTypeEnum.PATIENT_BUNDLE);
+            var patientMoney = await SumIn(moneyQuery, ClinicMoneyTransactionTypeEnum.Patient);
+            var patientPackage = await SumIn(moneyQuery, ClinicMoneyTransactionTypeEnum.BuyPackage);
+            var patientBundle = await SumIn(moneyQuery, ClinicMoneyTransactionTypeEnum.Bundle);
             // Type id 0 marks entries with no transaction type. Only the incoming side counts as
             // manual income.
             var manualIncome = await moneyQuery.Where(s => (int)s.TransactionTypeId == 0 && s.In > 0).SumAsync(s => s.In);
 
-            var returnedPackage = await SumOut(moneyQuery, ClinicMoneyTransactionTypeEnum.OPENING_PATIENT_MONEY_PACKAGE_CANCEL);
-            var returnedBundle = await SumOut(moneyQuery, ClinicMoneyTransactionTypeEnum.OPENING_PATIENT_BUNDLE_CANCEL);
-            var returnedReceipt = await SumOut(moneyQuery, ClinicMoneyTransactionTypeEnum.OPENING_OPERATION_RECEIPT_CANCEL);
-            var doctorPayments = await SumOut(moneyQuery, ClinicMoneyTransactionTypeEnum.DOCTOR);
+            var returnedPackage = await SumOut(moneyQuery, ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage);
+            var returnedBundle = await SumOut(moneyQuery, ClinicMoneyTransactionTypeEnum.PatientBundle);
+            var returnedReceipt = await SumOut(moneyQuery, ClinicMoneyTransactionTypeEnum.ReturnedOperationRecordReceipt);
+            var doctorPayments = await SumOut(moneyQuery, ClinicMoneyTransactionTypeEnum.DoctorExpense);
 
             var expenses = await db.Expenses.AsNoTracking()
                 .Include(s => s.ExpenseCategory)
@@ -596,14 +596,14 @@ namespace ClinicService.ClinicSection
             // null unless handled as manual entries below.
             ClinicMoneyTransactionTypeEnum? type = model.LineItem switch
             {
-                ProfitLossLineItemEnum.PATIENT_MONEY => ClinicMoneyTransactionTypeEnum.PATIENT,
-                ProfitLossLineItemEnum.PATIENT_PACKAGE => ClinicMoneyTransactionTypeEnum.PATIENT_PACKAGE,
-                ProfitLossLineItemEnum.PATIENT_BUNDLE => ClinicMoneyTransactionTypeEnum.PATIENT_BUNDLE,
-                ProfitLossLineItemEnum.RETURNED_PACKAGE => ClinicMoneyTransactionTypeEnum.OPENING_PATIENT_MONEY_PACKAGE_CANCEL,
-                ProfitLossLineItemEnum.RETURNED_BUNDLE => ClinicMoneyTransactionTypeEnum.OPENING_PATIENT_BUNDLE_CANCEL,
-                ProfitLossLineItemEnum.RETURNED_OPERATION_RECEIPT => ClinicMoneyTransactionTypeEnum.OPENING_OPERATION_RECEIPT_CANCEL,
-                ProfitLossLineItemEnum.DOCTOR_PAYMENTS => ClinicMoneyTransactionTypeEnum.DOCTOR,
-                ProfitLossLineItemEnum.EXPENSE_PAYMENTS => ClinicMoneyTransactionTypeEnum.EXPENSE,
+                ProfitLossLineItemEnum.PATIENT_MONEY => ClinicMoneyTransactionTypeEnum.Patient,
+                ProfitLossLineItemEnum.PATIENT_PACKAGE => ClinicMoneyTransactionTypeEnum.BuyPackage,
+                ProfitLossLineItemEnum.PATIENT_BUNDLE => ClinicMoneyTransactionTypeEnum.Bundle,
+                ProfitLossLineItemEnum.RETURNED_PACKAGE => ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage,
+                ProfitLossLineItemEnum.RETURNED_BUNDLE => ClinicMoneyTransactionTypeEnum.PatientBundle,
+                ProfitLossLineItemEnum.RETURNED_OPERATION_RECEIPT => ClinicMoneyTransactionTypeEnum.ReturnedOperationRecordReceipt,
+                ProfitLossLineItemEnum.DOCTOR_PAYMENTS => ClinicMoneyTransactionTypeEnum.DoctorExpense,
+                ProfitLossLineItemEnum.EXPENSE_PAYMENTS => ClinicMoneyTransactionTypeEnum.Expense,
                 _ => null
             };
 

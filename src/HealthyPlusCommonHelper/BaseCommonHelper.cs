@@ -1,8 +1,11 @@
 using Chronicle.Services;
+using HealthyPlusCore.Enums;
 using HealthyPlusCore.Interface;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
 using HealthyPlusModel;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using System.Text.Json;
 
 namespace HealthyPlusCommonHelper
 {
@@ -43,6 +46,18 @@ namespace HealthyPlusCommonHelper
                 .Where(x => x.ClinicId == clinicId)
                 .MaxAsync(x => (int?)x.Code);
             return (current ?? 0) + 1;
+        }
+    
+        /// <summary>
+        /// The hour the clinic's business day starts (its General config), 0 (midnight) when unset.
+        /// </summary>
+        public async Task<int> GetClinicDayStartHour(int clinicId)
+        {
+            var json = await db.ClinicConfigs
+                .Where(c => c.ClinicId == clinicId && c.ConfigId == ClinicConfigTypeEnum.General)
+                .Select(c => c.ConfigJson)
+                .FirstOrDefaultAsync();
+            return string.IsNullOrEmpty(json) ? 0 : JsonSerializer.Deserialize<GeneralConfig>(json)?.ClinicDayStartHour ?? 0;
         }
     }
 }

@@ -13,5 +13,6 @@ namespace HealthyPlusModel
         public UserTypeEnum CreatedByType { get; set; }
         public string? ModifiedId { get; set; }
         public DateTime? ModifiedDate { get; set; }
+        public UserTypeEnum? ModifiedByType { get; set; }
     }
 }

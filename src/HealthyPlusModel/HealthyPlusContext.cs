@@ -1,6 +1,9 @@
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
+using HealthyPlusModel.ExpenseSection;
+using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.RealTimeSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusModel.TuningSection;
 using Microsoft.EntityFrameworkCore;
 
@@ -39,5 +42,18 @@ namespace HealthyPlusModel
         public DbSet<BloodType> BloodTypes { get; set; }
         public DbSet<MaritalStatus> MaritalStatuses { get; set; }
         public DbSet<HeardAboutUs> HeardAboutUs { get; set; }
+
+        // ClinicSection (with the other sections' sets its cash book and profit and loss report read)
+        public DbSet<ClinicBank> ClinicBanks { get; set; }
+        public DbSet<ClinicMoneyTransaction> ClinicMoneyTransactions { get; set; }
+        public DbSet<ClinicBranchOperationBalance> ClinicBranchOperationBalances { get; set; }
+        public DbSet<ClinicExpenseCategory> ClinicExpenseCategories { get; set; }
+        public DbSet<ClinicExpenseCategoryItem> ClinicExpenseCategoryItems { get; set; }
+        public DbSet<ClinicMoneyTransactionClinicExpenseCategoryItem> ClinicMoneyTransactionClinicExpenseCategoryItems { get; set; }
+        public DbSet<VisitType> VisitTypes { get; set; }
+        public DbSet<ClinicCompanyVisitType> ClinicCompanyVisitTypes { get; set; }
+        public DbSet<Expense> Expenses { get; set; }
+        public DbSet<OperationRecord> OperationRecords { get; set; }
+        public DbSet<SalesBill> SalesBills { get; set; }
     }
 }

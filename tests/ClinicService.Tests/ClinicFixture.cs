@@ -10,8 +10,8 @@ namespace ClinicService.Tests;
 
 /// <summary>
 /// The host's part, as the web API does it: AddClinicServices on an in-memory SQLite database
-/// (one open connection), the schema, and a clinic with one branch, a clinic user and the
-/// user's links to the branch, room, stock and locker.
+/// (one open connection), the schema, and a clinic with one branch, its room, stock and locker,
+/// a clinic user and the user's links to them.
 /// </summary>
 public sealed class ClinicFixture : IDisposable
 {
@@ -37,6 +37,10 @@ public sealed class ClinicFixture : IDisposable
 
         Db.Clinics.Add(new Clinic { ClinicId = ClinicId });
         Db.ClinicBranches.Add(new ClinicBranch { ClinicBranchId = BranchId, ClinicId = ClinicId, UtcOffset = "+02:00" });
+        Db.AddRange(
+            new ClinicRoom { ClinicRoomId = RoomId, ClinicId = ClinicId, ClinicBranchId = BranchId },
+            new ClinicStock { ClinicStockId = StockId, ClinicId = ClinicId, ClinicBranchId = BranchId },
+            new ClinicLocker { ClinicLockerId = LockerId, ClinicId = ClinicId, ClinicBranchId = BranchId });
         Db.ClinicUsers.Add(new ClinicUser { ClinicUserId = UserId, ClinicId = ClinicId });
         Db.ClinicUserClinicBranchs.Add(new ClinicUserClinicBranch { ClinicUserId = UserId, ClinicBranchId = BranchId });
         Db.ClinicUserClinicRooms.Add(new ClinicUserClinicRoom { ClinicUserId = UserId, ClinicRoomId = RoomId });

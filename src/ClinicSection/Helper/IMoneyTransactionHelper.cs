@@ -11,7 +11,7 @@ namespace ClinicService.ClinicSection.Helper
         /// <summary>
         /// يسجل الحركة في الدفتر ويرجع الحركة الواردة والحركة الصادرة معا في tuple
         /// </summary>
-        Task<(ClinicMoneyTransaction In, ClinicMoneyTransaction Out)?> InsertInClinicMoneyTransaction(
+        Task<(ClinicMoneyTransaction from, ClinicMoneyTransaction to)?> InsertInClinicMoneyTransaction(
             ClinicMoneyTransferViewModel model,
             int ClinicId,
             string ClinicUserId);

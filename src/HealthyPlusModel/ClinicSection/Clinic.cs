@@ -3,5 +3,9 @@ namespace HealthyPlusModel.ClinicSection
     public class Clinic
     {
         public int ClinicId { get; set; }
+        public string Name { get; set; } = "";
+        public bool IsActive { get; set; }
+        public int? ClinicGroupId { get; set; }
+        public ClinicGroup? ClinicGroup { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using HealthyPlusModel.ClinicSection;
+
 namespace HealthyPlusModel.ClinicUserSection
 {
     /// <summary>
@@ -8,5 +10,7 @@ namespace HealthyPlusModel.ClinicUserSection
         public int ClinicUserClinicLockerId { get; set; }
         public string ClinicUserId { get; set; } = "";
         public int ClinicLockerId { get; set; }
+        public ClinicLocker ClinicLocker { get; set; } = null!;
+        public bool IsDeleted { get; set; }
     }
 }

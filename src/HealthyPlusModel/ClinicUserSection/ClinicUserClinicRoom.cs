@@ -1,3 +1,5 @@
+using HealthyPlusModel.ClinicSection;
+
 namespace HealthyPlusModel.ClinicUserSection
 {
     /// <summary>
@@ -8,6 +10,7 @@ namespace HealthyPlusModel.ClinicUserSection
         public int ClinicUserClinicRoomId { get; set; }
         public string ClinicUserId { get; set; } = "";
         public int ClinicRoomId { get; set; }
+        public ClinicRoom ClinicRoom { get; set; } = null!;
         public bool IsDeleted { get; set; }
     }
 }

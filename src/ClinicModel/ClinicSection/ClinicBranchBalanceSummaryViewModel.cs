@@ -1,0 +1,6 @@
+namespace ClinicModel.ClinicSection
+{
+    public class ClinicBranchBalanceSummaryViewModel
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using HealthyPlusCore.Interface;
+
+namespace ClinicModel.ExpenseSection
+{
+    public class ExpenseCategoryViewModel : ICodeInterface
+    {
+        public int ExpenseCategoryId { get; set; }
+        public int? Code { get; set; }
+    }
+}

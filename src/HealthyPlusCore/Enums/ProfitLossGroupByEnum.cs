@@ -1,0 +1,13 @@
+namespace HealthyPlusCore.Enums
+{
+    /// <summary>
+    /// The period of each point of the profit and loss trend.
+    /// </summary>
+    public enum ProfitLossGroupByEnum
+    {
+        None,
+        Day,
+        Month,
+        Year,
+    }
+}

@@ -1,0 +1,7 @@
+namespace HealthyPlusModel.OperationRecordSection
+{
+    public class OperationRecordReceipt
+    {
+        public int OperationRecordReceiptId { get; set; }
+    }
+}
