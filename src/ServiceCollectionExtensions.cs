@@ -8,6 +8,8 @@ using ClinicService.MedicalOperationSection.CosmeticSection;
 using ClinicService.MedicalRepSection;
 using ClinicService.Setup;
 using ClinicService.ClinicUserSection;
+using ClinicService.ClinicSection;
+using ClinicService.ClinicSection.Helper;
 using ClinicService.TuningSection;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Enums;
@@ -111,6 +113,18 @@ namespace ClinicService
             services.AddScoped<IBundleService, BundleService>();
             // ClinicUserSection
             services.AddScoped<IClinicUserService, ClinicUserService>();
+            // ClinicSection
+            services.AddScoped<IClinicService, ClinicSection.ClinicService>();
+            services.AddScoped<IClinicBranchService, ClinicBranchService>();
+            services.AddScoped<IClinicRoomService, ClinicRoomService>();
+            services.AddScoped<IClinicLockerService, ClinicLockerService>();
+            services.AddScoped<IClinicStockService, ClinicStockService>();
+            services.AddScoped<IClinicBankService, ClinicBankService>();
+            services.AddScoped<IClinicMoneyTransactionService, ClinicMoneyTransactionService>();
+            services.AddScoped<IClinicMoneyTransferService, ClinicMoneyTransferService>();
+            services.AddScoped<IMoneyTransactionHelper, MoneyTransactionHelper>();
+            services.AddScoped<IBranchOperationBalanceHelper, BranchOperationBalanceHelper>();
+            services.AddScoped<IProfitLossReportService, ProfitLossReportService>();
 
             return services;
         }

@@ -20,6 +20,9 @@ using HealthyPlusModel.OperationSection;
 using ClinicModel.ClinicUserSection;
 using HealthyPlusCore.Models.Security;
 using HealthyPlusModel.ClinicUserSection;
+using ClinicModel.ClinicSection;
+using HealthyPlusCore.Models.ClinicSection;
+using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.TuningSection;
 
 namespace ClinicModel
@@ -72,6 +75,10 @@ namespace ClinicModel
             // ClinicUserSection
             CreateMap<ClinicUser, ClinicUserViewModel>();
             CreateMap<ClinicUserRefreshToken, RefreshTokenDto>();
+            // ClinicSection
+            CreateMap<Clinic, ClinicViewModel>();
+            CreateMap<ClinicBank, ClinicBankViewModel>().ReverseMap();
+            CreateMap<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>().ReverseMap();
         }
     }
 }

@@ -77,5 +77,13 @@ namespace HealthyPlusCommonHelper
                 throw new CustomException("Custom packages are not enabled for this clinic");
             }
         }
+
+        /// <summary>
+        /// The hour the clinic's business day starts (its General config), 0 (midnight) when unset.
+        /// </summary>
+        public async Task<int> GetClinicDayStartHour(int clinicId)
+        {
+            return (await ClinicConfig<GeneralConfig>(clinicId, ClinicConfigTypeEnum.General)).ClinicDayStartHour;
+        }
     }
 }

@@ -12,7 +12,10 @@ using HealthyPlusModel.DrugSection;
 using HealthyPlusModel.MedicineSection;
 using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.ExpenseSection;
+using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.RealTimeSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusModel.TuningSection;
 using Microsoft.EntityFrameworkCore;
 
@@ -113,5 +116,17 @@ namespace HealthyPlusModel
         public DbSet<Module> Modules { get; set; }
         public DbSet<ClinicUserModule> ClinicUserModules { get; set; }
         public DbSet<ClinicUserMedicalOperationType> ClinicUserMedicalOperationTypes { get; set; }
+        // ClinicSection (with the other sections' sets its cash book and profit and loss report read)
+        public DbSet<ClinicBank> ClinicBanks { get; set; }
+        public DbSet<ClinicMoneyTransaction> ClinicMoneyTransactions { get; set; }
+        public DbSet<ClinicBranchOperationBalance> ClinicBranchOperationBalances { get; set; }
+        public DbSet<ClinicExpenseCategory> ClinicExpenseCategories { get; set; }
+        public DbSet<ClinicExpenseCategoryItem> ClinicExpenseCategoryItems { get; set; }
+        public DbSet<ClinicMoneyTransactionClinicExpenseCategoryItem> ClinicMoneyTransactionClinicExpenseCategoryItems { get; set; }
+        public DbSet<VisitType> VisitTypes { get; set; }
+        public DbSet<ClinicCompanyVisitType> ClinicCompanyVisitTypes { get; set; }
+        public DbSet<Expense> Expenses { get; set; }
+        public DbSet<OperationRecord> OperationRecords { get; set; }
+        public DbSet<SalesBill> SalesBills { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.ClinicSection;
 
 namespace HealthyPlusModel.OperationRecordSection
 {
@@ -16,5 +17,9 @@ namespace HealthyPlusModel.OperationRecordSection
         public int Count { get; set; }
         /// <summary>The price of one; the daily receipt replaces it in memory by the line total.</summary>
         public float Cost { get; set; }
+        public int ClinicBranchId { get; set; }
+        public ClinicBranch ClinicBranch { get; set; } = null!;
+        public string? Notes { get; set; }
+        public List<OperationRecordConsumable> OperationRecordConsumable { get; set; } = new();
     }
 }

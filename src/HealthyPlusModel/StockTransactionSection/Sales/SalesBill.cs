@@ -11,5 +11,9 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public int PatientId { get; set; }
         public Patient Patient { get; set; } = null!;
         public ICollection<SalesBillReceipt> SalesBillReceipt { get; set; } = new List<SalesBillReceipt>();
+        public int ClinicBranchId { get; set; }
+        public ClinicBranch ClinicBranch { get; set; } = null!;
+        public string? Notes { get; set; }
+        public List<SalesBillConsumable> SalesBillConsumable { get; set; } = new();
     }
 }
