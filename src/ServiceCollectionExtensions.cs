@@ -27,6 +27,9 @@ using HealthyPlusCommonHelper.BundleSection;
 using HealthyPlusCommonHelper.OperationSection;
 using HealthyPlusModel;
 using HealthyPlusPost.SMMControl;
+using ClinicService.MedicalStaffSection;
+using HealthyPlusCommonHelper.MedicalStaffSection;
+using HealthyPlusCommonHelper.PatientSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -125,6 +128,17 @@ namespace ClinicService
             services.AddScoped<IMoneyTransactionHelper, MoneyTransactionHelper>();
             services.AddScoped<IBranchOperationBalanceHelper, BranchOperationBalanceHelper>();
             services.AddScoped<IProfitLossReportService, ProfitLossReportService>();
+            // MedicalStaffSection (IPatientCommonHelper: only what DoctorService calls until PatientSection comes in)
+            services.AddScoped<IDoctorCommonHelper, DoctorCommonHelper>();
+            services.AddScoped<IDoctorOperationTimeCommonHelper, DoctorOperationTimeCommonHelper>();
+            services.AddScoped<IDoctorWorkingTimeCommonHelper, DoctorWorkingTimeCommonHelper>();
+            services.AddScoped<IPatientCommonHelper, PatientCommonHelper>();
+            services.AddScoped<IDoctorService, DoctorService>();
+            services.AddScoped<IDoctorMoneyTransactionService, DoctorMoneyTransactionService>();
+            services.AddScoped<IDoctorOperationRatioService, DoctorOperationRatioService>();
+            services.AddScoped<IDoctorOperationTimeService, DoctorOperationTimeService>();
+            services.AddScoped<IDoctorWorkingTimeService, DoctorWorkingTimeService>();
+            services.AddScoped<INurseService, NurseService>();
 
             return services;
         }

@@ -24,6 +24,8 @@ using ClinicModel.ClinicSection;
 using HealthyPlusCore.Models.ClinicSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.TuningSection;
+using ClinicModel.MedicalStaffSection;
+using HealthyPlusModel.MedicalStaffSection;
 
 namespace ClinicModel
 {
@@ -79,6 +81,19 @@ namespace ClinicModel
             CreateMap<Clinic, ClinicViewModel>();
             CreateMap<ClinicBank, ClinicBankViewModel>().ReverseMap();
             CreateMap<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>().ReverseMap();
+            // MedicalStaffSection (a doctor's child rows are added and edited one by one, not through the map)
+            CreateMap<Doctor, DoctorViewModel>().ReverseMap()
+                .ForMember(d => d.DoctorOperationRatio, o => o.Ignore())
+                .ForMember(d => d.DoctorOperationTime, o => o.Ignore())
+                .ForMember(d => d.DoctorWorkingTime, o => o.Ignore())
+                .ForMember(d => d.DoctorWorkingTimeException, o => o.Ignore());
+            CreateMap<DoctorOperationRatio, DoctorOperationRatioViewModel>().ReverseMap();
+            CreateMap<DoctorOperationTime, DoctorOperationTimeViewModel>().ReverseMap();
+            CreateMap<DoctorWorkingTime, DoctorWorkingTimeViewModel>().ReverseMap();
+            CreateMap<DoctorWorkingTimeException, DoctorWorkingTimeExceptionViewModel>().ReverseMap();
+            CreateMap<DoctorMoneyTransaction, DoctorMoneyTransactionViewModel>().ReverseMap();
+            CreateMap<SV_DoctorMoneyTransaction, SV_DoctorMoneyTransactionViewModel>();
+            CreateMap<Nurse, NurseViewModel>().ReverseMap();
         }
     }
 }

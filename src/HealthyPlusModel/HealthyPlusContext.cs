@@ -108,6 +108,14 @@ namespace HealthyPlusModel
             // OperationSection, BundleSection: the same for operation categories and bundles.
             modelBuilder.Entity<OperationCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
             modelBuilder.Entity<Bundle>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+            // MedicalStaffSection: a doctor has at most one login, and no two logins share a user name; the
+            // transactions' view joins the treatment record's note.
+            modelBuilder.Entity<Doctor>().HasOne(d => d.DoctorUser).WithOne().HasForeignKey<DoctorUser>(u => u.DoctorId);
+            modelBuilder.Entity<DoctorUser>().HasIndex(u => u.NormalizedUserName).IsUnique();
+            modelBuilder.Entity<SV_DoctorMoneyTransaction>().HasNoKey().ToSqlQuery(
+                @"SELECT t.DoctorMoneyTransactionId, t.Code, t.ClinicId, t.DoctorId, t.ClinicBranchId, t.ClinicLockerId, t.TransactionDate,
+                         t.[In], t.[Out], t.Notes, t.OperationRecordId, o.Notes AS OperationRecordNote
+                  FROM DoctorMoneyTransactions t LEFT JOIN OperationRecords o ON o.OperationRecordId = t.OperationRecordId");
         }
         // ClinicUserSection
         public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
@@ -128,5 +136,14 @@ namespace HealthyPlusModel
         public DbSet<Expense> Expenses { get; set; }
         public DbSet<OperationRecord> OperationRecords { get; set; }
         public DbSet<SalesBill> SalesBills { get; set; }
+        // MedicalStaffSection (Doctors and DoctorUsers stand above)
+        public DbSet<DoctorMoneyTransaction> DoctorMoneyTransactions { get; set; }
+        public DbSet<SV_DoctorMoneyTransaction> SV_DoctorMoneyTransaction { get; set; }
+        public DbSet<DoctorOperationRatio> DoctorOperationRatios { get; set; }
+        public DbSet<DoctorOperationTime> DoctorOperationTimes { get; set; }
+        public DbSet<DoctorWorkingTime> DoctorWorkingTimes { get; set; }
+        public DbSet<DoctorWorkingTimeException> DoctorWorkingTimeExceptions { get; set; }
+        public DbSet<DoctorMedicalSpeciality> DoctorMedicalSpecialities { get; set; }
+        public DbSet<Nurse> Nurses { get; set; }
     }
 }

@@ -2,7 +2,6 @@ using AutoMapper;
 using Chronicle.Services;
 using ClinicModel.MedicalStaffSection;
 using HealthyPlusCommonHelper;
-using HealthyPlusCommonHelper.FilterHelper;
 using HealthyPlusCore.Models;
 using HealthyPlusModel;
 using HealthyPlusModel.MedicalStaffSection;
@@ -226,7 +225,7 @@ namespace ClinicService.MedicalStaffSection
                     OperationName = s.Operation == null ? null : s.Operation.Name,
                     OperationCategoryName = s.OperationCategory == null ? null : s.OperationCategory.Name
                 }).
-                      Take(model.Take).Skip(model.Skip).ToListAsync();
+                      Skip(model.Skip).Take(model.Take).ToListAsync();
 
 
                 return searchResponse;

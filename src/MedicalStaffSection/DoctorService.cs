@@ -16,10 +16,7 @@ using HealthyPlusCore.Enums.Table;
 using HealthyPlusCommonHelper;
 using ClosedXML.Excel;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
-using ClinicModel.ClinicSection.AboutModels;
 using HealthyPlusCommonHelper.PatientSection;
-using HealthyPlusCore.Models.NotificationSection;
-using HealthyPlusModel.NotificationSection;
 
 namespace ClinicService.MedicalStaffSection
 {

@@ -47,7 +47,7 @@ public  class DoctorWorkingTimeService : BaseBusinessService<DoctorWorkingTime ,
                 s.Code,
                 DoctorName = s.Doctor == null ? null : s.Doctor.Name
             })
-            .Take(model.Take).Skip(model.Skip).ToListAsync();
+            .Skip(model.Skip).Take(model.Take).ToListAsync();
             return result;
         }
         catch (Exception ex)

@@ -1,4 +1,5 @@
 using ClinicModel.MedicalStaffSection;
+using HealthyPlusCore.Models;
 using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusCore.Models.MedicalStaffSection;
 using System.Threading.Tasks;

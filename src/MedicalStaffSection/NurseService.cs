@@ -36,7 +36,7 @@ public  class NurseService : BaseBusinessService<Nurse , NurseViewModel >, INurs
             var result = new SearchResponseViewModel();
             result.Total = await qurey.CountAsync();
             // Total is counted before paging. Only the paged entities are mapped to view models.
-            result.Data = Mapper.Map<List<ClinicModel.MedicalStaffSection.NurseViewModel>>(await qurey.Take(model.Take).Skip(model.Skip).ToListAsync());
+            result.Data = Mapper.Map<List<ClinicModel.MedicalStaffSection.NurseViewModel>>(await qurey.Skip(model.Skip).Take(model.Take).ToListAsync());
             return result;
         }
         catch (Exception ex)

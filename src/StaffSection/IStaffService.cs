@@ -1,5 +1,4 @@
 using ClinicModel.StaffSection;
-using HealthyPlusCore;
 using HealthyPlusCore.Models;
 using HealthyPlusModel.StaffSection;
 

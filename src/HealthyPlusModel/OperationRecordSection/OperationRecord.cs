@@ -1,6 +1,8 @@
 using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.DeviceSection;
+using HealthyPlusCore.Enums;
 
 namespace HealthyPlusModel.OperationRecordSection
 {
@@ -21,5 +23,14 @@ namespace HealthyPlusModel.OperationRecordSection
         public ClinicBranch ClinicBranch { get; set; } = null!;
         public string? Notes { get; set; }
         public List<OperationRecordConsumable> OperationRecordConsumable { get; set; } = new();
+        public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
+        public List<DeviceLaser> DeviceLaser { get; set; } = new();
+        public int? DoctorId { get; set; }
+        /// <summary>The patient is the doctor's own case: the doctor's ratio applies, else the center's.</summary>
+        public bool IsDoctorCase { get; set; }
+        public bool IsReturned { get; set; }
+        /// <summary>The doctor's share of the record and how it was worked out.</summary>
+        public float DoctorCost { get; set; }
+        public CalculationMethodDoctorRatioEnum? CalculationMethodDoctorRatio { get; set; }
     }
 }

@@ -1,0 +1,14 @@
+namespace ClinicModel.MedicalStaffSection
+{
+    public class NurseSearchModel
+    {
+        public string? NurseName { get; set; }
+        public string? Mobile { get; set; }
+        public string? Telephone { get; set; }
+        public string? Email { get; set; }
+        public int? GenderId { get; set; }
+        public int? Code { get; set; }
+        public int Skip { get; set; }
+        public int Take { get; set; }
+    }
+}

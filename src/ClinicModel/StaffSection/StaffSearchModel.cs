@@ -1,0 +1,6 @@
+namespace ClinicModel.StaffSection
+{
+    public class StaffSearchModel
+    {
+    }
+}
