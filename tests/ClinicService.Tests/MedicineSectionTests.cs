@@ -33,7 +33,7 @@ public class MedicineSectionTests : IDisposable
         var doses = f.Get<IMedicineDoseService>();
         Assert.Null(await doses.Insert(new MedicineDoseViewModel { Dose = "500 mg" }, C, U));
 
-        f.Seed(new DoctorUser { Id = "doctor-1", ClinicId = C, DoctorId = 1 });
+        f.Seed(new Doctor { DoctorId = 1, ClinicId = C }, new DoctorUser { Id = "doctor-1", ClinicId = C, DoctorId = 1 });
         var added = await doses.Insert(new MedicineDoseViewModel { Dose = "500 mg" }, C, U);
         await doses.Insert(new MedicineDoseViewModel { Dose = "1 tablet" }, C, U);
         Assert.Equal("doctor-1", f.Db.MedicineDoses.Single(d => d.Dose == "500 mg").CreatedId);
