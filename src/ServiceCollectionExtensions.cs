@@ -8,6 +8,8 @@ using ClinicService.MedicalOperationSection.CosmeticSection;
 using ClinicService.MedicalRepSection;
 using ClinicService.Setup;
 using ClinicService.ClinicUserSection;
+using HealthyPlusCore.Helpers;
+using HealthyPlusCore.Models.Security;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicSection.Helper;
 using ClinicService.TuningSection;
@@ -113,6 +115,9 @@ namespace ClinicService
             services.AddScoped<IBundleService, BundleService>();
             // ClinicUserSection
             services.AddScoped<IClinicUserService, ClinicUserService>();
+            services.AddOptions<TokenManagement>();
+            services.AddScoped<IAuthenticateService, AuthenticateService>();
+            services.AddScoped<IUserInterfaceService, UserInterfaceService>();
             // ClinicSection
             services.AddScoped<IClinicService, ClinicSection.ClinicService>();
             services.AddScoped<IClinicBranchService, ClinicBranchService>();

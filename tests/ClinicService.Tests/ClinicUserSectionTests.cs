@@ -3,13 +3,20 @@ using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Helpers;
 using HealthyPlusCore.Models.Security;
 using HealthyPlusModel.ClinicUserSection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.IdentityModel.Tokens;
+using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
+using System.Text;
+using System.Text.Json;
 
 namespace ClinicService.Tests;
 
 /// <summary>Clinic-user accounts through IClinicUserService, as sign-in and the other services call it.</summary>
 public class ClinicUserSectionTests : IDisposable
 {
-    private readonly ClinicFixture f = new();
+    private const string Secret = "a-test-key-of-at-least-32-characters";
+    private readonly ClinicFixture f = new(s => s.Configure<TokenManagement>(t => { t.Secret = Secret; t.Issuer = "clinic-test"; t.AccessExpiration = 1; t.RefreshExpiration = 7; }));
     private readonly IClinicUserService service;
 
     public ClinicUserSectionTests()
@@ -93,5 +100,64 @@ public class ClinicUserSectionTests : IDisposable
         var menu = await service.GetMenu(ClinicFixture.ClinicId, ClinicFixture.UserId);
 
         Assert.Equal("Bookings", Assert.Single(menu).Name);
+    }
+
+    /// <summary>The fixture's user as sign-in needs it: an active clinic, a password and one menu entry.</summary>
+    private void ReadyForSignIn()
+    {
+        f.Db.Clinics.Single().IsActive = true;
+        var user = f.Db.ClinicUsers.Single();
+        user.UserName = "sara";
+        user.PasswordHash = IdentityHelper.HashPassword("pass");
+        f.Seed(new Module { ModuleId = 1, Name = "Bookings" }, new ClinicUserModule { ClinicUserId = ClinicFixture.UserId, ClinicId = ClinicFixture.ClinicId, ModuleId = 1 });
+    }
+
+    [Fact]
+    public async Task SignInReturnsASignedTokenForTheUserWithItsBranchesRoomsLockersAndStocks()
+    {
+        ReadyForSignIn();
+        var auth = f.Get<IAuthenticateService>();
+
+        var result = await auth.IsAuthenticated(new TokenRequest { Username = "sara", Password = "pass" });
+
+        Assert.True(result.IsAuthenticated);
+        var token = result.AccessToken!;
+        var principal = new JwtSecurityTokenHandler().ValidateToken(token.Token, new TokenValidationParameters
+        {
+            IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(Secret)),
+            ValidIssuer = "clinic-test",
+            ValidateAudience = false
+        }, out _);
+        Assert.Equal(ClinicFixture.UserId, principal.FindFirstValue(ClaimTypes.NameIdentifier));
+        Assert.Equal("1", principal.FindFirstValue("ClinicId"));
+        Assert.Contains("\"ClinicBranchId\":1", JsonSerializer.Serialize(token.Branches));
+        Assert.Contains("\"ClinicRoomId\":1", JsonSerializer.Serialize(token.Rooms));
+        Assert.Contains("\"ClinicLockerId\":1", JsonSerializer.Serialize(token.Lockers));
+        Assert.Contains("\"ClinicStockId\":1", JsonSerializer.Serialize(token.Stocks));
+        Assert.Equal(token.Refresh!.Token, f.Db.ClinicUserRefreshTokens.Single().Token);
+        Assert.True((await auth.IsAuthenticated(f.Db.ClinicUsers.Single())).IsAuthenticated);
+    }
+
+    [Fact]
+    public async Task SignInFailsOnAWrongPasswordAnInactiveClinicOrAnEmptyMenu()
+    {
+        ReadyForSignIn();
+        var auth = f.Get<IAuthenticateService>();
+        var request = new TokenRequest { Username = "sara", Password = "pass" };
+
+        var wrong = await auth.IsAuthenticated(new TokenRequest { Username = "sara", Password = "other" });
+        Assert.False(wrong.IsAuthenticated);
+        Assert.Null(wrong.Message);
+
+        f.Db.Clinics.Single().IsActive = false;
+        f.Db.SaveChanges();
+        Assert.Equal("Clinic is not active or does not exist.", (await auth.IsAuthenticated(request)).Message);
+
+        f.Db.Clinics.Single().IsActive = true;
+        f.Db.ClinicUserModules.RemoveRange(f.Db.ClinicUserModules);
+        f.Db.SaveChanges();
+        var noMenu = await auth.IsAuthenticated(request);
+        Assert.False(noMenu.IsAuthenticated);
+        Assert.Equal("User does not have any menu assigned.", noMenu.Message);
     }
 }

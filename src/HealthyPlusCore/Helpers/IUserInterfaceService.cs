@@ -1,0 +1,7 @@
+namespace HealthyPlusCore.Helpers
+{
+    public interface IUserInterfaceService
+    {
+        Task Check(int clinicId);
+    }
+}
