@@ -15,6 +15,11 @@ using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusCommonHelper.MedicalOperationSection;
 using HealthyPlusCommonHelper.MedicalOperationSection.CosmeticSection;
 using HealthyPlusCore.Interface;
+using ClinicService.BookingSection;
+using ClinicService.BookingSection.Helper;
+using ClinicService.ManagementReportSection;
+using HealthyPlusCommonHelper.BookingSection;
+using HealthyPlusCommonHelper.MedicalStaffSection;
 using ClinicService.BundleSection;
 using ClinicService.DrugPriceSection;
 using ClinicService.DrugSection;
@@ -111,6 +116,14 @@ namespace ClinicService
             services.AddScoped<IBundleService, BundleService>();
             // ClinicUserSection
             services.AddScoped<IClinicUserService, ClinicUserService>();
+            // BookingSection, ManagementReportSection
+            services.AddScoped<IBookingCommonHelper, BookingCommonHelper>();
+            services.AddScoped<IDoctorWorkingTimeCommonHelper, DoctorWorkingTimeCommonHelper>();
+            services.AddScoped<IBookingHelper, BookingHelper>();
+            services.AddScoped<IBookingService, BookingService>();
+            services.AddScoped<IBookingStatusService, BookingStatusService>();
+            services.AddScoped<IManagementReportService, ManagementReportService>();
+            services.AddHostedService<BookingMessageWorker>();
 
             return services;
         }

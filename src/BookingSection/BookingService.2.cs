@@ -1,15 +1,9 @@
 using AutoMapper;
 using ClinicModel.BookingSection;
-using HealthyPlusCore.Governance.Storage.Interfaces;
-using HealthyPlusCore.Governance.Stream.Interfaces;
 using HealthyPlusCore.Helpers;
-using HealthyPlusCore.Interfaces.Messages;
 using HealthyPlusModel;
-using HealthyPlusModel.NotificationSection.Events;
-using HealthyPlusModel.NotificationSection.Notifications;
 using HealthyPlusModel.PatientSection;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Identity.Stores;
 using System;
 using System.Reflection.PortableExecutable;
 using System.Linq;
@@ -22,7 +16,7 @@ using System.Globalization;
 
 namespace ClinicService.BookingSection
 {
-    public class BookingService : BaseBusinessService<Booking, BookingViewModel>, IBookingService
+    public partial class BookingService : BaseBusinessService<Booking, BookingViewModel>, IBookingService
     {
         public async Task<(string ar, string en)> GetBookingMetaForEventAsync(BookingViewModel model)
         {

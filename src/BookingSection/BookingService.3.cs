@@ -7,31 +7,22 @@ using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.OperationSection;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
-using HealthyPlusPost;
 using Microsoft.Extensions.Configuration;
-using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using ClosedXML.Excel;
 using System.Data;
-using HealthyPlusModel.ReservationsSection;
-using HealthyPlusModel.General;
 using System.Text.Json.Serialization;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Net.Http;
-using HealthyPlusModel.InvoiceSection;
 using SixLabors.ImageSharp.Formats.Bmp;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using HealthyPlusModel.Authentication.Identity;
-using ClinicService.Authentication;
-using Chronicle;
 
 namespace ClinicService.BookingSection
 {

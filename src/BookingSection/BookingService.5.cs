@@ -1,15 +1,9 @@
 using AutoMapper;
 using ClinicModel.BookingSection;
-using ClinicModel.GeneralSection;
-using ClinicModel.PdfSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using Newtonsoft.Json;
-using QuestPDF;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
-using ClinicModel.ClinicSection;
-using HealthyPlusModel.BaseModels;
 using HealthyPlusModel.BookingSection;
 using HealthyPlusModel.ClinicSection;
 using System;
@@ -18,28 +12,14 @@ using System.Linq;
 using System.Threading.Tasks;
 using ZXing;
 using ZXing.Common;
-using HealthyPlusModel.ClinicHelperSection;
 using ClinicModel;
-using ClinicModel.NotificationSection;
-using HealthyPlusCore;
 using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.UserSection;
 using Microsoft.AspNetCore.Http;
 using HealthyPlusCore.Enums;
 using Microsoft.AspNetCore.Identity;
-using HealthyPlusModel.ApiRoute;
 using System.Net.Http;
-using ClinicModel.ApiRoute;
 using System.Security.Cryptography;
-using ClinicService.NotificationSection;
-using HealthyPlusModel.GeneralSection;
-using HealthyPlusModel.PaymentSection;
-using ClinicService.PdfSection;
-using ClinicService.GeneralSection;
-using HealthyPlusModel.ClinicWorkFlowSection;
-using ClinicService.BookingSection.Interface;
-using HealthyPlusModel.BookingSection.Query;
-using ClinicModel.ClinicWorkFlowSection;
 
 namespace ClinicService.BookingSection
 {

@@ -1,7 +1,8 @@
-using static HealthyPlusCommonHelper.GlobalConstants;
-
 using ClinicModel.BookingSection;
-using ClinicService.PatientSection;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Helpers;
+using HealthyPlusModel.BookingSection;
+using Microsoft.EntityFrameworkCore;
 
 namespace ClinicService.BookingSection;
 
@@ -12,7 +13,7 @@ public partial class BookingService : BaseBusinessService<Booking, BookingViewMo
     /// returns the sent and failed ones. The bookings argument is not read; the set is always
     /// reloaded from the database.
     /// </summary>
-    public async Task<object> SendManicReport(int clinicId, DateTime date, List<BookingViewModel> bookings, int clinicUserId, bool isScheduled = false)
+    public async Task<object> SendManicReport(int clinicId, DateTime date, List<BookingViewModel> bookings, string clinicUserId, bool isScheduled = false)
     {
         // The query matches Date exactly, so the time part must be cleared or nothing would match.
         date = date.ResetTime();

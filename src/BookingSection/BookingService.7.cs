@@ -8,18 +8,38 @@ using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using Chronicle.Enums;
 using Chronicle.Services;
+using ClinicService.BookingSection.Helper;
+using ClinicService.ClinicUserSection;
+using ClinicService.ManagementReportSection;
+using ClinicService.OperationSection;
+using HealthyPlusCommonHelper;
+using HealthyPlusCommonHelper.BookingSection;
 using HealthyPlusCommonHelper.Common;
+using HealthyPlusCommonHelper.MedicalStaffSection;
+using HealthyPlusCore.Enums;
 using System.Threading.Tasks;
 using HealthyPlusCore.Models.NotificationSection;
 
 namespace ClinicService.BookingSection;
 
-public partial class BookingService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IErrorLoggingService errorLogger, IErrorLoggingService errorLogger1, IHttpContextAccessor httpContextAccessor)
-    : BaseBusinessService<Booking, BookingViewModel>(db, externalLogService,
-        mapper, errorLogger, httpContextAccessor), IBookingService
+public partial class BookingService : BaseBusinessService<Booking, BookingViewModel>, IBookingService
 {
+    public BookingService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor,
+        IOperationService operationService, IClinicUserService clinicUserService, IBookingHelper bookingHelper, IBookingCommonHelper bookingCommonHelper,
+        IDoctorWorkingTimeCommonHelper doctorWorkingTimeCommonHelper, IMessageHelper messageHelper, IManagementReportService managementReportService)
+        : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
+    {
+        _httpContextAccessor = httpContextAccessor;
+        _operationService = operationService;
+        _clinicUserService = clinicUserService;
+        _bookingHelper = bookingHelper;
+        _bookingCommonHelper = bookingCommonHelper;
+        _doctorWorkingTimeCommonHelper = doctorWorkingTimeCommonHelper;
+        _messageHelper = messageHelper;
+        _managementReportService = managementReportService;
+    }
+
     #region Notification Works
 
     /// <summary>
@@ -46,11 +66,11 @@ public partial class BookingService(HealthyPlusContext db, IExternalApiLoggingSe
                         var pushNotification = new PushNotificationViewModel()
                         {
                             Title = "Someone book an appointment",
-                            Message = $"{requestModel.PatientName} has booked the appointment @ {requestModel.TokenNumber} of {requestModel.Doctor?.DoctorName}",
+                            Message = $"{requestModel.PatientName} has booked the appointment @ {requestModel.ReservationNumber} of {requestModel.DoctorName}",
                             IsAutoRedirect = true,
                             UserIds = [.. users],
                             RedirectUrl = requestModel.PatientTypeId == (int)PatientTypeEnum.WithCompleteProfile
-                                ? $"/appointment/pre-edit/{requestModel.Id}/{requestModel.BookingTypeId}"
+                                ? $"/appointment/pre-edit/{requestModel.BookingId}/{requestModel.BookingTypeId}"
                                 : $"appointment/invoice/{requestModel.ParentId}",
                         };
 
@@ -65,11 +85,11 @@ public partial class BookingService(HealthyPlusContext db, IExternalApiLoggingSe
                         var pushNotification = new PushNotificationViewModel()
                         {
                             Title = "Someone update an appointment",
-                            Message = $"{requestModel.PatientName} has update the appointment @ {requestModel.TokenNumber} of {requestModel.Doctor?.DoctorName}",
+                            Message = $"{requestModel.PatientName} has update the appointment @ {requestModel.ReservationNumber} of {requestModel.DoctorName}",
                             IsAutoRedirect = true,
                             UserIds = [.. users],
                             RedirectUrl = requestModel.PatientTypeId == (int)PatientTypeEnum.WithCompleteProfile
-                                ? $"/appointment/pre-edit/{requestModel.Id}/{requestModel.BookingTypeId}"
+                                ? $"/appointment/pre-edit/{requestModel.BookingId}/{requestModel.BookingTypeId}"
                                 : $"appointment/invoice/{requestModel.ParentId}",
                         };
 
@@ -82,9 +102,7 @@ public partial class BookingService(HealthyPlusContext db, IExternalApiLoggingSe
         }
         catch (Exception ex)
         {
-            // The error goes both to the error logger and through SaveErrorSyncAsync.
-            await ErrorLogger.LogErrorAsync(ex);
-            await SaveErrorSyncAsync(ex);
+            await LogError(ex, requestModel);
         }
     }
 

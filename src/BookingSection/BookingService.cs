@@ -88,7 +88,7 @@ namespace ClinicService.BookingSection
 
                 if (check)
                 {
-                    model.StatusLog = await LoadBookingHistoryForUi(entity.BookingId, clinicId);
+                    model.StatusLog = await GetBookingTimelineAsync(entity.BookingId, clinicId);
                 }
                 return model;
             }
@@ -158,7 +158,7 @@ namespace ClinicService.BookingSection
 
                 await _bookingCommonHelper.Insert(booking, model.OperationList, clinicId, UserTypeEnum.Clinic, clinicUserId);
 
-                (string oldInfo, string newInfo) = await BuildBookingCreatedSummary(model, clinicId);
+                (string oldInfo, string newInfo) = await GetBookingMetaForEventAsync(model);
                 await AddBookingHistoryLog(booking.BookingId, clinicId, clinicUserId, UserTypeEnum.Clinic, "Created", oldInfo, newInfo);
 
                 await db.SaveChangesAsync();
@@ -263,7 +263,7 @@ namespace ClinicService.BookingSection
                 await SyncBookingBranchFromRoom(model, clinicId);
 
                 // Snapshot meaningful changes before the base edit updates the `booking` entity.
-                (string oldInfo, string newInfo)? historySummary = await BuildBookingEditSummary(booking, model, oldOperationIds, clinicId);
+                (string oldInfo, string newInfo)? historySummary = await BuildBookingUpdateChangesAsync(booking, model, oldOperationIds);
 
                 if (model.BookingStatusId != booking.BookingStatusId)
                 {
@@ -271,7 +271,7 @@ namespace ClinicService.BookingSection
                     {
                         Code = await NextCode<BookingStatusLog>(clinicId),
                         BookingId = booking.BookingId,
-                        BookingStatusId = booking.BookingStatusId,
+                        BookingStatusId = model.BookingStatusId,
                         CreatedDate = DateTime.UtcNow,
                         CreatedId = clinicUserId,
                         ClinicId = clinicId,
@@ -392,6 +392,7 @@ namespace ClinicService.BookingSection
                         break;
                 }
                 await ApplyIntermediateStatusTimeMode(booking, bookingStatusId, bookingId, clinicId);
+                int oldStatusId = booking.BookingStatusId;
                 booking.BookingStatusId = bookingStatusId;
                 BookingStatusLog bookingStatusLog = new()
                 {
@@ -404,6 +405,17 @@ namespace ClinicService.BookingSection
                     CreatedByType = UserTypeEnum.Clinic
                 };
                 await db.BookingStatusLogs.AddAsync(bookingStatusLog);
+
+                // Both names come back in one query; the fallbacks below print the raw id when a
+                // status row is missing, so a missing row never stops the change.
+                var statuses = await db.BookingStatuses.Where(s => s.BookingStatusId == oldStatusId || s.BookingStatusId == bookingStatusId)
+                    .Select(s => new { s.BookingStatusId, s.NameAr, s.NameEn }).ToListAsync();
+                var oldStatus = statuses.FirstOrDefault(s => s.BookingStatusId == oldStatusId);
+                var newStatus = statuses.FirstOrDefault(s => s.BookingStatusId == bookingStatusId);
+
+                await AddBookingHistoryLog(booking.BookingId, clinicId, clinicUserId, UserTypeEnum.Clinic, "StatusChanged",
+                    $"تغيير الحالة من [{oldStatus?.NameAr ?? oldStatusId.ToString()}] إلى [{newStatus?.NameAr ?? bookingStatusId.ToString()}]",
+                    $"Status changed from [{oldStatus?.NameEn ?? oldStatusId.ToString()}] to [{newStatus?.NameEn ?? bookingStatusId.ToString()}]");
                 await db.SaveChangesAsync();
                 await transaction.CommitAsync();
 

@@ -5,7 +5,6 @@ using ClinicService.ManagementReportSection;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Models;
 using HealthyPlusCore.Models.BookingSection;
-using HealthyPlusCore.Models.ManagementReportSection;
 using HealthyPlusModel.BookingSection;
 using HealthyPlusModel.ManagementReportSection;
 

@@ -21,6 +21,9 @@ using ClinicModel.ClinicUserSection;
 using HealthyPlusCore.Models.Security;
 using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.TuningSection;
+using ClinicModel.BookingSection;
+using HealthyPlusCore.Models.BookingSection;
+using HealthyPlusModel.BookingSection;
 
 namespace ClinicModel
 {
@@ -72,6 +75,10 @@ namespace ClinicModel
             // ClinicUserSection
             CreateMap<ClinicUser, ClinicUserViewModel>();
             CreateMap<ClinicUserRefreshToken, RefreshTokenDto>();
+            // BookingSection (no ReverseMap: it would turn DoctorName back into a new Doctor)
+            CreateMap<Booking, BookingViewModel>();
+            CreateMap<BookingViewModel, Booking>();
+            CreateMap<BookingStatus, BookingStatusViewModel>();
         }
     }
 }

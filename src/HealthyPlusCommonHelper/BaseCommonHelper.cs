@@ -5,6 +5,7 @@ using HealthyPlusCore.Enums;
 using HealthyPlusCore.Interface;
 using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
 using HealthyPlusModel;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -76,6 +77,27 @@ namespace HealthyPlusCommonHelper
             {
                 throw new CustomException("Custom packages are not enabled for this clinic");
             }
+        }
+
+        /// <summary>
+        /// A name as it is stored and searched: trimmed, single-spaced, lower case, Arabic
+        /// diacritics and tatweel dropped and the letter variants folded (أ إ آ to ا, ة to ه, ى to ي).
+        /// </summary>
+        public static string SearchName(string? name)
+        {
+            var value = Regex.Replace(name ?? "", "[\u064B-\u0652\u0640]", "");
+            value = Regex.Replace(value, "[\u0623\u0625\u0622]", "\u0627").Replace('\u0629', '\u0647').Replace('\u0649', '\u064A');
+            return Regex.Replace(value.Trim(), "\\s+", " ").ToLowerInvariant();
+        }
+
+        /// <summary>
+        /// The credentials of the clinic's first active WhatsApp sender, or null when it has none.
+        /// </summary>
+        public async Task<MessagingCredentialsConfig?> ClinicSenderCredentials(int clinicId)
+        {
+            return await db.ClinicSmmSenders.Where(s => s.ClinicId == clinicId && s.IsActive).OrderBy(s => s.ClinicSmmSenderId)
+                .Select(s => new MessagingCredentialsConfig { SMMControlInstanceId = s.InstanceId, SMMControlAccessToken = s.AccessToken })
+                .FirstOrDefaultAsync();
         }
     }
 }

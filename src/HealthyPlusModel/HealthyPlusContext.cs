@@ -1,3 +1,4 @@
+using HealthyPlusModel.BookingSection;
 using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
@@ -14,6 +15,10 @@ using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.TuningSection;
+using HealthyPlusModel.ManagementReportSection;
+using HealthyPlusModel.UserSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusCore.Enums.Table;
 using Microsoft.EntityFrameworkCore;
 
 namespace HealthyPlusModel
@@ -105,6 +110,14 @@ namespace HealthyPlusModel
             // OperationSection, BundleSection: the same for operation categories and bundles.
             modelBuilder.Entity<OperationCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
             modelBuilder.Entity<Bundle>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+            // BookingSection: the fixed status list (BookingStatusEnum); ChangeBookingStatus goes by the names.
+            modelBuilder.Entity<BookingStatus>().HasData(
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Booked, Name = "Booked", NameEn = "Booked", NameAr = "محجوز" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Confirmed, Name = "Confirmed", NameEn = "Confirmed", NameAr = "مؤكد" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Done, Name = "Done", NameEn = "Done", NameAr = "تم" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.NoShow, Name = "No Show", NameEn = "No Show", NameAr = "لم يحضر" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Canceled, Name = "Canceled", NameEn = "Canceled", NameAr = "ملغي" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Delegated, Name = "Delegated", NameEn = "Delegated", NameAr = "مؤجل" });
         }
         // ClinicUserSection
         public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
@@ -113,5 +126,15 @@ namespace HealthyPlusModel
         public DbSet<Module> Modules { get; set; }
         public DbSet<ClinicUserModule> ClinicUserModules { get; set; }
         public DbSet<ClinicUserMedicalOperationType> ClinicUserMedicalOperationTypes { get; set; }
+        // BookingSection, ManagementReportSection (ClinicRooms: only the room members bookings use)
+        public DbSet<Booking> Bookings { get; set; }
+        public DbSet<BookingOperation> BookingOperations { get; set; }
+        public DbSet<BookingStatus> BookingStatuses { get; set; }
+        public DbSet<BookingStatusLog> BookingStatusLogs { get; set; }
+        public DbSet<BookingHistoryLog> BookingHistoryLogs { get; set; }
+        public DbSet<ManagementReportLog> ManagementReportLogs { get; set; }
+        public DbSet<PatientUser> PatientUsers { get; set; }
+        public DbSet<ClinicRoom> ClinicRooms { get; set; }
+        public DbSet<OperationRecord> OperationRecords { get; set; }
     }
 }

@@ -15,5 +15,13 @@ namespace HealthyPlusCore.Helpers
             var value = date.Value;
             return new DateTime(value.Year, value.Month, value.Day, hours, minutes, seconds, milliseconds, value.Kind);
         }
+
+        /// <summary>
+        /// The same day at midnight.
+        /// </summary>
+        public static DateTime ResetTime(this DateTime date)
+        {
+            return date.Date;
+        }
     }
 }

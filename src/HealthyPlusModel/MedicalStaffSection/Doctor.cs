@@ -4,6 +4,8 @@ namespace HealthyPlusModel.MedicalStaffSection
     {
         public int DoctorId { get; set; }
         public string Name { get; set; } = "";
+        public string? NameAr { get; set; }
+        public string? NameEn { get; set; }
         public bool IsActive { get; set; }
         public bool AcceptsRepVisits { get; set; }
     }

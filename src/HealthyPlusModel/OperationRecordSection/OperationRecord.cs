@@ -8,6 +8,7 @@ namespace HealthyPlusModel.OperationRecordSection
         public int OperationRecordId { get; set; }
         public DateTime OperationDate { get; set; }
         public int PatientId { get; set; }
+        public int DoctorId { get; set; }
         public int OperationId { get; set; }
         public decimal? FinalTotal { get; set; }
 

@@ -11,6 +11,7 @@ namespace HealthyPlusModel.PatientSection
         public string? ThirdName { get; set; }
         public string? FourthName { get; set; }
         public string? Mobile { get; set; }
+        public string? Mobile2 { get; set; }
         public int? PatientClassificationId { get; set; }
 
         public List<OperationRecord> OperationRecord { get; set; } = new();

@@ -1,0 +1,6 @@
+using HealthyPlusCore.Models.BookingSection;
+using HealthyPlusModel.BookingSection;
+
+namespace ClinicService.BookingSection;
+
+public interface IBookingStatusService : IBaseSystemLookupService<BookingStatus, BookingStatusViewModel>;

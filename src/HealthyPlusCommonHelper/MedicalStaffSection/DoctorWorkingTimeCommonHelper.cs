@@ -1,0 +1,6 @@
+namespace HealthyPlusCommonHelper.MedicalStaffSection
+{
+    public class DoctorWorkingTimeCommonHelper : IDoctorWorkingTimeCommonHelper
+    {
+    }
+}
