@@ -6,7 +6,7 @@ namespace ClinicService.BookingSection;
 public partial class BookingService
 {
     /// <summary>
-    /// Adds one timeline event of the booking, saved with the caller's next SaveChanges.
+    /// Adds and saves one timeline event of the booking (inside the caller's transaction, if any).
     /// </summary>
     private async Task AddBookingHistoryLog(int? bookingId, int clinicId, string? clinicUserId, UserTypeEnum createdByType, string eventType, string? summaryAr, string? summaryEn)
     {
@@ -22,5 +22,6 @@ public partial class BookingService
             CreatedDate = DateTime.UtcNow,
             CreatedByType = createdByType
         });
+        await db.SaveChangesAsync();
     }
 }
