@@ -142,7 +142,12 @@ public class BookingSectionTests : IAsyncLifetime
         Assert.Equal("تغيير الحالة من [محجوز] إلى [تم]", timeline[0].Description);
         Assert.StartsWith("إنشاء حجز", timeline[1].Description);
         Assert.NotNull((await f.Db.Bookings.SingleAsync()).DoneDate);
-        Assert.Equal((int)BookingStatusEnum.Done, (await f.Db.BookingStatusLogs.SingleAsync()).BookingStatusId);
+
+        // An edit that changes the status logs the status it moves to, as ChangeBookingStatus does.
+        done.BookingStatusId = (int)BookingStatusEnum.NoShow;
+        var edited = (await Bookings.Edit(done, Clinic, User))!;
+        Assert.Equal(new[] { (int)BookingStatusEnum.Done, (int)BookingStatusEnum.NoShow }, f.Db.BookingStatusLogs.OrderBy(s => s.BookingStatusLogId).Select(s => s.BookingStatusId));
+        Assert.StartsWith("تغيير الحالة من [تم] إلى [لم يحضر]", ((List<BookingLogViewModel>)edited.StatusLog!)[0].Description);
     }
 
     [Fact] // BOOK-3
