@@ -19,6 +19,11 @@ using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusCommonHelper.MedicalOperationSection;
 using HealthyPlusCommonHelper.MedicalOperationSection.CosmeticSection;
 using HealthyPlusCore.Interface;
+using ClinicService.BookingSection;
+using ClinicService.BookingSection.Helper;
+using ClinicService.ManagementReportSection;
+using HealthyPlusCommonHelper.BookingSection;
+using HealthyPlusCommonHelper.MedicalStaffSection;
 using ClinicService.BundleSection;
 using ClinicService.DrugPriceSection;
 using ClinicService.DrugSection;
@@ -130,6 +135,14 @@ namespace ClinicService
             services.AddScoped<IMoneyTransactionHelper, MoneyTransactionHelper>();
             services.AddScoped<IBranchOperationBalanceHelper, BranchOperationBalanceHelper>();
             services.AddScoped<IProfitLossReportService, ProfitLossReportService>();
+            // BookingSection, ManagementReportSection
+            services.AddScoped<IBookingCommonHelper, BookingCommonHelper>();
+            services.AddScoped<IDoctorWorkingTimeCommonHelper, DoctorWorkingTimeCommonHelper>();
+            services.AddScoped<IBookingHelper, BookingHelper>();
+            services.AddScoped<IBookingService, BookingService>();
+            services.AddScoped<IBookingStatusService, BookingStatusService>();
+            services.AddScoped<IManagementReportService, ManagementReportService>();
+            services.AddHostedService<BookingMessageWorker>();
 
             return services;
         }

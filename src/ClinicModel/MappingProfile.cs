@@ -24,6 +24,9 @@ using ClinicModel.ClinicSection;
 using HealthyPlusCore.Models.ClinicSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.TuningSection;
+using ClinicModel.BookingSection;
+using HealthyPlusCore.Models.BookingSection;
+using HealthyPlusModel.BookingSection;
 
 namespace ClinicModel
 {
@@ -79,6 +82,10 @@ namespace ClinicModel
             CreateMap<Clinic, ClinicViewModel>();
             CreateMap<ClinicBank, ClinicBankViewModel>().ReverseMap();
             CreateMap<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>().ReverseMap();
+            // BookingSection (no ReverseMap: it would turn DoctorName back into a new Doctor)
+            CreateMap<Booking, BookingViewModel>();
+            CreateMap<BookingViewModel, Booking>();
+            CreateMap<BookingStatus, BookingStatusViewModel>();
         }
     }
 }
