@@ -24,6 +24,9 @@ using ClinicModel.ClinicSection;
 using HealthyPlusCore.Models.ClinicSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.TuningSection;
+using ClinicModel.BookingSection;
+using HealthyPlusCore.Models.BookingSection;
+using HealthyPlusModel.BookingSection;
 using ClinicModel.MedicalStaffSection;
 using HealthyPlusModel.MedicalStaffSection;
 
@@ -81,6 +84,10 @@ namespace ClinicModel
             CreateMap<Clinic, ClinicViewModel>();
             CreateMap<ClinicBank, ClinicBankViewModel>().ReverseMap();
             CreateMap<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>().ReverseMap();
+            // BookingSection (no ReverseMap: it would turn DoctorName back into a new Doctor)
+            CreateMap<Booking, BookingViewModel>();
+            CreateMap<BookingViewModel, Booking>();
+            CreateMap<BookingStatus, BookingStatusViewModel>();
             // MedicalStaffSection (a doctor's child rows are added and edited one by one, not through the map)
             CreateMap<Doctor, DoctorViewModel>().ReverseMap()
                 .ForMember(d => d.DoctorOperationRatio, o => o.Ignore())

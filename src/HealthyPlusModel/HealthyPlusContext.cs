@@ -1,3 +1,4 @@
+using HealthyPlusModel.BookingSection;
 using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
@@ -17,6 +18,9 @@ using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusModel.TuningSection;
+using HealthyPlusModel.ManagementReportSection;
+using HealthyPlusModel.UserSection;
+using HealthyPlusCore.Enums.Table;
 using Microsoft.EntityFrameworkCore;
 
 namespace HealthyPlusModel
@@ -108,6 +112,14 @@ namespace HealthyPlusModel
             // OperationSection, BundleSection: the same for operation categories and bundles.
             modelBuilder.Entity<OperationCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
             modelBuilder.Entity<Bundle>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+            // BookingSection: the fixed status list (BookingStatusEnum); ChangeBookingStatus goes by the names.
+            modelBuilder.Entity<BookingStatus>().HasData(
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Booked, Name = "Booked", NameEn = "Booked", NameAr = "محجوز" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Confirmed, Name = "Confirmed", NameEn = "Confirmed", NameAr = "مؤكد" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Done, Name = "Done", NameEn = "Done", NameAr = "تم" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.NoShow, Name = "No Show", NameEn = "No Show", NameAr = "لم يحضر" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Canceled, Name = "Canceled", NameEn = "Canceled", NameAr = "ملغي" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Delegated, Name = "Delegated", NameEn = "Delegated", NameAr = "مؤجل" });
             // MedicalStaffSection: a doctor has at most one login, and no two logins share a user name; the
             // transactions' view joins the treatment record's note.
             modelBuilder.Entity<Doctor>().HasOne(d => d.DoctorUser).WithOne().HasForeignKey<DoctorUser>(u => u.DoctorId);
@@ -136,6 +148,15 @@ namespace HealthyPlusModel
         public DbSet<Expense> Expenses { get; set; }
         public DbSet<OperationRecord> OperationRecords { get; set; }
         public DbSet<SalesBill> SalesBills { get; set; }
+        // BookingSection, ManagementReportSection (ClinicRooms: only the room members bookings use)
+        public DbSet<Booking> Bookings { get; set; }
+        public DbSet<BookingOperation> BookingOperations { get; set; }
+        public DbSet<BookingStatus> BookingStatuses { get; set; }
+        public DbSet<BookingStatusLog> BookingStatusLogs { get; set; }
+        public DbSet<BookingHistoryLog> BookingHistoryLogs { get; set; }
+        public DbSet<ManagementReportLog> ManagementReportLogs { get; set; }
+        public DbSet<PatientUser> PatientUsers { get; set; }
+        public DbSet<ClinicRoom> ClinicRooms { get; set; }
         // MedicalStaffSection (Doctors and DoctorUsers stand above)
         public DbSet<DoctorMoneyTransaction> DoctorMoneyTransactions { get; set; }
         public DbSet<SV_DoctorMoneyTransaction> SV_DoctorMoneyTransaction { get; set; }

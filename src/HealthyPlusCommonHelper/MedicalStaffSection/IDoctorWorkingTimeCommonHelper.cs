@@ -1,7 +1,7 @@
 namespace HealthyPlusCommonHelper.MedicalStaffSection
 {
     /// <summary>
-    /// The doctors' working times, for the services that book them; no member is called yet.
+    /// Doctor working-time helper that BookingService holds; it calls no member of it yet.
     /// </summary>
     public interface IDoctorWorkingTimeCommonHelper
     {

@@ -11,6 +11,7 @@ namespace HealthyPlusModel.OperationRecordSection
         public int OperationRecordId { get; set; }
         public DateTime OperationDate { get; set; }
         public int PatientId { get; set; }
+        public int DoctorId { get; set; }
         public int OperationId { get; set; }
         public decimal? FinalTotal { get; set; }
 
@@ -25,7 +26,6 @@ namespace HealthyPlusModel.OperationRecordSection
         public List<OperationRecordConsumable> OperationRecordConsumable { get; set; } = new();
         public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
         public List<DeviceLaser> DeviceLaser { get; set; } = new();
-        public int? DoctorId { get; set; }
         /// <summary>The patient is the doctor's own case: the doctor's ratio applies, else the center's.</summary>
         public bool IsDoctorCase { get; set; }
         public bool IsReturned { get; set; }
