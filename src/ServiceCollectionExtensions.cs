@@ -11,6 +11,10 @@ using ClinicService.ClinicUserSection;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicSection.Helper;
 using ClinicService.TuningSection;
+using ClinicService.ExpenseSection;
+using ClinicService.LoyaltySection;
+using ClinicService.SupplierSection;
+using ClinicService.SupplierSection.Helper;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Enums;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
@@ -125,6 +129,14 @@ namespace ClinicService
             services.AddScoped<IMoneyTransactionHelper, MoneyTransactionHelper>();
             services.AddScoped<IBranchOperationBalanceHelper, BranchOperationBalanceHelper>();
             services.AddScoped<IProfitLossReportService, ProfitLossReportService>();
+            // ExpenseSection, SupplierSection, LoyaltySection
+            services.AddScoped<IExpenseCategoryService, ExpenseCategoryService>();
+            services.AddScoped<IExpenseService, ExpenseService>();
+            services.AddScoped<ISupplierCompanyService, SupplierCompanyService>();
+            services.AddScoped<ISupplierMoneyTransactionService, SupplierMoneyTransactionService>();
+            services.AddScoped<ISupplierHelper, SupplierHelper>();
+            services.AddScoped<ISuppliersStatisticsHelper, SuppliersStatisticsHelper>();
+            services.AddScoped<ILoyaltyService, LoyaltyService>();
 
             return services;
         }

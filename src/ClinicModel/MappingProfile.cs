@@ -24,6 +24,12 @@ using ClinicModel.ClinicSection;
 using HealthyPlusCore.Models.ClinicSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.TuningSection;
+using ClinicModel.ExpenseSection;
+using ClinicModel.LoyaltySection;
+using ClinicModel.SupplierSection;
+using HealthyPlusModel.ExpenseSection;
+using HealthyPlusModel.LoyaltySection;
+using HealthyPlusModel.SupplierSection;
 
 namespace ClinicModel
 {
@@ -79,6 +85,12 @@ namespace ClinicModel
             CreateMap<Clinic, ClinicViewModel>();
             CreateMap<ClinicBank, ClinicBankViewModel>().ReverseMap();
             CreateMap<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>().ReverseMap();
+            // ExpenseSection, SupplierSection, LoyaltySection
+            CreateMap<ExpenseCategory, ExpenseCategoryViewModel>().ReverseMap();
+            CreateMap<Expense, ExpenseViewModel>().ReverseMap();
+            CreateMap<SupplierCompany, SupplierCompanyViewModel>().ReverseMap();
+            CreateMap<SupplierMoneyTransaction, SupplierMoneyTransactionViewModel>().ReverseMap();
+            CreateMap<LoyaltyOperationCategoryRate, LoyaltyOperationCategoryRateViewModel>().ReverseMap();
         }
     }
 }

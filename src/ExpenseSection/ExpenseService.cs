@@ -1,9 +1,6 @@
-using ClinicModel.CodeGenerateSection;
 using ClinicModel.ExpenseSection;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicUserSection;
-using ClinicService.CodeGenerateSection;
-using HealthyPlusCommonHelper.AI;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Models;
 using HealthyPlusModel;

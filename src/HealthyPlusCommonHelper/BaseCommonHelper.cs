@@ -85,5 +85,21 @@ namespace HealthyPlusCommonHelper
         {
             return (await ClinicConfig<GeneralConfig>(clinicId, ClinicConfigTypeEnum.General)).ClinicDayStartHour;
         }
+
+        /// <summary>
+        /// GetClinicDayStartHour for callers that are not async.
+        /// </summary>
+        public int GetClinicDayStartHourSync(int clinicId)
+        {
+            return GetClinicDayStartHour(clinicId).GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// The static form of <see cref="BaseCommonHelperExtensions.ToBusinessDayRange"/>.
+        /// </summary>
+        public static (DateTime? From, DateTime? To) ToBusinessDayRange(DateTime? from, DateTime? to, int dayStartHour)
+        {
+            return BaseCommonHelperExtensions.ToBusinessDayRange(from, to, dayStartHour);
+        }
     }
 }

@@ -17,6 +17,9 @@ using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusModel.TuningSection;
+using HealthyPlusModel.LoyaltySection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
+using HealthyPlusModel.SupplierSection;
 using Microsoft.EntityFrameworkCore;
 
 namespace HealthyPlusModel
@@ -108,6 +111,8 @@ namespace HealthyPlusModel
             // OperationSection, BundleSection: the same for operation categories and bundles.
             modelBuilder.Entity<OperationCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
             modelBuilder.Entity<Bundle>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+            // ExpenseSection: the same for expense categories.
+            modelBuilder.Entity<ExpenseCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
         }
         // ClinicUserSection
         public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
@@ -128,5 +133,16 @@ namespace HealthyPlusModel
         public DbSet<Expense> Expenses { get; set; }
         public DbSet<OperationRecord> OperationRecords { get; set; }
         public DbSet<SalesBill> SalesBills { get; set; }
+        // ExpenseSection, SupplierSection, LoyaltySection
+        public DbSet<ExpenseCategory> ExpenseCategories { get; set; }
+        public DbSet<Supplier> Suppliers { get; set; }
+        public DbSet<SupplierCompany> SupplierCompanies { get; set; }
+        public DbSet<SupplierMoneyTransaction> SupplierMoneyTransactions { get; set; }
+        public DbSet<SupplierBankCheck> SupplierBankChecks { get; set; }
+        public DbSet<LoyaltyOperationCategoryRate> LoyaltyOperationCategoryRates { get; set; }
+        public DbSet<PatientLoyaltyPointTransaction> PatientLoyaltyPointTransactions { get; set; }
+        public DbSet<PatientMoneyPackage> PatientMoneyPackages { get; set; }
+        public DbSet<OperationRecordReceipt> OperationRecordReceipts { get; set; }
+        public DbSet<SalesBillReceipt> SalesBillReceipts { get; set; }
     }
 }

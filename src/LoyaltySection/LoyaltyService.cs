@@ -1,6 +1,5 @@
 using AutoMapper;
 using Chronicle.ExceptionManagement;
-using Chronicle.Models;
 using Chronicle.Services;
 using ClinicModel.LoyaltySection;
 using ClinicService.ClinicSection;
@@ -247,14 +246,14 @@ namespace ClinicService.LoyaltySection
 
                 // 1) create clinic money transaction Expense - Redemption
                 var clinicTx = await clinicMoneyTransactionService.Insert(
-                    value: 0,
-                    valueRedemption: egp,
+                    In: 0,
+                    Out: egp,
                     transactionDate: model.TransactionDate,
                     clinicLockerId: config.RedemptionClinicLockerId.Value,
                     clinicBranchId: model.ClinicBranchId,
                     clinicId: clinicId,
                     clinicUserId: clinicUserId,
-                    clinicMoneyTransactionTypeId: ClinicMoneyTransactionTypeEnum.ExpenseLoyaltyRedemption
+                    type: ClinicMoneyTransactionTypeEnum.ExpenseLoyaltyRedemption
                 );
 
                 // 2) create patient money package for redemption

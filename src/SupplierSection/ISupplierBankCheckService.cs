@@ -1,5 +1,4 @@
 using ClinicModel.SupplierSection;
-using HealthyPlusCore;
 using HealthyPlusCore.Models;
 using HealthyPlusModel.SupplierSection;
 

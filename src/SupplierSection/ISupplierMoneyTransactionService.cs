@@ -1,12 +1,8 @@
 using AutoMapper;
-using Chronicle;
 using ClinicModel.SupplierSection;
-using ClinicService.PathologySection;
 using ClinicService.SupplierSection.Helper;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Models;
-using HealthyPlusModel.PathologySection;
-using HealthyPlusModel.SaleSection;
 using HealthyPlusModel.SupplierSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

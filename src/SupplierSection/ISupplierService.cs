@@ -3,7 +3,6 @@ using ClinicModel.SupplierSection;
 using ClinicService.SupplierSection.Helper;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Models;
-using HealthyPlusModel.PathologySection;
 using HealthyPlusModel.SupplierSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

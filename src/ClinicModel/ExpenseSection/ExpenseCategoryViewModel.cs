@@ -6,5 +6,7 @@ namespace ClinicModel.ExpenseSection
     {
         public int ExpenseCategoryId { get; set; }
         public int? Code { get; set; }
+        public string Name { get; set; } = "";
+        public int? ParentId { get; set; }
     }
 }

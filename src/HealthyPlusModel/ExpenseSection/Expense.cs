@@ -1,4 +1,5 @@
 using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.ClinicUserSection;
 
 namespace HealthyPlusModel.ExpenseSection
 {
@@ -14,5 +15,9 @@ namespace HealthyPlusModel.ExpenseSection
         public ClinicBranch ClinicBranch { get; set; } = null!;
         public int ClinicLockerId { get; set; }
         public ClinicLocker ClinicLocker { get; set; } = null!;
+        /// <summary>The cash book withdrawal that paid this expense.</summary>
+        public int ClinicMoneyTransactionId { get; set; }
+        public ClinicUser? Created { get; set; }
+        public ClinicUser? Modified { get; set; }
     }
 }

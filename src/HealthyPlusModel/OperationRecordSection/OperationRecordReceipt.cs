@@ -1,7 +1,13 @@
 namespace HealthyPlusModel.OperationRecordSection
 {
-    public class OperationRecordReceipt
+    /// <summary>
+    /// A payment made against a treatment (operation record).
+    /// </summary>
+    public class OperationRecordReceipt : BasicClinicUserTable
     {
         public int OperationRecordReceiptId { get; set; }
+        public int OperationRecordId { get; set; }
+        public OperationRecord OperationRecord { get; set; } = null!;
+        public float Paid { get; set; }
     }
 }

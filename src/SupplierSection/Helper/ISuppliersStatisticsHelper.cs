@@ -1,5 +1,4 @@
 using ClinicModel.SupplierSection;
-using HealthyPlusModel.PathologySection;
 using Microsoft.EntityFrameworkCore;
 using System.Threading.Tasks;
 

@@ -1,12 +1,9 @@
 using AutoMapper;
-using Chronicle.Models;
 using Chronicle.Services;
 using ClinicModel;
-using ClinicService.Common;
 using ClinicService.SupplierSection;
 using ClinicService.SupplierSection.Helper;
 using HealthyPlusModel;
-using HealthyPlusModel.PatientSection.Patient;
 using HealthyPlusModel.SupplierSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.CSharp.RuntimeBinder;

@@ -5,7 +5,6 @@ using Chronicle.Services;
 using HealthyPlusCore.Enums;
 using HealthyPlusModel.SupplierSection;
 using Microsoft.AspNetCore.Http;
-using HealthyPlusCommonHelper.HealthyPlusFile.Models;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using ClosedXML.Excel;
 using HealthyPlusModel;

@@ -7,6 +7,7 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
     {
         public int SalesBillReceiptId { get; set; }
         public int SalesBillId { get; set; }
+        public SalesBill SalesBill { get; set; } = null!;
         public float Paid { get; set; }
     }
 }

@@ -1,0 +1,10 @@
+using HealthyPlusCore.Interface;
+
+namespace ClinicModel.SupplierSection
+{
+    public class SupplierBankCheckViewModel : ICodeInterface
+    {
+        public int? SupplierBankCheckId { get; set; }
+        public int? Code { get; set; }
+    }
+}

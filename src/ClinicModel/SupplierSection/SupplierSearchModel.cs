@@ -1,0 +1,6 @@
+namespace ClinicModel.SupplierSection
+{
+    public class SupplierSearchModel
+    {
+    }
+}

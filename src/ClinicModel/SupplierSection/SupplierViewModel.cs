@@ -1,0 +1,10 @@
+using HealthyPlusCore.Interface;
+
+namespace ClinicModel.SupplierSection
+{
+    public class SupplierViewModel : ICodeInterface
+    {
+        public int? SupplierId { get; set; }
+        public int? Code { get; set; }
+    }
+}

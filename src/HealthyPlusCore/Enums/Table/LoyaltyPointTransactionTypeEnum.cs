@@ -1,0 +1,8 @@
+namespace HealthyPlusCore.Enums.Table
+{
+    public enum LoyaltyPointTransactionTypeEnum
+    {
+        EarnOperation = 1,
+        Redeem,
+    }
+}

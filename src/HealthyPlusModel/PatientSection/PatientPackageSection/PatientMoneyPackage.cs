@@ -1,0 +1,21 @@
+namespace HealthyPlusModel.PatientSection.PatientPackageSection
+{
+    /// <summary>
+    /// Money a patient puts on account (cash, card, or redeemed loyalty points).
+    /// </summary>
+    public class PatientMoneyPackage : BasicClinicUserTable
+    {
+        public int PatientMoneyPackageId { get; set; }
+        public int PatientId { get; set; }
+        public int ClinicBranchId { get; set; }
+        public DateTime TransactionDate { get; set; }
+        public string? Notes { get; set; }
+        public float PayCash { get; set; }
+        public float PayVisa { get; set; }
+        public float PayRedemption { get; set; }
+        public bool IsRedemption { get; set; }
+        public int? RedemptionPoints { get; set; }
+        public int? RedemptionLockerId { get; set; }
+        public int? RedemptionClinicMoneyTransactionId { get; set; }
+    }
+}
