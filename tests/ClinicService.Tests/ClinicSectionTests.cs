@@ -1,14 +1,11 @@
-using System.Reflection;
 using ClinicModel.ClinicSection;
 using ClinicService.ClinicSection;
-using ClinicService.ExpenseSection;
 using ClosedXML.Excel;
 using HealthyPlusCore.Enums;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.ExpenseSection;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace ClinicService.Tests;
 
@@ -163,11 +160,11 @@ public class ClinicSectionTests : IDisposable
     public async Task ProfitAndLossTotalsDrillsDownKeepsTheCategoryChoiceAndExports()
     {
         f.Seed(new ClinicConfig { ClinicId = Clinic, ConfigId = ClinicConfigTypeEnum.General, ConfigJson = "{}" },
-            new Expense { ClinicId = Clinic, ClinicBranchId = Branch, ClinicLockerId = Locker, TransactionDate = Day, Money = 150, Title = "Rent", ExpenseCategory = new ExpenseCategory { ClinicId = Clinic, Code = 1, Name = "Rent" } });
+            new Expense { ClinicId = Clinic, CreatedId = User, ClinicBranchId = Branch, ClinicLockerId = Locker, TransactionDate = Day, Money = 150, Title = "Rent", ExpenseCategory = new ExpenseCategory { ClinicId = Clinic, Code = 1, Name = "Rent" } });
         f.Seed(Entry(1000, 0, Day, ClinicMoneyTransactionTypeEnum.Patient), Entry(0, 100, Day, ClinicMoneyTransactionTypeEnum.DoctorExpense),
             Entry(0, 50, Day, ClinicMoneyTransactionTypeEnum.ReturnedOperationRecordReceipt), Entry(30, 0, Day), Entry(999, 0, Day.AddMonths(1), ClinicMoneyTransactionTypeEnum.Patient));
         var categoryId = f.Db.Set<ExpenseCategory>().Single().ExpenseCategoryId;
-        var report = ActivatorUtilities.CreateInstance<ProfitLossReportService>(f.Get<IServiceProvider>(), DispatchProxy.Create<IExpenseCategoryService, NoSubCategories>());
+        var report = f.Get<IProfitLossReportService>();
         var march = new ProfitLossReportSearchModel { DateFrom = new DateTime(2026, 3, 1), DateTo = new DateTime(2026, 3, 31), Take = 10 };
 
         var result = (await report.Report(new ProfitLossReportSearchModel { DateFrom = march.DateFrom, DateTo = march.DateTo, ExpenseCategoryList = [categoryId], SaveExpenseCategoryList = true }, Clinic, User))!;
@@ -185,11 +182,4 @@ public class ClinicSectionTests : IDisposable
     }
 
     private static string Show(object? data) => "[" + string.Join(", ", ((System.Collections.IEnumerable)data!).Cast<object>()) + "]";
-
-    /// <summary>The Expense section's category service is not in the build yet: here no category has sub-categories.</summary>
-    public class NoSubCategories : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.Name == nameof(IExpenseCategoryService.GetAllChildren) ? Task.FromResult(new List<int>()) : throw new NotSupportedException(method.Name);
-    }
 }
