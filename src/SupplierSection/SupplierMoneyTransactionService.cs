@@ -290,7 +290,7 @@ namespace ClinicService.SupplierSection
                   s.ReturnedPurchaseInvoiceId,
                   s.PurchaseInvoiceId,
               })
-              .Take(model.Take).Skip(model.Skip)
+              .Skip(model.Skip).Take(model.Take)
               .ToListAsync()
                 };
                 return response;

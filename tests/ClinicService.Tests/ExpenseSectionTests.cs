@@ -1,0 +1,100 @@
+using System.Text.Json;
+using ClinicModel.ExpenseSection;
+using ClinicService.ExpenseSection;
+using ClosedXML.Excel;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusModel.ClinicSection;
+
+namespace ClinicService.Tests;
+
+/// <summary>Expenses paid from a locker through the cash book, their Excel report, and the category tree (EXP-1..3).</summary>
+public class ExpenseSectionTests : IDisposable
+{
+    private const int Clinic = ClinicFixture.ClinicId, Branch = ClinicFixture.BranchId, Locker = ClinicFixture.LockerId;
+    private const string User = ClinicFixture.UserId;
+    private readonly ClinicFixture f = new();
+
+    /// <summary>The services read a branch's offset with TimeSpan.TryParse, which takes "02:00" but not the fixture's "+02:00".</summary>
+    public ExpenseSectionTests()
+    {
+        f.Db.ClinicBranches.Single().UtcOffset = "02:00";
+        f.Db.SaveChanges();
+    }
+
+    public void Dispose() => f.Dispose();
+
+    private static JsonElement Json(object? result) => JsonSerializer.SerializeToElement(result);
+
+    private async Task<int> Category(string name, int? parentId = null) =>
+        (await f.Get<IExpenseCategoryService>().Insert(new ExpenseCategoryViewModel { Name = name, ParentId = parentId }, Clinic, User))!.ExpenseCategoryId;
+
+    private ExpenseViewModel Rent(float money, int? categoryId = null, int locker = Locker) =>
+        new() { Title = "Rent", Money = money, ExpenseCategoryId = categoryId, ClinicBranchId = Branch, ClinicLockerId = locker };
+
+    [Fact] // EXP-1
+    public async Task ExpenseWithdrawsFromTheLockerFollowsItsEditsAndGivesItBackOnDelete()
+    {
+        var expenses = f.Get<IExpenseService>();
+
+        var added = (await expenses.Insert(Rent(150), Clinic, User))!;
+        var cash = f.Db.ClinicMoneyTransactions.Single();
+        Assert.Equal((0f, 150f, ClinicMoneyTransactionTypeEnum.Expense, cash.ClinicMoneyTransactionId), (cash.In, cash.Out, cash.TransactionTypeId, added.ClinicMoneyTransactionId));
+        // Without HideExpensesTransations the date is the branch's local now, whatever the caller sent.
+        Assert.InRange(cash.TransactionDate, DateTime.UtcNow.AddHours(2).AddMinutes(-1), DateTime.UtcNow.AddHours(2));
+
+        added.Money = 200;
+        Assert.Equal(200, (await expenses.Edit(added, Clinic, User))!.Money);
+        Assert.Equal(200, f.Db.ClinicMoneyTransactions.Single().Out);
+        var found = await expenses.Search(new ExpenseSearchModel { Title = "Re", Take = 10 }, Clinic, User);
+        Assert.Equal(1, found.Total);
+        Assert.Equal(200, (await expenses.GetById(added.ExpenseId!.Value, Clinic, User))!.Money);
+
+        Assert.True(await expenses.Delete(added.ExpenseId.Value, Clinic, User));
+        Assert.Empty(f.Db.Expenses);
+        Assert.Empty(f.Db.ClinicMoneyTransactions);
+        await Assert.ThrowsAsync<Exception>(() => expenses.GetAll(Clinic, User));
+    }
+
+    [Fact]
+    public async Task ExpenseFromALockerTheUserIsNotLinkedToIsRefusedAndLeavesNoCashBookEntry()
+    {
+        f.Seed(new ClinicLocker { ClinicLockerId = 2, ClinicId = Clinic, ClinicBranchId = Branch });
+
+        Assert.Null(await f.Get<IExpenseService>().Insert(Rent(150, locker: 2), Clinic, User));
+        Assert.Empty(f.Db.ClinicMoneyTransactions);
+        Assert.Null(await f.Get<IExpenseService>().Search(new ExpenseSearchModel { ClinicLockerList = [2], Take = 10 }, Clinic, User));
+    }
+
+    [Fact] // EXP-2
+    public async Task ExpenseReportWorkbookHoldsTheRows()
+    {
+        var expenses = f.Get<IExpenseService>();
+        await expenses.Insert(Rent(150, await Category("Rent")), Clinic, User);
+
+        var path = await expenses.ExportExpenseReport(new ExpenseSearchModel(), Clinic, User, "en");
+
+        using var workbook = new XLWorkbook(path);
+        var sheet = workbook.Worksheet(1);
+        Assert.Equal(("Rent", 150.0, "Rent"), (sheet.Cell(3, 2).GetString(), sheet.Cell(3, 4).GetDouble(), sheet.Cell(3, 6).GetString()));
+        Assert.True(sheet.Cell(4, 2).IsEmpty());
+    }
+
+    [Fact] // EXP-3
+    public async Task CategoryTreeExpandsToSubCategoriesAndRefusesACycle()
+    {
+        var categories = f.Get<IExpenseCategoryService>();
+        var root = await Category("Building");
+        var child = await Category("Rent", root);
+        var grandChild = await Category("Office", child);
+        await f.Get<IExpenseService>().Insert(Rent(150, grandChild), Clinic, User);
+
+        Assert.Equal([child, grandChild], await categories.GetAllChildren([root]));
+        Assert.Null(await categories.Edit(new ExpenseCategoryViewModel { ExpenseCategoryId = root, Code = 1, Name = "Building", ParentId = grandChild }, Clinic, User));
+        Assert.Equal("Office", (await categories.Edit(new ExpenseCategoryViewModel { ExpenseCategoryId = grandChild, Code = 3, Name = "Office", ParentId = root }, Clinic, User))!.Name);
+        Assert.Equal(3, (await categories.GetAll(Clinic, User)).Count);
+
+        var found = await f.Get<IExpenseService>().Search(new ExpenseSearchModel { ExpenseCategoryList = [root], Take = 10 }, Clinic, User);
+        Assert.Equal("Building . Office", Json(found.Data)[0].GetProperty("ExpenseCategoryName").GetString());
+        Assert.True(await categories.Delete(child, Clinic, User));
+    }
+}
