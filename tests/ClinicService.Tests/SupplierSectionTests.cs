@@ -57,7 +57,7 @@ public class SupplierSectionTests : IDisposable
         Assert.Equal((0f, 200f, ClinicMoneyTransactionTypeEnum.SupplierMoneyTransaction, cash.ClinicMoneyTransactionId), (cash.In, cash.Out, cash.TransactionTypeId, paid.ClinicMoneyTransactionId));
 
         paid.Out = 250;
-        await payments.Edit(paid, Clinic, User);
+        Assert.Equal(250, (await payments.Edit(paid, Clinic, User))!.Out);
         Assert.Equal(250, f.Db.ClinicMoneyTransactions.Single().Out);
         var search = new SupplierMoneyTransactionsSearchModel { SupplierId = 1, Skip = 1, Take = 1 };
         var page = await payments.Search(search, Clinic, User);
