@@ -24,6 +24,9 @@ using ClinicModel.ClinicSection;
 using HealthyPlusCore.Models.ClinicSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.TuningSection;
+using ClinicModel.BookingSection;
+using HealthyPlusCore.Models.BookingSection;
+using HealthyPlusModel.BookingSection;
 using ClinicModel.ExpenseSection;
 using ClinicModel.LoyaltySection;
 using ClinicModel.SupplierSection;
@@ -85,6 +88,10 @@ namespace ClinicModel
             CreateMap<Clinic, ClinicViewModel>();
             CreateMap<ClinicBank, ClinicBankViewModel>().ReverseMap();
             CreateMap<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>().ReverseMap();
+            // BookingSection (no ReverseMap: it would turn DoctorName back into a new Doctor)
+            CreateMap<Booking, BookingViewModel>();
+            CreateMap<BookingViewModel, Booking>();
+            CreateMap<BookingStatus, BookingStatusViewModel>();
             // ExpenseSection, SupplierSection, LoyaltySection
             CreateMap<ExpenseCategory, ExpenseCategoryViewModel>().ReverseMap();
             CreateMap<Expense, ExpenseViewModel>().ReverseMap();
