@@ -21,6 +21,9 @@ using HealthyPlusModel.TuningSection;
 using HealthyPlusModel.ManagementReportSection;
 using HealthyPlusModel.UserSection;
 using HealthyPlusCore.Enums.Table;
+using HealthyPlusModel.LoyaltySection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
+using HealthyPlusModel.SupplierSection;
 using Microsoft.EntityFrameworkCore;
 
 namespace HealthyPlusModel
@@ -120,6 +123,8 @@ namespace HealthyPlusModel
                 new BookingStatus { BookingStatusId = (int)BookingStatusEnum.NoShow, Name = "No Show", NameEn = "No Show", NameAr = "لم يحضر" },
                 new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Canceled, Name = "Canceled", NameEn = "Canceled", NameAr = "ملغي" },
                 new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Delegated, Name = "Delegated", NameEn = "Delegated", NameAr = "مؤجل" });
+            // ExpenseSection: the same for expense categories.
+            modelBuilder.Entity<ExpenseCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
         }
         // ClinicUserSection
         public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
@@ -149,5 +154,16 @@ namespace HealthyPlusModel
         public DbSet<ManagementReportLog> ManagementReportLogs { get; set; }
         public DbSet<PatientUser> PatientUsers { get; set; }
         public DbSet<ClinicRoom> ClinicRooms { get; set; }
+        // ExpenseSection, SupplierSection, LoyaltySection
+        public DbSet<ExpenseCategory> ExpenseCategories { get; set; }
+        public DbSet<Supplier> Suppliers { get; set; }
+        public DbSet<SupplierCompany> SupplierCompanies { get; set; }
+        public DbSet<SupplierMoneyTransaction> SupplierMoneyTransactions { get; set; }
+        public DbSet<SupplierBankCheck> SupplierBankChecks { get; set; }
+        public DbSet<LoyaltyOperationCategoryRate> LoyaltyOperationCategoryRates { get; set; }
+        public DbSet<PatientLoyaltyPointTransaction> PatientLoyaltyPointTransactions { get; set; }
+        public DbSet<PatientMoneyPackage> PatientMoneyPackages { get; set; }
+        public DbSet<OperationRecordReceipt> OperationRecordReceipts { get; set; }
+        public DbSet<SalesBillReceipt> SalesBillReceipts { get; set; }
     }
 }

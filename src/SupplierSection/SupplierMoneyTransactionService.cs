@@ -7,9 +7,6 @@ using HealthyPlusCommonHelper;
 using HealthyPlusCore.Enums;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.SorterEnums;
-using HealthyPlusCore.Models.Synchronizer;
-using HealthyPlusCore.Models.ViewModel;
 using HealthyPlusModel;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.SupplierSection;
@@ -293,7 +290,7 @@ namespace ClinicService.SupplierSection
                   s.ReturnedPurchaseInvoiceId,
                   s.PurchaseInvoiceId,
               })
-              .Take(model.Take).Skip(model.Skip)
+              .Skip(model.Skip).Take(model.Take)
               .ToListAsync()
                 };
                 return response;
