@@ -61,7 +61,7 @@ public class BaseServiceTests : IDisposable
     {
         f.Seed(new ClinicBranch { ClinicBranchId = 2, ClinicId = ClinicFixture.ClinicId, UtcOffset = "+03:00", IsDeleted = true });
 
-        Assert.Equal("+02:00", await service.GetUtcOffsetByClinicBranch(ClinicFixture.BranchId));
+        Assert.Equal("02:00", await service.GetUtcOffsetByClinicBranch(ClinicFixture.BranchId));
         await Assert.ThrowsAnyAsync<Exception>(() => service.GetUtcOffsetByClinicBranch(2));
     }
 }

@@ -38,7 +38,7 @@ public sealed class ClinicFixture : IDisposable
         Db.Database.EnsureCreated();
 
         Db.Clinics.Add(new Clinic { ClinicId = ClinicId });
-        Db.ClinicBranches.Add(new ClinicBranch { ClinicBranchId = BranchId, ClinicId = ClinicId, UtcOffset = "+02:00" });
+        Db.ClinicBranches.Add(new ClinicBranch { ClinicBranchId = BranchId, ClinicId = ClinicId, UtcOffset = "02:00" });
         Db.ClinicUsers.Add(new ClinicUser { Id = UserId, ClinicId = ClinicId });
         Db.AddRange(
             new ClinicRoom { ClinicRoomId = RoomId, ClinicId = ClinicId, ClinicBranchId = BranchId },

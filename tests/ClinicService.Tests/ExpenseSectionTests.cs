@@ -14,13 +14,6 @@ public class ExpenseSectionTests : IDisposable
     private const string User = ClinicFixture.UserId;
     private readonly ClinicFixture f = new();
 
-    /// <summary>The services read a branch's offset with TimeSpan.TryParse, which takes "02:00" but not the fixture's "+02:00".</summary>
-    public ExpenseSectionTests()
-    {
-        f.Db.ClinicBranches.Single().UtcOffset = "02:00";
-        f.Db.SaveChanges();
-    }
-
     public void Dispose() => f.Dispose();
 
     private static JsonElement Json(object? result) => JsonSerializer.SerializeToElement(result);
