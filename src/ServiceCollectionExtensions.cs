@@ -13,6 +13,10 @@ using HealthyPlusCore.Models.Security;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicSection.Helper;
 using ClinicService.TuningSection;
+using ClinicService.ExpenseSection;
+using ClinicService.LoyaltySection;
+using ClinicService.SupplierSection;
+using ClinicService.SupplierSection.Helper;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Enums;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
@@ -146,6 +150,14 @@ namespace ClinicService
             services.AddScoped<IBookingStatusService, BookingStatusService>();
             services.AddScoped<IManagementReportService, ManagementReportService>();
             services.AddHostedService<BookingMessageWorker>();
+            // ExpenseSection, SupplierSection, LoyaltySection
+            services.AddScoped<IExpenseCategoryService, ExpenseCategoryService>();
+            services.AddScoped<IExpenseService, ExpenseService>();
+            services.AddScoped<ISupplierCompanyService, SupplierCompanyService>();
+            services.AddScoped<ISupplierMoneyTransactionService, SupplierMoneyTransactionService>();
+            services.AddScoped<ISupplierHelper, SupplierHelper>();
+            services.AddScoped<ISuppliersStatisticsHelper, SuppliersStatisticsHelper>();
+            services.AddScoped<ILoyaltyService, LoyaltyService>();
             // MedicalStaffSection (IPatientCommonHelper: only what DoctorService calls until PatientSection comes in)
             services.AddScoped<IDoctorCommonHelper, DoctorCommonHelper>();
             services.AddScoped<IDoctorOperationTimeCommonHelper, DoctorOperationTimeCommonHelper>();

@@ -109,7 +109,7 @@ namespace HealthyPlusCommonHelper
         }
 
         /// <summary>
-        /// GetClinicDayStartHour for callers that can't await.
+        /// GetClinicDayStartHour for callers that are not async.
         /// </summary>
         public int GetClinicDayStartHourSync(int clinicId)
         {

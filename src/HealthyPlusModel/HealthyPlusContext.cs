@@ -21,6 +21,9 @@ using HealthyPlusModel.TuningSection;
 using HealthyPlusModel.ManagementReportSection;
 using HealthyPlusModel.UserSection;
 using HealthyPlusCore.Enums.Table;
+using HealthyPlusModel.LoyaltySection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
+using HealthyPlusModel.SupplierSection;
 using Microsoft.EntityFrameworkCore;
 
 namespace HealthyPlusModel
@@ -120,6 +123,8 @@ namespace HealthyPlusModel
                 new BookingStatus { BookingStatusId = (int)BookingStatusEnum.NoShow, Name = "No Show", NameEn = "No Show", NameAr = "لم يحضر" },
                 new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Canceled, Name = "Canceled", NameEn = "Canceled", NameAr = "ملغي" },
                 new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Delegated, Name = "Delegated", NameEn = "Delegated", NameAr = "مؤجل" });
+            // ExpenseSection: the same for expense categories.
+            modelBuilder.Entity<ExpenseCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
             // MedicalStaffSection: a doctor has at most one login, and no two logins share a user name; the
             // transactions' view joins the treatment record's note.
             modelBuilder.Entity<Doctor>().HasOne(d => d.DoctorUser).WithOne().HasForeignKey<DoctorUser>(u => u.DoctorId);
@@ -157,6 +162,17 @@ namespace HealthyPlusModel
         public DbSet<ManagementReportLog> ManagementReportLogs { get; set; }
         public DbSet<PatientUser> PatientUsers { get; set; }
         public DbSet<ClinicRoom> ClinicRooms { get; set; }
+        // ExpenseSection, SupplierSection, LoyaltySection
+        public DbSet<ExpenseCategory> ExpenseCategories { get; set; }
+        public DbSet<Supplier> Suppliers { get; set; }
+        public DbSet<SupplierCompany> SupplierCompanies { get; set; }
+        public DbSet<SupplierMoneyTransaction> SupplierMoneyTransactions { get; set; }
+        public DbSet<SupplierBankCheck> SupplierBankChecks { get; set; }
+        public DbSet<LoyaltyOperationCategoryRate> LoyaltyOperationCategoryRates { get; set; }
+        public DbSet<PatientLoyaltyPointTransaction> PatientLoyaltyPointTransactions { get; set; }
+        public DbSet<PatientMoneyPackage> PatientMoneyPackages { get; set; }
+        public DbSet<OperationRecordReceipt> OperationRecordReceipts { get; set; }
+        public DbSet<SalesBillReceipt> SalesBillReceipts { get; set; }
         // MedicalStaffSection (Doctors and DoctorUsers stand above)
         public DbSet<DoctorMoneyTransaction> DoctorMoneyTransactions { get; set; }
         public DbSet<SV_DoctorMoneyTransaction> SV_DoctorMoneyTransaction { get; set; }
