@@ -112,7 +112,6 @@ public class MedicalStaffSectionTests : IDisposable
     {
         var money = f.Get<IDoctorMoneyTransactionService>();
         f.Seed(new Doctor { DoctorId = 1, ClinicId = C, Name = "A" });
-        f.Db.ClinicBranches.Single().UtcOffset = "02:00"; // the form the services parse (TimeSpan, no '+')
         Assert.Null(await money.Insert(new DoctorMoneyTransactionViewModel { DoctorId = 1, Out = 300, ClinicBranchId = B }, C, U));
 
         var paid = await money.Insert(new DoctorMoneyTransactionViewModel { DoctorId = 1, Out = 300, ClinicBranchId = B, ClinicLockerId = L }, C, U);
