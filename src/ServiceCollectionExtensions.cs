@@ -38,6 +38,9 @@ using HealthyPlusCommonHelper.BundleSection;
 using HealthyPlusCommonHelper.OperationSection;
 using HealthyPlusModel;
 using HealthyPlusPost.SMMControl;
+using ClinicService.MedicalStaffSection;
+using HealthyPlusCommonHelper.MedicalStaffSection;
+using HealthyPlusCommonHelper.PatientSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -155,6 +158,16 @@ namespace ClinicService
             services.AddScoped<ISupplierHelper, SupplierHelper>();
             services.AddScoped<ISuppliersStatisticsHelper, SuppliersStatisticsHelper>();
             services.AddScoped<ILoyaltyService, LoyaltyService>();
+            // MedicalStaffSection (IPatientCommonHelper: only what DoctorService calls until PatientSection comes in)
+            services.AddScoped<IDoctorCommonHelper, DoctorCommonHelper>();
+            services.AddScoped<IDoctorOperationTimeCommonHelper, DoctorOperationTimeCommonHelper>();
+            services.AddScoped<IPatientCommonHelper, PatientCommonHelper>();
+            services.AddScoped<IDoctorService, DoctorService>();
+            services.AddScoped<IDoctorMoneyTransactionService, DoctorMoneyTransactionService>();
+            services.AddScoped<IDoctorOperationRatioService, DoctorOperationRatioService>();
+            services.AddScoped<IDoctorOperationTimeService, DoctorOperationTimeService>();
+            services.AddScoped<IDoctorWorkingTimeService, DoctorWorkingTimeService>();
+            services.AddScoped<INurseService, NurseService>();
 
             return services;
         }
