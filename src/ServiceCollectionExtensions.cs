@@ -27,6 +27,10 @@ using HealthyPlusCommonHelper.BundleSection;
 using HealthyPlusCommonHelper.OperationSection;
 using HealthyPlusModel;
 using HealthyPlusPost.SMMControl;
+using ClinicService.PatientSection;
+using ClinicService.PatientSection.Lookup;
+using ClinicService.PatientSection.PatientBundleSection.Helper;
+using HealthyPlusCommonHelper.PatientSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -125,6 +129,19 @@ namespace ClinicService
             services.AddScoped<IMoneyTransactionHelper, MoneyTransactionHelper>();
             services.AddScoped<IBranchOperationBalanceHelper, BranchOperationBalanceHelper>();
             services.AddScoped<IProfitLossReportService, ProfitLossReportService>();
+            // PatientSection
+            services.AddScoped<IPatientCommonHelper, PatientCommonHelper>();
+            services.AddScoped<IPatientService, PatientService>();
+            services.AddScoped<IPatientNoteService, PatientNoteService>();
+            services.AddScoped<IReceptionNoteService, ReceptionNoteService>();
+            services.AddScoped<IPatientVisaTypeService, PatientVisaTypeService>();
+            services.AddScoped<ICompanyService, CompanyService>();
+            services.AddScoped<ICompaniesStatisticsHelper, CompaniesStatisticsHelper>();
+            services.AddScoped<ICompanyMoneyTransactionSyncHelper, CompanyMoneyTransactionSyncHelper>();
+            services.AddScoped<IOccupationService, OccupationService>();
+            services.AddScoped<ISurnameService, SurnameService>();
+            services.AddScoped<IPatientClassificationService, PatientClassificationService>();
+            services.AddScoped<IPatientBundleHelper, PatientBundleHelper>();
 
             return services;
         }

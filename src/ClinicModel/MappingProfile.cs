@@ -24,6 +24,10 @@ using ClinicModel.ClinicSection;
 using HealthyPlusCore.Models.ClinicSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.TuningSection;
+using ClinicModel.PatientSection;
+using ClinicModel.PatientSection.Lookup;
+using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.PatientSection.Lookup;
 
 namespace ClinicModel
 {
@@ -79,6 +83,16 @@ namespace ClinicModel
             CreateMap<Clinic, ClinicViewModel>();
             CreateMap<ClinicBank, ClinicBankViewModel>().ReverseMap();
             CreateMap<ClinicMoneyTransaction, ClinicMoneyTransactionViewModel>().ReverseMap();
+            // PatientSection
+            CreateMap<Patient, PatientViewModel>().ReverseMap();
+            CreateMap<PatientNote, PatientNoteViewModel>();
+            CreateMap<ReceptionNote, ReceptionNoteViewModel>();
+            CreateMap<PatientVisaType, PatientVisaTypeViewModel>().ReverseMap();
+            CreateMap<Company, CompanyViewModel>().ReverseMap();
+            CreateMap<CompanyMoneyTransaction, CompanyMoneyTransactionViewModel>().ReverseMap();
+            CreateMap<Occupation, OccupationViewModel>().ReverseMap();
+            CreateMap<Surname, SurnameViewModel>().ReverseMap();
+            CreateMap<PatientClassification, PatientClassificationViewModel>().ReverseMap();
         }
     }
 }

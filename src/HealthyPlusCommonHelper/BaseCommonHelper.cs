@@ -56,10 +56,26 @@ namespace HealthyPlusCommonHelper
         {
             var configEntry = await db.ClinicConfigs.FirstOrDefaultAsync(c =>
                 c.ClinicId == clinicId && c.ConfigId == configType);
+            return ReadConfig<T>(configEntry?.ConfigJson);
+        }
 
-            if (configEntry != null && !string.IsNullOrEmpty(configEntry.ConfigJson))
+        /// <summary>
+        /// The same as ClinicConfig, read synchronously.
+        /// </summary>
+        public T ClinicConfigSync<T>(int clinicId, ClinicConfigTypeEnum configType) where T : new()
+        {
+            var configJson = db.ClinicConfigs
+                .Where(c => c.ClinicId == clinicId && c.ConfigId == configType)
+                .Select(c => c.ConfigJson)
+                .FirstOrDefault();
+            return ReadConfig<T>(configJson);
+        }
+
+        private static T ReadConfig<T>(string? configJson) where T : new()
+        {
+            if (!string.IsNullOrEmpty(configJson))
             {
-                return JsonSerializer.Deserialize<T>(configEntry.ConfigJson) ?? new T();
+                return JsonSerializer.Deserialize<T>(configJson) ?? new T();
             }
 
             return new T();
@@ -84,6 +100,41 @@ namespace HealthyPlusCommonHelper
         public async Task<int> GetClinicDayStartHour(int clinicId)
         {
             return (await ClinicConfig<GeneralConfig>(clinicId, ClinicConfigTypeEnum.General)).ClinicDayStartHour;
+        }
+
+        /// <summary>
+        /// The same as GetClinicDayStartHour, read synchronously.
+        /// </summary>
+        public int GetClinicDayStartHourSync(int clinicId)
+        {
+            return ClinicConfigSync<GeneralConfig>(clinicId, ClinicConfigTypeEnum.General).ClinicDayStartHour;
+        }
+
+        /// <summary>
+        /// The static form of <see cref="BaseCommonHelperExtensions.ToBusinessDayRange"/>.
+        /// </summary>
+        public static (DateTime? From, DateTime? To) ToBusinessDayRange(DateTime? from, DateTime? to, int dayStartHour)
+        {
+            return BaseCommonHelperExtensions.ToBusinessDayRange(from, to, dayStartHour);
+        }
+
+        /// <summary>
+        /// A name as it is matched in searches: trimmed, inner spaces made single, and the Arabic
+        /// letters that are written several ways (alef forms, alef maqsura, taa marbuta) made one.
+        /// Empty for null or blank input.
+        /// </summary>
+        public static string SearchName(string? name)
+        {
+            if (string.IsNullOrWhiteSpace(name))
+            {
+                return "";
+            }
+
+            var words = name.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            return string.Join(' ', words)
+                .Replace('أ', 'ا').Replace('إ', 'ا').Replace('آ', 'ا')
+                .Replace('ى', 'ي')
+                .Replace('ة', 'ه');
         }
     }
 }

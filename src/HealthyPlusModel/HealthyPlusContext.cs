@@ -12,6 +12,7 @@ using HealthyPlusModel.DrugSection;
 using HealthyPlusModel.MedicineSection;
 using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.PatientSection.Lookup;
 using HealthyPlusModel.ExpenseSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.RealTimeSection;
@@ -128,5 +129,19 @@ namespace HealthyPlusModel
         public DbSet<Expense> Expenses { get; set; }
         public DbSet<OperationRecord> OperationRecords { get; set; }
         public DbSet<SalesBill> SalesBills { get; set; }
+        // PatientSection (with the receipts and returns its company accounts read)
+        public DbSet<PatientUser> PatientUsers { get; set; }
+        public DbSet<PatientNote> PatientNotes { get; set; }
+        public DbSet<ReceptionNote> ReceptionNotes { get; set; }
+        public DbSet<PatientVisaType> PatientVisaTypes { get; set; }
+        public DbSet<PatientMoneyTransaction> PatientMoneyTransactions { get; set; }
+        public DbSet<Company> Companies { get; set; }
+        public DbSet<CompanyMoneyTransaction> CompanyMoneyTransactions { get; set; }
+        public DbSet<Occupation> Occupations { get; set; }
+        public DbSet<Surname> Surnames { get; set; }
+        public DbSet<PatientClassification> PatientClassifications { get; set; }
+        public DbSet<OperationRecordReceipt> OperationRecordReceipts { get; set; }
+        public DbSet<SalesBillReceipt> SalesBillReceipts { get; set; }
+        public DbSet<ReturnedSalesBill> ReturnedSalesBills { get; set; }
     }
 }

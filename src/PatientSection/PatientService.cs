@@ -22,6 +22,7 @@ namespace ClinicService.PatientSection
         private readonly IPatientCommonHelper _PatientCommonHelper;
         private readonly IFileHelper _fileHelper;
         private readonly ICompanyMoneyTransactionSyncHelper _companyMoneyTransactionSyncHelper;
+        private HealthyPlusContext _db => db;
 
 
         public PatientService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IPatientCommonHelper patientCommonHelper, IErrorLoggingService errorLogger,IHttpContextAccessor httpContextAccessor,IFileHelper fileHelper, ICompanyMoneyTransactionSyncHelper companyMoneyTransactionSyncHelper) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)

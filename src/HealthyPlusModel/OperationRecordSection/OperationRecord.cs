@@ -21,5 +21,9 @@ namespace HealthyPlusModel.OperationRecordSection
         public ClinicBranch ClinicBranch { get; set; } = null!;
         public string? Notes { get; set; }
         public List<OperationRecordConsumable> OperationRecordConsumable { get; set; } = new();
+        /// <summary>The company the treatment was charged to when it was recorded.</summary>
+        public int? CompanyId { get; set; }
+        public bool IsPaid { get; set; }
+        public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
     }
 }

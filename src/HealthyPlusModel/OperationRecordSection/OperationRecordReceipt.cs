@@ -1,7 +1,15 @@
 namespace HealthyPlusModel.OperationRecordSection
 {
-    public class OperationRecordReceipt
+    /// <summary>
+    /// A payment made against an operation record.
+    /// </summary>
+    public class OperationRecordReceipt : BasicClinicUserTable
     {
         public int OperationRecordReceiptId { get; set; }
+        public int OperationRecordId { get; set; }
+        public float Paid { get; set; }
+        public int? PatientMoneyTransactionId { get; set; }
+        /// <summary>Set when the payment came from a company paying for its patients.</summary>
+        public int? CompanyMoneyTransactionId { get; set; }
     }
 }

@@ -102,14 +102,14 @@ namespace ClinicService.PatientSection.Lookup
                     if (model.ClinicLockerId.HasValue)
                     {
                         var t = await _clinicMoneyTransactionSer.Insert(
-                            outValue: model.Out,
-                            inValue: 0,
+                            In: model.Out,
+                            Out: 0,
                             transactionDate: model.TransactionDate,
                             clinicLockerId: model.ClinicLockerId.Value,
                             clinicBranchId: model.ClinicBranchId,
                             clinicId: clinicId,
                             clinicUserId: clinicUserId,
-                            transactionTypeId: ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic
+                            type: ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic
                         );
                         // Links the company record to its cash drawer entry. Edit and Delete later
                         // use this link to find that entry.
@@ -406,14 +406,14 @@ namespace ClinicService.PatientSection.Lookup
                     else
                     {
                         var t = await _clinicMoneyTransactionSer.Insert(
-                            outValue: model.Out,
-                            inValue: 0,
+                            In: model.Out,
+                            Out: 0,
                             transactionDate: model.TransactionDate,
                             clinicLockerId: model.ClinicLockerId.Value,
                             clinicBranchId: model.ClinicBranchId,
                             clinicId: clinicId,
                             clinicUserId: clinicUserId,
-                            transactionTypeId: ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic
+                            type: ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic
                         );
                         model.ClinicMoneyTransactionId = t.ClinicMoneyTransactionId;
                     }

@@ -669,7 +669,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                 await clinicMoneyTransactionSer.Remove(
                     clinicId,
                     item.ClinicMoneyTransactionId,
-                    ClinicMoneyTransactionTypeEnum.ReturnedPatientMoneyPackage
+                    ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage
                 );
             }
 

@@ -4,5 +4,6 @@ namespace HealthyPlusModel.PatientSection.PatientBundleSection
     {
         public int ReturnedPatientBundleId { get; set; }
         public DateTime TransactionDate { get; set; }
+        public int PatientBundleId { get; set; }
     }
 }

@@ -4,5 +4,7 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
     {
         public int ReturnedSalesBillId { get; set; }
         public DateTime ReleaseDate { get; set; }
+        public int SalesBillId { get; set; }
+        public float Total { get; set; }
     }
 }

@@ -15,5 +15,10 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public ClinicBranch ClinicBranch { get; set; } = null!;
         public string? Notes { get; set; }
         public List<SalesBillConsumable> SalesBillConsumable { get; set; } = new();
+        public float Total { get; set; }
+        public float Discount { get; set; }
+        public bool IsPaid { get; set; }
+        /// <summary>The company the bill was charged to when it was released.</summary>
+        public int? CompanyId { get; set; }
     }
 }

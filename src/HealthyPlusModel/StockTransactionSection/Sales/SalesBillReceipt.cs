@@ -8,5 +8,8 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public int SalesBillReceiptId { get; set; }
         public int SalesBillId { get; set; }
         public float Paid { get; set; }
+        public int? PatientMoneyTransactionId { get; set; }
+        /// <summary>Set when the payment came from a company paying for its patients.</summary>
+        public int? CompanyMoneyTransactionId { get; set; }
     }
 }

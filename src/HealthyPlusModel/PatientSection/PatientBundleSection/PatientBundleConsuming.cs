@@ -1,0 +1,13 @@
+namespace HealthyPlusModel.PatientSection.PatientBundleSection
+{
+    /// <summary>
+    /// Sessions of one bundle item a patient has used up.
+    /// </summary>
+    public class PatientBundleConsuming
+    {
+        public int PatientBundleConsumingId { get; set; }
+        public int PatientBundleId { get; set; }
+        public int BundleItemId { get; set; }
+        public int Consuming { get; set; }
+    }
+}
