@@ -1,5 +1,4 @@
 using ClinicModel.PatientSection;
-using HealthyPlusCore;
 using HealthyPlusCore.Models;
 using HealthyPlusCore.Models.PatientSection;
 using HealthyPlusModel.PatientSection;

@@ -1,5 +1,4 @@
 using ClinicModel.PatientSection;
-using HealthyPlusCore;
 using HealthyPlusCore.Models;
 using HealthyPlusModel.PatientSection;
 

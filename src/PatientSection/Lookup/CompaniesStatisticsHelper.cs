@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using HealthyPlusPost;
 using AutoMapper;
 
 namespace ClinicService.PatientSection.Lookup

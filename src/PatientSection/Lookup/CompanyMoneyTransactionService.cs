@@ -1,7 +1,5 @@
 using AutoMapper;
 using Chronicle.Services;
-using ClinicModel.ClinicSection.Lookup;
-using ClinicModel.MedicalStaffSection.Lookup;
 using ClinicModel.PatientSection.Lookup;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicUserSection;
