@@ -1,0 +1,223 @@
+using System.Text.Json;
+using ClinicModel.PatientSection;
+using ClinicModel.PatientSection.Lookup;
+using ClosedXML.Excel;
+using ClinicService.PatientSection;
+using ClinicService.PatientSection.Lookup;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Helpers;
+using HealthyPlusCore.Interface;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.PatientSection;
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.Interface;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.OperationSection;
+using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.PatientSection.Lookup;
+using HealthyPlusModel.StockTransactionSection.Sales;
+
+namespace ClinicService.Tests;
+
+public class PatientSectionTests : IDisposable
+{
+    private const int C = ClinicFixture.ClinicId;
+    private const string U = ClinicFixture.UserId;
+    private readonly ClinicFixture f = new();
+
+    public void Dispose() => f.Dispose();
+
+    private static JsonElement Json(object? result) => JsonSerializer.SerializeToElement(result);
+
+    private static Patient Pat(int id, string name, int clinicId = C) =>
+        new() { PatientId = id, ClinicId = clinicId, Code = id, FullName = name, FirstName = name, Email = $"p{id}@mail.test" };
+
+    private static OperationRecord Record(int id, int patientId, DateTime date, decimal total, float paid) => new()
+    {
+        OperationRecordId = id, ClinicId = C, Code = id, PatientId = patientId, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId,
+        OperationDate = date, FinalTotal = total, OperationRecordReceipt = [new OperationRecordReceipt { ClinicId = C, Paid = paid }],
+    };
+
+    private void Config(ClinicConfigTypeEnum type, string json) => f.Seed(new ClinicConfig { ClinicId = C, ConfigId = type, ConfigJson = json });
+
+    [Fact] // PAT-1
+    public async Task PatientIsRegisteredFoundEditedWithItsCodeAndDeleted()
+    {
+        Config(ClinicConfigTypeEnum.Patient, """{"EnableEditCode":true}""");
+        var patients = f.Get<IPatientService>();
+
+        var id = (await patients.Insert(new PatientViewModel { Code = 70, FullName = "Sara Adel", FirstName = "Sara", Mobile = "0100" }, C, U))!.PatientId!.Value;
+        Assert.Equal(1, ((SearchResponseViewModel)await patients.Search(new PatientSearchModel { Name = "Sara" }, C)).Total);
+        Assert.Single(Json(await patients.SearchByTerm("0100", null!, C, U)).EnumerateArray());
+
+        var edited = (await patients.Edit(new PatientViewModel { PatientId = id, Code = 71, FullName = "Sara Omar", FirstName = "Sara" }, C, U))!;
+        Assert.Equal((71, "Sara Omar"), (edited.Code, edited.FullName));
+        Assert.Equal(71, (await patients.GetById(id, C, U))!.Code);
+        Assert.True(await patients.Delete(id, C, U));
+        Assert.Null(await patients.GetById(id, C, U));
+        await Assert.ThrowsAsync<Exception>(() => patients.GetAll(C, U));
+    }
+
+    [Fact]
+    public async Task PickListPutsTheIncludedPatientsFirstThenMatchesByFirstName()
+    {
+        f.Seed(Pat(1, "Mona"), Pat(2, "Omar"), Pat(3, "Mazen"));
+        var list = Json(await f.Get<IPatientService>().SearchByTerm("M", "2", C, U));
+
+        Assert.Equal([2, 3, 1], list.EnumerateArray().Select(p => p.GetProperty("PatientId").GetInt32()));
+    }
+
+    [Fact] // PAT-1 bulk import
+    public async Task BulkImportNumbersTheRowsInTurnAndStoresNoneWhenARowIsRefused()
+    {
+        f.Seed(Pat(1, "Old"));
+        var patients = f.Get<IPatientService>();
+
+        Assert.True(await patients.InsertList([new() { FullName = "A", Code = 99 }, new() { FullName = "B" }], C, U));
+        Assert.Equal([1, 2, 3], f.Db.Patients.OrderBy(p => p.Code).Select(p => p.Code));
+        Assert.False(await patients.InsertList([new() { FullName = "C" }, new() { PatientId = 1, FullName = "Old again" }], C, U));
+        Assert.Equal(3, f.Db.Patients.Count());
+    }
+
+    [Fact]
+    public async Task ChangingThePatientsCompanyMovesItsBillsToThatCompanysAccount()
+    {
+        f.Seed(Pat(1, "Sara"), new Company { CompanyId = 1, ClinicId = C, Code = 1, Name = "Insurer" },
+            new SalesBill { SalesBillId = 1, ClinicId = C, Code = 7, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, Total = 500, Discount = 120 });
+        var patients = f.Get<IPatientService>();
+
+        await patients.Edit(new PatientViewModel { PatientId = 1, Code = 1, FullName = "Sara", CompanyId = 1 }, C, U);
+        var charge = Assert.Single(f.Db.CompanyMoneyTransactions);
+        Assert.Equal((1, 1, 380f), (charge.CompanyId, charge.SalesBillId, charge.In));
+
+        await patients.Edit(new PatientViewModel { PatientId = 1, Code = 1, FullName = "Sara" }, C, U);
+        Assert.Empty(f.Db.CompanyMoneyTransactions);
+    }
+
+    [Fact] // PAT-2
+    public async Task SummaryAddsUpThePatientsSessionsBillsAndPayments()
+    {
+        f.Seed(new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Filling" }, Pat(1, "Sara"), Pat(2, "Omar"), Pat(3, "Elsewhere", 2));
+        f.Seed(Record(1, 1, new DateTime(2026, 1, 5), 300, 300), Record(2, 1, new DateTime(2026, 2, 5), 200, 50), Record(3, 2, new DateTime(2026, 2, 5), 900, 0),
+            new SalesBill { SalesBillId = 1, ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, Total = 100, Discount = 10,
+                SalesBillReceipt = [new SalesBillReceipt { ClinicId = C, Paid = 40 }] });
+        var patients = f.Get<IPatientService>();
+
+        var sessions = Json(await patients.PatientSummary(1, C, U));
+        Assert.Equal(["Filling", "Filling"], sessions.GetProperty("Sessions").EnumerateArray().Select(s => s.GetProperty("Operation").GetString()));
+        Assert.Equal((500f, 350f, 150f), (sessions.GetProperty("Total").GetSingle(), sessions.GetProperty("Paid").GetSingle(), sessions.GetProperty("Remaining").GetSingle()));
+
+        var account = Json(await patients.PatientSummary(new PatientSummarySearchModel { PatientId = 1, Type = PatientSummaryTypeEnum.Account }, C, U));
+        Assert.Equal((590f, 390f, 200f), (account.GetProperty("Total").GetSingle(), account.GetProperty("Paid").GetSingle(), account.GetProperty("Remaining").GetSingle()));
+        Assert.Null(await patients.PatientSummary(3, C, U));
+    }
+
+    [Fact] // PAT-3
+    public async Task LoginIsSetOnlyWhenTheClinicAllowsItThenChangedRemovedAndRevived()
+    {
+        f.Seed(Pat(1, "Sara"));
+        var patients = f.Get<IPatientService>();
+        var login = new SetPatientLoginCreditional { PatientId = 1, Username = "Sara1", Password = "first-pw" };
+
+        Assert.False(await patients.SetLoginCreditional(login, C, U));
+        Config(ClinicConfigTypeEnum.Patient, """{"EnableLogin":true}""");
+        Assert.True(await patients.SetLoginCreditional(login, C, U));
+        Assert.Equal("sara1", Json((await patients.GetById(1, C, U))!.PatientUserObj).GetProperty("UserName").GetString());
+
+        Assert.True(await patients.ChangePassword(new ChangePatientLoginCreditional { PatientId = 1, NewPassword = "second-pw" }, C, U));
+        var user = f.Db.PatientUsers.Single();
+        Assert.True(IdentityHelper.VerifyPassword(user.PasswordHash, "second-pw"));
+        Assert.True(await patients.DeletePatientUser(1, C, U));
+        Assert.Null((await patients.GetById(1, C, U))!.PatientUserObj);
+        Assert.True(await patients.SetLoginCreditional(login, C, U));
+        Assert.False(f.Db.PatientUsers.Single().IsDeleted);
+    }
+
+    [Fact] // PAT-4
+    public async Task InactivePatientsAreThoseWithNoTreatmentSinceTheCutoffAndExport()
+    {
+        f.Seed(new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Filling" }, Pat(1, "Gone"), Pat(2, "Recent"), Pat(3, "Never"));
+        f.Seed(Record(1, 1, DateTime.UtcNow.AddMonths(-8), 300, 100), Record(2, 2, DateTime.UtcNow.AddMonths(-8), 100, 100), Record(3, 2, DateTime.UtcNow.AddDays(-3), 100, 100));
+        var patients = f.Get<IPatientService>();
+
+        var report = (await patients.InactivePatient(new InactivePatientSearchModel { InactiveMonths = 5 }, C, U))!;
+        var row = Json(report.Data)[0];
+        Assert.Equal((1, "Gone", 300f, 100f), (report.Total, row.GetProperty("FullName").GetString(), row.GetProperty("TotalCost").GetSingle(), row.GetProperty("TotalPaid").GetSingle()));
+        Assert.Equal(0, (await patients.InactivePatient(new InactivePatientSearchModel { InactiveMonths = 12 }, C, U))!.Total);
+
+        using var workbook = new XLWorkbook(await patients.ExportInactivePatientReport(new InactivePatientSearchModel(), C, U, "en"));
+        Assert.Equal("Gone", workbook.Worksheet(1).Cell(3, 3).GetString());
+    }
+
+    [Fact] // PAT-5
+    public async Task PatientNotesAreAddedListedPinnedFirstEditedAndDeleted()
+    {
+        f.Seed(Pat(1, "Sara"), Pat(2, "Elsewhere", 2));
+        var notes = f.Get<IPatientNoteService>();
+
+        Assert.Null(await notes.Insert(new PatientNoteViewModel { PatientId = 1, Note = "  " }, C, U));
+        Assert.Null(await notes.Insert(new PatientNoteViewModel { PatientId = 2, Note = "x" }, C, U));
+        await notes.Insert(new PatientNoteViewModel { PatientId = 1, Note = " allergic " }, C, U);
+        var pinned = (await notes.Insert(new PatientNoteViewModel { PatientId = 1, Note = "call first", IsPinned = true }, C, U))!;
+        Assert.Equal(["call first", "allergic"], (await notes.GetByPatientId(1, C)).Select(n => n.Note));
+
+        pinned.Note = "call before";
+        Assert.Equal("call before", (await notes.Edit(pinned, C, U))!.Note);
+        Assert.True(await notes.Delete(pinned.PatientNoteId!.Value, C, U));
+        Assert.Single(await notes.GetByPatientId(1, C));
+    }
+
+    [Fact] // PAT-6
+    public async Task ReceptionNotesAreAddedListedPinnedFirstEditedAndDeleted()
+    {
+        f.Seed(Pat(1, "Sara"), Pat(2, "Elsewhere", 2));
+        var notes = f.Get<IReceptionNoteService>();
+
+        Assert.Null(await notes.Insert(new ReceptionNoteViewModel { PatientId = 2, Note = "x" }, C, U));
+        await notes.Insert(new ReceptionNoteViewModel { PatientId = 1, Note = "late" }, C, U);
+        var pinned = (await notes.Insert(new ReceptionNoteViewModel { PatientId = 1, Note = " VIP ", IsPinned = true }, C, U))!;
+        Assert.Equal(["VIP", "late"], (await notes.GetByPatientId(1, C))!.Select(n => n.Note));
+
+        pinned.Note = "VIP guest";
+        Assert.Equal("VIP guest", (await notes.Edit(pinned, C, U))!.Note);
+        Assert.True(await notes.Delete(pinned.ReceptionNoteId!.Value, C, U));
+        Assert.Single((await notes.GetByPatientId(1, C))!);
+    }
+
+    [Fact] // PAT-15, PAT-17, PAT-18, PAT-19, PAT-20
+    public async Task LookupsAreAddedListedAndDeleted()
+    {
+        await Crud(f.Get<ICompanyService>(), new CompanyViewModel { Name = "Insurer" });
+        await Crud(f.Get<IOccupationService>(), new OccupationViewModel { Name = "Teacher" });
+        await Crud(f.Get<ISurnameService>(), new SurnameViewModel { Name = "Adel" });
+        await Crud(f.Get<IPatientClassificationService>(), new PatientClassificationViewModel { Name = "VIP" });
+        await Crud(f.Get<IPatientVisaTypeService>(), new PatientVisaTypeViewModel { Name = "Mastercard" });
+    }
+
+    private static async Task Crud<TE, TV>(IBaseBusinessService<TE, TV> service, TV model)
+        where TE : class, IClinicInterface, IUserOperationInterface where TV : class, ICodeInterface
+    {
+        var added = (await service.Insert(model, C, U))!;
+        Assert.Equal(1, added.Code);
+        Assert.Single(await service.GetAll(C, U));
+        Assert.True(await service.Delete((int)typeof(TV).GetProperty(typeof(TE).Name + "Id")!.GetValue(added)!, C, U));
+        Assert.Empty(await service.GetAll(C, U));
+    }
+
+    [Fact] // PAT-16 (balance summary across companies)
+    public async Task CompanyBalancesAreSummedAndFilteredByWhoOwesWhom()
+    {
+        f.Seed(new Company { CompanyId = 1, ClinicId = C, Code = 1, Name = "Owes" }, new Company { CompanyId = 2, ClinicId = C, Code = 2, Name = "Ahead" },
+            new Company { CompanyId = 3, ClinicId = C, Code = 3, Name = "Quiet" });
+        f.Seed(new CompanyMoneyTransaction { CompanyId = 1, ClinicId = C, In = 500, Out = 200 }, new CompanyMoneyTransaction { CompanyId = 2, ClinicId = C, In = 100, Out = 400 });
+        var helper = f.Get<ICompaniesStatisticsHelper>();
+
+        var all = (SearchResponseViewModel)(await helper.AllCompaniesStatistics(new CompanySummarySearchModel(), C))!;
+        Assert.Equal(["Owes", "Quiet", "Ahead"], Json(all.Data).EnumerateArray().Select(c => c.GetProperty("Name").GetString()));
+        var credit = (SearchResponseViewModel)(await helper.AllCompaniesStatistics(new CompanySummarySearchModel { Type = CompanySummaryTypeEnum.Credit }, C))!;
+        Assert.Equal("Owes", Json(credit.Data)[0].GetProperty("Name").GetString());
+        var debit = (SearchResponseViewModel)(await helper.AllCompaniesStatistics(new CompanySummarySearchModel { Type = CompanySummaryTypeEnum.Debit }, C))!;
+        Assert.Equal((1, "Ahead"), (debit.Total, Json(debit.Data)[0].GetProperty("Name").GetString()));
+        Assert.Equal(-300f, Json(await helper.AllCompaniesStatistics(new CompanySummarySearchModel { CompanyId = 2 }, C)).GetProperty("Balance").GetSingle());
+    }
+}
