@@ -8,6 +8,8 @@ using ClinicService.MedicalOperationSection.CosmeticSection;
 using ClinicService.MedicalRepSection;
 using ClinicService.Setup;
 using ClinicService.ClinicUserSection;
+using HealthyPlusCore.Helpers;
+using HealthyPlusCore.Models.Security;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicSection.Helper;
 using ClinicService.TuningSection;
@@ -17,6 +19,11 @@ using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using HealthyPlusCommonHelper.MedicalOperationSection;
 using HealthyPlusCommonHelper.MedicalOperationSection.CosmeticSection;
 using HealthyPlusCore.Interface;
+using ClinicService.BookingSection;
+using ClinicService.BookingSection.Helper;
+using ClinicService.ManagementReportSection;
+using HealthyPlusCommonHelper.BookingSection;
+using HealthyPlusCommonHelper.MedicalStaffSection;
 using ClinicService.BundleSection;
 using ClinicService.DrugPriceSection;
 using ClinicService.DrugSection;
@@ -117,6 +124,9 @@ namespace ClinicService
             services.AddScoped<IBundleService, BundleService>();
             // ClinicUserSection
             services.AddScoped<IClinicUserService, ClinicUserService>();
+            services.AddOptions<TokenManagement>();
+            services.AddScoped<IAuthenticateService, AuthenticateService>();
+            services.AddScoped<IUserInterfaceService, UserInterfaceService>();
             // ClinicSection
             services.AddScoped<IClinicService, ClinicSection.ClinicService>();
             services.AddScoped<IClinicBranchService, ClinicBranchService>();
@@ -129,6 +139,14 @@ namespace ClinicService
             services.AddScoped<IMoneyTransactionHelper, MoneyTransactionHelper>();
             services.AddScoped<IBranchOperationBalanceHelper, BranchOperationBalanceHelper>();
             services.AddScoped<IProfitLossReportService, ProfitLossReportService>();
+            // BookingSection, ManagementReportSection
+            services.AddScoped<IBookingCommonHelper, BookingCommonHelper>();
+            services.AddScoped<IDoctorWorkingTimeCommonHelper, DoctorWorkingTimeCommonHelper>();
+            services.AddScoped<IBookingHelper, BookingHelper>();
+            services.AddScoped<IBookingService, BookingService>();
+            services.AddScoped<IBookingStatusService, BookingStatusService>();
+            services.AddScoped<IManagementReportService, ManagementReportService>();
+            services.AddHostedService<BookingMessageWorker>();
             // PatientSection
             services.AddScoped<IPatientCommonHelper, PatientCommonHelper>();
             services.AddScoped<IPatientService, PatientService>();

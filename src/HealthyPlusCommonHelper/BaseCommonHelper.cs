@@ -5,6 +5,7 @@ using HealthyPlusCore.Enums;
 using HealthyPlusCore.Interface;
 using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
 using HealthyPlusModel;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -119,22 +120,24 @@ namespace HealthyPlusCommonHelper
         }
 
         /// <summary>
-        /// A name as it is matched in searches: trimmed, inner spaces made single, and the Arabic
-        /// letters that are written several ways (alef forms, alef maqsura, taa marbuta) made one.
-        /// Empty for null or blank input.
+        /// A name as it is stored and searched: trimmed, single-spaced, lower case, Arabic
+        /// diacritics and tatweel dropped and the letter variants folded (أ إ آ to ا, ة to ه, ى to ي).
         /// </summary>
         public static string SearchName(string? name)
         {
-            if (string.IsNullOrWhiteSpace(name))
-            {
-                return "";
-            }
+            var value = Regex.Replace(name ?? "", "[\u064B-\u0652\u0640]", "");
+            value = Regex.Replace(value, "[\u0623\u0625\u0622]", "\u0627").Replace('\u0629', '\u0647').Replace('\u0649', '\u064A');
+            return Regex.Replace(value.Trim(), "\\s+", " ").ToLowerInvariant();
+        }
 
-            var words = name.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-            return string.Join(' ', words)
-                .Replace('أ', 'ا').Replace('إ', 'ا').Replace('آ', 'ا')
-                .Replace('ى', 'ي')
-                .Replace('ة', 'ه');
+        /// <summary>
+        /// The credentials of the clinic's first active WhatsApp sender, or null when it has none.
+        /// </summary>
+        public async Task<MessagingCredentialsConfig?> ClinicSenderCredentials(int clinicId)
+        {
+            return await db.ClinicSmmSenders.Where(s => s.ClinicId == clinicId && s.IsActive).OrderBy(s => s.ClinicSmmSenderId)
+                .Select(s => new MessagingCredentialsConfig { SMMControlInstanceId = s.InstanceId, SMMControlAccessToken = s.AccessToken })
+                .FirstOrDefaultAsync();
         }
     }
 }

@@ -1,3 +1,4 @@
+using HealthyPlusModel.BookingSection;
 using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.ClinicUserSection;
@@ -18,6 +19,9 @@ using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusModel.TuningSection;
+using HealthyPlusModel.ManagementReportSection;
+using HealthyPlusModel.UserSection;
+using HealthyPlusCore.Enums.Table;
 using Microsoft.EntityFrameworkCore;
 
 namespace HealthyPlusModel
@@ -109,6 +113,14 @@ namespace HealthyPlusModel
             // OperationSection, BundleSection: the same for operation categories and bundles.
             modelBuilder.Entity<OperationCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
             modelBuilder.Entity<Bundle>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+            // BookingSection: the fixed status list (BookingStatusEnum); ChangeBookingStatus goes by the names.
+            modelBuilder.Entity<BookingStatus>().HasData(
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Booked, Name = "Booked", NameEn = "Booked", NameAr = "محجوز" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Confirmed, Name = "Confirmed", NameEn = "Confirmed", NameAr = "مؤكد" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Done, Name = "Done", NameEn = "Done", NameAr = "تم" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.NoShow, Name = "No Show", NameEn = "No Show", NameAr = "لم يحضر" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Canceled, Name = "Canceled", NameEn = "Canceled", NameAr = "ملغي" },
+                new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Delegated, Name = "Delegated", NameEn = "Delegated", NameAr = "مؤجل" });
         }
         // ClinicUserSection
         public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
@@ -129,8 +141,16 @@ namespace HealthyPlusModel
         public DbSet<Expense> Expenses { get; set; }
         public DbSet<OperationRecord> OperationRecords { get; set; }
         public DbSet<SalesBill> SalesBills { get; set; }
-        // PatientSection (with the receipts and returns its company accounts read)
+        // BookingSection, ManagementReportSection (ClinicRooms: only the room members bookings use)
+        public DbSet<Booking> Bookings { get; set; }
+        public DbSet<BookingOperation> BookingOperations { get; set; }
+        public DbSet<BookingStatus> BookingStatuses { get; set; }
+        public DbSet<BookingStatusLog> BookingStatusLogs { get; set; }
+        public DbSet<BookingHistoryLog> BookingHistoryLogs { get; set; }
+        public DbSet<ManagementReportLog> ManagementReportLogs { get; set; }
         public DbSet<PatientUser> PatientUsers { get; set; }
+        public DbSet<ClinicRoom> ClinicRooms { get; set; }
+        // PatientSection (with the receipts and returns its company accounts read)
         public DbSet<PatientNote> PatientNotes { get; set; }
         public DbSet<ReceptionNote> ReceptionNotes { get; set; }
         public DbSet<PatientVisaType> PatientVisaTypes { get; set; }

@@ -12,6 +12,7 @@ using HealthyPlusCore.Models.PatientSection;
 using HealthyPlusModel;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.UserSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -251,7 +252,7 @@ namespace ClinicService.PatientSection
                 }
                 // Explicitly requested patients come first so a current selection stays visible
                 // even when it does not match the term.
-                return include.Concat(list).Distinct().Select(s => new { s.PatientId, s.Code, s.FirstName, s.SecondName, s.ThirdName, s.FourthName, s.FullName, s.IdentityCardNumber, s.Address, s.Mobile, s.Mobile2, s.Note, s.Email, bt = s.BloodType, Country = s.Country == null ? null : new { s.Country.NameAr, s.Country.NameEn }, Town = s.Town == null ? null : new { s.Town.NameAr, s.Town.NameEn }, State = s.State == null ? null : new { s.State.NameAr, s.State.NameEn }, Township = s.Township == null ? null : new { s.Township.NameAr, s.Township.NameEn }, HeardAboutUs = s.HeardAboutUs == null ? null : new { s.HeardAboutUs.NameAr, s.HeardAboutUs.NameEn }, ms = s.MaritalStatus == null ? null : new { s.MaritalStatus.NameAr, s.MaritalStatus.NameEn }, genderId = s.GenderId, Birthdate = s.Birthdate });
+                return include.Concat(list).DistinctBy(s => s.PatientId).Select(s => new { s.PatientId, s.Code, s.FirstName, s.SecondName, s.ThirdName, s.FourthName, s.FullName, s.IdentityCardNumber, s.Address, s.Mobile, s.Mobile2, s.Note, s.Email, bt = s.BloodType, Country = s.Country == null ? null : new { s.Country.NameAr, s.Country.NameEn }, Town = s.Town == null ? null : new { s.Town.NameAr, s.Town.NameEn }, State = s.State == null ? null : new { s.State.NameAr, s.State.NameEn }, Township = s.Township == null ? null : new { s.Township.NameAr, s.Township.NameEn }, HeardAboutUs = s.HeardAboutUs == null ? null : new { s.HeardAboutUs.NameAr, s.HeardAboutUs.NameEn }, ms = s.MaritalStatus == null ? null : new { s.MaritalStatus.NameAr, s.MaritalStatus.NameEn }, genderId = s.GenderId, Birthdate = s.Birthdate });
 
             }
 

@@ -23,9 +23,7 @@ namespace HealthyPlusCommonHelper.PatientSection
             var name = SearchName(model.Name);
             var query = db.Patients
                 .Where(s => s.ClinicId == clinicId
-                            && (name == "" || (s.SearchName != null && s.SearchName.Contains(name))
-                                || (s.FullName != null && s.FullName.Contains(name))
-                                || (s.FirstName != null && s.FirstName.Contains(name)))
+                            && (name == "" || (s.SearchName != null && s.SearchName.Contains(name)))
                             && (model.Code == null || s.Code == model.Code)
                             && (string.IsNullOrEmpty(model.Mobile) || (s.Mobile != null && s.Mobile.Contains(model.Mobile))
                                 || (s.Mobile2 != null && s.Mobile2.Contains(model.Mobile)))

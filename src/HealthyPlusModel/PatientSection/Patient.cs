@@ -12,10 +12,10 @@ namespace HealthyPlusModel.PatientSection
         public string? ThirdName { get; set; }
         public string? FourthName { get; set; }
         public string? Mobile { get; set; }
-        public int? PatientClassificationId { get; set; }
-        /// <summary>The name normalised for search (see BaseCommonHelper.SearchName).</summary>
-        public string? SearchName { get; set; }
         public string? Mobile2 { get; set; }
+        public int? PatientClassificationId { get; set; }
+        /// <summary>The full name as searches match it (BaseCommonHelper.SearchName), kept with the row.</summary>
+        public string? SearchName { get => HealthyPlusCommonHelper.BaseCommonHelper.SearchName(FullName); set { } }
         public string? Email { get; set; }
         public string? Note { get; set; }
         public string? Address { get; set; }

@@ -1,13 +1,16 @@
-namespace HealthyPlusModel.PatientSection
+using HealthyPlusModel.PatientSection;
+
+namespace HealthyPlusModel.UserSection
 {
     /// <summary>
-    /// A patient's login to the patient app; deleting it only marks it deleted.
+    /// A patient's own sign-in account (the patient app); deleting it only marks it deleted.
     /// </summary>
     public class PatientUser
     {
         public string Id { get; set; } = Guid.NewGuid().ToString();
-        public int ClinicId { get; set; }
         public int PatientId { get; set; }
+        public Patient Patient { get; set; } = null!;
+        public int ClinicId { get; set; }
         public string? UserName { get; set; }
         public string? NormalizedUserName { get; set; }
         public string? Email { get; set; }
