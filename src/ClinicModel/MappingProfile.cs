@@ -27,6 +27,12 @@ using HealthyPlusModel.TuningSection;
 using ClinicModel.BookingSection;
 using HealthyPlusCore.Models.BookingSection;
 using HealthyPlusModel.BookingSection;
+using ClinicModel.ExpenseSection;
+using ClinicModel.LoyaltySection;
+using ClinicModel.SupplierSection;
+using HealthyPlusModel.ExpenseSection;
+using HealthyPlusModel.LoyaltySection;
+using HealthyPlusModel.SupplierSection;
 using ClinicModel.PatientSection;
 using ClinicModel.PatientSection.Lookup;
 using HealthyPlusModel.PatientSection;
@@ -90,6 +96,12 @@ namespace ClinicModel
             CreateMap<Booking, BookingViewModel>();
             CreateMap<BookingViewModel, Booking>();
             CreateMap<BookingStatus, BookingStatusViewModel>();
+            // ExpenseSection, SupplierSection, LoyaltySection
+            CreateMap<ExpenseCategory, ExpenseCategoryViewModel>().ReverseMap();
+            CreateMap<Expense, ExpenseViewModel>().ReverseMap();
+            CreateMap<SupplierCompany, SupplierCompanyViewModel>().ReverseMap();
+            CreateMap<SupplierMoneyTransaction, SupplierMoneyTransactionViewModel>().ReverseMap();
+            CreateMap<LoyaltyOperationCategoryRate, LoyaltyOperationCategoryRateViewModel>().ReverseMap();
             // PatientSection
             CreateMap<Patient, PatientViewModel>().ReverseMap();
             CreateMap<PatientNote, PatientNoteViewModel>();

@@ -57,29 +57,21 @@ namespace HealthyPlusCommonHelper
         {
             var configEntry = await db.ClinicConfigs.FirstOrDefaultAsync(c =>
                 c.ClinicId == clinicId && c.ConfigId == configType);
-            return ReadConfig<T>(configEntry?.ConfigJson);
-        }
 
-        /// <summary>
-        /// The same as ClinicConfig, read synchronously.
-        /// </summary>
-        public T ClinicConfigSync<T>(int clinicId, ClinicConfigTypeEnum configType) where T : new()
-        {
-            var configJson = db.ClinicConfigs
-                .Where(c => c.ClinicId == clinicId && c.ConfigId == configType)
-                .Select(c => c.ConfigJson)
-                .FirstOrDefault();
-            return ReadConfig<T>(configJson);
-        }
-
-        private static T ReadConfig<T>(string? configJson) where T : new()
-        {
-            if (!string.IsNullOrEmpty(configJson))
+            if (configEntry != null && !string.IsNullOrEmpty(configEntry.ConfigJson))
             {
-                return JsonSerializer.Deserialize<T>(configJson) ?? new T();
+                return JsonSerializer.Deserialize<T>(configEntry.ConfigJson) ?? new T();
             }
 
             return new T();
+        }
+
+        /// <summary>
+        /// ClinicConfig for callers that are not async.
+        /// </summary>
+        public T ClinicConfigSync<T>(int clinicId, ClinicConfigTypeEnum configType) where T : new()
+        {
+            return ClinicConfig<T>(clinicId, configType).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -104,22 +96,6 @@ namespace HealthyPlusCommonHelper
         }
 
         /// <summary>
-        /// The same as GetClinicDayStartHour, read synchronously.
-        /// </summary>
-        public int GetClinicDayStartHourSync(int clinicId)
-        {
-            return ClinicConfigSync<GeneralConfig>(clinicId, ClinicConfigTypeEnum.General).ClinicDayStartHour;
-        }
-
-        /// <summary>
-        /// The static form of <see cref="BaseCommonHelperExtensions.ToBusinessDayRange"/>.
-        /// </summary>
-        public static (DateTime? From, DateTime? To) ToBusinessDayRange(DateTime? from, DateTime? to, int dayStartHour)
-        {
-            return BaseCommonHelperExtensions.ToBusinessDayRange(from, to, dayStartHour);
-        }
-
-        /// <summary>
         /// A name as it is stored and searched: trimmed, single-spaced, lower case, Arabic
         /// diacritics and tatweel dropped and the letter variants folded (أ إ آ to ا, ة to ه, ى to ي).
         /// </summary>
@@ -138,6 +114,22 @@ namespace HealthyPlusCommonHelper
             return await db.ClinicSmmSenders.Where(s => s.ClinicId == clinicId && s.IsActive).OrderBy(s => s.ClinicSmmSenderId)
                 .Select(s => new MessagingCredentialsConfig { SMMControlInstanceId = s.InstanceId, SMMControlAccessToken = s.AccessToken })
                 .FirstOrDefaultAsync();
+        }
+
+        /// <summary>
+        /// GetClinicDayStartHour for callers that are not async.
+        /// </summary>
+        public int GetClinicDayStartHourSync(int clinicId)
+        {
+            return GetClinicDayStartHour(clinicId).GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// The static form of <see cref="BaseCommonHelperExtensions.ToBusinessDayRange"/>.
+        /// </summary>
+        public static (DateTime? From, DateTime? To) ToBusinessDayRange(DateTime? from, DateTime? to, int dayStartHour)
+        {
+            return BaseCommonHelperExtensions.ToBusinessDayRange(from, to, dayStartHour);
         }
     }
 }

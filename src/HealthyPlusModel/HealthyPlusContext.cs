@@ -22,6 +22,9 @@ using HealthyPlusModel.TuningSection;
 using HealthyPlusModel.ManagementReportSection;
 using HealthyPlusModel.UserSection;
 using HealthyPlusCore.Enums.Table;
+using HealthyPlusModel.LoyaltySection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
+using HealthyPlusModel.SupplierSection;
 using Microsoft.EntityFrameworkCore;
 
 namespace HealthyPlusModel
@@ -121,6 +124,8 @@ namespace HealthyPlusModel
                 new BookingStatus { BookingStatusId = (int)BookingStatusEnum.NoShow, Name = "No Show", NameEn = "No Show", NameAr = "لم يحضر" },
                 new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Canceled, Name = "Canceled", NameEn = "Canceled", NameAr = "ملغي" },
                 new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Delegated, Name = "Delegated", NameEn = "Delegated", NameAr = "مؤجل" });
+            // ExpenseSection: the same for expense categories.
+            modelBuilder.Entity<ExpenseCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
         }
         // ClinicUserSection
         public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
@@ -150,6 +155,17 @@ namespace HealthyPlusModel
         public DbSet<ManagementReportLog> ManagementReportLogs { get; set; }
         public DbSet<PatientUser> PatientUsers { get; set; }
         public DbSet<ClinicRoom> ClinicRooms { get; set; }
+        // ExpenseSection, SupplierSection, LoyaltySection
+        public DbSet<ExpenseCategory> ExpenseCategories { get; set; }
+        public DbSet<Supplier> Suppliers { get; set; }
+        public DbSet<SupplierCompany> SupplierCompanies { get; set; }
+        public DbSet<SupplierMoneyTransaction> SupplierMoneyTransactions { get; set; }
+        public DbSet<SupplierBankCheck> SupplierBankChecks { get; set; }
+        public DbSet<LoyaltyOperationCategoryRate> LoyaltyOperationCategoryRates { get; set; }
+        public DbSet<PatientLoyaltyPointTransaction> PatientLoyaltyPointTransactions { get; set; }
+        public DbSet<PatientMoneyPackage> PatientMoneyPackages { get; set; }
+        public DbSet<OperationRecordReceipt> OperationRecordReceipts { get; set; }
+        public DbSet<SalesBillReceipt> SalesBillReceipts { get; set; }
         // PatientSection (with the receipts and returns its company accounts read)
         public DbSet<PatientNote> PatientNotes { get; set; }
         public DbSet<ReceptionNote> ReceptionNotes { get; set; }
@@ -160,8 +176,6 @@ namespace HealthyPlusModel
         public DbSet<Occupation> Occupations { get; set; }
         public DbSet<Surname> Surnames { get; set; }
         public DbSet<PatientClassification> PatientClassifications { get; set; }
-        public DbSet<OperationRecordReceipt> OperationRecordReceipts { get; set; }
-        public DbSet<SalesBillReceipt> SalesBillReceipts { get; set; }
         public DbSet<ReturnedSalesBill> ReturnedSalesBills { get; set; }
     }
 }

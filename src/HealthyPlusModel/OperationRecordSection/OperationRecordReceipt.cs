@@ -1,12 +1,13 @@
 namespace HealthyPlusModel.OperationRecordSection
 {
     /// <summary>
-    /// A payment made against an operation record.
+    /// A payment made against a treatment (operation record).
     /// </summary>
     public class OperationRecordReceipt : BasicClinicUserTable
     {
         public int OperationRecordReceiptId { get; set; }
         public int OperationRecordId { get; set; }
+        public OperationRecord OperationRecord { get; set; } = null!;
         public float Paid { get; set; }
         public int? PatientMoneyTransactionId { get; set; }
         /// <summary>Set when the payment came from a company paying for its patients.</summary>
