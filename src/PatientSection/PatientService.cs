@@ -236,7 +236,7 @@ namespace ClinicService.PatientSection
 
                 var include = new List<HealthyPlusModel.PatientSection.Patient>();
                 // At most 20 matches are returned, ordered by first name.
-                var list = await _db.Patients.AsNoTracking().Where(s => s.ClinicId == clinicId && (string.IsNullOrEmpty(term) ||
+                var list = await _db.Patients.AsNoTracking().Include(s => s.Country).Include(s => s.Town).Include(s => s.State).Include(s => s.Township).Include(s => s.HeardAboutUs).Include(s => s.MaritalStatus).Where(s => s.ClinicId == clinicId && (string.IsNullOrEmpty(term) ||
                 s.SearchName.Contains(term)
                 || s.FirstName.Contains(term)
                 || (!string.IsNullOrEmpty(s.SecondName) && s.SecondName.Contains(term))
@@ -248,7 +248,7 @@ namespace ClinicService.PatientSection
 
                 if (ids != null)
                 {
-                    include = await _db.Patients.AsNoTracking().Where(s => s.ClinicId == clinicId && ids.Contains(s.PatientId)).ToListAsync();
+                    include = await _db.Patients.AsNoTracking().Include(s => s.Country).Include(s => s.Town).Include(s => s.State).Include(s => s.Township).Include(s => s.HeardAboutUs).Include(s => s.MaritalStatus).Where(s => s.ClinicId == clinicId && ids.Contains(s.PatientId)).ToListAsync();
                 }
                 // Explicitly requested patients come first so a current selection stays visible
                 // even when it does not match the term.

@@ -16,6 +16,7 @@ using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.PatientSection.Lookup;
 using HealthyPlusModel.StockTransactionSection.Sales;
+using HealthyPlusModel.TuningSection;
 
 namespace ClinicService.Tests;
 
@@ -59,12 +60,15 @@ public class PatientSectionTests : IDisposable
     }
 
     [Fact]
-    public async Task PickListPutsTheIncludedPatientsFirstThenMatchesByFirstName()
+    public async Task PickListPutsTheIncludedPatientsFirstOnceThenMatchesWithTheirPlaces()
     {
-        f.Seed(Pat(1, "Mona"), Pat(2, "Omar"), Pat(3, "Mazen"));
+        var omar = Pat(2, "Omar");
+        omar.Country = new Country { CountryId = 1, NameEn = "Egypt" };
+        f.Seed(Pat(1, "Mona"), omar, Pat(3, "Mazen"));
         var list = Json(await f.Get<IPatientService>().SearchByTerm("M", "2", C, U));
 
         Assert.Equal([2, 3, 1], list.EnumerateArray().Select(p => p.GetProperty("PatientId").GetInt32()));
+        Assert.Equal("Egypt", list[0].GetProperty("Country").GetProperty("NameEn").GetString());
     }
 
     [Fact] // PAT-1 bulk import
