@@ -536,8 +536,8 @@ namespace ClinicService.PatientSection.Lookup
                                           PatientName = s.Patient != null ? s.Patient.FullName : null,
                                           s.ReturnedSalesBillId
                                       })
-                                      .Take(model.Take)
                                       .Skip(model.Skip)
+                                      .Take(model.Take)
                                       .ToListAsync()
                 };
                 return result;
