@@ -38,6 +38,8 @@ using HealthyPlusCommonHelper.BundleSection;
 using HealthyPlusCommonHelper.OperationSection;
 using HealthyPlusModel;
 using HealthyPlusPost.SMMControl;
+using ClinicService.MedicalStaffSection;
+using HealthyPlusCommonHelper.MedicalStaffSection;
 using ClinicService.PatientSection;
 using ClinicService.PatientSection.Lookup;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
@@ -159,8 +161,17 @@ namespace ClinicService
             services.AddScoped<ISupplierHelper, SupplierHelper>();
             services.AddScoped<ISuppliersStatisticsHelper, SuppliersStatisticsHelper>();
             services.AddScoped<ILoyaltyService, LoyaltyService>();
-            // PatientSection
+            // MedicalStaffSection
+            services.AddScoped<IDoctorCommonHelper, DoctorCommonHelper>();
+            services.AddScoped<IDoctorOperationTimeCommonHelper, DoctorOperationTimeCommonHelper>();
             services.AddScoped<IPatientCommonHelper, PatientCommonHelper>();
+            services.AddScoped<IDoctorService, DoctorService>();
+            services.AddScoped<IDoctorMoneyTransactionService, DoctorMoneyTransactionService>();
+            services.AddScoped<IDoctorOperationRatioService, DoctorOperationRatioService>();
+            services.AddScoped<IDoctorOperationTimeService, DoctorOperationTimeService>();
+            services.AddScoped<IDoctorWorkingTimeService, DoctorWorkingTimeService>();
+            services.AddScoped<INurseService, NurseService>();
+            // PatientSection
             services.AddScoped<IPatientService, PatientService>();
             services.AddScoped<IPatientNoteService, PatientNoteService>();
             services.AddScoped<IReceptionNoteService, ReceptionNoteService>();

@@ -18,7 +18,7 @@ namespace HealthyPlusCommonHelper.PatientSection
         Task<object?> PatientSummary(PatientSummarySearchModel model, int clinicId);
 
         /// <summary>
-        /// A random password of the given length (letters and digits) for a new login.
+        /// A random password of length letters and digits, for a login handed out once.
         /// </summary>
         string GenerateTempPassword(int length);
     }

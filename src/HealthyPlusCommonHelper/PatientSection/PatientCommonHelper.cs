@@ -11,7 +11,8 @@ namespace HealthyPlusCommonHelper.PatientSection
 {
     public class PatientCommonHelper : BaseCommonHelper, IPatientCommonHelper
     {
-        private const string PasswordChars = "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789";
+        // No 0/O or 1/l/I, which read alike on paper.
+        private const string PasswordChars = "abcdefghijkmnpqrstuvwxyzABCDEFGHJKLMNPQRSTUVWXYZ23456789";
 
         public PatientCommonHelper(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor)
             : base(db, externalLogService, errorLogger, httpContextAccessor)
