@@ -177,6 +177,7 @@ namespace ClinicService
             services.AddScoped<IReceptionNoteService, ReceptionNoteService>();
             services.AddScoped<IPatientVisaTypeService, PatientVisaTypeService>();
             services.AddScoped<ICompanyService, CompanyService>();
+            services.AddScoped<ICompanyMoneyTransactionService, CompanyMoneyTransactionService>();
             services.AddScoped<ICompaniesStatisticsHelper, CompaniesStatisticsHelper>();
             services.AddScoped<ICompanyMoneyTransactionSyncHelper, CompanyMoneyTransactionSyncHelper>();
             services.AddScoped<IOccupationService, OccupationService>();

@@ -633,7 +633,7 @@ namespace ClinicService.MarketingCampaignSection
                         .Where(o => (operationList == null || operationList.Count == 0 || operationList.Contains(o.OperationId))
                             && (operationCategoryList == null || operationCategoryList.Count == 0
                                 || (o.Operation.OperationCategoryId != null && operationCategoryList.Contains(o.Operation.OperationCategoryId.Value))))
-                        .Sum(o => o.FinalTotal) ?? 0
+                        .Sum(o => (float?)o.FinalTotal) ?? 0
                 });
 
             if (isInactiveAudience)

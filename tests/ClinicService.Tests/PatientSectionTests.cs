@@ -5,6 +5,7 @@ using ClosedXML.Excel;
 using ClinicService.PatientSection;
 using ClinicService.PatientSection.Lookup;
 using HealthyPlusCore.Enums;
+using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Helpers;
 using HealthyPlusCore.Interface;
 using HealthyPlusCore.Models;
@@ -33,7 +34,7 @@ public class PatientSectionTests : IDisposable
     private static Patient Pat(int id, string name, int clinicId = C) =>
         new() { PatientId = id, ClinicId = clinicId, Code = id, FullName = name, FirstName = name, Email = $"p{id}@mail.test" };
 
-    private static OperationRecord Record(int id, int patientId, DateTime date, decimal total, float paid) => new()
+    private static OperationRecord Record(int id, int patientId, DateTime date, float total, float paid) => new()
     {
         OperationRecordId = id, ClinicId = C, Code = id, PatientId = patientId, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId,
         OperationDate = date, FinalTotal = total, OperationRecordReceipt = [new OperationRecordReceipt { ClinicId = C, Paid = paid }],
@@ -206,6 +207,46 @@ public class PatientSectionTests : IDisposable
         Assert.Single(await service.GetAll(C, U));
         Assert.True(await service.Delete((int)typeof(TV).GetProperty(typeof(TE).Name + "Id")!.GetValue(added)!, C, U));
         Assert.Empty(await service.GetAll(C, U));
+    }
+
+    private CompanyMoneyTransactionViewModel Payment(float amount) =>
+        new() { CompanyId = 1, Out = amount, ClinicBranchId = ClinicFixture.BranchId, ClinicLockerId = ClinicFixture.LockerId };
+
+    [Fact] // PAT-16
+    public async Task CompanyPaymentGoesToTheCashBookAndTheAccountAndDeletingTakesItBack()
+    {
+        f.Seed(new Company { CompanyId = 1, ClinicId = C, Code = 1, Name = "Insurer" });
+        var account = f.Get<ICompanyMoneyTransactionService>();
+
+        Assert.Null(await account.Insert(new CompanyMoneyTransactionViewModel { CompanyId = 1, Out = 300, ClinicBranchId = ClinicFixture.BranchId }, C, U));
+        var paid = (await account.Insert(Payment(300), C, U))!;
+        Assert.Equal((300f, 0f, ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic), f.Db.ClinicMoneyTransactions.Select(t => ValueTuple.Create(t.In, t.Out, t.TransactionTypeId)).Single());
+        Assert.Equal(1, (await account.Search(new CompanyMoneyTransactionsSearchModel { CompanyId = 1 }, C, U)).Total);
+
+        paid.Out = 250;
+        await account.Edit(paid, C, U);
+        Assert.Equal(250f, f.Db.ClinicMoneyTransactions.Single().In);
+        Assert.Equal(250f, Json(await account.Statistics(new CompanyMoneyTransactionsSearchModel { CompanyId = 1 }, C, U)).GetProperty("TotalOut").GetSingle());
+        Assert.True(await account.Delete(paid.CompanyMoneyTransactionId!.Value, C, U));
+        Assert.Empty(f.Db.ClinicMoneyTransactions);
+        Assert.Empty(f.Db.CompanyMoneyTransactions);
+    }
+
+    [Fact]
+    public async Task CompanyPaymentPaysItsPatientsBillsThenTreatmentsOldestFirstAndThenCannotBeDeleted()
+    {
+        var patient = Pat(1, "Sara");
+        patient.CompanyId = 1;
+        f.Seed(new Company { CompanyId = 1, ClinicId = C, Code = 1, Name = "Insurer" }, new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Filling" }, patient);
+        f.Seed(new SalesBill { SalesBillId = 1, ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, Total = 500, Discount = 120 },
+            Record(1, 1, new DateTime(2026, 1, 5), 200, 0), Record(2, 1, new DateTime(2026, 2, 5), 200, 0));
+        var account = f.Get<ICompanyMoneyTransactionService>();
+
+        var paid = (await account.Insert(Payment(500), C, U))!;
+        Assert.True(f.Db.SalesBills.Single().IsPaid);
+        Assert.Equal([0f, 120f, 0f], f.Db.OperationRecordReceipts.OrderBy(r => r.OperationRecordId).ThenBy(r => r.OperationRecordReceiptId).Select(r => r.Paid));
+        Assert.False(await account.Delete(paid.CompanyMoneyTransactionId!.Value, C, U));
+        Assert.Single(f.Db.CompanyMoneyTransactions);
     }
 
     [Fact] // PAT-16 (balance summary across companies)

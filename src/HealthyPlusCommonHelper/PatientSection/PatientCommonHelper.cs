@@ -62,7 +62,7 @@ namespace HealthyPlusCommonHelper.PatientSection
                 return null;
             }
 
-            var sessions = (await db.OperationRecords
+            var sessions = await db.OperationRecords
                 .Where(o => o.ClinicId == clinicId && o.PatientId == model.PatientId)
                 .OrderByDescending(o => o.OperationDate)
                 .Select(o => new
@@ -72,22 +72,11 @@ namespace HealthyPlusCommonHelper.PatientSection
                     o.OperationDate,
                     Operation = o.Operation.Name,
                     o.Count,
-                    o.FinalTotal,
+                    Total = o.FinalTotal,
                     Paid = o.OperationRecordReceipt.Sum(r => r.Paid),
+                    Remaining = o.FinalTotal - o.OperationRecordReceipt.Sum(r => r.Paid),
                 })
-                .ToListAsync())
-                .Select(o => new
-                {
-                    o.OperationRecordId,
-                    o.Code,
-                    o.OperationDate,
-                    o.Operation,
-                    o.Count,
-                    Total = (float)(o.FinalTotal ?? 0),
-                    o.Paid,
-                    Remaining = (float)(o.FinalTotal ?? 0) - o.Paid,
-                })
-                .ToList();
+                .ToListAsync();
 
             if (model.Type == PatientSummaryTypeEnum.Session)
             {

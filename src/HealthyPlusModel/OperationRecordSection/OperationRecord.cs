@@ -13,7 +13,7 @@ namespace HealthyPlusModel.OperationRecordSection
         public int PatientId { get; set; }
         public int DoctorId { get; set; }
         public int OperationId { get; set; }
-        public decimal? FinalTotal { get; set; }
+        public float FinalTotal { get; set; }
 
         public Operation Operation { get; set; } = null!;
         public Patient Patient { get; set; } = null!;

@@ -241,7 +241,7 @@ namespace ClinicService.PatientSection.Lookup
 
             // FinalTotal is used as the net amount as it stands, with no discount subtracted here.
             // A value of zero or below removes the charge.
-            var netTotal = (float)(operationRecord.FinalTotal ?? 0);
+            var netTotal = operationRecord.FinalTotal;
             if (netTotal <= 0)
             {
                 await RemoveForOperationRecordAsync(operationRecord.OperationRecordId, clinicId);
