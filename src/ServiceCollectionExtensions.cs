@@ -40,6 +40,9 @@ using HealthyPlusModel;
 using HealthyPlusPost.SMMControl;
 using ClinicService.MedicalStaffSection;
 using HealthyPlusCommonHelper.MedicalStaffSection;
+using ClinicService.PatientSection;
+using ClinicService.PatientSection.Lookup;
+using ClinicService.PatientSection.PatientBundleSection.Helper;
 using HealthyPlusCommonHelper.PatientSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -158,7 +161,7 @@ namespace ClinicService
             services.AddScoped<ISupplierHelper, SupplierHelper>();
             services.AddScoped<ISuppliersStatisticsHelper, SuppliersStatisticsHelper>();
             services.AddScoped<ILoyaltyService, LoyaltyService>();
-            // MedicalStaffSection (IPatientCommonHelper: only what DoctorService calls until PatientSection comes in)
+            // MedicalStaffSection
             services.AddScoped<IDoctorCommonHelper, DoctorCommonHelper>();
             services.AddScoped<IDoctorOperationTimeCommonHelper, DoctorOperationTimeCommonHelper>();
             services.AddScoped<IPatientCommonHelper, PatientCommonHelper>();
@@ -168,6 +171,19 @@ namespace ClinicService
             services.AddScoped<IDoctorOperationTimeService, DoctorOperationTimeService>();
             services.AddScoped<IDoctorWorkingTimeService, DoctorWorkingTimeService>();
             services.AddScoped<INurseService, NurseService>();
+            // PatientSection
+            services.AddScoped<IPatientService, PatientService>();
+            services.AddScoped<IPatientNoteService, PatientNoteService>();
+            services.AddScoped<IReceptionNoteService, ReceptionNoteService>();
+            services.AddScoped<IPatientVisaTypeService, PatientVisaTypeService>();
+            services.AddScoped<ICompanyService, CompanyService>();
+            services.AddScoped<ICompanyMoneyTransactionService, CompanyMoneyTransactionService>();
+            services.AddScoped<ICompaniesStatisticsHelper, CompaniesStatisticsHelper>();
+            services.AddScoped<ICompanyMoneyTransactionSyncHelper, CompanyMoneyTransactionSyncHelper>();
+            services.AddScoped<IOccupationService, OccupationService>();
+            services.AddScoped<ISurnameService, SurnameService>();
+            services.AddScoped<IPatientClassificationService, PatientClassificationService>();
+            services.AddScoped<IPatientBundleHelper, PatientBundleHelper>();
 
             return services;
         }

@@ -35,6 +35,10 @@ using HealthyPlusModel.LoyaltySection;
 using HealthyPlusModel.SupplierSection;
 using ClinicModel.MedicalStaffSection;
 using HealthyPlusModel.MedicalStaffSection;
+using ClinicModel.PatientSection;
+using ClinicModel.PatientSection.Lookup;
+using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.PatientSection.Lookup;
 
 namespace ClinicModel
 {
@@ -113,6 +117,16 @@ namespace ClinicModel
             CreateMap<DoctorMoneyTransaction, DoctorMoneyTransactionViewModel>().ReverseMap();
             CreateMap<SV_DoctorMoneyTransaction, SV_DoctorMoneyTransactionViewModel>();
             CreateMap<Nurse, NurseViewModel>().ReverseMap();
+            // PatientSection
+            CreateMap<Patient, PatientViewModel>().ReverseMap();
+            CreateMap<PatientNote, PatientNoteViewModel>();
+            CreateMap<ReceptionNote, ReceptionNoteViewModel>();
+            CreateMap<PatientVisaType, PatientVisaTypeViewModel>().ReverseMap();
+            CreateMap<Company, CompanyViewModel>().ReverseMap();
+            CreateMap<CompanyMoneyTransaction, CompanyMoneyTransactionViewModel>().ReverseMap();
+            CreateMap<Occupation, OccupationViewModel>().ReverseMap();
+            CreateMap<Surname, SurnameViewModel>().ReverseMap();
+            CreateMap<PatientClassification, PatientClassificationViewModel>().ReverseMap();
         }
     }
 }

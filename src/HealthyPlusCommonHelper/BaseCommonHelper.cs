@@ -67,6 +67,14 @@ namespace HealthyPlusCommonHelper
         }
 
         /// <summary>
+        /// ClinicConfig for callers that are not async.
+        /// </summary>
+        public T ClinicConfigSync<T>(int clinicId, ClinicConfigTypeEnum configType) where T : new()
+        {
+            return ClinicConfig<T>(clinicId, configType).GetAwaiter().GetResult();
+        }
+
+        /// <summary>
         /// Throws unless the clinic's Booking settings allow custom packages (bundles made under
         /// another bundle).
         /// </summary>

@@ -12,6 +12,7 @@ using HealthyPlusCore.Models.PatientSection;
 using HealthyPlusModel;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.UserSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -22,6 +23,7 @@ namespace ClinicService.PatientSection
         private readonly IPatientCommonHelper _PatientCommonHelper;
         private readonly IFileHelper _fileHelper;
         private readonly ICompanyMoneyTransactionSyncHelper _companyMoneyTransactionSyncHelper;
+        private HealthyPlusContext _db => db;
 
 
         public PatientService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IPatientCommonHelper patientCommonHelper, IErrorLoggingService errorLogger,IHttpContextAccessor httpContextAccessor,IFileHelper fileHelper, ICompanyMoneyTransactionSyncHelper companyMoneyTransactionSyncHelper) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
@@ -234,7 +236,7 @@ namespace ClinicService.PatientSection
 
                 var include = new List<HealthyPlusModel.PatientSection.Patient>();
                 // At most 20 matches are returned, ordered by first name.
-                var list = await _db.Patients.AsNoTracking().Where(s => s.ClinicId == clinicId && (string.IsNullOrEmpty(term) ||
+                var list = await _db.Patients.AsNoTracking().Include(s => s.Country).Include(s => s.Town).Include(s => s.State).Include(s => s.Township).Include(s => s.HeardAboutUs).Include(s => s.MaritalStatus).Where(s => s.ClinicId == clinicId && (string.IsNullOrEmpty(term) ||
                 s.SearchName.Contains(term)
                 || s.FirstName.Contains(term)
                 || (!string.IsNullOrEmpty(s.SecondName) && s.SecondName.Contains(term))
@@ -246,11 +248,11 @@ namespace ClinicService.PatientSection
 
                 if (ids != null)
                 {
-                    include = await _db.Patients.AsNoTracking().Where(s => s.ClinicId == clinicId && ids.Contains(s.PatientId)).ToListAsync();
+                    include = await _db.Patients.AsNoTracking().Include(s => s.Country).Include(s => s.Town).Include(s => s.State).Include(s => s.Township).Include(s => s.HeardAboutUs).Include(s => s.MaritalStatus).Where(s => s.ClinicId == clinicId && ids.Contains(s.PatientId)).ToListAsync();
                 }
                 // Explicitly requested patients come first so a current selection stays visible
                 // even when it does not match the term.
-                return include.Concat(list).Distinct().Select(s => new { s.PatientId, s.Code, s.FirstName, s.SecondName, s.ThirdName, s.FourthName, s.FullName, s.IdentityCardNumber, s.Address, s.Mobile, s.Mobile2, s.Note, s.Email, bt = s.BloodType, Country = s.Country == null ? null : new { s.Country.NameAr, s.Country.NameEn }, Town = s.Town == null ? null : new { s.Town.NameAr, s.Town.NameEn }, State = s.State == null ? null : new { s.State.NameAr, s.State.NameEn }, Township = s.Township == null ? null : new { s.Township.NameAr, s.Township.NameEn }, HeardAboutUs = s.HeardAboutUs == null ? null : new { s.HeardAboutUs.NameAr, s.HeardAboutUs.NameEn }, ms = s.MaritalStatus == null ? null : new { s.MaritalStatus.NameAr, s.MaritalStatus.NameEn }, genderId = s.GenderId, Birthdate = s.Birthdate });
+                return include.Concat(list).DistinctBy(s => s.PatientId).Select(s => new { s.PatientId, s.Code, s.FirstName, s.SecondName, s.ThirdName, s.FourthName, s.FullName, s.IdentityCardNumber, s.Address, s.Mobile, s.Mobile2, s.Note, s.Email, bt = s.BloodType, Country = s.Country == null ? null : new { s.Country.NameAr, s.Country.NameEn }, Town = s.Town == null ? null : new { s.Town.NameAr, s.Town.NameEn }, State = s.State == null ? null : new { s.State.NameAr, s.State.NameEn }, Township = s.Township == null ? null : new { s.Township.NameAr, s.Township.NameEn }, HeardAboutUs = s.HeardAboutUs == null ? null : new { s.HeardAboutUs.NameAr, s.HeardAboutUs.NameEn }, ms = s.MaritalStatus == null ? null : new { s.MaritalStatus.NameAr, s.MaritalStatus.NameEn }, genderId = s.GenderId, Birthdate = s.Birthdate });
 
             }
 

@@ -13,7 +13,7 @@ namespace HealthyPlusModel.OperationRecordSection
         public int PatientId { get; set; }
         public int DoctorId { get; set; }
         public int OperationId { get; set; }
-        public decimal? FinalTotal { get; set; }
+        public float FinalTotal { get; set; }
 
         public Operation Operation { get; set; } = null!;
         public Patient Patient { get; set; } = null!;
@@ -24,6 +24,9 @@ namespace HealthyPlusModel.OperationRecordSection
         public ClinicBranch ClinicBranch { get; set; } = null!;
         public string? Notes { get; set; }
         public List<OperationRecordConsumable> OperationRecordConsumable { get; set; } = new();
+        /// <summary>The company the treatment was charged to when it was recorded.</summary>
+        public int? CompanyId { get; set; }
+        public bool IsPaid { get; set; }
         public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
         public List<DeviceLaser> DeviceLaser { get; set; } = new();
         /// <summary>The patient is the doctor's own case: the doctor's ratio applies, else the center's.</summary>

@@ -9,5 +9,8 @@ namespace HealthyPlusModel.OperationRecordSection
         public int OperationRecordId { get; set; }
         public OperationRecord OperationRecord { get; set; } = null!;
         public float Paid { get; set; }
+        public int? PatientMoneyTransactionId { get; set; }
+        /// <summary>Set when the payment came from a company paying for its patients.</summary>
+        public int? CompanyMoneyTransactionId { get; set; }
     }
 }

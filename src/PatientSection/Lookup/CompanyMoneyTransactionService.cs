@@ -1,7 +1,5 @@
 using AutoMapper;
 using Chronicle.Services;
-using ClinicModel.ClinicSection.Lookup;
-using ClinicModel.MedicalStaffSection.Lookup;
 using ClinicModel.PatientSection.Lookup;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicUserSection;
@@ -102,14 +100,14 @@ namespace ClinicService.PatientSection.Lookup
                     if (model.ClinicLockerId.HasValue)
                     {
                         var t = await _clinicMoneyTransactionSer.Insert(
-                            outValue: model.Out,
-                            inValue: 0,
+                            In: model.Out,
+                            Out: 0,
                             transactionDate: model.TransactionDate,
                             clinicLockerId: model.ClinicLockerId.Value,
                             clinicBranchId: model.ClinicBranchId,
                             clinicId: clinicId,
                             clinicUserId: clinicUserId,
-                            transactionTypeId: ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic
+                            type: ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic
                         );
                         // Links the company record to its cash drawer entry. Edit and Delete later
                         // use this link to find that entry.
@@ -406,14 +404,14 @@ namespace ClinicService.PatientSection.Lookup
                     else
                     {
                         var t = await _clinicMoneyTransactionSer.Insert(
-                            outValue: model.Out,
-                            inValue: 0,
+                            In: model.Out,
+                            Out: 0,
                             transactionDate: model.TransactionDate,
                             clinicLockerId: model.ClinicLockerId.Value,
                             clinicBranchId: model.ClinicBranchId,
                             clinicId: clinicId,
                             clinicUserId: clinicUserId,
-                            transactionTypeId: ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic
+                            type: ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic
                         );
                         model.ClinicMoneyTransactionId = t.ClinicMoneyTransactionId;
                     }
@@ -538,8 +536,8 @@ namespace ClinicService.PatientSection.Lookup
                                           PatientName = s.Patient != null ? s.Patient.FullName : null,
                                           s.ReturnedSalesBillId
                                       })
-                                      .Take(model.Take)
                                       .Skip(model.Skip)
+                                      .Take(model.Take)
                                       .ToListAsync()
                 };
                 return result;

@@ -9,5 +9,8 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public int SalesBillId { get; set; }
         public SalesBill SalesBill { get; set; } = null!;
         public float Paid { get; set; }
+        public int? PatientMoneyTransactionId { get; set; }
+        /// <summary>Set when the payment came from a company paying for its patients.</summary>
+        public int? CompanyMoneyTransactionId { get; set; }
     }
 }
