@@ -38,6 +38,10 @@ using HealthyPlusCommonHelper.BundleSection;
 using HealthyPlusCommonHelper.OperationSection;
 using HealthyPlusModel;
 using HealthyPlusPost.SMMControl;
+using ClinicService.StockTransactionSection;
+using ClinicService.StockTransactionSection.Helper;
+using ClinicService.StockTransactionSection.Invoice;
+using HealthyPlusCommonHelper.StockConsumptionSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -155,6 +159,19 @@ namespace ClinicService
             services.AddScoped<ISupplierHelper, SupplierHelper>();
             services.AddScoped<ISuppliersStatisticsHelper, SuppliersStatisticsHelper>();
             services.AddScoped<ILoyaltyService, LoyaltyService>();
+            // StockTransactionSection
+            services.AddScoped<IPurchaseInvoiceHelper, PurchaseInvoiceHelper>();
+            services.AddScoped<IStockTransactionHelper, StockTransactionHelper>();
+            services.AddScoped<IStockConsumptionCommonHelper, StockConsumptionCommonHelper>();
+            services.AddScoped<IPurchaseInvoiceService, PurchaseInvoiceService>();
+            services.AddScoped<IReturnedPurchaseInvoiceService, ReturnedPurchaseInvoiceService>();
+            services.AddScoped<IStockIncomingService, StockIncomingService>();
+            services.AddScoped<IStockOutcomingService, StockOutcomingService>();
+            services.AddScoped<IStockTransferService, StockTransferService>();
+            services.AddScoped<IOrderRequestService, OrderRequestService>();
+            services.AddScoped<IStockDocumentClassificationService, StockDocumentClassificationService>();
+            services.AddScoped<IStockTransactionReportService, StockTransactionReportService>();
+            services.AddScoped<IStockConsumptionService, StockConsumptionService>();
 
             return services;
         }

@@ -33,6 +33,10 @@ using ClinicModel.SupplierSection;
 using HealthyPlusModel.ExpenseSection;
 using HealthyPlusModel.LoyaltySection;
 using HealthyPlusModel.SupplierSection;
+using ClinicModel.StockTransactionSection;
+using ClinicModel.StockTransactionSection.Invoice;
+using HealthyPlusModel.StockTransactionSection;
+using HealthyPlusModel.StockTransactionSection.Invoice;
 
 namespace ClinicModel
 {
@@ -98,6 +102,20 @@ namespace ClinicModel
             CreateMap<SupplierCompany, SupplierCompanyViewModel>().ReverseMap();
             CreateMap<SupplierMoneyTransaction, SupplierMoneyTransactionViewModel>().ReverseMap();
             CreateMap<LoyaltyOperationCategoryRate, LoyaltyOperationCategoryRateViewModel>().ReverseMap();
+            // StockTransactionSection
+            CreateMap<PurchaseInvoice, PurchaseInvoiceViewModel>().ReverseMap();
+            CreateMap<PurchaseInvoiceItem, PurchaseInvoiceItemViewModel>().ReverseMap();
+            CreateMap<ReturnedPurchaseInvoice, ReturnedPurchaseInvoiceViewModel>().ReverseMap();
+            CreateMap<ReturnedPurchaseInvoiceItem, ReturnedPurchaseInvoiceItemViewModel>().ReverseMap();
+            CreateMap<StockIncoming, StockIncomingViewModel>().ReverseMap();
+            CreateMap<StockIncomingItem, StockIncomingItemViewModel>().ReverseMap();
+            CreateMap<StockOutcoming, StockOutcomingViewModel>().ReverseMap();
+            CreateMap<StockOutcomingItem, StockOutcomingItemViewModel>().ReverseMap();
+            CreateMap<StockTransfer, StockTransferViewModel>().ReverseMap();
+            CreateMap<StockTransferItem, StockTransferItemViewModel>().ReverseMap();
+            CreateMap<OrderRequest, OrderRequestViewModel>().ReverseMap();
+            CreateMap<OrderRequestItem, OrderRequestItemViewModel>().ReverseMap();
+            CreateMap<StockDocumentClassification, StockDocumentClassificationViewModel>().ReverseMap();
         }
     }
 }

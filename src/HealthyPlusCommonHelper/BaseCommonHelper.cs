@@ -5,6 +5,7 @@ using HealthyPlusCore.Enums;
 using HealthyPlusCore.Interface;
 using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
 using HealthyPlusModel;
+using HealthyPlusModel.Interface;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -122,6 +123,14 @@ namespace HealthyPlusCommonHelper
         public static (DateTime? From, DateTime? To) ToBusinessDayRange(DateTime? from, DateTime? to, int dayStartHour)
         {
             return BaseCommonHelperExtensions.ToBusinessDayRange(from, to, dayStartHour);
+        }
+
+        /// <summary>
+        /// The static form of <see cref="BaseCommonHelperExtensions.Set2M"/>.
+        /// </summary>
+        public static T Set2M<T>(T row, string clinicUserId) where T : IUserOperationInterface
+        {
+            return BaseCommonHelperExtensions.Set2M(row, clinicUserId);
         }
     }
 }

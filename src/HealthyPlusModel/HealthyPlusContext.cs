@@ -16,6 +16,8 @@ using HealthyPlusModel.PatientSection.PatientBundleSection;
 using HealthyPlusModel.ExpenseSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.RealTimeSection;
+using HealthyPlusModel.StockTransactionSection;
+using HealthyPlusModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusModel.TuningSection;
 using HealthyPlusModel.ManagementReportSection;
@@ -165,5 +167,20 @@ namespace HealthyPlusModel
         public DbSet<PatientMoneyPackage> PatientMoneyPackages { get; set; }
         public DbSet<OperationRecordReceipt> OperationRecordReceipts { get; set; }
         public DbSet<SalesBillReceipt> SalesBillReceipts { get; set; }
+        // StockTransactionSection (OperationRecordDrugs: the drugs used on treatment records, which leave the store)
+        public DbSet<PurchaseInvoice> PurchaseInvoices { get; set; }
+        public DbSet<PurchaseInvoiceItem> PurchaseInvoiceItems { get; set; }
+        public DbSet<ReturnedPurchaseInvoice> ReturnedPurchaseInvoices { get; set; }
+        public DbSet<ReturnedPurchaseInvoiceItem> ReturnedPurchaseInvoiceItems { get; set; }
+        public DbSet<StockIncoming> StockIncomings { get; set; }
+        public DbSet<StockIncomingItem> StockIncomingItems { get; set; }
+        public DbSet<StockOutcoming> StockOutcomings { get; set; }
+        public DbSet<StockOutcomingItem> StockOutcomingItems { get; set; }
+        public DbSet<StockTransfer> StockTransfers { get; set; }
+        public DbSet<StockTransferItem> StockTransferItems { get; set; }
+        public DbSet<OrderRequest> OrderRequests { get; set; }
+        public DbSet<OrderRequestItem> OrderRequestItems { get; set; }
+        public DbSet<StockDocumentClassification> StockDocumentClassifications { get; set; }
+        public DbSet<OperationRecordDrug> OperationRecordDrugs { get; set; }
     }
 }

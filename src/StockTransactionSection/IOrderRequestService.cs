@@ -1,5 +1,4 @@
 using ClinicModel.StockTransactionSection;
-using HealthyPlusCore;
 using HealthyPlusModel.StockTransactionSection;
 
 namespace ClinicService.StockTransactionSection;

@@ -1,5 +1,4 @@
 using ClinicModel.StockTransactionSection;
-using HealthyPlusCore;
 using HealthyPlusCore.Models;
 using HealthyPlusModel.StockTransactionSection;
 

@@ -306,7 +306,7 @@ public class StockOutcomingService : BaseBusinessService<StockOutcoming, StockOu
             query.Total = await temp.CountAsync();
 
             query.Data = await temp
-                .Take(model.Take).Skip(model.Skip)
+                .Skip(model.Skip).Take(model.Take)
                 .ToListAsync();
             return query;
         }
@@ -372,7 +372,7 @@ public class StockOutcomingService : BaseBusinessService<StockOutcoming, StockOu
             query.Total = await temp.CountAsync();
 
             query.Data = await temp
-                .Take(model.Take).Skip(model.Skip)
+                .Skip(model.Skip).Take(model.Take)
                 .ToListAsync();
             return query;
         }

@@ -7,7 +7,6 @@ using HealthyPlusCore.Enums;
 using HealthyPlusCore.Helpers;
 using HealthyPlusCore.Models;
 using HealthyPlusModel;
-using HealthyPlusModel.StockModels;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using ClosedXML.Excel;

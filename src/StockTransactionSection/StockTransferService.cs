@@ -126,7 +126,7 @@ namespace ClinicService.StockTransactionSection
                             // When overdraft is disabled, each line is checked against the source
                             // store's stock, and a shortfall is expected to throw and roll back
                             // the whole transfer, header included.
-                            await _stockTransactionHelper.StopOverdraft(item, clinicId, model.FromClinicStockId);
+                            await _stockTransactionHelper.StopOverdraft<StockTransferItemViewModel, StockTransferItem>(item, clinicId, model.FromClinicStockId);
                         }
 
                         StockTransferItem db_item = Mapper.Map<StockTransferItem>(item);
@@ -216,7 +216,7 @@ namespace ClinicService.StockTransactionSection
                             {
                                 // New lines in an edit get the same overdraft check as lines in
                                 // Insert.
-                                await _stockTransactionHelper.StopOverdraft(item, clinicId, model.FromClinicStockId);
+                                await _stockTransactionHelper.StopOverdraft<StockTransferItemViewModel, StockTransferItem>(item, clinicId, model.FromClinicStockId);
                             }
                             db_item = Mapper.Map<StockTransferItem>(item);
                             db_item.ClinicId = clinicId;

@@ -3,9 +3,9 @@ namespace HealthyPlusCore.Helpers
     public static class DateTimeHelper
     {
         /// <summary>
-        /// The same day at the given time of day; no date gives no date.
+        /// The same day at the given time of day (midnight when none is given); no date gives no date.
         /// </summary>
-        public static DateTime? ChangeTime(DateTime? date, int hours, int minutes, int seconds, int milliseconds = 0)
+        public static DateTime? ChangeTime(this DateTime? date, int hours = 0, int minutes = 0, int seconds = 0, int milliseconds = 0)
         {
             if (date == null)
             {

@@ -10,5 +10,6 @@ namespace HealthyPlusModel.ClinicSection
         public int Code { get; set; }
         public string Name { get; set; } = "";
         public int ClinicBranchId { get; set; }
+        public Clinic Clinic { get; set; } = null!;
     }
 }

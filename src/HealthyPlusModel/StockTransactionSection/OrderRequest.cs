@@ -4,5 +4,7 @@ namespace HealthyPlusModel.StockTransactionSection
     {
         public int OrderRequestId { get; set; }
         public DateTime? ReleaseDate { get; set; }
+        public string? Notes { get; set; }
+        public List<OrderRequestItem> OrderRequestItem { get; set; } = new();
     }
 }

@@ -1,5 +1,4 @@
 using ClinicModel.StockTransactionSection.Invoice;
-using HealthyPlusCore;
 using HealthyPlusModel.StockTransactionSection.Invoice;
 
 namespace ClinicService.StockTransactionSection.Invoice;

@@ -303,6 +303,7 @@ namespace ClinicService.StockTransactionSection.Invoice
                     }
                 }
 
+                data.Total = bill.Total;
                 var sup = await db.SupplierMoneyTransactions.FirstOrDefaultAsync(a => a.ClinicId == clinicId && a.PurchaseInvoiceId == model.PurchaseInvoiceId && a.SupplierId == model.SupplierId);
 
                 if (sup == null)
@@ -430,7 +431,7 @@ namespace ClinicService.StockTransactionSection.Invoice
                             ModifiedDate = pi.ModifiedDate,
                             ModifiedName = pi.Modified == null ? null : pi.Modified.Name
                         } : null
-                    }).Take(model.Take).Skip(model.Skip).AsNoTracking().ToListAsync();
+                    }).Skip(model.Skip).Take(model.Take).AsNoTracking().ToListAsync();
 
                 return data;
             }

@@ -144,6 +144,7 @@ namespace ClinicService.StockTransactionSection.Invoice
                 }
 
                 bill.Total = model.ReturnedPurchaseInvoiceItem.Select(item => { return (item.Count * item.ItemPrice); }).Sum();
+                data.Total = bill.Total;
                 await db.SaveChangesAsync();
                 var supplierMoneyTransaction = await db.SupplierMoneyTransactions.FirstOrDefaultAsync(a => a.ClinicId == clinicId && a.ReturnedPurchaseInvoiceId == model.ReturnedPurchaseInvoiceId);
 
@@ -303,7 +304,7 @@ namespace ClinicService.StockTransactionSection.Invoice
                     throw new Exception("PurchaseInvoice Not Found");
                 }
 
-                var stockTransactionConfig = await ClinicConfig<StockTransactionConfig>(clinicId, ClinicConfigTypeEnum.StockTransactionConfig);
+                var stockTransactionConfig = await ClinicConfig<StockTransactionConfig>(clinicId, ClinicConfigTypeEnum.StockTransaction);
                 if (!stockTransactionConfig.DaysAllowedReturns.HasValue)
                 {
                     throw new Exception("Number of days allowed for returns is not set");
@@ -373,7 +374,7 @@ namespace ClinicService.StockTransactionSection.Invoice
                                 SupplierCode = s.PurchaseInvoice.Supplier.Code,
                                 SupplierName = s.PurchaseInvoice.Supplier.Name
                             }
-                        }).Take(model.Take).Skip(model.Skip)
+                        }).Skip(model.Skip).Take(model.Take)
                         .ToListAsync();
 
                 return result;
@@ -411,7 +412,7 @@ namespace ClinicService.StockTransactionSection.Invoice
         private async Task ReturnedPurchaseInvoiceValidation(ReturnedPurchaseInvoiceViewModel model, int clinicId)
         {
             var purchaseInvoice = await db.PurchaseInvoices.FirstOrDefaultAsync(s => s.ClinicId == clinicId && s.PurchaseInvoiceId == model.PurchaseInvoiceId) ?? throw new Exception("It is not possible ... purchase invoice not found");
-            var stockTransactionConfig = await ClinicConfig<StockTransactionConfig>(clinicId, ClinicConfigTypeEnum.StockTransactionConfig);
+            var stockTransactionConfig = await ClinicConfig<StockTransactionConfig>(clinicId, ClinicConfigTypeEnum.StockTransaction);
 
             if (!stockTransactionConfig.DaysAllowedReturns.HasValue)
             {

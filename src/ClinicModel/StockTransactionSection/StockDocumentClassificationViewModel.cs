@@ -1,0 +1,11 @@
+using HealthyPlusCore.Interface;
+
+namespace ClinicModel.StockTransactionSection
+{
+    public class StockDocumentClassificationViewModel : ICodeInterface
+    {
+        public int? StockDocumentClassificationId { get; set; }
+        public int? Code { get; set; }
+        public string Name { get; set; } = "";
+    }
+}

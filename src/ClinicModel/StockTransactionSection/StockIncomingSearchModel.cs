@@ -1,0 +1,17 @@
+namespace ClinicModel.StockTransactionSection
+{
+    /// <summary>
+    /// Filters of the stock receipt search; no store list means all of the user's stores.
+    /// </summary>
+    public class StockIncomingSearchModel
+    {
+        public int Skip { get; set; }
+        public int Take { get; set; }
+        public string? Notes { get; set; }
+        public int? Code { get; set; }
+        public List<int>? ClinicStockList { get; set; }
+        public List<int>? StockDocumentClassificationList { get; set; }
+        public DateTime? IncomingDateFrom { get; set; }
+        public DateTime? IncomingDateTo { get; set; }
+    }
+}

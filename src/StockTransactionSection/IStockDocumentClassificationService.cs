@@ -1,0 +1,8 @@
+using ClinicModel.StockTransactionSection;
+using HealthyPlusModel.StockTransactionSection;
+
+namespace ClinicService.StockTransactionSection;
+
+public interface IStockDocumentClassificationService : IBaseBusinessService<StockDocumentClassification, StockDocumentClassificationViewModel>
+{
+}
