@@ -16,7 +16,8 @@ namespace ClinicService.StockTransactionSection.Helper;
 /// <summary>
 /// Computes stock from the stored documents: purchases, receipts and transfers in add to a store;
 /// purchase returns, withdrawals, transfers out and drugs used on treatment records take from it.
-/// A transfer leaves its source store unless rejected, and enters its target store once approved.
+/// A transfer leaves its source store unless rejected; a transfer between the clinic's stores
+/// enters its target store at once, one from another clinic once that clinic's store accepts it.
 /// </summary>
 public class StockTransactionHelper : BaseService, IStockTransactionHelper
 {
@@ -170,8 +171,8 @@ public class StockTransactionHelper : BaseService, IStockTransactionHelper
             .Select(i => new Movement(i.StockTransfer.Type == TransferTypeEnum.Transfer ? StockTransactionLogTypeEnum.TransferFromStock : StockTransactionLogTypeEnum.TransferToExternalStock,
                 i.StockTransfer.Code, i.StockTransfer.TransferDate, i.StockTransfer.FromClinicStockId, i.DrugId, i.DrugUnitId, i.Count, i.ExpirationDate, -1)).ToListAsync());
         movements.AddRange(await db.StockTransferItems.AsNoTracking()
-            .Where(i => (i.StockTransfer.Type == TransferTypeEnum.Transfer ? i.StockTransfer.ClinicId == clinicId : i.StockTransfer.ToClinicId == clinicId)
-                && i.StockTransfer.Status == TransferStatusEnum.Approved && i.StockTransfer.ToClinicStockId != null
+            .Where(i => (i.StockTransfer.Type == TransferTypeEnum.Transfer ? i.StockTransfer.ClinicId == clinicId
+                    : i.StockTransfer.ToClinicId == clinicId && i.StockTransfer.Status == TransferStatusEnum.Approved) && i.StockTransfer.ToClinicStockId != null
                 && (stocks == null || stocks.Contains(i.StockTransfer.ToClinicStockId.Value)) && (drugId == null || i.DrugId == drugId))
             .Select(i => new Movement(i.StockTransfer.Type == TransferTypeEnum.Transfer ? StockTransactionLogTypeEnum.TransferToStock : StockTransactionLogTypeEnum.TransferFromExternalStock,
                 i.StockTransfer.Code, i.StockTransfer.TransferDate, i.StockTransfer.ToClinicStockId!.Value, i.DrugId, i.DrugUnitId, i.Count, i.ExpirationDate, 1)).ToListAsync());

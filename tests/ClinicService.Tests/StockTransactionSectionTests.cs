@@ -1,0 +1,307 @@
+using System.Text.Json;
+using ClinicModel.StockTransactionSection;
+using ClinicModel.StockTransactionSection.Invoice;
+using ClinicService.StockTransactionSection;
+using ClinicService.StockTransactionSection.Invoice;
+using ClosedXML.Excel;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Models;
+using HealthyPlusCore.Models.StockTransactionSection;
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.ClinicUserSection;
+using HealthyPlusModel.DrugSection;
+using HealthyPlusModel.MedicalStaffSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.OperationSection;
+using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.StockTransactionSection;
+using HealthyPlusModel.StockTransactionSection.Invoice;
+using HealthyPlusModel.SupplierSection;
+
+namespace ClinicService.Tests;
+
+/// <summary>
+/// Purchases, returns, receipts, withdrawals, transfers, order requests, classifications and the
+/// stock reports (STK-1, 2, 9..17). Drug 1 comes in boxes of 10 strips; stock 2 is the user's
+/// second store.
+/// </summary>
+public class StockTransactionSectionTests : IDisposable
+{
+    private const int Clinic = ClinicFixture.ClinicId, Branch = ClinicFixture.BranchId, Stock = ClinicFixture.StockId, Box = 1, Strip = 2;
+    private const string User = ClinicFixture.UserId;
+    private static readonly DateTime Today = DateTime.UtcNow.Date;
+    private readonly ClinicFixture f = new();
+
+    public StockTransactionSectionTests()
+    {
+        f.Seed(new Unit { UnitId = 1, ClinicId = Clinic, Name = "Box" }, new Unit { UnitId = 2, ClinicId = Clinic, Name = "Strip" },
+            new Drug { DrugId = 1, ClinicId = Clinic, Code = 7, Name = "Aspirin", DrugUnit = [
+                new DrugUnit { DrugUnitId = Box, ClinicId = Clinic, UnitId = 1, Order = 1, ConversionFactor = 10, Cost = 20 },
+                new DrugUnit { DrugUnitId = Strip, ClinicId = Clinic, UnitId = 2, Order = 2, Cost = 2 }] },
+            new Supplier { SupplierId = 1, ClinicId = Clinic, Name = "Acme" },
+            new ClinicStock { ClinicStockId = 2, ClinicId = Clinic, ClinicBranchId = Branch, Name = "Second" },
+            new ClinicUserClinicStock { ClinicUserId = User, ClinicStockId = 2 });
+    }
+
+    public void Dispose() => f.Dispose();
+
+    private static JsonElement Json(object? result) => JsonSerializer.SerializeToElement(result);
+
+    private static int Id(JsonElement e, string name) => e.GetProperty(name).GetInt32();
+
+    private static PurchaseInvoiceViewModel Invoice(float boxes) => new()
+    {
+        ClinicStockId = Stock, ClinicBranchId = Branch, SupplierId = 1, ReleaseDate = Today,
+        PurchaseInvoiceItem = [new() { DrugId = 1, DrugUnitId = Box, Count = boxes, ItemPrice = 100 }]
+    };
+
+    private static StockTransferViewModel Transfer(float boxes) => new()
+    {
+        FromClinicStockId = Stock, ToClinicStockId = 2, Type = TransferTypeEnum.Transfer, TransferDate = Today,
+        StockTransferItem = [new() { DrugId = 1, DrugUnitId = Box, Count = boxes }]
+    };
+
+    private void Receive(int stock, float count) => f.Seed(new StockIncoming
+    {
+        ClinicId = Clinic, CreatedId = User, ClinicStockId = stock, IncomingDate = Today,
+        StockIncomingItem = [new() { ClinicId = Clinic, DrugId = 1, DrugUnitId = Box, Count = count }]
+    });
+
+    private async Task<List<StocksBalanceViewModel>> Balances() =>
+        (List<StocksBalanceViewModel>)((SearchResponseViewModel)await f.Get<IStockTransactionReportService>().StocksBalance(new(), Clinic, User)).Data!;
+
+    [Fact] // STK-1
+    public async Task PurchaseInvoiceIsAddedEditedSearchedAndDeletedWithTheSupplierBalance()
+    {
+        var invoices = f.Get<IPurchaseInvoiceService>();
+        var model = Invoice(2);
+        var added = Json(await invoices.Insert(model, Clinic, User));
+        Assert.Equal((200f, 200f), (added.GetProperty("Total").GetSingle(), f.Db.SupplierMoneyTransactions.Single().In));
+
+        model.PurchaseInvoiceId = Id(added, "PurchaseInvoiceId");
+        model.Code = Id(added, "Code");
+        model.PurchaseInvoiceItem[0].PurchaseInvoiceItemId = Id(added.GetProperty("PurchaseInvoiceItem")[0], "PurchaseInvoiceItemId");
+        model.PurchaseInvoiceItem[0].Count = 3;
+        var edited = Json(await invoices.Edit(model, Clinic, User));
+        Assert.Equal((300f, 300f), (edited.GetProperty("Total").GetSingle(), f.Db.SupplierMoneyTransactions.Single().In));
+        Assert.Equal(1, (await invoices.Search(new PurchaseInvoiceSearchModel { Take = 10 }, Clinic, User)).Total);
+
+        Assert.True(await invoices.Delete(model.PurchaseInvoiceId.Value, Clinic, User));
+        Assert.Empty(f.Db.PurchaseInvoices);
+        Assert.Empty(f.Db.SupplierMoneyTransactions);
+    }
+
+    [Fact] // STK-2
+    public async Task PurchaseReturnNeedsTheReturnWindowAndCannotReturnMoreThanWasBought()
+    {
+        var bought = Json(await f.Get<IPurchaseInvoiceService>().Insert(Invoice(2), Clinic, User));
+        var returns = f.Get<IReturnedPurchaseInvoiceService>();
+        Assert.Null(await returns.CheckReturnedPurchaseInvoice(Id(bought, "Code"), Branch, Clinic, User));
+        f.Seed(new ClinicConfig { ClinicId = Clinic, ConfigId = ClinicConfigTypeEnum.StockTransaction, ConfigJson = """{"DaysAllowedReturns":30}""" });
+        Assert.NotNull(await returns.CheckReturnedPurchaseInvoice(Id(bought, "Code"), Branch, Clinic, User));
+
+        var itemId = Id(bought.GetProperty("PurchaseInvoiceItem")[0], "PurchaseInvoiceItemId");
+        var model = new ReturnedPurchaseInvoiceViewModel
+        {
+            PurchaseInvoiceId = Id(bought, "PurchaseInvoiceId"), ReleaseDate = DateTime.UtcNow,
+            ReturnedPurchaseInvoiceItem = [new() { PurchaseInvoiceItemId = itemId, Count = 3, ItemPrice = 100 }]
+        };
+        Assert.Null(await returns.Insert(model, Clinic, User));
+        model.ReturnedPurchaseInvoiceItem[0].Count = 1;
+        var added = Json(await returns.Insert(model, Clinic, User)).GetProperty("returned");
+        Assert.Equal(100, f.Db.SupplierMoneyTransactions.Single(s => s.ReturnedPurchaseInvoiceId != null).Out);
+
+        model.ReturnedPurchaseInvoiceId = Id(added, "ReturnedPurchaseInvoiceId");
+        model.Code = Id(added, "Code");
+        model.ReturnedPurchaseInvoiceItem[0].ReturnedPurchaseInvoiceItemId = Id(added.GetProperty("ReturnedPurchaseInvoiceItem")[0], "ReturnedPurchaseInvoiceItemId");
+        model.ReturnedPurchaseInvoiceItem[0].Count = 2;
+        var edited = Json(await returns.Edit(model, Clinic, User)).GetProperty("returned");
+        Assert.Equal((200f, 200f), (edited.GetProperty("Total").GetSingle(), f.Db.SupplierMoneyTransactions.Single(s => s.ReturnedPurchaseInvoiceId != null).Out));
+        Assert.Equal(1, (await returns.Search(new ReturnedPurchaseInvoiceSearchModel { Take = 10 }, Clinic, User)).Total);
+
+        Assert.True(await returns.Delete(model.ReturnedPurchaseInvoiceId.Value, Clinic, User));
+        Assert.Empty(f.Db.ReturnedPurchaseInvoices);
+    }
+
+    [Fact] // STK-9
+    public async Task StockReceiptIsAddedEditedSearchedAndDeletedOnlyInTheUsersStores()
+    {
+        var receipts = f.Get<IStockIncomingService>();
+        var model = new StockIncomingViewModel { ClinicStockId = 3, IncomingDate = Today, StockIncomingItem = [new() { DrugId = 1, DrugUnitId = Box, Count = 2 }] };
+        Assert.Null(await receipts.Insert(model, Clinic, User));
+        model.ClinicStockId = Stock;
+        var added = Json(await receipts.Insert(model, Clinic, User));
+
+        model.StockIncomingId = Id(added, "StockIncomingId");
+        model.Code = Id(added, "Code");
+        model.StockIncomingItem = [new() { DrugId = 1, DrugUnitId = Strip, Count = 5 }];
+        model.StockIncomingItem_Delete = [Id(added.GetProperty("StockIncomingItem")[0], "StockIncomingItemId")];
+        var edited = Json(await receipts.Edit(model, Clinic, User));
+        Assert.Equal(5, Assert.Single(edited.GetProperty("StockIncomingItem").EnumerateArray()).GetProperty("Count").GetSingle());
+        Assert.Equal(1, (await receipts.Search(new StockIncomingSearchModel { Take = 10 }, Clinic, User)).Total);
+
+        Assert.True(await receipts.Delete(model.StockIncomingId.Value, Clinic, User));
+        Assert.Empty(f.Db.StockIncomingItems);
+    }
+
+    [Fact] // STK-10
+    public async Task StockWithdrawalIsAddedSearchedTotalledAndDeleted()
+    {
+        var withdrawals = f.Get<IStockOutcomingService>();
+        var added = Json(await withdrawals.Insert(new StockOutcomingViewModel
+        {
+            ClinicStockId = Stock, OutcomingDate = Today, StockOutcomingItem = [new() { DrugId = 1, DrugUnitId = Strip, Count = 3 }, new() { DrugId = 1, DrugUnitId = Box, Count = 1 }]
+        }, Clinic, User));
+
+        Assert.Equal(1, (await withdrawals.Search(new StockOutcomingSearchModel { Take = 10 }, Clinic, User))!.Total);
+        var lines = (await withdrawals.TotalWithdrawals(new TotalWithdrawalsSearchModel { Skip = 1, Take = 10 }, Clinic, User))!;
+        Assert.Equal((2, 1), (lines.Total, Json(lines.Data).GetArrayLength()));
+
+        Assert.True(await withdrawals.Delete(Id(added, "StockOutcomingId"), Clinic, User));
+        Assert.Empty(f.Db.StockOutcomingItems);
+    }
+
+    [Fact] // STK-11
+    public async Task TransferMovesStockBetweenStoresAndStopOverdraftStopsOneThatTakesMoreThanTheStoreHolds()
+    {
+        Receive(Stock, 10);
+        var transfers = f.Get<IStockTransferService>();
+        var added = Json(await transfers.Insert(Transfer(4), Clinic, User));
+        Assert.Equal([(Stock, 60f), (2, 40f)], (await Balances()).Select(b => (b.ClinicStockId, b.Quantity)).OrderBy(b => b.ClinicStockId));
+        Assert.Null(await transfers.Insert(Transfer(7), Clinic, User));
+        Assert.Single(f.Db.StockTransfers);
+
+        // The line being edited gives back its own 4 boxes: 10 fit, 11 don't.
+        var model = Transfer(11);
+        model.StockTransferId = Id(added, "StockTransferId");
+        model.Code = Id(added, "Code");
+        model.StockTransferItem![0].StockTransferItemId = Id(added.GetProperty("StockTransferItem")[0], "StockTransferItemId");
+        Assert.Null(await transfers.Edit(model, Clinic, User));
+        model.StockTransferItem[0].Count = 10;
+        Assert.NotNull(await transfers.Edit(model, Clinic, User));
+        Assert.Equal(100f, Assert.Single(await Balances()).Quantity);
+        Assert.Equal(1, (await transfers.Search(new StockTransferSearchModel { Take = 10 }, Clinic, User)).Total);
+
+        f.Db.ChangeTracker.Clear(); // Delete reads the transfer untracked, as a new request's context would hold it
+        Assert.True(await transfers.Delete(model.StockTransferId.Value, Clinic, User));
+        Assert.Equal(100f, Assert.Single(await Balances(), b => b.ClinicStockId == Stock).Quantity);
+    }
+
+    [Fact] // STK-12
+    public async Task IncomingTransferFromAnotherClinicEntersTheStoreOnlyWhenAccepted()
+    {
+        f.Seed(new Clinic { ClinicId = 2, Name = "Sister" }, new ClinicStock { ClinicStockId = 3, ClinicId = 2, ClinicBranchId = Branch, Name = "Theirs" },
+            new StockTransfer
+            {
+                StockTransferId = 1, ClinicId = 2, CreatedId = User, FromClinicStockId = 3, ToClinicId = Clinic, Type = TransferTypeEnum.ExternalRequest,
+                Status = TransferStatusEnum.Pinding, StockTransferItem = [new() { ClinicId = 2, DrugId = 1, DrugUnitId = Box, Count = 5 }]
+            });
+        var transfers = f.Get<IStockTransferService>();
+        Assert.Equal("Sister", Json(await transfers.GetExternalTransferById(1, Clinic, User)).GetProperty("FromClinicName").GetString());
+
+        var answer = new StockTransferViewModel { StockTransferId = 1, ToClinicStockId = Stock, Status = TransferStatusEnum.Rejected };
+        await transfers.ChangeStockTransferStatus(answer, Clinic, User);
+        Assert.Empty(await Balances());
+
+        answer.Status = TransferStatusEnum.Approved;
+        Assert.NotNull(await transfers.ChangeStockTransferStatus(answer, Clinic, User));
+        Assert.Equal(50f, Assert.Single(await Balances()).Quantity);
+    }
+
+    [Fact] // STK-13
+    public async Task OrderRequestIsAddedEditedSearchedAndDeleted()
+    {
+        var orders = f.Get<IOrderRequestService>();
+        var model = new OrderRequestViewModel { ReleaseDate = Today, OrderRequestItem = [new() { DrugId = 1, DrugUnitId = Box, Count = 2 }] };
+        var added = Json(await orders.Insert(model, Clinic, User));
+        Assert.True(f.Db.Drugs.Single().IsLock);
+
+        model.OrderRequestId = Id(added, "OrderRequestId");
+        model.Code = Id(added, "Code");
+        model.OrderRequestItem[0].OrderRequestItemId = Id(added.GetProperty("OrderRequestItem")[0], "OrderRequestItemId");
+        model.OrderRequestItem[0].Count = 6;
+        Assert.Equal(6, Json(await orders.Edit(model, Clinic, User)).GetProperty("OrderRequestItem")[0].GetProperty("Count").GetSingle());
+        Assert.Single((List<OrderRequestViewModel>)(await orders.Search(new OrderRequestSearchModel { Take = 10 }, Clinic, User)).Data!);
+
+        Assert.True(await orders.Delete(model.OrderRequestId.Value, Clinic, User));
+        Assert.Empty(f.Db.OrderRequestItems);
+    }
+
+    [Fact] // STK-14
+    public async Task DocumentClassificationIsAddedListedEditedAndDeleted()
+    {
+        var classifications = f.Get<IStockDocumentClassificationService>();
+        var added = (await classifications.Insert(new StockDocumentClassificationViewModel { Name = "Gift" }, Clinic, User))!;
+        added.Name = "Donation";
+        await classifications.Edit(added, Clinic, User);
+        Assert.Equal("Donation", Assert.Single(await classifications.GetAll(Clinic, User)).Name);
+        Assert.True(await classifications.Delete(added.StockDocumentClassificationId!.Value, Clinic, User));
+    }
+
+    /// <summary>In stock 1: bought 5 boxes, received 2, withdrew 3 strips, moved 1 box to stock 2, returned 1 box: 47 strips.</summary>
+    private void SeedMovements()
+    {
+        var bought = new PurchaseInvoiceItem { ClinicId = Clinic, DrugId = 1, DrugUnitId = Box, Count = 5 };
+        f.Seed(new PurchaseInvoice { ClinicId = Clinic, Code = 1, ClinicStockId = Stock, ClinicBranchId = Branch, SupplierId = 1, CreatedId = User, ReleaseDate = Today, PurchaseInvoiceItem = [bought] });
+        f.Seed(new ReturnedPurchaseInvoice { ClinicId = Clinic, PurchaseInvoiceId = bought.PurchaseInvoiceId, ReleaseDate = Today,
+            ReturnedPurchaseInvoiceItem = [new() { ClinicId = Clinic, PurchaseInvoiceItemId = bought.PurchaseInvoiceItemId, Count = 1 }] });
+        Receive(Stock, 2);
+        f.Seed(new StockOutcoming { ClinicId = Clinic, CreatedId = User, ClinicStockId = Stock, OutcomingDate = Today, StockOutcomingItem = [new() { ClinicId = Clinic, DrugId = 1, DrugUnitId = Strip, Count = 3 }] },
+            new StockTransfer { ClinicId = Clinic, CreatedId = User, FromClinicStockId = Stock, ToClinicStockId = 2, Type = TransferTypeEnum.Transfer, Status = TransferStatusEnum.Approved,
+                TransferDate = Today, StockTransferItem = [new() { ClinicId = Clinic, DrugId = 1, DrugUnitId = Box, Count = 1 }] });
+    }
+
+    [Fact] // STK-15
+    public async Task StockOnHandIsPurchasesAndReceiptsLessWithdrawalsTransfersAndReturnsAndItsWorkbookHoldsIt()
+    {
+        SeedMovements();
+        var reports = f.Get<IStockTransactionReportService>();
+        var model = new StockTransactionReportSearchModel { ClinicStockList = [Stock], Take = 10 };
+        var row = Assert.Single((List<StockTransactionActualViewModel>)(await reports.ActualStockDrug(model, Clinic, User)).Data!);
+        Assert.Equal((47f, "4 Box 7 Strip"), (row.Quantity, row.CountWithUnits));
+        Assert.Equal([(Stock, 47f), (2, 10f)], (await Balances()).Select(b => (b.ClinicStockId, b.Quantity)).OrderBy(b => b.ClinicStockId));
+
+        using var workbook = new XLWorkbook(await reports.ExportActualStockDrug(model, Clinic, User, "ar"));
+        var sheet = workbook.Worksheet(1);
+        Assert.Equal(("٧", "Aspirin", "٤٧", "4 Box 7 Strip"), (sheet.Cell(3, 1).GetString(), sheet.Cell(3, 2).GetString(), sheet.Cell(3, 3).GetString(), sheet.Cell(3, 4).GetString()));
+        Assert.True(sheet.Cell(4, 2).IsEmpty());
+    }
+
+    [Fact] // STK-16
+    public async Task MovementLogListsEveryDocumentLineOfTheStoreAndItsWorkbookHoldsThem()
+    {
+        SeedMovements();
+        var reports = f.Get<IStockTransactionReportService>();
+        var model = new StockTransactionReportSearchModel { ClinicStockList = [Stock], DateFrom = Today, DateTo = Today, Take = 10 };
+        var log = await reports.StockTransactionLog(model, Clinic, User);
+        Assert.Equal(
+            [StockTransactionLogTypeEnum.InputStock, StockTransactionLogTypeEnum.PurchaseBill, StockTransactionLogTypeEnum.OutputStock,
+             StockTransactionLogTypeEnum.TransferFromStock, StockTransactionLogTypeEnum.PurchaseReturnBill],
+            ((List<StockTransactionLogViewModel>)log.Data!).Select(l => l.Type).Order());
+
+        using var workbook = new XLWorkbook(await reports.ExportStockTransactionLog(model, Clinic, User, "ar"));
+        var sheet = workbook.Worksheet(1);
+        string[] types = ["تحويل من مخزن", "صادر مخزن", "فاتورة مشتريات", "مرتجع فاتورة مشتريات", "وارد مخزن"];
+        Assert.Equal(types.Order(StringComparer.Ordinal), Enumerable.Range(3, 5).Select(r => sheet.Cell(r, 1).GetString()).Order(StringComparer.Ordinal));
+        Assert.True(sheet.Cell(8, 1).IsEmpty());
+    }
+
+    [Fact] // STK-17
+    public async Task ConsumptionReportListsDrugsUsedOnTreatmentRecordsAndItsWorkbookHoldsThem()
+    {
+        f.Seed(new Patient { PatientId = 1, ClinicId = Clinic, FullName = "Mona" }, new Doctor { DoctorId = 1, ClinicId = Clinic, Name = "Dr. Sami" },
+            new Operation { OperationId = 1, ClinicId = Clinic, Name = "Laser" },
+            new OperationRecord { OperationRecordId = 1, ClinicId = Clinic, ClinicBranchId = Branch, PatientId = 1, DoctorId = 1, OperationId = 1, OperationDate = Today },
+            new OperationRecordDrug { ClinicId = Clinic, OperationRecordId = 1, DrugId = 1, DrugUnitId = Strip, ClinicStockId = Stock, Count = 3 });
+        var consumption = f.Get<IStockConsumptionService>();
+
+        var row = Assert.Single((List<StockConsumptionRow>)(await consumption.Search(new StockConsumptionSearchModel { Take = 10 }, Clinic, User)).Data!);
+        Assert.Equal(("Mona", "Dr. Sami", "Laser", 3f, 6m), (row.PatientName, row.DoctorName, row.OperationName, row.Count, row.CostInStore));
+        Assert.Equal(-3f, Assert.Single(await Balances()).Quantity);
+
+        using var workbook = new XLWorkbook(await consumption.ExportStockConsumptioneReport(new StockConsumptionSearchModel(), Clinic, User, "en"));
+        var sheet = workbook.Worksheet(1);
+        Assert.Equal(("Aspirin", "Dr. Sami", "Mona", "Laser"), (sheet.Cell(3, 3).GetString(), sheet.Cell(3, 4).GetString(), sheet.Cell(3, 5).GetString(), sheet.Cell(3, 6).GetString()));
+        Assert.True(sheet.Cell(4, 3).IsEmpty());
+    }
+}
