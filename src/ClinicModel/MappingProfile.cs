@@ -33,6 +33,8 @@ using ClinicModel.SupplierSection;
 using HealthyPlusModel.ExpenseSection;
 using HealthyPlusModel.LoyaltySection;
 using HealthyPlusModel.SupplierSection;
+using ClinicModel.MedicalStaffSection;
+using HealthyPlusModel.MedicalStaffSection;
 using ClinicModel.StockTransactionSection;
 using ClinicModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection;
@@ -102,6 +104,19 @@ namespace ClinicModel
             CreateMap<SupplierCompany, SupplierCompanyViewModel>().ReverseMap();
             CreateMap<SupplierMoneyTransaction, SupplierMoneyTransactionViewModel>().ReverseMap();
             CreateMap<LoyaltyOperationCategoryRate, LoyaltyOperationCategoryRateViewModel>().ReverseMap();
+            // MedicalStaffSection (a doctor's child rows are added and edited one by one, not through the map)
+            CreateMap<Doctor, DoctorViewModel>().ReverseMap()
+                .ForMember(d => d.DoctorOperationRatio, o => o.Ignore())
+                .ForMember(d => d.DoctorOperationTime, o => o.Ignore())
+                .ForMember(d => d.DoctorWorkingTime, o => o.Ignore())
+                .ForMember(d => d.DoctorWorkingTimeException, o => o.Ignore());
+            CreateMap<DoctorOperationRatio, DoctorOperationRatioViewModel>().ReverseMap();
+            CreateMap<DoctorOperationTime, DoctorOperationTimeViewModel>().ReverseMap();
+            CreateMap<DoctorWorkingTime, DoctorWorkingTimeViewModel>().ReverseMap();
+            CreateMap<DoctorWorkingTimeException, DoctorWorkingTimeExceptionViewModel>().ReverseMap();
+            CreateMap<DoctorMoneyTransaction, DoctorMoneyTransactionViewModel>().ReverseMap();
+            CreateMap<SV_DoctorMoneyTransaction, SV_DoctorMoneyTransactionViewModel>();
+            CreateMap<Nurse, NurseViewModel>().ReverseMap();
             // StockTransactionSection
             CreateMap<PurchaseInvoice, PurchaseInvoiceViewModel>().ReverseMap();
             CreateMap<PurchaseInvoiceItem, PurchaseInvoiceItemViewModel>().ReverseMap();

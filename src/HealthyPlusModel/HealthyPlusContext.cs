@@ -127,6 +127,14 @@ namespace HealthyPlusModel
                 new BookingStatus { BookingStatusId = (int)BookingStatusEnum.Delegated, Name = "Delegated", NameEn = "Delegated", NameAr = "مؤجل" });
             // ExpenseSection: the same for expense categories.
             modelBuilder.Entity<ExpenseCategory>().HasMany(c => c.Children).WithOne().HasForeignKey(c => c.ParentId);
+            // MedicalStaffSection: a doctor has at most one login, and no two logins share a user name; the
+            // transactions' view joins the treatment record's note.
+            modelBuilder.Entity<Doctor>().HasOne(d => d.DoctorUser).WithOne().HasForeignKey<DoctorUser>(u => u.DoctorId);
+            modelBuilder.Entity<DoctorUser>().HasIndex(u => u.NormalizedUserName).IsUnique();
+            modelBuilder.Entity<SV_DoctorMoneyTransaction>().HasNoKey().ToSqlQuery(
+                @"SELECT t.DoctorMoneyTransactionId, t.Code, t.ClinicId, t.DoctorId, t.ClinicBranchId, t.ClinicLockerId, t.TransactionDate,
+                         t.[In], t.[Out], t.Notes, t.OperationRecordId, o.Notes AS OperationRecordNote
+                  FROM DoctorMoneyTransactions t LEFT JOIN OperationRecords o ON o.OperationRecordId = t.OperationRecordId");
         }
         // ClinicUserSection
         public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
@@ -167,6 +175,15 @@ namespace HealthyPlusModel
         public DbSet<PatientMoneyPackage> PatientMoneyPackages { get; set; }
         public DbSet<OperationRecordReceipt> OperationRecordReceipts { get; set; }
         public DbSet<SalesBillReceipt> SalesBillReceipts { get; set; }
+        // MedicalStaffSection (Doctors and DoctorUsers stand above)
+        public DbSet<DoctorMoneyTransaction> DoctorMoneyTransactions { get; set; }
+        public DbSet<SV_DoctorMoneyTransaction> SV_DoctorMoneyTransaction { get; set; }
+        public DbSet<DoctorOperationRatio> DoctorOperationRatios { get; set; }
+        public DbSet<DoctorOperationTime> DoctorOperationTimes { get; set; }
+        public DbSet<DoctorWorkingTime> DoctorWorkingTimes { get; set; }
+        public DbSet<DoctorWorkingTimeException> DoctorWorkingTimeExceptions { get; set; }
+        public DbSet<DoctorMedicalSpeciality> DoctorMedicalSpecialities { get; set; }
+        public DbSet<Nurse> Nurses { get; set; }
         // StockTransactionSection (OperationRecordDrugs: the drugs used on treatment records, which leave the store)
         public DbSet<PurchaseInvoice> PurchaseInvoices { get; set; }
         public DbSet<PurchaseInvoiceItem> PurchaseInvoiceItems { get; set; }
