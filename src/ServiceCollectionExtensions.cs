@@ -39,11 +39,14 @@ using HealthyPlusCommonHelper.OperationSection;
 using HealthyPlusModel;
 using HealthyPlusPost.SMMControl;
 using ClinicService.MedicalStaffSection;
-using HealthyPlusCommonHelper.MedicalStaffSection;
 using ClinicService.PatientSection;
 using ClinicService.PatientSection.Lookup;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
 using HealthyPlusCommonHelper.PatientSection;
+using ClinicService.StockTransactionSection;
+using ClinicService.StockTransactionSection.Helper;
+using ClinicService.StockTransactionSection.Invoice;
+using HealthyPlusCommonHelper.StockConsumptionSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -184,6 +187,19 @@ namespace ClinicService
             services.AddScoped<ISurnameService, SurnameService>();
             services.AddScoped<IPatientClassificationService, PatientClassificationService>();
             services.AddScoped<IPatientBundleHelper, PatientBundleHelper>();
+            // StockTransactionSection
+            services.AddScoped<IPurchaseInvoiceHelper, PurchaseInvoiceHelper>();
+            services.AddScoped<IStockTransactionHelper, StockTransactionHelper>();
+            services.AddScoped<IStockConsumptionCommonHelper, StockConsumptionCommonHelper>();
+            services.AddScoped<IPurchaseInvoiceService, PurchaseInvoiceService>();
+            services.AddScoped<IReturnedPurchaseInvoiceService, ReturnedPurchaseInvoiceService>();
+            services.AddScoped<IStockIncomingService, StockIncomingService>();
+            services.AddScoped<IStockOutcomingService, StockOutcomingService>();
+            services.AddScoped<IStockTransferService, StockTransferService>();
+            services.AddScoped<IOrderRequestService, OrderRequestService>();
+            services.AddScoped<IStockDocumentClassificationService, StockDocumentClassificationService>();
+            services.AddScoped<IStockTransactionReportService, StockTransactionReportService>();
+            services.AddScoped<IStockConsumptionService, StockConsumptionService>();
 
             return services;
         }

@@ -39,6 +39,10 @@ using ClinicModel.PatientSection;
 using ClinicModel.PatientSection.Lookup;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.PatientSection.Lookup;
+using ClinicModel.StockTransactionSection;
+using ClinicModel.StockTransactionSection.Invoice;
+using HealthyPlusModel.StockTransactionSection;
+using HealthyPlusModel.StockTransactionSection.Invoice;
 
 namespace ClinicModel
 {
@@ -127,6 +131,20 @@ namespace ClinicModel
             CreateMap<Occupation, OccupationViewModel>().ReverseMap();
             CreateMap<Surname, SurnameViewModel>().ReverseMap();
             CreateMap<PatientClassification, PatientClassificationViewModel>().ReverseMap();
+            // StockTransactionSection
+            CreateMap<PurchaseInvoice, PurchaseInvoiceViewModel>().ReverseMap();
+            CreateMap<PurchaseInvoiceItem, PurchaseInvoiceItemViewModel>().ReverseMap();
+            CreateMap<ReturnedPurchaseInvoice, ReturnedPurchaseInvoiceViewModel>().ReverseMap();
+            CreateMap<ReturnedPurchaseInvoiceItem, ReturnedPurchaseInvoiceItemViewModel>().ReverseMap();
+            CreateMap<StockIncoming, StockIncomingViewModel>().ReverseMap();
+            CreateMap<StockIncomingItem, StockIncomingItemViewModel>().ReverseMap();
+            CreateMap<StockOutcoming, StockOutcomingViewModel>().ReverseMap();
+            CreateMap<StockOutcomingItem, StockOutcomingItemViewModel>().ReverseMap();
+            CreateMap<StockTransfer, StockTransferViewModel>().ReverseMap();
+            CreateMap<StockTransferItem, StockTransferItemViewModel>().ReverseMap();
+            CreateMap<OrderRequest, OrderRequestViewModel>().ReverseMap();
+            CreateMap<OrderRequestItem, OrderRequestItemViewModel>().ReverseMap();
+            CreateMap<StockDocumentClassification, StockDocumentClassificationViewModel>().ReverseMap();
         }
     }
 }
