@@ -46,6 +46,7 @@ using HealthyPlusCommonHelper.PatientSection;
 using ClinicService.StockTransactionSection;
 using ClinicService.StockTransactionSection.Helper;
 using ClinicService.StockTransactionSection.Invoice;
+using ClinicService.StockTransactionSection.Sales;
 using HealthyPlusCommonHelper.StockConsumptionSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -200,6 +201,11 @@ namespace ClinicService
             services.AddScoped<IStockDocumentClassificationService, StockDocumentClassificationService>();
             services.AddScoped<IStockTransactionReportService, StockTransactionReportService>();
             services.AddScoped<IStockConsumptionService, StockConsumptionService>();
+            // StockTransactionSection sales
+            services.AddScoped<ISalesBillHelper, SalesBillHelper>();
+            services.AddScoped<ISalesBillService, SalesBillService>();
+            services.AddScoped<ISalesBillConsumableService, SalesBillConsumableService>();
+            services.AddScoped<IReturnedSalesBillService, ReturnedSalesBillService>();
 
             return services;
         }

@@ -43,6 +43,8 @@ using ClinicModel.StockTransactionSection;
 using ClinicModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
+using ClinicModel.StockTransactionSection.Sales;
+using HealthyPlusModel.StockTransactionSection.Sales;
 
 namespace ClinicModel
 {
@@ -145,6 +147,13 @@ namespace ClinicModel
             CreateMap<OrderRequest, OrderRequestViewModel>().ReverseMap();
             CreateMap<OrderRequestItem, OrderRequestItemViewModel>().ReverseMap();
             CreateMap<StockDocumentClassification, StockDocumentClassificationViewModel>().ReverseMap();
+            // StockTransactionSection sales (a bill's patient is shown by name and never written back)
+            CreateMap<SalesBill, SalesBillViewModel>().ForMember(d => d.Patient, o => o.Ignore())
+                .ReverseMap().ForMember(d => d.Patient, o => o.Ignore());
+            CreateMap<SalesBillItem, SalesBillItemViewModel>().ReverseMap();
+            CreateMap<SalesBillConsumable, SalesBillConsumableViewModel>().ReverseMap();
+            CreateMap<ReturnedSalesBill, ReturnedSalesBillViewModel>().ReverseMap();
+            CreateMap<ReturnedSalesBillItem, ReturnedSalesBillItemViewModel>().ReverseMap();
         }
     }
 }

@@ -211,5 +211,12 @@ namespace HealthyPlusModel
         public DbSet<OrderRequestItem> OrderRequestItems { get; set; }
         public DbSet<StockDocumentClassification> StockDocumentClassifications { get; set; }
         public DbSet<OperationRecordDrug> OperationRecordDrugs { get; set; }
+        // StockTransactionSection sales (with the package and contract rows the sales report and company check read)
+        public DbSet<SalesBillItem> SalesBillItems { get; set; }
+        public DbSet<SalesBillConsumable> SalesBillConsumables { get; set; }
+        public DbSet<ReturnedSalesBillItem> ReturnedSalesBillItems { get; set; }
+        public DbSet<PatientMoneyPackageOperation> PatientMoneyPackageOperation { get; set; }
+        public DbSet<PatientContract> PatientContract { get; set; }
+        public DbSet<PatientContractDetail> PatientContractDetail { get; set; }
     }
 }

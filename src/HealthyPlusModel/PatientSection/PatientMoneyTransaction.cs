@@ -1,3 +1,6 @@
+using HealthyPlusCore.Enums;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
+
 namespace HealthyPlusModel.PatientSection
 {
     public class PatientMoneyTransaction : BasicClinicUserTable
@@ -11,5 +14,17 @@ namespace HealthyPlusModel.PatientSection
         public string? Notes { get; set; }
         /// <summary>Set when the payment came from a company paying for its patients.</summary>
         public int? CompanyMoneyTransactionId { get; set; }
+        public int? VisaClinicMoneyTransactionId { get; set; }
+        public int? CashClinicMoneyTransactionId { get; set; }
+        public int? RefundClinicMoneyTransactionId { get; set; }
+        public TransactionType TransactionType { get; set; }
+        /// <summary>The sales bill this payment settles, when it was made for one.</summary>
+        public int? SalesBillId { get; set; }
+        /// <summary>Set when the payment was drawn from a money package; Count is the uses it pays for.</summary>
+        public int? PatientMoneyPackageId { get; set; }
+        public PatientMoneyPackage? PatientMoneyPackage { get; set; }
+        public float Count { get; set; }
+        public int? CompanyId { get; set; }
+        public int? CompanyContractPatientId { get; set; }
     }
 }

@@ -5,23 +5,20 @@ using System.Threading.Tasks;
 using HealthyPlusModel;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using ClinicModel.StockTransactionSection.Sales;
-using HealthyPlusModel.StockTransactionSection.StockAdministration;
 using Microsoft.EntityFrameworkCore;
 using HealthyPlusModel.DrugSection;
-using HealthyPlusModel.StockTransactionSection.Vouchers;
 using HealthyPlusCore.Models;
 using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.PatientSection;
 using ClinicService.ReportDocuments;
 using QuestPDF.Fluent;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
+using System.Linq.Expressions;
 
 namespace ClinicService.StockTransactionSection.Sales
 {
     public partial class SalesBillService : BaseBusinessService<SalesBill, SalesBillViewModel>, ISalesBillService
     {
-
-        private IFileHelper dsr;
         public async Task<SearchResponseViewModel> SearchRecordReport(SalesBillSearchModel model, int clinicId, string clinicUserId)
         {
             try
@@ -85,8 +82,8 @@ namespace ClinicService.StockTransactionSection.Sales
                 var data = await ProjectReportRows(await BuildSearchQuery(model, clinicId, clinicUserId), includeReportFields: true).ToListAsync();
                 FillReportRowMetadata(data);
                 await ApplyOperationPackageCredits(data, clinicId);
-                string path = dsr.GetReportPath(clinicId, clinicUserId, "SalesBillRecordReport", "xlsx");
-                ExportReportToExcel<SalesBillReportModel>(data, path, lang);
+                string path = fileHelper.GetReportPath(clinicId, clinicUserId, "SalesBillRecordReport", "xlsx");
+                ExportReportToExcel(data, path, lang);
                 return path;
             }
             catch (Exception ex)
@@ -102,7 +99,7 @@ namespace ClinicService.StockTransactionSection.Sales
             {
                 var data = await ReportHeaderData(id, clinicId);
                 var details = await ReportDetailsData(id, clinicId);
-                var outputPath = dsr.GetReportPath(clinicId, clinicUserId, "SalesBillReport", "pdf");
+                var outputPath = fileHelper.GetReportPath(clinicId, clinicUserId, "SalesBillReport", "pdf");
 
                 new SalesBillReceiptDocument(data, details)
                     .GeneratePdf(outputPath);
@@ -113,6 +110,65 @@ namespace ClinicService.StockTransactionSection.Sales
                 await LogError(ex, id);
                 return null;
             }
+        }
+
+        public async Task<List<SalesBillItemLineReportModel>> GetReportItemLines(int id, int clinicId, string clinicUserId)
+        {
+            var lines = await db.SalesBillItems
+                .Where(i => i.SalesBillId == id && i.ClinicId == clinicId)
+                .Select(ReportLine)
+                .Where(l => l.NetCount > 0)
+                .ToListAsync();
+            lines.ForEach(l => l.LineNet = l.LineSales - l.LineCost);
+            return lines;
+        }
+
+        /// <summary>
+        /// A bill line net of its returns: sales at the discounted price, cost at the unit's cost.
+        /// </summary>
+        private static readonly Expression<Func<SalesBillItem, SalesBillItemLineReportModel>> ReportLine = i => new SalesBillItemLineReportModel
+        {
+            DrugName = i.Drug.Name,
+            UnitName = i.DrugUnit.Unit.Name,
+            ItemPrice = i.ItemPrice,
+            ItemDiscount = i.ItemDiscount,
+            NetCount = i.Count - i.ReturnedSalesBillItem.Sum(r => r.Count),
+            LineSales = (i.Count - i.ReturnedSalesBillItem.Sum(r => r.Count)) * (i.ItemPrice - i.ItemDiscount),
+            LineCost = (i.Count - i.ReturnedSalesBillItem.Sum(r => r.Count)) * (float)(i.DrugUnit.Cost ?? 0)
+        };
+
+        /// <summary>
+        /// One report row per bill, its sales and cost net of returns; the drug lines and the
+        /// receipts only with includeReportFields, as the totals need neither.
+        /// </summary>
+        private IQueryable<SalesBillReportModel> ProjectReportRows(IQueryable<SalesBill> query, bool includeReportFields)
+        {
+            return query.Select(s => new SalesBillReportModel
+            {
+                Id = s.SalesBillId,
+                Code = s.Code,
+                ReleaseDate = s.ReleaseDate,
+                PatientId = s.PatientId,
+                PatientCode = s.Patient.Code,
+                PatientName = s.Patient.FullName,
+                DoctorId = s.DoctorId,
+                DoctorName = s.Doctor == null ? null : s.Doctor.Name,
+                StockName = s.ClinicStock.Name,
+                Notes = s.Notes,
+                IsPaid = s.IsPaid,
+                TotalSales = s.SalesBillItem.Sum(i => (i.Count - i.ReturnedSalesBillItem.Sum(r => r.Count)) * (i.ItemPrice - i.ItemDiscount)),
+                TotalCost = s.SalesBillItem.Sum(i => (i.Count - i.ReturnedSalesBillItem.Sum(r => r.Count)) * (float)(i.DrugUnit.Cost ?? 0)),
+                TotalPaid = s.SalesBillReceipt.Sum(r => r.Paid),
+                OperationWithPackageQuantity = s.SalesBillReceipt.Count(r => r.PatientMoneyPackageId != null),
+                SalesBillReceiptList = s.SalesBillReceipt.Where(r => includeReportFields).Select(r => new SalesBillReceiptReportModel
+                {
+                    Paid = r.Paid,
+                    PatientMoneyTransactionId = r.PatientMoneyTransactionId,
+                    PatientMoneyPackageId = r.PatientMoneyPackageId,
+                    CompanyMoneyTransactionId = r.CompanyMoneyTransactionId
+                }).ToList(),
+                Items = s.SalesBillItem.AsQueryable().Where(i => includeReportFields).Select(ReportLine).ToList()
+            });
         }
 
         /// <summary>

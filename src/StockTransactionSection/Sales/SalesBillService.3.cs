@@ -1,14 +1,13 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using ClinicModel;
-using ClinicModel.Response.Pagination;
 using ClinicModel.StockTransactionSection.Sales;
 using HealthyPlusCommonHelper;
-using HealthyPlusCommonHelper.Aggregate;
-using HealthyPlusCommonHelper.ExceptionTypes;
+using HealthyPlusCore.Enums;
 using HealthyPlusCore.Helpers;
 using HealthyPlusCore.Models;
 using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -115,7 +114,7 @@ namespace ClinicService.StockTransactionSection.Sales
       // Cast to int? so Contains matches the nullable SalesBillId column inside the database
       // query.
       var billIds = operationRows.Select(r => (int?)r.Id).ToList();
-      var operationTransactions = await db.PatientMoneyTransaction
+      var operationTransactions = await db.PatientMoneyTransactions
         .Where(t => t.ClinicId == clinicId && t.SalesBillId != null && billIds.Contains(t.SalesBillId)
           && t.PatientMoneyPackageId != null && t.TransactionType == TransactionType.Payment)
         .Include(t => t.PatientMoneyPackage)
@@ -138,8 +137,8 @@ namespace ClinicService.StockTransactionSection.Sales
         // A transaction is matched to a bill by code, and among bills sharing that code the one
         // released closest in time to the payment wins. With no match the transaction is skipped.
         var row = operationRows
-          .Where(r => string.Equals(r.Code, t.Code, System.StringComparison.Ordinal))
-          .OrderBy(r => Math.Abs((r.ReleaseDate - t.PaymentDate).TotalSeconds))
+          .Where(r => r.Code == t.Code)
+          .OrderBy(r => Math.Abs((r.ReleaseDate - t.TransactionDate).TotalSeconds))
           .FirstOrDefault();
         if (row == null)
         {
@@ -373,7 +372,7 @@ namespace ClinicService.StockTransactionSection.Sales
           continue;
         }
 
-        var transaction = await db.PatientMoneyTransaction
+        var transaction = await db.PatientMoneyTransactions
           .AsNoTracking()
           .Where(t => t.PatientMoneyTransactionId == patientTransactionId.Value)
           .Select(t => new { t.CompanyContractPatientId, t.CompanyId })

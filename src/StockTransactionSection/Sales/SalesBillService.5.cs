@@ -1,22 +1,9 @@
-using ClinicModel.FinancialSection.Doctor;
-using ClinicModel.NavigationSection;
 using ClinicModel.StockTransactionSection.Sales;
-using ClinicModel.UserSection.Userrole;
-using ClinicService.SpecializationSection.SpecialSpecializations;
 using ClinicService.StockTransactionSection.Helper;
-using ClinicService.StockTransactionSection.Print;
-using ClinicService.UserSection.Userrole;
 using HealthyPlusCommonHelper;
-using HealthyPlusCommonHelper.Paging;
-using HealthyPlusEnums;
 using HealthyPlusModel.DrugSection;
-using HealthyPlusModel.FinancialSection.Pharmacist;
-using HealthyPlusModel.FinancialSection.Service;
 using HealthyPlusModel.PatientSection;
-using HealthyPlusModel.StockSection;
 using HealthyPlusModel.StockTransactionSection.Sales;
-using HealthyPlusModel.UserSection.Userrole;
-using HealthyPlusPost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Http;
 using Microsoft.IdentityModel.Tokens;
@@ -26,9 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Chronicle;
-using HealthyPlusCommonHelper.LogFactory;
-using ClinicService.UserSection.SupportOperation;
 using AutoMapper;
 using ClinicModel.DrugSection;
 using ClinicService.DrugSection;
@@ -43,13 +27,12 @@ namespace ClinicService.StockTransactionSection.Sales
         /// it as object or serialize it. Yields null both when no bill matches the clinic and id
         /// and when the query throws.
         /// </summary>
-        public async Task<object> GetViewModelByIdAsync(int? clinicId, int id)
+        public new async Task<object?> GetById(int id, int clinicId, string clinicUserId)
         {
             try
             {
                 // The clinic filter is part of the key: an id from another clinic returns null,
-                // not that clinic's bill. A null clinicId only matches bills whose ClinicId is
-                // also null.
+                // not that clinic's bill.
                 var data = await db.SalesBills
                                   .Where(s => s.ClinicId == clinicId && s.SalesBillId == id)
                                   .Include(s => s.Patient)
@@ -76,7 +59,7 @@ namespace ClinicService.StockTransactionSection.Sales
                                       s.CompanyId,
                                       PatientCompanyId = s.Patient.CompanyId,
                                       SalesBillItem_Delete = 0,
-                                      SalesBillItem = s.SalesBillItem.Select(m => dsq.SelectSalesBillItem(m)),
+                                      SalesBillItem = s.SalesBillItem.Select(m => salesBillHelper.SelectSalesBillItem(m)),
                                       Patient = s.Patient.FullName,
                                       ReturnedSalesBill = s.ReturnedSalesBill.Select(x => new
                                       {

@@ -6,9 +6,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using AutoMapper;
-using Chronicle;
-using ClinicModel.PatientSection.PatientReportRequest;
-using ClinicService.PatientSection.PatientReportRequest;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using Microsoft.EntityFrameworkCore;
 using QuestPDF.Infrastructure;
@@ -26,7 +23,7 @@ namespace ClinicService.StockTransactionSection.Sales
         /// Returns one page of a clinic's sales bills plus the count of all matches; on any
         /// exception the error is logged and null is returned instead of a response.
         /// </summary>
-        public async Task<SearchResponseViewModel> Search(SearchModel model, int clinicId, int clinicUserId)
+        public async Task<SearchResponseViewModel> Search(SalesBillSearchModel model, int clinicId, string clinicUserId)
         {
             try
             {

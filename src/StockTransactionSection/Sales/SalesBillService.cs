@@ -4,7 +4,6 @@ using ClinicModel.StockTransactionSection.Sales;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicUserSection;
 using ClinicService.PatientSection.Lookup;
-using ClinicService.PatientSection.Patient;
 using ClinicService.StockTransactionSection.Helper;
 using Chronicle.Services;
 using HealthyPlusCommonHelper;

@@ -6,7 +6,10 @@ namespace ClinicModel.StockTransactionSection.Sales
     /// </summary>
     public class SalesBillDetailsReportModel
     {
+        public int DrugCode { get; set; }
         public string DrugName { get; set; } = "";
+        public string? DrugUnit { get; set; }
+        public string? Barcode { get; set; }
         public float Count { get; set; }
         public float ItemPrice { get; set; }
         public float ItemDiscount { get; set; }

@@ -17,5 +17,6 @@ namespace HealthyPlusModel.PatientSection.PatientPackageSection
         public int? RedemptionPoints { get; set; }
         public int? RedemptionLockerId { get; set; }
         public int? RedemptionClinicMoneyTransactionId { get; set; }
+        public List<PatientMoneyPackageOperation> Operations { get; set; } = new();
     }
 }

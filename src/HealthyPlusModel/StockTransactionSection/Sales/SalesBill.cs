@@ -1,5 +1,6 @@
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.MedicalStaffSection;
 
 namespace HealthyPlusModel.StockTransactionSection.Sales
 {
@@ -20,5 +21,12 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public bool IsPaid { get; set; }
         /// <summary>The company the bill was charged to when it was released.</summary>
         public int? CompanyId { get; set; }
+        public DateTime? DueDate { get; set; }
+        public int ClinicStockId { get; set; }
+        public ClinicStock ClinicStock { get; set; } = null!;
+        public int? DoctorId { get; set; }
+        public Doctor? Doctor { get; set; }
+        public List<SalesBillItem> SalesBillItem { get; set; } = new();
+        public List<ReturnedSalesBill> ReturnedSalesBill { get; set; } = new();
     }
 }
