@@ -1,10 +1,13 @@
 using System.Text.Json;
 using ClinicModel.StockTransactionSection;
 using ClinicModel.StockTransactionSection.Invoice;
+using ClinicModel.StockTransactionSection.Sales;
 using ClinicService.StockTransactionSection;
 using ClinicService.StockTransactionSection.Invoice;
+using ClinicService.StockTransactionSection.Sales;
 using ClosedXML.Excel;
 using HealthyPlusCore.Enums;
+using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Models;
 using HealthyPlusCore.Models.StockTransactionSection;
 using HealthyPlusModel.ClinicSection;
@@ -16,13 +19,17 @@ using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusModel.SupplierSection;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
 
 namespace ClinicService.Tests;
 
 /// <summary>
 /// Purchases, returns, receipts, withdrawals, transfers, order requests, classifications and the
-/// stock reports (STK-1, 2, 9..17). Drug 1 comes in boxes of 10 strips; stock 2 is the user's
+/// stock reports (STK-1, 2, 9..17), and sales with their receipts, consumables, returns and reports (STK-3..8). Drug 1 comes in boxes of 10 strips; stock 2 is the user's
 /// second store.
 /// </summary>
 public class StockTransactionSectionTests : IDisposable
@@ -303,5 +310,150 @@ public class StockTransactionSectionTests : IDisposable
         var sheet = workbook.Worksheet(1);
         Assert.Equal(("Aspirin", "Dr. Sami", "Mona", "Laser"), (sheet.Cell(3, 3).GetString(), sheet.Cell(3, 4).GetString(), sheet.Cell(3, 5).GetString(), sheet.Cell(3, 6).GetString()));
         Assert.True(sheet.Cell(4, 3).IsEmpty());
+    }
+
+    // Sales: patient 1 buys boxes at 50 (cost 20) from stock 1, which has received 10 boxes (100 strips).
+    private void SeedSales()
+    {
+        f.Seed(new Patient { PatientId = 1, ClinicId = Clinic, Code = 3, FullName = "Mona Ali", Mobile = "0100" });
+        Receive(Stock, 10);
+    }
+
+    private static SalesBillViewModel Sale(float boxes, float discount = 0) => new()
+    {
+        ClinicStockId = Stock, ClinicBranchId = Branch, PatientId = 1, ReleaseDate = Today,
+        SalesBillItem = [new() { DrugId = 1, DrugUnitId = Box, Count = boxes, ItemPrice = 50, ItemDiscount = discount }]
+    };
+
+    [Fact] // STK-3
+    public async Task SaleTakesItsItemsOutOfTheStoreAndDeletingItPutsThemBack()
+    {
+        SeedSales();
+        var bills = f.Get<ISalesBillService>();
+        var model = Sale(3, discount: 5);
+        var added = Json(await bills.Insert(model, Clinic, User));
+        // Without the discount permission the discount is dropped.
+        Assert.Equal((150f, 0f), (added.GetProperty("Total").GetSingle(), added.GetProperty("Discount").GetSingle()));
+        Assert.Equal(70f, Assert.Single(await Balances()).Quantity);
+
+        model.SalesBillId = Id(added, "SalesBillId");
+        model.Code = Id(added, "Code");
+        model.SalesBillItem[0].SalesBillItemId = Id(added.GetProperty("SalesBillItem")[0], "SalesBillItemId");
+        model.SalesBillItem[0].Count = 4;
+        Assert.Equal(200f, Json(await bills.Edit(model, Clinic, User)).GetProperty("Total").GetSingle());
+        Assert.Equal(60f, Assert.Single(await Balances()).Quantity);
+        Assert.Equal(1, (await bills.Search(new SalesBillSearchModel { Take = 10 }, Clinic, User)).Total);
+
+        Assert.True(await bills.Delete(model.SalesBillId.Value, Clinic, User));
+        Assert.Equal(100f, Assert.Single(await Balances()).Quantity);
+    }
+
+    [Fact]
+    public async Task SaleIsNotStoppedByTheStockOnHand()
+    {
+        SeedSales();
+        Assert.NotNull(await f.Get<ISalesBillService>().Insert(Sale(12), Clinic, User));
+        Assert.Equal(-20f, Assert.Single(await Balances()).Quantity);
+    }
+
+    [Fact] // STK-4
+    public async Task ReceiptPdfHoldsTheItemsAndTheTotal()
+    {
+        SeedSales();
+        var bills = f.Get<ISalesBillService>();
+        var id = Id(Json(await bills.Insert(Sale(3), Clinic, User)), "SalesBillId");
+        using var pdf = PdfReader.Open(await bills.ExportReceiptReport(id, Clinic, User), PdfDocumentOpenMode.Import);
+        // The lines are written as plain text strings, the Arabic labels as glyph ids.
+        var content = string.Concat(pdf.Pages[0].Contents.Elements.Select(e => ((PdfDictionary)((PdfReference)e).Value).Stream.ToString()));
+        Assert.Contains("(Aspirin)", content);
+        Assert.Contains("(150.00)", content);
+    }
+
+    [Fact] // STK-5
+    public async Task SalesReportTotalsAddUpFromTheBills()
+    {
+        SeedSales();
+        f.Grant(PartTypeEnum.CashRegisterModule, PermissionTypeEnum.DiscountPermission);
+        var bills = f.Get<ISalesBillService>();
+        var first = Id(Json(await bills.Insert(Sale(2, discount: 10), Clinic, User)), "SalesBillId");
+        await bills.Insert(Sale(1), Clinic, User);
+        f.Seed(new SalesBillReceipt { ClinicId = Clinic, CreatedId = User, SalesBillId = first, Paid = 30 });
+
+        var search = new SalesBillSearchModel { Take = 10 };
+        var rows = (List<SalesBillReportModel>)(await bills.SearchRecordReport(search, Clinic, User)).Data!;
+        var total = await bills.SearchRecordReportTotal(search, Clinic, User);
+        Assert.Equal((130f, 60f, 70f, 30f, 100f), (total.TotalSales, total.TotalCost, total.CenterNet, total.TotalPaid, total.OverdueReceivables));
+        Assert.Equal((rows.Sum(r => r.TotalSales), 2), (total.TotalSales, rows.Count));
+        var line = Assert.Single(await bills.GetReportItemLines(first, Clinic, User));
+        Assert.Equal((2f, 80f, 40f, 40f), (line.NetCount, line.LineSales, line.LineCost, line.LineNet));
+    }
+
+    [Fact] // STK-6
+    public async Task SalesReportWorkbookHoldsEachBillItsLinesAndTheTotals()
+    {
+        SeedSales();
+        var bills = f.Get<ISalesBillService>();
+        await bills.Insert(Sale(2), Clinic, User);
+        await bills.Insert(Sale(1), Clinic, User);
+        using var workbook = new XLWorkbook(await bills.ExportSalesBillReport(new SalesBillSearchModel(), Clinic, User, "ar"));
+        var sheet = workbook.Worksheet(1);
+        // Title, header, then a summary and a line row per bill, then the totals.
+        Assert.Equal(("Aspirin", "الإجمالي", 150.0), (sheet.Cell(4, 10).GetString(), sheet.Cell(7, 12).GetString(), sheet.Cell(7, 5).GetDouble()));
+    }
+
+    [Fact] // STK-7
+    public async Task EachSoldLineGetsAConsumableAtCostThatIsRepricedButNotDeletedByHand()
+    {
+        SeedSales();
+        var id = Id(Json(await f.Get<ISalesBillService>().Insert(Sale(3), Clinic, User)), "SalesBillId");
+        var consumables = f.Get<ISalesBillConsumableService>();
+        var auto = f.Db.SalesBillConsumables.Single();
+        Assert.Equal(60f, auto.Price);
+        Assert.False(await consumables.Delete(auto.SalesBillConsumableId, Clinic, User));
+
+        var manual = (await consumables.Insert(new SalesBillConsumableViewModel { SalesBillId = id, Title = "Bag", Price = 2 }, Clinic, User))!;
+        manual.Price = 3;
+        Assert.Equal(3f, (await consumables.Edit(manual, Clinic, User))!.Price);
+        Assert.True(await consumables.Delete(manual.SalesBillConsumableId!.Value, Clinic, User));
+
+        f.Db.DrugUnits.Single(u => u.DrugUnitId == Box).Cost = 25;
+        await f.Db.SaveChangesAsync();
+        Assert.True(await consumables.UpdatePrices(id));
+        Assert.Equal(75f, f.Db.SalesBillConsumables.Single().Price);
+    }
+
+    [Fact] // STK-8
+    public async Task ReturnCannotExceedWhatWasSoldAndPutsItsItemsBackInTheStore()
+    {
+        SeedSales();
+        var bills = f.Get<ISalesBillService>();
+        var sale = Json(await bills.Insert(Sale(3), Clinic, User));
+        var returns = f.Get<IReturnedSalesBillService>();
+        Assert.Null(await returns.CheckReturnedSalesBill(Id(sale, "Code"), Branch, Clinic, User));
+        f.Seed(new ClinicConfig { ClinicId = Clinic, ConfigId = ClinicConfigTypeEnum.StockTransaction, ConfigJson = """{"DaysAllowedReturns":30}""" });
+        Assert.NotNull(await returns.CheckReturnedSalesBill(Id(sale, "Code"), Branch, Clinic, User));
+
+        var model = new ReturnedSalesBillViewModel
+        {
+            SalesBillId = Id(sale, "SalesBillId"), ReleaseDate = Today,
+            ReturnedSalesBillItem = [new() { SalesBillItemId = Id(sale.GetProperty("SalesBillItem")[0], "SalesBillItemId"), Count = 4, ItemPrice = 50 }]
+        };
+        Assert.Null(await returns.Insert(model, Clinic, User));
+        model.ReturnedSalesBillItem[0].Count = 1;
+        var added = Json(await returns.Insert(model, Clinic, User)).GetProperty("returned");
+        Assert.Equal(80f, Assert.Single(await Balances()).Quantity);
+        Assert.False(await bills.Delete(model.SalesBillId, Clinic, User));
+        var sold = Assert.Single((List<StockConsumptionRow>)(await f.Get<IStockConsumptionService>().Search(new StockConsumptionSearchModel { Take = 10 }, Clinic, User)).Data!);
+        Assert.Equal((StockConsumptionSourceType.SalesBill, 2f), (sold.SourceType, sold.Count));
+
+        model.ReturnedSalesBillId = Id(added, "ReturnedSalesBillId");
+        model.Code = Id(added, "Code");
+        model.ReturnedSalesBillItem[0].ReturnedSalesBillItemId = Id(added.GetProperty("ReturnedSalesBillItem")[0], "ReturnedSalesBillItemId");
+        model.ReturnedSalesBillItem[0].Count = 2;
+        Assert.Equal(100f, Json(await returns.Edit(model, Clinic, User)).GetProperty("returned").GetProperty("Total").GetSingle());
+        Assert.Equal(1, (await returns.Search(new ReturnedSalesBillSearchModel { Take = 10 }, Clinic, User)).Total);
+
+        Assert.True(await returns.Delete(model.ReturnedSalesBillId.Value, Clinic, User));
+        Assert.Equal(70f, Assert.Single(await Balances()).Quantity);
     }
 }

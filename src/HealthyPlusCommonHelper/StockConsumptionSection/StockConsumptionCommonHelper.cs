@@ -33,19 +33,54 @@ namespace HealthyPlusCommonHelper.StockConsumptionSection
                 .OrderByDescending(d => d.OperationRecord.OperationDate);
         }
 
+        /// <summary>
+        /// The treatment-record drugs and, unless operation categories are asked for, the drugs sold
+        /// on sales bills (net of their returns), newest first.
+        /// </summary>
         public async Task<List<StockConsumptionRow>> GetAllRows(StockConsumptionSearchModel model, int clinicId)
         {
-            return await Rows(GenerateQuery(model, clinicId));
+            var rows = await Rows(GenerateQuery(model, clinicId));
+            if (model.OperationCategoryList == null)
+            {
+                rows.AddRange(await SalesRows(model, clinicId));
+            }
+            return rows.OrderByDescending(r => r.OperationDate).ToList();
         }
 
         public async Task<SearchResponseViewModel> Search(StockConsumptionSearchModel model, int clinicId)
         {
-            var query = GenerateQuery(model, clinicId);
+            var rows = await GetAllRows(model, clinicId);
             return new SearchResponseViewModel
             {
-                Total = await query.CountAsync(),
-                Data = await Rows(query.Skip(model.Skip).Take(model.Take))
+                Total = rows.Count,
+                Data = rows.Skip(model.Skip).Take(model.Take).ToList()
             };
+        }
+
+        private async Task<List<StockConsumptionRow>> SalesRows(StockConsumptionSearchModel model, int clinicId)
+        {
+            var rows = await db.SalesBillItems.AsNoTracking()
+                .Where(i => i.ClinicId == clinicId
+                    && (model.ClinicBranchList == null || model.ClinicBranchList.Contains(i.SalesBill.ClinicBranchId))
+                    && (model.DrugList == null || model.DrugList.Count == 0 || model.DrugList.Contains(i.DrugId))
+                    && (model.DateFrom == null || i.SalesBill.ReleaseDate >= model.DateFrom)
+                    && (model.DateTo == null || i.SalesBill.ReleaseDate <= model.DateTo))
+                .Select(i => new StockConsumptionRow
+                {
+                    SourceType = StockConsumptionSourceType.SalesBill,
+                    DrugId = i.DrugId,
+                    DrugName = i.Drug.Name,
+                    DrugCompany = i.Drug.DrugCompany == null ? null : i.Drug.DrugCompany.Name,
+                    UnitName = i.DrugUnit.Unit.Name,
+                    Count = i.Count - i.ReturnedSalesBillItem.Sum(r => r.Count),
+                    PatientName = i.SalesBill.Patient.FullName,
+                    DoctorName = i.SalesBill.Doctor == null ? null : i.SalesBill.Doctor.Name,
+                    OperationDate = i.SalesBill.ReleaseDate,
+                    CostInStore = i.DrugUnit.Cost * (decimal)(i.Count - i.ReturnedSalesBillItem.Sum(r => r.Count))
+                }).ToListAsync();
+            rows = rows.Where(r => r.Count > 0).ToList();
+            rows.ForEach(r => r.OperationTime = r.OperationDate.ToString("HH:mm"));
+            return rows;
         }
 
         private async Task<List<StockConsumptionRow>> Rows(IQueryable<OperationRecordDrug> query)

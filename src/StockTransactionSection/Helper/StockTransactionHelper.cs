@@ -14,8 +14,9 @@ using Microsoft.EntityFrameworkCore;
 namespace ClinicService.StockTransactionSection.Helper;
 
 /// <summary>
-/// Computes stock from the stored documents: purchases, receipts and transfers in add to a store;
-/// purchase returns, withdrawals, transfers out and drugs used on treatment records take from it.
+/// Computes stock from the stored documents: purchases, receipts, sales returns and transfers in add
+/// to a store; purchase returns, withdrawals, sales, transfers out and drugs used on treatment records
+/// take from it.
 /// A transfer leaves its source store unless rejected; a transfer between the clinic's stores
 /// enters its target store at once, one from another clinic once that clinic's store accepts it.
 /// </summary>
@@ -180,6 +181,16 @@ public class StockTransactionHelper : BaseService, IStockTransactionHelper
             .Where(i => i.ClinicId == clinicId && (stocks == null || stocks.Contains(i.ClinicStockId)) && (drugId == null || i.DrugId == drugId))
             .Select(i => new Movement(StockTransactionLogTypeEnum.Action, i.OperationRecord.Code, i.OperationRecord.OperationDate,
                 i.ClinicStockId, i.DrugId, i.DrugUnitId, i.Count, i.ExpirationDate, -1)).ToListAsync());
+        movements.AddRange(await db.SalesBillItems.AsNoTracking()
+            .Where(i => i.ClinicId == clinicId && (stocks == null || stocks.Contains(i.SalesBill.ClinicStockId)) && (drugId == null || i.DrugId == drugId))
+            .Select(i => new Movement(StockTransactionLogTypeEnum.SalesBill, i.SalesBill.Code, i.SalesBill.ReleaseDate,
+                i.SalesBill.ClinicStockId, i.DrugId, i.DrugUnitId, i.Count, i.ExpirationDate, -1)).ToListAsync());
+        movements.AddRange(await db.ReturnedSalesBillItems.AsNoTracking()
+            .Where(i => i.ClinicId == clinicId && (stocks == null || stocks.Contains(i.SalesBillItem.SalesBill.ClinicStockId))
+                && (drugId == null || i.SalesBillItem.DrugId == drugId))
+            .Select(i => new Movement(StockTransactionLogTypeEnum.SalesReturnBill, i.ReturnedSalesBill.Code, i.ReturnedSalesBill.ReleaseDate,
+                i.SalesBillItem.SalesBill.ClinicStockId, i.SalesBillItem.DrugId, i.SalesBillItem.DrugUnitId, i.Count,
+                i.SalesBillItem.ExpirationDate, 1)).ToListAsync());
         return movements;
     }
 

@@ -284,7 +284,7 @@ namespace ClinicService.StockTransactionSection.Sales
 						}
 					}
 				}
-				bill.Total = model.ReturnedSalesBillItem.Select(item =>
+				data.Total = model.ReturnedSalesBillItem.Select(item =>
 				{
 					return item.Count * item.ItemPrice;
 				}).Sum();
