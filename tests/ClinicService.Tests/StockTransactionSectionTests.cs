@@ -356,6 +356,24 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Equal(-20f, Assert.Single(await Balances()).Quantity);
     }
 
+    [Fact]
+    public async Task DeletingAPaidSaleRemovesItsPaymentWithThePaymentsCashBookEntry()
+    {
+        SeedSales();
+        var bills = f.Get<ISalesBillService>();
+        var id = Id(Json(await bills.Insert(Sale(1), Clinic, User)), "SalesBillId");
+        f.Seed(new ClinicMoneyTransaction
+            {
+                ClinicMoneyTransactionId = 9, ClinicId = Clinic, CreatedId = User, TransactionTypeId = ClinicMoneyTransactionTypeEnum.Patient, In = 50,
+                ClinicBranchId = Branch, ClinicLockerId = ClinicFixture.LockerId
+            },
+            new PatientMoneyTransaction { PatientMoneyTransactionId = 5, ClinicId = Clinic, CreatedId = User, PatientId = 1, PayCash = 50, ClinicBranchId = Branch, CashClinicMoneyTransactionId = 9 },
+            new SalesBillReceipt { ClinicId = Clinic, CreatedId = User, SalesBillId = id, Paid = 50, PatientMoneyTransactionId = 5 });
+        Assert.True(await bills.Delete(id, Clinic, User));
+        Assert.Empty(f.Db.PatientMoneyTransactions);
+        Assert.Empty(f.Db.ClinicMoneyTransactions);
+    }
+
     [Fact] // STK-4
     public async Task ReceiptPdfHoldsTheItemsAndTheTotal()
     {

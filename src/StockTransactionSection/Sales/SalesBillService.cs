@@ -377,21 +377,21 @@ namespace ClinicService.StockTransactionSection.Sales
                                 await clinicMoneyTransactionService.Remove(
                                     clinicId,
                                     patientMoneyTransaction.VisaClinicMoneyTransactionId.Value,
-                                    ClinicMoneyTransactionTypeEnum.Other);
+                                    ClinicMoneyTransactionTypeEnum.Patient);
                             }
                             if (patientMoneyTransaction.CashClinicMoneyTransactionId != null)
                             {
                                 await clinicMoneyTransactionService.Remove(
                                     clinicId,
                                     patientMoneyTransaction.CashClinicMoneyTransactionId.Value,
-                                    ClinicMoneyTransactionTypeEnum.Other);
+                                    ClinicMoneyTransactionTypeEnum.Patient);
                             }
                             if (patientMoneyTransaction.RefundClinicMoneyTransactionId != null)
                             {
                                 await clinicMoneyTransactionService.Remove(
                                     clinicId,
                                     patientMoneyTransaction.RefundClinicMoneyTransactionId.Value,
-                                    ClinicMoneyTransactionTypeEnum.Other);
+                                    ClinicMoneyTransactionTypeEnum.Patient);
                             }
                         }
                     }
