@@ -51,7 +51,7 @@ public class LoyaltySectionTests : IDisposable
     {
         var record = new OperationRecord { ClinicId = Clinic, PatientId = 1, ClinicBranchId = Branch,
             Operation = new Operation { ClinicId = Clinic, Name = "Laser", OperationCategoryId = 1 } };
-        var bill = new SalesBill { ClinicId = Clinic, PatientId = 1, ClinicBranchId = Branch };
+        var bill = new SalesBill { ClinicId = Clinic, PatientId = 1, ClinicBranchId = Branch, ClinicStockId = ClinicFixture.StockId };
         f.Seed(new OperationCategory { OperationCategoryId = 1, ClinicId = Clinic, Name = "Skin" },
             new LoyaltyOperationCategoryRate { ClinicId = Clinic, OperationCategoryId = 1, PointsPerEGP = 2, IsActive = true },
             new OperationRecordReceipt { ClinicId = Clinic, OperationRecord = record, Paid = 100 },
