@@ -43,6 +43,7 @@ using ClinicService.PatientSection;
 using ClinicService.PatientSection.Lookup;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
 using HealthyPlusCommonHelper.PatientSection;
+using ClinicService.PatientSection.PatientPackageSection;
 using ClinicService.StockTransactionSection;
 using ClinicService.StockTransactionSection.Helper;
 using ClinicService.StockTransactionSection.Invoice;
@@ -200,6 +201,12 @@ namespace ClinicService
             services.AddScoped<IStockDocumentClassificationService, StockDocumentClassificationService>();
             services.AddScoped<IStockTransactionReportService, StockTransactionReportService>();
             services.AddScoped<IStockConsumptionService, StockConsumptionService>();
+            // PatientSection: payments, money packages and their refunds
+            services.AddScoped<IPatientMoneyTransactionCommonHelper, PatientMoneyTransactionCommonHelper>();
+            services.AddScoped<IPatientMoneyTransactionService, PatientMoneyTransactionService>();
+            services.AddScoped<IPatientMoneyPackageCommonHelper, PatientMoneyPackageCommonHelper>();
+            services.AddScoped<IPatientMoneyPackageService, PatientMoneyPackageService>();
+            services.AddScoped<IReturnedPatientMoneyPackageService, ReturnedPatientMoneyPackageService>();
 
             return services;
         }

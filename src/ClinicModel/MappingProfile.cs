@@ -39,6 +39,8 @@ using ClinicModel.PatientSection;
 using ClinicModel.PatientSection.Lookup;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.PatientSection.Lookup;
+using ClinicModel.PatientSection.PatientPackageSection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
 using ClinicModel.StockTransactionSection;
 using ClinicModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection;
@@ -145,6 +147,10 @@ namespace ClinicModel
             CreateMap<OrderRequest, OrderRequestViewModel>().ReverseMap();
             CreateMap<OrderRequestItem, OrderRequestItemViewModel>().ReverseMap();
             CreateMap<StockDocumentClassification, StockDocumentClassificationViewModel>().ReverseMap();
+            // PatientSection: payments, money packages and their refunds
+            CreateMap<PatientMoneyTransaction, PatientMoneyTransactionViewModel>().ReverseMap();
+            CreateMap<PatientMoneyPackage, PatientMoneyPackageViewModel>().ReverseMap();
+            CreateMap<ReturnedPatientMoneyPackage, ReturnedPatientMoneyPackageViewModel>().ReverseMap();
         }
     }
 }

@@ -211,5 +211,10 @@ namespace HealthyPlusModel
         public DbSet<OrderRequestItem> OrderRequestItems { get; set; }
         public DbSet<StockDocumentClassification> StockDocumentClassifications { get; set; }
         public DbSet<OperationRecordDrug> OperationRecordDrugs { get; set; }
+        // PatientSection: money packages, their refunds, and the bundle payments a package pays
+        public DbSet<ReturnedPatientMoneyPackage> ReturnedPatientMoneyPackages { get; set; }
+        public DbSet<PatientBundlePayment> PatientBundlePayments { get; set; }
+        public DbSet<PatientBundlePatientPackage> PatientBundlePatientPackages { get; set; }
+        public DbSet<ReturnedPatientBundle> ReturnedPatientBundles { get; set; }
     }
 }

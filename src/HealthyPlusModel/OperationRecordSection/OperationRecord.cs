@@ -35,5 +35,8 @@ namespace HealthyPlusModel.OperationRecordSection
         /// <summary>The doctor's share of the record and how it was worked out.</summary>
         public float DoctorCost { get; set; }
         public CalculationMethodDoctorRatioEnum? CalculationMethodDoctorRatio { get; set; }
+        /// <summary>When a time-based treatment ended; null while it runs.</summary>
+        public DateTime? EndDate { get; set; }
+        public float Discount { get; set; }
     }
 }

@@ -11,5 +11,14 @@ namespace HealthyPlusModel.PatientSection
         public string? Notes { get; set; }
         /// <summary>Set when the payment came from a company paying for its patients.</summary>
         public int? CompanyMoneyTransactionId { get; set; }
+        public Patient Patient { get; set; } = null!;
+        public float Refund { get; set; }
+        public int? CashLockerId { get; set; }
+        public int? VisaLockerId { get; set; }
+        public int? RefundLockerId { get; set; }
+        public int? CashClinicMoneyTransactionId { get; set; }
+        public int? VisaClinicMoneyTransactionId { get; set; }
+        public int? RefundClinicMoneyTransactionId { get; set; }
+        public int? PatientVisaTypeId { get; set; }
     }
 }

@@ -7,12 +7,9 @@ using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Helpers;
 using HealthyPlusCore.Models;
 using HealthyPlusCore.Models.ClinicSection;
-using HealthyPlusCore.Models.LookUpSection;
 using HealthyPlusCore.Models.PatientSection.PatientBundleSection;
-using HealthyPlusCore.Shared;
 using HealthyPlusModel;
 using HealthyPlusModel.ClinicSection;
-using HealthyPlusModel.LookUpSection;
 using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.PatientSection;
@@ -21,13 +18,10 @@ using HealthyPlusModel.PatientSection.PatientPackageSection;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using ClinicService.AwsS3;
 using ClinicService.ClinicSection;
 using ClinicService.ClinicSection.Helper;
 using ClinicService.ClinicUserSection;
-using ClinicService.LookUpSection;
 using ClinicService.PatientSection.PatientBundleSection;
-using ClinicService.Shared;
 using Chronicle.Services;
 using Microsoft.Extensions.Configuration;
 using System;
@@ -77,7 +71,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                     await CheckClinicUserClinicLocker(model.VisaLockerId.Value, clinicUserId);
 
                 // CheckAdminPermission
-                bool hasAdminPermission = await clinicUserSer.CheckPermission(clinicUserId, clinicId,(int)PartTypeEnum.PatientMoneyPackage, (int)PermissionTypeEnum.PatientMoneyPackageBackDate);
+                bool hasAdminPermission = await clinicUserSer.CheckPermission(clinicUserId, clinicId,PartTypeEnum.PatientMoneyPackage, PermissionTypeEnum.PatientMoneyPackageBackDate);
                 if (!hasAdminPermission)
                 {
                     // add clinic branch utc offset to default transactionDate
@@ -343,7 +337,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                     throw new Exception("Patient Money Package not found");
 
                 // CheckAdminPermission
-                bool hasAdminPermission = await clinicUserSer.CheckPermission(clinicUserId, clinicId, (int)PartTypeEnum.PatientMoneyPackage, (int)PermissionTypeEnum.PatientMoneyPackageBackDate);
+                bool hasAdminPermission = await clinicUserSer.CheckPermission(clinicUserId, clinicId, PartTypeEnum.PatientMoneyPackage, PermissionTypeEnum.PatientMoneyPackageBackDate);
                 if (!hasAdminPermission)
                 {
                     //override the transactionDate to be the data.transactionDate
@@ -485,7 +479,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
             try
             {
                 // CheckAdminPermission
-                bool hasAdminPermission = await clinicUserSer.CheckPermission(clinicUserId, clinicId, (int)PartTypeEnum.PatientMoneyPackage, (int)PermissionTypeEnum.CommissionView);
+                bool hasAdminPermission = await clinicUserSer.CheckPermission(clinicUserId, clinicId, PartTypeEnum.PatientMoneyPackage, PermissionTypeEnum.CommissionView);
                 return await patientMoneyPackageCommonHelper.Search(model, clinicId, hasAdminPermission);
             }
             catch (Exception ex)

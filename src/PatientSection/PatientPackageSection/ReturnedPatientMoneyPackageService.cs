@@ -157,7 +157,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                         clinicMoneyTran.Out = model.Money;
                         clinicMoneyTran.ClinicLockerId = model.ClinicLockerId;
                         clinicMoneyTran.TransactionDate = model.TransactionDate;
-                        clinicMoneyTran.ModifiedByType = UserTypeEnum.B2_ClinicUser;
+                        clinicMoneyTran.ModifiedByType = UserTypeEnum.ClinicUser;
 
                         await db.SaveChangesAsync();
                     }

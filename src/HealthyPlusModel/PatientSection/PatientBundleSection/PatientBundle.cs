@@ -12,5 +12,6 @@ namespace HealthyPlusModel.PatientSection.PatientBundleSection
         public PatientBundleStatusEnum PatientBundleStatus { get; set; }
         public List<ReturnedPatientBundle> ReturnedPatientBundle { get; set; } = new();
         public List<PatientBundleConsuming> PatientBundleConsuming { get; set; } = new();
+        public double TotalPrice { get; set; }
     }
 }

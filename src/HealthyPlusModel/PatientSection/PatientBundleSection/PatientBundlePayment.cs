@@ -4,5 +4,8 @@ namespace HealthyPlusModel.PatientSection.PatientBundleSection
     {
         public int PatientBundlePaymentId { get; set; }
         public DateTime TransactionDate { get; set; }
+        public int PatientBundleId { get; set; }
+        public float PayCash { get; set; }
+        public float PayVisa { get; set; }
     }
 }

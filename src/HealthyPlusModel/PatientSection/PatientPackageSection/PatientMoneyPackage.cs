@@ -1,3 +1,5 @@
+using HealthyPlusModel.OperationRecordSection;
+
 namespace HealthyPlusModel.PatientSection.PatientPackageSection
 {
     /// <summary>
@@ -17,5 +19,15 @@ namespace HealthyPlusModel.PatientSection.PatientPackageSection
         public int? RedemptionPoints { get; set; }
         public int? RedemptionLockerId { get; set; }
         public int? RedemptionClinicMoneyTransactionId { get; set; }
+        public Patient Patient { get; set; } = null!;
+        public int? CashLockerId { get; set; }
+        public int? VisaLockerId { get; set; }
+        public int? CashClinicMoneyTransactionId { get; set; }
+        public int? VisaClinicMoneyTransactionId { get; set; }
+        public int? PatientVisaTypeId { get; set; }
+        /// <summary>Set once the whole balance has been spent.</summary>
+        public bool IsConsumed { get; set; }
+        public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
+        public List<ReturnedPatientMoneyPackage> ReturnedPatientMoneyPackage { get; set; } = new();
     }
 }

@@ -6,5 +6,6 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public DateTime ReleaseDate { get; set; }
         public int SalesBillId { get; set; }
         public float Total { get; set; }
+        public List<ReturnedSalesBillItem> ReturnedSalesBillItem { get; set; } = new();
     }
 }

@@ -20,5 +20,7 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public bool IsPaid { get; set; }
         /// <summary>The company the bill was charged to when it was released.</summary>
         public int? CompanyId { get; set; }
+        public List<SalesBillItem> SalesBillItem { get; set; } = new();
+        public List<ReturnedSalesBill> ReturnedSalesBill { get; set; } = new();
     }
 }

@@ -12,5 +12,7 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public int? PatientMoneyTransactionId { get; set; }
         /// <summary>Set when the payment came from a company paying for its patients.</summary>
         public int? CompanyMoneyTransactionId { get; set; }
+        /// <summary>Set when the payment was taken from the patient's money package.</summary>
+        public int? PatientMoneyPackageId { get; set; }
     }
 }

@@ -1,0 +1,8 @@
+using ClinicModel.PatientSection.PatientPackageSection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
+
+namespace ClinicService.PatientSection.PatientPackageSection;
+
+public interface IReturnedPatientMoneyPackageService : IBaseBusinessService<ReturnedPatientMoneyPackage, ReturnedPatientMoneyPackageViewModel>
+{
+}
