@@ -271,9 +271,7 @@ namespace ClinicService.PatientSection
                     {
                         var clinicMoneyTransaction = await clinicMoneyTransactionSer.Insert(model.PayCash, 0, model.TransactionDate,
                             model.CashLockerId.Value, model.ClinicBranchId, clinicId, clinicUserId, ClinicMoneyTransactionTypeEnum.Patient);
-                        // This id is written back only to the model, not to the stored data
-                        // entity.
-                        model.CashClinicMoneyTransactionId = clinicMoneyTransaction.ClinicMoneyTransactionId;
+                        data.CashClinicMoneyTransactionId = model.CashClinicMoneyTransactionId = clinicMoneyTransaction.ClinicMoneyTransactionId;
                     }
                     var visaClinicMoneyTransaction = await db.ClinicMoneyTransactions
                         .FirstOrDefaultAsync(a =>
@@ -295,7 +293,7 @@ namespace ClinicService.PatientSection
                     {
                         var clinicMoneyTransaction = await clinicMoneyTransactionSer.Insert(model.PayVisa, 0, model.TransactionDate,
                             model.VisaLockerId.Value, model.ClinicBranchId, clinicId, clinicUserId, ClinicMoneyTransactionTypeEnum.Patient);
-                        model.VisaClinicMoneyTransactionId = clinicMoneyTransaction.ClinicMoneyTransactionId;
+                        data.VisaClinicMoneyTransactionId = model.VisaClinicMoneyTransactionId = clinicMoneyTransaction.ClinicMoneyTransactionId;
                     }
                 }
                 else
@@ -476,7 +474,7 @@ namespace ClinicService.PatientSection
             {
                 return false;
             }
-            var op = await db.OperationRecords.Include(s => s.OperationRecordReceipt)
+            var op = await db.OperationRecords.Include(s => s.OperationRecordReceipt).Include(s => s.Operation)
                .FirstOrDefaultAsync(s => s.OperationRecordId == model.OperationRecordId && s.ClinicId == clinicId);
             // The targeted record must have no earlier receipts, be unpaid, be ended if it is
             // time-based, and be paid in full. For example, a FinalTotal of 500 needs PayVisa +

@@ -1,21 +1,27 @@
 using System.Text.Json;
 using ClinicModel.PatientSection;
 using ClinicModel.PatientSection.Lookup;
+using ClinicModel.PatientSection.PatientPackageSection;
 using ClosedXML.Excel;
 using ClinicService.PatientSection;
 using ClinicService.PatientSection.Lookup;
+using ClinicService.PatientSection.PatientPackageSection;
 using HealthyPlusCore.Enums;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Helpers;
 using HealthyPlusCore.Interface;
 using HealthyPlusCore.Models;
 using HealthyPlusCore.Models.PatientSection;
+using HealthyPlusCore.Models.PatientSection.PatientBundleSection;
+using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.Interface;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.PatientSection.Lookup;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusModel.TuningSection;
 
@@ -264,5 +270,184 @@ public class PatientSectionTests : IDisposable
         var debit = (SearchResponseViewModel)(await helper.AllCompaniesStatistics(new CompanySummarySearchModel { Type = CompanySummaryTypeEnum.Debit }, C))!;
         Assert.Equal((1, "Ahead"), (debit.Total, Json(debit.Data)[0].GetProperty("Name").GetString()));
         Assert.Equal(-300f, Json(await helper.AllCompaniesStatistics(new CompanySummarySearchModel { CompanyId = 2 }, C)).GetProperty("Balance").GetSingle());
+    }
+
+    private const int L = ClinicFixture.LockerId;
+
+    /// <summary>An unpaid treatment of patient 1, recorded daysAgo.</summary>
+    private static OperationRecord Due(int id, float total, int daysAgo) => new()
+    {
+        OperationRecordId = id, ClinicId = C, Code = id, PatientId = 1, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId,
+        CreatedDate = DateTime.UtcNow.AddDays(-daysAgo), FinalTotal = total, Cost = total, Count = 1,
+    };
+
+    private void SeedDues(params OperationRecord[] records)
+    {
+        f.Seed(new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Filling" }, Pat(1, "Sara"));
+        f.Seed(records);
+    }
+
+    private static PatientMoneyTransactionViewModel Cash(float amount) =>
+        new() { PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = amount, CashLockerId = L };
+
+    private (float In, float Out, ClinicMoneyTransactionTypeEnum Type)[] CashBook() =>
+        f.Db.ClinicMoneyTransactions.OrderBy(t => t.ClinicMoneyTransactionId).Select(t => ValueTuple.Create(t.In, t.Out, t.TransactionTypeId)).ToArray();
+
+    [Fact] // PAT-7
+    public async Task PaymentFillsTheOldestTreatmentsThenTheBillsAwardsPointsAndDeletingTakesItBack()
+    {
+        SeedDues(Due(1, 250, 1), Due(2, 100, 5));
+        f.Seed(new SalesBill { SalesBillId = 1, ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, Total = 300, Discount = 50 });
+        Config(ClinicConfigTypeEnum.Loyalty, """{"EnableLoyalty":true,"DefaultPointsPerEGP":1}""");
+        var payments = f.Get<IPatientMoneyTransactionService>();
+
+        Assert.False(await payments.PayMoney(new PatientMoneyTransactionViewModel { PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 100 }, C, U));
+        Assert.True(await payments.PayMoney(Cash(400), C, U));
+        Assert.Equal([(2, 100f), (1, 250f)], f.Db.OperationRecordReceipts.OrderBy(r => r.OperationRecordReceiptId).Select(r => ValueTuple.Create(r.OperationRecordId, r.Paid)));
+        Assert.All(f.Db.OperationRecords, r => Assert.True(r.IsPaid));
+        Assert.Equal((50f, false), (f.Db.SalesBillReceipts.Single().Paid, f.Db.SalesBills.Single().IsPaid));
+        Assert.Equal([(400f, 0f, ClinicMoneyTransactionTypeEnum.Patient)], CashBook());
+        Assert.Equal(400, f.Db.PatientLoyaltyPointTransactions.Sum(t => t.PointsIn));
+
+        // More than is owed: the bill takes what it still needs, the rest stays on the payment without a receipt.
+        Assert.True(await payments.PayMoney(Cash(300), C, U));
+        Assert.Equal([50f, 200f], f.Db.SalesBillReceipts.Select(r => r.Paid));
+        Assert.True(f.Db.SalesBills.Single().IsPaid);
+
+        Assert.Equal(0, (await payments.Search(new PatientMoneyTransactionSearchModel(), C, U)).Total);
+        Assert.Equal(2, (await payments.Search(new PatientMoneyTransactionSearchModel { PatientId = 1 }, C, U)).Total);
+        f.Grant(PartTypeEnum.PatientMoneyTransaction, PermissionTypeEnum.ViewMainAccount);
+        Assert.Equal(2, (await payments.Search(new PatientMoneyTransactionSearchModel(), C, U)).Total);
+
+        var first = f.Db.PatientMoneyTransactions.OrderBy(t => t.PatientMoneyTransactionId).First().PatientMoneyTransactionId;
+        Assert.True(await payments.Delete(first, C, U));
+        Assert.Empty(f.Db.OperationRecordReceipts);
+        Assert.All(f.Db.OperationRecords, r => Assert.False(r.IsPaid));
+        Assert.Equal((200f, false), (f.Db.SalesBillReceipts.Single().Paid, f.Db.SalesBills.Single().IsPaid));
+        Assert.Equal([(300f, 0f, ClinicMoneyTransactionTypeEnum.Patient)], CashBook());
+    }
+
+    [Fact] // PAT-7
+    public async Task TargetedPaymentMustClearItExactlyEditsKeepTheCashBookLinkedAndRefundsPayOut()
+    {
+        SeedDues(Due(1, 250, 1), Due(2, 100, 5));
+        f.Db.ChangeTracker.Clear();
+        var payments = f.Get<IPatientMoneyTransactionService>();
+
+        var aimed = Cash(200);
+        aimed.OperationRecordId = 1;
+        Assert.False(await payments.PayMoney(aimed, C, U));
+        Assert.Empty(CashBook());
+        f.Db.ChangeTracker.Clear(); // as a new request would start
+        aimed.PayCash = 250;
+        Assert.True(await payments.PayMoney(aimed, C, U));
+        Assert.Equal((1, 250f), f.Db.OperationRecordReceipts.Select(r => ValueTuple.Create(r.OperationRecordId, r.Paid)).Single());
+
+        // Same total, other split: the receipts stay and the card part gets its own cash book row.
+        var paid = f.Db.PatientMoneyTransactions.Single();
+        var split = new PatientMoneyTransactionViewModel
+        {
+            PatientMoneyTransactionId = paid.PatientMoneyTransactionId, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 50, PayVisa = 200,
+            CashLockerId = L, VisaLockerId = L, CashClinicMoneyTransactionId = paid.CashClinicMoneyTransactionId,
+        };
+        Assert.True(await payments.EditPayMoney(split, C, U));
+        Assert.Equal([(50f, 0f, ClinicMoneyTransactionTypeEnum.Patient), (200f, 0f, ClinicMoneyTransactionTypeEnum.Patient)], CashBook());
+        Assert.Single(f.Db.OperationRecordReceipts);
+
+        // Another total: the payment is made again and spread over what is open, oldest first.
+        split.PayVisa = 250;
+        Assert.True(await payments.EditPayMoney(split, C, U));
+        Assert.Equal([(2, 100f), (1, 200f)], f.Db.OperationRecordReceipts.OrderBy(r => r.OperationRecordReceiptId).Select(r => ValueTuple.Create(r.OperationRecordId, r.Paid)));
+        Assert.True(await payments.Delete(f.Db.PatientMoneyTransactions.Single().PatientMoneyTransactionId, C, U));
+        Assert.Empty(CashBook());
+
+        Assert.False(await payments.Refund(new PatientMoneyTransactionViewModel { PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, RefundLockerId = L }, C, U));
+        Assert.True(await payments.Refund(new PatientMoneyTransactionViewModel { PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, Refund = 80, RefundLockerId = L }, C, U));
+        Assert.Equal([(0f, 80f, ClinicMoneyTransactionTypeEnum.Patient)], CashBook());
+        Assert.Equal(80f, f.Db.PatientMoneyTransactions.Single().Refund);
+    }
+
+    private async Task<int> SellPackage(float cash)
+    {
+        var package = await f.Get<IPatientMoneyPackageService>().Insert(new PatientMoneyPackageViewModel
+            { PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = cash, CashLockerId = L }, C, U);
+        return package!.PatientMoneyPackageId!.Value;
+    }
+
+    [Fact] // PAT-8
+    public async Task PackagePaysTreatmentsUpToItsBalanceAndDeletingItTakesThePaymentsBack()
+    {
+        SeedDues(Due(1, 500, 1));
+        var packages = f.Get<IPatientMoneyPackageService>();
+
+        Assert.Null(await packages.Insert(new PatientMoneyPackageViewModel { PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 300 }, C, U));
+        var id = await SellPackage(300);
+        Assert.Equal([(300f, 0f, ClinicMoneyTransactionTypeEnum.BuyPackage)], CashBook());
+
+        var pay = new PayWithPackageViewModel { PatientMoneyPackageId = id, OperationRecordId = 1 };
+        Assert.True(await packages.PayWithPackage(pay, C, U));
+        Assert.Equal(300f, f.Db.OperationRecordReceipts.Single().Paid);
+        Assert.Equal((false, true), (f.Db.OperationRecords.Single().IsPaid, f.Db.PatientMoneyPackages.Single().IsConsumed));
+        Assert.False(await packages.PayWithPackage(pay, C, U));
+
+        var more = new PatientMoneyPackageViewModel { PatientMoneyPackageId = id, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 600, CashLockerId = L };
+        more.CashClinicMoneyTransactionId = f.Db.PatientMoneyPackages.Single().CashClinicMoneyTransactionId;
+        Assert.True(await packages.EditPatientMoneyPackage(more, C, U));
+        Assert.Equal([(600f, 0f, ClinicMoneyTransactionTypeEnum.BuyPackage)], CashBook());
+        Assert.True(await packages.PayWithPackage(pay, C, U));
+        Assert.True(f.Db.OperationRecords.Single().IsPaid);
+        var found = Json((await packages.Search(new PatientMoneyPackageSearchModel { PatientId = 1 }, C, U)).Data)[0];
+        Assert.Equal(100f, found.GetProperty("Remaining").GetSingle());
+
+        Assert.True(await packages.Delete(id, C, U));
+        Assert.Empty(f.Db.OperationRecordReceipts);
+        Assert.False(f.Db.OperationRecords.Single().IsPaid);
+        Assert.Empty(CashBook());
+    }
+
+    [Fact] // PAT-8
+    public async Task PackagePaysABundleUpToItsBalanceUnlessRefundedAndUndoingFreesThePackage()
+    {
+        f.Seed(Pat(1, "Sara"), new Bundle { BundleId = 1, ClinicId = C, Code = 1, Name = "Ten sessions" });
+        f.Seed(new PatientBundle { PatientBundleId = 1, ClinicId = C, Code = 1, BundleId = 1, TotalPrice = 500 },
+            new PatientBundle { PatientBundleId = 2, ClinicId = C, Code = 2, BundleId = 1, TotalPrice = 500 },
+            new PatientBundlePayment { PatientBundleId = 1, ClinicId = C, PayCash = 100 }, new ReturnedPatientBundle { PatientBundleId = 2, ClinicId = C });
+        var id = await SellPackage(300);
+        var packages = f.Get<IPatientMoneyPackageService>();
+
+        Assert.False(await packages.PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, PatientBundleId = 2 }, C, U));
+        Assert.True(await packages.PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, PatientBundleId = 1 }, C, U));
+        Assert.Equal(300f, f.Db.PatientBundlePatientPackages.Single().Paid);
+        Assert.True(f.Db.PatientMoneyPackages.Single().IsConsumed);
+        Assert.False(await packages.PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, PatientBundleId = 1 }, C, U));
+
+        Assert.True(await packages.DeleteBundlePaymentWithPackage(1, C, U));
+        Assert.Empty(f.Db.PatientBundlePatientPackages);
+        Assert.False(f.Db.PatientMoneyPackages.Single().IsConsumed);
+    }
+
+    [Fact] // PAT-9
+    public async Task PackageRefundPaysOutWhatIsLeftOnlyAndEditsAndDeletesItsCashBookRow()
+    {
+        SeedDues(Due(1, 100, 1));
+        var id = await SellPackage(300);
+        Assert.True(await f.Get<IPatientMoneyPackageService>().PayWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, OperationRecordId = 1 }, C, U));
+        var refunds = f.Get<IReturnedPatientMoneyPackageService>();
+        ReturnedPatientMoneyPackageViewModel Refund(float money) =>
+            new() { PatientMoneyPackageId = id, ClinicBranchId = ClinicFixture.BranchId, ClinicLockerId = L, Money = money };
+
+        Assert.Null(await refunds.Insert(Refund(201), C, U));
+        var refund = (await refunds.Insert(Refund(150), C, U))!;
+        Assert.Equal((0f, 150f, ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage), CashBook()[1]);
+
+        // The cash book row named is not this refund's: a new one is written and linked in its place.
+        var edit = Refund(120);
+        edit.ReturnedPatientMoneyPackageId = refund.ReturnedPatientMoneyPackageId;
+        Assert.Equal(120f, (await refunds.Edit(edit, C, U))!.Money);
+        Assert.True(await refunds.Delete(refund.ReturnedPatientMoneyPackageId!.Value, C, U));
+        Assert.Equal([(300f, 0f, ClinicMoneyTransactionTypeEnum.BuyPackage), (0f, 150f, ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage)], CashBook());
+
+        f.Db.PatientMoneyPackages.Single().IsRedemption = true;
+        Assert.Null(await refunds.Insert(Refund(10), C, U));
     }
 }

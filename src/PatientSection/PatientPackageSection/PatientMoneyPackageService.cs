@@ -389,7 +389,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                                 ClinicMoneyTransactionTypeEnum.BuyPackage
                             );
                             //link it to the patient receipt
-                            model.CashClinicMoneyTransactionId = moneyTransaction.ClinicMoneyTransactionId;
+                            data.CashClinicMoneyTransactionId = model.CashClinicMoneyTransactionId = moneyTransaction.ClinicMoneyTransactionId;
                         }
                     }
                     // edit linked transaction for visa
@@ -422,7 +422,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                                 ClinicMoneyTransactionTypeEnum.BuyPackage
                             );
                             //link it to the patient receipt
-                            model.VisaClinicMoneyTransactionId = moneyTransaction.ClinicMoneyTransactionId;
+                            data.VisaClinicMoneyTransactionId = model.VisaClinicMoneyTransactionId = moneyTransaction.ClinicMoneyTransactionId;
                         }
                     }
                 }

@@ -166,7 +166,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                         var newClinicMoneyTran = await _clinicMoneyTransactionSer.Insert(0, model.Money, model.TransactionDate, model.ClinicLockerId, package.ClinicBranchId, clinicId, clinicUserId,
                             ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage);
                         
-                        model.ClinicMoneyTransactionId = newClinicMoneyTran.ClinicMoneyTransactionId;
+                        data.ClinicMoneyTransactionId = model.ClinicMoneyTransactionId = newClinicMoneyTran.ClinicMoneyTransactionId;
                     }
 
                     await db.SaveChangesAsync();
