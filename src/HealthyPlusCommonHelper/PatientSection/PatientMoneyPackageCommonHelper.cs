@@ -27,42 +27,16 @@ namespace HealthyPlusCommonHelper.PatientSection
                 .AsNoTracking()
                 .OrderByDescending(s => s.TransactionDate).ThenByDescending(s => s.PatientMoneyPackageId);
 
-            var page = await query.Skip(model.Skip).Take(model.Take).Select(s => new
-            {
-                s.PatientMoneyPackageId,
-                s.Code,
-                s.TransactionDate,
-                s.PatientId,
-                Patient = s.Patient.FullName,
-                s.ClinicBranchId,
-                s.PayCash,
-                s.PayVisa,
-                s.PayRedemption,
-                s.IsRedemption,
-                s.IsConsumed,
-                s.CashLockerId,
-                s.VisaLockerId,
-                s.CashClinicMoneyTransactionId,
-                s.VisaClinicMoneyTransactionId,
-                s.PatientVisaTypeId,
-                s.Notes,
-                s.CreatedId,
-                Returned = s.ReturnedPatientMoneyPackage.Sum(r => r.Money),
-                UsedOnOperations = s.OperationRecordReceipt.Sum(r => r.Paid),
-                UsedOnSalesBills = db.SalesBillReceipts.Where(r => r.PatientMoneyPackageId == s.PatientMoneyPackageId).Sum(r => r.Paid),
-                UsedOnBundles = db.PatientBundlePatientPackages.Where(r => r.PatientMoneyPackageId == s.PatientMoneyPackageId).Sum(r => r.Paid),
-            }).ToListAsync();
-
             return new SearchResponseViewModel
             {
                 Total = await query.CountAsync(),
-                Data = page.Select(s => new
+                Data = await query.Skip(model.Skip).Take(model.Take).Select(s => new
                 {
                     s.PatientMoneyPackageId,
                     s.Code,
                     s.TransactionDate,
                     s.PatientId,
-                    s.Patient,
+                    Patient = s.Patient.FullName,
                     s.ClinicBranchId,
                     s.PayCash,
                     s.PayVisa,
@@ -76,10 +50,13 @@ namespace HealthyPlusCommonHelper.PatientSection
                     s.PatientVisaTypeId,
                     s.Notes,
                     CreatedId = hasAdminPermission ? s.CreatedId : null,
-                    s.Returned,
-                    Used = s.UsedOnOperations + s.UsedOnSalesBills + s.UsedOnBundles,
-                    Remaining = s.PayCash + s.PayVisa + s.PayRedemption - s.UsedOnOperations - s.UsedOnSalesBills - s.UsedOnBundles - s.Returned,
-                }).ToList(),
+                    Returned = s.ReturnedPatientMoneyPackage.Sum(r => r.Money),
+                    Remaining = s.PayCash + s.PayVisa + s.PayRedemption
+                                - s.OperationRecordReceipt.Sum(r => r.Paid)
+                                - db.SalesBillReceipts.Where(r => r.PatientMoneyPackageId == s.PatientMoneyPackageId).Sum(r => r.Paid)
+                                - db.PatientBundlePatientPackages.Where(r => r.PatientMoneyPackageId == s.PatientMoneyPackageId).Sum(r => r.Paid)
+                                - s.ReturnedPatientMoneyPackage.Sum(r => r.Money),
+                }).ToListAsync(),
             };
         }
     }
