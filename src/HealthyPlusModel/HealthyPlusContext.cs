@@ -211,6 +211,11 @@ namespace HealthyPlusModel
         public DbSet<OrderRequestItem> OrderRequestItems { get; set; }
         public DbSet<StockDocumentClassification> StockDocumentClassifications { get; set; }
         public DbSet<OperationRecordDrug> OperationRecordDrugs { get; set; }
+        // PatientSection: money packages, their refunds, and the bundle payments a package pays
+        public DbSet<ReturnedPatientMoneyPackage> ReturnedPatientMoneyPackages { get; set; }
+        public DbSet<PatientBundlePayment> PatientBundlePayments { get; set; }
+        public DbSet<PatientBundlePatientPackage> PatientBundlePatientPackages { get; set; }
+        public DbSet<ReturnedPatientBundle> ReturnedPatientBundles { get; set; }
         // StockTransactionSection sales (with the package and contract rows the sales report and company check read)
         public DbSet<SalesBillItem> SalesBillItems { get; set; }
         public DbSet<SalesBillConsumable> SalesBillConsumables { get; set; }

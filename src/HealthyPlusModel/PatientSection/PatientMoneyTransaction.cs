@@ -14,9 +14,15 @@ namespace HealthyPlusModel.PatientSection
         public string? Notes { get; set; }
         /// <summary>Set when the payment came from a company paying for its patients.</summary>
         public int? CompanyMoneyTransactionId { get; set; }
-        public int? VisaClinicMoneyTransactionId { get; set; }
+        public Patient Patient { get; set; } = null!;
+        public float Refund { get; set; }
+        public int? CashLockerId { get; set; }
+        public int? VisaLockerId { get; set; }
+        public int? RefundLockerId { get; set; }
         public int? CashClinicMoneyTransactionId { get; set; }
+        public int? VisaClinicMoneyTransactionId { get; set; }
         public int? RefundClinicMoneyTransactionId { get; set; }
+        public int? PatientVisaTypeId { get; set; }
         public TransactionType TransactionType { get; set; }
         /// <summary>The sales bill this payment settles, when it was made for one.</summary>
         public int? SalesBillId { get; set; }
