@@ -340,9 +340,11 @@ public class StockTransactionSectionTests : IDisposable
         model.Code = Id(added, "Code");
         model.SalesBillItem[0].SalesBillItemId = Id(added.GetProperty("SalesBillItem")[0], "SalesBillItemId");
         model.SalesBillItem[0].Count = 4;
+        model.Notes = "Walk in";
         Assert.Equal(200f, Json(await bills.Edit(model, Clinic, User)).GetProperty("Total").GetSingle());
         Assert.Equal(60f, Assert.Single(await Balances()).Quantity);
-        Assert.Equal(1, (await bills.Search(new SalesBillSearchModel { Take = 10 }, Clinic, User)).Total);
+        // Notes match without spaces or case.
+        Assert.Equal(1, (await bills.Search(new SalesBillSearchModel { Take = 10, Notes = "walkin" }, Clinic, User)).Total);
 
         Assert.True(await bills.Delete(model.SalesBillId.Value, Clinic, User));
         Assert.Equal(100f, Assert.Single(await Balances()).Quantity);

@@ -203,7 +203,7 @@ namespace ClinicService.StockTransactionSection.Sales
           .ThenInclude(i => i.ReturnedSalesBillItem)
         .Include(s => s.SalesBillConsumable)
         .Where(s => s.ClinicId == clinicId &&
-                   (string.IsNullOrEmpty(model.Notes) || s.Notes.Replace(" ", "").Equals(model.Notes.Replace(" ", ""), StringComparison.CurrentCultureIgnoreCase)) &&
+                   (string.IsNullOrEmpty(model.Notes) || s.Notes.Replace(" ", "").ToLower() == model.Notes.Replace(" ", "").ToLower()) &&
                    (model.ClinicStockList == null || model.ClinicStockList.Contains(s.ClinicStockId)) &&
                    (model.PatientId == null || s.PatientId == model.PatientId) &&
                    (model.DoctorId == null || s.DoctorId == model.DoctorId) &&
