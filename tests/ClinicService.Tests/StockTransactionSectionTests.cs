@@ -17,6 +17,7 @@ using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.PatientSection.Lookup;
 using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection.Sales;
@@ -475,5 +476,26 @@ public class StockTransactionSectionTests : IDisposable
 
         Assert.True(await returns.Delete(model.ReturnedSalesBillId.Value, Clinic, User));
         Assert.Equal(70f, Assert.Single(await Balances()).Quantity);
+    }
+
+    [Fact]
+    public async Task ReturnOfACompanyPatientsBillCreditsTheCompanyUntilTheReturnIsDeleted()
+    {
+        SeedSales();
+        f.Seed(new Company { CompanyId = 1, ClinicId = Clinic, Name = "Insurer" },
+            new ClinicConfig { ClinicId = Clinic, ConfigId = ClinicConfigTypeEnum.StockTransaction, ConfigJson = """{"DaysAllowedReturns":30}""" });
+        f.Db.Patients.Single().CompanyId = 1;
+        await f.Db.SaveChangesAsync();
+        var sale = Json(await f.Get<ISalesBillService>().Insert(Sale(2), Clinic, User));
+        var returns = f.Get<IReturnedSalesBillService>();
+        var added = Json(await returns.Insert(new ReturnedSalesBillViewModel
+        {
+            SalesBillId = Id(sale, "SalesBillId"), ReleaseDate = Today,
+            ReturnedSalesBillItem = [new() { SalesBillItemId = Id(sale.GetProperty("SalesBillItem")[0], "SalesBillItemId"), Count = 1, ItemPrice = 50 }]
+        }, Clinic, User)).GetProperty("returned");
+        Assert.Equal(50f, f.Db.CompanyMoneyTransactions.Single(t => t.ReturnedSalesBillId != null).Out);
+
+        Assert.True(await returns.Delete(Id(added, "ReturnedSalesBillId"), Clinic, User));
+        Assert.DoesNotContain(f.Db.CompanyMoneyTransactions, t => t.ReturnedSalesBillId != null);
     }
 }

@@ -320,7 +320,7 @@ namespace ClinicService.StockTransactionSection.Sales
 
 				 
 					db.ReturnedSalesBillItems.RemoveRange(data.ReturnedSalesBillItem);
-				
+				await dsm.RemoveForReturnedSalesBillAsync(id, clinicId);
 				db.ReturnedSalesBills.Remove(data);
 				await db.SaveChangesAsync();
 
