@@ -47,6 +47,7 @@ using ClinicService.PatientSection.PatientPackageSection;
 using ClinicService.StockTransactionSection;
 using ClinicService.StockTransactionSection.Helper;
 using ClinicService.StockTransactionSection.Invoice;
+using ClinicService.StockTransactionSection.Sales;
 using HealthyPlusCommonHelper.StockConsumptionSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -207,6 +208,11 @@ namespace ClinicService
             services.AddScoped<IPatientMoneyPackageCommonHelper, PatientMoneyPackageCommonHelper>();
             services.AddScoped<IPatientMoneyPackageService, PatientMoneyPackageService>();
             services.AddScoped<IReturnedPatientMoneyPackageService, ReturnedPatientMoneyPackageService>();
+            // StockTransactionSection sales
+            services.AddScoped<ISalesBillHelper, SalesBillHelper>();
+            services.AddScoped<ISalesBillService, SalesBillService>();
+            services.AddScoped<ISalesBillConsumableService, SalesBillConsumableService>();
+            services.AddScoped<IReturnedSalesBillService, ReturnedSalesBillService>();
 
             return services;
         }

@@ -45,6 +45,8 @@ using ClinicModel.StockTransactionSection;
 using ClinicModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
+using ClinicModel.StockTransactionSection.Sales;
+using HealthyPlusModel.StockTransactionSection.Sales;
 
 namespace ClinicModel
 {
@@ -151,6 +153,13 @@ namespace ClinicModel
             CreateMap<PatientMoneyTransaction, PatientMoneyTransactionViewModel>().ReverseMap();
             CreateMap<PatientMoneyPackage, PatientMoneyPackageViewModel>().ReverseMap();
             CreateMap<ReturnedPatientMoneyPackage, ReturnedPatientMoneyPackageViewModel>().ReverseMap();
+            // StockTransactionSection sales (a bill's patient is shown by name and never written back)
+            CreateMap<SalesBill, SalesBillViewModel>().ForMember(d => d.Patient, o => o.Ignore())
+                .ReverseMap().ForMember(d => d.Patient, o => o.Ignore());
+            CreateMap<SalesBillItem, SalesBillItemViewModel>().ReverseMap();
+            CreateMap<SalesBillConsumable, SalesBillConsumableViewModel>().ReverseMap();
+            CreateMap<ReturnedSalesBill, ReturnedSalesBillViewModel>().ReverseMap();
+            CreateMap<ReturnedSalesBillItem, ReturnedSalesBillItemViewModel>().ReverseMap();
         }
     }
 }

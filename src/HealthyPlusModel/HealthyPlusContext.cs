@@ -216,5 +216,12 @@ namespace HealthyPlusModel
         public DbSet<PatientBundlePayment> PatientBundlePayments { get; set; }
         public DbSet<PatientBundlePatientPackage> PatientBundlePatientPackages { get; set; }
         public DbSet<ReturnedPatientBundle> ReturnedPatientBundles { get; set; }
+        // StockTransactionSection sales (with the package and contract rows the sales report and company check read)
+        public DbSet<SalesBillItem> SalesBillItems { get; set; }
+        public DbSet<SalesBillConsumable> SalesBillConsumables { get; set; }
+        public DbSet<ReturnedSalesBillItem> ReturnedSalesBillItems { get; set; }
+        public DbSet<PatientMoneyPackageOperation> PatientMoneyPackageOperation { get; set; }
+        public DbSet<PatientContract> PatientContract { get; set; }
+        public DbSet<PatientContractDetail> PatientContractDetail { get; set; }
     }
 }

@@ -29,5 +29,6 @@ namespace HealthyPlusModel.PatientSection.PatientPackageSection
         public bool IsConsumed { get; set; }
         public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
         public List<ReturnedPatientMoneyPackage> ReturnedPatientMoneyPackage { get; set; } = new();
+        public List<PatientMoneyPackageOperation> Operations { get; set; } = new();
     }
 }

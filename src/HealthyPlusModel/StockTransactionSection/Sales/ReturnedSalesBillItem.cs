@@ -1,14 +1,17 @@
 namespace HealthyPlusModel.StockTransactionSection.Sales
 {
     /// <summary>
-    /// How many of a sales bill line were given back.
+    /// A quantity of one sales bill line brought back by the patient, in that line's unit.
     /// </summary>
-    public class ReturnedSalesBillItem
+    public class ReturnedSalesBillItem : BasicClinicUserTable
     {
         public int ReturnedSalesBillItemId { get; set; }
         public int ReturnedSalesBillId { get; set; }
+        public ReturnedSalesBill ReturnedSalesBill { get; set; } = null!;
         public int SalesBillItemId { get; set; }
         public SalesBillItem SalesBillItem { get; set; } = null!;
         public float Count { get; set; }
+        public float ItemPrice { get; set; }
+        public string? Notes { get; set; }
     }
 }

@@ -14,5 +14,6 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public int? CompanyMoneyTransactionId { get; set; }
         /// <summary>Set when the payment was taken from the patient's money package.</summary>
         public int? PatientMoneyPackageId { get; set; }
+        public int? CompanyId { get; set; }
     }
 }
