@@ -47,6 +47,8 @@ using ClinicService.StockTransactionSection;
 using ClinicService.StockTransactionSection.Helper;
 using ClinicService.StockTransactionSection.Invoice;
 using HealthyPlusCommonHelper.StockConsumptionSection;
+using ClinicService.OperationRecordSection;
+using ClinicService.OperationRecordSection.Prescription;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -200,6 +202,14 @@ namespace ClinicService
             services.AddScoped<IStockDocumentClassificationService, StockDocumentClassificationService>();
             services.AddScoped<IStockTransactionReportService, StockTransactionReportService>();
             services.AddScoped<IStockConsumptionService, StockConsumptionService>();
+            // OperationRecordSection: consumables, discount reasons, prescriptions, follow-up messages
+            services.AddScoped<IOperationRecordConsumableService, OperationRecordConsumableService>();
+            services.AddScoped<IOperationRecordDiscountReasonService, OperationRecordDiscountReasonService>();
+            services.AddScoped<IOperationRecordPrescriptionService, OperationRecordPrescriptionService>();
+            services.AddScoped<IPrescriptionDrugService, PrescriptionDrugService>();
+            services.AddScoped<IPrescriptionTemplateService, PrescriptionTemplateService>();
+            services.AddScoped<IOperationFollowUpMessageTemplateService, OperationFollowUpMessageTemplateService>();
+            services.AddScoped<IOperationRecordScheduledMessageService, OperationRecordScheduledMessageService>();
 
             return services;
         }

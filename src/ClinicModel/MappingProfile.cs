@@ -43,6 +43,9 @@ using ClinicModel.StockTransactionSection;
 using ClinicModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
+using ClinicModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection.Prescription;
 
 namespace ClinicModel
 {
@@ -145,6 +148,10 @@ namespace ClinicModel
             CreateMap<OrderRequest, OrderRequestViewModel>().ReverseMap();
             CreateMap<OrderRequestItem, OrderRequestItemViewModel>().ReverseMap();
             CreateMap<StockDocumentClassification, StockDocumentClassificationViewModel>().ReverseMap();
+            // OperationRecordSection: consumables, discount reasons, prescription drugs
+            CreateMap<OperationRecordConsumable, OperationRecordConsumableViewModel>().ReverseMap();
+            CreateMap<OperationRecordDiscountReason, OperationRecordDiscountReasonViewModel>().ReverseMap();
+            CreateMap<PrescriptionDrug, PrescriptionDrugViewModel>().ReverseMap();
         }
     }
 }

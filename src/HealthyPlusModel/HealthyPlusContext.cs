@@ -16,6 +16,7 @@ using HealthyPlusModel.PatientSection.PatientBundleSection;
 using HealthyPlusModel.PatientSection.Lookup;
 using HealthyPlusModel.ExpenseSection;
 using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection.Prescription;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
@@ -211,5 +212,15 @@ namespace HealthyPlusModel
         public DbSet<OrderRequestItem> OrderRequestItems { get; set; }
         public DbSet<StockDocumentClassification> StockDocumentClassifications { get; set; }
         public DbSet<OperationRecordDrug> OperationRecordDrugs { get; set; }
+        // OperationRecordSection: consumables, discount reasons, prescriptions, follow-up messages
+        public DbSet<OperationRecordConsumable> OperationRecordConsumables { get; set; }
+        public DbSet<OperationRecordDiscountReason> OperationRecordDiscountReasons { get; set; }
+        public DbSet<OperationFollowUpMessageTemplate> OperationFollowUpMessageTemplates { get; set; }
+        public DbSet<OperationRecordScheduledMessage> OperationRecordScheduledMessages { get; set; }
+        public DbSet<OperationRecordPrescription> OperationRecordPrescriptions { get; set; }
+        public DbSet<OperationRecordPrescriptionItem> OperationRecordPrescriptionItems { get; set; }
+        public DbSet<PrescriptionDrug> PrescriptionDrugs { get; set; }
+        public DbSet<PrescriptionTemplate> PrescriptionTemplates { get; set; }
+        public DbSet<PrescriptionTemplateItem> PrescriptionTemplateItems { get; set; }
     }
 }

@@ -1,5 +1,4 @@
 using AutoMapper;
-using ClinicModel.BaseViewModel;
 using ClinicModel.OperationRecordSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
@@ -8,7 +7,6 @@ using Chronicle.Services;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Models;
 using HealthyPlusModel;
-using HealthyPlusModel.HealthyPlusClinic;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusCore.Helpers;

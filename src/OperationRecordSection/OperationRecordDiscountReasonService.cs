@@ -2,7 +2,6 @@ using AutoMapper;
 using Chronicle.Services;
 using ClinicModel.OperationRecordSection;
 using HealthyPlusCommonHelper;
-using HealthyPlusCommonHelper.BaseCommonSection;
 using HealthyPlusModel;
 using HealthyPlusModel.OperationRecordSection;
 using Microsoft.AspNetCore.Http;

@@ -2,7 +2,6 @@ using Chronicle.Services;
 using ClinicModel.OperationRecordSection;
 using ClinicService.ClinicUserSection;
 using HealthyPlusCommonHelper;
-using HealthyPlusCommonHelper.BaseCommonSection;
 using HealthyPlusCommonHelper.BaseCommonSection.MessageSection;
 using HealthyPlusCore.Enums;
 using HealthyPlusCore.Enums.Table;

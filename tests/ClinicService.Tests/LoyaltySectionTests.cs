@@ -5,6 +5,7 @@ using HealthyPlusCore.Enums;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.LoyaltySection;
+using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
@@ -49,9 +50,9 @@ public class LoyaltySectionTests : IDisposable
     [Fact] // LOY-3
     public async Task PaidReceiptsEarnPointsOnceAtTheCategoryRateOrTheDefault()
     {
-        var record = new OperationRecord { ClinicId = Clinic, PatientId = 1, ClinicBranchId = Branch,
+        var record = new OperationRecord { ClinicId = Clinic, PatientId = 1, ClinicBranchId = Branch, Doctor = new Doctor { ClinicId = Clinic },
             Operation = new Operation { ClinicId = Clinic, Name = "Laser", OperationCategoryId = 1 } };
-        var bill = new SalesBill { ClinicId = Clinic, PatientId = 1, ClinicBranchId = Branch };
+        var bill = new SalesBill { ClinicId = Clinic, PatientId = 1, ClinicBranchId = Branch, ClinicStockId = ClinicFixture.StockId };
         f.Seed(new OperationCategory { OperationCategoryId = 1, ClinicId = Clinic, Name = "Skin" },
             new LoyaltyOperationCategoryRate { ClinicId = Clinic, OperationCategoryId = 1, PointsPerEGP = 2, IsActive = true },
             new OperationRecordReceipt { ClinicId = Clinic, OperationRecord = record, Paid = 100 },

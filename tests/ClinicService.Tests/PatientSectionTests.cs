@@ -12,6 +12,7 @@ using HealthyPlusCore.Models;
 using HealthyPlusCore.Models.PatientSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.Interface;
+using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
@@ -36,7 +37,7 @@ public class PatientSectionTests : IDisposable
 
     private static OperationRecord Record(int id, int patientId, DateTime date, float total, float paid) => new()
     {
-        OperationRecordId = id, ClinicId = C, Code = id, PatientId = patientId, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId,
+        OperationRecordId = id, ClinicId = C, Code = id, PatientId = patientId, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId, Doctor = new Doctor { ClinicId = C },
         OperationDate = date, FinalTotal = total, OperationRecordReceipt = [new OperationRecordReceipt { ClinicId = C, Paid = paid }],
     };
 
@@ -88,7 +89,7 @@ public class PatientSectionTests : IDisposable
     public async Task ChangingThePatientsCompanyMovesItsBillsToThatCompanysAccount()
     {
         f.Seed(Pat(1, "Sara"), new Company { CompanyId = 1, ClinicId = C, Code = 1, Name = "Insurer" },
-            new SalesBill { SalesBillId = 1, ClinicId = C, Code = 7, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, Total = 500, Discount = 120 });
+            new SalesBill { SalesBillId = 1, ClinicId = C, Code = 7, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, Total = 500, Discount = 120 });
         var patients = f.Get<IPatientService>();
 
         await patients.Edit(new PatientViewModel { PatientId = 1, Code = 1, FullName = "Sara", CompanyId = 1 }, C, U);
@@ -104,7 +105,7 @@ public class PatientSectionTests : IDisposable
     {
         f.Seed(new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Filling" }, Pat(1, "Sara"), Pat(2, "Omar"), Pat(3, "Elsewhere", 2));
         f.Seed(Record(1, 1, new DateTime(2026, 1, 5), 300, 300), Record(2, 1, new DateTime(2026, 2, 5), 200, 50), Record(3, 2, new DateTime(2026, 2, 5), 900, 0),
-            new SalesBill { SalesBillId = 1, ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, Total = 100, Discount = 10,
+            new SalesBill { SalesBillId = 1, ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, Total = 100, Discount = 10,
                 SalesBillReceipt = [new SalesBillReceipt { ClinicId = C, Paid = 40 }] });
         var patients = f.Get<IPatientService>();
 
@@ -238,7 +239,7 @@ public class PatientSectionTests : IDisposable
         var patient = Pat(1, "Sara");
         patient.CompanyId = 1;
         f.Seed(new Company { CompanyId = 1, ClinicId = C, Code = 1, Name = "Insurer" }, new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Filling" }, patient);
-        f.Seed(new SalesBill { SalesBillId = 1, ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, Total = 500, Discount = 120 },
+        f.Seed(new SalesBill { SalesBillId = 1, ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, Total = 500, Discount = 120 },
             Record(1, 1, new DateTime(2026, 1, 5), 200, 0), Record(2, 1, new DateTime(2026, 2, 5), 200, 0));
         var account = f.Get<ICompanyMoneyTransactionService>();
 

@@ -6,7 +6,13 @@ namespace ClinicModel.OperationRecordSection
     /// </summary>
     public class OperationRecordPrescriptionItemViewModel
     {
+        public int? OperationRecordPrescriptionItemId { get; set; }
+        public int? Code { get; set; }
+        public int? MedicineId { get; set; }
         public string? MedicineName { get; set; }
+        public int? MedicineDoseId { get; set; }
+        public string? MedicineDoseName { get; set; }
+        public int? PrescriptionDrugId { get; set; }
         public string? PrescriptionDrugName { get; set; }
         public string? CustomDrugName { get; set; }
         public string? Dose { get; set; }
@@ -15,5 +21,6 @@ namespace ClinicModel.OperationRecordSection
         public string? Duration { get; set; }
         public string? Timing { get; set; }
         public string? Instructions { get; set; }
+        public string? Quantity { get; set; }
     }
 }

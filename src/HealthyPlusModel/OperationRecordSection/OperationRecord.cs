@@ -2,6 +2,7 @@ using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.DeviceSection;
+using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusCore.Enums;
 
 namespace HealthyPlusModel.OperationRecordSection
@@ -35,5 +36,14 @@ namespace HealthyPlusModel.OperationRecordSection
         /// <summary>The doctor's share of the record and how it was worked out.</summary>
         public float DoctorCost { get; set; }
         public CalculationMethodDoctorRatioEnum? CalculationMethodDoctorRatio { get; set; }
+        public Clinic Clinic { get; set; } = null!;
+        public Doctor? Doctor { get; set; }
+        public string? OperationTime { get; set; }
+        public float TotalCost { get; set; }
+        public float Discount { get; set; }
+        public bool IsPercentge { get; set; }
+        public float ItemDiscountPercentage { get; set; }
+        public float ItemDiscountValue { get; set; }
+        public List<OperationRecordDrug> OperationRecordDrug { get; set; } = new();
     }
 }

@@ -1,4 +1,5 @@
 using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.PatientSection;
 
 namespace HealthyPlusModel.StockTransactionSection.Sales
@@ -20,5 +21,10 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public bool IsPaid { get; set; }
         /// <summary>The company the bill was charged to when it was released.</summary>
         public int? CompanyId { get; set; }
+        public int? DoctorId { get; set; }
+        public Doctor? Doctor { get; set; }
+        public int ClinicStockId { get; set; }
+        public ClinicStock ClinicStock { get; set; } = null!;
+        public List<SalesBillItem> SalesBillItem { get; set; } = new();
     }
 }

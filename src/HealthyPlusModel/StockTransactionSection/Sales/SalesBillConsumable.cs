@@ -3,11 +3,13 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
     /// <summary>
     /// A consumable given out with a sales bill, at its cost.
     /// </summary>
-    public class SalesBillConsumable
+    public class SalesBillConsumable : BasicClinicUserTable
     {
         public int SalesBillConsumableId { get; set; }
         public int SalesBillId { get; set; }
         public string? Title { get; set; }
         public float Price { get; set; }
+        public int? SalesBillItemId { get; set; }
+        public SalesBillItem? SalesBillItem { get; set; }
     }
 }

@@ -1,0 +1,10 @@
+namespace HealthyPlusCore.Enums
+{
+    public enum OperationRecordScheduledMessageStatusEnum
+    {
+        Pending = 1,
+        Sent,
+        Failed,
+        Cancelled,
+    }
+}

@@ -1,0 +1,22 @@
+using HealthyPlusModel.DrugSection;
+
+namespace HealthyPlusModel.StockTransactionSection.Sales
+{
+    /// <summary>
+    /// A drug sold on a sales bill.
+    /// </summary>
+    public class SalesBillItem : BasicClinicUserTable
+    {
+        public int SalesBillItemId { get; set; }
+        public int SalesBillId { get; set; }
+        public int DrugId { get; set; }
+        public Drug Drug { get; set; } = null!;
+        public int DrugUnitId { get; set; }
+        public DrugUnit DrugUnit { get; set; } = null!;
+        public float Count { get; set; }
+        public float ItemPrice { get; set; }
+        public float ItemDiscount { get; set; }
+        public DateTime? ExpirationDate { get; set; }
+        public string? Notes { get; set; }
+    }
+}
