@@ -98,7 +98,7 @@ public class DrugSectionTests : IDisposable
         Assert.NotNull(page.Resources.Elements.GetDictionary("/XObject"));
     }
 
-    private static IEnumerable<string> Strings(CObject content) => content switch
+    internal static IEnumerable<string> Strings(CObject content) => content switch
     {
         CString s => [s.Value],
         COperator op => op.Operands.SelectMany(Strings),

@@ -1,0 +1,197 @@
+using System.Text.Json;
+using ClinicModel.OperationRecordSection;
+using ClinicService.OperationRecordSection;
+using ClinicService.OperationRecordSection.Prescription;
+using HealthyPlusCore.Enums;
+using HealthyPlusCore.Enums.Table;
+using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.DrugSection;
+using HealthyPlusModel.MedicalStaffSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.OperationSection;
+using HealthyPlusModel.PatientSection;
+using HealthyPlusPost.SMMControl;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PdfSharp.Pdf.Content;
+using PdfSharp.Pdf.IO;
+using SmmControl;
+
+namespace ClinicService.Tests;
+
+/// <summary>
+/// Consumables, discount reasons, prescriptions and follow-up messages (OPR-7..13) on treatment
+/// record 1: Mona's laser session with Dr. Sami, paid 1000; the doctor's share is 10% of what is
+/// paid less the consumables. Messages go through the SMM Control stand-in.
+/// </summary>
+public class OperationRecordSectionTests : IAsyncLifetime
+{
+    private const int C = ClinicFixture.ClinicId;
+    private const string U = ClinicFixture.UserId;
+    private SmmControlServer smm = null!;
+    private ClinicFixture f = null!;
+
+    public async Task InitializeAsync()
+    {
+        smm = await SmmControlServer.StartAsync(0);
+        f = new ClinicFixture(s => s.Configure<SMMControlSettings>(o => o.BaseUrl = smm.Url));
+        f.Seed(new Patient { PatientId = 1, ClinicId = C, FullName = "Mona Ali", Mobile = "01001234567" },
+            new Doctor { DoctorId = 1, ClinicId = C, Name = "Dr. Sami" },
+            new OperationCategory { OperationCategoryId = 1, ClinicId = C, Name = "Skin" },
+            new Operation { OperationId = 1, ClinicId = C, Name = "Laser", OperationCategoryId = 1 },
+            new DoctorOperationRatio { ClinicId = C, CenterRatio = 10 },
+            new OperationRecord { OperationRecordId = 1, ClinicId = C, ClinicBranchId = ClinicFixture.BranchId, PatientId = 1, DoctorId = 1, OperationId = 1,
+                OperationDate = new DateTime(2026, 3, 5), OperationRecordReceipt = [new OperationRecordReceipt { ClinicId = C, Paid = 1000 }] });
+    }
+
+    public async Task DisposeAsync()
+    {
+        f.Dispose();
+        await smm.DisposeAsync();
+    }
+
+    private float DoctorCost() => f.Db.OperationRecords.AsNoTracking().Single().DoctorCost;
+
+    [Fact] // OPR-7
+    public async Task ConsumablesChangeTheDoctorsShareAndRepricingTakesTheDrugUnitCost()
+    {
+        var consumables = f.Get<IOperationRecordConsumableService>();
+        var gauze = await consumables.Insert(new OperationRecordConsumableViewModel { OperationRecordId = 1, Title = "Gauze", Price = 100 }, C, U);
+        Assert.Equal(90, DoctorCost());
+        gauze.Price = 200;
+        await consumables.Edit(gauze, C, U);
+        Assert.Equal(80, DoctorCost());
+
+        var found = JsonSerializer.SerializeToElement(await consumables.Search(new OperationRecordConsumableSearchModel { RecordSource = 1, Take = 10 }, C, U));
+        Assert.Equal(1, found.GetProperty("Total").GetInt32());
+        Assert.Equal("Gauze", found.GetProperty("Data")[0].GetProperty("Consumables")[0].GetProperty("Title").GetString());
+
+        f.Seed(new Unit { UnitId = 1, ClinicId = C, Name = "Box" }, new Drug { DrugId = 1, ClinicId = C, Name = "Lidocaine",
+            DrugUnit = [new DrugUnit { DrugUnitId = 1, ClinicId = C, UnitId = 1, Cost = 35 }] },
+            new OperationRecordDrug { ClinicId = C, OperationRecordId = 1, DrugId = 1, DrugUnitId = 1, ClinicStockId = ClinicFixture.StockId, Count = 1 });
+        Assert.True(await consumables.UpdatePrices(1));
+        Assert.Equal(35, f.Db.OperationRecordConsumables.AsNoTracking().Single().Price);
+
+        Assert.True(await consumables.Delete(gauze.OperationRecordConsumableId!.Value, C, U));
+        Assert.Equal(100, DoctorCost());
+        Assert.False(await consumables.Delete(gauze.OperationRecordConsumableId!.Value, C, U));
+    }
+
+    [Fact] // OPR-8
+    public async Task DiscountReasonsAreAddedListedEditedAndDeleted()
+    {
+        var reasons = f.Get<IOperationRecordDiscountReasonService>();
+        var staff = await reasons.Insert(new OperationRecordDiscountReasonViewModel { Name = "Staff" }, C, U);
+        staff.Name = "Staff family";
+        await reasons.Edit(staff, C, U);
+        Assert.Equal("Staff family", Assert.Single(await reasons.GetAll(C, U)).Name);
+        Assert.True(await reasons.Delete(staff.OperationRecordDiscountReasonId!.Value, C, U));
+        Assert.Empty(await reasons.GetAll(C, U));
+    }
+
+    [Fact] // OPR-9
+    public async Task PrescriptionIsSavedWithOnlyItsNewLinesPrintedWithDrugsAndDosesAndDeleted()
+    {
+        var prescriptions = f.Get<IOperationRecordPrescriptionService>();
+        Assert.Null((await prescriptions.GetByOperationRecordId(1, C, U)).OperationRecordPrescriptionId);
+        var model = new OperationRecordPrescriptionViewModel { OperationRecordId = 1, PaperSize = " a5 ", Items =
+            [new() { CustomDrugName = "Amoxicillin", Dose = "500 mg", Frequency = "3 times a day" }, new() { Dose = "nothing named" }] };
+        await prescriptions.Upsert(model, C, U);
+        model.Items = [new() { CustomDrugName = "Fucidin cream", Dose = "thin layer" }, model.Items[0]];
+        var saved = await prescriptions.Upsert(model, C, U);
+        Assert.Equal(("A5", ClinicFixture.BranchId, 2), (saved.PaperSize, saved.ClinicBranchId, saved.Items!.Count));
+
+        var path = await prescriptions.Print(1, "A4", C, U, "en");
+        using var pdf = PdfReader.Open(path, PdfDocumentOpenMode.Import);
+        var text = string.Join("\n", DrugSectionTests.Strings(ContentReader.ReadContent(pdf.Pages[0])));
+        foreach (var expected in new[] { "Amoxicillin", "500 mg", "3 times a day", "Fucidin cream", "thin layer" })
+            Assert.Contains(expected, text);
+
+        Assert.True(await prescriptions.Delete(1, C, U));
+        Assert.Null((await prescriptions.GetByOperationRecordId(1, C, U)).OperationRecordPrescriptionId);
+        Assert.Null(await prescriptions.Print(1, "A4", C, U, "en"));
+    }
+
+    [Fact] // OPR-10
+    public async Task PrescriptionDrugsAreListedAndSearchedWhileActive()
+    {
+        var drugs = f.Get<IPrescriptionDrugService>();
+        var amoxil = await drugs.Insert(new PrescriptionDrugViewModel { NameAr = "أموكسيل", NameEn = "Amoxil", IsActive = true }, C, U);
+        await drugs.Insert(new PrescriptionDrugViewModel { NameAr = "بانادول", NameEn = "Panadol", IsActive = true }, C, U);
+        Assert.Equal("Amoxil", Assert.Single(await drugs.Search("Amox", C, U)).NameEn);
+        amoxil.IsActive = false;
+        await drugs.Edit(amoxil, C, U);
+        Assert.Empty(await drugs.Search("Amox", C, U));
+        Assert.Equal("Panadol", Assert.Single(await drugs.GetAll(C, U)).NameEn);
+        Assert.True(await drugs.Delete(amoxil.PrescriptionDrugId!.Value, C, U));
+    }
+
+    [Fact] // OPR-11
+    public async Task TemplateNeedsAUniqueNameAndALineAndASoftDeletedOneIsNoLongerFound()
+    {
+        var templates = f.Get<IPrescriptionTemplateService>();
+        PrescriptionTemplateViewModel Template(string name) => new() { Name = name, Items = [new() { CustomDrugName = "Amoxicillin", Dose = "500 mg" }] };
+        var flu = await templates.Upsert(Template(" Flu "), C, U);
+        Assert.Equal("500 mg", Assert.Single((await templates.GetById(flu.PrescriptionTemplateId!.Value, C, U))!.Items!).Dose);
+        Assert.Null(await templates.Upsert(Template("Flu"), C, U));
+        Assert.Null(await templates.Upsert(new PrescriptionTemplateViewModel { Name = "Empty", Items = [new() { Dose = "1" }] }, C, U));
+        Assert.Equal("Flu", Assert.Single(await templates.Search("Fl", C, U)).Name);
+
+        Assert.True(await templates.SoftDelete(flu.PrescriptionTemplateId!.Value, C, U));
+        Assert.Empty(await templates.Search("Flu", C, U));
+        Assert.Null(await templates.GetById(flu.PrescriptionTemplateId!.Value, C, U));
+        Assert.NotNull(await templates.Upsert(Template("Flu"), C, U));
+    }
+
+    [Fact] // OPR-12
+    public async Task FollowUpTemplatesOfTheOperationComeBeforeThoseOfItsCategory()
+    {
+        var templates = f.Get<IOperationFollowUpMessageTemplateService>();
+        Assert.Null(await templates.Insert(new OperationFollowUpMessageTemplateViewModel { OperationId = 1, DaysAfter = 1, MessageBody = "Hi" }, C, U));
+        f.Grant(PartTypeEnum.Operation, PermissionTypeEnum.Edit);
+        f.Grant(PartTypeEnum.Operation, PermissionTypeEnum.View);
+        var category = await templates.Insert(new OperationFollowUpMessageTemplateViewModel { Scope = "Category", OperationId = 1, OperationCategoryId = 1, DaysAfter = 1, MessageBody = "Skin care" }, C, U);
+        var own = await templates.Insert(new OperationFollowUpMessageTemplateViewModel { OperationId = 1, OperationCategoryId = 1, DaysAfter = 7, MessageBody = "Laser check" }, C, U);
+        Assert.Equal(((int?)null, (int?)1), (category.OperationId, category.OperationCategoryId));
+        Assert.Equal(["Laser check", "Skin care"], (await templates.GetForOperation(1, C, U)).Select(t => t.MessageBody));
+
+        own.IsActive = false;
+        await templates.Edit(own, C, U);
+        Assert.Equal("Skin care", Assert.Single(await templates.GetForOperation(1, C, U)).MessageBody);
+        Assert.True(await templates.Delete(category.OperationFollowUpMessageTemplateId!.Value, C, U));
+        Assert.Empty(await templates.GetForOperation(1, C, U));
+    }
+
+    [Fact] // OPR-13
+    public async Task DueFollowUpIsSentOnceWithItsPlaceholdersAndACancelledOneNever()
+    {
+        var instance = smm.State.CreateInstance("token");
+        smm.State.EnsureQr(instance, "token");
+        smm.State.Scan(instance);
+        f.Seed(new ClinicConfig { ClinicId = C, ConfigId = ClinicConfigTypeEnum.OperationRecordFeedback, ConfigJson = JsonSerializer.Serialize(
+            new OperationRecordFeedbackConfig { By = HealthyPlusPostTypeEnum.WhatsApp, CultureInfo = "en-US", SMMControlAccessToken = "token", SMMControlInstanceId = instance }) });
+        f.Grant(PartTypeEnum.Notification, PermissionTypeEnum.UpdateNotification);
+        f.Grant(PartTypeEnum.Notification, PermissionTypeEnum.View);
+        var messages = f.Get<IOperationRecordScheduledMessageService>();
+
+        var first = await messages.Schedule(new ScheduleOperationFollowUpMessageModel { OperationRecordId = 1, DaysAfter = 3, Message = "old" }, C, U);
+        var second = await messages.Schedule(new ScheduleOperationFollowUpMessageModel { OperationRecordId = 1, DaysAfter = 3, Message = "{1}, how is your {2} with {3} of {4}?" }, C, U);
+        Assert.Equal(second.OperationRecordScheduledMessageId, (await messages.GetActiveForOperationRecord(1, C, U)).OperationRecordScheduledMessageId);
+        await f.Db.OperationRecordScheduledMessages.ExecuteUpdateAsync(s => s.SetProperty(m => m.ScheduledSendAtUtc, DateTime.UtcNow.AddMinutes(-1)));
+        await messages.ProcessDueMessagesAsync(CancellationToken.None);
+        await messages.ProcessDueMessagesAsync(CancellationToken.None);
+
+        var sent = Assert.Single(smm.State.Messages);
+        Assert.Equal(("201001234567", "Mona Ali, how is your Laser with Dr. Sami of Thursday, 05 March 2026?"), (sent.Number, sent.Message));
+        Assert.Equal(OperationRecordScheduledMessageStatusEnum.Cancelled, f.Db.OperationRecordScheduledMessages.AsNoTracking().Single(m => m.OperationRecordScheduledMessageId == first.OperationRecordScheduledMessageId).Status);
+        Assert.Null(await messages.GetActiveForOperationRecord(1, C, U));
+
+        var third = await messages.Schedule(new ScheduleOperationFollowUpMessageModel { OperationRecordId = 1, DaysAfter = 0, Message = "again" }, C, U);
+        Assert.True(await messages.Cancel(third.OperationRecordScheduledMessageId, C, U));
+        Assert.False(await messages.Cancel(third.OperationRecordScheduledMessageId, C, U));
+        await f.Db.OperationRecordScheduledMessages.ExecuteUpdateAsync(s => s.SetProperty(m => m.ScheduledSendAtUtc, DateTime.UtcNow.AddMinutes(-1)));
+        await messages.ProcessDueMessagesAsync(CancellationToken.None);
+        Assert.Single(smm.State.Messages);
+    }
+}
