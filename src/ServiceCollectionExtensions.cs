@@ -210,6 +210,7 @@ namespace ClinicService
             services.AddScoped<IPrescriptionTemplateService, PrescriptionTemplateService>();
             services.AddScoped<IOperationFollowUpMessageTemplateService, OperationFollowUpMessageTemplateService>();
             services.AddScoped<IOperationRecordScheduledMessageService, OperationRecordScheduledMessageService>();
+            services.AddHostedService<OperationRecordScheduledMessageWorker>();
 
             return services;
         }
