@@ -11,6 +11,7 @@ using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusPost.SMMControl;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -54,7 +55,7 @@ public class OperationRecordSectionTests : IAsyncLifetime
     private float DoctorCost() => f.Db.OperationRecords.AsNoTracking().Single().DoctorCost;
 
     [Fact] // OPR-7
-    public async Task ConsumablesChangeTheDoctorsShareAndRepricingTakesTheDrugUnitCost()
+    public async Task ConsumablesMoveTheDoctorsShareAreListedWithSalesBillsAndRepriceFromTheDrugUnitCost()
     {
         var consumables = f.Get<IOperationRecordConsumableService>();
         var gauze = await consumables.Insert(new OperationRecordConsumableViewModel { OperationRecordId = 1, Title = "Gauze", Price = 100 }, C, U);
@@ -63,9 +64,11 @@ public class OperationRecordSectionTests : IAsyncLifetime
         await consumables.Edit(gauze, C, U);
         Assert.Equal(80, DoctorCost());
 
-        var found = JsonSerializer.SerializeToElement(await consumables.Search(new OperationRecordConsumableSearchModel { RecordSource = 1, Take = 10 }, C, U));
-        Assert.Equal(1, found.GetProperty("Total").GetInt32());
-        Assert.Equal("Gauze", found.GetProperty("Data")[0].GetProperty("Consumables")[0].GetProperty("Title").GetString());
+        f.Seed(new SalesBill { ClinicId = C, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, ReleaseDate = new DateTime(2026, 3, 6),
+            SalesBillConsumable = [new SalesBillConsumable { ClinicId = C, Title = "Bandage", Price = 5 }] });
+        var found = JsonSerializer.SerializeToElement(await consumables.Search(new OperationRecordConsumableSearchModel { Take = 10 }, C, U));
+        Assert.Equal(2, found.GetProperty("Total").GetInt32());
+        Assert.Equal(["Bandage", "Gauze"], found.GetProperty("Data").EnumerateArray().Select(d => d.GetProperty("Consumables")[0].GetProperty("Title").GetString()));
 
         f.Seed(new Unit { UnitId = 1, ClinicId = C, Name = "Box" }, new Drug { DrugId = 1, ClinicId = C, Name = "Lidocaine",
             DrugUnit = [new DrugUnit { DrugUnitId = 1, ClinicId = C, UnitId = 1, Cost = 35 }] },
