@@ -36,11 +36,13 @@ namespace HealthyPlusModel.OperationRecordSection
         /// <summary>The doctor's share of the record and how it was worked out.</summary>
         public float DoctorCost { get; set; }
         public CalculationMethodDoctorRatioEnum? CalculationMethodDoctorRatio { get; set; }
+        /// <summary>When a time-based treatment ended; null while it runs.</summary>
+        public DateTime? EndDate { get; set; }
+        public float Discount { get; set; }
         public Clinic Clinic { get; set; } = null!;
         public Doctor? Doctor { get; set; }
         public string? OperationTime { get; set; }
         public float TotalCost { get; set; }
-        public float Discount { get; set; }
         public bool IsPercentge { get; set; }
         public float ItemDiscountPercentage { get; set; }
         public float ItemDiscountValue { get; set; }

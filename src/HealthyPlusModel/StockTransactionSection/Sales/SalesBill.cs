@@ -26,5 +26,6 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public int ClinicStockId { get; set; }
         public ClinicStock ClinicStock { get; set; } = null!;
         public List<SalesBillItem> SalesBillItem { get; set; } = new();
+        public List<ReturnedSalesBill> ReturnedSalesBill { get; set; } = new();
     }
 }

@@ -3,7 +3,7 @@ using HealthyPlusModel.DrugSection;
 namespace HealthyPlusModel.StockTransactionSection.Sales
 {
     /// <summary>
-    /// A drug sold on a sales bill.
+    /// A line of a sales bill: the drug sold, how many, at what price and discount each.
     /// </summary>
     public class SalesBillItem : BasicClinicUserTable
     {
