@@ -49,6 +49,8 @@ using ClinicService.StockTransactionSection.Helper;
 using ClinicService.StockTransactionSection.Invoice;
 using ClinicService.StockTransactionSection.Sales;
 using HealthyPlusCommonHelper.StockConsumptionSection;
+using ClinicService.OperationRecordSection;
+using ClinicService.OperationRecordSection.Prescription;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -213,6 +215,15 @@ namespace ClinicService
             services.AddScoped<ISalesBillService, SalesBillService>();
             services.AddScoped<ISalesBillConsumableService, SalesBillConsumableService>();
             services.AddScoped<IReturnedSalesBillService, ReturnedSalesBillService>();
+            // OperationRecordSection: consumables, discount reasons, prescriptions, follow-up messages
+            services.AddScoped<IOperationRecordConsumableService, OperationRecordConsumableService>();
+            services.AddScoped<IOperationRecordDiscountReasonService, OperationRecordDiscountReasonService>();
+            services.AddScoped<IOperationRecordPrescriptionService, OperationRecordPrescriptionService>();
+            services.AddScoped<IPrescriptionDrugService, PrescriptionDrugService>();
+            services.AddScoped<IPrescriptionTemplateService, PrescriptionTemplateService>();
+            services.AddScoped<IOperationFollowUpMessageTemplateService, OperationFollowUpMessageTemplateService>();
+            services.AddScoped<IOperationRecordScheduledMessageService, OperationRecordScheduledMessageService>();
+            services.AddHostedService<OperationRecordScheduledMessageWorker>();
 
             return services;
         }

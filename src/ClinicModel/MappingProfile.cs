@@ -47,6 +47,9 @@ using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
 using ClinicModel.StockTransactionSection.Sales;
 using HealthyPlusModel.StockTransactionSection.Sales;
+using ClinicModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection.Prescription;
 
 namespace ClinicModel
 {
@@ -160,6 +163,10 @@ namespace ClinicModel
             CreateMap<SalesBillConsumable, SalesBillConsumableViewModel>().ReverseMap();
             CreateMap<ReturnedSalesBill, ReturnedSalesBillViewModel>().ReverseMap();
             CreateMap<ReturnedSalesBillItem, ReturnedSalesBillItemViewModel>().ReverseMap();
+            // OperationRecordSection: consumables, discount reasons, prescription drugs
+            CreateMap<OperationRecordConsumable, OperationRecordConsumableViewModel>().ReverseMap();
+            CreateMap<OperationRecordDiscountReason, OperationRecordDiscountReasonViewModel>().ReverseMap();
+            CreateMap<PrescriptionDrug, PrescriptionDrugViewModel>().ReverseMap();
         }
     }
 }

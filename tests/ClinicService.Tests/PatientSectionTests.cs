@@ -16,6 +16,7 @@ using HealthyPlusCore.Models.PatientSection.PatientBundleSection;
 using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.Interface;
+using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
@@ -42,7 +43,7 @@ public class PatientSectionTests : IDisposable
 
     private static OperationRecord Record(int id, int patientId, DateTime date, float total, float paid) => new()
     {
-        OperationRecordId = id, ClinicId = C, Code = id, PatientId = patientId, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId,
+        OperationRecordId = id, ClinicId = C, Code = id, PatientId = patientId, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId, Doctor = new Doctor { ClinicId = C },
         OperationDate = date, FinalTotal = total, OperationRecordReceipt = [new OperationRecordReceipt { ClinicId = C, Paid = paid }],
     };
 
@@ -277,13 +278,13 @@ public class PatientSectionTests : IDisposable
     /// <summary>An unpaid treatment of patient 1, recorded daysAgo.</summary>
     private static OperationRecord Due(int id, float total, int daysAgo) => new()
     {
-        OperationRecordId = id, ClinicId = C, Code = id, PatientId = 1, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId,
+        OperationRecordId = id, ClinicId = C, Code = id, PatientId = 1, OperationId = 1, DoctorId = 1, ClinicBranchId = ClinicFixture.BranchId,
         CreatedDate = DateTime.UtcNow.AddDays(-daysAgo), FinalTotal = total, Cost = total, Count = 1,
     };
 
     private void SeedDues(params OperationRecord[] records)
     {
-        f.Seed(new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Filling" }, Pat(1, "Sara"));
+        f.Seed(new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Filling" }, Pat(1, "Sara"), new Doctor { DoctorId = 1, ClinicId = C });
         f.Seed(records);
     }
 

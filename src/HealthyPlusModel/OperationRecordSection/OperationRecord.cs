@@ -2,6 +2,7 @@ using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.DeviceSection;
+using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusCore.Enums;
 
 namespace HealthyPlusModel.OperationRecordSection
@@ -38,5 +39,13 @@ namespace HealthyPlusModel.OperationRecordSection
         /// <summary>When a time-based treatment ended; null while it runs.</summary>
         public DateTime? EndDate { get; set; }
         public float Discount { get; set; }
+        public Clinic Clinic { get; set; } = null!;
+        public Doctor? Doctor { get; set; }
+        public string? OperationTime { get; set; }
+        public float TotalCost { get; set; }
+        public bool IsPercentge { get; set; }
+        public float ItemDiscountPercentage { get; set; }
+        public float ItemDiscountValue { get; set; }
+        public List<OperationRecordDrug> OperationRecordDrug { get; set; } = new();
     }
 }

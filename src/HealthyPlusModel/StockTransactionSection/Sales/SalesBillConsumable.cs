@@ -11,5 +11,6 @@ namespace HealthyPlusModel.StockTransactionSection.Sales
         public int? SalesBillItemId { get; set; }
         public string? Title { get; set; }
         public float Price { get; set; }
+        public SalesBillItem? SalesBillItem { get; set; }
     }
 }
