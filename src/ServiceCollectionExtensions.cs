@@ -42,6 +42,7 @@ using ClinicService.MedicalStaffSection;
 using ClinicService.PatientSection;
 using ClinicService.PatientSection.Lookup;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
+using ClinicService.PatientSection.PatientBundleSection;
 using HealthyPlusCommonHelper.PatientSection;
 using ClinicService.PatientSection.PatientPackageSection;
 using ClinicService.StockTransactionSection;
@@ -207,6 +208,11 @@ namespace ClinicService
             services.AddScoped<IPatientMoneyPackageCommonHelper, PatientMoneyPackageCommonHelper>();
             services.AddScoped<IPatientMoneyPackageService, PatientMoneyPackageService>();
             services.AddScoped<IReturnedPatientMoneyPackageService, ReturnedPatientMoneyPackageService>();
+            // PatientSection: patient bundles (IPatientBundleService needs IOperationRecordService, issue 13)
+            services.AddScoped<IPatientBundleCommonHelper, PatientBundleCommonHelper>();
+            services.AddScoped<IPatientBundlePaymentService, PatientBundlePaymentService>();
+            services.AddScoped<IPatientBundleItemTransferService, PatientBundleItemTransferService>();
+            services.AddScoped<IReturnedPatientBundleService, ReturnedPatientBundleService>();
 
             return services;
         }

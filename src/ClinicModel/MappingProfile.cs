@@ -45,6 +45,8 @@ using ClinicModel.StockTransactionSection;
 using ClinicModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
+using ClinicModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 
 namespace ClinicModel
 {
@@ -151,6 +153,11 @@ namespace ClinicModel
             CreateMap<PatientMoneyTransaction, PatientMoneyTransactionViewModel>().ReverseMap();
             CreateMap<PatientMoneyPackage, PatientMoneyPackageViewModel>().ReverseMap();
             CreateMap<ReturnedPatientMoneyPackage, ReturnedPatientMoneyPackageViewModel>().ReverseMap();
+            // PatientSection: patient bundles, their payments, session transfers and returns
+            CreateMap<PatientBundle, PatientBundleViewModel>().ReverseMap();
+            CreateMap<PatientBundlePayment, PatientBundlePaymentViewModel>().ReverseMap();
+            CreateMap<PatientBundleItemTransfer, PatientBundleItemTransferViewModel>().ReverseMap();
+            CreateMap<ReturnedPatientBundle, ReturnedPatientBundleViewModel>().ReverseMap();
         }
     }
 }

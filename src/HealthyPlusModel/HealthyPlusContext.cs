@@ -216,5 +216,9 @@ namespace HealthyPlusModel
         public DbSet<PatientBundlePayment> PatientBundlePayments { get; set; }
         public DbSet<PatientBundlePatientPackage> PatientBundlePatientPackages { get; set; }
         public DbSet<ReturnedPatientBundle> ReturnedPatientBundles { get; set; }
+        // PatientSection: patient bundles' sessions used and moved to other patients
+        public DbSet<PatientBundleConsuming> PatientBundleConsumings { get; set; }
+        public DbSet<PatientBundleItemTransfer> PatientBundleItemTransfers { get; set; }
+        public DbSet<PatientBundleItemTransferConsuming> PatientBundleItemTransferConsumings { get; set; }
     }
 }

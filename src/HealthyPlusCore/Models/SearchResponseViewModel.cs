@@ -7,5 +7,7 @@ namespace HealthyPlusCore.Models
     {
         public int Total { get; set; }
         public object? Data { get; set; }
+        /// <summary>Totals over every matching row, where a search gives them.</summary>
+        public object? SearchTotal { get; set; }
     }
 }

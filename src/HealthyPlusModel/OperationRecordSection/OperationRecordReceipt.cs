@@ -14,5 +14,7 @@ namespace HealthyPlusModel.OperationRecordSection
         public int? CompanyMoneyTransactionId { get; set; }
         /// <summary>Set when the payment was taken from the patient's money package.</summary>
         public int? PatientMoneyPackageId { get; set; }
+        /// <summary>Set when the payment is for a patient bundle.</summary>
+        public int? PatientBundleId { get; set; }
     }
 }

@@ -1,3 +1,7 @@
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
+
 namespace HealthyPlusModel.PatientSection
 {
     public class PatientMoneyTransaction : BasicClinicUserTable
@@ -20,5 +24,9 @@ namespace HealthyPlusModel.PatientSection
         public int? VisaClinicMoneyTransactionId { get; set; }
         public int? RefundClinicMoneyTransactionId { get; set; }
         public int? PatientVisaTypeId { get; set; }
+        /// <summary>What has been drawn from this payment.</summary>
+        public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
+        public List<SalesBillReceipt> SalesBillReceipt { get; set; } = new();
+        public List<PatientBundlePayment> PatientBundlePayment { get; set; } = new();
     }
 }

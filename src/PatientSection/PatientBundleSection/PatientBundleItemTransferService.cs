@@ -1,25 +1,18 @@
 using AutoMapper;
-using ClinicModel.CommonTableSection;
 using ClinicModel.PatientSection;
 using ClinicModel.PatientSection.PatientBundleSection;
 using ClinicService.ClinicUserSection;
-using ClinicService.CommonTableSection;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
 using Chronicle.Services;
-using HealthyPlusCore.Enums.EnumTable.Security;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Helpers;
 using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.SearchItems;
-using HealthyPlusCore.Models.SearchItems.General;
-using HealthyPlusCore.Resources;
 using HealthyPlusModel;
 using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using static HealthyPlusCore.Enums.EnumTable.EnumHelper;
 
 namespace ClinicService.PatientSection.PatientBundleSection
 {

@@ -8,7 +8,6 @@ using ClinicService.ClinicUserSection;
 using HealthyPlusCore.Enums;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Helpers;
-using HealthyPlusCore.Helpers.Url;
 using HealthyPlusModel;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
@@ -343,12 +342,12 @@ public class PatientBundlePaymentService : BaseBusinessService<PatientBundlePaym
             // can still be read from it.
             if (trans.VisaClinicMoneyTransactionId != null)
             {
-                await clinicMoneyTransactionService.Remove((int)trans.VisaClinicMoneyTransactionId, clinicId, ClinicMoneyTransactionTypeEnum.Bundle);
+                await clinicMoneyTransactionService.Remove(clinicId, (int)trans.VisaClinicMoneyTransactionId, ClinicMoneyTransactionTypeEnum.Bundle);
             }
 
             if (trans.CashClinicMoneyTransactionId != null)
             {
-                await clinicMoneyTransactionService.Remove((int)trans.CashClinicMoneyTransactionId, clinicId, ClinicMoneyTransactionTypeEnum.Bundle);
+                await clinicMoneyTransactionService.Remove(clinicId, (int)trans.CashClinicMoneyTransactionId, ClinicMoneyTransactionTypeEnum.Bundle);
             }
 
             // A false result from the base delete is turned into an exception so that the removals

@@ -229,13 +229,13 @@ namespace ClinicService.PatientSection.PatientBundleSection
                 {
                     if (payment.VisaClinicMoneyTransactionId != null)
                     {
-                        await _clinicMoneyTransactionService.Remove((int)payment.VisaClinicMoneyTransactionId,
-                            clinicId,HealthyPlusCore.Enums.Table.ClinicMoneyTransactionTypeEnum.NoFundCollecting);
+                        await _clinicMoneyTransactionService.Remove(clinicId, (int)payment.VisaClinicMoneyTransactionId,
+                            HealthyPlusCore.Enums.Table.ClinicMoneyTransactionTypeEnum.Bundle);
                     }
                     if(payment.CashClinicMoneyTransactionId != null)
                     {
-                        await _clinicMoneyTransactionService.Remove((int)payment.CashClinicMoneyTransactionId,
-                            clinicId, HealthyPlusCore.Enums.Table.ClinicMoneyTransactionTypeEnum.NoFundCollecting);
+                        await _clinicMoneyTransactionService.Remove(clinicId, (int)payment.CashClinicMoneyTransactionId,
+                            HealthyPlusCore.Enums.Table.ClinicMoneyTransactionTypeEnum.Bundle);
                     }
                     db.PatientBundlePayments.Remove(payment);
                 }

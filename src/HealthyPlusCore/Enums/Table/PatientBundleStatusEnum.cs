@@ -8,5 +8,11 @@ namespace HealthyPlusCore.Enums.Table
         New = 0,
         PartialFinishedAndStillRemain,
         Finished,
+        /// <summary>Sold, no session used yet (the same state as New).</summary>
+        NotStarted = New,
+        /// <summary>Cancelled by a return.</summary>
+        Consumed = Finished + 1,
+        Expired,
+        Completed,
     }
 }

@@ -1,5 +1,6 @@
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusModel.BundleSection;
+using HealthyPlusModel.ClinicSection;
 
 namespace HealthyPlusModel.PatientSection.PatientBundleSection
 {
@@ -13,5 +14,18 @@ namespace HealthyPlusModel.PatientSection.PatientBundleSection
         public List<ReturnedPatientBundle> ReturnedPatientBundle { get; set; } = new();
         public List<PatientBundleConsuming> PatientBundleConsuming { get; set; } = new();
         public double TotalPrice { get; set; }
+        public int PatientId { get; set; }
+        public Patient Patient { get; set; } = null!;
+        public int ClinicBranchId { get; set; }
+        public ClinicBranch? ClinicBranch { get; set; }
+        public DateTime? ExpirationDate { get; set; }
+        public string? Notes { get; set; }
+        /// <summary>Set once a payment, a transfer or a return is recorded against the bundle.</summary>
+        public bool IsLock { get; set; }
+        public bool IsConsumed { get; set; }
+        public bool IsCompleted { get; set; }
+        public List<PatientBundlePayment> PatientBundlePayment { get; set; } = new();
+        public List<PatientBundlePatientPackage> PatientBundlePatientPackage { get; set; } = new();
+        public List<PatientBundleItemTransfer> PatientBundleItemTransfer { get; set; } = new();
     }
 }

@@ -1,3 +1,4 @@
+using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.PatientSection.PatientPackageSection;
 
 namespace HealthyPlusModel.PatientSection.PatientBundleSection
@@ -12,5 +13,8 @@ namespace HealthyPlusModel.PatientSection.PatientBundleSection
         public int PatientMoneyPackageId { get; set; }
         public PatientMoneyPackage PatientMoneyPackage { get; set; } = null!;
         public float Paid { get; set; }
+        public string? Notes { get; set; }
+        public ClinicUser? Created { get; set; }
+        public ClinicUser? Modified { get; set; }
     }
 }

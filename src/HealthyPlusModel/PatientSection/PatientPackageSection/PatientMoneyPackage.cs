@@ -1,3 +1,4 @@
+using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.OperationRecordSection;
 
 namespace HealthyPlusModel.PatientSection.PatientPackageSection
@@ -10,6 +11,7 @@ namespace HealthyPlusModel.PatientSection.PatientPackageSection
         public int PatientMoneyPackageId { get; set; }
         public int PatientId { get; set; }
         public int ClinicBranchId { get; set; }
+        public ClinicBranch? ClinicBranch { get; set; }
         public DateTime TransactionDate { get; set; }
         public string? Notes { get; set; }
         public float PayCash { get; set; }

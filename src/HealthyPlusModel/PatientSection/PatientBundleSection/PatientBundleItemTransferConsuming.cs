@@ -1,0 +1,13 @@
+namespace HealthyPlusModel.PatientSection.PatientBundleSection
+{
+    /// <summary>
+    /// Sessions the receiving patient has used out of a bundle item transfer.
+    /// </summary>
+    public class PatientBundleItemTransferConsuming : BasicClinicUserTable
+    {
+        public int PatientBundleItemTransferConsumingId { get; set; }
+        public int PatientBundleItemTransferId { get; set; }
+        public double Consuming { get; set; }
+        public int OperationRecordId { get; set; }
+    }
+}
