@@ -40,7 +40,8 @@ public class BundleSectionTests : IDisposable
         Assert.Equal(["Laser", "Peeling"], added.BundleItem.Select(i => i.Name));
 
         Assert.Equal(1, (await bundles.Search(new BundleSearchModel { Name = "gl" }, C, U)).Total);
-        f.Seed(new PatientBundle { PatientBundleId = 1, ClinicId = C, Code = 1, BundleId = added.BundleId!.Value });
+        f.Seed(new HealthyPlusModel.PatientSection.Patient { PatientId = 1, ClinicId = C, Code = 1 },
+            new PatientBundle { PatientBundleId = 1, ClinicId = C, Code = 1, BundleId = added.BundleId!.Value, PatientId = 1, ClinicBranchId = 1 });
         Assert.Equal(1, Json(await bundles.SearchByTerm("Gl", null!, false, C, U))[0].GetProperty("BookingBundle").GetInt32());
 
         added.BundleItem_Delete = [added.BundleItem[1].BundleItemId!.Value];

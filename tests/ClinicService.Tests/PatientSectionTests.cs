@@ -409,9 +409,9 @@ public class PatientSectionTests : IDisposable
     public async Task PackagePaysABundleUpToItsBalanceUnlessRefundedAndUndoingFreesThePackage()
     {
         f.Seed(Pat(1, "Sara"), new Bundle { BundleId = 1, ClinicId = C, Code = 1, Name = "Ten sessions" });
-        f.Seed(new PatientBundle { PatientBundleId = 1, ClinicId = C, Code = 1, BundleId = 1, TotalPrice = 500 },
-            new PatientBundle { PatientBundleId = 2, ClinicId = C, Code = 2, BundleId = 1, TotalPrice = 500 },
-            new PatientBundlePayment { PatientBundleId = 1, ClinicId = C, PayCash = 100 }, new ReturnedPatientBundle { PatientBundleId = 2, ClinicId = C });
+        f.Seed(new PatientBundle { PatientBundleId = 1, ClinicId = C, Code = 1, BundleId = 1, TotalPrice = 500, PatientId = 1, ClinicBranchId = 1 },
+            new PatientBundle { PatientBundleId = 2, ClinicId = C, Code = 2, BundleId = 1, TotalPrice = 500, PatientId = 1, ClinicBranchId = 1 },
+            new PatientBundlePayment { PatientBundleId = 1, ClinicId = C, PayCash = 100, ClinicBranchId = 1, CreatedId = U }, new ReturnedPatientBundle { PatientBundleId = 2, ClinicId = C });
         var id = await SellPackage(300);
         var packages = f.Get<IPatientMoneyPackageService>();
 
