@@ -1,10 +1,12 @@
 using System.Text.Json;
 using ClinicModel.PatientSection;
 using ClinicModel.PatientSection.Lookup;
+using ClinicModel.PatientSection.PatientBundleSection;
 using ClinicModel.PatientSection.PatientPackageSection;
 using ClosedXML.Excel;
 using ClinicService.PatientSection;
 using ClinicService.PatientSection.Lookup;
+using ClinicService.PatientSection.PatientBundleSection;
 using ClinicService.PatientSection.PatientPackageSection;
 using HealthyPlusCore.Enums;
 using HealthyPlusCore.Enums.Table;
@@ -449,5 +451,84 @@ public class PatientSectionTests : IDisposable
 
         f.Db.PatientMoneyPackages.Single().IsRedemption = true;
         Assert.Null(await refunds.Insert(Refund(10), C, U));
+    }
+
+    /// <summary>Patient 1 bought bundle 1 (price 1000): item 1 is ten sessions of an operation that costs 120 alone, at 100 each.</summary>
+    private void SeedBundle(double usedSessions = 0)
+    {
+        f.Seed(new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Laser", Cost = 120 }, Pat(1, "Sara"), Pat(2, "Omar"),
+            new Bundle { BundleId = 1, ClinicId = C, Code = 1, Name = "Ten sessions",
+                BundleItem = [new BundleItem { BundleItemId = 1, ClinicId = C, Code = 1, OperationId = 1, Count = 10, Price = 100 }] },
+            new PatientBundle { PatientBundleId = 1, ClinicId = C, Code = 1, BundleId = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId,
+                TotalPrice = 1000, PurchaseDate = DateTime.UtcNow });
+        if (usedSessions > 0)
+            f.Seed(new PatientBundleConsuming { ClinicId = C, PatientBundleId = 1, BundleItemId = 1, Consuming = usedSessions, OperationRecordId = 1 });
+    }
+
+    private static PatientBundlePaymentViewModel BundlePay(float cash, float visa = 0) => new()
+        { PatientBundleId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = cash, PayVisa = visa, CashLockerId = L, VisaLockerId = L };
+
+    [Fact] // PAT-12
+    public async Task BundlePaymentPostsToTheCashBookUpToThePriceLocksTheBundleAndDeletingTakesItBack()
+    {
+        SeedBundle();
+        var payments = f.Get<IPatientBundlePaymentService>();
+
+        var paid = (await payments.Insert(BundlePay(300, 200), C, U))!;
+        Assert.Equal([(200f, 0f, ClinicMoneyTransactionTypeEnum.Bundle), (300f, 0f, ClinicMoneyTransactionTypeEnum.Bundle)], CashBook());
+        Assert.True(f.Db.PatientBundles.Single().IsLock);
+        Assert.Single(Json(await payments.GetByPatientBundelId(1, C, U)).EnumerateArray());
+        Assert.Null(await payments.Insert(BundlePay(1001), C, U));
+
+        paid.PayCash = 100;
+        Assert.NotNull(await payments.Edit(paid, C, U));
+        Assert.Equal([(200f, 0f, ClinicMoneyTransactionTypeEnum.Bundle), (100f, 0f, ClinicMoneyTransactionTypeEnum.Bundle)], CashBook());
+        Assert.True(await payments.Delete(paid.PatientBundlePaymentId!.Value, C, U));
+        Assert.Empty(CashBook());
+    }
+
+    [Fact] // PAT-13
+    public async Task SessionsMovedToAnotherPatientLeaveTheFirstOnesBalanceAndNoMoreThanRemainsCanMove()
+    {
+        SeedBundle(usedSessions: 3);
+        var transfers = f.Get<IPatientBundleItemTransferService>();
+        PatientBundleItemTransferViewModel Move(double sessions) => new()
+            { PatientBundleId = 1, BundleItemId = 1, PatientId = 2, TransferValue = sessions, ClinicBranchId = ClinicFixture.BranchId };
+
+        var moved = (await transfers.Insert(Move(5), C, U))!;
+        Assert.Null(await transfers.Insert(Move(3), C, U));
+        moved.TransferValue = 7;
+        Assert.NotNull(await transfers.Edit(moved, C, U));
+        Assert.Null(await transfers.Insert(Move(1), C, U));
+
+        Assert.Equal("Omar", Json(await transfers.GetByPatientBundelItemId(1, 1, C, U))[0].GetProperty("FullName").GetString());
+        var found = await transfers.Search(new PatientBundleItemTransferSearchModel { PatientId = 2, FromDate = DateTime.UtcNow, ToDate = DateTime.UtcNow }, C, U);
+        Assert.Equal(700d, Json(found.SearchTotal).GetProperty("TotalRemaining").GetDouble());
+        Assert.Equal(7f, (await f.Get<IReturnedPatientBundleService>().GetSettlementPreview(1, C))!.TotalTransfer);
+        Assert.True(f.Db.PatientBundles.Single().IsLock);
+    }
+
+    [Fact] // PAT-14
+    public async Task ReturnPaysOutWhatThePreviewOffersAndNoMoreCancelsTheBundleAndDeletingTakesItBack()
+    {
+        SeedBundle(usedSessions: 2);
+        await f.Get<IPatientBundlePaymentService>().Insert(BundlePay(600), C, U);
+        var returns = f.Get<IReturnedPatientBundleService>();
+        ReturnedPatientBundleViewModel Return(float cash) => new()
+            { PatientBundleId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = cash, CashLockerId = L };
+
+        var preview = (await returns.GetSettlementPreview(1, C))!;
+        Assert.Equal((600f, 240f, 360f), (preview.TotalPaid, preview.NormalConsumedCost, preview.MaxCashRefund));
+        Assert.Null(await returns.Insert(Return(preview.MaxCashRefund + 1), C, U));
+        var returned = (await returns.Insert(Return(preview.MaxCashRefund), C, U))!;
+        Assert.Equal((0f, 360f, ClinicMoneyTransactionTypeEnum.PatientBundle), CashBook()[1]);
+        Assert.Equal(PatientBundleStatusEnum.Consumed, f.Db.PatientBundles.Single().PatientBundleStatus);
+        Assert.Null(await f.Get<IPatientBundlePaymentService>().Insert(BundlePay(100), C, U));
+
+        returned.PayCash = 300;
+        Assert.NotNull(await returns.Edit(returned, C, U));
+        Assert.Equal((0f, 300f, ClinicMoneyTransactionTypeEnum.PatientBundle), CashBook()[1]);
+        Assert.True(await returns.Delete(returned.ReturnedPatientBundleId!.Value, C, U));
+        Assert.Equal([(600f, 0f, ClinicMoneyTransactionTypeEnum.Bundle)], CashBook());
     }
 }
