@@ -262,8 +262,8 @@ namespace ClinicService.PatientSection.PatientBundleSection
                         Remaining = s.TransferValue - s.PatientBundleItemTransferConsuming.Sum(c => c.Consuming),
                         RemainingMoney = (s.TransferValue - s.PatientBundleItemTransferConsuming.Sum(c => c.Consuming)) * s.BundleItem.Price
                     })
-                    .Take(model.Take)
                     .Skip(model.Skip)
+                    .Take(model.Take)
                     .ToListAsync();
 
                 // The money total is only built when searching by one patient, and it sums over
