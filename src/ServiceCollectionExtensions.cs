@@ -42,6 +42,7 @@ using ClinicService.MedicalStaffSection;
 using ClinicService.PatientSection;
 using ClinicService.PatientSection.Lookup;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
+using ClinicService.PatientSection.PatientBundleSection;
 using HealthyPlusCommonHelper.PatientSection;
 using ClinicService.PatientSection.PatientPackageSection;
 using ClinicService.StockTransactionSection;
@@ -224,6 +225,11 @@ namespace ClinicService
             services.AddScoped<IOperationFollowUpMessageTemplateService, OperationFollowUpMessageTemplateService>();
             services.AddScoped<IOperationRecordScheduledMessageService, OperationRecordScheduledMessageService>();
             services.AddHostedService<OperationRecordScheduledMessageWorker>();
+            // PatientSection: patient bundles (IPatientBundleService needs IOperationRecordService, issue 13)
+            services.AddScoped<IPatientBundleCommonHelper, PatientBundleCommonHelper>();
+            services.AddScoped<IPatientBundlePaymentService, PatientBundlePaymentService>();
+            services.AddScoped<IPatientBundleItemTransferService, PatientBundleItemTransferService>();
+            services.AddScoped<IReturnedPatientBundleService, ReturnedPatientBundleService>();
 
             return services;
         }

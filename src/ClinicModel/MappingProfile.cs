@@ -50,6 +50,8 @@ using HealthyPlusModel.StockTransactionSection.Sales;
 using ClinicModel.OperationRecordSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.OperationRecordSection.Prescription;
+using ClinicModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 
 namespace ClinicModel
 {
@@ -167,6 +169,11 @@ namespace ClinicModel
             CreateMap<OperationRecordConsumable, OperationRecordConsumableViewModel>().ReverseMap();
             CreateMap<OperationRecordDiscountReason, OperationRecordDiscountReasonViewModel>().ReverseMap();
             CreateMap<PrescriptionDrug, PrescriptionDrugViewModel>().ReverseMap();
+            // PatientSection: patient bundles, their payments, session transfers and returns
+            CreateMap<PatientBundle, PatientBundleViewModel>().ReverseMap();
+            CreateMap<PatientBundlePayment, PatientBundlePaymentViewModel>().ReverseMap();
+            CreateMap<PatientBundleItemTransfer, PatientBundleItemTransferViewModel>().ReverseMap();
+            CreateMap<ReturnedPatientBundle, ReturnedPatientBundleViewModel>().ReverseMap();
         }
     }
 }

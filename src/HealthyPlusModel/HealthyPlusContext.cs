@@ -234,5 +234,9 @@ namespace HealthyPlusModel
         public DbSet<PrescriptionDrug> PrescriptionDrugs { get; set; }
         public DbSet<PrescriptionTemplate> PrescriptionTemplates { get; set; }
         public DbSet<PrescriptionTemplateItem> PrescriptionTemplateItems { get; set; }
+        // PatientSection: patient bundles' sessions used and moved to other patients
+        public DbSet<PatientBundleConsuming> PatientBundleConsumings { get; set; }
+        public DbSet<PatientBundleItemTransfer> PatientBundleItemTransfers { get; set; }
+        public DbSet<PatientBundleItemTransferConsuming> PatientBundleItemTransferConsumings { get; set; }
     }
 }

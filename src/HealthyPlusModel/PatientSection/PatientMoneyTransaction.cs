@@ -1,5 +1,8 @@
 using HealthyPlusCore.Enums;
 using HealthyPlusModel.PatientSection.PatientPackageSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
 
 namespace HealthyPlusModel.PatientSection
 {
@@ -32,5 +35,9 @@ namespace HealthyPlusModel.PatientSection
         public float Count { get; set; }
         public int? CompanyId { get; set; }
         public int? CompanyContractPatientId { get; set; }
+        /// <summary>What has been drawn from this payment.</summary>
+        public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
+        public List<SalesBillReceipt> SalesBillReceipt { get; set; } = new();
+        public List<PatientBundlePayment> PatientBundlePayment { get; set; } = new();
     }
 }

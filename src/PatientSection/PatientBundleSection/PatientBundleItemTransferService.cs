@@ -1,25 +1,18 @@
 using AutoMapper;
-using ClinicModel.CommonTableSection;
 using ClinicModel.PatientSection;
 using ClinicModel.PatientSection.PatientBundleSection;
 using ClinicService.ClinicUserSection;
-using ClinicService.CommonTableSection;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
 using Chronicle.Services;
-using HealthyPlusCore.Enums.EnumTable.Security;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Helpers;
 using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.SearchItems;
-using HealthyPlusCore.Models.SearchItems.General;
-using HealthyPlusCore.Resources;
 using HealthyPlusModel;
 using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using static HealthyPlusCore.Enums.EnumTable.EnumHelper;
 
 namespace ClinicService.PatientSection.PatientBundleSection
 {
@@ -269,8 +262,8 @@ namespace ClinicService.PatientSection.PatientBundleSection
                         Remaining = s.TransferValue - s.PatientBundleItemTransferConsuming.Sum(c => c.Consuming),
                         RemainingMoney = (s.TransferValue - s.PatientBundleItemTransferConsuming.Sum(c => c.Consuming)) * s.BundleItem.Price
                     })
-                    .Take(model.Take)
                     .Skip(model.Skip)
+                    .Take(model.Take)
                     .ToListAsync();
 
                 // The money total is only built when searching by one patient, and it sums over
