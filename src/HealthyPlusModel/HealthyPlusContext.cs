@@ -136,6 +136,11 @@ namespace HealthyPlusModel
                 @"SELECT t.DoctorMoneyTransactionId, t.Code, t.ClinicId, t.DoctorId, t.ClinicBranchId, t.ClinicLockerId, t.TransactionDate,
                          t.[In], t.[Out], t.Notes, t.OperationRecordId, o.Notes AS OperationRecordNote
                   FROM DoctorMoneyTransactions t LEFT JOIN OperationRecords o ON o.OperationRecordId = t.OperationRecordId");
+            // OperationRecordSection: the statistics come from stored procedures; a record has at most one use
+            // of a bundle and of a transferred bundle item.
+            modelBuilder.Entity<SP_OperationRecordStatistics>().HasNoKey().ToView(null);
+            modelBuilder.Entity<OperationRecord>().HasOne(o => o.PatientBundleConsuming).WithOne().HasForeignKey<PatientBundleConsuming>(c => c.OperationRecordId);
+            modelBuilder.Entity<OperationRecord>().HasOne(o => o.PatientBundleItemTransferConsuming).WithOne().HasForeignKey<PatientBundleItemTransferConsuming>(c => c.OperationRecordId);
         }
         // ClinicUserSection
         public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
@@ -211,5 +216,13 @@ namespace HealthyPlusModel
         public DbSet<OrderRequestItem> OrderRequestItems { get; set; }
         public DbSet<StockDocumentClassification> StockDocumentClassifications { get; set; }
         public DbSet<OperationRecordDrug> OperationRecordDrugs { get; set; }
+        // OperationRecordSection (with the bundle sessions and payments a treatment record uses)
+        public DbSet<OperationRecordConsumable> OperationRecordConsumables { get; set; }
+        public DbSet<ReturnedOperationRecordReceipt> ReturnedOperationRecordReceipts { get; set; }
+        public DbSet<OperationRecordScheduledMessage> OperationRecordScheduledMessages { get; set; }
+        public DbSet<PatientBundleConsuming> PatientBundleConsumings { get; set; }
+        public DbSet<PatientBundleItemTransfer> PatientBundleItemTransfers { get; set; }
+        public DbSet<PatientBundleItemTransferConsuming> PatientBundleItemTransferConsumings { get; set; }
+        public DbSet<SP_OperationRecordStatistics> SP_OperationRecordStatistics { get; set; }
     }
 }

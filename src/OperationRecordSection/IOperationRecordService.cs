@@ -1,16 +1,11 @@
 using ClinicModel.OperationRecordSection;
 using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.Phone_Number_DataSection;
 using HealthyPlusCore.Models.MedicalStaffSection;
 using HealthyPlusCore.Models.PatientSection;
-using HealthyPlusModel.DiscountSection;
-using HealthyPlusModel.DoctorAccountSection;
 using HealthyPlusModel.MedicalOperationSection;
 using HealthyPlusModel.MedicalStaffSection;
-using HealthyPlusModel.NationalIdDataSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.PatientSection;
-using HealthyPlusModel.Phone_Number_DataSection;
 using Microsoft.AspNetCore.Http;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
 using ClinicModel.OperationRecordSection;
-using ClinicModel.ReportsSection.ExpenseSection;
 using HealthyPlusCore.Models;
 using HealthyPlusModel.OperationRecordSection;
 using Microsoft.AspNetCore.Http;

@@ -1,26 +1,15 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using ClinicModel.OperationRecordSection;
-using ClinicModel.PatientSection.PatientBundleSection;
-using ClinicModel.PatientSection.PatientContactSection;
-using ClinicModel.PatientSection.PatientSection;
 using ClinicService.ClinicUserSection;
-using ClinicService.LogSection;
 using ClinicService.PatientSection.Lookup;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
-using ClinicService.PatientSection.RequestSection;
-using ClinicService.ProductSection;
-using ClinicService.ProductSection.Lookup;
-using ClinicService.RequestSection;
 using HealthyPlusCore;
 using HealthyPlusModel;
 using HealthyPlusModel.DeviceSection;
 using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
-using HealthyPlusModel.PatientSection.PatientMediaSection;
-using HealthyPlusModel.RequestSection;
-using HealthyPlusPost.TormeTix;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Newtonsoft.Json;
@@ -34,7 +23,6 @@ using ClosedXML.Excel;
 using HealthyPlusCommonHelper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
-using HealthyPlusModel.SettingsSection;
 
 namespace ClinicService.OperationRecordSection
 {
@@ -206,7 +194,7 @@ namespace ClinicService.OperationRecordSection
                 return false;
             }
 
-            bool validateAccess = await clinicUserService.ValidateDoctorAccessAsync(clinicUserId, clinicId, data.DoctorId);
+            bool validateAccess = await _clinicUserService.ValidateDoctorAccessAsync(clinicUserId, clinicId, data.DoctorId);
             if (!validateAccess)
             {
                 return false;
@@ -269,7 +257,7 @@ namespace ClinicService.OperationRecordSection
             }
 
             // Called before the record is removed, while the record still exists.
-            await companyMoneyTransactionSyncHelper.RemoveForOperationRecordAsync(id, clinicId);
+            await _companyMoneyTransactionSyncHelper.RemoveForOperationRecordAsync(id, clinicId);
 
             db.OperationRecords.Remove(data);
             // Saving before the status update lets the helper read the package without the deleted
@@ -279,7 +267,7 @@ namespace ClinicService.OperationRecordSection
             {
                 // Only a direct package use triggers a status refresh; removing a transfer usage
                 // does not update any package status here.
-                await PatientBundleHelper.ChangePatientBundleStatus(patientBundelConsumings.PatientBundleId, clinicId);
+                await _patientBundleHelper.ChangePatientBundleStatus(patientBundelConsumings.PatientBundleId, clinicId);
             }
             return true;
         }

@@ -5,7 +5,6 @@ using ClinicService.ClinicUserSection;
 using ClinicService.LoyaltySection;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
 using HealthyPlusCommonHelper;
-using HealthyPlusCore.DatabaseContext;
 using HealthyPlusCore.Enums;
 using HealthyPlusModel.OperationSection;
 using Microsoft.EntityFrameworkCore;
@@ -13,7 +12,6 @@ using Microsoft.EntityFrameworkCore.Storage;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
 using HealthyPlusModel.StockTransactionSection.Sales;
-using HealthyPlusModel.StockTransactionSection.Suppliers;
 
 namespace ClinicService.OperationRecordSection;
 
@@ -126,7 +124,7 @@ public partial class OperationRecordService : BaseBusinessService<OperationRecor
                             Money = take,
                             Notes = "Full procedure refund"
                         };
-                        var inserted = await _returnReceipt.Insert(retModel, clinicId, clinicUserId);
+                        var inserted = await _returnedReceiptService.Insert(retModel, clinicId, clinicUserId);
                         if (inserted is null) throw new Exception("Failed to insert return receipt");
                         remaining -= take;
                     }
@@ -256,7 +254,7 @@ public partial class OperationRecordService : BaseBusinessService<OperationRecor
                     op.ModifiedId = clinicUserId;
                     op.ModifiedDate = DateTime.UtcNow;
                     await db.SaveChangesAsync();
-                    await _doctorOperationRatioService.UpdateDoctorRatio(op.OperationRecordId, clinicId, clinicUserId);
+                    await _doctorOperationRatioSer.UpdateDoctorRatio(op.OperationRecordId, clinicId, clinicUserId);
                 }
 
                 await transaction.CommitAsync();
@@ -324,7 +322,7 @@ public partial class OperationRecordService : BaseBusinessService<OperationRecor
             op.ModifiedId = clinicUserId;
             op.ModifiedDate = DateTime.UtcNow;
             await db.SaveChangesAsync();
-            await _doctorOperationRatioService.UpdateDoctorRatio(op.OperationRecordId, clinicId, clinicUserId);
+            await _doctorOperationRatioSer.UpdateDoctorRatio(op.OperationRecordId, clinicId, clinicUserId);
 
             await transaction.CommitAsync();
             return new

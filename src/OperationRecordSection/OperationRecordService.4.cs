@@ -11,16 +11,13 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using ClinicModel.OperationRecordSection;
 using HealthyPlusModel.OperationRecordSection;
-using HealthyPlusCommonHelper.API;
 using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
 using QuestPDF.Infrastructure;
 using QuestPDF.Fluent;
 using ClinicService.ReportDocuments;
 using HealthyPlusModel.MedicalStaffSection;
-using ClinicModel.DoctorSection;
 using ClinicModel.PatientSection;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
-using ClinicModel.ControlSection;
 using System.Globalization;
 using ClosedXML.Excel;
 using Chronicle;
@@ -55,7 +52,7 @@ public partial class OperationRecordService : BaseBusinessService<OperationRecor
             finalData.ClinicLogoBase64 = data.Clinic.Logo;
 
 
-            var path = dxn.GetReportPath(clinicId, clinicUserId, "PrintOperationRecordLabel", "pdf");
+            var path = _fileHelper.GetReportPath(clinicId, clinicUserId, "PrintOperationRecordLabel", "pdf");
             new OperationRecordLabelDocument(finalData).GeneratePdf(path);
             return path;
         }
@@ -87,7 +84,7 @@ public partial class OperationRecordService : BaseBusinessService<OperationRecor
                 ClinicName = data.Clinic.Name,
                 ClinicLogoBase64 = data.Clinic.Logo,
             };
-            var path = dxn.GetReportPath(clinicId, clinicUserId, "PrintOperationRecordLabel", "pdf");
+            var path = _fileHelper.GetReportPath(clinicId, clinicUserId, "PrintOperationRecordLabel", "pdf");
             new OperationRecordTicketDocument(finalData).GeneratePdf(path);
             return path;
         }
@@ -155,7 +152,7 @@ public partial class OperationRecordService : BaseBusinessService<OperationRecor
             // separately.
             finalDataModel.Total = finalData.Sum(d => d.Cost);
             finalDataModel.Discount = finalData.Sum(d => d.Discount);
-            var path = dxn.GetReportPath(clinicId, clinicUserId, "PrintOperationRecordReceipt", "pdf");
+            var path = _fileHelper.GetReportPath(clinicId, clinicUserId, "PrintOperationRecordReceipt", "pdf");
             new OperationRecordReceiptDocument(finalDataModel, finalData).GeneratePdf(path);
             return path;
         }
@@ -170,13 +167,50 @@ public partial class OperationRecordService : BaseBusinessService<OperationRecor
     {
         // Payments are limited to this clinic user as well as the clinic. No match gives an empty
         // list.
-        object d = await base.db.OperationPayments.Where((OperationPayment s) => s.OperationRecordId == operationRecordId && s.ClinicId == clinicId && s.ClinicUserId == clinicUserId).ToListAsync();
+        object d = await base.db.OperationRecordReceipts.Where((OperationRecordReceipt s) => s.OperationRecordId == operationRecordId && s.ClinicId == clinicId && s.CreatedId == clinicUserId).ToListAsync();
         if (d == null)
         {
             throw new Exception("No Data Found");
         }
 
         return d;
+    }
+
+    public async Task<string> ExportOperationRecordReport(OperationRecordSearchModel model, int clinicId, string clinicUserId, string lang)
+    {
+        try
+        {
+            var records = await (await _searchHelper.GenerateQurey(model, clinicId, clinicUserId)).ToListAsync();
+            var rows = records.Select(op => new OperationRecordReportModel
+            {
+                Type = op.PatientBundleConsuming != null || op.PatientBundleItemTransferConsuming != null ? "عرض"
+                    : op.OperationRecordReceipt.Any(r => r.PatientMoneyPackageId != null) ? "مدفوع مقدماً" : "عادى",
+                PaymentStatus = op.IsPaid ? "مدفوع" : "غير مدفوع",
+                IsPaid = op.IsPaid,
+                ClinicTotal = op.FinalTotal - op.DoctorCost - op.OperationRecordConsumable.Sum(c => c.Price),
+                DoctorCost = op.DoctorCost,
+                TotalConsumable = op.OperationRecordConsumable.Sum(c => c.Price),
+                OperationRecordDrugsString = string.Join(" - ", op.OperationRecordDrug.Select(d => $"{d.Drug?.Name} {d.Count} {d.DrugUnit?.Unit?.Name}")),
+                OperationName = op.Operation?.Name,
+                PlusesOut = op.DeviceLaser.Sum(l => l.PlusesOut),
+                OperationCategoryName = op.Operation?.OperationCategory?.Name,
+                TotalPaid = op.OperationRecordReceipt.Sum(r => r.Paid),
+                DoctorName = op.Doctor?.Name,
+                PatientCode = op.Patient?.Code,
+                PatientName = op.Patient?.FullName,
+                PatientPhone = op.Patient?.Mobile,
+                OperationDate = op.OperationDate,
+                OperationTime = op.OperationTime
+            }).ToList();
+            var path = _fileHelper.GetReportPath(clinicId, clinicUserId, "OperationRecordReport", "xlsx");
+            ExportReportToExcel(rows, path, lang);
+            return path;
+        }
+        catch (Exception ex)
+        {
+            await LogError(ex, model);
+            return null;
+        }
     }
 
     public static void ExportReportToExcel(List<OperationRecordReportModel> data, string filePath, string lang)

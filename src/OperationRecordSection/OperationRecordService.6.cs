@@ -1,9 +1,7 @@
 using AutoMapper;
 using ClinicModel.DrugSection;
 using ClinicModel.OperationRecordSection;
-using ClinicModel.OperationSection;
 using ClinicService.DrugSection.Helper;
-using ClinicService.UploadeSection;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusModel;
@@ -49,7 +47,7 @@ namespace ClinicService.OperationRecordSection {
                     Count = m.Count,
                     ExpirationDate = m.ExpirationDate,
                     Notes = m.Notes,
-                    Drug = drugHelper.SelectDrugDetails(m.Drug)
+                    Drug = _drugHelper.SelectDrugDetails(m.Drug)
                 })
                 .ToListAsync();
 
@@ -57,7 +55,7 @@ namespace ClinicService.OperationRecordSection {
                     var device = await db.Devices.FirstOrDefaultAsync(x => x.ClinicId == clinicId && x.DeviceId == operation.DeviceId);
                     // Laser fields stay unset for any other device type or for a device outside
                     // this clinic.
-                    if (device?.DeviceTypeId == DeviceTypeEnum.Laser) {
+                    if (device?.DeviceTypeId == (int)DeviceTypeEnum.Laser) {
                         // This lookup filters by record id only, not by clinic; the first matching
                         // row wins if several exist.
                         var deviceLazer = await db.DeviceLasers.FirstOrDefaultAsync(s => s.OperationRecordId == (int?)id);

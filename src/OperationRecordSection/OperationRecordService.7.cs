@@ -1,79 +1,14 @@
 using ClinicModel.OperationRecordSection;
-using ClinicService.BaseService;
-using ClinicService.Chat;
-using ClinicService.PatientMoneyPackageSection;
-using ClinicService.PatientMoneyTransactionSection;
-using DayUpdateService;
-using HealthyPlus.PostSection;
-using HealthyPlusCommonHelper.CommonHelper;
 using HealthyPlusCore.Enums;
 using HealthyPlusCore.Enums.Table;
-using HealthyPlusExternalService.Chat.Enum;
-using HealthyPlusExternalService.Chat.Helper;
 using HealthyPlusModel;
-using HealthyPlusModel.AppointmentSection;
-using HealthyPlusModel.AppointmentSection.AppointmentActionSection;
 using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.ClinicSection;
-using HealthyPlusModel.ClinicSection.ClinicLoginAttemptSection;
-using HealthyPlusModel.ClinicSection.ClinicMedicineTypeSection;
-using HealthyPlusModel.ClinicSection.ClinicMedicineUsageWayAndRationSection;
-using HealthyPlusModel.ClinicSection.ClinicServiceTypeAndCategorySection;
 using HealthyPlusModel.ClinicUserSection;
-using HealthyPlusModel.DoctorReportSection.DoctorReportSection;
-using HealthyPlusModel.MedicalRecordSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.OperationSection;
-using HealthyPlusModel.OperationSection.OperationMedicineSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
-using HealthyPlusModel.PatientSection.PatientMedicalInformation.Options;
-using HealthyPlusModel.PatientSection.PatientPreviousSurgeryOrICUSection;
-using HealthyPlusModel.PatientSection.PatientPreviousSurgeryOrICUSection.PatientICUReasonSection;
-using HealthyPlusModel.PatientSection.PatientPreviousSurgeryOrICUSection.PatientSurgeryReasonSection;
-using HealthyPlusModel.PatientSection.PatientSupplierSection;
-using HealthyPlusModel.PatientSection.PatientTelesalesCampaignSection;
-using HealthyPlusModel.PatientSection.PatientVisitSection;
-using HealthyPlusModel.PatientSection.PatientVisitSection.PatientVisitEmergencySection;
-using HealthyPlusModel.PatientSection.PatientVisitSection.PatientVisitReviewSection;
-using HealthyPlusModel.SecretaryReportSection.NumberOfPatientVisitReport;
-using HealthyPlusModel.VelmeliaReportSection;
-using HealthyPlusModel.SystemSection.SystemIssueSection;
-using HealthyPlusModel.SystemSection.SystemIssueSection.SystemIssueStepSection;
-using HealthyPlusModel.VisitsReportSection.ClinicReportSection.BundleReportSection;
-using HealthyPlusModel.VisitsReportSection.ClinicReportSection.ExpensesReportSection;
-using HealthyPlusModel.VisitsReportSection.ColdCallReportSection;
-using HealthyPlusModel.VisitsReportSection.DebitReportSection.Debit;
-using HealthyPlusModel.VisitsReportSection.DebitReportSection.DebitPayment;
-using HealthyPlusModel.VisitsReportSection.DoctorPerformanceWithUsReport;
-using HealthyPlusModel.VisitsReportSection.DoctorPrVisitsReportSection;
-using HealthyPlusModel.VisitsReportSection.DoctorVisitsReportSection;
-using HealthyPlusModel.VisitsReportSection.PackageReportSection.CompletedPackageReport;
-using HealthyPlusModel.VisitsReportSection.ProcedureReportSection;
-using HealthyPlusModel.VisitsReportSection.VisitReportSection;
-using HealthyPlusModel.VisitsReportSection.VisitReportSection.VisitPaymentReportSection;
-using HealthyPlusModel.X_Ray.ImageSection;
-using HealthyPlusModel.X_Ray.ImageSection.ImageType;
-using HealthyPlusModel.X_Ray.PatientRequestSection;
-using HealthyPlusModel.X_Ray.Report;
-using HealthyPlusModel.X_Ray.ReportTemplate;
-using HealthyPlusPost.AppointmentSection;
-using HealthyPlusPost.ClinicSection.ClinicTextSection;
-using HealthyPlusPost.DoctorReportPost;
-using HealthyPlusPost.OperationRecordSection;
-using HealthyPlusPost.OperationRecordSection.OperationRecordModificationsSection;
-using HealthyPlusPost.PatientBundleSection.PatientBundlePackageSection;
-using HealthyPlusPost.PatientBundleSection.PatientBundlePatientSection;
-using HealthyPlusPost.PatientMoneyPackageSection;
-using HealthyPlusPost.PatientMoneyTransactionSection;
-using HealthyPlusPost.PatientPreviousSurgeryOrICUSection;
-using HealthyPlusPost.PatientSection;
-using HealthyPlusPost.PatientSupplierSection;
-using HealthyPlusPost.PatientVisitSection.PatientVisitEmergencySection;
-using HealthyPlusPost.PatientVisitSection.PatientVisitReviewSection;
-using HealthyPlusPost.SecretaryReportPost.PatientVisitReportSection;
-using HealthyPlusPost.VelmeliaReportPost;
-using HealthyPlusPost.SystemPost;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query.Internal;
 using System;
@@ -87,11 +22,11 @@ namespace ClinicService.OperationRecordSection
 {
     public partial class OperationRecordService : BaseBusinessService<OperationRecord, OperationRecordViewModel>, IOperationRecordService
     {
-        public async Task<object?> GetOperationRecordReceipt(int clinicId, int operationRecordId, int clinicUserId)
+        public async Task<object?> GetOperationRecordReceipt(int clinicId, int operationRecordId, string clinicUserId)
         {
             try
             {
-                var check = await permissionService.CheckPermission(clinicUserId, clinicId, PartTypeEnum.OperationRecord, PermissionTypeEnum.Access);
+                var check = await _clinicUserService.CheckPermission(clinicUserId, clinicId, PartTypeEnum.OperationRecord, PermissionTypeEnum.Access);
 
                 return await db.OperationRecordReceipts
                     .Where(r => r.OperationRecordId == operationRecordId

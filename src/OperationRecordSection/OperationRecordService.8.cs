@@ -1,17 +1,8 @@
 using ClinicModel;
 using ClinicModel.OperationRecordSection;
-using ClinicService.IOperationRecord.OperationRecord;
-using ClinicService.ISection;
 using HealthyPlusCommonHelper;
 using HealthyPlusCore;
-using HealthyPlusModel.ClinicUser;
-using HealthyPlusModel.Common;
-using HealthyPlusModel.DoctorAppointment;
 using HealthyPlusModel.OperationRecordSection;
-using HealthyPlusModel.PatientVoucher;
-using HealthyPlusModel.UserNotificationSection;
-using HealthyPlusPost.IModalService.IConfirmationModalService;
-using HealthyPlusPost.ISnackBarService;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Linq;
@@ -22,6 +13,11 @@ namespace ClinicService.OperationRecordSection
 {
     public partial class OperationRecordService : BaseBusinessService<OperationRecord, OperationRecordViewModel>, IOperationRecordService
     {
+        public Task<dynamic> SearchTotal(OperationRecordSearchModel model, int clinicId, string clinicUserId)
+        {
+            return GetAllTotal(model, clinicUserId, clinicId);
+        }
+
         public async Task<object> GetAllTotal(OperationRecordSearchModel model, string clinicUserId, int clinicId)
         {
             try
@@ -37,7 +33,7 @@ namespace ClinicService.OperationRecordSection
                     await CheckClinicUserClinicBranch(model.ClinicBranchList, clinicUserId);
                 }
 
-                var query = await OperationRecordFilter.GenerateFilterQurey(model, clinicId, clinicUserId);
+                var query = await _searchHelper.GenerateFilterQurey(model, clinicId, clinicUserId);
                 // The database projection is materialized with ToListAsync before the per-record
                 // math, because DateTime.Today and the day subtraction are then computed in
                 // memory. A time-based charge counts both start and current day: started yesterday

@@ -1,35 +1,27 @@
 using AutoMapper;
 using Chronicle.Services;
 using ClinicModel.DeviceSection;
-using ClinicModel.DoctorSection;
 using ClinicModel.OperationRecordSection;
 using ClinicModel.PatientSection;
-using ClinicModel.PatientSection.LookUp;
 using ClinicService.ClinicUserSection;
 using ClinicService.LoyaltySection;
 using ClinicService.MedicalStaffSection;
 using ClinicService.OperationRecordSection.Helper;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
-using ClinicService.PatientSection.PatientFileSection;
 using ClinicService.OperationSection;
 using ClinicService.PatientSection.Lookup;
 using ClinicService.DeviceSection;
-using ClinicService.DoctorSection;
 using ClinicService.DrugSection;
 using ClinicService.DrugSection.Helper;
 using HealthyPlusCommonHelper;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
-using HealthyPlusCommonHelper.WhatsAppHelper;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Models;
-using HealthyPlusCore.Models.Lookup;
 using HealthyPlusModel;
 using HealthyPlusModel.DeviceSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
-using HealthyPlusPost.ClinicUserSection;
-using HealthyPlusPost.OperationRecordSection;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -79,7 +71,7 @@ namespace ClinicService.OperationRecordSection
           /// </summary>
           public override async Task<OperationRecordViewModel> GetById(int id, int clinicId, string clinicUserId)
           {
-               var operationRecord = await GetById(id, clinicId);
+               var operationRecord = await GetViewModelById(id, clinicId);
                if (operationRecord == null)
                {
                     throw new Exception("Operation Record Not Found");

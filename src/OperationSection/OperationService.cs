@@ -402,12 +402,12 @@ namespace ClinicService.OperationSection
                      s.IsActive &&
                      (ids.Contains(s.OperationId) ||
                      s.ClinicBranchOperation.Any(s => s.OperationId == s.OperationId && clinicBranchList.Contains(s.ClinicBranchId)) &&
-                     (string.IsNullOrEmpty(lowerCasedTerm) || s.Name.ToLower().Contains(lowerCasedTerm) || s.OperationCategories.Name.ToLower().Contains(lowerCasedTerm)))),
+                     (string.IsNullOrEmpty(lowerCasedTerm) || s.Name.ToLower().Contains(lowerCasedTerm) || s.OperationCategory.Name.ToLower().Contains(lowerCasedTerm)))),
                     s => new
                     {
                         OperationId = s.OperationId,
                         OperationCategoryId = s.OperationCategoryId,
-                        OperationCategoryForDisplay = s.OperationCategories,
+                        OperationCategoryForDisplay = s.OperationCategory,
                         Name = s.Name,
                         Cost = s.Cost
                     }

@@ -38,7 +38,7 @@ namespace HealthyPlusCommonHelper.OperationSection
                     s.IsLock,
                     s.Color,
                     s.OperationCategoryId,
-                    OperationCategory = s.OperationCategories == null ? "" : s.OperationCategories.Name,
+                    OperationCategory = s.OperationCategory == null ? "" : s.OperationCategory.Name,
                 }).ToListAsync(),
             };
         }

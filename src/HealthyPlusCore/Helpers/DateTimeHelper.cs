@@ -17,6 +17,14 @@ namespace HealthyPlusCore.Helpers
         }
 
         /// <summary>
+        /// The same day at the given time of day.
+        /// </summary>
+        public static DateTime? ChangeTime(this DateTime date, int hours = 0, int minutes = 0, int seconds = 0, int milliseconds = 0)
+        {
+            return ((DateTime?)date).ChangeTime(hours, minutes, seconds, milliseconds);
+        }
+
+        /// <summary>
         /// The same day at midnight.
         /// </summary>
         public static DateTime ResetTime(this DateTime date)

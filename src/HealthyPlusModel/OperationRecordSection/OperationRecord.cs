@@ -3,6 +3,10 @@ using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.DeviceSection;
 using HealthyPlusCore.Enums;
+using HealthyPlusModel.BookingSection;
+using HealthyPlusModel.ClinicUserSection;
+using HealthyPlusModel.MedicalStaffSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 
 namespace HealthyPlusModel.OperationRecordSection
 {
@@ -35,5 +39,28 @@ namespace HealthyPlusModel.OperationRecordSection
         /// <summary>The doctor's share of the record and how it was worked out.</summary>
         public float DoctorCost { get; set; }
         public CalculationMethodDoctorRatioEnum? CalculationMethodDoctorRatio { get; set; }
+        // OperationRecordSection
+        public string? OperationTime { get; set; }
+        /// <summary>Set when a time-based treatment (Operation.RelatedToTime) has ended.</summary>
+        public DateTime? EndDate { get; set; }
+        public float Discount { get; set; }
+        public float TotalCost { get; set; }
+        public float? ItemDiscountPercentage { get; set; }
+        public float? ItemDiscountValue { get; set; }
+        public bool IsPercentge { get; set; }
+        public int? OperationRecordDiscountReasonId { get; set; }
+        public Doctor Doctor { get; set; } = null!;
+        public int? NurseId { get; set; }
+        public Nurse? Nurse { get; set; }
+        public int? DeviceId { get; set; }
+        public Device? Device { get; set; }
+        public Clinic Clinic { get; set; } = null!;
+        public ClinicUser? Created { get; set; }
+        public ClinicUser? Modified { get; set; }
+        public List<PatientFile> PatientFile { get; set; } = new();
+        public List<OperationRecordDrug> OperationRecordDrug { get; set; } = new();
+        public BookingOperation? BookingOperation { get; set; }
+        public PatientBundleConsuming? PatientBundleConsuming { get; set; }
+        public PatientBundleItemTransferConsuming? PatientBundleItemTransferConsuming { get; set; }
     }
 }

@@ -3,11 +3,13 @@ namespace HealthyPlusModel.OperationRecordSection
     /// <summary>
     /// A consumable used up by an operation, at its cost.
     /// </summary>
-    public class OperationRecordConsumable
+    public class OperationRecordConsumable : BasicClinicUserTable
     {
         public int OperationRecordConsumableId { get; set; }
         public int OperationRecordId { get; set; }
         public string? Title { get; set; }
         public float Price { get; set; }
+        public int? OperationRecordDrugId { get; set; }
+        public OperationRecordDrug? OperationRecordDrug { get; set; }
     }
 }

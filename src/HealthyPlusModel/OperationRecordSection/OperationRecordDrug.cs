@@ -20,5 +20,6 @@ namespace HealthyPlusModel.OperationRecordSection
         public float Count { get; set; }
         public DateTime? ExpirationDate { get; set; }
         public string? Notes { get; set; }
+        public int? OperationDrugId { get; set; }
     }
 }

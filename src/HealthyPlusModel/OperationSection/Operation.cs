@@ -9,7 +9,7 @@ namespace HealthyPlusModel.OperationSection
         public int OperationId { get; set; }
         public string Name { get; set; } = "";
         public int? OperationCategoryId { get; set; }
-        public OperationCategory? OperationCategories { get; set; }
+        public OperationCategory? OperationCategory { get; set; }
         public int? OperationTypeId { get; set; }
         public float Cost { get; set; }
         public bool IsActive { get; set; }

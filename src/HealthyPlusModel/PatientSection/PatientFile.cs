@@ -7,5 +7,7 @@ namespace HealthyPlusModel.PatientSection
     {
         public int PatientFileId { get; set; }
         public int PatientId { get; set; }
+        public string? Name { get; set; }
+        public int? OperationRecordId { get; set; }
     }
 }

@@ -1,3 +1,9 @@
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.ClinicUserSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
+
 namespace HealthyPlusModel.PatientSection
 {
     public class PatientMoneyTransaction : BasicClinicUserTable
@@ -11,5 +17,16 @@ namespace HealthyPlusModel.PatientSection
         public string? Notes { get; set; }
         /// <summary>Set when the payment came from a company paying for its patients.</summary>
         public int? CompanyMoneyTransactionId { get; set; }
+        public float Refund { get; set; }
+        public ClinicBranch ClinicBranch { get; set; } = null!;
+        public int? CashLockerId { get; set; }
+        public ClinicLocker? CashLocker { get; set; }
+        public int? VisaLockerId { get; set; }
+        public ClinicLocker? VisaLocker { get; set; }
+        public ClinicUser? Created { get; set; }
+        public ClinicUser? Modified { get; set; }
+        public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
+        public List<SalesBillReceipt> SalesBillReceipt { get; set; } = new();
+        public List<PatientBundlePayment> PatientBundlePayment { get; set; } = new();
     }
 }

@@ -1,15 +1,9 @@
 using ClinicModel.OperationRecordSection;
-using HealthyPlusModel.AccountSection;
-using HealthyPlusModel.NationalIdDataSection;
 using HealthyPlusModel.OperationRecordSection;
-using HealthyPlusModel.Phone_Number_DataSection;
 using HealthyPlusModel.BundleSection;
-using HealthyPlusModel.Problem_DiagnosesSection;
-using HealthyPlusModel.PackageSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
 using HealthyPlusModel.MedicalStaffSection;
-using HealthyPlusModel.Lookup;
 using System.Threading.Tasks;
 using System.Linq;
 

@@ -47,7 +47,7 @@ namespace ClinicService.OperationRecordSection.Helper
                 Device device = await db.Devices.FirstOrDefaultAsync(x => x.ClinicId == clinicId && x.DeviceId == model.DeviceId);
                 if (device != null)
                 {
-                    if (device.DeviceTypeId == DeviceTypeEnum.Laser)
+                    if (device.DeviceTypeId == (int)DeviceTypeEnum.Laser)
                     {
                         // The pulse row is found by operation record, not by device, so a record
                         // holds at most the first match.

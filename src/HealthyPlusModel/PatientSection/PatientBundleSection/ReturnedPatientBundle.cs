@@ -5,5 +5,6 @@ namespace HealthyPlusModel.PatientSection.PatientBundleSection
         public int ReturnedPatientBundleId { get; set; }
         public DateTime TransactionDate { get; set; }
         public int PatientBundleId { get; set; }
+        public float Money { get; set; }
     }
 }

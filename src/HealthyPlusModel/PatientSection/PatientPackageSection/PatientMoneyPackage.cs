@@ -1,3 +1,5 @@
+using HealthyPlusModel.ClinicSection;
+
 namespace HealthyPlusModel.PatientSection.PatientPackageSection
 {
     /// <summary>
@@ -17,5 +19,6 @@ namespace HealthyPlusModel.PatientSection.PatientPackageSection
         public int? RedemptionPoints { get; set; }
         public int? RedemptionLockerId { get; set; }
         public int? RedemptionClinicMoneyTransactionId { get; set; }
+        public ClinicBranch ClinicBranch { get; set; } = null!;
     }
 }

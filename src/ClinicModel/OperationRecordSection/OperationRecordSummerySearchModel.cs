@@ -1,0 +1,6 @@
+namespace ClinicModel.OperationRecordSection
+{
+    public class OperationRecordSummerySearchModel
+    {
+    }
+}
