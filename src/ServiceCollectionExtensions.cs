@@ -50,6 +50,8 @@ using HealthyPlusCommonHelper.StockConsumptionSection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using ClinicService.OperationRecordSection;
+using ClinicService.OperationRecordSection.Helper;
 
 namespace ClinicService
 {
@@ -200,6 +202,13 @@ namespace ClinicService
             services.AddScoped<IStockDocumentClassificationService, StockDocumentClassificationService>();
             services.AddScoped<IStockTransactionReportService, StockTransactionReportService>();
             services.AddScoped<IStockConsumptionService, StockConsumptionService>();
+            // OperationRecordSection
+            services.AddScoped<IOperationRecordInsertHelper, OperationRecordInsertHelper>();
+            services.AddScoped<IOperationRecordEditHelper, OperationRecordEditHelper>();
+            services.AddScoped<IOperationRecordSearchHelper, OperationRecordSearchHelper>();
+            services.AddScoped<IOperationRecordService, OperationRecordService>();
+            services.AddScoped<IReturnedOperationRecordReceiptService, ReturnedOperationRecordReceiptService>();
+            services.AddScoped<IOperationRecordStatisticsService, OperationRecordStatisticsService>();
 
             return services;
         }

@@ -43,6 +43,9 @@ using ClinicModel.StockTransactionSection;
 using ClinicModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
+using ClinicModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
 
 namespace ClinicModel
 {
@@ -145,6 +148,21 @@ namespace ClinicModel
             CreateMap<OrderRequest, OrderRequestViewModel>().ReverseMap();
             CreateMap<OrderRequestItem, OrderRequestItemViewModel>().ReverseMap();
             CreateMap<StockDocumentClassification, StockDocumentClassificationViewModel>().ReverseMap();
+            // OperationRecordSection
+            CreateMap<OperationRecord, OperationRecordViewModel>()
+                .ForMember(d => d.OperationRecordDrug, o => o.Ignore())
+                .ForMember(d => d.PatientBundleConsuming, o => o.Ignore())
+                .ForMember(d => d.PatientBundleItemTransferConsuming, o => o.Ignore())
+                .ReverseMap()
+                .ForMember(d => d.Patient, o => o.Ignore())
+                .ForMember(d => d.BookingOperation, o => o.Ignore())
+                .ForMember(d => d.OperationRecordDrug, o => o.Ignore())
+                .ForMember(d => d.PatientBundleConsuming, o => o.Ignore())
+                .ForMember(d => d.PatientBundleItemTransferConsuming, o => o.Ignore());
+            CreateMap<OperationRecordDrug, OperationRecordDrugViewModel>().ForMember(d => d.Drug, o => o.Ignore())
+                .ReverseMap().ForMember(d => d.Drug, o => o.Ignore());
+            CreateMap<PatientBundleConsuming, ClinicModel.PatientSection.PatientBundleSection.PatientBundleConsumingViewModel>();
+            CreateMap<ReturnedOperationRecordReceipt, ReturnedOperationRecordReceiptViewModel>().ReverseMap();
         }
     }
 }

@@ -141,6 +141,13 @@ namespace HealthyPlusModel
             modelBuilder.Entity<SP_OperationRecordStatistics>().HasNoKey().ToView(null);
             modelBuilder.Entity<OperationRecord>().HasOne(o => o.PatientBundleConsuming).WithOne().HasForeignKey<PatientBundleConsuming>(c => c.OperationRecordId);
             modelBuilder.Entity<OperationRecord>().HasOne(o => o.PatientBundleItemTransferConsuming).WithOne().HasForeignKey<PatientBundleItemTransferConsuming>(c => c.OperationRecordId);
+            // Rows may be created by others than clinic users (BaseMultiUserTable), so the creator is looked up, not required.
+            modelBuilder.Entity<OperationRecord>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
+            modelBuilder.Entity<OperationRecordReceipt>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
+            modelBuilder.Entity<PatientMoneyTransaction>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
+            modelBuilder.Entity<PatientBundlePayment>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
+            modelBuilder.Entity<PatientBundlePatientPackage>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
+            modelBuilder.Entity<PatientBundleItemTransfer>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
         }
         // ClinicUserSection
         public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }

@@ -132,6 +132,11 @@ public partial class OperationRecordService : BaseBusinessService<OperationRecor
                     finalData = [.. finalData.Concat(userData).Distinct()];
                 }
             }
+            else
+            {
+                // One record is totalled as the daily receipt totals each of its records.
+                data.Cost = data.Count * data.Cost - data.Discount;
+            }
             if (finalData == null || finalData.Count == 0)
             {
                 throw new Exception("No data found for the report.");
