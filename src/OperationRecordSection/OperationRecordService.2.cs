@@ -4,7 +4,6 @@ using ClinicModel.OperationRecordSection;
 using ClinicService.ClinicUserSection;
 using ClinicService.PatientSection.Lookup;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
-using HealthyPlusCore;
 using HealthyPlusModel;
 using HealthyPlusModel.DeviceSection;
 using HealthyPlusModel.MedicalStaffSection;

@@ -20,7 +20,6 @@ using ClinicModel.PatientSection;
 using HealthyPlusCommonHelper.HealthyPlusFile.Services;
 using System.Globalization;
 using ClosedXML.Excel;
-using Chronicle;
 
 namespace ClinicService.OperationRecordSection;
 

@@ -1,7 +1,6 @@
 using ClinicModel;
 using ClinicModel.OperationRecordSection;
 using HealthyPlusCommonHelper;
-using HealthyPlusCore;
 using HealthyPlusModel.OperationRecordSection;
 using Microsoft.EntityFrameworkCore;
 using System;

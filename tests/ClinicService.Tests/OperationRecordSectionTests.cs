@@ -191,4 +191,14 @@ public class OperationRecordSectionTests : IDisposable
         Assert.Equal("Mona Adel", book.Worksheet(1).Cell(3, 13).GetString());
         Assert.Equal(200, book.Worksheet(1).Cell(3, 3).GetDouble());
     }
+
+    [Fact] // OPR-6: the rows come from SQL Server procedures (not run here); they go to the workbook
+    public void StatisticsRowsGoToTheWorkbook()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.xlsx");
+        OperationRecordStatisticsService.ExportReportToExcel([new() { Id = 1, Name = "Dr. Sami", Number = 3, TotalPrice = 450, TotalTransfer = 20 }], path, "ar", "ByDoctor");
+        using var book = new XLWorkbook(path);
+        Assert.Equal("Dr. Sami", book.Worksheet(1).Cell(3, 2).GetString());
+        Assert.Equal(20, book.Worksheet(1).Cell(3, 12).GetDouble());
+    }
 }

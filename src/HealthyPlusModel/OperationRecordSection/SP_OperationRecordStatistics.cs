@@ -4,20 +4,8 @@ namespace HealthyPlusModel.OperationRecordSection
     /// A row of the SP_OperationRecordStatistics* stored procedures: one group (operation category, doctor
     /// or operation) with its totals.
     /// </summary>
-    public class SP_OperationRecordStatistics
+    public class SP_OperationRecordStatistics : SP_OperationRecordStatisticsLegacy
     {
-        public int Id { get; set; }
-        public string? Name { get; set; }
-        public int Number { get; set; }
-        public double TotalPrice { get; set; }
-        public double TotalConsumable { get; set; }
-        public double TotalPaid { get; set; }
-        public double OverdueReceivables { get; set; }
-        public double DoctorCost { get; set; }
-        public double CenterCost { get; set; }
-        public double TotalCash { get; set; }
-        public double TotalPackage { get; set; }
-        public double TotalBundle { get; set; }
         public double TotalTransfer { get; set; }
     }
 }

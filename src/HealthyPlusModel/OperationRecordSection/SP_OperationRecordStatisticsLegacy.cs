@@ -1,7 +1,7 @@
 namespace HealthyPlusModel.OperationRecordSection
 {
     /// <summary>
-    /// A row of the older SP_OperationRecordStatistics* procedures, which have no TotalTransfer column.
+    /// A row of the older SP_OperationRecordStatistics* procedures, which have no TotalTransfer column (the columns of all versions).
     /// </summary>
     public class SP_OperationRecordStatisticsLegacy
     {

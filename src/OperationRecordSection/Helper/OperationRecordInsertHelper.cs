@@ -225,7 +225,7 @@ namespace ClinicService.OperationRecordSection.Helper
 
         /// <summary>
         /// Sends the patient the clinic's feedback message (OperationRecordConfig.FeedBackMessage) by WhatsApp;
-        /// nothing is sent when the clinic has none or the patient has no mobile. A failed send does not stop the save.
+        /// nothing is sent when the clinic has none or the patient has no mobile. A send the server refuses does not stop the save.
         /// </summary>
         public async Task FeedBackMessage(OperationRecord operationRecord, int clinicId, string clinicUserId)
         {
