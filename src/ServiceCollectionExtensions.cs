@@ -43,10 +43,14 @@ using ClinicService.PatientSection;
 using ClinicService.PatientSection.Lookup;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
 using HealthyPlusCommonHelper.PatientSection;
+using ClinicService.PatientSection.PatientPackageSection;
 using ClinicService.StockTransactionSection;
 using ClinicService.StockTransactionSection.Helper;
 using ClinicService.StockTransactionSection.Invoice;
+using ClinicService.StockTransactionSection.Sales;
 using HealthyPlusCommonHelper.StockConsumptionSection;
+using ClinicService.OperationRecordSection;
+using ClinicService.OperationRecordSection.Prescription;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -202,6 +206,26 @@ namespace ClinicService
             services.AddScoped<IStockDocumentClassificationService, StockDocumentClassificationService>();
             services.AddScoped<IStockTransactionReportService, StockTransactionReportService>();
             services.AddScoped<IStockConsumptionService, StockConsumptionService>();
+            // PatientSection: payments, money packages and their refunds
+            services.AddScoped<IPatientMoneyTransactionCommonHelper, PatientMoneyTransactionCommonHelper>();
+            services.AddScoped<IPatientMoneyTransactionService, PatientMoneyTransactionService>();
+            services.AddScoped<IPatientMoneyPackageCommonHelper, PatientMoneyPackageCommonHelper>();
+            services.AddScoped<IPatientMoneyPackageService, PatientMoneyPackageService>();
+            services.AddScoped<IReturnedPatientMoneyPackageService, ReturnedPatientMoneyPackageService>();
+            // StockTransactionSection sales
+            services.AddScoped<ISalesBillHelper, SalesBillHelper>();
+            services.AddScoped<ISalesBillService, SalesBillService>();
+            services.AddScoped<ISalesBillConsumableService, SalesBillConsumableService>();
+            services.AddScoped<IReturnedSalesBillService, ReturnedSalesBillService>();
+            // OperationRecordSection: consumables, discount reasons, prescriptions, follow-up messages
+            services.AddScoped<IOperationRecordConsumableService, OperationRecordConsumableService>();
+            services.AddScoped<IOperationRecordDiscountReasonService, OperationRecordDiscountReasonService>();
+            services.AddScoped<IOperationRecordPrescriptionService, OperationRecordPrescriptionService>();
+            services.AddScoped<IPrescriptionDrugService, PrescriptionDrugService>();
+            services.AddScoped<IPrescriptionTemplateService, PrescriptionTemplateService>();
+            services.AddScoped<IOperationFollowUpMessageTemplateService, OperationFollowUpMessageTemplateService>();
+            services.AddScoped<IOperationRecordScheduledMessageService, OperationRecordScheduledMessageService>();
+            services.AddHostedService<OperationRecordScheduledMessageWorker>();
             // OperationRecordSection
             services.AddScoped<IOperationRecordInsertHelper, OperationRecordInsertHelper>();
             services.AddScoped<IOperationRecordEditHelper, OperationRecordEditHelper>();

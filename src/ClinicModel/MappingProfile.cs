@@ -39,12 +39,17 @@ using ClinicModel.PatientSection;
 using ClinicModel.PatientSection.Lookup;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.PatientSection.Lookup;
+using ClinicModel.PatientSection.PatientPackageSection;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
 using ClinicModel.StockTransactionSection;
 using ClinicModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
+using ClinicModel.StockTransactionSection.Sales;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using ClinicModel.OperationRecordSection;
 using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection.Prescription;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
 
 namespace ClinicModel
@@ -148,6 +153,21 @@ namespace ClinicModel
             CreateMap<OrderRequest, OrderRequestViewModel>().ReverseMap();
             CreateMap<OrderRequestItem, OrderRequestItemViewModel>().ReverseMap();
             CreateMap<StockDocumentClassification, StockDocumentClassificationViewModel>().ReverseMap();
+            // PatientSection: payments, money packages and their refunds
+            CreateMap<PatientMoneyTransaction, PatientMoneyTransactionViewModel>().ReverseMap();
+            CreateMap<PatientMoneyPackage, PatientMoneyPackageViewModel>().ReverseMap();
+            CreateMap<ReturnedPatientMoneyPackage, ReturnedPatientMoneyPackageViewModel>().ReverseMap();
+            // StockTransactionSection sales (a bill's patient is shown by name and never written back)
+            CreateMap<SalesBill, SalesBillViewModel>().ForMember(d => d.Patient, o => o.Ignore())
+                .ReverseMap().ForMember(d => d.Patient, o => o.Ignore());
+            CreateMap<SalesBillItem, SalesBillItemViewModel>().ReverseMap();
+            CreateMap<SalesBillConsumable, SalesBillConsumableViewModel>().ReverseMap();
+            CreateMap<ReturnedSalesBill, ReturnedSalesBillViewModel>().ReverseMap();
+            CreateMap<ReturnedSalesBillItem, ReturnedSalesBillItemViewModel>().ReverseMap();
+            // OperationRecordSection: consumables, discount reasons, prescription drugs
+            CreateMap<OperationRecordConsumable, OperationRecordConsumableViewModel>().ReverseMap();
+            CreateMap<OperationRecordDiscountReason, OperationRecordDiscountReasonViewModel>().ReverseMap();
+            CreateMap<PrescriptionDrug, PrescriptionDrugViewModel>().ReverseMap();
             // OperationRecordSection
             CreateMap<OperationRecord, OperationRecordViewModel>()
                 .ForMember(d => d.OperationRecordDrug, o => o.Ignore())

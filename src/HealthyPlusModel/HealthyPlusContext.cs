@@ -16,6 +16,7 @@ using HealthyPlusModel.PatientSection.PatientBundleSection;
 using HealthyPlusModel.PatientSection.Lookup;
 using HealthyPlusModel.ExpenseSection;
 using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.OperationRecordSection.Prescription;
 using HealthyPlusModel.RealTimeSection;
 using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
@@ -223,10 +224,30 @@ namespace HealthyPlusModel
         public DbSet<OrderRequestItem> OrderRequestItems { get; set; }
         public DbSet<StockDocumentClassification> StockDocumentClassifications { get; set; }
         public DbSet<OperationRecordDrug> OperationRecordDrugs { get; set; }
-        // OperationRecordSection (with the bundle sessions and payments a treatment record uses)
+        // PatientSection: money packages, their refunds, and the bundle payments a package pays
+        public DbSet<ReturnedPatientMoneyPackage> ReturnedPatientMoneyPackages { get; set; }
+        public DbSet<PatientBundlePayment> PatientBundlePayments { get; set; }
+        public DbSet<PatientBundlePatientPackage> PatientBundlePatientPackages { get; set; }
+        public DbSet<ReturnedPatientBundle> ReturnedPatientBundles { get; set; }
+        // StockTransactionSection sales (with the package and contract rows the sales report and company check read)
+        public DbSet<SalesBillItem> SalesBillItems { get; set; }
+        public DbSet<SalesBillConsumable> SalesBillConsumables { get; set; }
+        public DbSet<ReturnedSalesBillItem> ReturnedSalesBillItems { get; set; }
+        public DbSet<PatientMoneyPackageOperation> PatientMoneyPackageOperation { get; set; }
+        public DbSet<PatientContract> PatientContract { get; set; }
+        public DbSet<PatientContractDetail> PatientContractDetail { get; set; }
+        // OperationRecordSection: consumables, discount reasons, prescriptions, follow-up messages
         public DbSet<OperationRecordConsumable> OperationRecordConsumables { get; set; }
-        public DbSet<ReturnedOperationRecordReceipt> ReturnedOperationRecordReceipts { get; set; }
+        public DbSet<OperationRecordDiscountReason> OperationRecordDiscountReasons { get; set; }
+        public DbSet<OperationFollowUpMessageTemplate> OperationFollowUpMessageTemplates { get; set; }
         public DbSet<OperationRecordScheduledMessage> OperationRecordScheduledMessages { get; set; }
+        public DbSet<OperationRecordPrescription> OperationRecordPrescriptions { get; set; }
+        public DbSet<OperationRecordPrescriptionItem> OperationRecordPrescriptionItems { get; set; }
+        public DbSet<PrescriptionDrug> PrescriptionDrugs { get; set; }
+        public DbSet<PrescriptionTemplate> PrescriptionTemplates { get; set; }
+        public DbSet<PrescriptionTemplateItem> PrescriptionTemplateItems { get; set; }
+        // OperationRecordSection (with the bundle sessions and payments a treatment record uses)
+        public DbSet<ReturnedOperationRecordReceipt> ReturnedOperationRecordReceipts { get; set; }
         public DbSet<PatientBundleConsuming> PatientBundleConsumings { get; set; }
         public DbSet<PatientBundleItemTransfer> PatientBundleItemTransfers { get; set; }
         public DbSet<PatientBundleItemTransferConsuming> PatientBundleItemTransferConsumings { get; set; }

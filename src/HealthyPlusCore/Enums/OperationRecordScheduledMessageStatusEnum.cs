@@ -3,8 +3,8 @@ namespace HealthyPlusCore.Enums
     public enum OperationRecordScheduledMessageStatusEnum
     {
         Pending = 1,
-        Sent = 2,
-        Failed = 3,
-        Cancelled = 4
+        Sent,
+        Failed,
+        Cancelled,
     }
 }

@@ -2,10 +2,10 @@ using HealthyPlusModel.OperationSection;
 using HealthyPlusModel.PatientSection;
 using HealthyPlusModel.ClinicSection;
 using HealthyPlusModel.DeviceSection;
+using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusCore.Enums;
 using HealthyPlusModel.BookingSection;
 using HealthyPlusModel.ClinicUserSection;
-using HealthyPlusModel.MedicalStaffSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
 
 namespace HealthyPlusModel.OperationRecordSection
@@ -45,11 +45,11 @@ namespace HealthyPlusModel.OperationRecordSection
         public DateTime? EndDate { get; set; }
         public float Discount { get; set; }
         public float TotalCost { get; set; }
-        public float? ItemDiscountPercentage { get; set; }
-        public float? ItemDiscountValue { get; set; }
+        public float ItemDiscountPercentage { get; set; }
+        public float ItemDiscountValue { get; set; }
         public bool IsPercentge { get; set; }
         public int? OperationRecordDiscountReasonId { get; set; }
-        public Doctor Doctor { get; set; } = null!;
+        public Doctor? Doctor { get; set; }
         public int? NurseId { get; set; }
         public Nurse? Nurse { get; set; }
         public int? DeviceId { get; set; }

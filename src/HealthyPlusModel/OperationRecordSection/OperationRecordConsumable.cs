@@ -1,7 +1,8 @@
 namespace HealthyPlusModel.OperationRecordSection
 {
     /// <summary>
-    /// A consumable used up by an operation, at its cost.
+    /// A consumable used up by an operation, at its cost; a drug line of the record (which takes
+    /// the drug from its store) has one, others are entered by hand with a title.
     /// </summary>
     public class OperationRecordConsumable : BasicClinicUserTable
     {

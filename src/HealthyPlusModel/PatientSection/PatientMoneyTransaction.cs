@@ -3,6 +3,8 @@ using HealthyPlusModel.ClinicUserSection;
 using HealthyPlusModel.OperationRecordSection;
 using HealthyPlusModel.PatientSection.PatientBundleSection;
 using HealthyPlusModel.StockTransactionSection.Sales;
+using HealthyPlusCore.Enums;
+using HealthyPlusModel.PatientSection.PatientPackageSection;
 
 namespace HealthyPlusModel.PatientSection
 {
@@ -28,5 +30,20 @@ namespace HealthyPlusModel.PatientSection
         public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
         public List<SalesBillReceipt> SalesBillReceipt { get; set; } = new();
         public List<PatientBundlePayment> PatientBundlePayment { get; set; } = new();
+        public Patient Patient { get; set; } = null!;
+        public int? RefundLockerId { get; set; }
+        public int? CashClinicMoneyTransactionId { get; set; }
+        public int? VisaClinicMoneyTransactionId { get; set; }
+        public int? RefundClinicMoneyTransactionId { get; set; }
+        public int? PatientVisaTypeId { get; set; }
+        public TransactionType TransactionType { get; set; }
+        /// <summary>The sales bill this payment settles, when it was made for one.</summary>
+        public int? SalesBillId { get; set; }
+        /// <summary>Set when the payment was drawn from a money package; Count is the uses it pays for.</summary>
+        public int? PatientMoneyPackageId { get; set; }
+        public PatientMoneyPackage? PatientMoneyPackage { get; set; }
+        public float Count { get; set; }
+        public int? CompanyId { get; set; }
+        public int? CompanyContractPatientId { get; set; }
     }
 }

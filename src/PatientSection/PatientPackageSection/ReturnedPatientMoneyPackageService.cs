@@ -157,7 +157,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                         clinicMoneyTran.Out = model.Money;
                         clinicMoneyTran.ClinicLockerId = model.ClinicLockerId;
                         clinicMoneyTran.TransactionDate = model.TransactionDate;
-                        clinicMoneyTran.ModifiedByType = UserTypeEnum.B2_ClinicUser;
+                        clinicMoneyTran.ModifiedByType = UserTypeEnum.ClinicUser;
 
                         await db.SaveChangesAsync();
                     }
@@ -166,7 +166,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                         var newClinicMoneyTran = await _clinicMoneyTransactionSer.Insert(0, model.Money, model.TransactionDate, model.ClinicLockerId, package.ClinicBranchId, clinicId, clinicUserId,
                             ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage);
                         
-                        model.ClinicMoneyTransactionId = newClinicMoneyTran.ClinicMoneyTransactionId;
+                        data.ClinicMoneyTransactionId = model.ClinicMoneyTransactionId = newClinicMoneyTran.ClinicMoneyTransactionId;
                     }
 
                     await db.SaveChangesAsync();

@@ -284,7 +284,7 @@ namespace ClinicService.StockTransactionSection.Sales
 						}
 					}
 				}
-				bill.Total = model.ReturnedSalesBillItem.Select(item =>
+				data.Total = model.ReturnedSalesBillItem.Select(item =>
 				{
 					return item.Count * item.ItemPrice;
 				}).Sum();
@@ -320,7 +320,7 @@ namespace ClinicService.StockTransactionSection.Sales
 
 				 
 					db.ReturnedSalesBillItems.RemoveRange(data.ReturnedSalesBillItem);
-				
+				await dsm.RemoveForReturnedSalesBillAsync(id, clinicId);
 				db.ReturnedSalesBills.Remove(data);
 				await db.SaveChangesAsync();
 

@@ -4,7 +4,7 @@ using HealthyPlusModel.PatientSection.PatientPackageSection;
 namespace HealthyPlusModel.PatientSection.PatientBundleSection
 {
     /// <summary>
-    /// Part of a bundle's price paid from the patient's money package.
+    /// Part of a patient bundle's price paid from the patient's money package.
     /// </summary>
     public class PatientBundlePatientPackage : BasicClinicUserTable
     {
