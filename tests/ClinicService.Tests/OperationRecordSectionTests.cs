@@ -252,6 +252,22 @@ public class OperationRecordCoreTests : IDisposable
     }
 
     [Fact]
+    public async Task DrugsAndLaserPulsesAreBookedOnSave()
+    {
+        f.Seed(new Drug { DrugId = 1, ClinicId = C, Name = "Gel", DrugUnit = [new DrugUnit { DrugUnitId = 1, Cost = 5 }] },
+            new HealthyPlusModel.DeviceSection.Device { DeviceId = 1, ClinicId = C, Name = "Diode", DeviceTypeId = (int)DeviceTypeEnum.Laser });
+        var model = Model();
+        model.OperationRecordDrug = [new OperationRecordDrugViewModel { DrugId = 1, DrugUnitId = 1, ClinicStockId = ClinicFixture.StockId, Count = 3 }];
+        model.DeviceId = 1;
+        model.DeviceLaserCount = 300;
+
+        await Records.Insert(model, C, U);
+        Assert.Equal(15, f.Db.OperationRecordConsumables.Single().Price);
+        Assert.Equal(300, f.Db.DeviceLasers.Single().PlusesOut);
+        Assert.True(f.Db.Drugs.Single().IsLock);
+    }
+
+    [Fact]
     public async Task DiscountAboveTheTotalOrWithoutThePermissionIsRefused()
     {
         await Assert.ThrowsAsync<Exception>(() => Records.Insert(Model(discount: 20), C, U));

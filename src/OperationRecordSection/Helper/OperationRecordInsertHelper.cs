@@ -7,6 +7,7 @@ using ClinicService.MedicalStaffSection;
 using ClinicService.PatientSection.Lookup;
 using ClinicService.PatientSection.PatientBundleSection.Helper;
 using HealthyPlusCommonHelper;
+using HealthyPlusCommonHelper.BaseCommonSection.MessageSection;
 using HealthyPlusCore.Enums;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusCore.Models.ClinicSection.ClinicConfig;
@@ -224,19 +225,20 @@ namespace ClinicService.OperationRecordSection.Helper
         }
 
         /// <summary>
-        /// Sends the patient the clinic's feedback message (OperationRecordConfig.FeedBackMessage) by WhatsApp;
-        /// nothing is sent when the clinic has none or the patient has no mobile. A send the server refuses does not stop the save.
+        /// Sends the patient the clinic's feedback message through its treatment-message channel and sender
+        /// (OperationRecordFeedbackConfig); nothing is sent without them or without a mobile. A send the server
+        /// refuses does not stop the save.
         /// </summary>
         public async Task FeedBackMessage(OperationRecord operationRecord, int clinicId, string clinicUserId)
         {
-            var config = await ClinicConfig<OperationRecordConfig>(clinicId, ClinicConfigTypeEnum.OperationRecords);
-            if (string.IsNullOrWhiteSpace(config?.FeedBackMessage))
+            var config = await ClinicConfig<OperationRecordFeedbackConfig>(clinicId, ClinicConfigTypeEnum.OperationRecordFeedback);
+            if (config.By == null || string.IsNullOrWhiteSpace(config.FeedBackMessage))
                 return;
             var mobile = await db.Patients.Where(s => s.PatientId == operationRecord.PatientId).Select(s => s.Mobile).FirstOrDefaultAsync();
             if (string.IsNullOrEmpty(mobile))
                 return;
-            await _messageHelper.Message(HealthyPlusPostTypeEnum.WhatsApp, config.FeedBackMessage, null, mobile, clinicId, clinicUserId,
-                await ClinicSenderCredentials(clinicId) ?? new());
+            await _messageHelper.Message(config.By.Value, config.FeedBackMessage, null, mobile, clinicId, clinicUserId,
+                MessagingCredentialsHelper.FromFeedback(config));
         }
 
         /// <summary>

@@ -7,7 +7,5 @@ namespace HealthyPlusCore.Models.ClinicSection.ClinicConfig
     {
         /// <summary>Whether a receipt covers all the patient's records of that day rather than one.</summary>
         public bool PrintUserDailyReceipts { get; set; }
-        /// <summary>The WhatsApp message sent to the patient when a treatment is recorded; none when empty.</summary>
-        public string? FeedBackMessage { get; set; }
     }
 }

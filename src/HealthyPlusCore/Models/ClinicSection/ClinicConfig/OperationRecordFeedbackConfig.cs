@@ -15,6 +15,8 @@ namespace HealthyPlusCore.Models.ClinicSection.ClinicConfig
         public HealthyPlusPostTypeEnum? ScheduledFollowUpBy { get; set; }
         /// <summary>None: ar-EG.</summary>
         public string? CultureInfo { get; set; }
+        /// <summary>The message sent to the patient when a treatment is recorded; none: no message.</summary>
+        public string? FeedBackMessage { get; set; }
         public string? SMMControlAccessToken { get; set; }
         public string? SMMControlInstanceId { get; set; }
     }
