@@ -55,6 +55,7 @@ using ClinicService.OperationRecordSection.Prescription;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using ClinicService.OperationRecordSection.Helper;
 
 namespace ClinicService
 {
@@ -225,11 +226,19 @@ namespace ClinicService
             services.AddScoped<IOperationFollowUpMessageTemplateService, OperationFollowUpMessageTemplateService>();
             services.AddScoped<IOperationRecordScheduledMessageService, OperationRecordScheduledMessageService>();
             services.AddHostedService<OperationRecordScheduledMessageWorker>();
-            // PatientSection: patient bundles (IPatientBundleService needs IOperationRecordService, issue 13)
+            // PatientSection: patient bundles
             services.AddScoped<IPatientBundleCommonHelper, PatientBundleCommonHelper>();
+            services.AddScoped<IPatientBundleService, PatientBundleService>();
             services.AddScoped<IPatientBundlePaymentService, PatientBundlePaymentService>();
             services.AddScoped<IPatientBundleItemTransferService, PatientBundleItemTransferService>();
             services.AddScoped<IReturnedPatientBundleService, ReturnedPatientBundleService>();
+            // OperationRecordSection
+            services.AddScoped<IOperationRecordInsertHelper, OperationRecordInsertHelper>();
+            services.AddScoped<IOperationRecordEditHelper, OperationRecordEditHelper>();
+            services.AddScoped<IOperationRecordSearchHelper, OperationRecordSearchHelper>();
+            services.AddScoped<IOperationRecordService, OperationRecordService>();
+            services.AddScoped<IReturnedOperationRecordReceiptService, ReturnedOperationRecordReceiptService>();
+            services.AddScoped<IOperationRecordStatisticsService, OperationRecordStatisticsService>();
 
             return services;
         }

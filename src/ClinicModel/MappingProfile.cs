@@ -174,6 +174,21 @@ namespace ClinicModel
             CreateMap<PatientBundlePayment, PatientBundlePaymentViewModel>().ReverseMap();
             CreateMap<PatientBundleItemTransfer, PatientBundleItemTransferViewModel>().ReverseMap();
             CreateMap<ReturnedPatientBundle, ReturnedPatientBundleViewModel>().ReverseMap();
+            // OperationRecordSection
+            CreateMap<OperationRecord, OperationRecordViewModel>()
+                .ForMember(d => d.OperationRecordDrug, o => o.Ignore())
+                .ForMember(d => d.PatientBundleConsuming, o => o.Ignore())
+                .ForMember(d => d.PatientBundleItemTransferConsuming, o => o.Ignore())
+                .ReverseMap()
+                .ForMember(d => d.Patient, o => o.Ignore())
+                .ForMember(d => d.BookingOperation, o => o.Ignore())
+                .ForMember(d => d.OperationRecordDrug, o => o.Ignore())
+                .ForMember(d => d.PatientBundleConsuming, o => o.Ignore())
+                .ForMember(d => d.PatientBundleItemTransferConsuming, o => o.Ignore());
+            CreateMap<OperationRecordDrug, OperationRecordDrugViewModel>().ForMember(d => d.Drug, o => o.Ignore())
+                .ReverseMap().ForMember(d => d.Drug, o => o.Ignore());
+            CreateMap<PatientBundleConsuming, ClinicModel.PatientSection.PatientBundleSection.PatientBundleConsumingViewModel>();
+            CreateMap<ReturnedOperationRecordReceipt, ReturnedOperationRecordReceiptViewModel>().ReverseMap();
         }
     }
 }

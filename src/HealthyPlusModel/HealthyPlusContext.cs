@@ -137,6 +137,18 @@ namespace HealthyPlusModel
                 @"SELECT t.DoctorMoneyTransactionId, t.Code, t.ClinicId, t.DoctorId, t.ClinicBranchId, t.ClinicLockerId, t.TransactionDate,
                          t.[In], t.[Out], t.Notes, t.OperationRecordId, o.Notes AS OperationRecordNote
                   FROM DoctorMoneyTransactions t LEFT JOIN OperationRecords o ON o.OperationRecordId = t.OperationRecordId");
+            // OperationRecordSection: the statistics come from stored procedures; a record has at most one use
+            // of a bundle and of a transferred bundle item.
+            modelBuilder.Entity<SP_OperationRecordStatistics>().HasNoKey().ToView(null);
+            modelBuilder.Entity<OperationRecord>().HasOne(o => o.PatientBundleConsuming).WithOne().HasForeignKey<PatientBundleConsuming>(c => c.OperationRecordId);
+            modelBuilder.Entity<OperationRecord>().HasOne(o => o.PatientBundleItemTransferConsuming).WithOne().HasForeignKey<PatientBundleItemTransferConsuming>(c => c.OperationRecordId);
+            // Rows may be created by others than clinic users (BaseMultiUserTable), so the creator is looked up, not required.
+            modelBuilder.Entity<OperationRecord>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
+            modelBuilder.Entity<OperationRecordReceipt>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
+            modelBuilder.Entity<PatientMoneyTransaction>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
+            modelBuilder.Entity<PatientBundlePayment>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
+            modelBuilder.Entity<PatientBundlePatientPackage>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
+            modelBuilder.Entity<PatientBundleItemTransfer>().HasOne(o => o.Created).WithMany().HasForeignKey(o => o.CreatedId).IsRequired(false);
         }
         // ClinicUserSection
         public DbSet<ClinicUserRefreshToken> ClinicUserRefreshTokens { get; set; }
@@ -238,5 +250,8 @@ namespace HealthyPlusModel
         public DbSet<PatientBundleConsuming> PatientBundleConsumings { get; set; }
         public DbSet<PatientBundleItemTransfer> PatientBundleItemTransfers { get; set; }
         public DbSet<PatientBundleItemTransferConsuming> PatientBundleItemTransferConsumings { get; set; }
+        // OperationRecordSection (with the bundle sessions and payments a treatment record uses)
+        public DbSet<ReturnedOperationRecordReceipt> ReturnedOperationRecordReceipts { get; set; }
+        public DbSet<SP_OperationRecordStatistics> SP_OperationRecordStatistics { get; set; }
     }
 }

@@ -1,3 +1,8 @@
+using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.ClinicUserSection;
+using HealthyPlusModel.OperationRecordSection;
+using HealthyPlusModel.PatientSection.PatientBundleSection;
+using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusCore.Enums;
 using HealthyPlusModel.PatientSection.PatientPackageSection;
 using HealthyPlusModel.OperationRecordSection;
@@ -17,10 +22,18 @@ namespace HealthyPlusModel.PatientSection
         public string? Notes { get; set; }
         /// <summary>Set when the payment came from a company paying for its patients.</summary>
         public int? CompanyMoneyTransactionId { get; set; }
-        public Patient Patient { get; set; } = null!;
         public float Refund { get; set; }
+        public ClinicBranch ClinicBranch { get; set; } = null!;
         public int? CashLockerId { get; set; }
+        public ClinicLocker? CashLocker { get; set; }
         public int? VisaLockerId { get; set; }
+        public ClinicLocker? VisaLocker { get; set; }
+        public ClinicUser? Created { get; set; }
+        public ClinicUser? Modified { get; set; }
+        public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
+        public List<SalesBillReceipt> SalesBillReceipt { get; set; } = new();
+        public List<PatientBundlePayment> PatientBundlePayment { get; set; } = new();
+        public Patient Patient { get; set; } = null!;
         public int? RefundLockerId { get; set; }
         public int? CashClinicMoneyTransactionId { get; set; }
         public int? VisaClinicMoneyTransactionId { get; set; }
@@ -35,9 +48,5 @@ namespace HealthyPlusModel.PatientSection
         public float Count { get; set; }
         public int? CompanyId { get; set; }
         public int? CompanyContractPatientId { get; set; }
-        /// <summary>What has been drawn from this payment.</summary>
-        public List<OperationRecordReceipt> OperationRecordReceipt { get; set; } = new();
-        public List<SalesBillReceipt> SalesBillReceipt { get; set; } = new();
-        public List<PatientBundlePayment> PatientBundlePayment { get; set; } = new();
     }
 }

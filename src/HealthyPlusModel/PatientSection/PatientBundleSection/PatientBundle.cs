@@ -13,10 +13,10 @@ namespace HealthyPlusModel.PatientSection.PatientBundleSection
         public PatientBundleStatusEnum PatientBundleStatus { get; set; }
         public List<ReturnedPatientBundle> ReturnedPatientBundle { get; set; } = new();
         public List<PatientBundleConsuming> PatientBundleConsuming { get; set; } = new();
-        public double TotalPrice { get; set; }
         public int PatientId { get; set; }
         public Patient Patient { get; set; } = null!;
         public int ClinicBranchId { get; set; }
+        public double TotalPrice { get; set; }
         public ClinicBranch? ClinicBranch { get; set; }
         public DateTime? ExpirationDate { get; set; }
         public string? Notes { get; set; }

@@ -1,3 +1,5 @@
+using HealthyPlusModel.BundleSection;
+
 namespace HealthyPlusModel.PatientSection.PatientBundleSection
 {
     /// <summary>
@@ -10,5 +12,7 @@ namespace HealthyPlusModel.PatientSection.PatientBundleSection
         public int BundleItemId { get; set; }
         public double Consuming { get; set; }
         public int OperationRecordId { get; set; }
+        public PatientBundle PatientBundle { get; set; } = null!;
+        public BundleItem BundleItem { get; set; } = null!;
     }
 }

@@ -1,5 +1,6 @@
 using HealthyPlusModel.BundleSection;
 using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.ClinicUserSection;
 
 namespace HealthyPlusModel.PatientSection.PatientBundleSection
 {
@@ -24,5 +25,8 @@ namespace HealthyPlusModel.PatientSection.PatientBundleSection
         public bool IsConsumed { get; set; }
         public string? Notes { get; set; }
         public List<PatientBundleItemTransferConsuming> PatientBundleItemTransferConsuming { get; set; } = new();
+        /// <summary>The patient the sessions were transferred to.</summary>
+        public ClinicUser? Created { get; set; }
+        public ClinicUser? Modified { get; set; }
     }
 }
