@@ -54,6 +54,7 @@ using ClinicService.OperationRecordSection;
 using ClinicService.OperationRecordSection.Prescription;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using ClinicService.OperationRecordSection.Helper;
 
@@ -100,7 +101,8 @@ namespace ClinicService
             services.AddScoped<IClinicSmmSenderService, ClinicSmmSenderService>();
             services.AddScoped<IMarketingCampaignService, MarketingCampaignService>();
             services.AddScoped<IPatientAppBannerService, PatientAppBannerService>();
-            services.AddHostedService<MarketingCampaignMessageWorker>();
+            AddScheduledWorker(services, "MarketingCampaignMessages", TimeSpan.FromSeconds(5),
+                (sp, ct) => sp.GetRequiredService<IMarketingCampaignService>().ProcessDueMessagesAsync(ct));
 
             // MedicalRepSection
             services.AddScoped<IMedicalRepService, MedicalRepService>();
@@ -161,7 +163,11 @@ namespace ClinicService
             services.AddScoped<IBookingService, BookingService>();
             services.AddScoped<IBookingStatusService, BookingStatusService>();
             services.AddScoped<IManagementReportService, ManagementReportService>();
-            services.AddHostedService<BookingMessageWorker>();
+            AddScheduledWorker(services, "BookingMessages", TimeSpan.FromMinutes(1), async (sp, ct) =>
+            {
+                await sp.GetRequiredService<IBookingService>().ProcessDueConfirmMessagesAsync(ct);
+                await sp.GetRequiredService<IManagementReportService>().ProcessDueReportsAsync(ct);
+            });
             // ExpenseSection, SupplierSection, LoyaltySection
             services.AddScoped<IExpenseCategoryService, ExpenseCategoryService>();
             services.AddScoped<IExpenseService, ExpenseService>();
@@ -225,7 +231,8 @@ namespace ClinicService
             services.AddScoped<IPrescriptionTemplateService, PrescriptionTemplateService>();
             services.AddScoped<IOperationFollowUpMessageTemplateService, OperationFollowUpMessageTemplateService>();
             services.AddScoped<IOperationRecordScheduledMessageService, OperationRecordScheduledMessageService>();
-            services.AddHostedService<OperationRecordScheduledMessageWorker>();
+            AddScheduledWorker(services, "OperationRecordScheduledMessages", TimeSpan.FromMinutes(1),
+                (sp, ct) => sp.GetRequiredService<IOperationRecordScheduledMessageService>().ProcessDueMessagesAsync(ct));
             // PatientSection: patient bundles
             services.AddScoped<IPatientBundleCommonHelper, PatientBundleCommonHelper>();
             services.AddScoped<IPatientBundleService, PatientBundleService>();
@@ -241,6 +248,12 @@ namespace ClinicService
             services.AddScoped<IOperationRecordStatisticsService, OperationRecordStatisticsService>();
 
             return services;
+        }
+
+        /// <summary>A background job the host runs at an interval (see <see cref="ScheduledWorker"/>).</summary>
+        private static void AddScheduledWorker(IServiceCollection services, string name, TimeSpan interval, Func<IServiceProvider, CancellationToken, Task> run)
+        {
+            services.AddSingleton<IHostedService>(sp => new ScheduledWorker(sp.GetRequiredService<IServiceScopeFactory>(), name, interval, run));
         }
     }
 }
