@@ -88,7 +88,7 @@ public class BookingSectionTests : IAsyncLifetime
         Assert.True(await ((BookingService)Bookings).UpdateBookingDoctor(Clinic, made));
         Assert.Equal(2, (await f.Db.Bookings.AsNoTracking().SingleAsync()).DoctorId);
 
-        f.Seed(new Patient { PatientId = 7, ClinicId = Clinic }, new OperationRecord { OperationRecordId = 3, ClinicId = Clinic, ClinicBranchId = ClinicFixture.BranchId, PatientId = 7, OperationId = 1, DoctorId = 2 });
+        f.Seed(new Patient { PatientId = 7, ClinicId = Clinic }, new OperationRecord { OperationRecordId = 3, ClinicId = Clinic, CreatedId = User, ClinicBranchId = ClinicFixture.BranchId, PatientId = 7, OperationId = 1, DoctorId = 2 });
         var link = await f.Db.BookingOperations.SingleAsync();
         link.OperationRecordId = 3;
         await f.Db.SaveChangesAsync();
@@ -198,7 +198,7 @@ public class BookingSectionTests : IAsyncLifetime
         await Bookings.ChangeBookingStatus((int)BookingStatusEnum.Confirmed, a, Clinic, User);
         await Bookings.ChangeBookingStatus((int)BookingStatusEnum.Done, a, Clinic, User);
         await Bookings.ChangeBookingStatus((int)BookingStatusEnum.Done, b, Clinic, User);
-        f.Seed(new Patient { PatientId = 7, ClinicId = Clinic }, new OperationRecord { OperationRecordId = 3, ClinicId = Clinic, ClinicBranchId = ClinicFixture.BranchId, PatientId = 7, OperationId = 1, DoctorId = 1 });
+        f.Seed(new Patient { PatientId = 7, ClinicId = Clinic }, new OperationRecord { OperationRecordId = 3, ClinicId = Clinic, CreatedId = User, ClinicBranchId = ClinicFixture.BranchId, PatientId = 7, OperationId = 1, DoctorId = 1 });
         await f.Db.BookingOperations.Where(s => s.BookingId == b).ExecuteUpdateAsync(s => s.SetProperty(x => x.OperationRecordId, 3));
 
         var range = new BookingSearchModel { DateFrom = Day, DateTo = Day };

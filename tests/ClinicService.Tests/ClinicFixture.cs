@@ -23,9 +23,7 @@ public sealed class ClinicFixture : IDisposable
     public const int LockerId = 1;
     public const string UserId = "user-1";
 
-    // Foreign keys are not enforced: tests seed only the rows they need, not every row a record points to
-    // (its doctor, its creator, ...), as the product's own schema on SQL Server is not created from this model.
-    private readonly SqliteConnection connection = new("DataSource=:memory:;Foreign Keys=False");
+    private readonly SqliteConnection connection = new("DataSource=:memory:");
     private readonly ServiceProvider provider;
     private readonly IServiceScope scope;
 

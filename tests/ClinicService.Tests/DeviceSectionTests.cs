@@ -28,7 +28,7 @@ public class DeviceSectionTests : IDisposable
             new DeviceLaser
             {
                 ClinicId = C, DeviceId = 1, PlusesOut = 340, CreatedDate = DateTime.UtcNow,
-                OperationRecord = new OperationRecord { ClinicId = C, ClinicBranchId = ClinicFixture.BranchId, Doctor = new Doctor { ClinicId = C }, Patient = new Patient { FirstName = "Nour" }, Operation = new Operation { Name = "Hair removal" } },
+                OperationRecord = new OperationRecord { ClinicId = C, CreatedId = U, ClinicBranchId = ClinicFixture.BranchId, Doctor = new Doctor { ClinicId = C }, Patient = new Patient { FirstName = "Nour" }, Operation = new Operation { Name = "Hair removal" } },
             });
     }
 

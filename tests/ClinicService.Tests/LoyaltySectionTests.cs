@@ -50,12 +50,12 @@ public class LoyaltySectionTests : IDisposable
     [Fact] // LOY-3
     public async Task PaidReceiptsEarnPointsOnceAtTheCategoryRateOrTheDefault()
     {
-        var record = new OperationRecord { ClinicId = Clinic, PatientId = 1, ClinicBranchId = Branch, Doctor = new Doctor { ClinicId = Clinic },
+        var record = new OperationRecord { ClinicId = Clinic, CreatedId = User, PatientId = 1, ClinicBranchId = Branch, Doctor = new Doctor { ClinicId = Clinic },
             Operation = new Operation { ClinicId = Clinic, Name = "Laser", OperationCategoryId = 1 } };
         var bill = new SalesBill { ClinicId = Clinic, PatientId = 1, ClinicBranchId = Branch, ClinicStockId = ClinicFixture.StockId };
         f.Seed(new OperationCategory { OperationCategoryId = 1, ClinicId = Clinic, Name = "Skin" },
             new LoyaltyOperationCategoryRate { ClinicId = Clinic, OperationCategoryId = 1, PointsPerEGP = 2, IsActive = true },
-            new OperationRecordReceipt { ClinicId = Clinic, OperationRecord = record, Paid = 100 },
+            new OperationRecordReceipt { ClinicId = Clinic, CreatedId = User, OperationRecord = record, Paid = 100 },
             new SalesBillReceipt { ClinicId = Clinic, SalesBill = bill, Paid = 50.4f });
         var loyalty = f.Get<ILoyaltyService>();
         var operationReceipt = f.Db.OperationRecordReceipts.Single().OperationRecordReceiptId;

@@ -137,8 +137,8 @@ public class MedicalStaffSectionTests : IDisposable
         f.Seed(new Patient { PatientId = 1, ClinicId = C },
             new DoctorOperationRatio { ClinicId = C, DoctorRatio = 10, CenterRatio = 10, Code = 1 },
             new DoctorOperationRatio { ClinicId = C, DoctorId = 1, OperationCategoryId = 1, DoctorRatio = 40, CenterRatio = 30, Code = 2 },
-            new OperationRecord { OperationRecordId = 1, ClinicId = C, ClinicBranchId = B, PatientId = 1, OperationId = 1, DoctorId = 1, IsDoctorCase = true,
-                OperationRecordReceipt = [new() { Paid = 1000 }], OperationRecordConsumable = [new() { Price = 200 }] });
+            new OperationRecord { OperationRecordId = 1, ClinicId = C, CreatedId = U, ClinicBranchId = B, PatientId = 1, OperationId = 1, DoctorId = 1, IsDoctorCase = true,
+                OperationRecordReceipt = [new() { Paid = 1000, CreatedId = U }], OperationRecordConsumable = [new() { Price = 200 }] });
         var ratios = f.Get<IDoctorOperationRatioService>();
         var record = f.Db.OperationRecords.Single();
 

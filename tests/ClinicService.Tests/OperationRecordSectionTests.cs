@@ -48,8 +48,8 @@ public class OperationRecordSectionTests : IAsyncLifetime
             new OperationCategory { OperationCategoryId = 1, ClinicId = C, Name = "Skin" },
             new Operation { OperationId = 1, ClinicId = C, Name = "Laser", OperationCategoryId = 1 },
             new DoctorOperationRatio { ClinicId = C, CenterRatio = 10 },
-            new OperationRecord { OperationRecordId = 1, ClinicId = C, ClinicBranchId = ClinicFixture.BranchId, PatientId = 1, DoctorId = 1, OperationId = 1,
-                OperationDate = new DateTime(2026, 3, 5), OperationRecordReceipt = [new OperationRecordReceipt { ClinicId = C, Paid = 1000 }] });
+            new OperationRecord { OperationRecordId = 1, ClinicId = C, CreatedId = U, ClinicBranchId = ClinicFixture.BranchId, PatientId = 1, DoctorId = 1, OperationId = 1,
+                OperationDate = new DateTime(2026, 3, 5), OperationRecordReceipt = [new OperationRecordReceipt { ClinicId = C, CreatedId = U, Paid = 1000 }] });
     }
 
     public async Task DisposeAsync()
@@ -254,7 +254,7 @@ public class OperationRecordCoreTests : IDisposable
     [Fact]
     public async Task DrugsAndLaserPulsesAreBookedOnSave()
     {
-        f.Seed(new Drug { DrugId = 1, ClinicId = C, Name = "Gel", DrugUnit = [new DrugUnit { DrugUnitId = 1, Cost = 5 }] },
+        f.Seed(new Drug { DrugId = 1, ClinicId = C, Name = "Gel", DrugUnit = [new DrugUnit { DrugUnitId = 1, Cost = 5, Unit = new() { ClinicId = C } }] },
             new HealthyPlusModel.DeviceSection.Device { DeviceId = 1, ClinicId = C, Name = "Diode", DeviceTypeId = (int)DeviceTypeEnum.Laser });
         var model = Model();
         model.OperationRecordDrug = [new OperationRecordDrugViewModel { DrugId = 1, DrugUnitId = 1, ClinicStockId = ClinicFixture.StockId, Count = 3 }];

@@ -89,8 +89,8 @@ public class PatientBundleServiceTests : IDisposable
     public async Task RepairDrawsTheDueAmountFromThePatientsUnallocatedDeposits()
     {
         SeedTemplate();
-        f.Seed(new PatientMoneyTransaction { ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 300, TransactionDate = DateTime.UtcNow.AddDays(-2) },
-            new PatientMoneyTransaction { ClinicId = C, Code = 2, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 900, Refund = 100, TransactionDate = DateTime.UtcNow.AddDays(-1) });
+        f.Seed(new PatientMoneyTransaction { ClinicId = C, CreatedId = U, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 300, TransactionDate = DateTime.UtcNow.AddDays(-2) },
+            new PatientMoneyTransaction { ClinicId = C, CreatedId = U, Code = 2, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 900, Refund = 100, TransactionDate = DateTime.UtcNow.AddDays(-1) });
         var bundles = f.Get<IPatientBundleService>();
         var id = (await bundles.Insert(Sale(), C, U))!.PatientBundleId!.Value;
 

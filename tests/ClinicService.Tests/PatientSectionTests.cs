@@ -45,8 +45,8 @@ public class PatientSectionTests : IDisposable
 
     private static OperationRecord Record(int id, int patientId, DateTime date, float total, float paid) => new()
     {
-        OperationRecordId = id, ClinicId = C, Code = id, PatientId = patientId, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId, Doctor = new Doctor { ClinicId = C },
-        OperationDate = date, FinalTotal = total, OperationRecordReceipt = [new OperationRecordReceipt { ClinicId = C, Paid = paid }],
+        OperationRecordId = id, ClinicId = C, CreatedId = U, Code = id, PatientId = patientId, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId, Doctor = new Doctor { ClinicId = C },
+        OperationDate = date, FinalTotal = total, OperationRecordReceipt = [new OperationRecordReceipt { ClinicId = C, CreatedId = U, Paid = paid }],
     };
 
     private void Config(ClinicConfigTypeEnum type, string json) => f.Seed(new ClinicConfig { ClinicId = C, ConfigId = type, ConfigJson = json });
@@ -280,7 +280,7 @@ public class PatientSectionTests : IDisposable
     /// <summary>An unpaid treatment of patient 1, recorded daysAgo.</summary>
     private static OperationRecord Due(int id, float total, int daysAgo) => new()
     {
-        OperationRecordId = id, ClinicId = C, Code = id, PatientId = 1, OperationId = 1, DoctorId = 1, ClinicBranchId = ClinicFixture.BranchId,
+        OperationRecordId = id, ClinicId = C, CreatedId = U, Code = id, PatientId = 1, OperationId = 1, DoctorId = 1, ClinicBranchId = ClinicFixture.BranchId,
         CreatedDate = DateTime.UtcNow.AddDays(-daysAgo), FinalTotal = total, Cost = total, Count = 1,
     };
 
@@ -463,7 +463,7 @@ public class PatientSectionTests : IDisposable
             new PatientBundle { PatientBundleId = 1, ClinicId = C, Code = 1, BundleId = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId,
                 TotalPrice = 1000, PurchaseDate = DateTime.UtcNow });
         if (usedSessions > 0)
-            f.Seed(new PatientBundleConsuming { ClinicId = C, PatientBundleId = 1, BundleItemId = 1, Consuming = usedSessions, OperationRecordId = 1 });
+            f.Seed(Record(1, 1, DateTime.UtcNow, 0, 0), new PatientBundleConsuming { ClinicId = C, PatientBundleId = 1, BundleItemId = 1, Consuming = usedSessions, OperationRecordId = 1 });
     }
 
     private static PatientBundlePaymentViewModel BundlePay(float cash, float visa = 0) => new()

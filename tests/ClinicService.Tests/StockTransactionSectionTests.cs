@@ -299,7 +299,7 @@ public class StockTransactionSectionTests : IDisposable
     {
         f.Seed(new Patient { PatientId = 1, ClinicId = Clinic, FullName = "Mona" }, new Doctor { DoctorId = 1, ClinicId = Clinic, Name = "Dr. Sami" },
             new Operation { OperationId = 1, ClinicId = Clinic, Name = "Laser" },
-            new OperationRecord { OperationRecordId = 1, ClinicId = Clinic, ClinicBranchId = Branch, PatientId = 1, DoctorId = 1, OperationId = 1, OperationDate = Today },
+            new OperationRecord { OperationRecordId = 1, ClinicId = Clinic, CreatedId = User, ClinicBranchId = Branch, PatientId = 1, DoctorId = 1, OperationId = 1, OperationDate = Today },
             new OperationRecordDrug { ClinicId = Clinic, OperationRecordId = 1, DrugId = 1, DrugUnitId = Strip, ClinicStockId = Stock, Count = 3 });
         var consumption = f.Get<IStockConsumptionService>();
 
