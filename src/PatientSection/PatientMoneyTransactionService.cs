@@ -557,6 +557,7 @@ namespace ClinicService.PatientSection
                     // Doctor shares are recalculated after each receipt, since they depend on what
                     // has been paid.
                     await doctorOperationRatioSer.UpdateDoctorRatio(records[i].OperationRecordId, clinicId, clinicUserId);
+                    totalPaid = 0;
                     break;
                 }
                 else

@@ -370,6 +370,18 @@ public class PatientSectionTests : IDisposable
         Assert.Equal(80f, f.Db.PatientMoneyTransactions.Single().Refund);
     }
 
+    [Fact] // PAT-7
+    public async Task PaymentThatRunsOutOnATreatmentLeavesNothingForTheBills()
+    {
+        SeedDues(Due(1, 100, 5), Due(2, 300, 1));
+        f.Seed(new SalesBill { SalesBillId = 1, ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, Total = 120 });
+
+        Assert.True(await f.Get<IPatientMoneyTransactionService>().PayMoney(Cash(250), C, U));
+        Assert.Equal([(1, 100f), (2, 150f)], f.Db.OperationRecordReceipts.OrderBy(r => r.OperationRecordReceiptId).Select(r => ValueTuple.Create(r.OperationRecordId, r.Paid)));
+        Assert.Empty(f.Db.SalesBillReceipts);
+        Assert.False(f.Db.SalesBills.Single().IsPaid);
+    }
+
     private async Task<int> SellPackage(float cash)
     {
         var package = await f.Get<IPatientMoneyPackageService>().Insert(new PatientMoneyPackageViewModel
@@ -427,6 +439,19 @@ public class PatientSectionTests : IDisposable
         Assert.True(await packages.DeleteBundlePaymentWithPackage(1, C, U));
         Assert.Empty(f.Db.PatientBundlePatientPackages);
         Assert.False(f.Db.PatientMoneyPackages.Single().IsConsumed);
+    }
+
+    [Fact] // PAT-8
+    public async Task PackageAlreadySpentOnABillPaysABundleOnlyWhatIsLeft()
+    {
+        f.Seed(Pat(1, "Sara"), new Bundle { BundleId = 1, ClinicId = C, Code = 1, Name = "Ten sessions" });
+        var id = await SellPackage(200);
+        f.Seed(new PatientBundle { PatientBundleId = 1, ClinicId = C, Code = 1, BundleId = 1, TotalPrice = 200, PatientId = 1, ClinicBranchId = 1 },
+            new SalesBill { ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, Total = 150,
+                SalesBillReceipt = [new SalesBillReceipt { ClinicId = C, Paid = 150, PatientMoneyPackageId = id }] });
+
+        Assert.True(await f.Get<IPatientMoneyPackageService>().PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, PatientBundleId = 1 }, C, U));
+        Assert.Equal(50f, f.Db.PatientBundlePatientPackages.Single().Paid);
     }
 
     [Fact] // PAT-9

@@ -509,9 +509,6 @@ namespace ClinicService.PatientSection.PatientPackageSection
                 var PaidPayment = await db.PatientBundlePayments
                                        .Where(s => s.PatientBundleId == Bundle.PatientBundleId)
                                        .SumAsync(s => s.PayCash + s.PayVisa);
-                var PaidPackage = await db.PatientBundlePatientPackages
-                                       .Where(s => s.PatientMoneyPackageId == Pack.PatientMoneyPackageId)
-                                       .SumAsync(s => s.Paid);
                 // logic
                 var paid = await db.PatientBundlePatientPackages
                                        .Where(s => s.PatientBundleId == Bundle.PatientBundleId)
@@ -522,14 +519,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                 if (remainigCost <= 0)
                     return false;
 
-                var PaidPackageInOperation = await db.OperationRecordReceipts
-                                       .Where(s => s.PatientMoneyPackageId == Pack.PatientMoneyPackageId)
-                                       .SumAsync(s => s.Paid);
-                var PaidPackageInBundle = PaidPackage;
-                float remainigPackage = Pack.PayVisa + Pack.PayCash + Pack.PayRedemption
-                 - PaidPackageInOperation
-                 - PaidPackageInBundle
-                 - Pack.ReturnedPatientMoneyPackage.Sum(s => s.Money);
+                float remainigPackage = await GetRemainingPackageBalance(Pack);
                 if (remainigPackage <= 0)
                     return false;
 
