@@ -28,11 +28,21 @@ namespace HealthyPlusCommonHelper
                 return false;
 
             var http = _httpClientFactory.CreateClient(HttpClientRequestLogTypeEnum.SMMControl);
-            using var response = await SMMControlApiClient.SendMessageAsync(http, credentials.SMMControlInstanceId, credentials.SMMControlAccessToken.Trim(),
-                (HttpContent?)content ?? JsonContent.Create(new { number = mobile, message = body }));
-            await _externalLogService.LogAsync(clinicId, createdBy, $"{HttpClientRequestLogTypeEnum.SMMControl}.{postType}", (int)response.StatusCode,
-                new { mobile, credentials.SMMControlInstanceId }, await response.Content.ReadAsStringAsync(), "", response.RequestMessage?.RequestUri?.ToString(), "POST");
-            return response.IsSuccessStatusCode;
+            try
+            {
+                using var response = await SMMControlApiClient.SendMessageAsync(http, credentials.SMMControlInstanceId, credentials.SMMControlAccessToken.Trim(),
+                    (HttpContent?)content ?? JsonContent.Create(new { number = mobile, message = body }));
+                await _externalLogService.LogAsync(clinicId, createdBy, $"{HttpClientRequestLogTypeEnum.SMMControl}.{postType}", (int)response.StatusCode,
+                    new { mobile, credentials.SMMControlInstanceId }, await response.Content.ReadAsStringAsync(), "", response.RequestMessage?.RequestUri?.ToString(), "POST");
+                return response.IsSuccessStatusCode;
+            }
+            catch (HttpRequestException ex)
+            {
+                // The service can't be reached: the send fails, logged with no status code.
+                await _externalLogService.LogAsync(clinicId, createdBy, $"{HttpClientRequestLogTypeEnum.SMMControl}.{postType}", 0,
+                    new { mobile, credentials.SMMControlInstanceId }, ex.Message, "", http.BaseAddress?.ToString(), "POST");
+                return false;
+            }
         }
     }
 }

@@ -172,6 +172,18 @@ public class OperationRecordSectionTests : IAsyncLifetime
         Assert.Empty(await templates.GetForOperation(1, C, U));
     }
 
+    [Fact] // OPR-1
+    public async Task RecordIsSavedWhenTheFeedbackMessageCannotBeSent()
+    {
+        await smm.App.StopAsync(); // nothing listens at the address any more
+        f.Seed(new ClinicConfig { ClinicId = C, ConfigId = ClinicConfigTypeEnum.OperationRecordFeedback, ConfigJson = JsonSerializer.Serialize(new OperationRecordFeedbackConfig
+            { By = HealthyPlusPostTypeEnum.WhatsApp, FeedBackMessage = "Thank you", SMMControlAccessToken = "token", SMMControlInstanceId = "instance" }) });
+
+        Assert.NotNull(await f.Get<IOperationRecordService>().Insert(new OperationRecordViewModel
+            { OperationDate = DateTime.UtcNow, PatientId = 1, DoctorId = 1, OperationId = 1, ClinicBranchId = ClinicFixture.BranchId, Count = 1, Cost = 100 }, C, U));
+        Assert.Equal(2, f.Db.OperationRecords.Count());
+    }
+
     [Fact] // OPR-13
     public async Task DueFollowUpIsSentOnceWithItsPlaceholdersAndACancelledOneNever()
     {
@@ -293,6 +305,39 @@ public class OperationRecordCoreTests : IDisposable
         Assert.True(await Records.DeleteCore(saved!.OperationRecordId!.Value, C, U));
         Assert.Empty(f.Db.PatientBundleConsumings);
         Assert.Empty(f.Db.OperationRecordReceipts);
+    }
+
+    [Fact] // OPR-1
+    public async Task SessionsComeOnlyFromTheRecordPatientsBundleOrTransferForTheItemsOperation()
+    {
+        f.Seed(new Patient { PatientId = 2, ClinicId = C, FullName = "Karim" }, new Operation { OperationId = 2, ClinicId = C, Name = "Chemical peel" },
+            new Bundle { BundleId = 1, ClinicId = C, Name = "Three sessions", TotalPrice = 240 },
+            new BundleItem { BundleItemId = 1, BundleId = 1, ClinicId = C, OperationId = 1, Count = 3, Price = 80 },
+            new BundleItem { BundleItemId = 2, BundleId = 1, ClinicId = C, OperationId = 2, Count = 3, Price = 80 });
+        f.Seed(new PatientBundle { PatientBundleId = 1, ClinicId = C, BundleId = 1, PatientId = 1, ClinicBranchId = 1, PurchaseDate = DateTime.UtcNow },
+            new PatientBundleItemTransfer { PatientBundleItemTransferId = 1, ClinicId = C, CreatedId = U, PatientBundleId = 1, BundleItemId = 1, PatientId = 2, ClinicBranchId = 1, TransferValue = 1 });
+        OperationRecordViewModel Taking(int patientId, int operationId, bool transfer = false)
+        {
+            var model = Model();
+            (model.PatientId, model.OperationId, model.Count) = (patientId, operationId, 1);
+            if (transfer) model.PatientBundleItemTransferConsuming = new() { PatientBundleItemTransferId = 1 };
+            else model.PatientBundleConsuming = new PatientBundleConsumingViewModel { PatientBundleId = 1, BundleItemId = 1 };
+            return model;
+        }
+
+        async Task Refused(OperationRecordViewModel model)
+        {
+            await Assert.ThrowsAsync<Exception>(() => Records.Insert(model, C, U));
+            f.Db.ChangeTracker.Clear(); // as a new request would start
+        }
+
+        await Refused(Taking(2, 1));
+        await Refused(Taking(1, 2));
+        await Refused(Taking(1, 1, transfer: true));
+        await Refused(Taking(2, 2, transfer: true));
+        Assert.Empty(f.Db.OperationRecords);
+        Assert.NotNull(await Records.Insert(Taking(1, 1), C, U));
+        Assert.NotNull(await Records.Insert(Taking(2, 1, transfer: true), C, U));
     }
 
     [Fact]

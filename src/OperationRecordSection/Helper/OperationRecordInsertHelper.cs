@@ -130,15 +130,17 @@ namespace ClinicService.OperationRecordSection.Helper
         }
 
         /// <summary>
-        /// Takes model.Count sessions of the bundle item; the item's count bounds what all records and transfers
+        /// Takes model.Count sessions of the bundle item, from a bundle of the record's patient and an item of its
+        /// operation; the item's count bounds what all records and transfers
         /// take. The record is paid by a bundle receipt of its final total.
         /// </summary>
         public async Task PatientBundleConsuming(OperationRecordViewModel model, int operationRecordId, int clinicId, string clinicUserId)
         {
             var consuming = model.PatientBundleConsuming!;
             await _patientBundleHelper.CheckPatientBundleItem(consuming.PatientBundleId, clinicId);
-            var patientBundle = await db.PatientBundles.FirstAsync(s => s.PatientBundleId == consuming.PatientBundleId && s.ClinicId == clinicId);
-            var bundleItem = await db.BundleItems.FirstOrDefaultAsync(s => s.BundleItemId == consuming.BundleItemId && s.BundleId == patientBundle.BundleId)
+            var patientBundle = await db.PatientBundles.FirstOrDefaultAsync(s => s.PatientBundleId == consuming.PatientBundleId && s.ClinicId == clinicId && s.PatientId == model.PatientId)
+                ?? throw new Exception($"Patient Bundle with Id {consuming.PatientBundleId} Not Found for this patient");
+            var bundleItem = await db.BundleItems.FirstOrDefaultAsync(s => s.BundleItemId == consuming.BundleItemId && s.BundleId == patientBundle.BundleId && s.OperationId == model.OperationId)
                 ?? throw new Exception($"Bundle Item with Id {consuming.BundleItemId} Not Found");
 
             var prevConsuming = await db.PatientBundleConsumings
@@ -168,13 +170,14 @@ namespace ClinicService.OperationRecordSection.Helper
         }
 
         /// <summary>
-        /// Takes model.Count sessions of a bundle item transferred to the patient; reaching the transferred value
+        /// Takes model.Count sessions of a bundle item of the record's operation transferred to its patient; reaching the transferred value
         /// marks the transfer consumed, going past it is refused.
         /// </summary>
         public async Task PatientBundleItemTransferConsuming(OperationRecordViewModel model, int operationRecordId, int clinicId, string clinicUserId)
         {
             var transferId = model.PatientBundleItemTransferConsuming!.PatientBundleItemTransferId;
-            var transfer = await db.PatientBundleItemTransfers.FirstOrDefaultAsync(s => s.PatientBundleItemTransferId == transferId && s.ClinicId == clinicId)
+            var transfer = await db.PatientBundleItemTransfers.FirstOrDefaultAsync(s => s.PatientBundleItemTransferId == transferId && s.ClinicId == clinicId
+                && s.PatientId == model.PatientId && s.BundleItem.OperationId == model.OperationId)
                 ?? throw new Exception($"Patient Bundle Item Transfer with Id {transferId} Not Found");
             var prevConsuming = await db.PatientBundleItemTransferConsumings
                 .Where(s => s.PatientBundleItemTransferId == transferId)
