@@ -71,7 +71,7 @@ public  class NurseService : BaseBusinessService<Nurse , NurseViewModel >, INurs
                 // Included nurses must still belong to the same clinic.
                 include = await db.Nurses.Where(s => s.ClinicId ==clinicId && ids.Contains(s.NurseId)).AsNoTracking().ToListAsync();
             }
-            return Mapper.Map<List<ClinicModel.MedicalStaffSection.NurseViewModel>>(include.Concat(list).Distinct());
+            return Mapper.Map<List<ClinicModel.MedicalStaffSection.NurseViewModel>>(include.Concat(list).DistinctBy(s => s.NurseId));
         }
         catch (Exception ex)
         {

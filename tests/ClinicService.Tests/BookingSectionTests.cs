@@ -145,7 +145,7 @@ public class BookingSectionTests : IAsyncLifetime
         // An edit that changes the status logs the status it moves to, as ChangeBookingStatus does.
         done.BookingStatusId = (int)BookingStatusEnum.NoShow;
         var edited = (await Bookings.Edit(done, Clinic, User))!;
-        Assert.Equal(new[] { (int)BookingStatusEnum.Done, (int)BookingStatusEnum.NoShow }, f.Db.BookingStatusLogs.OrderBy(s => s.BookingStatusLogId).Select(s => s.BookingStatusId));
+        Assert.Equal(new[] { (int)BookingStatusEnum.Booked, (int)BookingStatusEnum.Done, (int)BookingStatusEnum.NoShow }, f.Db.BookingStatusLogs.OrderBy(s => s.BookingStatusLogId).Select(s => s.BookingStatusId));
         Assert.StartsWith("تغيير الحالة من [تم] إلى [لم يحضر]", ((List<BookingLogViewModel>)edited.StatusLog!)[0].Description);
     }
 
@@ -203,7 +203,8 @@ public class BookingSectionTests : IAsyncLifetime
 
         var range = new BookingSearchModel { DateFrom = Day, DateTo = Day };
         var durations = JsonSerializer.SerializeToElement((await Bookings.StatusDurationReport(range, Clinic, User)).Data);
-        Assert.Equal((int)BookingStatusEnum.Confirmed, durations.EnumerateArray().Single().GetProperty("BookingStatusId").GetInt32());
+        Assert.Equal([((int)BookingStatusEnum.Booked, 2), ((int)BookingStatusEnum.Confirmed, 1)], // the first status counts from creation
+            durations.EnumerateArray().Select(d => (d.GetProperty("BookingStatusId").GetInt32(), d.GetProperty("Count").GetInt32())));
         var undone = (List<BookingViewModel>)(await Bookings.DoneWithoutOperationReport(range, Clinic, User)).Data!;
         Assert.Equal(a, Assert.Single(undone).BookingId);
 

@@ -201,6 +201,7 @@ public class MedicalStaffSectionTests : IDisposable
 
         var picked = (List<NurseViewModel>)await nurses.SearchByTerm("0122", amal.NurseId.ToString()!, C, U);
         Assert.Equal(["Amal S", "Basma"], picked.Select(n => n.Name));
+        Assert.Single((List<NurseViewModel>)await nurses.SearchByTerm("0111", amal.NurseId.ToString()!, C, U)); // included and matching: once
         var secondPage = await nurses.Search(new NurseSearchModel { Skip = 1, Take = 1 }, C, U);
         Assert.Equal((2, "Amal S"), (secondPage.Total, Assert.Single((List<NurseViewModel>)secondPage.Data!).Name));
         Assert.True(await nurses.Delete(amal.NurseId!.Value, C, U));

@@ -131,6 +131,24 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Empty(f.Db.ReturnedPurchaseInvoices);
     }
 
+    [Fact] // STK-2
+    public async Task ReturnOfTheSecondInvoiceLineIsAnsweredWithItsDrug()
+    {
+        f.Seed(new ClinicConfig { ClinicId = Clinic, ConfigId = ClinicConfigTypeEnum.StockTransaction, ConfigJson = """{"DaysAllowedReturns":30}""" },
+            new Drug { DrugId = 2, ClinicId = Clinic, Code = 8, Name = "Gauze", DrugUnit = [new DrugUnit { DrugUnitId = 3, ClinicId = Clinic, UnitId = 1, Order = 1, Cost = 5 }] });
+        var model = Invoice(2);
+        model.PurchaseInvoiceItem.Add(new() { DrugId = 2, DrugUnitId = 3, Count = 4, ItemPrice = 5 });
+        var bought = Json(await f.Get<IPurchaseInvoiceService>().Insert(model, Clinic, User));
+        f.Db.ChangeTracker.Clear(); // as a new request would start
+
+        var returned = await f.Get<IReturnedPurchaseInvoiceService>().Insert(new ReturnedPurchaseInvoiceViewModel
+        {
+            PurchaseInvoiceId = Id(bought, "PurchaseInvoiceId"), ReleaseDate = DateTime.UtcNow,
+            ReturnedPurchaseInvoiceItem = [new() { PurchaseInvoiceItemId = Id(bought.GetProperty("PurchaseInvoiceItem")[1], "PurchaseInvoiceItemId"), Count = 1, ItemPrice = 5 }]
+        }, Clinic, User);
+        Assert.Equal(5f, Json(returned).GetProperty("returned").GetProperty("Total").GetSingle());
+    }
+
     [Fact] // STK-9
     public async Task StockReceiptIsAddedEditedSearchedAndDeletedOnlyInTheUsersStores()
     {

@@ -41,6 +41,9 @@ namespace HealthyPlusCommonHelper.BookingSection
             booking.SearchPatientName = SearchName(booking.PatientName);
             booking.BookingOperation = operationList.Distinct().Select(id => new BookingOperation { OperationId = id }).ToList();
             await db.Bookings.AddAsync(booking);
+            // The first status is logged too, so that its time counts from the booking's creation.
+            await db.BookingStatusLogs.AddAsync(new BookingStatusLog { Booking = booking, BookingStatusId = booking.BookingStatusId, ClinicId = clinicId,
+                Code = await NextCode<BookingStatusLog>(clinicId), CreatedId = clinicUserId, CreatedDate = booking.CreatedDate, CreatedByType = createdByType });
             await db.SaveChangesAsync();
         }
 

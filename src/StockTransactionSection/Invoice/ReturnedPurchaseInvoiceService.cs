@@ -213,7 +213,7 @@ namespace ClinicService.StockTransactionSection.Invoice
                      .Include(s => s.PurchaseInvoice).ThenInclude(v => v.Supplier)
                      .Include(s => s.PurchaseInvoice).ThenInclude(v => v.PurchaseInvoiceItem).ThenInclude(v => v.Drug)
                      .Include(s => s.PurchaseInvoice).ThenInclude(v => v.PurchaseInvoiceItem).ThenInclude(v => v.DrugUnit).ThenInclude(v => v.Unit)
-                     .Include(s => s.ReturnedPurchaseInvoiceItem).ThenInclude(v => v.PurchaseInvoiceItem)
+                     .Include(s => s.ReturnedPurchaseInvoiceItem).ThenInclude(v => v.PurchaseInvoiceItem).ThenInclude(v => v.Drug)
                      .Include(s => s.PurchaseInvoice).ThenInclude(v => v.PurchaseInvoiceItem).ThenInclude(v => v.ReturnedPurchaseInvoiceItem)
                      .Select(s => new
                      {
