@@ -28,21 +28,24 @@ namespace HealthyPlusCommonHelper
                 return false;
 
             var http = _httpClientFactory.CreateClient(HttpClientRequestLogTypeEnum.SMMControl);
+            int statusCode;
+            string answer;
+            string? route;
+            bool sent;
             try
             {
                 using var response = await SMMControlApiClient.SendMessageAsync(http, credentials.SMMControlInstanceId, credentials.SMMControlAccessToken.Trim(),
                     (HttpContent?)content ?? JsonContent.Create(new { number = mobile, message = body }));
-                await _externalLogService.LogAsync(clinicId, createdBy, $"{HttpClientRequestLogTypeEnum.SMMControl}.{postType}", (int)response.StatusCode,
-                    new { mobile, credentials.SMMControlInstanceId }, await response.Content.ReadAsStringAsync(), "", response.RequestMessage?.RequestUri?.ToString(), "POST");
-                return response.IsSuccessStatusCode;
+                (statusCode, answer, route, sent) = ((int)response.StatusCode, await response.Content.ReadAsStringAsync(), response.RequestMessage?.RequestUri?.ToString(), response.IsSuccessStatusCode);
             }
             catch (HttpRequestException ex)
             {
                 // The service can't be reached: the send fails, logged with no status code.
-                await _externalLogService.LogAsync(clinicId, createdBy, $"{HttpClientRequestLogTypeEnum.SMMControl}.{postType}", 0,
-                    new { mobile, credentials.SMMControlInstanceId }, ex.Message, "", http.BaseAddress?.ToString(), "POST");
-                return false;
+                (statusCode, answer, route, sent) = (0, ex.Message, http.BaseAddress?.ToString(), false);
             }
+            await _externalLogService.LogAsync(clinicId, createdBy, $"{HttpClientRequestLogTypeEnum.SMMControl}.{postType}", statusCode,
+                new { mobile, credentials.SMMControlInstanceId }, answer, "", route, "POST");
+            return sent;
         }
     }
 }
