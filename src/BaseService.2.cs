@@ -54,7 +54,13 @@ namespace ClinicService
                 ConfigJson = JsonSerializer.Serialize(configValue)
             };
 
-            await db.ClinicConfigs.AddAsync(configEntry);
+            var existingEntry = await db.ClinicConfigs.FirstOrDefaultAsync(c =>
+                c.ClinicId == clinicId && c.ConfigId == configType);
+
+            if (existingEntry != null)
+                existingEntry.ConfigJson = configEntry.ConfigJson;
+            else
+                await db.ClinicConfigs.AddAsync(configEntry);
             await db.SaveChangesAsync();
         }
 
