@@ -61,8 +61,8 @@ namespace ClinicService.BundleSection
         {
             try
             {
-                // Only direct children are eager loaded here. Deeper levels depend on the
-                // collections that LoadChildrenRecursive reaches.
+                // Only direct children are eager loaded here. LoadChildrenRecursive loads the
+                // deeper levels.
                 var data = await db.Bundles
                     .Include(s => s.Children)
                     .FirstOrDefaultAsync(s => s.ClinicId == clinicId && s.BundleId == id);
@@ -419,20 +419,21 @@ namespace ClinicService.BundleSection
         #region Helpers for GetById
 
         /// <summary>
-        /// Walks the tree depth first. It depends on each child's Children collection having been
-        /// loaded. A cycle in ParentId links would recurse without end.
+        /// Walks the tree depth first. It loads each child's Children collection before
+        /// descending. A cycle in ParentId links would recurse without end.
         /// </summary>
         private async Task<List<BundleViewModel>> LoadChildrenRecursive(ICollection<Bundle> children, int clinicId)
         {
             var result = new List<BundleViewModel>();
 
-            // Each level runs one items query per child, so deep or wide trees cost one round trip
-            // per node.
+            // Each level runs one items query and one children query per child, so deep or wide
+            // trees cost two round trips per node.
             foreach (var child in children)
             {
                 var childViewModel = Mapper.Map<BundleViewModel>(child);
 
                 childViewModel.BundleItem = await LoadBundleItems(child.BundleId, clinicId);
+                await db.Entry(child).Collection(c => c.Children).LoadAsync();
                 childViewModel.Childrens = await LoadChildrenRecursive(child.Children, clinicId);
 
                 result.Add(childViewModel);

@@ -65,9 +65,12 @@ public class BundleSectionTests : IDisposable
 
         f.Seed(new ClinicConfig { ClinicId = C, ConfigId = ClinicConfigTypeEnum.Booking,
             ConfigJson = JsonSerializer.Serialize(new BookingConfig { EnableBookCustomPackage = true }) });
-        await bundles.Insert(Package("Extra", parent.BundleId), C, U);
+        var extra = await bundles.Insert(Package("Extra", parent.BundleId), C, U);
+        await bundles.Insert(Package("Deep", extra.BundleId), C, U);
+        f.Db.ChangeTracker.Clear();
         var child = Assert.Single((await bundles.GetById(parent.BundleId!.Value, C, U)).Childrens!);
         Assert.Equal(("Extra", 2), (child.Name, child.BundleItem.Count));
+        Assert.Equal("Deep", Assert.Single(child.Childrens!).Name);
         Assert.Single(Json(await bundles.SearchByTerm("", null!, true, C, U)).EnumerateArray());
     }
 
