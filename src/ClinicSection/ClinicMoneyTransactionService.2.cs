@@ -54,9 +54,9 @@ namespace ClinicService.ClinicSection
                     (model.DateFrom == null || s.OperationDate >= model.DateFrom) &&
                     (model.DateTo == null || s.OperationDate <= model.DateTo));
 
-                // Both sums read Out, so the income total and the outgoing total are each the sum
-                // of the Out column over their own transaction type.
-                var totalInComeMoney = await inComeQuery.SumAsync(s => s.Out);
+                // The income total sums the In column and the outgoing total sums the Out column,
+                // each over their own transaction type.
+                var totalInComeMoney = await inComeQuery.SumAsync(s => s.In);
                 var totalOutComeMoney = await outComeQuery.SumAsync(s => s.Out);
                 var totalOperationReserved = await operationRecordsQuery.SumAsync(a => a.FinalTotal);
 
@@ -179,10 +179,10 @@ namespace ClinicService.ClinicSection
 
             if (model.PageNumber == ClinicMoneyTransactionSearchModel.FirstPage)
             {
-                // Take runs before OrderByDescending, so the first PrevMoneyCount rows are picked
-                // in the query's own order and only then sorted newest first.
+                // Rows are sorted newest first before Take, so the most recent PrevMoneyCount
+                // deposits are picked.
                 var result =
-                    userDepositTransactionList.Take(Constants.PrevMoneyCount)
+                    userDepositTransactionList.OrderByDescending(d => d.RecordDate).Take(Constants.PrevMoneyCount)
                         .Select(d => new
                         {
                             Id = d.Id,
