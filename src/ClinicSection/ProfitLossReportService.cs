@@ -98,6 +98,7 @@ namespace ClinicService.ClinicSection
                 if (!model.DateFrom.HasValue || !model.DateTo.HasValue || !model.LineItem.HasValue)
                 { return null; }
 
+                model.ExpenseCategoryList = await ResolveExpenseCategoryIds(model, clinicId);
                 var query = BuildDetailQuery(model, clinicId);
                 if (query == null) { return null; }
 
@@ -226,7 +227,7 @@ namespace ClinicService.ClinicSection
         /// <summary>
         /// Expands the chosen categories with all their children so that sub-category expenses
         /// count under a chosen parent. It returns an empty list, meaning "all categories" to
-        /// callers, when nothing is selected.
+        /// the summary, when nothing is selected.
         /// </summary>
         private async Task<List<int>> ResolveExpenseCategoryIds(ProfitLossReportSearchModel model, int clinicId)
         {
@@ -518,6 +519,8 @@ namespace ClinicService.ClinicSection
             var lockerList = model.ClinicLockerList;
             var dateFrom = model.DateFrom!.Value;
             var dateTo = model.DateTo!.Value;
+            var expenseCategoryIds = model.ExpenseCategoryList ?? new List<int>();
+            var categoryId = model.ExpenseCategoryId;
 
             switch (model.LineItem)
             {
@@ -570,7 +573,9 @@ namespace ClinicService.ClinicSection
                             && lockerList.Contains(s.ClinicLockerId)
                             && s.TransactionDate >= dateFrom
                             && s.TransactionDate <= dateTo
-                            && (model.ExpenseCategoryId == null || s.ExpenseCategoryId == model.ExpenseCategoryId))
+                            && ((categoryId != null && s.ExpenseCategoryId == categoryId)
+                                || (categoryId == null && expenseCategoryIds.Count == 0 && s.ExpenseCategoryId == null)
+                                || (categoryId == null && expenseCategoryIds.Count > 0 && s.ExpenseCategoryId != null && expenseCategoryIds.Contains(s.ExpenseCategoryId.Value))))
                         .Select(s => new ProfitLossDetailRowModel
                         {
                             Id = s.ExpenseId,

@@ -170,6 +170,11 @@ public class ClinicSectionTests : IDisposable
         var result = (await report.Report(new ProfitLossReportSearchModel { DateFrom = march.DateFrom, DateTo = march.DateTo, ExpenseCategoryList = [categoryId], SaveExpenseCategoryList = true }, Clinic, User))!;
         var detail = await report.Detail(new ProfitLossReportSearchModel { DateFrom = march.DateFrom, DateTo = march.DateTo, LineItem = ProfitLossLineItemEnum.PATIENT_MONEY, Take = 10 }, Clinic, User);
         var path = await report.ExportExcel(march, Clinic, User, "en");
+        f.Seed(new Expense { ClinicId = Clinic, CreatedId = User, ClinicBranchId = Branch, ClinicLockerId = Locker, TransactionDate = Day, Money = 40, Title = "Tea" });
+        var expenses = new ProfitLossReportSearchModel { DateFrom = march.DateFrom, DateTo = march.DateTo, LineItem = ProfitLossLineItemEnum.EXPENSES, Take = 10 };
+        Assert.Equal(150f, Assert.Single((IEnumerable<ProfitLossDetailRowModel>)(await report.Detail(expenses, Clinic, User))!.Data!).Amount);
+        expenses.ExpenseCategoryList = [];
+        Assert.Equal(40f, Assert.Single((IEnumerable<ProfitLossDetailRowModel>)(await report.Detail(expenses, Clinic, User))!.Data!).Amount);
 
         var p = result.Primary;
         Assert.Equal((1030f, 50f, 980f, 150f, 100f, 730f), (p.TotalRevenue, p.TotalReturns, p.NetRevenue, p.TotalExpenses, p.DoctorPayments, p.NetProfit));
