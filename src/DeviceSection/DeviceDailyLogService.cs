@@ -433,9 +433,27 @@ namespace ClinicService.DeviceSection
 
                 log.ModifiedId = clinicUserId;
                 log.ModifiedDate = DateTime.UtcNow;
-                // Re-entering an opening reading resets the status to NotEntered, which clears any
-                // earlier Incomplete or PendingReview state.
-                log.StatusId = DeviceDailyLogStatusEnum.NotEntered;
+                // Re-entering an opening reading resets the status to NotEntered when the day has no
+                // closing yet. A day already closed out has its pulses, variance and status worked
+                // out again against the new opening.
+                if (log.ClosingReading is not null)
+                {
+                    log.ActualPulses = (int)(log.ClosingReading.Value - reading);
+                    log.RegisteredPulses = await GetRegisteredPulses(log.DeviceId, clinicId, log.LogDate);
+                    log.Variance = log.RegisteredPulses - log.ActualPulses;
+                    log.VarianceTypeId = log.Variance switch
+                    {
+                        null => DeviceDailyLogVarianceTypeEnum.Match,
+                        0 => DeviceDailyLogVarianceTypeEnum.Match,
+                        < 0 => DeviceDailyLogVarianceTypeEnum.Overreport,
+                        _ => DeviceDailyLogVarianceTypeEnum.Underreport,
+                    };
+                    log.StatusId = await DetermineStatusAfterClosing(log);
+                }
+                else
+                {
+                    log.StatusId = DeviceDailyLogStatusEnum.NotEntered;
+                }
 
                 await db.SaveChangesAsync();
                 return log;
@@ -564,12 +582,18 @@ namespace ClinicService.DeviceSection
 
                 db.DeviceDailyLogAttachments.Add(attachment);
 
-                // A photo added to an Incomplete day settles it: zero variance resolves it, and
-                // any other variance, null included, sends it to review. No check is made that
-                // both photos are now present.
+                // A photo added to an Incomplete day settles it: zero variance resolves it once
+                // both photos are present and the opening is not flagged, and any other variance,
+                // null included, sends it to review.
                 if (log.StatusId == DeviceDailyLogStatusEnum.Incomplete && log.Variance == 0)
                 {
-                    log.StatusId = DeviceDailyLogStatusEnum.Resolved;
+                    DeviceDailyLogReadingTypeEnum otherType = readingType == DeviceDailyLogReadingTypeEnum.Opening
+                        ? DeviceDailyLogReadingTypeEnum.Closing
+                        : DeviceDailyLogReadingTypeEnum.Opening;
+                    if (!log.OpeningIsLate && !log.OpeningIsInferred && await HasAttachment(deviceDailyLogId, otherType))
+                    {
+                        log.StatusId = DeviceDailyLogStatusEnum.Resolved;
+                    }
                 }
                 else if (log.StatusId == DeviceDailyLogStatusEnum.Incomplete && log.Variance != 0)
                 {

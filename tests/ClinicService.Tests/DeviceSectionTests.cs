@@ -66,6 +66,11 @@ public class DeviceSectionTests : IDisposable
         var closed = await logs.InsertClosingReading(opened.DeviceDailyLogId, 1350, null, C, U);
         Assert.Equal((350, 340, -10), (closed.ActualPulses, closed.RegisteredPulses, closed.Variance));
         Assert.Equal((DeviceDailyLogVarianceTypeEnum.Overreport, DeviceDailyLogStatusEnum.PendingReview), (closed.VarianceTypeId, closed.StatusId));
+        Assert.Equal(DeviceDailyLogStatusEnum.PendingReview, (await logs.InsertOpeningReading(1, DateTime.UtcNow, 1000, false, false, null, C, U)).StatusId);
+        var yesterday = await logs.InsertOpeningReading(1, DateTime.UtcNow.AddDays(-1), 500, false, false, null, C, U);
+        await logs.InsertClosingReading(yesterday.DeviceDailyLogId, 500, null, C, U);
+        await logs.AddAttachment(yesterday.DeviceDailyLogId, DeviceDailyLogReadingTypeEnum.Opening, "logs/y.jpg", null, FileStorageProviderEnum.Local, "y.jpg", 2048, C, U);
+        Assert.Equal(DeviceDailyLogStatusEnum.Incomplete, yesterday.StatusId);
 
         var photo = await logs.AddAttachment(closed.DeviceDailyLogId, DeviceDailyLogReadingTypeEnum.Opening, "logs/open.jpg", null, FileStorageProviderEnum.Local, "open.jpg", 2048, C, U);
         await logs.AddAttachment(closed.DeviceDailyLogId, DeviceDailyLogReadingTypeEnum.Closing, "logs/close.jpg", null, FileStorageProviderEnum.Local, "close.jpg", 2048, C, U);
