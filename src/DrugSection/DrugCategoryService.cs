@@ -58,10 +58,10 @@ namespace ClinicService.DrugSection
                 if (model.ParentId != null)
                 {
                     var ids = await GetAllChildren(entity.DrugCategoryId);
-                    // Rejects a parent that is a descendant of this category, which would close a
-                    // loop in the tree. The thrown exception is caught below, so the caller only
+                    // Rejects a parent that is this category or one of its descendants, which would
+                    // close a loop in the tree. The thrown exception is caught below, so the caller only
                     // sees null.
-                    if (ids.Contains(model.ParentId.Value)) throw new Exception("A father cannot be one of the children.");
+                    if (ids.Contains(model.ParentId.Value) || model.ParentId.Value == entity.DrugCategoryId) throw new Exception("A father cannot be one of the children.");
                 }
                 return await base.Edit(model, clinicId, clinicUserId);
             }

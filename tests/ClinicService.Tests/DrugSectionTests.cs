@@ -117,6 +117,8 @@ public class DrugSectionTests : IDisposable
 
         root.ParentId = grandchild.DrugCategoryId;
         Assert.Null(await categories.Edit(root, C, U));
+        root.ParentId = root.DrugCategoryId;
+        Assert.Null(await categories.Edit(root, C, U));
 
         grandchild.ParentId = root.DrugCategoryId;
         Assert.Equal(root.DrugCategoryId, (await categories.Edit(grandchild, C, U)).ParentId);
