@@ -26,8 +26,8 @@ public class ExpenseCategoryService(HealthyPlusContext db,IExternalApiLoggingSer
             {
                 var childrens = await GetAllChildren(data.ExpenseCategoryId);
                 // A parent equal to the category itself is not in its own descendant list, so it
-                // passes this check.
-                if (childrens.Contains(model.ParentId.Value))
+                // is compared separately.
+                if (childrens.Contains(model.ParentId.Value) || model.ParentId.Value == data.ExpenseCategoryId)
                 {
                     throw new Exception("A father cannot be one of the children.");
                 }

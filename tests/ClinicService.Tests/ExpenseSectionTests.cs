@@ -83,6 +83,7 @@ public class ExpenseSectionTests : IDisposable
 
         Assert.Equal([child, grandChild], await categories.GetAllChildren([root]));
         Assert.Null(await categories.Edit(new ExpenseCategoryViewModel { ExpenseCategoryId = root, Code = 1, Name = "Building", ParentId = grandChild }, Clinic, User));
+        Assert.Null(await categories.Edit(new ExpenseCategoryViewModel { ExpenseCategoryId = root, Code = 1, Name = "Building", ParentId = root }, Clinic, User));
         Assert.Equal("Office", (await categories.Edit(new ExpenseCategoryViewModel { ExpenseCategoryId = grandChild, Code = 3, Name = "Office", ParentId = root }, Clinic, User))!.Name);
         Assert.Equal(3, (await categories.GetAll(Clinic, User)).Count);
 
