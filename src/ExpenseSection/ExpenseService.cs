@@ -99,17 +99,20 @@ public class ExpenseService(HealthyPlusContext db,IExternalApiLoggingService ext
                 // Users without the permission cannot change the date, so the stored date is kept.
                 model.TransactionDate = data.TransactionDate;
             }
-            // The withdrawal is matched by clinic, branch, id and type. If the branch changed it
-            // will not match, and a new withdrawal is created below.
+            // The withdrawal is matched by clinic, the stored id and type. If none matches, a new
+            // withdrawal is created below.
             var clinicTransaction = await db.ClinicMoneyTransactions
-                .FirstOrDefaultAsync(a => a.ClinicId == clinicId && a.ClinicBranchId == model.ClinicBranchId
-                    && a.ClinicMoneyTransactionId == model.ClinicMoneyTransactionId
+                .FirstOrDefaultAsync(a => a.ClinicId == clinicId
+                    && a.ClinicMoneyTransactionId == data.ClinicMoneyTransactionId
                     && a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.Expense);
             // The existing withdrawal is updated in place so the drawer balance follows the new
             // amount and date.
             if (clinicTransaction != null)
             {
                 clinicTransaction.TransactionDate = model.TransactionDate;
+                clinicTransaction.ClinicBranchId = model.ClinicBranchId;
+                clinicTransaction.ClinicLockerId = model.ClinicLockerId;
+                model.ClinicMoneyTransactionId = clinicTransaction.ClinicMoneyTransactionId;
                 clinicTransaction.In = 0;
                 clinicTransaction.Out = model.Money;
                 clinicTransaction.ModifiedId = clinicUserId;

@@ -4,6 +4,7 @@ using ClinicService.ExpenseSection;
 using ClosedXML.Excel;
 using HealthyPlusCore.Enums.Table;
 using HealthyPlusModel.ClinicSection;
+using HealthyPlusModel.ClinicUserSection;
 
 namespace ClinicService.Tests;
 
@@ -38,6 +39,14 @@ public class ExpenseSectionTests : IDisposable
         added.Money = 200;
         Assert.Equal(200, (await expenses.Edit(added, Clinic, User))!.Money);
         Assert.Equal(200, f.Db.ClinicMoneyTransactions.Single().Out);
+        // Moved to another branch's locker, the same withdrawal follows it.
+        f.Seed(new ClinicBranch { ClinicBranchId = 2, ClinicId = Clinic, UtcOffset = "02:00" }, new ClinicLocker { ClinicLockerId = 2, ClinicId = Clinic, ClinicBranchId = 2 },
+            new ClinicUserClinicBranch { ClinicUserId = User, ClinicBranchId = 2 }, new ClinicUserClinicLocker { ClinicUserId = User, ClinicLockerId = 2 });
+        added.ClinicBranchId = 2;
+        added.ClinicLockerId = 2;
+        Assert.NotNull(await expenses.Edit(added, Clinic, User));
+        var moved = f.Db.ClinicMoneyTransactions.Single();
+        Assert.Equal((2, 2, 200f), (moved.ClinicBranchId, moved.ClinicLockerId, moved.Out));
         var found = await expenses.Search(new ExpenseSearchModel { Title = "Re", Take = 10 }, Clinic, User);
         Assert.Equal(1, found.Total);
         Assert.Equal(200, (await expenses.GetById(added.ExpenseId!.Value, Clinic, User))!.Money);
