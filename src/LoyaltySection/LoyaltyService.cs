@@ -68,7 +68,7 @@ namespace ClinicService.LoyaltySection
                     clinicUserId,
                     clinicId,
                     PartTypeEnum.Patient,
-                    PermissionTypeEnum.getPatients))
+                    PermissionTypeEnum.UpdatePatient))
                 throw new Exception("Access denied");
 
             if (model.PointsPerEGP < 0) throw new Exception("Invalid points rate");
@@ -163,11 +163,14 @@ namespace ClinicService.LoyaltySection
 
             var totalBalance = await GetPatientPointsBalance(patientId, clinicId, clinicUserId);
 
-            // Running balance per row starts from the total balance minus this page's net points.
+            // Running balance per row starts from the total balance minus the net points of this page and of the newer skipped rows.
             // Note: running balance depends on ordering; this is ok if your ordering is stable.
             // We compute it client-side (after SQL), not inside EF SQL translation.
             var pageNet = rows.Sum(t => t.PointsIn - t.PointsOut);
-            var startBalance = totalBalance - pageNet;
+            var skippedNet = skip > 0
+                ? (await baseQuery.Take(skip).SumAsync(t => (int?)(t.PointsIn - t.PointsOut)) ?? 0)
+                : 0;
+            var startBalance = totalBalance - skippedNet - pageNet;
 
             var ordered = rows
                 .OrderBy(t => t.TransactionDate)
@@ -231,7 +234,7 @@ namespace ClinicService.LoyaltySection
             await CheckClinicUserClinicBranch(model.ClinicBranchId, clinicUserId);
             await CheckClinicUserClinicLocker(config.RedemptionClinicLockerId.Value, clinicUserId);
 
-            using var tx = db.Database.BeginTransaction();
+            using var tx = db.Database.BeginTransaction(System.Data.IsolationLevel.Serializable);
             try
             {
                 // compute balance using loyalty ledger

@@ -38,6 +38,8 @@ public class LoyaltySectionTests : IDisposable
         var rate = new LoyaltyOperationCategoryRateViewModel { OperationCategoryId = 1, PointsPerEGP = 2, IsActive = true };
         await Assert.ThrowsAsync<Exception>(() => loyalty.UpsertRate(rate, Clinic, User));
         f.Grant(PartTypeEnum.Patient, PermissionTypeEnum.getPatients);
+        await Assert.ThrowsAsync<Exception>(() => loyalty.UpsertRate(rate, Clinic, User));
+        f.Grant(PartTypeEnum.Patient, PermissionTypeEnum.UpdatePatient);
 
         Assert.True(await loyalty.UpsertRate(rate, Clinic, User));
         rate.PointsPerEGP = 3;
@@ -90,5 +92,7 @@ public class LoyaltySectionTests : IDisposable
         Assert.Equal((250, 105, 145), (summary.GetProperty("PointsEarned").GetInt32(), summary.GetProperty("PointsRedeemed").GetInt32(), summary.GetProperty("Balance").GetInt32()));
         var history = Json(await loyalty.GetPatientPointsTransactions(1, Clinic, User)).GetProperty("items");
         Assert.Equal([145, 250], history.EnumerateArray().Select(t => t.GetProperty("RunningBalance").GetInt32()));
+        history = Json(await loyalty.GetPatientPointsTransactions(1, Clinic, User, skip: 1)).GetProperty("items");
+        Assert.Equal(250, Assert.Single(history.EnumerateArray()).GetProperty("RunningBalance").GetInt32());
     }
 }
