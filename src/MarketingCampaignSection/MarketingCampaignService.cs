@@ -547,6 +547,22 @@ namespace ClinicService.MarketingCampaignSection
                 campaign.ModifiedId = clinicUserId;
                 campaign.ModifiedDate = DateTime.UtcNow;
 
+                if (to == MarketingCampaignStatusEnum.Running)
+                {
+                    // Pending messages are spread again from now, in their original order, with
+                    // the campaign's configured random delays between them.
+                    var scheduleAt = DateTime.UtcNow;
+                    var pending = await db.MarketingCampaignMessages
+                        .Where(s => s.MarketingCampaignId == id && s.Status == MarketingCampaignMessageStatusEnum.Pending)
+                        .OrderBy(s => s.ScheduledSendAtUtc)
+                        .ToListAsync();
+                    foreach (var message in pending)
+                    {
+                        message.ScheduledSendAtUtc = scheduleAt;
+                        scheduleAt = scheduleAt.AddSeconds(Random.Shared.Next(campaign.DelayMinSeconds, campaign.DelayMaxSeconds + 1));
+                    }
+                }
+
                 await AddLog(id, clinicId, clinicUserId, action, notes);
                 await db.SaveChangesAsync();
                 return true;

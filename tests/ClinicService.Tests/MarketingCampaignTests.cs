@@ -183,6 +183,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         Assert.False(await campaigns.Pause(campaign.MarketingCampaignId, Clinic, User));
         await campaigns.ProcessDueMessagesAsync(CancellationToken.None);
         Assert.Empty(smm.State.Messages);
+        await f.Db.MarketingCampaignMessages.ExecuteUpdateAsync(m => m.SetProperty(x => x.ScheduledSendAtUtc, DateTime.UtcNow.AddMinutes(-1))); // a long pause
 
         Assert.True(await campaigns.Resume(campaign.MarketingCampaignId, Clinic, User));
         await campaigns.ProcessDueMessagesAsync(CancellationToken.None);
