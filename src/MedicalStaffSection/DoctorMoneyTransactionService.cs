@@ -129,6 +129,7 @@ namespace ClinicService.MedicalStaffSection
                 // transaction to another day.
                 if (!await dvt.CheckPermission(clinicUserId, clinicId, PartTypeEnum.DoctorIncome, PermissionTypeEnum.ChangeFinancialProcessDate))
                     model.TransactionDate = data.TransactionDate;
+                model.ClinicMoneyTransactionId = data.ClinicMoneyTransactionId;
 
 
                 // The ledger row is kept in step with the payout. It is updated in place when it
@@ -136,14 +137,15 @@ namespace ClinicService.MedicalStaffSection
                 // has no locker.
                 if (model.Out > 0 && model.ClinicLockerId != null)
                 {
-                    // The lookup is limited to this clinic and to DoctorExpense rows, so a
-                    // client-supplied id cannot change another clinic's ledger or another kind of
-                    // entry.
+                    // The id is the one stored on the doctor row, and the lookup is limited to
+                    // this clinic and to DoctorExpense rows, so no other clinic's ledger or other
+                    // kind of entry is changed.
                     var cm = await db.ClinicMoneyTransactions.FirstOrDefaultAsync(a => a.ClinicId == clinicId && a.ClinicMoneyTransactionId == model.ClinicMoneyTransactionId && (int)a.TransactionTypeId == (int)ClinicMoneyTransactionTypeEnum.DoctorExpense);
                     if (cm != null)
                     {
                         cm.In = 0;
                         cm.Out = model.Out;
+                        cm.TransactionDate = model.TransactionDate;
                         cm.ClinicLockerId = model.ClinicLockerId.Value;
                         cm.ModifiedId = clinicUserId;
                         cm.ModifiedDate = DateTime.UtcNow;

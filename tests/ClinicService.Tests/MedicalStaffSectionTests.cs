@@ -120,6 +120,11 @@ public class MedicalStaffSectionTests : IDisposable
         f.Seed(new DoctorMoneyTransaction { ClinicId = C, DoctorId = 1, ClinicBranchId = B, In = 120, TransactionDate = DateTime.UtcNow });
         var totals = Json(await money.Statistics(new DoctorMoneyTransactionSearchModel { DoctorId = 1 }, C, U));
         Assert.Equal((120, 300), (totals.GetProperty("TotalIn").GetInt32(), totals.GetProperty("TotalOut").GetInt32()));
+        f.Grant(PartTypeEnum.DoctorIncome, PermissionTypeEnum.ChangeFinancialProcessDate);
+        (paid.Out, paid.TransactionDate, paid.ClinicMoneyTransactionId) = (200, new DateTime(2026, 3, 1), null);
+        Assert.NotNull(await money.Edit(paid, C, U));
+        cash = f.Db.ClinicMoneyTransactions.Single();
+        Assert.Equal((200f, new DateTime(2026, 3, 1)), (cash.Out, cash.TransactionDate));
 
         paid.Out = 0;
         paid.In = 50;
