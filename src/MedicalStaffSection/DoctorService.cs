@@ -473,30 +473,33 @@ namespace ClinicService.MedicalStaffSection
                 // Specialities are synced to the submitted list. Missing ones are added here, and
                 // the query below removes any that are not in the list. An empty list therefore
                 // removes all of them.
-                foreach (var specialityId in model.DoctorMedicalSpecialityList)
+                if (model.DoctorMedicalSpecialityList != null)
                 {
-                    var existingSpeciality = await db.DoctorMedicalSpecialities
-                        .Where(s => s.MedicalSpeciality == specialityId && s.DoctorId == model.DoctorId)
-                        .FirstOrDefaultAsync();
-
-                    if (existingSpeciality == null)
+                    foreach (var specialityId in model.DoctorMedicalSpecialityList)
                     {
-                        await db.DoctorMedicalSpecialities.AddAsync(new DoctorMedicalSpeciality
+                        var existingSpeciality = await db.DoctorMedicalSpecialities
+                            .Where(s => s.MedicalSpeciality == specialityId && s.DoctorId == model.DoctorId)
+                            .FirstOrDefaultAsync();
+
+                        if (existingSpeciality == null)
                         {
-                            DoctorId = model.DoctorId.Value,
-                            MedicalSpeciality = specialityId,
-                        });
-                        await db.SaveChangesAsync();
+                            await db.DoctorMedicalSpecialities.AddAsync(new DoctorMedicalSpeciality
+                            {
+                                DoctorId = model.DoctorId.Value,
+                                MedicalSpeciality = specialityId,
+                            });
+                            await db.SaveChangesAsync();
+                        }
                     }
+
+                    // This runs after the additions have been saved, so it only picks up rows whose
+                    // speciality is no longer requested.
+                    var toRemove = await db.DoctorMedicalSpecialities
+                        .Where(s => s.DoctorId == model.DoctorId && !model.DoctorMedicalSpecialityList.Contains(s.MedicalSpeciality))
+                        .ToListAsync();
+
+                    db.DoctorMedicalSpecialities.RemoveRange(toRemove);
                 }
-
-                // This runs after the additions have been saved, so it only picks up rows whose
-                // speciality is no longer requested.
-                var toRemove = await db.DoctorMedicalSpecialities
-                    .Where(s => s.DoctorId == model.DoctorId && !model.DoctorMedicalSpecialityList.Contains(s.MedicalSpeciality))
-                    .ToListAsync();
-
-                db.DoctorMedicalSpecialities.RemoveRange(toRemove);
                 await db.SaveChangesAsync();
                 // The commit comes before the read-back, so the returned view reflects the
                 // committed state.

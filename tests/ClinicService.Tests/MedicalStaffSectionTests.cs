@@ -46,6 +46,8 @@ public class MedicalStaffSectionTests : IDisposable
         Assert.Equal([1, 2, 3], f.Db.Doctors.OrderBy(d => d.Code).Select(d => d.Code));
         Assert.Equal([3], ali.DoctorMedicalSpecialityList);
         Assert.Single(ali.DoctorOperationRatio!);
+        ali.DoctorMedicalSpecialityList = null!;
+        Assert.Equal([3], (await doctors.Edit(ali, C, U)).DoctorMedicalSpecialityList);
 
         ali.Name = "Dr Ali M";
         ali.DoctorOperationRatio_Delete = [ali.DoctorOperationRatio[0].DoctorOperationRatioId!.Value];
