@@ -273,10 +273,15 @@ public class OperationRecordCoreTests : IDisposable
         model.DeviceId = 1;
         model.DeviceLaserCount = 300;
 
-        await Records.Insert(model, C, U);
+        var saved = await Records.Insert(model, C, U);
         Assert.Equal(15, f.Db.OperationRecordConsumables.Single().Price);
         Assert.Equal(300, f.Db.DeviceLasers.Single().PlusesOut);
         Assert.True(f.Db.Drugs.Single().IsLock);
+
+        f.Seed(new HealthyPlusModel.DeviceSection.Device { DeviceId = 2, ClinicId = C, Name = "Alex", DeviceTypeId = (int)DeviceTypeEnum.Laser });
+        saved!.DeviceId = 2;
+        await Records.Edit(saved, C, U);
+        Assert.Equal(2, f.Db.DeviceLasers.AsNoTracking().Single().DeviceId);
     }
 
     [Fact]

@@ -76,6 +76,7 @@ namespace ClinicService.OperationRecordSection.Helper
                             {
                                 // Updates and removals are not saved in this method, so the
                                 // caller's save persists them.
+                                deviceLaser.DeviceId = device.DeviceId;
                                 deviceLaser.ModifiedId = clinicUserId;
                                 deviceLaser.ModifiedDate = DateTime.UtcNow;
                                 deviceLaser.PlusesOut = model.DeviceLaserCount.Value;
@@ -285,6 +286,10 @@ namespace ClinicService.OperationRecordSection.Helper
             else if ((transferConsuming.Consuming + prevConsuming) > transfer.TransferValue)
             {
                 throw new Exception("You have reached the maximum limit in Patient Bundle Item Transfer");
+            }
+            else
+            {
+                transfer.IsConsumed = false;
             }
 
             OperationRecordReceipt? receipt = await db.OperationRecordReceipts.FirstOrDefaultAsync(s => s.ClinicId == clinicId && s.OperationRecordId == model.OperationRecordId);
