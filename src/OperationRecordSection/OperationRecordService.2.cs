@@ -71,8 +71,9 @@ namespace ClinicService.OperationRecordSection
                             Count = consuming.BundleItem.Count,
                             Price = consuming.BundleItem.Price,
                             Consumed = itemConsumed > 0d ? itemConsumed : consuming.Consuming,
-                            Remaining =
-                                (pb.PatientBundleItemTransfer ?? new List<PatientBundleItemTransfer>())
+                            Remaining = consuming.BundleItem.Count
+                                - (itemConsumed > 0d ? itemConsumed : consuming.Consuming)
+                                - (pb.PatientBundleItemTransfer ?? new List<PatientBundleItemTransfer>())
                                 .Where(t => t.BundleItemId == consuming.BundleItemId)
                                 .Sum(t => t.TransferValue)
                         }

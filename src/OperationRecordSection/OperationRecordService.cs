@@ -297,6 +297,13 @@ namespace ClinicService.OperationRecordSection
                         .AsNoTracking()
                         .ToListAsync();
 
+                    // A no-tracking include can't load a bundle's usages back from one usage, so
+                    // they are read here, for the bundle info to count every record's usage.
+                    var bundleIds = records.Where(r => r.PatientBundleConsuming != null).Select(r => r.PatientBundleConsuming.PatientBundleId).ToList();
+                    var bundleUses = await db.PatientBundleConsumings.Where(c => bundleIds.Contains(c.PatientBundleId)).AsNoTracking().ToListAsync();
+                    foreach (var pb in records.Select(r => r.PatientBundleConsuming?.PatientBundle).Where(pb => pb != null))
+                         pb.PatientBundleConsuming = bundleUses.Where(c => c.PatientBundleId == pb.PatientBundleId).ToList();
+
                     // Creator and modifier names and times are returned only to users with
                     // SeeUserAndTime; everyone else gets null UserDetails.
                     var showUser = await _clinicUserSer.CheckPermission(clinicUserId, clinicId, PartTypeEnum.OperationRecord, PermissionTypeEnum.SeeUserAndTime);

@@ -343,6 +343,10 @@ public class OperationRecordCoreTests : IDisposable
         Assert.Empty(f.Db.OperationRecords);
         Assert.NotNull(await Records.Insert(Taking(1, 1), C, U));
         Assert.NotNull(await Records.Insert(Taking(2, 1, transfer: true), C, U));
+        Assert.NotNull(await Records.Insert(Taking(1, 1), C, U));
+        var used = JsonSerializer.SerializeToElement((await Records.Search(new OperationRecordSearchModel(), C, U)).Data).EnumerateArray()
+            .Select(d => d.GetProperty("BundleInfo")).First(b => b.GetProperty("Type").GetString() == "Bundle").GetProperty("UsedBundleItem");
+        Assert.Equal((2d, 0d), (used.GetProperty("Consumed").GetDouble(), used.GetProperty("Remaining").GetDouble())); // 3 - 2 used - 1 transferred
     }
 
     [Fact]

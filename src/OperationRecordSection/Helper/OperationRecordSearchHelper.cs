@@ -99,6 +99,7 @@ namespace ClinicService.OperationRecordSection.Helper
                 #region Bundle
                 .Include(s => s.PatientBundleConsuming).ThenInclude(c => c.PatientBundle).ThenInclude(b => b.PatientBundlePatientPackage)
                 .Include(s => s.PatientBundleConsuming).ThenInclude(c => c.PatientBundle).ThenInclude(b => b.ReturnedPatientBundle)
+                .Include(s => s.PatientBundleConsuming).ThenInclude(c => c.PatientBundle).ThenInclude(b => b.PatientBundleItemTransfer)
 
                 .Include(s => s.PatientBundleConsuming).ThenInclude(c => c.BundleItem).ThenInclude(i => i.Operation)
 
