@@ -60,12 +60,12 @@ public partial class OperationRecordService : BaseBusinessService<OperationRecor
                     .Where(r => r.PatientMoneyTransactionId != null && r.PatientMoneyPackageId == null && r.PatientBundleId == null && r.PatientBundleItemTransferId == null)
                     .Sum(r => r.Paid);
                 // Cancelling drops the whole price, so every cash or card payment becomes
-                // refundable. Otherwise the price is due minus what bundles or packages covered,
-                // since those deductions are reversed below.
-                float newDue = model.CancelProcedure ? 0 : normalPrice - deductedFromBundle;
+                // refundable. Otherwise the full price is due, since what bundles or packages
+                // covered is reversed below.
+                float newDue = model.CancelProcedure ? 0 : normalPrice;
                 if (newDue < 0) newDue = 0;
                 // refundToBalance and owed are never both positive; e.g. price 500, bundle 200,
-                // cash 400 gives newDue 300, refund 100, owed 0.
+                // cash 400 gives newDue 500, refund 0, owed 100.
                 float refundToBalance = cashVisaPaid > newDue ? cashVisaPaid - newDue : 0;
                 float owed = newDue > cashVisaPaid ? newDue - cashVisaPaid : 0;
 

@@ -395,6 +395,15 @@ public class OperationRecordCoreTests : IDisposable
         Assert.Equal(150, await returns.GetMaxReturnableAmountByReceipt(receiptId, C));
         Assert.False(f.Db.OperationRecords.Single().IsPaid);
 
+        // Kept, a bundle's share goes back to the bundle: the whole price of 2 x 100 is due again, no cash comes back.
+        f.Db.Operations.Single().Cost = 100;
+        f.Seed(new Bundle { BundleId = 1, ClinicId = C, Name = "Sessions", TotalPrice = 400 },
+            new PatientBundle { PatientBundleId = 1, ClinicId = C, BundleId = 1, PatientId = 1, ClinicBranchId = 1, PurchaseDate = DateTime.UtcNow },
+            new OperationRecordReceipt { ClinicId = C, CreatedId = U, OperationRecordId = id, PatientBundleId = 1, Paid = 200 });
+        var kept = await Records.RefundFullProcedure(new RefundFullProcedureModel
+        { OperationRecordId = id, ClinicBranchId = 1, ClinicLockerId = ClinicFixture.LockerId, TransactionDate = DateTime.UtcNow }, C, U);
+        Assert.Equal((200f, 0f, 50f), (kept.NewDueAfterBundle, kept.RefundToBalance, kept.OwedByPatient));
+
         var refund = await Records.RefundFullProcedure(new RefundFullProcedureModel
         { OperationRecordId = id, CancelProcedure = true, ClinicBranchId = 1, ClinicLockerId = ClinicFixture.LockerId, TransactionDate = DateTime.UtcNow }, C, U);
         Assert.Equal(150, refund.RefundToBalance);
