@@ -132,7 +132,7 @@ namespace ClinicService.OperationRecordSection
                         } : null,
                         ClinicBranch = s.PatientMoneyPackage.ClinicBranch.Name
                     }).ToList() : null,
-                    BundleTransfer = r.PatientBundle != null ? r.PatientBundle.PatientBundleItemTransfer.Select(s => new
+                    BundleTransfer = r.PatientBundle != null || r.PatientBundleItemTransfer != null ? db.PatientBundleItemTransfers.Where(t => t.PatientBundleId == r.PatientBundleId || t.PatientBundleItemTransferId == r.PatientBundleItemTransferId).Select(s => new
                     {
                         PatientBundleItemTransferId = s.PatientBundleItemTransferId,
                         PatientBundleId = s.PatientBundleId,
