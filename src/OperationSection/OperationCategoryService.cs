@@ -33,10 +33,10 @@ namespace ClinicService.OperationSection
                     // Collects every descendant id of the category being edited, so a cycle
                     // through any depth is caught, not just direct children.
                     var operationIds = await GetAllChildren(entity.OperationCategoryId);
-                    if (operationIds.Contains(model.ParentId.Value))
+                    if (model.ParentId.Value == entity.OperationCategoryId || operationIds.Contains(model.ParentId.Value))
                     {
-                        // Setting the parent to a descendant would make the tree circular; the
-                        // catch below logs this and returns null instead of throwing.
+                        // Setting the parent to the category itself or a descendant would make the
+                        // tree circular; the catch below logs this and returns null instead of throwing.
                         throw new Exception("A father cannot be one of the children.");
                     }
                 }

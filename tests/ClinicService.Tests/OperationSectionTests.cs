@@ -112,6 +112,8 @@ public class OperationSectionTests : IDisposable
         Assert.Equal([child.OperationCategoryId!.Value, grandchild!.OperationCategoryId!.Value], (await categories.GetAllChildren([root.OperationCategoryId!.Value])).Order());
         root.ParentId = grandchild.OperationCategoryId;
         Assert.Null(await categories.Edit(root, C, U));
+        root.ParentId = root.OperationCategoryId;
+        Assert.Null(await categories.Edit(root, C, U));
         grandchild.Name = "Implantology";
         Assert.Equal("Implantology", (await categories.Edit(grandchild, C, U))!.Name);
         Assert.True(await categories.Delete(grandchild.OperationCategoryId.Value, C, U));
