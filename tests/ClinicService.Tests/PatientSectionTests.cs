@@ -505,7 +505,11 @@ public class PatientSectionTests : IDisposable
         Assert.True(f.Db.PatientBundles.Single().IsLock);
         Assert.Single(Json(await payments.GetByPatientBundelId(1, C, U)).EnumerateArray());
         Assert.Null(await payments.Insert(BundlePay(1001), C, U));
+        Assert.Null(await payments.Insert(BundlePay(501), C, U));
+        Assert.Null(await payments.Insert(new PatientBundlePaymentViewModel { PatientBundleId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 50, VisaLockerId = L }, C, U));
 
+        paid.PayCash = 900;
+        Assert.Null(await payments.Edit(paid, C, U));
         paid.PayCash = 100;
         Assert.NotNull(await payments.Edit(paid, C, U));
         Assert.Equal([(200f, 0f, ClinicMoneyTransactionTypeEnum.Bundle), (100f, 0f, ClinicMoneyTransactionTypeEnum.Bundle)], CashBook());
@@ -538,7 +542,7 @@ public class PatientSectionTests : IDisposable
     public async Task ReturnPaysOutWhatThePreviewOffersAndNoMoreCancelsTheBundleAndDeletingTakesItBack()
     {
         SeedBundle(usedSessions: 2);
-        await f.Get<IPatientBundlePaymentService>().Insert(BundlePay(600), C, U);
+        var payment = (await f.Get<IPatientBundlePaymentService>().Insert(BundlePay(600), C, U))!;
         var returns = f.Get<IReturnedPatientBundleService>();
         ReturnedPatientBundleViewModel Return(float cash) => new()
             { PatientBundleId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = cash, CashLockerId = L };
@@ -550,6 +554,8 @@ public class PatientSectionTests : IDisposable
         Assert.Equal((0f, 360f, ClinicMoneyTransactionTypeEnum.PatientBundle), CashBook()[1]);
         Assert.Equal(PatientBundleStatusEnum.Consumed, f.Db.PatientBundles.Single().PatientBundleStatus);
         Assert.Null(await f.Get<IPatientBundlePaymentService>().Insert(BundlePay(100), C, U));
+        payment.PayCash = 500;
+        Assert.Null(await f.Get<IPatientBundlePaymentService>().Edit(payment, C, U));
 
         returned.PayCash = 300;
         Assert.NotNull(await returns.Edit(returned, C, U));

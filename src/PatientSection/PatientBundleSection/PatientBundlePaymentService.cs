@@ -172,12 +172,19 @@ public class PatientBundlePaymentService : BaseBusinessService<PatientBundlePaym
             // allowed.
             float TotalPaid = await db.PatientBundlePatientPackages
                 .Where(s => s.PatientBundleId == Bundle.PatientBundleId).SumAsync(s => s.Paid);
+            var PaymentsPaid = await db.PatientBundlePayments
+                .Where(s => s.PatientBundleId == Bundle.PatientBundleId && s.ClinicId == clinicId).SumAsync(s => s.PayCash + s.PayVisa);
 
-            var Remaining = Bundle.TotalPrice - model.PayCash - model.PayVisa - TotalPaid;
+            var Remaining = Bundle.TotalPrice - model.PayCash - model.PayVisa - TotalPaid - PaymentsPaid;
 
             if (Remaining < 0)
             {
                 throw new Exception("money more than price");
+            }
+
+            if ((model.PayVisa > 0 && model.VisaLockerId == null) || (model.PayCash > 0 && model.CashLockerId == null))
+            {
+                throw new Exception("Amount given without a locker");
             }
 
             // A locker with a zero amount books nothing. Only a positive amount paired with a
@@ -256,6 +263,25 @@ public class PatientBundlePaymentService : BaseBusinessService<PatientBundlePaym
             if (!await db.PatientBundles.AnyAsync(b => b.PatientBundleId == model.PatientBundleId && b.ClinicId == clinicId))
             {
                 throw new Exception("Package Offer Not Found");
+            }
+
+            if (await db.ReturnedPatientBundles.AnyAsync(r => r.ClinicId == clinicId && r.PatientBundleId == model.PatientBundleId))
+            {
+                throw new Exception("Cannot edit payments of a refunded/settled bundle");
+            }
+
+            var storedPayment = await db.PatientBundlePayments.AsNoTracking().FirstOrDefaultAsync(x => x.PatientBundlePaymentId == model.PatientBundlePaymentId && x.ClinicId == clinicId) ?? throw new Exception("PatientBundlePayment Not Found");
+            model.CashClinicMoneyTransactionId = storedPayment.CashClinicMoneyTransactionId;
+            model.VisaClinicMoneyTransactionId = storedPayment.VisaClinicMoneyTransactionId;
+
+            var BundlePrice = await db.PatientBundles.Where(b => b.PatientBundleId == model.PatientBundleId && b.ClinicId == clinicId).Select(b => b.TotalPrice).FirstAsync();
+            float PackagesPaid = await db.PatientBundlePatientPackages
+                .Where(s => s.PatientBundleId == model.PatientBundleId).SumAsync(s => s.Paid);
+            var OtherPaymentsPaid = await db.PatientBundlePayments
+                .Where(s => s.PatientBundleId == model.PatientBundleId && s.ClinicId == clinicId && s.PatientBundlePaymentId != model.PatientBundlePaymentId).SumAsync(s => s.PayCash + s.PayVisa);
+            if (BundlePrice - model.PayCash - model.PayVisa - PackagesPaid - OtherPaymentsPaid < 0)
+            {
+                throw new Exception("money more than price");
             }
 
             // An existing row is reused only when it matches this clinic, the stored id and the
