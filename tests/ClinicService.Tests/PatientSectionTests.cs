@@ -560,6 +560,11 @@ public class PatientSectionTests : IDisposable
         returned.PayCash = 300;
         Assert.NotNull(await returns.Edit(returned, C, U));
         Assert.Equal((0f, 300f, ClinicMoneyTransactionTypeEnum.PatientBundle), CashBook()[1]);
+        // A request without the drawer ids still updates the refund's own; the cash side can drop to 0.
+        returned.CashClinicMoneyTransactionId = null;
+        (returned.PayCash, returned.PayVisa, returned.VisaLockerId) = (0, 200, L);
+        Assert.NotNull(await returns.Edit(returned, C, U));
+        Assert.Equal([(0f, 0f, ClinicMoneyTransactionTypeEnum.PatientBundle), (0f, 200f, ClinicMoneyTransactionTypeEnum.PatientBundle)], CashBook()[1..]);
         Assert.True(await returns.Delete(returned.ReturnedPatientBundleId!.Value, C, U));
         Assert.Equal([(600f, 0f, ClinicMoneyTransactionTypeEnum.Bundle)], CashBook());
     }

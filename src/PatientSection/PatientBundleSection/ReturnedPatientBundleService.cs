@@ -58,8 +58,9 @@ namespace ClinicService.PatientSection.PatientBundleSection
 
         public override async Task<ReturnedPatientBundleViewModel?> Insert(ReturnedPatientBundleViewModel model, int clinicId, string clinicUserId)
         {
-            // A refund needs at least one drawer and a non-zero amount, or nothing is saved.
-            if ((model.VisaLockerId == null && model.CashLockerId == null) || (model.PayVisa == 0 && model.PayCash == 0)) return null;
+            // A refund needs at least one drawer, a non-zero amount and no negative part, or
+            // nothing is saved.
+            if ((model.VisaLockerId == null && model.CashLockerId == null) || (model.PayVisa == 0 && model.PayCash == 0) || model.PayCash < 0 || model.PayVisa < 0) return null;
 
             // Drawer transactions, the refund row and the bundle lock are committed together. Any
             // exception rolls back all of them.
@@ -144,7 +145,7 @@ namespace ClinicService.PatientSection.PatientBundleSection
         public override async Task<ReturnedPatientBundleViewModel?> Edit(ReturnedPatientBundleViewModel model, int clinicId, string clinicUserId)
         {
             // Edits need the refund id as well as the same drawer and amount rules as insert.
-            if (model.ReturnedPatientBundleId == null || (model.VisaLockerId == null && model.CashLockerId == null) || (model.PayVisa == 0 && model.PayCash == 0)) return null;
+            if (model.ReturnedPatientBundleId == null || (model.VisaLockerId == null && model.CashLockerId == null) || (model.PayVisa == 0 && model.PayCash == 0) || model.PayCash < 0 || model.PayVisa < 0) return null;
 
             var transaction = db.Database.BeginTransaction();
 
@@ -162,14 +163,14 @@ namespace ClinicService.PatientSection.PatientBundleSection
                 if (model.VisaLockerId != null)
                     await CheckClinicUserClinicLocker(model.VisaLockerId.Value, clinicUserId);
 
-                var bundle = await LoadPatientBundle(model.PatientBundleId, clinicId) ?? throw new Exception("Patient Bundle Not Found");
-                model.Money = model.PayCash + model.PayVisa;
-                CheckBalance(bundle, model);
-
                 // The stored record, not the incoming model, is checked against the edit
                 // permission rules.
                 var data = await GetById(model.ReturnedPatientBundleId.Value, clinicId) ?? throw new Exception("Returned Patient Bundle not found");
                 if (!await EditPermissionRegistry.CanEditEntityAsync(clinicUserService, clinicUserId, clinicId, data)) return null;
+
+                var bundle = await LoadPatientBundle(data.PatientBundleId, clinicId) ?? throw new Exception("Patient Bundle Not Found");
+                model.Money = model.PayCash + model.PayVisa;
+                CheckBalance(bundle, model);
 
                 // Without edit permission the original transaction date is kept.
                 if (!await clinicUserService.CheckPermission(clinicUserId, clinicId, PartTypeEnum.PatientBundle, PermissionTypeEnum.Edit))
@@ -187,13 +188,13 @@ namespace ClinicService.PatientSection.PatientBundleSection
                 data.TransactionDate = model.TransactionDate;
                 await db.SaveChangesAsync();
 
-                // The existing drawer transaction is found by the id sent in the model. It must
+                // The existing drawer transaction is found by the id stored on the refund. It must
                 // belong to this clinic and the bundle's branch and be of the bundle type, and it
                 // is overwritten in place.
                 var cashMoneyTransaction = await db.ClinicMoneyTransactions
                     .FirstOrDefaultAsync(a => a.ClinicId == clinicId &&
                         a.ClinicBranchId == bundle.ClinicBranchId &&
-                        a.ClinicMoneyTransactionId == model.CashClinicMoneyTransactionId &&
+                        a.ClinicMoneyTransactionId == data.CashClinicMoneyTransactionId &&
                         a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.PatientBundle);
                 if (cashMoneyTransaction != null)
                 {
@@ -201,7 +202,7 @@ namespace ClinicService.PatientSection.PatientBundleSection
                     cashMoneyTransaction.ModifiedDate = DateTime.UtcNow;
                     cashMoneyTransaction.In = 0;
                     cashMoneyTransaction.Out = model.PayCash;
-                    cashMoneyTransaction.ClinicLockerId = model.CashLockerId.Value;
+                    cashMoneyTransaction.ClinicLockerId = model.CashLockerId ?? cashMoneyTransaction.ClinicLockerId;
                     cashMoneyTransaction.TransactionDate = model.TransactionDate;
                     cashMoneyTransaction.ModifiedByType = UserTypeEnum.ClinicUser;
                     await db.SaveChangesAsync();
@@ -215,7 +216,7 @@ namespace ClinicService.PatientSection.PatientBundleSection
                 var visaMoneyTransaction = await db.ClinicMoneyTransactions
                     .FirstOrDefaultAsync(a => a.ClinicId == clinicId &&
                         a.ClinicBranchId == bundle.ClinicBranchId &&
-                        a.ClinicMoneyTransactionId == model.VisaClinicMoneyTransactionId &&
+                        a.ClinicMoneyTransactionId == data.VisaClinicMoneyTransactionId &&
                         a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.PatientBundle);
                 if (visaMoneyTransaction != null)
                 {
@@ -223,7 +224,7 @@ namespace ClinicService.PatientSection.PatientBundleSection
                     visaMoneyTransaction.ModifiedDate = DateTime.UtcNow;
                     visaMoneyTransaction.In = 0;
                     visaMoneyTransaction.Out = model.PayVisa;
-                    visaMoneyTransaction.ClinicLockerId = model.VisaLockerId.Value;
+                    visaMoneyTransaction.ClinicLockerId = model.VisaLockerId ?? visaMoneyTransaction.ClinicLockerId;
                     visaMoneyTransaction.TransactionDate = model.TransactionDate;
                     visaMoneyTransaction.ModifiedByType = UserTypeEnum.ClinicUser;
                     await db.SaveChangesAsync();
