@@ -506,12 +506,20 @@ public class StockTransactionSectionTests : IDisposable
         await f.Db.SaveChangesAsync();
         var sale = Json(await f.Get<ISalesBillService>().Insert(Sale(2), Clinic, User));
         var returns = f.Get<IReturnedSalesBillService>();
-        var added = Json(await returns.Insert(new ReturnedSalesBillViewModel
+        var model = new ReturnedSalesBillViewModel
         {
             SalesBillId = Id(sale, "SalesBillId"), ReleaseDate = Today,
             ReturnedSalesBillItem = [new() { SalesBillItemId = Id(sale.GetProperty("SalesBillItem")[0], "SalesBillItemId"), Count = 1, ItemPrice = 50 }]
-        }, Clinic, User)).GetProperty("returned");
+        };
+        var added = Json(await returns.Insert(model, Clinic, User)).GetProperty("returned");
         Assert.Equal(50f, f.Db.CompanyMoneyTransactions.Single(t => t.ReturnedSalesBillId != null).Out);
+
+        model.ReturnedSalesBillId = Id(added, "ReturnedSalesBillId");
+        model.Code = Id(added, "Code");
+        model.ReturnedSalesBillItem[0].ReturnedSalesBillItemId = Id(added.GetProperty("ReturnedSalesBillItem")[0], "ReturnedSalesBillItemId");
+        model.ReturnedSalesBillItem[0].Count = 2;
+        Assert.NotNull(await returns.Edit(model, Clinic, User));
+        Assert.Equal(100f, f.Db.CompanyMoneyTransactions.Single(t => t.ReturnedSalesBillId != null).Out);
 
         Assert.True(await returns.Delete(Id(added, "ReturnedSalesBillId"), Clinic, User));
         Assert.DoesNotContain(f.Db.CompanyMoneyTransactions, t => t.ReturnedSalesBillId != null);

@@ -135,15 +135,20 @@ namespace ClinicService.PatientSection.Lookup
             if (returnedBill.Total <= 0)
                 return;
 
-            // Returns are posted once only. A second sync for the same returned bill finds this
-            // row and leaves it unchanged, so a later edit to the return total is not reflected
-            // here.
+            // A second sync for the same returned bill updates its row in place, as the
+            // sales-bill sync does, so a later edit to the return total is reflected here.
             var existing = await _db.CompanyMoneyTransactions
                 .FirstOrDefaultAsync(t => t.ClinicId == clinicId && t.ReturnedSalesBillId == returnedBill.ReturnedSalesBillId);
 
-            // There is no update branch, unlike the sales-bill sync.
             if (existing != null)
+            {
+                existing.Out = returnedBill.Total;
+                existing.TransactionDate = returnedBill.ReleaseDate;
+                existing.ModifiedDate = DateTime.UtcNow;
+                existing.ModifiedId = clinicUserId;
+                await _db.SaveChangesAsync();
                 return;
+            }
 
             var row = new CompanyMoneyTransaction
             {

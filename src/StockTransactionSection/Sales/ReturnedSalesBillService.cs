@@ -290,6 +290,7 @@ namespace ClinicService.StockTransactionSection.Sales
 				}).Sum();
 				
 					await db.SaveChangesAsync();
+				await dsm.SyncFromReturnedSalesBillAsync(data, clinicId, clinicUserId);
 				await transaction.CommitAsync();
 
 				return await GetById(data.ReturnedSalesBillId, clinicId, clinicUserId);
