@@ -425,6 +425,15 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Equal((rows.Sum(r => r.TotalSales), 2), (total.TotalSales, rows.Count));
         var line = Assert.Single(await bills.GetReportItemLines(first, Clinic, User));
         Assert.Equal((2f, 80f, 40f, 40f), (line.NetCount, line.LineSales, line.LineCost, line.LineNet));
+
+        // A day's package credit of 40 is shared by the patient's bills with and without a doctor.
+        f.Seed(new Operation { OperationId = 1, ClinicId = Clinic, Code = 1, Name = "Laser" }, new OperationRecord { ClinicId = Clinic, CreatedId = User, Code = 1, PatientId = 1,
+            OperationId = 1, ClinicBranchId = Branch, Doctor = new Doctor { DoctorId = 5, ClinicId = Clinic }, OperationDate = Today,
+            OperationRecordConsumable = [new() { ClinicId = Clinic, CreatedId = User, Price = 40 }], OperationRecordReceipt = [new() { ClinicId = Clinic, CreatedId = User,
+                Paid = 40, PatientMoneyPackage = new() { ClinicId = Clinic, CreatedId = User, PatientId = 1, ClinicBranchId = Branch } }] });
+        List<SalesBillReportModel> unpaid = [new() { PatientId = 1, ReleaseDate = Today, DoctorId = 5, TotalSales = 50 }, new() { PatientId = 1, ReleaseDate = Today, TotalSales = 50 }];
+        await ((SalesBillService)bills).GetDoneReceiptsForClinicReportAsync(Clinic, unpaid);
+        Assert.Equal(40f, unpaid.Sum(r => r.TotalPaid));
     }
 
     [Fact] // STK-6

@@ -43,7 +43,7 @@ namespace ClinicService.StockTransactionSection.Sales {
                 .GroupBy(o => (o.PatientId, o.Date, (int?)o.DoctorId))
                 .ToDictionary(g => g.Key, g => Math.Min(g.Sum(x => x.PackagePaid), g.Sum(x => x.ConsumablesTotal)));
             // Same cap for bills with no doctor, pooled over every doctor that patient saw that
-            // day; the two pools are drawn down independently of each other.
+            // day; bills with a doctor are also capped by and draw down this pool.
             var byPatientDate = groups
                 .GroupBy(o => (o.PatientId, o.Date))
                 .ToDictionary(g => g.Key, g => Math.Min(g.Sum(x => x.PackagePaid), g.Sum(x => x.ConsumablesTotal)));
@@ -58,6 +58,8 @@ namespace ClinicService.StockTransactionSection.Sales {
                 if (report.DoctorId != null) {
                     var key = (report.PatientId, report.ReleaseDate.Date, report.DoctorId);
                     remainingBySpecific.TryGetValue(key, out available);
+                    remainingByGeneral.TryGetValue((report.PatientId, report.ReleaseDate.Date), out var pooled);
+                    available = Math.Min(available, pooled);
                 } else {
                     remainingByGeneral.TryGetValue((report.PatientId, report.ReleaseDate.Date), out available);
                 }
@@ -70,7 +72,8 @@ namespace ClinicService.StockTransactionSection.Sales {
                 report.TotalPaid += apply;
                 if (report.DoctorId != null) {
                     var key = (report.PatientId, report.ReleaseDate.Date, report.DoctorId);
-                    remainingBySpecific[key] = available - apply;
+                    remainingBySpecific[key] -= apply;
+                    remainingByGeneral[(report.PatientId, report.ReleaseDate.Date)] -= apply;
                 } else {
                     var key = (report.PatientId, report.ReleaseDate.Date);
                     remainingByGeneral[key] = available - apply;
