@@ -65,6 +65,9 @@ namespace ClinicService.StockTransactionSection.Sales
             DateTime fromDate = model.FromDate;
             DateTime toDate = model.ToDate;
             string keyWord = model.Keyword;
+            // The keyword is matched against product name, batch number, bill number or quantity.
+            // It is lowercased and stripped of whitespace, while only name and batch are lowercased.
+            string keyWord2 = keyWord?.ToLower().RemoveWhiteSpaces();
             int clinicId = model.ClinicId;
             string clinicUserId = model.ClinicUserId;
             int? doctorId = model.DoctorId;
@@ -85,7 +88,10 @@ namespace ClinicService.StockTransactionSection.Sales
                                                          bill.IsGleanOrder != true &&
                                                          bill.BillDate.Date >= fromDate.Date &&
                                                          bill.BillDate.Date <= toDate.Date &&
-                                                         (keyWord == null || (client(item, stock, bill, keyWord))) &&
+                                                         (keyWord == null || stock.ProductName.ToLower().Contains(keyWord2)
+                                                             || stock.BatchNo.ToLower().Contains(keyWord2)
+                                                             || bill.BillNo.ToString().Contains(keyWord2)
+                                                             || item.Qty.ToString().Contains(keyWord2)) &&
                                                          (doctorId == null || bill.DoctorId == doctorId)
                                   select new SalesBillItemLineReportModel
                                   {
@@ -114,19 +120,6 @@ namespace ClinicService.StockTransactionSection.Sales
                                   }).OrderBy(x => x.Created).ToListAsync();
 
             return itemList;
-
-            // Matches the keyword against product name, batch number, bill number or quantity. The
-            // keyword is lowercased and stripped of whitespace, while only name and batch are
-            // lowercased.
-            static bool client(SalesBillItem item, StockTable? stock, SalesBill bill, string KeyWord)
-            {
-                string keyword2 = KeyWord.ToLower().RemoveWhiteSpaces();
-                return stock.ProductName.ToLower().Contains(keyword2)
-                        || stock.BatchNo.ToLower().Contains(keyword2)
-                        || bill.BillNo.ToString().Contains(keyword2)
-                        || (item.Qty).ToString().Contains(keyword2);
-            }
-
         }
     }
 }
