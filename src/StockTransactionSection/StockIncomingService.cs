@@ -67,6 +67,10 @@ namespace ClinicService.StockTransactionSection
                                          }),
                     StockIncomingItem_Delete = new List<object>()
                 }).FirstOrDefaultAsync();
+                if (type is not null)
+                {
+                    await CheckClinicUserClinicStock(type.ClinicStockId, clinicUserId);
+                }
                 // Returns null when no receipt matches this id and clinic, and also when loading
                 // fails.
                 return type is not null ? type as object : null;
@@ -146,6 +150,12 @@ namespace ClinicService.StockTransactionSection
             try
             {
                 await CheckClinicUserClinicStock(model.ClinicStockId, clinicUserId);
+
+                var current = await db.StockIncomings.AsNoTracking().FirstOrDefaultAsync(s => s.ClinicId == clinicId && s.StockIncomingId == model.StockIncomingId);
+                if (current != null)
+                {
+                    await CheckClinicUserClinicStock(current.ClinicStockId, clinicUserId);
+                }
 
                 //edit basic fields
                 skipedProperty.AddRange(new[] { "StockIncomingItem", "StockIncomingItem_Delete" });
@@ -245,6 +255,8 @@ namespace ClinicService.StockTransactionSection
                 {
                     return false;
                 }
+
+                await CheckClinicUserClinicStock(data.ClinicStockId, clinicUserId);
 
                 // Items are removed in the same save as their receipt, so the delete does not
                 // depend on any cascade rule in the database.

@@ -22,6 +22,7 @@ using HealthyPlusModel.StockTransactionSection;
 using HealthyPlusModel.StockTransactionSection.Invoice;
 using HealthyPlusModel.StockTransactionSection.Sales;
 using HealthyPlusModel.SupplierSection;
+using Microsoft.EntityFrameworkCore;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
@@ -168,6 +169,15 @@ public class StockTransactionSectionTests : IDisposable
 
         Assert.True(await receipts.Delete(model.StockIncomingId.Value, Clinic, User));
         Assert.Empty(f.Db.StockIncomingItems);
+
+        // A receipt of a store the user may not use can't be read, edited or deleted by its id.
+        f.Seed(new ClinicStock { ClinicStockId = 3, ClinicId = Clinic, ClinicBranchId = Branch, Name = "Not theirs" });
+        Receive(3, 1);
+        model.StockIncomingId = f.Db.StockIncomings.Single().StockIncomingId;
+        Assert.Null(await receipts.GetById(model.StockIncomingId.Value, Clinic, User));
+        Assert.Null(await receipts.Edit(model, Clinic, User));
+        Assert.False(await receipts.Delete(model.StockIncomingId.Value, Clinic, User));
+        Assert.Equal(3, f.Db.StockIncomings.AsNoTracking().Single().ClinicStockId);
     }
 
     [Fact] // STK-10
