@@ -39,8 +39,18 @@ namespace ClinicService.StockTransactionSection
                             int clinicId, string clinicUserId,string lang)
         {
 
-            // The export queries with the model exactly as passed. Unlike ActualStockDrug, it does
-            // not first fill the store list or widen the dates to whole days.
+            // The export fills or checks the store list and widens the dates to whole days, as
+            // ActualStockDrug does.
+            if (model.ClinicStockList == null || model.ClinicStockList.Count == 0)
+            {
+                model.ClinicStockList = await GetClinicUserStocks(clinicUserId);
+            }
+            else
+            {
+                await CheckClinicUserClinicStock(model.ClinicStockList, clinicUserId);
+            }
+            model.DateFrom = DateTimeHelper.ChangeTime(model.DateFrom, 0, 0, 0, 0);
+            model.DateTo = DateTimeHelper.ChangeTime(model.DateTo, 23, 59, 59, 0);
             List<StockTransactionActualViewModel> all = await _serviceHelper.AllActualStock(model, clinicId);
             // A null list from the helper means no file is produced, and the caller gets null
             // rather than a path.
@@ -63,8 +73,18 @@ namespace ClinicService.StockTransactionSection
         public async Task<string> ExportStockTransactionLog(StockTransactionReportSearchModel model,
             int clinicId, string clinicUserId, string lang)
         {
-            // The log export passes the model to the helper unchanged. Store filling and day
-            // widening happen only in StockTransactionLogFun.
+            // The log export fills or checks the store list and widens the dates to whole days,
+            // as StockTransactionLogFun does.
+            if (model.ClinicStockList == null || model.ClinicStockList.Count == 0)
+            {
+                model.ClinicStockList = await GetClinicUserStocks(clinicUserId);
+            }
+            else
+            {
+                await CheckClinicUserClinicStock(model.ClinicStockList, clinicUserId);
+            }
+            model.DateFrom = DateTimeHelper.ChangeTime(model.DateFrom, 0, 0, 0, 0);
+            model.DateTo = DateTimeHelper.ChangeTime(model.DateTo, 23, 59, 59, 0);
             List<StockTransactionLogViewModel> all = await _serviceHelper.AllTransactionLog(model, clinicId);
             try
             {

@@ -320,6 +320,12 @@ public class StockTransactionSectionTests : IDisposable
         string[] types = ["تحويل من مخزن", "صادر مخزن", "فاتورة مشتريات", "مرتجع فاتورة مشتريات", "وارد مخزن"];
         Assert.Equal(types.Order(StringComparer.Ordinal), Enumerable.Range(3, 5).Select(r => sheet.Cell(r, 1).GetString()).Order(StringComparer.Ordinal));
         Assert.True(sheet.Cell(8, 1).IsEmpty());
+
+        // The export takes the end date as a whole day, as the screen does, and only the user's stores.
+        f.Seed(new StockOutcoming { ClinicId = Clinic, CreatedId = User, ClinicStockId = Stock, OutcomingDate = Today.AddHours(10), StockOutcomingItem = [new() { ClinicId = Clinic, DrugId = 1, DrugUnitId = Strip, Count = 1 }] });
+        using var later = new XLWorkbook(await reports.ExportStockTransactionLog(new() { ClinicStockList = [Stock], DateTo = Today }, Clinic, User, "ar"));
+        Assert.False(later.Worksheet(1).Cell(8, 1).IsEmpty());
+        await Assert.ThrowsAnyAsync<Exception>(() => reports.ExportStockTransactionLog(new() { ClinicStockList = [3] }, Clinic, User, "ar"));
     }
 
     [Fact] // STK-17
