@@ -253,9 +253,9 @@ namespace ClinicService.StockTransactionSection
                 {
                     foreach (int item in model.StockTransferItem_Delete)
                     {
-                        // Deletion is scoped by clinic only, not by transfer, and ids with no
+                        // Deletion is scoped by clinic and transfer, and ids with no
                         // matching row are skipped silently.
-                        StockTransferItem db_item = await db.StockTransferItems.FirstOrDefaultAsync(s => s.ClinicId == clinicId && s.StockTransferItemId == item);
+                        StockTransferItem db_item = await db.StockTransferItems.FirstOrDefaultAsync(s => s.ClinicId == clinicId && s.StockTransferId == model.StockTransferId && s.StockTransferItemId == item);
                         if (db_item is not null)
                             db.StockTransferItems.Remove(db_item);
                     }

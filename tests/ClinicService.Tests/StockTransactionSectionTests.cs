@@ -218,6 +218,13 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Equal(100f, Assert.Single(await Balances()).Quantity);
         Assert.Equal(1, (await transfers.Search(new StockTransferSearchModel { Take = 10 }, Clinic, User)).Total);
 
+        // An item id of another transfer in the delete list leaves that transfer whole.
+        f.Seed(new StockTransfer { StockTransferId = 9, ClinicId = Clinic, CreatedId = User, FromClinicStockId = 2, Type = TransferTypeEnum.ExternalRequest,
+            Status = TransferStatusEnum.Rejected, TransferDate = Today, StockTransferItem = [new() { StockTransferItemId = 9, ClinicId = Clinic, DrugId = 1, DrugUnitId = Box, Count = 1 }] });
+        model.StockTransferItem_Delete = [9];
+        Assert.NotNull(await transfers.Edit(model, Clinic, User));
+        Assert.Single(f.Db.StockTransferItems.AsNoTracking(), i => i.StockTransferId == 9);
+
         f.Db.ChangeTracker.Clear(); // Delete reads the transfer untracked, as a new request's context would hold it
         Assert.True(await transfers.Delete(model.StockTransferId.Value, Clinic, User));
         Assert.Equal(100f, Assert.Single(await Balances(), b => b.ClinicStockId == Stock).Quantity);
