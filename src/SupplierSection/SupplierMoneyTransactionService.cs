@@ -140,22 +140,24 @@ namespace ClinicService.SupplierSection
                     // never move a transaction in time.
                     model.TransactionDate = data.TransactionDate;
                 }
+                model.ClinicMoneyTransactionId = data.ClinicMoneyTransactionId;
 
                 if (model.Out > 0)
                 {
                     if (model.ClinicLockerId != null)
                     {
-                        // The drawer entry is looked up only when it matches the same clinic,
-                        // branch, id and supplier transaction type, so an id from another branch
-                        // or type is not touched and a new entry is created instead.
-                        var cmt = await db.ClinicMoneyTransactions.Where(a => a.ClinicId == clinicId && a.ClinicBranchId == model.ClinicBranchId && a.ClinicMoneyTransactionId == model.ClinicMoneyTransactionId && a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.SupplierMoneyTransaction).FirstOrDefaultAsync();
+                        // The drawer entry is looked up by the clinic, the stored id and the
+                        // supplier transaction type; only when none matches is a new entry created.
+                        var cmt = await db.ClinicMoneyTransactions.Where(a => a.ClinicId == clinicId && a.ClinicMoneyTransactionId == data.ClinicMoneyTransactionId && a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.SupplierMoneyTransaction).FirstOrDefaultAsync();
                         if (cmt != null)
                         {
                             // Supplier payments only draw money out of the drawer, so In is reset
                             // to zero on every edit.
                             cmt.In = 0;
                             cmt.Out = model.Out;
+                            cmt.TransactionDate = model.TransactionDate;
                             cmt.ClinicLockerId = model.ClinicLockerId.Value;
+                            cmt.ClinicBranchId = model.ClinicBranchId;
                             cmt.ModifiedId = clinicUserId;
                             cmt.ModifiedDate = DateTime.UtcNow;
                             cmt.ModifiedByType = UserTypeEnum.MainUser;
