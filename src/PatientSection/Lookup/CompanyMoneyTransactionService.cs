@@ -382,19 +382,22 @@ namespace ClinicService.PatientSection.Lookup
                     // client is ignored.
                     model.TransactionDate = data.TransactionDate;
                 }
+                model.ClinicMoneyTransactionId = data.ClinicMoneyTransactionId;
 
                 // A payment with a locker updates the linked drawer entry, or creates one if none
                 // matches. In any other case, an existing linked drawer entry is removed.
                 if (model.Out > 0 && model.ClinicLockerId.HasValue)
                 {
-                    // The drawer entry must match the clinic, the branch, the linked id and the
+                    // The drawer entry must match the clinic, the stored linked id and the
                     // company-payment type. Otherwise a new entry is inserted.
-                    var cmt = await db.ClinicMoneyTransactions.FirstOrDefaultAsync(a => a.ClinicId == clinicId && a.ClinicBranchId == model.ClinicBranchId && a.ClinicMoneyTransactionId == model.ClinicMoneyTransactionId && a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic);
+                    var cmt = await db.ClinicMoneyTransactions.FirstOrDefaultAsync(a => a.ClinicId == clinicId && a.ClinicMoneyTransactionId == data.ClinicMoneyTransactionId && a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic);
                     if (cmt != null)
                     {
                         cmt.In = model.Out;
                         cmt.Out = 0;
+                        cmt.TransactionDate = model.TransactionDate;
                         cmt.ClinicLockerId = model.ClinicLockerId.Value;
+                        cmt.ClinicBranchId = model.ClinicBranchId;
                         cmt.ModifiedId = clinicUserId;
                         cmt.ModifiedDate = DateTime.UtcNow;
                         cmt.ModifiedByType = HealthyPlusCore.Enums.UserTypeEnum.ClinicUser;
