@@ -246,13 +246,13 @@ namespace ClinicService.PatientSection
                     await db.SaveChangesAsync();
 
 
-                    // The drawer row is found by the id the client sent, scoped to this clinic,
+                    // The drawer row is found by the stored id, scoped to this clinic,
                     // branch and patient type. When it is not found, a new drawer row is inserted
                     // if cash is now being paid.
                     var cashClinicMoneyTransaction = await db.ClinicMoneyTransactions
                         .FirstOrDefaultAsync(a =>
                             a.ClinicId == clinicId && a.ClinicBranchId == model.ClinicBranchId &&
-                            a.ClinicMoneyTransactionId == model.CashClinicMoneyTransactionId &&
+                            a.ClinicMoneyTransactionId == data.CashClinicMoneyTransactionId &&
                             a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.Patient);
                     // The row is only rewritten while a cash drawer is still set. After the switch
                     // above, that means PayCash is above 0.
@@ -276,7 +276,7 @@ namespace ClinicService.PatientSection
                     var visaClinicMoneyTransaction = await db.ClinicMoneyTransactions
                         .FirstOrDefaultAsync(a =>
                             a.ClinicId == clinicId && a.ClinicBranchId == model.ClinicBranchId &&
-                            a.ClinicMoneyTransactionId == model.VisaClinicMoneyTransactionId &&
+                            a.ClinicMoneyTransactionId == data.VisaClinicMoneyTransactionId &&
                             a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.Patient);
                     if (visaClinicMoneyTransaction is not null && model.VisaLockerId.HasValue)
                     {
