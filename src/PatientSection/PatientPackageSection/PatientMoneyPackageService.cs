@@ -59,7 +59,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
         }
         public override async Task<PatientMoneyPackageViewModel?> Insert(PatientMoneyPackageViewModel model, int clinicId, string clinicUserId)
         {
-            if ((model.VisaLockerId == null && model.CashLockerId == null) || (model.PayVisa == 0 && model.PayCash == 0))
+            if ((model.VisaLockerId == null && model.CashLockerId == null) || (model.PayVisa == 0 && model.PayCash == 0) || (model.PayVisa > 0 && model.VisaLockerId == null) || (model.PayCash > 0 && model.CashLockerId == null))
                 return null;
             var transaction = db.Database.BeginTransaction();
             try
@@ -321,7 +321,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
         }
         public async Task<bool> EditPatientMoneyPackage(PatientMoneyPackageViewModel model, int clinicId, string clinicUserId)
         {
-            if (model.PatientMoneyPackageId == null || model == null || (model.VisaLockerId == null && model.CashLockerId == null) || (model.PayVisa == 0 && model.PayCash == 0))
+            if (model.PatientMoneyPackageId == null || model == null || (model.VisaLockerId == null && model.CashLockerId == null) || (model.PayVisa == 0 && model.PayCash == 0) || (model.PayVisa > 0 && model.VisaLockerId == null) || (model.PayCash > 0 && model.CashLockerId == null))
                 return false;
             var transaction = db.Database.BeginTransaction();
             try
@@ -361,7 +361,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                     await db.SaveChangesAsync();
                     // edit linked transaction for cash 
                     var cashTransaction = await db.ClinicMoneyTransactions.FirstOrDefaultAsync(a => a.ClinicId == clinicId && a.ClinicBranchId == model.ClinicBranchId
-                     && a.ClinicMoneyTransactionId == model.CashClinicMoneyTransactionId
+                     && a.ClinicMoneyTransactionId == data.CashClinicMoneyTransactionId
                      && a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.BuyPackage);
                     if (cashTransaction != null)
                     {
@@ -394,7 +394,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                     }
                     // edit linked transaction for visa
                     var visaTransaction = await db.ClinicMoneyTransactions.FirstOrDefaultAsync(a => a.ClinicId == clinicId && a.ClinicBranchId == model.ClinicBranchId
-                     && a.ClinicMoneyTransactionId == model.VisaClinicMoneyTransactionId
+                     && a.ClinicMoneyTransactionId == data.VisaClinicMoneyTransactionId
                      && a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.BuyPackage);
                     if (visaTransaction != null)
                     {
