@@ -468,12 +468,12 @@ public class PatientSectionTests : IDisposable
         var refund = (await refunds.Insert(Refund(150), C, U))!;
         Assert.Equal((0f, 150f, ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage), CashBook()[1]);
 
-        // The cash book row named is not this refund's: a new one is written and linked in its place.
+        // A request that does not name the cash book row still edits this refund's own row.
         var edit = Refund(120);
         edit.ReturnedPatientMoneyPackageId = refund.ReturnedPatientMoneyPackageId;
         Assert.Equal(120f, (await refunds.Edit(edit, C, U))!.Money);
         Assert.True(await refunds.Delete(refund.ReturnedPatientMoneyPackageId!.Value, C, U));
-        Assert.Equal([(300f, 0f, ClinicMoneyTransactionTypeEnum.BuyPackage), (0f, 150f, ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage)], CashBook());
+        Assert.Equal([(300f, 0f, ClinicMoneyTransactionTypeEnum.BuyPackage)], CashBook());
 
         f.Db.PatientMoneyPackages.Single().IsRedemption = true;
         Assert.Null(await refunds.Insert(Refund(10), C, U));

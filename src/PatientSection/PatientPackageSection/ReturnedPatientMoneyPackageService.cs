@@ -146,7 +146,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
 
                     // The linked transaction must match the clinic, the package's branch and the
                     // refund type. Otherwise a new one is created below.
-                    var clinicMoneyTran = await db.ClinicMoneyTransactions.FirstOrDefaultAsync(a => a.ClinicId == clinicId && a.ClinicBranchId == package.ClinicBranchId && a.ClinicMoneyTransactionId == model.ClinicMoneyTransactionId
+                    var clinicMoneyTran = await db.ClinicMoneyTransactions.FirstOrDefaultAsync(a => a.ClinicId == clinicId && a.ClinicBranchId == package.ClinicBranchId && a.ClinicMoneyTransactionId == data.ClinicMoneyTransactionId
                         && a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage);
 
                     if (clinicMoneyTran != null)
