@@ -68,7 +68,7 @@ public class BookingSectionTests : IAsyncLifetime
         ReservationNumber = number, PatientName = "Mona", OperationList = { 1 }
     };
 
-    [Fact] // BOOK-1
+    [Fact]
     public async Task BookingIsMadeListedEditedMovedToAnotherDoctorUnlinkedAndDeleted()
     {
         var made = (await Bookings.Insert(Timed("10:00", "10:30"), Clinic, User))!;
@@ -100,7 +100,7 @@ public class BookingSectionTests : IAsyncLifetime
         Assert.Empty(f.Db.BookingHistoryLogs);
     }
 
-    [Fact] // BOOK-1: a doctor's time can be booked once; another doctor, or a later time, is free
+    [Fact] // a doctor's time can be booked once; another doctor, or a later time, is free
     public async Task TimeAlreadyReservedForTheDoctorIsRefused()
     {
         Assert.NotNull(await Bookings.Insert(Timed("10:00", "10:30"), Clinic, User));
@@ -114,7 +114,7 @@ public class BookingSectionTests : IAsyncLifetime
         Assert.Null(await Bookings.Edit(second, Clinic, User));
     }
 
-    [Fact] // BOOK-1: queue numbers of a room
+    [Fact] // queue numbers of a room
     public async Task ReservationNumbersDoNotRepeatWithinADay()
     {
         Assert.NotNull(await Bookings.Insert(Queued(1, Day), Clinic, User));
@@ -129,7 +129,7 @@ public class BookingSectionTests : IAsyncLifetime
         Assert.Equal(2, (await Bookings.Edit(moved, Clinic, User))!.ReservationNumber);
     }
 
-    [Fact] // BOOK-2
+    [Fact]
     public async Task StatusChangeIsLoggedInTheTimeline()
     {
         f.Grant(PartTypeEnum.Booking, PermissionTypeEnum.Update);
@@ -149,7 +149,7 @@ public class BookingSectionTests : IAsyncLifetime
         Assert.StartsWith("تغيير الحالة من [تم] إلى [لم يحضر]", ((List<BookingLogViewModel>)edited.StatusLog!)[0].Description);
     }
 
-    [Fact] // BOOK-3
+    [Fact]
     public async Task ConfirmationGoesToThePatientWhoConfirmsThroughTheLink()
     {
         var made = (await Bookings.Insert(Timed("10:00", "10:30"), Clinic, User))!;
@@ -164,7 +164,7 @@ public class BookingSectionTests : IAsyncLifetime
         Assert.False(await Bookings.SendBookingConfirmMessage(999, Clinic, User));
     }
 
-    [Fact] // BOOK-3: a day's confirmations, run by the schedule once
+    [Fact] // a day's confirmations, run by the schedule once
     public async Task DaysConfirmationsGoOnceToBookingsNotYetSent()
     {
         await Bookings.Insert(Timed("10:00", "10:30"), Clinic, User);
@@ -190,7 +190,7 @@ public class BookingSectionTests : IAsyncLifetime
         Assert.Equal(3, smm.State.Messages.Count);
     }
 
-    [Fact] // BOOK-4
+    [Fact]
     public async Task ReportsShowTimeInEachStatusAndBookingsDoneWithoutATreatment()
     {
         var a = (await Bookings.Insert(Timed("10:00", "10:30"), Clinic, User))!.BookingId!.Value;
@@ -219,7 +219,7 @@ public class BookingSectionTests : IAsyncLifetime
         Assert.Equal(2, smm.State.Messages.Count);
     }
 
-    [Fact] // BOOK-5
+    [Fact]
     public async Task StatusListHasTheFixedStatuses()
     {
         var statuses = await f.Get<IBookingStatusService>().GetAll();

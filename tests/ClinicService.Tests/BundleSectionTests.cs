@@ -30,7 +30,7 @@ public class BundleSectionTests : IDisposable
         BundleItem = [new BundleItemViewModel { OperationId = 1, Count = 2, Price = 100 }, new BundleItemViewModel { OperationId = 2, Count = 4, Price = 25 }],
     };
 
-    [Fact] // BUND-1
+    [Fact]
     public async Task BundleIsAddedWithItsTotalFoundEditedAndDeleted()
     {
         var bundles = f.Get<IBundleService>();

@@ -9,7 +9,7 @@ using HealthyPlusModel.ExpenseSection;
 
 namespace ClinicService.Tests;
 
-/// <summary>Clinic, pickers, bank accounts, cash book, transfers and profit and loss (CLIN-1..7).</summary>
+/// <summary>Clinic, pickers, bank accounts, cash book, transfers and profit and loss.</summary>
 public class ClinicSectionTests : IDisposable
 {
     private const int Clinic = ClinicFixture.ClinicId, Branch = ClinicFixture.BranchId, Locker = ClinicFixture.LockerId;

@@ -41,7 +41,7 @@ public class DeviceSectionTests : IDisposable
         return await logs.InsertClosingReading(opened.DeviceDailyLogId, 1350, null, C, U);
     }
 
-    [Fact] // DEV-1
+    [Fact]
     public async Task DevicesAreAddedListedEditedAndDeleted()
     {
         var devices = f.Get<IDeviceService>();
@@ -53,7 +53,7 @@ public class DeviceSectionTests : IDisposable
         Assert.Null(await devices.GetById(laser.DeviceId, C, U));
     }
 
-    [Fact] // DEV-2
+    [Fact]
     public async Task DayIsOpenedClosedPhotographedAndResolved()
     {
         f.Grant(PartTypeEnum.DeviceDailyLog, PermissionTypeEnum.ResolveDeviceDailyLog);
@@ -83,7 +83,7 @@ public class DeviceSectionTests : IDisposable
         Assert.Null(await logs.InsertOpeningReading(1, DateTime.UtcNow, 1000, false, false, null, C, U));
     }
 
-    [Fact] // DEV-3
+    [Fact]
     public async Task VarianceIsAnIssueUntilResolvedAndShowsOnTheDashboardSearchAndDayDetail()
     {
         f.Grant(PartTypeEnum.DeviceDailyLog, PermissionTypeEnum.ResolveDeviceDailyLog);

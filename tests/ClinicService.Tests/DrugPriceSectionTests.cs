@@ -13,7 +13,7 @@ public class DrugPriceSectionTests : IDisposable
 
     public void Dispose() => f.Dispose();
 
-    [Fact] // DPRC-1
+    [Fact]
     public async Task PriceListShowsTheClinicsUnitPricesAndUpdatesOnlyItsOwnUnits()
     {
         f.Seed(new Clinic { ClinicId = 2 }, new Unit { UnitId = 1, ClinicId = C, Code = 1, Name = "Box" },

@@ -24,7 +24,7 @@ public class DrugSectionTests : IDisposable
         f.Seed(new ClinicConfig { ClinicId = C, ConfigId = ClinicConfigTypeEnum.StockTransaction,
             ConfigJson = JsonSerializer.Serialize(new StockTransactionConfig { EnableBarcode = enableBarcode, BarcodeLength = barcodeLength }) });
 
-    [Fact] // DRUG-1
+    [Fact]
     public async Task DrugIsAddedWithItsUnitsFoundEditedAndDeleted()
     {
         f.Seed(new Unit { UnitId = 1, ClinicId = C, Code = 1, Name = "Box" }, new DrugCategory { DrugCategoryId = 1, ClinicId = C, Code = 1, Name = "Pain" });
@@ -80,7 +80,7 @@ public class DrugSectionTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => drugs.Edit(added, C, U));
     }
 
-    [Fact] // DRUG-2
+    [Fact]
     public async Task BarcodeLabelIsAPdfWithTheNameTheBarcodeImageAndItsText()
     {
         f.Seed(new Drug { DrugId = 1, ClinicId = C, Code = 1, Name = "Aspirin", Barcode = "ASP-0001" });
@@ -106,7 +106,7 @@ public class DrugSectionTests : IDisposable
         _ => [],
     };
 
-    [Fact] // DRUG-3
+    [Fact]
     public async Task CategoryCannotMoveUnderItsOwnDescendant()
     {
         var categories = f.Get<IDrugCategoryService>();
@@ -125,7 +125,7 @@ public class DrugSectionTests : IDisposable
         Assert.True(await categories.Delete(grandchild.DrugCategoryId!.Value, C, U));
     }
 
-    [Fact] // DRUG-4
+    [Fact]
     public async Task DrugCompaniesAreListedEditedAndDeleted()
     {
         var companies = f.Get<IDrugCompanyService>();
@@ -136,7 +136,7 @@ public class DrugSectionTests : IDisposable
         Assert.True(await companies.Delete(added.DrugCompanyId!.Value, C, U));
     }
 
-    [Fact] // DRUG-5
+    [Fact]
     public async Task UnitsAreListedEditedAndDeleted()
     {
         var units = f.Get<IUnitService>();

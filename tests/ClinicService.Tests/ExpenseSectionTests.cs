@@ -8,7 +8,7 @@ using HealthyPlusModel.ClinicUserSection;
 
 namespace ClinicService.Tests;
 
-/// <summary>Expenses paid from a locker through the cash book, their Excel report, and the category tree (EXP-1..3).</summary>
+/// <summary>Expenses paid from a locker through the cash book, their Excel report, and the category tree.</summary>
 public class ExpenseSectionTests : IDisposable
 {
     private const int Clinic = ClinicFixture.ClinicId, Branch = ClinicFixture.BranchId, Locker = ClinicFixture.LockerId;
@@ -25,7 +25,7 @@ public class ExpenseSectionTests : IDisposable
     private ExpenseViewModel Rent(float money, int? categoryId = null, int locker = Locker) =>
         new() { Title = "Rent", Money = money, ExpenseCategoryId = categoryId, ClinicBranchId = Branch, ClinicLockerId = locker };
 
-    [Fact] // EXP-1
+    [Fact]
     public async Task ExpenseWithdrawsFromTheLockerFollowsItsEditsAndGivesItBackOnDelete()
     {
         var expenses = f.Get<IExpenseService>();
@@ -67,7 +67,7 @@ public class ExpenseSectionTests : IDisposable
         Assert.Null(await f.Get<IExpenseService>().Search(new ExpenseSearchModel { ClinicLockerList = [2], Take = 10 }, Clinic, User));
     }
 
-    [Fact] // EXP-2
+    [Fact]
     public async Task ExpenseReportWorkbookHoldsTheRows()
     {
         var expenses = f.Get<IExpenseService>();
@@ -81,7 +81,7 @@ public class ExpenseSectionTests : IDisposable
         Assert.True(sheet.Cell(4, 2).IsEmpty());
     }
 
-    [Fact] // EXP-3
+    [Fact]
     public async Task CategoryTreeExpandsToSubCategoriesAndRefusesACycle()
     {
         var categories = f.Get<IExpenseCategoryService>();

@@ -13,7 +13,7 @@ using HealthyPlusModel.StockTransactionSection.Sales;
 
 namespace ClinicService.Tests;
 
-/// <summary>Loyalty rates, a patient's points and their redemption, and points earned by paid receipts (LOY-1..3).</summary>
+/// <summary>Loyalty rates, a patient's points and their redemption, and points earned by paid receipts.</summary>
 public class LoyaltySectionTests : IDisposable
 {
     private const int Clinic = ClinicFixture.ClinicId, Branch = ClinicFixture.BranchId, Locker = ClinicFixture.LockerId;
@@ -31,7 +31,7 @@ public class LoyaltySectionTests : IDisposable
 
     private static JsonElement Json(object? result) => JsonSerializer.SerializeToElement(result);
 
-    [Fact] // LOY-1
+    [Fact]
     public async Task RatesNeedPatientAccessAndAreKeptOnePerCategory()
     {
         var loyalty = f.Get<ILoyaltyService>();
@@ -49,7 +49,7 @@ public class LoyaltySectionTests : IDisposable
         await Assert.ThrowsAsync<Exception>(() => loyalty.UpsertRate(rate, Clinic, User));
     }
 
-    [Fact] // LOY-3
+    [Fact]
     public async Task PaidReceiptsEarnPointsOnceAtTheCategoryRateOrTheDefault()
     {
         var record = new OperationRecord { ClinicId = Clinic, CreatedId = User, PatientId = 1, ClinicBranchId = Branch, Doctor = new Doctor { ClinicId = Clinic },
@@ -70,7 +70,7 @@ public class LoyaltySectionTests : IDisposable
         Assert.Equal(250, await loyalty.GetPatientPointsBalance(1, Clinic, User));
     }
 
-    [Fact] // LOY-2
+    [Fact]
     public async Task RedeemingPaysAMoneyPackageFromTheRedemptionLockerWithinTheBalance()
     {
         f.Seed(new PatientLoyaltyPointTransaction { ClinicId = Clinic, PatientId = 1, ClinicBranchId = Branch, PointsIn = 250,

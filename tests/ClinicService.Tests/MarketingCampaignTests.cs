@@ -48,7 +48,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         return await senders.CompleteWhatsAppLink(new SmmWhatsAppLinkStatusModel { Name = name, InstanceId = link.InstanceId! }, Clinic, User);
     }
 
-    [Fact] // MKT-1
+    [Fact]
     public async Task NumberIsLinkedByQrAndTheListShowsEachSendersState()
     {
         var senders = f.Get<IClinicSmmSenderService>();
@@ -76,7 +76,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         Assert.Equal("connected", (await senders.RefreshConnectionStatus(saved.ClinicSmmSenderId, Clinic, User)).WhatsAppConnectionStatus);
     }
 
-    [Fact] // MKT-1
+    [Fact]
     public async Task RelinkMovesASenderWithABadInstanceToANewOne()
     {
         var senders = f.Get<IClinicSmmSenderService>();
@@ -93,7 +93,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         Assert.Equal(relink.InstanceId, done.InstanceId);
     }
 
-    [Fact] // MKT-2
+    [Fact]
     public async Task RatingsAreThoseOfTheClinicsAccount()
     {
         var sender = await LinkedSender("Front desk");
@@ -142,7 +142,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         DelayMinSeconds = 5, DelayMaxSeconds = 5, SenderIds = new List<int> { senderId }
     };
 
-    [Fact] // MKT-3
+    [Fact]
     public async Task LaunchedCampaignSendsEachDueMessageOnceAndCompletes()
     {
         var sender = await CampaignSetup();
@@ -171,7 +171,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         Assert.Contains("used in marketing campaigns", ex.Message);
     }
 
-    [Fact] // MKT-3
+    [Fact]
     public async Task PausedCampaignSendsNothingUntilResumedAndCancelEndsIt()
     {
         var sender = await CampaignSetup();
@@ -195,7 +195,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         Assert.Equal((MarketingCampaignStatusEnum.Cancelled, 1, 1), (cancelled.Status, cancelled.SentCount, cancelled.CancelledCount));
     }
 
-    [Fact] // MKT-3
+    [Fact]
     public async Task LaunchIsRefusedWithoutAudienceOrWithAnUnknownSenderAndLeavesNothing()
     {
         var sender = await CampaignSetup();
@@ -211,7 +211,7 @@ public class MarketingCampaignTests : IAsyncLifetime
         Assert.Equal(0, (await campaigns.Search(new MarketingCampaignSearchModel { Take = 10 }, Clinic, User)).Total);
     }
 
-    [Fact] // MKT-4
+    [Fact]
     public async Task BannersAreAddedEditedListedInOrderAndDeleted()
     {
         var banners = f.Get<IPatientAppBannerService>();

@@ -29,7 +29,7 @@ public class MedicalOperationSectionTests : IDisposable
 
     public void Dispose() => f.Dispose();
 
-    [Fact] // MOP-1
+    [Fact]
     public async Task RecordsAreSearchedSuggestedAndCheckedPerPatient()
     {
         var service = f.Get<IMedicalOperationService>();
@@ -44,7 +44,7 @@ public class MedicalOperationSectionTests : IDisposable
         Assert.Equal(false, await service.CheckPreviousMedicalOperation(9, 7, C, U));
     }
 
-    [Fact] // MOP-2
+    [Fact]
     public async Task NoteIsTurnedIntoSheetFields()
     {
         var result = await f.Get<IMedicalOperationService>().ParseClinicalNote(
@@ -55,7 +55,7 @@ public class MedicalOperationSectionTests : IDisposable
         Assert.Equal("Botox", result.ProcedureType);
     }
 
-    [Fact] // MOP-3
+    [Fact]
     public async Task LaserSheetIsViewedFoundByPatientAndEditedKeepingPatientAndOperation()
     {
         f.Seed(new Device { DeviceId = 4, ClinicId = C, Name = "Diode", DeviceTypeId = 1 });
@@ -79,7 +79,7 @@ public class MedicalOperationSectionTests : IDisposable
         Assert.Null(await service.Edit(page, C, U));
     }
 
-    [Fact] // MOP-4
+    [Fact]
     public async Task CosmeticSheetIsViewedAndFilledOnFirstEdit()
     {
         f.Seed(new Doctor { DoctorId = 1, ClinicId = C, Name = "Dr. Adel", IsActive = true });
@@ -96,7 +96,7 @@ public class MedicalOperationSectionTests : IDisposable
         Assert.Equal(2, f.Db.MP_CosmeticProcedureFollowups.Single().MedicalOperationId);
     }
 
-    [Fact] // MOP-5
+    [Fact]
     public async Task OperationTypesAreListed()
     {
         f.Seed(new MedicalOperationType { MedicalOperationTypeId = 1, NameEn = "Cosmetic procedure" }, new MedicalOperationType { MedicalOperationTypeId = 2, NameEn = "Laser" });

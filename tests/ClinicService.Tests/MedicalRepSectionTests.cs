@@ -14,7 +14,7 @@ public class MedicalRepSectionTests : IDisposable
 
     public void Dispose() => f.Dispose();
 
-    [Fact] // MREP-1
+    [Fact]
     public async Task RepsAreAddedSearchedPickedEditedAndDeleted()
     {
         f.Seed(new PromotionalCompany { PromotionalCompanyId = 1, ClinicId = C, Name = "Pharma One", IsActive = true });
@@ -36,7 +36,7 @@ public class MedicalRepSectionTests : IDisposable
         Assert.Null(await reps.GetById(omar.MedicalRepId, C, U));
     }
 
-    [Fact] // MREP-2
+    [Fact]
     public async Task CompaniesAreListedActiveOnlyAndSearched()
     {
         var companies = f.Get<IPromotionalCompanyService>();
@@ -49,7 +49,7 @@ public class MedicalRepSectionTests : IDisposable
         Assert.True(await companies.Delete(old.PromotionalCompanyId, C, U));
     }
 
-    [Fact] // MREP-3
+    [Fact]
     public async Task VisitSettingsDoctorsAndSlots()
     {
         var settings = f.Get<IMedicalRepVisitSettingsService>();

@@ -15,7 +15,7 @@ using HealthyPlusModel.PatientSection;
 
 namespace ClinicService.Tests;
 
-/// <summary>Doctors, their logins, money, commission shares, operation times, working hours; nurses (MSTF-1..8).</summary>
+/// <summary>Doctors, their logins, money, commission shares, operation times, working hours; nurses.</summary>
 public class MedicalStaffSectionTests : IDisposable
 {
     private const int C = ClinicFixture.ClinicId, B = ClinicFixture.BranchId, L = ClinicFixture.LockerId;
@@ -36,7 +36,7 @@ public class MedicalStaffSectionTests : IDisposable
         new Operation { OperationId = 2, ClinicId = C, Name = "Legs", OperationCategoryId = 1 },
         new Doctor { DoctorId = 1, ClinicId = C, Name = "Dr Ali" });
 
-    [Fact] // MSTF-1
+    [Fact]
     public async Task DoctorsAreAddedEditedDeletedAndARestrictedUserFindsOnlyTheirDoctor()
     {
         var doctors = f.Get<IDoctorService>();
@@ -68,7 +68,7 @@ public class MedicalStaffSectionTests : IDisposable
         Assert.Equal(2, f.Db.Doctors.Count());
     }
 
-    [Fact] // MSTF-1 (patient numbers), MSTF-2
+    [Fact]
     public async Task LoginsNeedTheSettingAreHashedChangedAndRemovedAndNamesAreUnique()
     {
         var doctors = f.Get<IDoctorService>();
@@ -91,7 +91,7 @@ public class MedicalStaffSectionTests : IDisposable
         Assert.False(await doctors.SetLoginCreditional(new SetDoctorLoginCreditional { DoctorId = 2, Username = "drali", Password = "x" }, C, U));
     }
 
-    [Fact] // MSTF-3
+    [Fact]
     public async Task ExportGivesEveryDoctorANewPasswordAndCreatesMissingLogins()
     {
         DoctorSettings(enableLogin: true, showPatientNumber: false);
@@ -109,7 +109,7 @@ public class MedicalStaffSectionTests : IDisposable
         Assert.True(IdentityHelper.VerifyPassword(users[0].PasswordHash, sheet.Cell(4, 3).GetString()));
     }
 
-    [Fact] // MSTF-4
+    [Fact]
     public async Task APayoutIsPostedToTheCashBookAndLeavesItWhenNoLongerPaidOut()
     {
         var money = f.Get<IDoctorMoneyTransactionService>();
@@ -137,7 +137,7 @@ public class MedicalStaffSectionTests : IDisposable
         Assert.Single(f.Db.DoctorMoneyTransactions);
     }
 
-    [Fact] // MSTF-5
+    [Fact]
     public async Task TheShareFollowsTheDoctorsRatioForTheOperationAndIsDroppedForAReturn()
     {
         SeedOperations();
@@ -163,7 +163,7 @@ public class MedicalStaffSectionTests : IDisposable
         Assert.Equal(1, (await ratios.Search(new DoctorOperationRatioSearchModel { DoctorId = 1, Take = 10 }, C, U)).Total);
     }
 
-    [Fact] // MSTF-6
+    [Fact]
     public async Task TheDoctorsOwnOperationTimeComesBeforeTheCategorysTimeForAnyDoctor()
     {
         SeedOperations();
@@ -181,7 +181,7 @@ public class MedicalStaffSectionTests : IDisposable
         Assert.Equal(45, await times.CalculateDoctorOperationTime(1, 1, C, U));
     }
 
-    [Fact] // MSTF-7
+    [Fact]
     public async Task WorkingHoursAreAddedEditedPagedAndDeleted()
     {
         f.Seed(new Doctor { DoctorId = 1, ClinicId = C, Name = "A" });
@@ -197,7 +197,7 @@ public class MedicalStaffSectionTests : IDisposable
         Assert.Single(f.Db.DoctorWorkingTimes);
     }
 
-    [Fact] // MSTF-8
+    [Fact]
     public async Task NursesAreAddedPickedPagedEditedAndDeleted()
     {
         var nurses = f.Get<INurseService>();

@@ -13,7 +13,7 @@ public class MedicineSectionTests : IDisposable
 
     public void Dispose() => f.Dispose();
 
-    [Fact] // MEDC-1
+    [Fact]
     public async Task PickListPutsTheIncludedMedicinesFirstAndOnce()
     {
         f.Seed(new Medicine { MedicineId = 1, Title = "Panadol", TradeName = "Panadol", ScientificName = "Paracetamol" },
@@ -27,7 +27,7 @@ public class MedicineSectionTests : IDisposable
         Assert.Null(await medicines.SearchByTerm("para", "1,x", C, U));
     }
 
-    [Fact] // MEDC-2
+    [Fact]
     public async Task DosesAreAddedUnderTheClinicsDoctorAndSearchedEditedAndDeleted()
     {
         var doses = f.Get<IMedicineDoseService>();

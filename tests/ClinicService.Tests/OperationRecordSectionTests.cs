@@ -28,7 +28,7 @@ using PdfSharp.Pdf.Content.Objects;
 namespace ClinicService.Tests;
 
 /// <summary>
-/// Consumables, discount reasons, prescriptions and follow-up messages (OPR-7..13) on treatment
+/// Consumables, discount reasons, prescriptions and follow-up messages on treatment
 /// record 1: Mona's laser session with Dr. Sami, paid 1000; the doctor's share is 10% of what is
 /// paid less the consumables. Messages go through the SMM Control stand-in.
 /// </summary>
@@ -60,7 +60,7 @@ public class OperationRecordSectionTests : IAsyncLifetime
 
     private float DoctorCost() => f.Db.OperationRecords.AsNoTracking().Single().DoctorCost;
 
-    [Fact] // OPR-7
+    [Fact]
     public async Task ConsumablesMoveTheDoctorsShareAreListedWithSalesBillsAndRepriceFromTheDrugUnitCost()
     {
         var consumables = f.Get<IOperationRecordConsumableService>();
@@ -87,7 +87,7 @@ public class OperationRecordSectionTests : IAsyncLifetime
         Assert.False(await consumables.Delete(gauze.OperationRecordConsumableId!.Value, C, U));
     }
 
-    [Fact] // OPR-8
+    [Fact]
     public async Task DiscountReasonsAreAddedListedEditedAndDeleted()
     {
         var reasons = f.Get<IOperationRecordDiscountReasonService>();
@@ -99,7 +99,7 @@ public class OperationRecordSectionTests : IAsyncLifetime
         Assert.Empty(await reasons.GetAll(C, U));
     }
 
-    [Fact] // OPR-9
+    [Fact]
     public async Task PrescriptionIsSavedWithOnlyItsNewLinesPrintedWithDrugsAndDosesAndDeleted()
     {
         var prescriptions = f.Get<IOperationRecordPrescriptionService>();
@@ -122,7 +122,7 @@ public class OperationRecordSectionTests : IAsyncLifetime
         Assert.Null(await prescriptions.Print(1, "A4", C, U, "en"));
     }
 
-    [Fact] // OPR-10
+    [Fact]
     public async Task PrescriptionDrugsAreListedAndSearchedWhileActive()
     {
         var drugs = f.Get<IPrescriptionDrugService>();
@@ -136,7 +136,7 @@ public class OperationRecordSectionTests : IAsyncLifetime
         Assert.True(await drugs.Delete(amoxil.PrescriptionDrugId!.Value, C, U));
     }
 
-    [Fact] // OPR-11
+    [Fact]
     public async Task TemplateNeedsAUniqueNameAndALineAndASoftDeletedOneIsNoLongerFound()
     {
         var templates = f.Get<IPrescriptionTemplateService>();
@@ -153,7 +153,7 @@ public class OperationRecordSectionTests : IAsyncLifetime
         Assert.NotNull(await templates.Upsert(Template("Flu"), C, U));
     }
 
-    [Fact] // OPR-12
+    [Fact]
     public async Task FollowUpTemplatesOfTheOperationComeBeforeThoseOfItsCategory()
     {
         var templates = f.Get<IOperationFollowUpMessageTemplateService>();
@@ -172,7 +172,7 @@ public class OperationRecordSectionTests : IAsyncLifetime
         Assert.Empty(await templates.GetForOperation(1, C, U));
     }
 
-    [Fact] // OPR-1
+    [Fact]
     public async Task RecordIsSavedWhenTheFeedbackMessageCannotBeSent()
     {
         await smm.App.StopAsync(); // nothing listens at the address any more
@@ -184,7 +184,7 @@ public class OperationRecordSectionTests : IAsyncLifetime
         Assert.Equal(2, f.Db.OperationRecords.Count());
     }
 
-    [Fact] // OPR-13
+    [Fact]
     public async Task DueFollowUpIsSentOnceWithItsPlaceholdersAndACancelledOneNever()
     {
         var instance = smm.State.CreateInstance("token");
@@ -218,7 +218,7 @@ public class OperationRecordSectionTests : IAsyncLifetime
 }
 
 /// <summary>
-/// Treatment records themselves (OPR-1..6): record, pay, refund, print and export.
+/// Treatment records themselves: record, pay, refund, print and export.
 /// </summary>
 public class OperationRecordCoreTests : IDisposable
 {
@@ -241,7 +241,7 @@ public class OperationRecordCoreTests : IDisposable
         Count = 2, Cost = 100, ItemDiscountValue = discount
     };
 
-    [Fact] // OPR-1
+    [Fact]
     public async Task RecordIsSavedFoundTotalledEditedMarkedAndDeleted()
     {
         f.Grant(PartTypeEnum.OperationRecord, PermissionTypeEnum.DiscountPermission);
@@ -312,7 +312,7 @@ public class OperationRecordCoreTests : IDisposable
         Assert.Empty(f.Db.OperationRecordReceipts);
     }
 
-    [Fact] // OPR-1
+    [Fact]
     public async Task SessionsComeOnlyFromTheRecordPatientsBundleOrTransferForTheItemsOperation()
     {
         f.Seed(new Patient { PatientId = 2, ClinicId = C, FullName = "Karim" }, new Operation { OperationId = 2, ClinicId = C, Name = "Chemical peel" },
@@ -363,7 +363,7 @@ public class OperationRecordCoreTests : IDisposable
         Assert.Null(await Records.Edit(other!, C, U));
     }
 
-    [Fact] // OPR-2
+    [Fact]
     public async Task PaymentAllocationIsRepairedFromThePatientsUnusedMoney()
     {
         var saved = await Records.Insert(Model(), C, U);
@@ -378,7 +378,7 @@ public class OperationRecordCoreTests : IDisposable
         Assert.Equal(2, ((System.Collections.IList)await Records.GetPaymentsOfOperationRecord(id, C, U)).Count);
     }
 
-    [Fact] // OPR-3
+    [Fact]
     public async Task ReceiptIsReturnedUpToWhatWasPaidAndAFullRefundCancelsTheProcedure()
     {
         var saved = await Records.Insert(Model(), C, U);
@@ -411,7 +411,7 @@ public class OperationRecordCoreTests : IDisposable
         Assert.Equal(0, await returns.GetMaxReturnableAmountByReceipt(receiptId, C));
     }
 
-    [Fact] // OPR-4
+    [Fact]
     public async Task ReceiptPdfHoldsThePatientAndTheAmount()
     {
         var saved = await Records.Insert(Model(), C, U);
@@ -453,7 +453,7 @@ public class OperationRecordCoreTests : IDisposable
         _ => [],
     };
 
-    [Fact] // OPR-5
+    [Fact]
     public async Task ReportExportListsTheRecords()
     {
         await Records.Insert(Model(), C, U);
@@ -464,7 +464,7 @@ public class OperationRecordCoreTests : IDisposable
         Assert.Equal(200, book.Worksheet(1).Cell(3, 3).GetDouble());
     }
 
-    [Fact] // OPR-6: the rows come from SQL Server procedures (not run here); they go to the workbook
+    [Fact] // the rows come from SQL Server procedures (not run here); they go to the workbook
     public void StatisticsRowsGoToTheWorkbook()
     {
         var path = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid()}.xlsx");

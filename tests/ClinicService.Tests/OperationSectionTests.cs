@@ -22,7 +22,7 @@ public class OperationSectionTests : IDisposable
         CreatedDate = new DateTime(2026, 1, id), ClinicBranchOperation = [new ClinicBranchOperation { ClinicBranchId = branchId }],
     };
 
-    [Fact] // OPN-1
+    [Fact]
     public async Task OperationIsAddedWithItsDrugsAndBranchesFoundEditedAndDeleted()
     {
         f.Seed(new Unit { UnitId = 1, ClinicId = C, Code = 1, Name = "Box" },
@@ -100,7 +100,7 @@ public class OperationSectionTests : IDisposable
         Assert.Equal("Bring X-ray", await operations.GetBookingInstructions(2, C, U));
     }
 
-    [Fact] // OPN-2
+    [Fact]
     public async Task CategoryTreeExpandsThroughEveryLevelAndRefusesACycle()
     {
         var categories = f.Get<IOperationCategoryService>();

@@ -11,7 +11,7 @@ using HealthyPlusModel.PatientSection.PatientBundleSection;
 
 namespace ClinicService.Tests;
 
-/// <summary>PatientSection: patient bundles (PAT-10) and their Excel report (PAT-11).</summary>
+/// <summary>PatientSection: patient bundles and their Excel report.</summary>
 public class PatientBundleServiceTests : IDisposable
 {
     private const int C = ClinicFixture.ClinicId;
@@ -31,7 +31,7 @@ public class PatientBundleServiceTests : IDisposable
 
     private static PatientBundleViewModel Sale() => new() { BundleId = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, TotalPrice = 1000 };
 
-    [Fact] // PAT-10
+    [Fact]
     public async Task BundleIsSoldUpToItsLimitFoundEditedAndDeletedWithItsPayments()
     {
         SeedTemplate(limit: 1);
@@ -54,7 +54,7 @@ public class PatientBundleServiceTests : IDisposable
         Assert.Empty(f.Db.ClinicMoneyTransactions);
     }
 
-    [Fact] // PAT-10
+    [Fact]
     public async Task ReturnedBundleIsNotDeletedAndReturnDetailsNeedTheirPermission()
     {
         SeedTemplate();
@@ -68,7 +68,7 @@ public class PatientBundleServiceTests : IDisposable
         Assert.Equal(50f, Json((await bundles.Search(new PatientBundleSearchModel(), C, U)).Data)[0].GetProperty("Returned")[0].GetProperty("Money").GetSingle());
     }
 
-    [Fact] // PAT-10
+    [Fact]
     public async Task OnlyBundlesPastTheirEndDateExpire()
     {
         SeedTemplate();
@@ -85,7 +85,7 @@ public class PatientBundleServiceTests : IDisposable
             f.Db.PatientBundles.OrderBy(b => b.PatientBundleId != lateId).Select(b => b.PatientBundleStatus));
     }
 
-    [Fact] // PAT-10
+    [Fact]
     public async Task RepairDrawsTheDueAmountFromThePatientsUnallocatedDeposits()
     {
         SeedTemplate();
@@ -100,7 +100,7 @@ public class PatientBundleServiceTests : IDisposable
         Assert.Equal(0f, Json(await bundles.FixPaymentAllocation(id, C, U)).GetProperty("SettledAmount").GetSingle());
     }
 
-    [Fact] // PAT-11
+    [Fact]
     public async Task ReportExportsOneRowPerBundleItem()
     {
         SeedTemplate();

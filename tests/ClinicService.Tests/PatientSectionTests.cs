@@ -51,7 +51,7 @@ public class PatientSectionTests : IDisposable
 
     private void Config(ClinicConfigTypeEnum type, string json) => f.Seed(new ClinicConfig { ClinicId = C, ConfigId = type, ConfigJson = json });
 
-    [Fact] // PAT-1
+    [Fact]
     public async Task PatientIsRegisteredFoundEditedWithItsCodeAndDeleted()
     {
         Config(ClinicConfigTypeEnum.Patient, """{"EnableEditCode":true}""");
@@ -81,7 +81,7 @@ public class PatientSectionTests : IDisposable
         Assert.Equal("Egypt", list[0].GetProperty("Country").GetProperty("NameEn").GetString());
     }
 
-    [Fact] // PAT-1 bulk import
+    [Fact] // bulk import
     public async Task BulkImportNumbersTheRowsInTurnAndStoresNoneWhenARowIsRefused()
     {
         f.Seed(Pat(1, "Old"));
@@ -108,7 +108,7 @@ public class PatientSectionTests : IDisposable
         Assert.Empty(f.Db.CompanyMoneyTransactions);
     }
 
-    [Fact] // PAT-2
+    [Fact]
     public async Task SummaryAddsUpThePatientsSessionsBillsAndPayments()
     {
         f.Seed(new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Filling" }, Pat(1, "Sara"), Pat(2, "Omar"), Pat(3, "Elsewhere", 2));
@@ -126,7 +126,7 @@ public class PatientSectionTests : IDisposable
         Assert.Null(await patients.PatientSummary(3, C, U));
     }
 
-    [Fact] // PAT-3
+    [Fact]
     public async Task LoginIsSetOnlyWhenTheClinicAllowsItThenChangedRemovedAndRevived()
     {
         f.Seed(Pat(1, "Sara"));
@@ -147,7 +147,7 @@ public class PatientSectionTests : IDisposable
         Assert.False(f.Db.PatientUsers.Single().IsDeleted);
     }
 
-    [Fact] // PAT-4
+    [Fact]
     public async Task InactivePatientsAreThoseWithNoTreatmentSinceTheCutoffAndExport()
     {
         f.Seed(new Operation { OperationId = 1, ClinicId = C, Code = 1, Name = "Filling" }, Pat(1, "Gone"), Pat(2, "Recent"), Pat(3, "Never"));
@@ -163,7 +163,7 @@ public class PatientSectionTests : IDisposable
         Assert.Equal("Gone", workbook.Worksheet(1).Cell(3, 3).GetString());
     }
 
-    [Fact] // PAT-5
+    [Fact]
     public async Task PatientNotesAreAddedListedPinnedFirstEditedAndDeleted()
     {
         f.Seed(Pat(1, "Sara"), Pat(2, "Elsewhere", 2));
@@ -181,7 +181,7 @@ public class PatientSectionTests : IDisposable
         Assert.Single(await notes.GetByPatientId(1, C));
     }
 
-    [Fact] // PAT-6
+    [Fact]
     public async Task ReceptionNotesAreAddedListedPinnedFirstEditedAndDeleted()
     {
         f.Seed(Pat(1, "Sara"), Pat(2, "Elsewhere", 2));
@@ -198,7 +198,7 @@ public class PatientSectionTests : IDisposable
         Assert.Single((await notes.GetByPatientId(1, C))!);
     }
 
-    [Fact] // PAT-15, PAT-17, PAT-18, PAT-19, PAT-20
+    [Fact]
     public async Task LookupsAreAddedListedAndDeleted()
     {
         await Crud(f.Get<ICompanyService>(), new CompanyViewModel { Name = "Insurer" });
@@ -221,7 +221,7 @@ public class PatientSectionTests : IDisposable
     private CompanyMoneyTransactionViewModel Payment(float amount) =>
         new() { CompanyId = 1, Out = amount, ClinicBranchId = ClinicFixture.BranchId, ClinicLockerId = ClinicFixture.LockerId };
 
-    [Fact] // PAT-16
+    [Fact]
     public async Task CompanyPaymentGoesToTheCashBookAndTheAccountAndDeletingTakesItBack()
     {
         f.Seed(new Company { CompanyId = 1, ClinicId = C, Code = 1, Name = "Insurer" });
@@ -258,7 +258,7 @@ public class PatientSectionTests : IDisposable
         Assert.Single(f.Db.CompanyMoneyTransactions);
     }
 
-    [Fact] // PAT-16 (balance summary across companies)
+    [Fact]
     public async Task CompanyBalancesAreSummedAndFilteredByWhoOwesWhom()
     {
         f.Seed(new Company { CompanyId = 1, ClinicId = C, Code = 1, Name = "Owes" }, new Company { CompanyId = 2, ClinicId = C, Code = 2, Name = "Ahead" },
@@ -296,7 +296,7 @@ public class PatientSectionTests : IDisposable
     private (float In, float Out, ClinicMoneyTransactionTypeEnum Type)[] CashBook() =>
         f.Db.ClinicMoneyTransactions.OrderBy(t => t.ClinicMoneyTransactionId).Select(t => ValueTuple.Create(t.In, t.Out, t.TransactionTypeId)).ToArray();
 
-    [Fact] // PAT-7
+    [Fact]
     public async Task PaymentFillsTheOldestTreatmentsThenTheBillsAwardsPointsAndDeletingTakesItBack()
     {
         SeedDues(Due(1, 250, 1), Due(2, 100, 5));
@@ -330,7 +330,7 @@ public class PatientSectionTests : IDisposable
         Assert.Equal([(300f, 0f, ClinicMoneyTransactionTypeEnum.Patient)], CashBook());
     }
 
-    [Fact] // PAT-7
+    [Fact]
     public async Task TargetedPaymentMustClearItExactlyEditsKeepTheCashBookLinkedAndRefundsPayOut()
     {
         SeedDues(Due(1, 250, 1), Due(2, 100, 5));
@@ -370,7 +370,7 @@ public class PatientSectionTests : IDisposable
         Assert.Equal(80f, f.Db.PatientMoneyTransactions.Single().Refund);
     }
 
-    [Fact] // PAT-7
+    [Fact]
     public async Task PaymentThatRunsOutOnATreatmentLeavesNothingForTheBills()
     {
         SeedDues(Due(1, 100, 5), Due(2, 300, 1));
@@ -389,7 +389,7 @@ public class PatientSectionTests : IDisposable
         return package!.PatientMoneyPackageId!.Value;
     }
 
-    [Fact] // PAT-8
+    [Fact]
     public async Task PackagePaysTreatmentsUpToItsBalanceAndDeletingItTakesThePaymentsBack()
     {
         SeedDues(Due(1, 500, 1));
@@ -420,7 +420,7 @@ public class PatientSectionTests : IDisposable
         Assert.Empty(CashBook());
     }
 
-    [Fact] // PAT-8
+    [Fact]
     public async Task PackagePaysABundleUpToItsBalanceUnlessRefundedAndUndoingFreesThePackage()
     {
         f.Seed(Pat(1, "Sara"), new Bundle { BundleId = 1, ClinicId = C, Code = 1, Name = "Ten sessions" });
@@ -441,7 +441,7 @@ public class PatientSectionTests : IDisposable
         Assert.False(f.Db.PatientMoneyPackages.Single().IsConsumed);
     }
 
-    [Fact] // PAT-8
+    [Fact]
     public async Task PackageAlreadySpentOnABillPaysABundleOnlyWhatIsLeft()
     {
         f.Seed(Pat(1, "Sara"), new Bundle { BundleId = 1, ClinicId = C, Code = 1, Name = "Ten sessions" });
@@ -454,7 +454,7 @@ public class PatientSectionTests : IDisposable
         Assert.Equal(50f, f.Db.PatientBundlePatientPackages.Single().Paid);
     }
 
-    [Fact] // PAT-9
+    [Fact]
     public async Task PackageRefundPaysOutWhatIsLeftOnlyAndEditsAndDeletesItsCashBookRow()
     {
         SeedDues(Due(1, 100, 1));
@@ -494,7 +494,7 @@ public class PatientSectionTests : IDisposable
     private static PatientBundlePaymentViewModel BundlePay(float cash, float visa = 0) => new()
         { PatientBundleId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = cash, PayVisa = visa, CashLockerId = L, VisaLockerId = L };
 
-    [Fact] // PAT-12
+    [Fact]
     public async Task BundlePaymentPostsToTheCashBookUpToThePriceLocksTheBundleAndDeletingTakesItBack()
     {
         SeedBundle();
@@ -517,7 +517,7 @@ public class PatientSectionTests : IDisposable
         Assert.Empty(CashBook());
     }
 
-    [Fact] // PAT-13
+    [Fact]
     public async Task SessionsMovedToAnotherPatientLeaveTheFirstOnesBalanceAndNoMoreThanRemainsCanMove()
     {
         SeedBundle(usedSessions: 3);
@@ -538,7 +538,7 @@ public class PatientSectionTests : IDisposable
         Assert.True(f.Db.PatientBundles.Single().IsLock);
     }
 
-    [Fact] // PAT-14
+    [Fact]
     public async Task ReturnPaysOutWhatThePreviewOffersAndNoMoreCancelsTheBundleAndDeletingTakesItBack()
     {
         SeedBundle(usedSessions: 2);

@@ -31,7 +31,7 @@ namespace ClinicService.Tests;
 
 /// <summary>
 /// Purchases, returns, receipts, withdrawals, transfers, order requests, classifications and the
-/// stock reports (STK-1, 2, 9..17), and sales with their receipts, consumables, returns and reports (STK-3..8). Drug 1 comes in boxes of 10 strips; stock 2 is the user's
+/// stock reports, and sales with their receipts, consumables, returns and reports. Drug 1 comes in boxes of 10 strips; stock 2 is the user's
 /// second store.
 /// </summary>
 public class StockTransactionSectionTests : IDisposable
@@ -79,7 +79,7 @@ public class StockTransactionSectionTests : IDisposable
     private async Task<List<StocksBalanceViewModel>> Balances() =>
         (List<StocksBalanceViewModel>)((SearchResponseViewModel)await f.Get<IStockTransactionReportService>().StocksBalance(new(), Clinic, User)).Data!;
 
-    [Fact] // STK-1
+    [Fact]
     public async Task PurchaseInvoiceIsAddedEditedSearchedAndDeletedWithTheSupplierBalance()
     {
         var invoices = f.Get<IPurchaseInvoiceService>();
@@ -100,7 +100,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Empty(f.Db.SupplierMoneyTransactions);
     }
 
-    [Fact] // STK-2
+    [Fact]
     public async Task PurchaseReturnNeedsTheReturnWindowAndCannotReturnMoreThanWasBought()
     {
         var bought = Json(await f.Get<IPurchaseInvoiceService>().Insert(Invoice(2), Clinic, User));
@@ -132,7 +132,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Empty(f.Db.ReturnedPurchaseInvoices);
     }
 
-    [Fact] // STK-2
+    [Fact]
     public async Task ReturnOfTheSecondInvoiceLineIsAnsweredWithItsDrug()
     {
         f.Seed(new ClinicConfig { ClinicId = Clinic, ConfigId = ClinicConfigTypeEnum.StockTransaction, ConfigJson = """{"DaysAllowedReturns":30}""" },
@@ -150,7 +150,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Equal(5f, Json(returned).GetProperty("returned").GetProperty("Total").GetSingle());
     }
 
-    [Fact] // STK-9
+    [Fact]
     public async Task StockReceiptIsAddedEditedSearchedAndDeletedOnlyInTheUsersStores()
     {
         var receipts = f.Get<IStockIncomingService>();
@@ -180,7 +180,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Equal(3, f.Db.StockIncomings.AsNoTracking().Single().ClinicStockId);
     }
 
-    [Fact] // STK-10
+    [Fact]
     public async Task StockWithdrawalIsAddedSearchedTotalledAndDeleted()
     {
         var withdrawals = f.Get<IStockOutcomingService>();
@@ -197,7 +197,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Empty(f.Db.StockOutcomingItems);
     }
 
-    [Fact] // STK-11
+    [Fact]
     public async Task TransferMovesStockBetweenStoresAndStopOverdraftStopsOneThatTakesMoreThanTheStoreHolds()
     {
         Receive(Stock, 10);
@@ -230,7 +230,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Equal(100f, Assert.Single(await Balances(), b => b.ClinicStockId == Stock).Quantity);
     }
 
-    [Fact] // STK-12
+    [Fact]
     public async Task IncomingTransferFromAnotherClinicEntersTheStoreOnlyWhenAccepted()
     {
         f.Seed(new Clinic { ClinicId = 2, Name = "Sister" }, new ClinicStock { ClinicStockId = 3, ClinicId = 2, ClinicBranchId = Branch, Name = "Theirs" },
@@ -251,7 +251,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Equal(50f, Assert.Single(await Balances()).Quantity);
     }
 
-    [Fact] // STK-13
+    [Fact]
     public async Task OrderRequestIsAddedEditedSearchedAndDeleted()
     {
         var orders = f.Get<IOrderRequestService>();
@@ -270,7 +270,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Empty(f.Db.OrderRequestItems);
     }
 
-    [Fact] // STK-14
+    [Fact]
     public async Task DocumentClassificationIsAddedListedEditedAndDeleted()
     {
         var classifications = f.Get<IStockDocumentClassificationService>();
@@ -294,7 +294,7 @@ public class StockTransactionSectionTests : IDisposable
                 TransferDate = Today, StockTransferItem = [new() { ClinicId = Clinic, DrugId = 1, DrugUnitId = Box, Count = 1 }] });
     }
 
-    [Fact] // STK-15
+    [Fact]
     public async Task StockOnHandIsPurchasesAndReceiptsLessWithdrawalsTransfersAndReturnsAndItsWorkbookHoldsIt()
     {
         SeedMovements();
@@ -310,7 +310,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.True(sheet.Cell(4, 2).IsEmpty());
     }
 
-    [Fact] // STK-16
+    [Fact]
     public async Task MovementLogListsEveryDocumentLineOfTheStoreAndItsWorkbookHoldsThem()
     {
         SeedMovements();
@@ -335,7 +335,7 @@ public class StockTransactionSectionTests : IDisposable
         await Assert.ThrowsAnyAsync<Exception>(() => reports.ExportStockTransactionLog(new() { ClinicStockList = [3] }, Clinic, User, "ar"));
     }
 
-    [Fact] // STK-17
+    [Fact]
     public async Task ConsumptionReportListsDrugsUsedOnTreatmentRecordsAndItsWorkbookHoldsThem()
     {
         f.Seed(new Patient { PatientId = 1, ClinicId = Clinic, FullName = "Mona" }, new Doctor { DoctorId = 1, ClinicId = Clinic, Name = "Dr. Sami" },
@@ -367,7 +367,7 @@ public class StockTransactionSectionTests : IDisposable
         SalesBillItem = [new() { DrugId = 1, DrugUnitId = Box, Count = boxes, ItemPrice = 50, ItemDiscount = discount }]
     };
 
-    [Fact] // STK-3
+    [Fact]
     public async Task SaleTakesItsItemsOutOfTheStoreAndDeletingItPutsThemBack()
     {
         SeedSales();
@@ -418,7 +418,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Empty(f.Db.ClinicMoneyTransactions);
     }
 
-    [Fact] // STK-4
+    [Fact]
     public async Task ReceiptPdfHoldsTheItemsAndTheTotal()
     {
         SeedSales();
@@ -431,7 +431,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Contains("(150.00)", content);
     }
 
-    [Fact] // STK-5
+    [Fact]
     public async Task SalesReportTotalsAddUpFromTheBills()
     {
         SeedSales();
@@ -459,7 +459,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Equal(40f, unpaid.Sum(r => r.TotalPaid));
     }
 
-    [Fact] // STK-6
+    [Fact]
     public async Task SalesReportWorkbookHoldsEachBillItsLinesAndTheTotals()
     {
         SeedSales();
@@ -472,7 +472,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Equal(("Aspirin", "الإجمالي", 150.0), (sheet.Cell(4, 10).GetString(), sheet.Cell(7, 12).GetString(), sheet.Cell(7, 5).GetDouble()));
     }
 
-    [Fact] // STK-7
+    [Fact]
     public async Task EachSoldLineGetsAConsumableAtCostThatIsRepricedButNotDeletedByHand()
     {
         SeedSales();
@@ -493,7 +493,7 @@ public class StockTransactionSectionTests : IDisposable
         Assert.Equal(75f, f.Db.SalesBillConsumables.Single().Price);
     }
 
-    [Fact] // STK-8
+    [Fact]
     public async Task ReturnCannotExceedWhatWasSoldAndPutsItsItemsBackInTheStore()
     {
         SeedSales();

@@ -9,7 +9,7 @@ using HealthyPlusModel.SupplierSection;
 
 namespace ClinicService.Tests;
 
-/// <summary>Supplier companies, supplier payments through the cash book, and the balances summary (SUP-1..3).</summary>
+/// <summary>Supplier companies, supplier payments through the cash book, and the balances summary.</summary>
 public class SupplierSectionTests : IDisposable
 {
     private const int Clinic = ClinicFixture.ClinicId, Branch = ClinicFixture.BranchId, Locker = ClinicFixture.LockerId;
@@ -25,7 +25,7 @@ public class SupplierSectionTests : IDisposable
     private static SupplierMoneyTransaction Movement(int supplierId, float @in, float @out) =>
         new() { ClinicId = Clinic, SupplierId = supplierId, In = @in, Out = @out, ClinicBranchId = Branch, TransactionDate = new DateTime(2026, 3, 10) };
 
-    [Fact] // SUP-1
+    [Fact]
     public async Task SupplierCompanyIsAddedListedEditedAndDeleted()
     {
         var companies = f.Get<ISupplierCompanyService>();
@@ -39,7 +39,7 @@ public class SupplierSectionTests : IDisposable
         Assert.Empty(f.Db.SupplierCompanies);
     }
 
-    [Fact] // SUP-2
+    [Fact]
     public async Task SupplierPaymentWithdrawsFromTheLockerIsSearchedTotalledAndGivesItBackOnDelete()
     {
         f.Seed(Supplier(1, "Acme"), Movement(1, 500, 0), Movement(1, 0, 50));
@@ -74,7 +74,7 @@ public class SupplierSectionTests : IDisposable
         Assert.Empty(f.Db.ClinicMoneyTransactions);
     }
 
-    [Fact] // SUP-3
+    [Fact]
     public async Task BalancesSummaryCountsUncollectedChequesFiltersByTypeAndExports()
     {
         f.Seed(Supplier(1, "Owed"), Supplier(2, "Ahead"), Movement(1, 500, 200), Movement(2, 100, 0),

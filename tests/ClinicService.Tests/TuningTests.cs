@@ -9,7 +9,7 @@ public class TuningTests : IDisposable
 
     public void Dispose() => f.Dispose();
 
-    [Fact] // TUN-1
+    [Fact]
     public async Task AddressPickersNarrowFromCountryToTownship()
     {
         f.Seed(
@@ -30,7 +30,7 @@ public class TuningTests : IDisposable
         Assert.Empty(await f.Get<IStateService>().GetAll(99, ClinicFixture.ClinicId, ClinicFixture.UserId));
     }
 
-    [Fact] // TUN-2
+    [Fact]
     public async Task PatientFormListsReturnEveryRow()
     {
         f.Seed(
