@@ -26,15 +26,15 @@ namespace ClinicService.MedicalStaffSection
     /// </summary>
     public class DoctorMoneyTransactionService : BaseBusinessService<DoctorMoneyTransaction, DoctorMoneyTransactionViewModel>, IDoctorMoneyTransactionService
     {
-        IClinicMoneyTransactionService dvs;
-        IClinicUserService dvt;
+        IClinicMoneyTransactionService _clinicMoneyTransactionService;
+        IClinicUserService _clinicUserService;
 
         public DoctorMoneyTransactionService(HealthyPlusModel.HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IClinicMoneyTransactionService clinicMoneyTransactionService, IClinicUserService clinicUserSer, IErrorLoggingService errorLogger,
             IHttpContextAccessor httpContextAccessor)
       : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
         {
-            dvs = clinicMoneyTransactionService;
-            dvt = clinicUserSer;
+            _clinicMoneyTransactionService = clinicMoneyTransactionService;
+            _clinicUserService = clinicUserSer;
         }
 
         
@@ -64,7 +64,7 @@ namespace ClinicService.MedicalStaffSection
                         await CheckClinicUserClinicLocker(model.ClinicLockerId.Value, clinicUserId);
                 // Only users with ChangeFinancialProcessDate may set the date; for everyone else
                 // any client-supplied date is replaced.
-                if (!await dvt.CheckPermission(clinicUserId, clinicId, PartTypeEnum.DoctorIncome, PermissionTypeEnum.ChangeFinancialProcessDate))
+                if (!await _clinicUserService.CheckPermission(clinicUserId, clinicId, PartTypeEnum.DoctorIncome, PermissionTypeEnum.ChangeFinancialProcessDate))
                 {
                     // The stored offset is parsed as a TimeSpan, so "03:00" is valid; a missing or
                     // badly formed value throws and rolls back the insert.
@@ -84,7 +84,7 @@ namespace ClinicService.MedicalStaffSection
                 {
                     if (model.ClinicLockerId != null)
                     {
-                        var obj = await dvs.Insert(0, model.Out, model.TransactionDate, model.ClinicLockerId.Value, model.ClinicBranchId, clinicId,
+                        var obj = await _clinicMoneyTransactionService.Insert(0, model.Out, model.TransactionDate, model.ClinicLockerId.Value, model.ClinicBranchId, clinicId,
                      clinicUserId, ClinicMoneyTransactionTypeEnum.DoctorExpense);
                         model.ClinicMoneyTransactionId = obj.ClinicMoneyTransactionId;
                     }
@@ -127,7 +127,7 @@ namespace ClinicService.MedicalStaffSection
 
                 // Without date permission the stored date is kept, so an edit cannot move a
                 // transaction to another day.
-                if (!await dvt.CheckPermission(clinicUserId, clinicId, PartTypeEnum.DoctorIncome, PermissionTypeEnum.ChangeFinancialProcessDate))
+                if (!await _clinicUserService.CheckPermission(clinicUserId, clinicId, PartTypeEnum.DoctorIncome, PermissionTypeEnum.ChangeFinancialProcessDate))
                     model.TransactionDate = data.TransactionDate;
                 model.ClinicMoneyTransactionId = data.ClinicMoneyTransactionId;
 
@@ -155,7 +155,7 @@ namespace ClinicService.MedicalStaffSection
                     }
                     else
                     {
-                        var obj = await dvs.Insert(0, model.Out, model.TransactionDate, model.ClinicLockerId.Value, model.ClinicBranchId, clinicId,
+                        var obj = await _clinicMoneyTransactionService.Insert(0, model.Out, model.TransactionDate, model.ClinicLockerId.Value, model.ClinicBranchId, clinicId,
                    clinicUserId, ClinicMoneyTransactionTypeEnum.DoctorExpense);
                         model.ClinicMoneyTransactionId = obj.ClinicMoneyTransactionId;
                     }
@@ -164,7 +164,7 @@ namespace ClinicService.MedicalStaffSection
                 {
                     // The edit no longer represents a payout, so the linked cash entry is dropped.
                     if (model.ClinicMoneyTransactionId != null)
-                        await dvs.Remove(clinicId, model.ClinicMoneyTransactionId.Value, ClinicMoneyTransactionTypeEnum.DoctorExpense);
+                        await _clinicMoneyTransactionService.Remove(clinicId, model.ClinicMoneyTransactionId.Value, ClinicMoneyTransactionTypeEnum.DoctorExpense);
                 }
 
 
@@ -210,7 +210,7 @@ namespace ClinicService.MedicalStaffSection
                 if (res)
                 {
                     if (data.ClinicMoneyTransactionId != null)
-                        await dvs.Remove(clinicId, data.ClinicMoneyTransactionId.Value, ClinicMoneyTransactionTypeEnum.DoctorExpense);
+                        await _clinicMoneyTransactionService.Remove(clinicId, data.ClinicMoneyTransactionId.Value, ClinicMoneyTransactionTypeEnum.DoctorExpense);
                 }
                 await db.SaveChangesAsync();
                 await transaction.CommitAsync();

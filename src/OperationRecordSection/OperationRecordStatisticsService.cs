@@ -19,12 +19,12 @@ namespace ClinicService.OperationRecordSection
 {
     public class OperationRecordStatisticsService : BaseService, IOperationRecordStatisticsService
     {
-        private IFileHelper dxs;
+        private IFileHelper _fileHelper;
 
         public OperationRecordStatisticsService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor, IFileHelper fileHelper)
         : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
         {
-            dxs = fileHelper;
+            _fileHelper = fileHelper;
         }
 
         public async Task<List<SP_OperationRecordStatistics>> Search(OperationRecordStatisticsSearchModel model, int clinicId, string clinicUserId)
@@ -55,7 +55,7 @@ namespace ClinicService.OperationRecordSection
                 };
                 // The file helper decides where the file goes. The returned value is that path,
                 // not the file contents.
-                string path = dxs.GetReportPath(clinicId, clinicUserId, "OperationRecordStatisticsReport", "xlsx");
+                string path = _fileHelper.GetReportPath(clinicId, clinicUserId, "OperationRecordStatisticsReport", "xlsx");
                 ExportReportToExcel(d, path, lang, title);
                 return path;
             }

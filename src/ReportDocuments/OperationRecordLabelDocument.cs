@@ -8,11 +8,11 @@ namespace ClinicService.ReportDocuments
 {
     public class OperationRecordLabelDocument : IDocument
     {
-        private OperationRecordLabelModel dte;
+        private OperationRecordLabelModel labelModel;
 
         public OperationRecordLabelDocument(OperationRecordLabelModel data)
         {
-            dte = data;
+            labelModel = data;
         }
 
         public DocumentMetadata GetMetadata() => DocumentMetadata.Default;
@@ -36,14 +36,14 @@ namespace ClinicService.ReportDocuments
 
                 row.ConstantItem(90).Column(rightCol =>
                 {
-                    rightCol.Item().AlignRight().Text(dte.ClinicName).Bold();
-                    rightCol.Item().AlignRight().Text("الهاتف: " + dte.ClinicPhone);
+                    rightCol.Item().AlignRight().Text(labelModel.ClinicName).Bold();
+                    rightCol.Item().AlignRight().Text("الهاتف: " + labelModel.ClinicPhone);
                      
-                    if (!string.IsNullOrEmpty(dte.ClinicLogoBase64))
+                    if (!string.IsNullOrEmpty(labelModel.ClinicLogoBase64))
                     {
                         try
                         {
-                            string base64 = dte.ClinicLogoBase64;
+                            string base64 = labelModel.ClinicLogoBase64;
                             if (base64.Contains(","))
                             {
                                 base64 = base64.Split(',')[1];
@@ -71,14 +71,14 @@ namespace ClinicService.ReportDocuments
                 // العمود الشمال (المعلومات)
                 row.RelativeItem().Column(leftCol =>
                 {
-                    leftCol.Item().AlignRight().Text("اسم المريض : " + dte.PatientName).Bold();
-                    leftCol.Item().AlignRight().Text("العملية : " + dte.OperationName);
-                    leftCol.Item().AlignRight().Text("التاريخ : " + dte.OperationDate);
-                    leftCol.Item().AlignRight().Text("الطبيب  : " + dte.DoctorName);
+                    leftCol.Item().AlignRight().Text("اسم المريض : " + labelModel.PatientName).Bold();
+                    leftCol.Item().AlignRight().Text("العملية : " + labelModel.OperationName);
+                    leftCol.Item().AlignRight().Text("التاريخ : " + labelModel.OperationDate);
+                    leftCol.Item().AlignRight().Text("الطبيب  : " + labelModel.DoctorName);
                      
-                    leftCol.Item().AlignRight().Text($"التكلفة : {dte.Cost:0.00} ج").FontColor(Colors.Green.Darken2);
-                    leftCol.Item().AlignRight().Text($"المدفوع : {dte.TotalPaid:0.00} ج").FontColor(Colors.Blue.Medium);
-                    leftCol.Item().AlignRight().Text($"المتبقي : {(dte.Cost - dte.TotalPaid):0.00} ج").FontColor(Colors.Red.Medium);
+                    leftCol.Item().AlignRight().Text($"التكلفة : {labelModel.Cost:0.00} ج").FontColor(Colors.Green.Darken2);
+                    leftCol.Item().AlignRight().Text($"المدفوع : {labelModel.TotalPaid:0.00} ج").FontColor(Colors.Blue.Medium);
+                    leftCol.Item().AlignRight().Text($"المتبقي : {(labelModel.Cost - labelModel.TotalPaid):0.00} ج").FontColor(Colors.Red.Medium);
                 });
             });
         }

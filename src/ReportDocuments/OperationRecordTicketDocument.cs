@@ -8,11 +8,11 @@ namespace ClinicService.ReportDocuments
 {
     public class OperationRecordTicketDocument : IDocument
     {
-        private OperationRecordTicketModel dtj;
+        private OperationRecordTicketModel ticketModel;
 
         public OperationRecordTicketDocument(OperationRecordTicketModel data)
         {
-            dtj = data;
+            ticketModel = data;
         }
 
         public DocumentMetadata GetMetadata() => DocumentMetadata.Default;
@@ -34,10 +34,10 @@ namespace ClinicService.ReportDocuments
         {
             container.Column(col =>
             {
-                AddRow(col, ":اسم المريض", dtj.PatientName);
-                AddRow(col, ":الطبيب", dtj.DoctorName);
-                AddRow(col, ":الفحص", dtj.OperationName);
-                AddRow(col, ":التاريخ", DateTime.Parse(dtj.OperationDate).ToString("yyyy/MM/dd", CultureInfo.InvariantCulture));
+                AddRow(col, ":اسم المريض", ticketModel.PatientName);
+                AddRow(col, ":الطبيب", ticketModel.DoctorName);
+                AddRow(col, ":الفحص", ticketModel.OperationName);
+                AddRow(col, ":التاريخ", DateTime.Parse(ticketModel.OperationDate).ToString("yyyy/MM/dd", CultureInfo.InvariantCulture));
             });
         }
 

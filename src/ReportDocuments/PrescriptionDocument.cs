@@ -13,7 +13,7 @@ namespace ClinicService.ReportDocuments
     /// </summary>
     public class PrescriptionDocument : IDocument
     {
-        private readonly OperationRecordPrescriptionPrintModel dtm;
+        private readonly OperationRecordPrescriptionPrintModel prescriptionModel;
 
         /// <summary>
         /// The lang argument is accepted but nothing here reads it; text is always Arabic and
@@ -21,7 +21,7 @@ namespace ClinicService.ReportDocuments
         /// </summary>
         public PrescriptionDocument(OperationRecordPrescriptionPrintModel model, string? lang)
         {
-            dtm = model;
+            prescriptionModel = model;
         }
 
         public DocumentMetadata GetMetadata() => DocumentMetadata.Default;
@@ -32,7 +32,7 @@ namespace ClinicService.ReportDocuments
             {
                 // Only "A5" in any letter case selects A5; null, empty or any other value falls
                 // back to A4.
-                if (string.Equals(dtm.PaperSize, "A5", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(prescriptionModel.PaperSize, "A5", StringComparison.OrdinalIgnoreCase))
                 {
                     page.Size(PageSizes.A5);
                 }
@@ -60,21 +60,21 @@ namespace ClinicService.ReportDocuments
                 {
                     row.RelativeItem().Column(left =>
                     {
-                        left.Item().Text(dtm.ClinicName!).Bold().FontSize(18);
+                        left.Item().Text(prescriptionModel.ClinicName!).Bold().FontSize(18);
                         // The hh and tt pair gives a 12-hour clock, so 14:05 prints as 02:05 PM;
                         // the tt marker follows the current culture.
-                        left.Item().Text($"{dtm.PrescriptionDateTime:yyyy/MM/dd hh:mm tt}").FontColor(Colors.Grey.Darken1);
+                        left.Item().Text($"{prescriptionModel.PrescriptionDateTime:yyyy/MM/dd hh:mm tt}").FontColor(Colors.Grey.Darken1);
                     });
 
                     // A fixed 90 by 70 box keeps the header height stable whether or not a logo is
                     // present.
                     row.ConstantItem(90).Height(70).AlignRight().Element(e =>
                     {
-                        if (!string.IsNullOrEmpty(dtm.ClinicLogoBase64))
+                        if (!string.IsNullOrEmpty(prescriptionModel.ClinicLogoBase64))
                         {
                             try
                             {
-                                var b64 = dtm.ClinicLogoBase64;
+                                var b64 = prescriptionModel.ClinicLogoBase64;
                                 // Strips a data-URL prefix, so "data:image/png;base64,AAAA"
                                 // becomes "AAAA"; only the part after the first comma is kept.
                                 if (b64.Contains(",")) b64 = b64.Split(',')[1];
@@ -102,19 +102,19 @@ namespace ClinicService.ReportDocuments
                 // ===== Patient meta =====
                 col.Item().Row(row =>
                 {
-                    row.RelativeItem().Text("المريض: " + dtm.PatientName).Bold();
+                    row.RelativeItem().Text("المريض: " + prescriptionModel.PatientName).Bold();
 
-                    row.RelativeItem().AlignRight().Text("الطبيب: " + dtm.DoctorName).Bold();
+                    row.RelativeItem().AlignRight().Text("الطبيب: " + prescriptionModel.DoctorName).Bold();
                 });
 
                 col.Item().Row(row =>
                 {
-                    row.RelativeItem().Text("الإجراء: " + dtm.OperationName);
-                    row.RelativeItem().AlignRight().Text("كود المريض: " + dtm.PatientCode);
+                    row.RelativeItem().Text("الإجراء: " + prescriptionModel.OperationName);
+                    row.RelativeItem().AlignRight().Text("كود المريض: " + prescriptionModel.PatientCode);
                 });
 
-                if (!string.IsNullOrWhiteSpace(dtm.PatientMobile))
-                    col.Item().Text("رقم الهاتف: " + dtm.PatientMobile);
+                if (!string.IsNullOrWhiteSpace(prescriptionModel.PatientMobile))
+                    col.Item().Text("رقم الهاتف: " + prescriptionModel.PatientMobile);
 
                 col.Item().PaddingVertical(8).LineHorizontal(1).LineColor(Colors.Grey.Lighten2);
 
@@ -142,7 +142,7 @@ namespace ClinicService.ReportDocuments
                     });
 
                     int i = 1;
-                    foreach (var item in dtm.Items)
+                    foreach (var item in prescriptionModel.Items)
                     {
                         // The first non-null name wins; an empty string is not skipped and prints
                         // as an empty cell.
@@ -173,9 +173,9 @@ namespace ClinicService.ReportDocuments
                 });
 
                 // ===== Notes =====
-                if (!string.IsNullOrWhiteSpace(dtm.Notes))
+                if (!string.IsNullOrWhiteSpace(prescriptionModel.Notes))
                 {
-                    col.Item().PaddingTop(10).Text("ملاحظات: " + dtm.Notes).FontColor(Colors.Grey.Darken2);
+                    col.Item().PaddingTop(10).Text("ملاحظات: " + prescriptionModel.Notes).FontColor(Colors.Grey.Darken2);
                 }
 
                 // ===== Footer (signature) =====

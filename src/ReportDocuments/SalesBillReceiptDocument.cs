@@ -11,13 +11,13 @@ namespace ClinicService.ReportDocuments
 {
     public class SalesBillReceiptDocument : IDocument
     {
-        private readonly SalesBill dtv;
-        private readonly List<SalesBillDetailsReportModel> dtw;
+        private readonly SalesBill salesBill;
+        private readonly List<SalesBillDetailsReportModel> billItems;
 
         public SalesBillReceiptDocument(SalesBill data, List<SalesBillDetailsReportModel> items)
         {
-            dtv = data;
-            dtw = items;
+            salesBill = data;
+            billItems = items;
         }
 
         public DocumentMetadata GetMetadata() => DocumentMetadata.Default;
@@ -26,7 +26,7 @@ namespace ClinicService.ReportDocuments
         {
             // Receipt paper has no fixed length, so page height is estimated from the row count: 5
             // items give 100 + 70 = 170 mm.
-            int itemCount = dtw.Count;
+            int itemCount = billItems.Count;
             // حساب تقديري للارتفاع
             int estimatedHeight = 100 + (itemCount * 14);
             // The height is held between 140 and 500 mm; past about 28 items the 500 mm cap
@@ -49,22 +49,22 @@ namespace ClinicService.ReportDocuments
         private void ComposeContent(IContainer container)
         {
             // Calculate total before discount: (Count * ItemPrice) for each item
-            var totalBeforeDiscount = dtw.Sum(i => i.Count * i.ItemPrice);
+            var totalBeforeDiscount = billItems.Sum(i => i.Count * i.ItemPrice);
             // ItemDiscount is taken per unit, so it is multiplied by quantity as well.
-            var discount = dtw.Sum(i => i.Count * i.ItemDiscount);
+            var discount = billItems.Sum(i => i.Count * i.ItemDiscount);
             // The after-discount figure comes from each line's stored Total rather than gross
             // minus discount, so the two are not forced to agree.
-            var totalAfterDiscount = dtw.Sum(i => i.Total); // This is already after discount
+            var totalAfterDiscount = billItems.Sum(i => i.Total); // This is already after discount
             // Every receipt recorded against the bill counts toward the amount paid; with no
             // receipts paid is zero.
-            var paid = dtv.SalesBillReceipt.Sum(r => r.Paid);
+            var paid = salesBill.SalesBillReceipt.Sum(r => r.Paid);
             // Remaining goes negative when payments exceed the bill total.
             var remaining = totalAfterDiscount - paid;
 
             container.Column(col =>
             {
                 // العنوان
-                col.Item().AlignCenter().Text(dtv.Clinic.Name).Bold().FontSize(14);
+                col.Item().AlignCenter().Text(salesBill.Clinic.Name).Bold().FontSize(14);
 
                 // خط فاصل قصير
                 col.Item().PaddingVertical(2).LineHorizontal(0.5f).LineColor(Colors.Grey.Darken1);
@@ -79,12 +79,12 @@ namespace ClinicService.ReportDocuments
                     // عمود اللوجو
                     row.ConstantItem(45).Column(logoCol =>
                     {
-                        if (!string.IsNullOrEmpty(dtv.Clinic.Logo))
+                        if (!string.IsNullOrEmpty(salesBill.Clinic.Logo))
                         {
                             try
                             {
                                 // تنظيف Base64 مع معالجة آمنة
-                                var cleanBase64 = dtv.Clinic.Logo;
+                                var cleanBase64 = salesBill.Clinic.Logo;
                                 if (cleanBase64.Contains(","))
                                 {
                                     cleanBase64 = cleanBase64.Split(',')[1];
@@ -107,11 +107,11 @@ namespace ClinicService.ReportDocuments
                     // عمود معلومات الفاتورة
                     row.RelativeItem().AlignRight().Column(info =>
                     {
-                        info.Item().AlignRight().Text($"الفاتورة رقم: {dtv.Code}");
-                        info.Item().AlignRight().Text($"الكود: {dtv.Patient.Code}");
-                        info.Item().AlignRight().Text($"التاريخ: {dtv.ReleaseDate:yyyy/MM/dd}");
-                        info.Item().AlignRight().Text($"العميل: {dtv.Patient.FullName}");
-                        info.Item().AlignRight().Text($"الهاتف: {dtv.Patient.Mobile}");
+                        info.Item().AlignRight().Text($"الفاتورة رقم: {salesBill.Code}");
+                        info.Item().AlignRight().Text($"الكود: {salesBill.Patient.Code}");
+                        info.Item().AlignRight().Text($"التاريخ: {salesBill.ReleaseDate:yyyy/MM/dd}");
+                        info.Item().AlignRight().Text($"العميل: {salesBill.Patient.FullName}");
+                        info.Item().AlignRight().Text($"الهاتف: {salesBill.Patient.Mobile}");
                     });
                 });
 
@@ -142,7 +142,7 @@ namespace ClinicService.ReportDocuments
                     });
 
                     // بيانات الجدول
-                    foreach (var item in dtw)
+                    foreach (var item in billItems)
                     {
                         // Total column: Count * ItemPrice (before discount)
                         table.Cell().AlignRight().Text((item.Count * item.ItemPrice).ToString("0.00"));

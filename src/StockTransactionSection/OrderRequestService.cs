@@ -19,11 +19,11 @@ namespace ClinicService.StockTransactionSection
 {
     public class OrderRequestService : BaseBusinessService<OrderRequest, OrderRequestViewModel>, IOrderRequestService
     {
-        IDrugHelper dru;
+        IDrugHelper _drugHelper;
         public OrderRequestService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper,
             IDrugHelper drugHelper, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
         {
-            dru = drugHelper;
+            _drugHelper = drugHelper;
         }
 
         public override Task<List<OrderRequestViewModel>> GetAll(int clinicId, string clinicUserId) => throw new Exception("you're not allowed to call this function");
@@ -54,7 +54,7 @@ namespace ClinicService.StockTransactionSection
                             m.Count,
                             m.Notes,
 
-                            Drug = dru.SelectDrugDetails(m.Drug)
+                            Drug = _drugHelper.SelectDrugDetails(m.Drug)
                         }),
 
                         OrderRequestItem_Delete = new List<object>()

@@ -21,13 +21,13 @@ namespace ClinicService.StockTransactionSection
     /// </summary>
     public class StockIncomingService : BaseBusinessService<HealthyPlusModel.StockTransactionSection.StockIncoming, ClinicModel.StockTransactionSection.StockIncomingViewModel>, IStockIncomingService
     {
-        IDrugHelper drz;
-        ClinicUserSection.IClinicUserService dsa;
+        IDrugHelper _drugHelper;
+        ClinicUserSection.IClinicUserService _clinicUserService;
 
         public StockIncomingService(HealthyPlusModel.HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper, IDrugHelper drugHelper, ClinicUserSection.IClinicUserService clinicUserService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
         {
-            drz = drugHelper;
-            dsa = clinicUserService;
+            _drugHelper = drugHelper;
+            _clinicUserService = clinicUserService;
         }
 
         public override Task<List<StockIncomingViewModel>> GetAll(int clinicId, string? clinicUserId)
@@ -63,7 +63,7 @@ namespace ClinicService.StockTransactionSection
                                              m.Count,
                                              m.Notes,
                                              m.ExpirationDate,
-                                             Drug = drz.SelectDrugDetails(m.Drug)
+                                             Drug = _drugHelper.SelectDrugDetails(m.Drug)
                                          }),
                     StockIncomingItem_Delete = new List<object>()
                 }).FirstOrDefaultAsync();
@@ -304,7 +304,7 @@ namespace ClinicService.StockTransactionSection
 
                 // This permission decides whether the creator and modifier names and dates are
                 // returned. Without it, User is null in every row.
-                var showUser = await dsa.CheckPermission(clinicUserId, clinicId, HealthyPlusCore.Enums.Table.PartTypeEnum.StockIncoming, HealthyPlusCore.Enums.Table.PermissionTypeEnum.Show);
+                var showUser = await _clinicUserService.CheckPermission(clinicUserId, clinicId, HealthyPlusCore.Enums.Table.PartTypeEnum.StockIncoming, HealthyPlusCore.Enums.Table.PermissionTypeEnum.Show);
 
                 var day = db.StockIncomings.Include(s => s.StockDocumentClassification).Include(s => s.ClinicStock).Where(s =>
                     s.ClinicId == clinicId

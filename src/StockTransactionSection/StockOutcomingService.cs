@@ -20,15 +20,15 @@ public class StockOutcomingService : BaseBusinessService<StockOutcoming, StockOu
 {
     #region Helper
 
-    private readonly IDrugHelper dsc;
-    private readonly IClinicUserService dsd;
+    private readonly IDrugHelper _drugHelper;
+    private readonly IClinicUserService _clinicUserService;
 
     public StockOutcomingService(HealthyPlusContext db, IExternalApiLoggingService externalLogService, IMapper mapper,
         IDrugHelper drugHelper, IClinicUserService clinicUserService, IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(
         db, externalLogService, mapper, errorLogger, httpContextAccessor)
     {
-        dsc = drugHelper;
-        dsd = clinicUserService;
+        _drugHelper = drugHelper;
+        _clinicUserService = clinicUserService;
     }
 
     #endregion
@@ -65,7 +65,7 @@ public class StockOutcomingService : BaseBusinessService<StockOutcoming, StockOu
                         m.Count,
                         m.Notes,
                         m.ExpirationDate,
-                        Drug = dsc.SelectDrugDetails(m.Drug),
+                        Drug = _drugHelper.SelectDrugDetails(m.Drug),
                     }),
                     StockOutcomingItem_Delete = new List<object>(),
                 })
@@ -264,7 +264,7 @@ public class StockOutcomingService : BaseBusinessService<StockOutcoming, StockOu
             model.OutcomingDateTo = DateTimeHelper.ChangeTime(model.OutcomingDateTo, 23, 59, 59, 0);
             // The permission is checked once, before the query; without it the User block is null
             // for every row.
-            bool showUser = await dsd.CheckPermission(clinicUserId, clinicId, PartTypeEnum.Stock,
+            bool showUser = await _clinicUserService.CheckPermission(clinicUserId, clinicId, PartTypeEnum.Stock,
                 PermissionTypeEnum.ClinicStockOutcomeUser);
             var temp = db.StockOutcomings.Include(s => s.StockDocumentClassification).Include(s => s.ClinicStock)
                 .Where(s => s.ClinicId == clinicId && (string.IsNullOrEmpty(model.Notes) ||

@@ -15,12 +15,12 @@ namespace ClinicService.StockTransactionSection.Sales
 {
     public class ReturnedSalesBillService : BaseBusinessService<ReturnedSalesBill, ReturnedSalesBillViewModel>, IReturnedSalesBillService
     {
-        ISalesBillHelper dsl;
-        ICompanyMoneyTransactionSyncHelper dsm;
+        ISalesBillHelper _salesBillHelper;
+        ICompanyMoneyTransactionSyncHelper _companyMoneyTransactionSyncHelper;
 		public ReturnedSalesBillService(HealthyPlusContext db, Chronicle.Services.IExternalApiLoggingService externalLogService, IMapper mapper, ISalesBillHelper salesBillHelper, ICompanyMoneyTransactionSyncHelper companyMoneyTransactionSyncHelper, Chronicle.Services.IErrorLoggingService errorLogger, IHttpContextAccessor httpContextAccessor) : base(db, externalLogService, mapper, errorLogger, httpContextAccessor)
 		{
-			dsl = salesBillHelper;
-			dsm = companyMoneyTransactionSyncHelper;
+			_salesBillHelper = salesBillHelper;
+			_companyMoneyTransactionSyncHelper = companyMoneyTransactionSyncHelper;
 		}
 		public override Task<List<ReturnedSalesBillViewModel>> GetAll(int clinicId, string clinicUserId)
 		{
@@ -109,7 +109,7 @@ namespace ClinicService.StockTransactionSection.Sales
 								Patient = s.SalesBill.Patient.FullName,
 								PatientId = s.SalesBill.Patient.PatientId,
 								Doctor = s.SalesBill.Doctor == null ? null : s.SalesBill.Doctor.Name,
-								SalesBillItem = s.SalesBill.SalesBillItem.Select(m => dsl.SelectSalesBillItem(m))
+								SalesBillItem = s.SalesBill.SalesBillItem.Select(m => _salesBillHelper.SelectSalesBillItem(m))
 							},
 							ReturnedSalesBillItem = s.ReturnedSalesBillItem.Select(m => new 
 							{
@@ -119,7 +119,7 @@ namespace ClinicService.StockTransactionSection.Sales
 								m.Count,
 								m.ItemPrice,
 								m.Notes,
-								SalesBillItem = dsl.SelectSalesBillItem(m.SalesBillItem)
+								SalesBillItem = _salesBillHelper.SelectSalesBillItem(m.SalesBillItem)
 							})
 						})
 						.FirstOrDefaultAsync();
@@ -202,7 +202,7 @@ namespace ClinicService.StockTransactionSection.Sales
 
 				if (await db.SalesBills.FirstOrDefaultAsync(s => s.SalesBillId == model.SalesBillId && s.ClinicId == clinicId) == null)
 					throw new Exception("Salesbill Not Found");
-				await dsm.SyncFromReturnedSalesBillAsync(bill, clinicId, clinicUserId);
+				await _companyMoneyTransactionSyncHelper.SyncFromReturnedSalesBillAsync(bill, clinicId, clinicUserId);
 				await transaction.CommitAsync();
 
 				return await GetById(bill.ReturnedSalesBillId, clinicId, clinicUserId);
@@ -290,7 +290,7 @@ namespace ClinicService.StockTransactionSection.Sales
 				}).Sum();
 				
 					await db.SaveChangesAsync();
-				await dsm.SyncFromReturnedSalesBillAsync(data, clinicId, clinicUserId);
+				await _companyMoneyTransactionSyncHelper.SyncFromReturnedSalesBillAsync(data, clinicId, clinicUserId);
 				await transaction.CommitAsync();
 
 				return await GetById(data.ReturnedSalesBillId, clinicId, clinicUserId);
@@ -321,7 +321,7 @@ namespace ClinicService.StockTransactionSection.Sales
 
 				 
 					db.ReturnedSalesBillItems.RemoveRange(data.ReturnedSalesBillItem);
-				await dsm.RemoveForReturnedSalesBillAsync(id, clinicId);
+				await _companyMoneyTransactionSyncHelper.RemoveForReturnedSalesBillAsync(id, clinicId);
 				db.ReturnedSalesBills.Remove(data);
 				await db.SaveChangesAsync();
 
@@ -364,7 +364,7 @@ namespace ClinicService.StockTransactionSection.Sales
 						s.IsPaid,
 						Patient = s.Patient.FullName,
 						Doctor = s.Doctor == null ? null : s.Doctor.Name,
-						SalesBillItem = s.SalesBillItem.Select(m => dsl.SelectSalesBillItem(m))
+						SalesBillItem = s.SalesBillItem.Select(m => _salesBillHelper.SelectSalesBillItem(m))
 					}).FirstOrDefaultAsync();
 
 				if (returned == null)
