@@ -39,18 +39,8 @@ namespace ClinicService.StockTransactionSection
                             int clinicId, string clinicUserId,string lang)
         {
 
-            // The export fills or checks the store list and widens the dates to whole days, as
-            // ActualStockDrug does.
-            if (model.ClinicStockList == null || model.ClinicStockList.Count == 0)
-            {
-                model.ClinicStockList = await GetClinicUserStocks(clinicUserId);
-            }
-            else
-            {
-                await CheckClinicUserClinicStock(model.ClinicStockList, clinicUserId);
-            }
-            model.DateFrom = DateTimeHelper.ChangeTime(model.DateFrom, 0, 0, 0, 0);
-            model.DateTo = DateTimeHelper.ChangeTime(model.DateTo, 23, 59, 59, 0);
+            // The export fills or checks the store list and widens the dates, as ActualStockDrug does.
+            await FillStoresAndWholeDays(model, clinicUserId);
             List<StockTransactionActualViewModel> all = await _serviceHelper.AllActualStock(model, clinicId);
             // A null list from the helper means no file is produced, and the caller gets null
             // rather than a path.
@@ -73,18 +63,9 @@ namespace ClinicService.StockTransactionSection
         public async Task<string> ExportStockTransactionLog(StockTransactionReportSearchModel model,
             int clinicId, string clinicUserId, string lang)
         {
-            // The log export fills or checks the store list and widens the dates to whole days,
-            // as StockTransactionLogFun does.
-            if (model.ClinicStockList == null || model.ClinicStockList.Count == 0)
-            {
-                model.ClinicStockList = await GetClinicUserStocks(clinicUserId);
-            }
-            else
-            {
-                await CheckClinicUserClinicStock(model.ClinicStockList, clinicUserId);
-            }
-            model.DateFrom = DateTimeHelper.ChangeTime(model.DateFrom, 0, 0, 0, 0);
-            model.DateTo = DateTimeHelper.ChangeTime(model.DateTo, 23, 59, 59, 0);
+            // The log export fills or checks the store list and widens the dates, as
+            // StockTransactionLogFun does.
+            await FillStoresAndWholeDays(model, clinicUserId);
             List<StockTransactionLogViewModel> all = await _serviceHelper.AllTransactionLog(model, clinicId);
             try
             {
@@ -151,21 +132,7 @@ namespace ClinicService.StockTransactionSection
             try
             {
 
-                // An empty store list is replaced by the user's accessible stores. A supplied list
-                // must first pass the access check, so the search never widens beyond the user's
-                // stores.
-                if (model.ClinicStockList == null || model.ClinicStockList.Count == 0)
-                {
-                    model.ClinicStockList = await GetClinicUserStocks(clinicUserId);
-                }
-                else
-                {
-                    await CheckClinicUserClinicStock(model.ClinicStockList, clinicUserId);
-                }
-                // Widens the range to whole days so records on the end date are included. For
-                // example, a DateTo of 2024-05-10 10:00 becomes 23:59:59 that day.
-                model.DateFrom = DateTimeHelper.ChangeTime(model.DateFrom, 0, 0, 0, 0);
-                model.DateTo = DateTimeHelper.ChangeTime(model.DateTo, 23, 59, 59, 0);
+                await FillStoresAndWholeDays(model, clinicUserId);
                 SearchResponseViewModel result = await _serviceHelper.ActualStock(model, clinicId);
                 return result;
             }
@@ -392,6 +359,26 @@ namespace ClinicService.StockTransactionSection
             };
         }
         /// <summary>
+        /// Prepares a stock search. An empty store list is replaced by the user's accessible
+        /// stores; a supplied list must first pass the access check, so the search never widens
+        /// beyond the user's stores. The range is widened to whole days so records on the end date
+        /// are included: a DateTo of 2024-05-10 10:00 becomes 23:59:59 that day.
+        /// </summary>
+        async Task FillStoresAndWholeDays(StockTransactionReportSearchModel model, string clinicUserId)
+        {
+            if (model.ClinicStockList == null || model.ClinicStockList.Count == 0)
+            {
+                model.ClinicStockList = await GetClinicUserStocks(clinicUserId);
+            }
+            else
+            {
+                await CheckClinicUserClinicStock(model.ClinicStockList, clinicUserId);
+            }
+            model.DateFrom = DateTimeHelper.ChangeTime(model.DateFrom, 0, 0, 0, 0);
+            model.DateTo = DateTimeHelper.ChangeTime(model.DateTo, 23, 59, 59, 0);
+        }
+
+        /// <summary>
         /// Shared body of the transaction-log search. It fills or checks the store list, widens the
         /// dates, then queries. Errors are logged here and return null.
         /// </summary>
@@ -400,20 +387,7 @@ namespace ClinicService.StockTransactionSection
         {
             try
             {
-                // An empty store list is replaced by the user's accessible stores. A supplied list
-                // is checked against the user's access before the log query runs.
-                if (model.ClinicStockList == null || model.ClinicStockList.Count == 0)
-                {
-                    model.ClinicStockList = await GetClinicUserStocks(clinicUserId);
-                }
-                else
-                {
-                    await CheckClinicUserClinicStock(model.ClinicStockList, clinicUserId);
-                }
-                // Widens the range to whole days so records on the end date are included. This is
-                // the same adjustment the actual-stock search makes before querying.
-                model.DateFrom = DateTimeHelper.ChangeTime(model.DateFrom, 0, 0, 0, 0);
-                model.DateTo = DateTimeHelper.ChangeTime(model.DateTo, 23, 59, 59, 0);
+                await FillStoresAndWholeDays(model, clinicUserId);
                 SearchResponseViewModel result = await _serviceHelper.TransactionLog(model, clinicId);
                 return result;
             }
