@@ -438,17 +438,7 @@ namespace ClinicService.DeviceSection
                 // out again against the new opening.
                 if (log.ClosingReading is not null)
                 {
-                    log.ActualPulses = (int)(log.ClosingReading.Value - reading);
-                    log.RegisteredPulses = await GetRegisteredPulses(log.DeviceId, clinicId, log.LogDate);
-                    log.Variance = log.RegisteredPulses - log.ActualPulses;
-                    log.VarianceTypeId = log.Variance switch
-                    {
-                        null => DeviceDailyLogVarianceTypeEnum.Match,
-                        0 => DeviceDailyLogVarianceTypeEnum.Match,
-                        < 0 => DeviceDailyLogVarianceTypeEnum.Overreport,
-                        _ => DeviceDailyLogVarianceTypeEnum.Underreport,
-                    };
-                    log.StatusId = await DetermineStatusAfterClosing(log);
+                    await ApplyClosingFigures(log, clinicId);
                 }
                 else
                 {
@@ -505,30 +495,7 @@ namespace ClinicService.DeviceSection
                 log.ModifiedId = clinicUserId;
                 log.ModifiedDate = DateTime.UtcNow;
 
-                // Actual pulses are the counter distance, e.g. opening 120000 and closing 120350
-                // give 350. The earlier check keeps this non-negative, and the cast to int only
-                // holds while one day's difference fits in an int.
-                log.ActualPulses = (int)(reading - log.OpeningReading.Value);
-                log.RegisteredPulses = await GetRegisteredPulses(log.DeviceId, clinicId, log.LogDate);
-                // Variance is booked minus counted, so with 340 booked against 350 counted it is
-                // -10, which maps to Overreport below. Positive values map to Underreport, and
-                // zero or null to Match.
-                log.Variance = log.RegisteredPulses - log.ActualPulses;
-
-                // Variance is always set just above, so the null arm only keeps the switch
-                // exhaustive over int?.
-                log.VarianceTypeId = log.Variance switch
-                {
-                    null => DeviceDailyLogVarianceTypeEnum.Match,
-                    0 => DeviceDailyLogVarianceTypeEnum.Match,
-                    < 0 => DeviceDailyLogVarianceTypeEnum.Overreport,
-                    _ => DeviceDailyLogVarianceTypeEnum.Underreport,
-                };
-
-                // This must run after Variance is set, because the status decision reads it. It
-                // also queries the photos that already exist, so photos uploaded later are handled
-                // by AddAttachment.
-                log.StatusId = await DetermineStatusAfterClosing(log);
+                await ApplyClosingFigures(log, clinicId);
                 await db.SaveChangesAsync();
                 return log;
             }
@@ -777,6 +744,37 @@ namespace ClinicService.DeviceSection
         /// can be Resolved or Incomplete, and it is Incomplete when a photo is missing or the
         /// opening was late or inferred.
         /// </summary>
+        /// <summary>
+        /// Works out a closed day's pulses, variance and status from its opening and closing
+        /// readings.
+        /// </summary>
+        private async Task ApplyClosingFigures(DeviceDailyLog log, int clinicId)
+        {
+            // Actual pulses are the counter distance, e.g. opening 120000 and closing 120350
+            // give 350. The cast to int only holds while one day's difference fits in an int.
+            log.ActualPulses = (int)(log.ClosingReading!.Value - log.OpeningReading!.Value);
+            log.RegisteredPulses = await GetRegisteredPulses(log.DeviceId, clinicId, log.LogDate);
+            // Variance is booked minus counted, so with 340 booked against 350 counted it is
+            // -10, which maps to Overreport below. Positive values map to Underreport, and
+            // zero or null to Match.
+            log.Variance = log.RegisteredPulses - log.ActualPulses;
+
+            // Variance is always set just above, so the null arm only keeps the switch
+            // exhaustive over int?.
+            log.VarianceTypeId = log.Variance switch
+            {
+                null => DeviceDailyLogVarianceTypeEnum.Match,
+                0 => DeviceDailyLogVarianceTypeEnum.Match,
+                < 0 => DeviceDailyLogVarianceTypeEnum.Overreport,
+                _ => DeviceDailyLogVarianceTypeEnum.Underreport,
+            };
+
+            // This must run after Variance is set, because the status decision reads it. It
+            // also queries the photos that already exist, so photos uploaded later are handled
+            // by AddAttachment.
+            log.StatusId = await DetermineStatusAfterClosing(log);
+        }
+
         private async Task<DeviceDailyLogStatusEnum> DetermineStatusAfterClosing(DeviceDailyLog log)
         {
             bool hasOpeningPhoto = await HasAttachment(log.DeviceDailyLogId, DeviceDailyLogReadingTypeEnum.Opening);
