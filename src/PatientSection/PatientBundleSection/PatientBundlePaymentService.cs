@@ -170,12 +170,7 @@ public class PatientBundlePaymentService : BaseBusinessService<PatientBundlePaym
             // Example: price 1000, linked packages paid 600, cash 300 and card 200 gives a
             // remaining amount of -100, which is rejected. A remaining amount of exactly 0 is
             // allowed.
-            float TotalPaid = await db.PatientBundlePatientPackages
-                .Where(s => s.PatientBundleId == Bundle.PatientBundleId).SumAsync(s => s.Paid);
-            var PaymentsPaid = await db.PatientBundlePayments
-                .Where(s => s.PatientBundleId == Bundle.PatientBundleId && s.ClinicId == clinicId).SumAsync(s => s.PayCash + s.PayVisa);
-
-            var Remaining = Bundle.TotalPrice - model.PayCash - model.PayVisa - TotalPaid - PaymentsPaid;
+            var Remaining = Bundle.TotalPrice - model.PayCash - model.PayVisa - await PaidOnBundle(Bundle.PatientBundleId, clinicId);
 
             if (Remaining < 0)
             {
@@ -260,10 +255,8 @@ public class PatientBundlePaymentService : BaseBusinessService<PatientBundlePaym
                 model.TransactionDate = oldModel!.TransactionDate;
             }
 
-            if (!await db.PatientBundles.AnyAsync(b => b.PatientBundleId == model.PatientBundleId && b.ClinicId == clinicId))
-            {
-                throw new Exception("Package Offer Not Found");
-            }
+            var BundlePrice = await db.PatientBundles.Where(b => b.PatientBundleId == model.PatientBundleId && b.ClinicId == clinicId).Select(b => (double?)b.TotalPrice).FirstOrDefaultAsync()
+                ?? throw new Exception("Package Offer Not Found");
 
             if (await db.ReturnedPatientBundles.AnyAsync(r => r.ClinicId == clinicId && r.PatientBundleId == model.PatientBundleId))
             {
@@ -274,12 +267,7 @@ public class PatientBundlePaymentService : BaseBusinessService<PatientBundlePaym
             model.CashClinicMoneyTransactionId = storedPayment.CashClinicMoneyTransactionId;
             model.VisaClinicMoneyTransactionId = storedPayment.VisaClinicMoneyTransactionId;
 
-            var BundlePrice = await db.PatientBundles.Where(b => b.PatientBundleId == model.PatientBundleId && b.ClinicId == clinicId).Select(b => b.TotalPrice).FirstAsync();
-            float PackagesPaid = await db.PatientBundlePatientPackages
-                .Where(s => s.PatientBundleId == model.PatientBundleId).SumAsync(s => s.Paid);
-            var OtherPaymentsPaid = await db.PatientBundlePayments
-                .Where(s => s.PatientBundleId == model.PatientBundleId && s.ClinicId == clinicId && s.PatientBundlePaymentId != model.PatientBundlePaymentId).SumAsync(s => s.PayCash + s.PayVisa);
-            if (BundlePrice - model.PayCash - model.PayVisa - PackagesPaid - OtherPaymentsPaid < 0)
+            if (BundlePrice - model.PayCash - model.PayVisa - await PaidOnBundle(model.PatientBundleId, clinicId, model.PatientBundlePaymentId) < 0)
             {
                 throw new Exception("money more than price");
             }
@@ -352,6 +340,14 @@ public class PatientBundlePaymentService : BaseBusinessService<PatientBundlePaym
             transaction?.Dispose();
         }
     }
+
+    /// <summary>
+    /// What a bundle has been paid so far: its linked packages and its payments in this clinic,
+    /// leaving out the payment being edited.
+    /// </summary>
+    private async Task<float> PaidOnBundle(int patientBundleId, int clinicId, int? exceptPaymentId = null)
+        => await db.PatientBundlePatientPackages.Where(s => s.PatientBundleId == patientBundleId).SumAsync(s => s.Paid)
+            + await db.PatientBundlePayments.Where(s => s.PatientBundleId == patientBundleId && s.ClinicId == clinicId && s.PatientBundlePaymentId != exceptPaymentId).SumAsync(s => s.PayCash + s.PayVisa);
 
     /// <summary>
     /// Deletes one payment together with the money transactions linked to it, inside a single
