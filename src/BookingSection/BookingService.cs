@@ -40,8 +40,10 @@ namespace ClinicService.BookingSection
         {
             try
             {
+                int? restrictedDoctorId = await _clinicUserService.GetRestrictedDoctorIdAsync(clinicUserId);
                 var booking = await db.BookingOperations.FirstOrDefaultAsync(s => s.BookingOperationId == bookingOperationId
-                                                                                  && db.Bookings.Any(b => b.BookingId == s.BookingId && b.ClinicId == clinicId))
+                                                                                  && db.Bookings.Any(b => b.BookingId == s.BookingId && b.ClinicId == clinicId
+                                                                                                          && (restrictedDoctorId == null || b.DoctorId == restrictedDoctorId)))
                               ?? throw new Exception("Booking Not Found");
 
                 booking.OperationRecordId = null;
@@ -335,6 +337,11 @@ namespace ClinicService.BookingSection
             try
             {
                 Booking booking = await GetById(id, clinicId) ?? throw new Exception("Booking Not Found");
+                int? restrictedDoctorId = await _clinicUserService.GetRestrictedDoctorIdAsync(clinicUserId);
+                if (restrictedDoctorId.HasValue && booking.DoctorId != restrictedDoctorId.Value)
+                {
+                    return false;
+                }
 
                 List<BookingOperation> bookingOperationList = await db.BookingOperations.Where(s => s.BookingId == booking.BookingId).ToListAsync();
                 db.BookingOperations.RemoveRange(bookingOperationList);
@@ -527,7 +534,7 @@ namespace ClinicService.BookingSection
                     List<int> bookingIdList = ExtractReservedBookingIds(await ReservedTime(model, clinicId, clinicUserId));
                     if (bookingIdList.Count > 0)
                     {
-                        SearchResponseViewModel? fallback = await _bookingCommonHelper.SearchByIds(bookingIdList, model, clinicId, check);
+                        SearchResponseViewModel? fallback = await _bookingCommonHelper.SearchByIds(bookingIdList, model, clinicId, check, restrictedDoctorId);
                         if (fallback != null && fallback.Total > 0)
                         {
                             return fallback;
@@ -603,9 +610,8 @@ namespace ClinicService.BookingSection
                 // The report spans all branches.
                 model.AllBranches = true;
                 model = await Prequery(model, clinicUserId);
-                // Doctor-restricted clinic users see only their own bookings unless
-                // AllBranches is set.
-                int? restrictedDoctorId = model.AllBranches ? null : await _clinicUserService.GetRestrictedDoctorIdAsync(clinicUserId);
+                // Doctor-restricted clinic users see only their own bookings.
+                int? restrictedDoctorId = await _clinicUserService.GetRestrictedDoctorIdAsync(clinicUserId);
                 return await _bookingCommonHelper.DoneWithoutOperationReport(model, clinicId, restrictedDoctorId);
             }
             catch (Exception ex)

@@ -32,7 +32,7 @@ namespace ClinicService.ClinicSection
             try
             {
                 var record = await db.ClinicMoneyTransactions
-                               .FirstOrDefaultAsync(s => s.ClinicMoneyTransactionId == clinicMoneyTransactionId
+                               .FirstOrDefaultAsync(s => s.ClinicMoneyTransactionId == clinicMoneyTransactionId && s.ClinicId == ClinicId
                                && s.RelatedClinicMoneyTransactionId != null && s.TransactionTypeId == ClinicMoneyTransactionTypeEnum.AccountTransfer)
                                ?? throw new Exception($"Clinic Money Transaction With {clinicMoneyTransactionId}");
 
@@ -73,7 +73,7 @@ namespace ClinicService.ClinicSection
                 }
 
                 var op = await db.ClinicMoneyTransactions
-                            .FirstOrDefaultAsync(s => s.ClinicMoneyTransactionId == model.ClinicMoneyTransactionFromId
+                            .FirstOrDefaultAsync(s => s.ClinicMoneyTransactionId == model.ClinicMoneyTransactionFromId && s.ClinicId == ClinicId
                             && s.Out > 0 && s.ClinicLockerId == model.ClinicLockerFrom && s.RelatedClinicMoneyTransactionId != null);
                 if (op is null)
                 {
@@ -85,7 +85,7 @@ namespace ClinicService.ClinicSection
                 op.Set2M(ClinicUserId).ModifiedByType = UserTypeEnum.ClinicUser;
 
                 var to = await db.ClinicMoneyTransactions
-                            .FirstOrDefaultAsync(s => s.ClinicMoneyTransactionId == model.ClinicMoneyTransactionToId
+                            .FirstOrDefaultAsync(s => s.ClinicMoneyTransactionId == model.ClinicMoneyTransactionToId && s.ClinicId == ClinicId
                             && s.In > 0 && s.ClinicLockerId == model.ClinicLockerTo && s.RelatedClinicMoneyTransactionId != null);
                 if (to is null)
                 {

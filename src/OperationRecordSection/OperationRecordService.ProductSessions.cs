@@ -33,8 +33,9 @@ namespace ClinicService.OperationRecordSection
             ent.ShiftDate = Helper.GetHelper.ConvertStringToDateTimeMDY(ent.ShiftDate);
             ApplyDate.ApplyActionDate(ref ent);
             ent.ClinicId = clinicId;
-            // The shift row is committed here, before any of the checks below run, so that ent.Id
-            // is set for operation.ShiftId.
+            // The shift row is saved here, before any of the checks below run, so that ent.Id is
+            // set for operation.ShiftId; it is committed only once every check has passed.
+            using var shiftTransaction = repo2.Ctx.Database.BeginTransaction();
             repo2.Insert(ent);
             await repo2.Ctx.SaveChangesAsync();
             if (ent.PaymentMethodId == (int)HealthyPlusConstants.PaymentMethodEnum.BankPos)
@@ -99,6 +100,7 @@ namespace ClinicService.OperationRecordSection
             {
                 return lang == "ar" ? $"يوجد موعد مجدول بتاريخ {futureAppoeiment.AppointmentDate} للحيوان" : $"There is an appointment scheduled on {futureAppoeiment.AppointmentDate} for the patient";
             }
+            await shiftTransaction.CommitAsync();
             return (await base.AddAsync(operation, clinicId, clinicUserId));
         }
 
@@ -134,6 +136,7 @@ namespace ClinicService.OperationRecordSection
                 ent.ShiftDate = Helper.GetHelper.ConvertStringToDateTimeMDY(ent.ShiftDate);
                 ApplyDate.ApplyActionDate(ref ent);
                 ent.ClinicId = clinicId;
+                using var shiftTransaction = repo2.Ctx.Database.BeginTransaction();
                 repo2.Insert(ent);
                 await repo2.Ctx.SaveChangesAsync();
                 bool enableCashRecord = repo2.CtxModel.Set<ClinicConfiguration>().Where(a => a.ClinicId == clinicId).FirstOrDefault()?.EnableCashRecord == true;
@@ -214,6 +217,7 @@ namespace ClinicService.OperationRecordSection
                 {
                     return lang == "ar" ? $"يوجد موعد مجدول بتاريخ {futureAppoeiment.AppointmentDate} للحيوان" : $"There is an appointment scheduled on {futureAppoeiment.AppointmentDate} for the patient";
                 }
+                await shiftTransaction.CommitAsync();
                 return (await UpdateAsync(operation, clinicId, clinicUserId, lang));
             }
             else return "";

@@ -604,12 +604,12 @@ namespace ClinicService.PatientSection
 
             if (model.TotalPaidFrom.HasValue)
             {
-                query = query.Where(x => x.TotalCost >= model.TotalPaidFrom.Value);
+                query = query.Where(x => x.TotalPaid >= model.TotalPaidFrom.Value);
             }
 
             if (model.TotalPaidTo.HasValue)
             {
-                query = query.Where(x => x.TotalCost <= model.TotalPaidTo.Value);
+                query = query.Where(x => x.TotalPaid <= model.TotalPaidTo.Value);
             }
 
             // The largest outstanding balance comes first. For example, cost 500 with 200 paid

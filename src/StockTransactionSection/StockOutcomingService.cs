@@ -221,6 +221,7 @@ public class StockOutcomingService : BaseBusinessService<StockOutcoming, StockOu
         {
             var data = await GetById(id, clinicId);
             if (data == null) return false;
+            await CheckClinicUserClinicStock(data.ClinicStockId, clinicUserId);
             // Items are removed along with the document in one save and one transaction, so a
             // failure leaves both in place.
             var list = await db.StockOutcomingItems.Where(s => s.ClinicId == clinicId && s.StockOutcomingId == id)

@@ -100,6 +100,37 @@ public class BookingSectionTests : IAsyncLifetime
         Assert.Empty(f.Db.BookingHistoryLogs);
     }
 
+    [Fact] // a user tied to one doctor
+    public async Task DoctorRestrictedUserNeitherFindsNorChangesAnotherDoctorsBookings()
+    {
+        var other = (await Bookings.Insert(Timed("10:00", "10:30", doctorId: 2), Clinic, User))!.BookingId!.Value;
+        await Bookings.ChangeBookingStatus((int)BookingStatusEnum.Done, other, Clinic, User);
+        (await f.Db.ClinicUsers.SingleAsync()).RestrictedDoctorId = 1;
+        await f.Db.SaveChangesAsync();
+
+        var range = new BookingSearchModel { DateFrom = Day, DateTo = Day };
+        Assert.Equal(0, (await Bookings.Search(range, Clinic, User))!.Total);
+        Assert.Equal(0, (await Bookings.DoneWithoutOperationReport(range, Clinic, User))!.Total);
+
+        f.Seed(new Patient { PatientId = 7, ClinicId = Clinic }, new OperationRecord { OperationRecordId = 3, ClinicId = Clinic, CreatedId = User, ClinicBranchId = ClinicFixture.BranchId, PatientId = 7, OperationId = 1, DoctorId = 2 });
+        var link = await f.Db.BookingOperations.SingleAsync();
+        link.OperationRecordId = 3;
+        await f.Db.SaveChangesAsync();
+        Assert.False(await Bookings.RemoveLinkWithOperationRecord(link.BookingOperationId, Clinic, User));
+        Assert.False(await Bookings.Delete(other, Clinic, User));
+        Assert.Equal(3, (await f.Db.BookingOperations.AsNoTracking().SingleAsync()).OperationRecordId);
+    }
+
+    [Fact] // with auto-correct on, a booking is linked to a patient by phone, else by a close name
+    public async Task AutoCorrectLinksABookingToAPatientOnlyByPhoneOrACloseName()
+    {
+        (await f.Db.ClinicConfigs.SingleAsync()).ConfigJson = JsonSerializer.Serialize(new BookingConfig { EnableAutoCorrectPatientId = true });
+        f.Seed(new Patient { PatientId = 7, ClinicId = Clinic, FullName = "Omar Adel", Mobile = "201000000099" });
+
+        Assert.Equal(7, (await Bookings.Insert(Timed("10:00", "10:30", patient: "Omar Adl"), Clinic, User))!.PatientId);
+        Assert.Null((await Bookings.Insert(Timed("11:00", "11:30", patient: "Hana Samir"), Clinic, User))!.PatientId);
+    }
+
     [Fact] // a doctor's time can be booked once; another doctor, or a later time, is free
     public async Task TimeAlreadyReservedForTheDoctorIsRefused()
     {

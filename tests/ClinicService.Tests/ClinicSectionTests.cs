@@ -148,6 +148,8 @@ public class ClinicSectionTests : IDisposable
         model.ClinicMoneyTransactionFromId = from.ClinicMoneyTransactionId;
         model.ClinicMoneyTransactionToId = to.ClinicMoneyTransactionId;
         model.Amount = 60;
+        Assert.Null(await transfers.Edit(model, 2, User)); // another clinic's user
+        Assert.Null(await transfers.Delete(from.ClinicMoneyTransactionId, 2, User));
         Assert.True(await transfers.Edit(model, Clinic, User));
         Assert.Equal(60, f.Db.ClinicMoneyTransactions.Sum(t => t.In));
         Assert.Null(await transfers.Insert(new ClinicMoneyTransferViewModel { ClinicLockerFrom = 2, ClinicLockerTo = 2, Amount = 5 }, Clinic, User));

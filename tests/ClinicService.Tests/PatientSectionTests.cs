@@ -94,14 +94,15 @@ public class PatientSectionTests : IDisposable
     }
 
     [Fact]
-    public async Task ChangingThePatientsCompanyMovesItsBillsToThatCompanysAccount()
+    public async Task ChangingThePatientsCompanyMovesItsOpenBillsToThatCompanysAccount()
     {
         f.Seed(Pat(1, "Sara"), new Company { CompanyId = 1, ClinicId = C, Code = 1, Name = "Insurer" },
-            new SalesBill { SalesBillId = 1, ClinicId = C, Code = 7, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, Total = 500, Discount = 120 });
+            new SalesBill { SalesBillId = 1, ClinicId = C, Code = 7, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, Total = 500, Discount = 120 },
+            new SalesBill { SalesBillId = 2, ClinicId = C, Code = 8, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, Total = 90, IsPaid = true });
         var patients = f.Get<IPatientService>();
 
         await patients.Edit(new PatientViewModel { PatientId = 1, Code = 1, FullName = "Sara", CompanyId = 1 }, C, U);
-        var charge = Assert.Single(f.Db.CompanyMoneyTransactions);
+        var charge = Assert.Single(f.Db.CompanyMoneyTransactions); // the paid bill stays as it was settled
         Assert.Equal((1, 1, 380f), (charge.CompanyId, charge.SalesBillId, charge.In));
 
         await patients.Edit(new PatientViewModel { PatientId = 1, Code = 1, FullName = "Sara" }, C, U);
@@ -158,6 +159,7 @@ public class PatientSectionTests : IDisposable
         var row = Json(report.Data)[0];
         Assert.Equal((1, "Gone", 300f, 100f), (report.Total, row.GetProperty("FullName").GetString(), row.GetProperty("TotalCost").GetSingle(), row.GetProperty("TotalPaid").GetSingle()));
         Assert.Equal(0, (await patients.InactivePatient(new InactivePatientSearchModel { InactiveMonths = 12 }, C, U))!.Total);
+        Assert.Equal(0, (await patients.InactivePatient(new InactivePatientSearchModel { InactiveMonths = 5, TotalPaidFrom = 150 }, C, U))!.Total);
 
         using var workbook = new XLWorkbook(await patients.ExportInactivePatientReport(new InactivePatientSearchModel(), C, U, "en"));
         Assert.Equal("Gone", workbook.Worksheet(1).Cell(3, 3).GetString());
@@ -418,6 +420,14 @@ public class PatientSectionTests : IDisposable
         Assert.Empty(f.Db.OperationRecordReceipts);
         Assert.False(f.Db.OperationRecords.Single().IsPaid);
         Assert.Empty(CashBook());
+
+        // A used package edited to less is stored again as a new package of the new amount.
+        pay.PatientMoneyPackageId = await SellPackage(300);
+        Assert.True(await packages.PayWithPackage(pay, C, U));
+        Assert.True(await packages.EditPatientMoneyPackage(new PatientMoneyPackageViewModel
+            { PatientMoneyPackageId = pay.PatientMoneyPackageId, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 200, CashLockerId = L }, C, U));
+        Assert.Equal(200f, f.Db.PatientMoneyPackages.Single().PayCash);
+        Assert.Equal([(200f, 0f, ClinicMoneyTransactionTypeEnum.BuyPackage)], CashBook());
     }
 
     [Fact]
@@ -426,9 +436,12 @@ public class PatientSectionTests : IDisposable
         f.Seed(Pat(1, "Sara"), new Bundle { BundleId = 1, ClinicId = C, Code = 1, Name = "Ten sessions" });
         f.Seed(new PatientBundle { PatientBundleId = 1, ClinicId = C, Code = 1, BundleId = 1, TotalPrice = 500, PatientId = 1, ClinicBranchId = 1 },
             new PatientBundle { PatientBundleId = 2, ClinicId = C, Code = 2, BundleId = 1, TotalPrice = 500, PatientId = 1, ClinicBranchId = 1 },
-            new PatientBundlePayment { PatientBundleId = 1, ClinicId = C, PayCash = 100, ClinicBranchId = 1, CreatedId = U }, new ReturnedPatientBundle { PatientBundleId = 2, ClinicId = C });
+            new PatientBundlePayment { PatientBundleId = 1, ClinicId = C, PayCash = 100, ClinicBranchId = 1, CreatedId = U }, new ReturnedPatientBundle { PatientBundleId = 2, ClinicId = C },
+            new PatientBundle { PatientBundleId = 3, ClinicId = 2, Code = 1, BundleId = 1, TotalPrice = 500, PatientId = 1, ClinicBranchId = 1 });
         var id = await SellPackage(300);
         var packages = f.Get<IPatientMoneyPackageService>();
+
+        Assert.False(await packages.PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, PatientBundleId = 3 }, C, U)); // another clinic's
 
         Assert.False(await packages.PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, PatientBundleId = 2 }, C, U));
         Assert.True(await packages.PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, PatientBundleId = 1 }, C, U));

@@ -195,6 +195,12 @@ public class StockTransactionSectionTests : IDisposable
 
         Assert.True(await withdrawals.Delete(Id(added, "StockOutcomingId"), Clinic, User));
         Assert.Empty(f.Db.StockOutcomingItems);
+
+        // A withdrawal from a store the user may not use can't be deleted by its id.
+        f.Seed(new ClinicStock { ClinicStockId = 3, ClinicId = Clinic, ClinicBranchId = Branch, Name = "Not theirs" },
+            new StockOutcoming { ClinicId = Clinic, CreatedId = User, ClinicStockId = 3, OutcomingDate = Today });
+        Assert.False(await withdrawals.Delete(f.Db.StockOutcomings.Single().StockOutcomingId, Clinic, User));
+        Assert.Single(f.Db.StockOutcomings);
     }
 
     [Fact]

@@ -61,7 +61,8 @@ public partial class BookingHelper : BaseService, IBookingHelper
                     return;
                 }
 
-                // Closest name match
+                // Closest name match, taken only when it is close: a similarity of at least 75, as
+                // "Ann" and "Anna" have.
                 var similarPatient = (await db.Patients
                     .Where(s => s.ClinicId == clinicId)
                     .Select(s => new
@@ -74,7 +75,7 @@ public partial class BookingHelper : BaseService, IBookingHelper
                     .OrderByDescending(s => s.Similarity)
                     .FirstOrDefault();
 
-                if (similarPatient != null)
+                if (similarPatient != null && similarPatient.Similarity >= 75)
                 {
                     model.PatientId = similarPatient.PatientId;
                     model.AutoCorrectPatientIdBy = AutoCorrectPatientIdByEnum.CloseMatchWithName;

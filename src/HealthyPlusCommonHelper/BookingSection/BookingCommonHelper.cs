@@ -74,9 +74,10 @@ namespace HealthyPlusCommonHelper.BookingSection
             };
         }
 
-        public async Task<SearchResponseViewModel> SearchByIds(List<int> bookingIds, BookingSearchModel model, int clinicId, bool canUpdate)
+        public async Task<SearchResponseViewModel> SearchByIds(List<int> bookingIds, BookingSearchModel model, int clinicId, bool canUpdate, int? restrictedDoctorId)
         {
-            var query = db.Bookings.AsNoTracking().Where(s => s.ClinicId == clinicId && bookingIds.Contains(s.BookingId))
+            var query = db.Bookings.AsNoTracking().Where(s => s.ClinicId == clinicId && bookingIds.Contains(s.BookingId)
+                && (restrictedDoctorId == null || s.DoctorId == restrictedDoctorId))
                 .OrderBy(s => s.StartTime).ThenBy(s => s.ReservationNumber);
             return new SearchResponseViewModel
             {

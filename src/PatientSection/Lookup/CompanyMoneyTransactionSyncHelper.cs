@@ -180,9 +180,9 @@ namespace ClinicService.PatientSection.Lookup
             if (patient == null)
                 return;
 
-            // All of the patient's bills in this clinic are loaded, whatever their state.
+            // Only the patient's open (unpaid) bills in this clinic move; settled bills keep their charge.
             var bills = await _db.SalesBills
-                .Where(b => b.ClinicId == clinicId && b.PatientId == patientId)
+                .Where(b => b.ClinicId == clinicId && b.PatientId == patientId && !b.IsPaid)
                 .ToListAsync();
 
             // Each bill is synced in turn. An exception from one bill's remove step stops the

@@ -61,7 +61,8 @@ namespace ClinicService.PatientSection.PatientPackageSection
         {
             if ((model.VisaLockerId == null && model.CashLockerId == null) || (model.PayVisa == 0 && model.PayCash == 0) || (model.PayVisa > 0 && model.VisaLockerId == null) || (model.PayCash > 0 && model.CashLockerId == null))
                 return null;
-            var transaction = db.Database.BeginTransaction();
+            // Inside EditPatientMoneyPackage's transaction, the insert joins it instead of opening a second one.
+            var transaction = db.Database.CurrentTransaction == null ? db.Database.BeginTransaction() : null;
             try
             {
                 await CheckClinicUserClinicBranch(model.ClinicBranchId, clinicUserId);
@@ -121,12 +122,12 @@ namespace ClinicService.PatientSection.PatientPackageSection
                 await db.PatientMoneyPackages.AddAsync(data);
                 await db.SaveChangesAsync();
 
-                await transaction.CommitAsync();
+                if (transaction != null) await transaction.CommitAsync();
                 return Mapper.Map<PatientMoneyPackageViewModel>(data);
             }
             catch (Exception ex)
             {
-                await transaction.RollbackAsync();
+                if (transaction != null) await transaction.RollbackAsync();
                 await LogError(ex, model);
                 return null;
             }
@@ -495,7 +496,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
             {
                 // checks
                 var Bundle = await db.PatientBundles
-                     .FirstOrDefaultAsync(s => s.PatientBundleId == model.PatientBundleId);
+                     .FirstOrDefaultAsync(s => s.PatientBundleId == model.PatientBundleId && s.ClinicId == clinicId);
 
                 if (Bundle == null)
                     throw new Exception("Package Offer Not Found");
