@@ -337,8 +337,7 @@ namespace ClinicService.BookingSection
             try
             {
                 Booking booking = await GetById(id, clinicId) ?? throw new Exception("Booking Not Found");
-                int? restrictedDoctorId = await _clinicUserService.GetRestrictedDoctorIdAsync(clinicUserId);
-                if (restrictedDoctorId.HasValue && booking.DoctorId != restrictedDoctorId.Value)
+                if (!await _clinicUserService.ValidateDoctorAccessAsync(clinicUserId, clinicId, booking.DoctorId))
                 {
                     return false;
                 }
