@@ -126,9 +126,7 @@ namespace ClinicService.MedicalStaffSection
                     {
                         var exceptionOperationIds = new List<int> { 1051, 1040, 1015, 4207, 4224, 4225, 4226, 4227, 4200, 15, 32, 1021, 2090, 4214 };
 
-                        // OperationCategoryId.Value throws when the operation has no category; the
-                        // catch then logs and returns false without saving.
-                        if (exceptionOperationIds.Contains(operation.OperationCategoryId.Value) ||
+                        if (exceptionOperationIds.Contains(op.OperationId) ||
                         (doctorOperationRatio.DoctorRatio == 0 && doctorOperationRatio.CenterRatio == 0))
                             doctorShare = 0;
                         else

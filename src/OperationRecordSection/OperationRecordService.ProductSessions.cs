@@ -226,7 +226,7 @@ namespace ClinicService.OperationRecordSection
         private async Task ApplyClinicValidation(int clinicId, int validationId, bool holdClinic)
         {
             var enSvc = _ServiceProvider.GetService(typeof(IClinicValidationSettingService)) as IBaseBusinessService<ClinicValidationSetting, ClinicValidationSettingViewModel>;
-            var exits = await enSvc.SelectAsync(0, 1, "StartDate", false, a => a.ClinicId == clinicId && a.StartDate == null
+            var exits = await enSvc.SelectAsync(0, 1, "StartDate", false, a => a.ClinicId == clinicId && a.ValidationClauseId == validationId
             , f => f.ClinicId == clinicId, op => op.OperatorId == 5);
             var clinicServ = _ServiceProvider.GetService(typeof(IClinicService)) as IClinicService;
             var currentLoggedinUser1 = _ServiceProvider.GetService(typeof(IHttpContextAccessor)) as IHttpContextAccessor;

@@ -255,7 +255,7 @@ namespace ClinicService.PatientSection
                             a.ClinicMoneyTransactionId == data.CashClinicMoneyTransactionId &&
                             a.TransactionTypeId == ClinicMoneyTransactionTypeEnum.Patient);
                     // The row is only rewritten while a cash drawer is still set. After the switch
-                    // above, that means PayCash is above 0.
+                    // above, that means PayCash is above 0; otherwise the row is removed.
                     if (cashClinicMoneyTransaction is not null && model.CashLockerId.HasValue)
                     {
                         cashClinicMoneyTransaction.In = model.PayCash;
@@ -272,6 +272,11 @@ namespace ClinicService.PatientSection
                         var clinicMoneyTransaction = await clinicMoneyTransactionSer.Insert(model.PayCash, 0, model.TransactionDate,
                             model.CashLockerId.Value, model.ClinicBranchId, clinicId, clinicUserId, ClinicMoneyTransactionTypeEnum.Patient);
                         data.CashClinicMoneyTransactionId = model.CashClinicMoneyTransactionId = clinicMoneyTransaction.ClinicMoneyTransactionId;
+                    }
+                    else if (cashClinicMoneyTransaction is not null)
+                    {
+                        await clinicMoneyTransactionSer.Remove(clinicId, cashClinicMoneyTransaction.ClinicMoneyTransactionId, ClinicMoneyTransactionTypeEnum.Patient);
+                        data.CashClinicMoneyTransactionId = null;
                     }
                     var visaClinicMoneyTransaction = await db.ClinicMoneyTransactions
                         .FirstOrDefaultAsync(a =>
@@ -294,6 +299,11 @@ namespace ClinicService.PatientSection
                         var clinicMoneyTransaction = await clinicMoneyTransactionSer.Insert(model.PayVisa, 0, model.TransactionDate,
                             model.VisaLockerId.Value, model.ClinicBranchId, clinicId, clinicUserId, ClinicMoneyTransactionTypeEnum.Patient);
                         data.VisaClinicMoneyTransactionId = model.VisaClinicMoneyTransactionId = clinicMoneyTransaction.ClinicMoneyTransactionId;
+                    }
+                    else if (visaClinicMoneyTransaction is not null)
+                    {
+                        await clinicMoneyTransactionSer.Remove(clinicId, visaClinicMoneyTransaction.ClinicMoneyTransactionId, ClinicMoneyTransactionTypeEnum.Patient);
+                        data.VisaClinicMoneyTransactionId = null;
                     }
                 }
                 else
@@ -500,6 +510,7 @@ namespace ClinicService.PatientSection
             await _loyaltyService.AwardForOperationRecordReceiptAsync(payment.OperationRecordReceiptId, clinicId, clinicUserId);
             op.IsPaid = true;
             await db.SaveChangesAsync();
+            await doctorOperationRatioSer.UpdateDoctorRatio(op.OperationRecordId, clinicId, clinicUserId);
             return true;
         }
         /// <summary>

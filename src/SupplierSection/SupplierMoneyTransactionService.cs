@@ -179,6 +179,7 @@ namespace ClinicService.SupplierSection
                         if (model.ClinicMoneyTransactionId != null)
                         {
                             await clinicMoneyTransactionService.Remove(clinicId, model.ClinicMoneyTransactionId.Value, ClinicMoneyTransactionTypeEnum.SupplierMoneyTransaction);
+                            model.ClinicMoneyTransactionId = null;
                         }
                     }
                 }
@@ -189,6 +190,7 @@ namespace ClinicService.SupplierSection
                     if (model.ClinicMoneyTransactionId != null)
                     {
                         await clinicMoneyTransactionService.Remove(clinicId, model.ClinicMoneyTransactionId.Value, ClinicMoneyTransactionTypeEnum.SupplierMoneyTransaction);
+                        model.ClinicMoneyTransactionId = null;
                     }
                 }
 
@@ -238,7 +240,7 @@ namespace ClinicService.SupplierSection
                 await db.SaveChangesAsync();
 
                 await transaction.CommitAsync();
-                return true;
+                return bo;
             }
             catch (Exception ex)
             {

@@ -161,6 +161,13 @@ public class MedicalStaffSectionTests : IDisposable
 
         Assert.Equal([1], await ratios.GetAllOperationRecordIds(C));
         Assert.Equal(1, (await ratios.Search(new DoctorOperationRatioSearchModel { DoctorId = 1, Take = 10 }, C, U)).Total);
+
+        // Operation 15 has no category and is one of the operations that earn the doctor nothing.
+        f.Seed(new Operation { OperationId = 15, ClinicId = C, Name = "Consultation" },
+            new OperationRecord { OperationRecordId = 2, ClinicId = C, CreatedId = U, ClinicBranchId = B, PatientId = 1, OperationId = 15, DoctorId = 1,
+                OperationRecordReceipt = [new() { Paid = 500, CreatedId = U }] });
+        Assert.True(await ratios.UpdateDoctorRatio(2, C, U));
+        Assert.Equal(0f, f.Db.DoctorMoneyTransactions.Single().In);
     }
 
     [Fact]

@@ -238,6 +238,9 @@ public class PatientSectionTests : IDisposable
         await account.Edit(paid, C, U);
         Assert.Equal(250f, f.Db.ClinicMoneyTransactions.Single().In);
         Assert.Equal(250f, Json(await account.Statistics(new CompanyMoneyTransactionsSearchModel { CompanyId = 1 }, C, U)).GetProperty("TotalOut").GetSingle());
+        paid.Out = 0;
+        Assert.NotNull(await account.Edit(paid, C, U));
+        Assert.Null(f.Db.CompanyMoneyTransactions.Single().ClinicMoneyTransactionId);
         Assert.True(await account.Delete(paid.CompanyMoneyTransactionId!.Value, C, U));
         Assert.Empty(f.Db.ClinicMoneyTransactions);
         Assert.Empty(f.Db.CompanyMoneyTransactions);
@@ -258,6 +261,11 @@ public class PatientSectionTests : IDisposable
         Assert.Equal([0f, 120f, 0f], f.Db.OperationRecordReceipts.OrderBy(r => r.OperationRecordId).ThenBy(r => r.OperationRecordReceiptId).Select(r => r.Paid));
         Assert.False(await account.Delete(paid.CompanyMoneyTransactionId!.Value, C, U));
         Assert.Single(f.Db.CompanyMoneyTransactions);
+
+        // A payment that went to treatments alone cannot be deleted either.
+        var second = (await account.Insert(Payment(100), C, U))!;
+        Assert.Equal(100f, f.Db.OperationRecordReceipts.Where(r => r.CompanyMoneyTransactionId == second.CompanyMoneyTransactionId).Sum(r => r.Paid));
+        Assert.False(await account.Delete(second.CompanyMoneyTransactionId!.Value, C, U));
     }
 
     [Fact]
@@ -336,6 +344,7 @@ public class PatientSectionTests : IDisposable
     public async Task TargetedPaymentMustClearItExactlyEditsKeepTheCashBookLinkedAndRefundsPayOut()
     {
         SeedDues(Due(1, 250, 1), Due(2, 100, 5));
+        f.Seed(new DoctorOperationRatio { ClinicId = C, DoctorRatio = 40, CenterRatio = 40 });
         f.Db.ChangeTracker.Clear();
         var payments = f.Get<IPatientMoneyTransactionService>();
 
@@ -347,6 +356,7 @@ public class PatientSectionTests : IDisposable
         aimed.PayCash = 250;
         Assert.True(await payments.PayMoney(aimed, C, U));
         Assert.Equal((1, 250f), f.Db.OperationRecordReceipts.Select(r => ValueTuple.Create(r.OperationRecordId, r.Paid)).Single());
+        Assert.Equal(100f, f.Db.DoctorMoneyTransactions.Single().In);
 
         // Same total, other split: the receipts stay and the card part gets its own cash book row.
         var paid = f.Db.PatientMoneyTransactions.Single();
@@ -358,6 +368,9 @@ public class PatientSectionTests : IDisposable
         Assert.True(await payments.EditPayMoney(split, C, U));
         Assert.Equal([(50f, 0f, ClinicMoneyTransactionTypeEnum.Patient), (200f, 0f, ClinicMoneyTransactionTypeEnum.Patient)], CashBook());
         Assert.Single(f.Db.OperationRecordReceipts);
+        Assert.True(await payments.EditPayMoney(new PatientMoneyTransactionViewModel
+            { PatientMoneyTransactionId = paid.PatientMoneyTransactionId, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayVisa = 250, VisaLockerId = L }, C, U));
+        Assert.Equal([(250f, 0f, ClinicMoneyTransactionTypeEnum.Patient)], CashBook());
 
         // Another total: the payment is made again and spread over what is open, oldest first.
         split.PayVisa = 250;
@@ -449,9 +462,12 @@ public class PatientSectionTests : IDisposable
         Assert.True(f.Db.PatientMoneyPackages.Single().IsConsumed);
         Assert.False(await packages.PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, PatientBundleId = 1 }, C, U));
 
+        var second = await SellPackage(100);
+        Assert.True(await packages.PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = second, PatientBundleId = 1 }, C, U));
+
         Assert.True(await packages.DeleteBundlePaymentWithPackage(1, C, U));
-        Assert.Empty(f.Db.PatientBundlePatientPackages);
-        Assert.False(f.Db.PatientMoneyPackages.Single().IsConsumed);
+        Assert.Equal(second, f.Db.PatientBundlePatientPackages.Single().PatientMoneyPackageId);
+        Assert.False(f.Db.PatientMoneyPackages.Single(p => p.PatientMoneyPackageId == id).IsConsumed);
     }
 
     [Fact]
@@ -460,11 +476,19 @@ public class PatientSectionTests : IDisposable
         f.Seed(Pat(1, "Sara"), new Bundle { BundleId = 1, ClinicId = C, Code = 1, Name = "Ten sessions" });
         var id = await SellPackage(200);
         f.Seed(new PatientBundle { PatientBundleId = 1, ClinicId = C, Code = 1, BundleId = 1, TotalPrice = 200, PatientId = 1, ClinicBranchId = 1 },
-            new SalesBill { ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, Total = 150,
+            new SalesBill { ClinicId = C, Code = 1, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, ClinicStockId = ClinicFixture.StockId, Total = 150, IsPaid = true,
                 SalesBillReceipt = [new SalesBillReceipt { ClinicId = C, Paid = 150, PatientMoneyPackageId = id }] });
+        var packages = f.Get<IPatientMoneyPackageService>();
 
-        Assert.True(await f.Get<IPatientMoneyPackageService>().PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, PatientBundleId = 1 }, C, U));
+        Assert.True(await packages.PayBundleWithPackage(new PayWithPackageViewModel { PatientMoneyPackageId = id, PatientBundleId = 1 }, C, U));
         Assert.Equal(50f, f.Db.PatientBundlePatientPackages.Single().Paid);
+
+        // Edited to less, the spent package is stored again: the bill it paid is open and the bundle payment gone.
+        Assert.True(await packages.EditPatientMoneyPackage(new PatientMoneyPackageViewModel
+            { PatientMoneyPackageId = id, PatientId = 1, ClinicBranchId = ClinicFixture.BranchId, PayCash = 100, CashLockerId = L }, C, U));
+        Assert.Equal((100f, false), (f.Db.PatientMoneyPackages.Single().PayCash, f.Db.SalesBills.Single().IsPaid));
+        Assert.Empty(f.Db.SalesBillReceipts);
+        Assert.Empty(f.Db.PatientBundlePatientPackages);
     }
 
     [Fact]
@@ -479,6 +503,7 @@ public class PatientSectionTests : IDisposable
 
         Assert.Null(await refunds.Insert(Refund(201), C, U));
         var refund = (await refunds.Insert(Refund(150), C, U))!;
+        Assert.Null(await refunds.Insert(Refund(51), C, U));
         Assert.Equal((0f, 150f, ClinicMoneyTransactionTypeEnum.A9_ReturnedPatientMoneyPackage), CashBook()[1]);
 
         // A request that does not name the cash book row still edits this refund's own row.
@@ -549,6 +574,11 @@ public class PatientSectionTests : IDisposable
         Assert.Equal(700d, Json(found.SearchTotal).GetProperty("TotalRemaining").GetDouble());
         Assert.Equal(7f, (await f.Get<IReturnedPatientBundleService>().GetSettlementPreview(1, C))!.TotalTransfer);
         Assert.True(f.Db.PatientBundles.Single().IsLock);
+
+        f.Grant(PartTypeEnum.PatientBundleItemTransfer, PermissionTypeEnum.ChangeDate);
+        moved.TransferDate = new DateTime(2026, 1, 1);
+        Assert.NotNull(await transfers.Edit(moved, C, U));
+        Assert.Equal(new DateTime(2026, 1, 1), f.Db.PatientBundleItemTransfers.Single().TransferDate);
     }
 
     [Fact]

@@ -57,6 +57,10 @@ public class SupplierSectionTests : IDisposable
         Assert.Equal((3, 1), (page.Total, Json(page.Data).GetArrayLength()));
         var totals = Json(await payments.Statistics(new SupplierMoneyTransactionsSearchModel { SupplierId = 1 }, Clinic, User));
         Assert.Equal((500f, 300f), (totals.GetProperty("TotalIn").GetSingle(), totals.GetProperty("SupplierTotalOut").GetSingle()));
+        paid.ClinicLockerId = null;
+        Assert.NotNull(await payments.Edit(paid, Clinic, User));
+        Assert.Empty(f.Db.ClinicMoneyTransactions);
+        Assert.Null(f.Db.SupplierMoneyTransactions.Single(t => t.SupplierMoneyTransactionId == paid.SupplierMoneyTransactionId).ClinicMoneyTransactionId);
 
         Assert.True(await payments.Delete(paid.SupplierMoneyTransactionId!.Value, Clinic, User));
         Assert.Empty(f.Db.ClinicMoneyTransactions);

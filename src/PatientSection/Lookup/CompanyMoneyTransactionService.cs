@@ -424,6 +424,7 @@ namespace ClinicService.PatientSection.Lookup
                     if (model.ClinicMoneyTransactionId.HasValue)
                     {
                         await _clinicMoneyTransactionSer.Remove(clinicId, model.ClinicMoneyTransactionId.Value, ClinicMoneyTransactionTypeEnum.CompanyPaymentToClinic);
+                        model.ClinicMoneyTransactionId = null;
                     }
                 }
 
@@ -462,8 +463,9 @@ namespace ClinicService.PatientSection.Lookup
                     throw new Exception("Cannot delete system-generated company transactions.");
                 }
 
-                // Check if there are any SalesBillReceipt linked to this company transaction
-                bool hasReceipts = await db.SalesBillReceipts.AnyAsync(r => r.ClinicId == clinicId && r.CompanyMoneyTransactionId == id);
+                // Check if there are any SalesBillReceipt or OperationRecordReceipt linked to this company transaction
+                bool hasReceipts = await db.SalesBillReceipts.AnyAsync(r => r.ClinicId == clinicId && r.CompanyMoneyTransactionId == id)
+                    || await db.OperationRecordReceipts.AnyAsync(r => r.ClinicId == clinicId && r.CompanyMoneyTransactionId == id);
                 if (hasReceipts)
                 {
                     throw new Exception("Cannot delete company payment: linked to patient receipts.");
@@ -471,7 +473,8 @@ namespace ClinicService.PatientSection.Lookup
 
                 // The cash drawer entry is removed only when the company record itself was
                 // deleted.
-                if (await base.Delete(id, clinicId, clinicUserId))
+                var deleted = await base.Delete(id, clinicId, clinicUserId);
+                if (deleted)
                 {
                     if (data.ClinicMoneyTransactionId.HasValue)
                     {
@@ -481,7 +484,7 @@ namespace ClinicService.PatientSection.Lookup
 
                 await db.SaveChangesAsync();
                 await dbTransaction.CommitAsync();
-                return true;
+                return deleted;
             }
             catch (Exception ex)
             {

@@ -167,7 +167,7 @@ namespace ClinicService.PatientSection.PatientBundleSection
 
                 // Without the ChangeDate permission the stored date is kept, so only permitted
                 // users can move an existing transfer's date.
-                var tranferPermission = await _clinicUserService.CheckPermission(clinicUserId, clinicId, PartTypeEnum.PatientBundle, PermissionTypeEnum.ChangeDate);
+                var tranferPermission = await _clinicUserService.CheckPermission(clinicUserId, clinicId, PartTypeEnum.PatientBundleItemTransfer, PermissionTypeEnum.ChangeDate);
                 if (!tranferPermission)
                 {
                     // This two-argument call cannot bind to the overridden GetById above, which

@@ -346,9 +346,11 @@ namespace ClinicService.PatientSection.PatientPackageSection
                 }
                 var totalPaid = model.PayVisa + model.PayCash;
                 var oldTotal = data.PayVisa + data.PayCash;
-                var hasPackagePaid = await db.OperationRecordReceipts.FirstOrDefaultAsync(s => s.ClinicId == clinicId && s.PatientMoneyPackageId == model.PatientMoneyPackageId);
+                var hasPackagePaid = await db.OperationRecordReceipts.AnyAsync(s => s.ClinicId == clinicId && s.PatientMoneyPackageId == model.PatientMoneyPackageId)
+                    || await db.SalesBillReceipts.AnyAsync(s => s.ClinicId == clinicId && s.PatientMoneyPackageId == model.PatientMoneyPackageId)
+                    || await db.PatientBundlePatientPackages.AnyAsync(s => s.ClinicId == clinicId && s.PatientMoneyPackageId == model.PatientMoneyPackageId);
                 // visa cash and transaction date editable - if the new paid is not smaller than the old paid or the package is not used inside any receipt
-                if (oldTotal <= totalPaid || hasPackagePaid == null)
+                if (oldTotal <= totalPaid || !hasPackagePaid)
                 {
                     data.ModifiedId = clinicUserId;
                     data.ModifiedDate = DateTime.UtcNow;
@@ -568,7 +570,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                 var bundlePackage = await db.PatientBundlePatientPackages
                     .Include(s => s.PatientMoneyPackage)
                         .ThenInclude(p => p.ReturnedPatientMoneyPackage)
-                    .Where(s => s.ClinicId == clinicId && (s.PatientBundlePatientPackageId == id || s.PatientBundleId == id))
+                    .Where(s => s.ClinicId == clinicId && s.PatientBundlePatientPackageId == id)
                     .OrderByDescending(s => s.PatientBundlePatientPackageId)
                     .FirstOrDefaultAsync();
 
@@ -642,6 +644,15 @@ namespace ClinicService.PatientSection.PatientPackageSection
                     db.OperationRecordReceipts.Remove(item);
                 }
             }
+            // reset isPaid for any linked sales bills, and drop the bundle payments made with the package
+            var linkedSalesBillReceipts = await db.SalesBillReceipts.Include(s => s.SalesBill)
+                .Where(s => s.ClinicId == clinicId && s.PatientMoneyPackageId == id).ToListAsync();
+            foreach (var item in linkedSalesBillReceipts)
+            {
+                item.SalesBill.IsPaid = false;
+                db.SalesBillReceipts.Remove(item);
+            }
+            db.PatientBundlePatientPackages.RemoveRange(db.PatientBundlePatientPackages.Where(s => s.ClinicId == clinicId && s.PatientMoneyPackageId == id));
 
             // Delete linked money transactions first
             var moneyReceipts = await db.ReturnedPatientMoneyPackages

@@ -54,7 +54,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
             {
                 try
                 {
-                    var package = await db.PatientMoneyPackages.Include(s => s.OperationRecordReceipt).Where(s => s.PatientMoneyPackageId == model.PatientMoneyPackageId && s.ClinicId == clinicId).FirstOrDefaultAsync()
+                    var package = await db.PatientMoneyPackages.Include(s => s.OperationRecordReceipt).Include(s => s.ReturnedPatientMoneyPackage).Where(s => s.PatientMoneyPackageId == model.PatientMoneyPackageId && s.ClinicId == clinicId).FirstOrDefaultAsync()
                         ?? throw new Exception("Patient Money Packages Not Found");
 
                     if (package.IsRedemption)
@@ -113,7 +113,7 @@ namespace ClinicService.PatientSection.PatientPackageSection
                 {
                     await CheckClinicUserClinicLocker(model.ClinicLockerId, clinicUserId);
 
-                    var package = await db.PatientMoneyPackages.Include(s => s.OperationRecordReceipt).Where(s => s.PatientMoneyPackageId == model.PatientMoneyPackageId && s.ClinicId == clinicId).FirstOrDefaultAsync()
+                    var package = await db.PatientMoneyPackages.Include(s => s.OperationRecordReceipt).Include(s => s.ReturnedPatientMoneyPackage).Where(s => s.PatientMoneyPackageId == model.PatientMoneyPackageId && s.ClinicId == clinicId).FirstOrDefaultAsync()
                         ?? throw new Exception("Patient Money Packages Not Found");
 
                     if (package.IsRedemption)
@@ -219,16 +219,18 @@ namespace ClinicService.PatientSection.PatientPackageSection
         }
 
         /// <summary>
-        /// Requires OperationRecordReceipt to be loaded, as both callers do through Include. An
-        /// empty receipt list sums to 0.
+        /// Requires OperationRecordReceipt and ReturnedPatientMoneyPackage to be loaded, as both
+        /// callers do through Include. An empty list sums to 0.
         /// </summary>
         static void CheckBalance(PatientMoneyPackage package, ReturnedPatientMoneyPackageViewModel model)
         {
-            var receivedMoney = package.OperationRecordReceipt.Sum(s => s.Paid);
+            var receivedMoney = package.OperationRecordReceipt.Sum(s => s.Paid)
+                + package.ReturnedPatientMoneyPackage.Where(s => s.ReturnedPatientMoneyPackageId != model.ReturnedPatientMoneyPackageId).Sum(s => s.Money);
             var packageRemain = (package.PayCash + package.PayVisa + package.PayRedemption);
 
-            // The refundable amount is PayCash + PayVisa + PayRedemption minus the receipts paid.
-            // With 500 + 300 + 0 and receipts of 650, the limit is 150: 150 passes, 151 throws.
+            // The refundable amount is PayCash + PayVisa + PayRedemption minus the receipts paid
+            // and the package's other refunds. With 500 + 300 + 0 and receipts of 650, the limit
+            // is 150: 150 passes, 151 throws.
             if (model.Money > (packageRemain - receivedMoney))
             {
                 throw new Exception("Patient Money Packages 'The amount cannot be returned if it is not in the balance'");
